@@ -1,0 +1,21 @@
+namespace syrarix.Data;
+
+/// <summary>
+/// Features that the organization can block through IsFeatureBlockedByOrganization.
+/// </summary>
+public enum FeatureName
+{
+    Biodiversity,
+    Carbon,
+    Microclimate,
+    /// <summary>
+    /// ModStack is a feature name without a documentation key class.
+    /// </summary>
+    ModStack,
+    Earthworks,
+    Stormwater,
+    Sunlight,
+    Daylight,
+    Views,
+    Wind,
+}
