@@ -25,6 +25,22 @@ public sealed record DocumentationOptionGuide(
     string? VisualKind);
 
 public static class DocumentationResources {
+  // Module resource names: each names the embedded set syrarix.Data.Documentation.<Module>.
+  public const string Start = nameof(Start);
+  public const string Insights = nameof(Insights);
+  public const string Sunlight = nameof(Sunlight);
+  public const string Daylight = nameof(Daylight);
+  public const string Wind = nameof(Wind);
+  public const string Microclimate = nameof(Microclimate);
+  public const string Stormwater = nameof(Stormwater);
+  public const string Earthworks = nameof(Earthworks);
+  public const string Views = nameof(Views);
+  public const string Terrain = nameof(Terrain);
+  public const string Tree = nameof(Tree);
+  public const string Carbon = nameof(Carbon);
+  public const string Biodiversity = nameof(Biodiversity);
+  public const string Tutorial = nameof(Tutorial);
+
   public static IReadOnlyDictionary<string, DocumentationEntry> CreateEntries(string moduleResourceName) {
     ArgumentException.ThrowIfNullOrWhiteSpace(moduleResourceName);
 

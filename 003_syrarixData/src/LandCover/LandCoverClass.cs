@@ -18,5 +18,6 @@ namespace syrarix.Data.LandCover
         Rail,
         Road,
         Building,
+        None,
     }
 }
