@@ -607,7 +607,7 @@ namespace syrarix.Core
             return CalculateSunVector(latitude, longitude, utcTime, includeBelowHorizon);
         }
 
-        private static DateTime GetUtcTimeForLocalHour(
+        internal static DateTime GetUtcTimeForLocalHour(
             double latitude,
             double longitude,
             int month,
@@ -699,7 +699,7 @@ namespace syrarix.Core
         /// Out-of-range inputs are clamped, not rejected; for example day 31 in month 4 becomes 30,
         /// and hour 25 becomes 23.
         /// </summary>
-        private static DateTime CreateLocalTime(int month, int day, int hour, int minute)
+        internal static DateTime CreateLocalTime(int month, int day, int hour, int minute)
         {
             month = Math.Clamp(month, 1, 12);
             day = Math.Clamp(day, 1, DateTime.DaysInMonth(SolarCalculationYear, month));

@@ -1,6 +1,5 @@
 using System.Text;
 using System.Text.Json;
-using syrarix.Core.AI.ToolContracts;
 using syrarix.Data;
 using syrarix.Data.Interfaces;
 
@@ -217,9 +216,7 @@ public sealed class AssistantKnowledgeBroker
             return true;
         }
 
-        // The state provider takes response by ref, so it sees the value the docs provider left
-        // after failing.
-        if (_stateProvider.TryExecuteTool(toolName, jsonArgs, ref response))
+        if (_stateProvider.TryExecuteTool(toolName, jsonArgs, out response))
         {
             return true;
         }

@@ -1,4 +1,3 @@
-using syrarix.Core.AI.Gemini;
 using syrarix.Data;
 using syrarix.Data.Interfaces;
 using System;

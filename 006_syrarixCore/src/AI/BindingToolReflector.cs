@@ -1374,7 +1374,7 @@ namespace syrarix.Core.AI
             {
                 foreach (var preset in GradientPresets.GetByCategory(category))
                 {
-                    presets.Add(new GradientPresetInfo(preset.Name, preset.Stops, preset.Stepped, preset.Min, preset.Max));
+                    presets.Add(new GradientPresetInfo(preset.Name, preset.Stops, preset.IsDiscrete, preset.ValueMin, preset.ValueMax));
                 }
             }
 

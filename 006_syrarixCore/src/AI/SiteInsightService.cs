@@ -165,12 +165,12 @@ public sealed class SiteInsightService : IDisposable
                         project.Latitude,
                         project.Longitude,
                         inputs.Projection2050Data,
-                        excludeCity: null);
+                        excludeCityName: null);
                     analog2075 = matcher.FindAnalog(
                         project.Latitude,
                         project.Longitude,
                         inputs.Projection2075Data,
-                        excludeCity: analog2050 is { NoAnalogExists: false } ? analog2050.CityName : null);
+                        excludeCityName: analog2050 is { NoAnalogExists: false } ? analog2050.CityName : null);
                 }
             }
 

@@ -813,3 +813,12 @@ internal class OvertureParquetClient
         return trees;
     }
 }
+
+/// <summary>One Overture base "tree" point: position, id and the source's tags.</summary>
+public class OvertureTreeRecord
+{
+    public string Id { get; set; } = "";
+    public double Longitude { get; set; }
+    public double Latitude { get; set; }
+    public Dictionary<string, string> SourceTags { get; set; } = new();
+}

@@ -17,25 +17,25 @@ public static class TreeSurveyColumnDetector
     {
         [TreeSurveyColumnRole.Latitude] = new[] { "lat", "latitude", "latwgs84", "breite" },
         [TreeSurveyColumnRole.Longitude] = new[] { "lon", "lng", "long", "longitude", "lonwgs84", "laenge" },
-        [TreeSurveyColumnRole.NorthingOrX] = new[] { "x", "easting", "east", "xcoord", "xcoordinate", "utmx", "rechtswert" },
-        [TreeSurveyColumnRole.EastingOrY] = new[] { "y", "northing", "north", "ycoord", "ycoordinate", "utmy", "hochwert" },
+        [TreeSurveyColumnRole.PositionX] = new[] { "x", "easting", "east", "xcoord", "xcoordinate", "utmx", "rechtswert" },
+        [TreeSurveyColumnRole.PositionY] = new[] { "y", "northing", "north", "ycoord", "ycoordinate", "utmy", "hochwert" },
         [TreeSurveyColumnRole.Elevation] = new[] { "z", "elevation", "elev", "altitude", "alt", "groundlevel" },
         [TreeSurveyColumnRole.Species] = new[] { "species", "taxon", "botanicalname", "scientificname", "latinname", "treespecies", "baumart", "genus", "gattung" },
         [TreeSurveyColumnRole.Height] = new[] { "height", "treeheight", "totalheight", "heightm", "hoehe", "hauteur" },
-        [TreeSurveyColumnRole.CrownWidth] = new[] { "crown", "crowndiameter", "crownwidth", "crownspread", "canopy", "canopydiameter", "canopyspread", "spread", "kronendurchmesser" },
-        [TreeSurveyColumnRole.Girth] = new[] { "girth", "circumference", "stammumfang", "trunkgirth", "stemgirth" },
-        [TreeSurveyColumnRole.Dbh] = new[] { "dbh", "trunkdiameter", "stemdiameter", "stammdurchmesser", "diameteratbreastheight" },
-        [TreeSurveyColumnRole.TreeId] = new[] { "id", "treeid", "tagid", "tag", "objectid", "fid", "ref", "treenumber", "treeno", "baumnummer" },
+        [TreeSurveyColumnRole.CrownDiameter] = new[] { "crown", "crowndiameter", "crownwidth", "crownspread", "canopy", "canopydiameter", "canopyspread", "spread", "kronendurchmesser" },
+        [TreeSurveyColumnRole.TrunkGirth] = new[] { "girth", "circumference", "stammumfang", "trunkgirth", "stemgirth" },
+        [TreeSurveyColumnRole.TrunkDiameter] = new[] { "dbh", "trunkdiameter", "stemdiameter", "stammdurchmesser", "diameteratbreastheight" },
+        [TreeSurveyColumnRole.Identifier] = new[] { "id", "treeid", "tagid", "tag", "objectid", "fid", "ref", "treenumber", "treeno", "baumnummer" },
     };
 
     // Roles that may be assigned to at most one column.
     private static readonly HashSet<TreeSurveyColumnRole> ExclusiveRoles = new()
     {
-        TreeSurveyColumnRole.NorthingOrX, TreeSurveyColumnRole.EastingOrY,
+        TreeSurveyColumnRole.PositionX, TreeSurveyColumnRole.PositionY,
         TreeSurveyColumnRole.Latitude, TreeSurveyColumnRole.Longitude,
         TreeSurveyColumnRole.Elevation, TreeSurveyColumnRole.Species, TreeSurveyColumnRole.Height,
-        TreeSurveyColumnRole.CrownWidth, TreeSurveyColumnRole.Girth, TreeSurveyColumnRole.Dbh,
-        TreeSurveyColumnRole.TreeId,
+        TreeSurveyColumnRole.CrownDiameter, TreeSurveyColumnRole.TrunkGirth, TreeSurveyColumnRole.TrunkDiameter,
+        TreeSurveyColumnRole.Identifier,
     };
 
     public static List<TreeSurveyColumnRole> DetectRoles(DelimitedTable table)
@@ -82,8 +82,8 @@ public static class TreeSurveyColumnDetector
         {
             // Reached only with no header and nothing assigned; columns 0 and 1 become X and Y by
             // position.
-            roles[0] = TreeSurveyColumnRole.NorthingOrX;
-            roles[1] = TreeSurveyColumnRole.EastingOrY;
+            roles[0] = TreeSurveyColumnRole.PositionX;
+            roles[1] = TreeSurveyColumnRole.PositionY;
             if (table.ColumnCount >= 3 && IsNumericColumn(table, 2))
             {
                 roles[2] = TreeSurveyColumnRole.Elevation;
@@ -97,15 +97,15 @@ public static class TreeSurveyColumnDetector
     {
         // Projected wins when both an X/Y pair and a lat/lon pair exist; CreateSuggestedPlan may
         // fall back to Geographic later.
-        if (roles.Contains(TreeSurveyColumnRole.NorthingOrX) && roles.Contains(TreeSurveyColumnRole.EastingOrY))
+        if (roles.Contains(TreeSurveyColumnRole.PositionX) && roles.Contains(TreeSurveyColumnRole.PositionY))
         {
-            return TreeSurveyPositionMode.Projected;
+            return TreeSurveyPositionMode.ProjectedCrs;
         }
         if (roles.Contains(TreeSurveyColumnRole.Latitude) && roles.Contains(TreeSurveyColumnRole.Longitude))
         {
-            return TreeSurveyPositionMode.Geographic;
+            return TreeSurveyPositionMode.GeographicColumns;
         }
-        return TreeSurveyPositionMode.Local;
+        return TreeSurveyPositionMode.ModelCoordinates;
     }
 
     private static TreeSurveyColumnRole MatchHeader(string header)
@@ -136,14 +136,14 @@ public static class TreeSurveyColumnDetector
                 return NumericValuesWithin(table, col, -90d, 90d);
             case TreeSurveyColumnRole.Longitude:
                 return NumericValuesWithin(table, col, -180d, 180d);
-            case TreeSurveyColumnRole.NorthingOrX:
-            case TreeSurveyColumnRole.EastingOrY:
+            case TreeSurveyColumnRole.PositionX:
+            case TreeSurveyColumnRole.PositionY:
             case TreeSurveyColumnRole.Elevation:
                 return IsNumericColumn(table, col);
             case TreeSurveyColumnRole.Height:
-            case TreeSurveyColumnRole.CrownWidth:
-            case TreeSurveyColumnRole.Girth:
-            case TreeSurveyColumnRole.Dbh:
+            case TreeSurveyColumnRole.CrownDiameter:
+            case TreeSurveyColumnRole.TrunkGirth:
+            case TreeSurveyColumnRole.TrunkDiameter:
                 // Accepts plain numbers ("12.5") and unit strings ("4,5 m") alike.
                 return HasParseableLengths(table, col);
             default:
@@ -157,11 +157,11 @@ public static class TreeSurveyColumnDetector
     {
         if (role == TreeSurveyColumnRole.Latitude && IsNumericColumn(table, col))
         {
-            return TreeSurveyColumnRole.EastingOrY;
+            return TreeSurveyColumnRole.PositionY;
         }
         if (role == TreeSurveyColumnRole.Longitude && IsNumericColumn(table, col))
         {
-            return TreeSurveyColumnRole.NorthingOrX;
+            return TreeSurveyColumnRole.PositionX;
         }
         return TreeSurveyColumnRole.Ignore;
     }

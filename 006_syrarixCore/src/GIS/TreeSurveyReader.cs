@@ -1,7 +1,6 @@
 using syrarix.Core.Geolocation;
 using syrarix.Core.Geometry;
 using syrarix.Core.Tabular;
-using syrarix.Core.Utils;
 using syrarix.Data;
 
 namespace syrarix.Core.GIS;
@@ -49,10 +48,10 @@ public static class TreeSurveyReader
             HasHeaderRow = table.HasHeaderRow,
             PositionMode = mode,
             HeightColumn = RoleColumn(roles, TreeSurveyColumnRole.Height),
-            WidthColumn = RoleColumn(roles, TreeSurveyColumnRole.CrownWidth),
+            WidthColumn = RoleColumn(roles, TreeSurveyColumnRole.CrownDiameter),
         };
 
-        if (mode == TreeSurveyPositionMode.Geographic)
+        if (mode == TreeSurveyPositionMode.GeographicColumns)
         {
             // Plan X always holds longitude and Y latitude, the order TryResolvePosition and
             // WorldToModel expect.
@@ -61,11 +60,11 @@ public static class TreeSurveyReader
         }
         else
         {
-            plan.XColumn = RoleColumn(roles, TreeSurveyColumnRole.NorthingOrX);
-            plan.YColumn = RoleColumn(roles, TreeSurveyColumnRole.EastingOrY);
+            plan.XColumn = RoleColumn(roles, TreeSurveyColumnRole.PositionX);
+            plan.YColumn = RoleColumn(roles, TreeSurveyColumnRole.PositionY);
         }
 
-        if (mode == TreeSurveyPositionMode.Projected && plan.XColumn.HasValue && plan.YColumn.HasValue)
+        if (mode == TreeSurveyPositionMode.ProjectedCrs && plan.XColumn.HasValue && plan.YColumn.HasValue)
         {
             // A CRS is guessed only for a full projected X/Y pair; on no match the plan falls back
             // below.
@@ -77,14 +76,14 @@ public static class TreeSurveyReader
                 int? lon = RoleColumn(roles, TreeSurveyColumnRole.Longitude);
                 if (lat.HasValue && lon.HasValue)
                 {
-                    plan.PositionMode = TreeSurveyPositionMode.Geographic;
+                    plan.PositionMode = TreeSurveyPositionMode.GeographicColumns;
                     plan.XColumn = lon;
                     plan.YColumn = lat;
                 }
                 else
                 {
                     // Anything else numeric is a local survey origin.
-                    plan.PositionMode = TreeSurveyPositionMode.Local;
+                    plan.PositionMode = TreeSurveyPositionMode.ModelCoordinates;
                 }
             }
         }
@@ -113,7 +112,7 @@ public static class TreeSurveyReader
         CoordinateTransformer sourceTransformer = CreateSourceTransformer(plan);
         // A projected file with no resolvable CRS is skipped whole rather than placing trees at
         // raw grid values.
-        if (plan.PositionMode == TreeSurveyPositionMode.Projected && sourceTransformer == null)
+        if (plan.PositionMode == TreeSurveyPositionMode.ProjectedCrs && sourceTransformer == null)
         {
             logger?.Invoke($"Tree survey: could not resolve EPSG:{plan.SourceCrsEpsgCode} for {Path.GetFileName(plan.FilePath)}; skipping file.");
             return records;
@@ -173,7 +172,7 @@ public static class TreeSurveyReader
     {
         TreeSurveyPreview preview = new();
         CoordinateTransformer sourceTransformer = CreateSourceTransformer(plan);
-        if (plan.PositionMode == TreeSurveyPositionMode.Projected && sourceTransformer == null)
+        if (plan.PositionMode == TreeSurveyPositionMode.ProjectedCrs && sourceTransformer == null)
         {
             preview.Error = plan.SourceCrsEpsgCode.HasValue
                 ? $"Could not resolve EPSG:{plan.SourceCrsEpsgCode}."
@@ -183,7 +182,7 @@ public static class TreeSurveyReader
 
         // A site at exactly 0,0 counts as having no site coordinates, so no extent count is
         // reported.
-        bool canCheckExtent = plan.PositionMode != TreeSurveyPositionMode.Local && (siteLat != 0d || siteLon != 0d);
+        bool canCheckExtent = plan.PositionMode != TreeSurveyPositionMode.ModelCoordinates && (siteLat != 0d || siteLon != 0d);
         int inside = 0;
         foreach (string[] row in rows)
         {
@@ -286,11 +285,11 @@ public static class TreeSurveyReader
 
         switch (plan.PositionMode)
         {
-            case TreeSurveyPositionMode.Local:
+            case TreeSurveyPositionMode.ModelCoordinates:
                 x = a;
                 y = b;
                 return true;
-            case TreeSurveyPositionMode.Geographic:
+            case TreeSurveyPositionMode.GeographicColumns:
                 // Values outside degree range, and an exact 0,0 pair, are rejected as positions.
                 if (Math.Abs(a) > 180d || Math.Abs(b) > 90d || (a == 0d && b == 0d))
                 {
@@ -337,7 +336,7 @@ public static class TreeSurveyReader
 
     private static CoordinateTransformer CreateSourceTransformer(TreeSurveyImportPlan plan)
     {
-        return plan != null && plan.PositionMode == TreeSurveyPositionMode.Projected && plan.SourceCrsEpsgCode.HasValue
+        return plan != null && plan.PositionMode == TreeSurveyPositionMode.ProjectedCrs && plan.SourceCrsEpsgCode.HasValue
             ? TryCreateTransformer(plan.SourceCrsEpsgCode.Value)
             : null;
     }

@@ -7,5 +7,5 @@ public enum CoordinateSystem
 {
     WGS84,      // Geographic coordinates (Lat/Lon)
     UTM,        // Universal Transverse Mercator (X/Y meters), EPSG:326xx/327xx
-    Epsg        // Any other projected CRS by EPSG code (X/Y, unit per CRS — not assumed meters)
+    Projected        // Any other projected CRS by EPSG code (X/Y, unit per CRS — not assumed meters)
 }

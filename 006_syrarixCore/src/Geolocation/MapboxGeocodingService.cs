@@ -56,7 +56,7 @@ namespace syrarix.Core.Geolocation
                 // cache. A later identical search starts a new lookup. The removal runs even if
                 // the task faults.
                 _ = requestTask.ContinueWith(
-                    _ => _searchRequests.TryRemove(requestKey, out _),
+                    task => _searchRequests.TryRemove(requestKey, out _),
                     CancellationToken.None,
                     TaskContinuationOptions.ExecuteSynchronously,
                     TaskScheduler.Default);
@@ -115,7 +115,7 @@ namespace syrarix.Core.Geolocation
             if (ReferenceEquals(cachedRequest, request))
             {
                 _ = requestTask.ContinueWith(
-                    _ => _reverseRequests.TryRemove(requestKey, out _),
+                    task => _reverseRequests.TryRemove(requestKey, out _),
                     CancellationToken.None,
                     TaskContinuationOptions.ExecuteSynchronously,
                     TaskScheduler.Default);
@@ -256,6 +256,8 @@ namespace syrarix.Core.Geolocation
                         Id = ((string?)properties.osm_key ?? "place") + "." + ((string?)properties.osm_value ?? "unknown"),
                         Text = parts[0],
                         Context = string.Join(", ", parts.Skip(1)),
+                        City = city,
+                        Country = country,
                         CountryCode = (string?)properties.countrycode
                     };
 
@@ -335,8 +337,11 @@ namespace syrarix.Core.Geolocation
                             string cont_id = cont.id?.ToString() ?? "";
                             // Only the country entry's short_code sets CountryCode. Features
                             // without it leave CountryCode unset.
+                            if (cont_id.StartsWith("place."))
+                                result.City = cont.text?.ToString();
                             if (cont_id.StartsWith("country."))
                             {
+                                result.Country = cont.text?.ToString();
                                 if (cont.short_code != null)
                                 {
                                     result.CountryCode = cont.short_code.ToString();

@@ -12,6 +12,17 @@ namespace syrarix.Core.Geometry
     /// </summary>
     public class CoreMesh : IDisposable
     {
+        /// <summary>Roof shape codes taken by <see cref="CreateBuildingWithRoof"/> and the native kernel.</summary>
+        public static class RoofType
+        {
+            public const int Flat = 0;
+            public const int Gabled = 1;
+            public const int Hipped = 2;
+            public const int Pyramidal = 3;
+            public const int Dome = 4;
+            public const int Cone = 5;
+        }
+
         private IntPtr _nativePtr;
         private bool _disposed;
 

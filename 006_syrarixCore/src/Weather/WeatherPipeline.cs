@@ -248,8 +248,8 @@ namespace syrarix.Core.Weather
                 var cmip6Zip = await DeduplicatedDownloadAsync(cmip6JobKey, () =>
                     cmip6Client.DownloadAsync(lat, lon, projectionScenarioId, _cmip6DataCache, CancellationToken.None));
                 var projClient = new CopernicusProjectionClient(_cdsApiKey);
-                (deltas2050Temp, deltas2050Precip) = projClient.CalculateDeltas(cmip6Zip, era5StartYear: 2020, baselineEndYear: 2050, windowYears: 10);
-                (deltas2075Temp, deltas2075Precip) = projClient.CalculateDeltas(cmip6Zip, era5StartYear: 2020, baselineEndYear: 2075, windowYears: 10);
+                (deltas2050Temp, deltas2050Precip) = projClient.CalculateDeltas(cmip6Zip, baselineYear: 2020, targetYear: 2050, smoothingWindowYears: 10);
+                (deltas2075Temp, deltas2075Precip) = projClient.CalculateDeltas(cmip6Zip, baselineYear: 2020, targetYear: 2075, smoothingWindowYears: 10);
             }
 
             ct.ThrowIfCancellationRequested();

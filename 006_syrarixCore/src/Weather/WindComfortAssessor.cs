@@ -88,13 +88,13 @@ public static class WindComfortAssessor
         // every probe reads as the default category.
         switch (standard)
         {
-            case ComfortStandard.Lawson_CC:
+            case ComfortStandard.Lawson2001:
                 // AssessLawsonThresholds reads exactly four thresholds (indices 0-3), in ascending
                 // order, so every ladder passed to it needs four rising values.
                 AssessLawsonThresholds(useSpeedRatios, hourly, hourSectors, numProbes, numHours, result,
                     thresholds: [4f, 6f, 8f, 10f], safetyLimit: 0.022f);
                 break;
-            case ComfortStandard.Lawson_LDDC:
+            case ComfortStandard.LawsonLDDC:
                 AssessLawsonThresholds(useSpeedRatios, hourly, hourSectors, numProbes, numHours, result,
                     thresholds: [2.5f, 4f, 6f, 8f], safetyLimit: 0.022f);
                 break;
@@ -146,7 +146,7 @@ public static class WindComfortAssessor
             // 193 hours above 15 m/s (2.2%) is still not Safety, but 194 is.
             if (safetyPct > safetyLimit)
             {
-                assessment.ProbeCategories[p] = ComfortCategory.Safety;
+                assessment.ProbeCategories[p] = ComfortCategory.Unsafe;
                 assessment.ExceedanceProbabilities[p] = safetyPct;
             }
             else
@@ -162,11 +162,11 @@ public static class WindComfortAssessor
 
                 // The ladder is tested from the highest threshold down, so the first level with at
                 // least 5% exceedance wins.
-                if (pct3 >= 0.05f) { cat = ComfortCategory.LongTermDiscomfort; exceedPct = pct3; }
-                else if (pct2 >= 0.05f) { cat = ComfortCategory.ShortTermDiscomfort; exceedPct = pct2; }
-                else if (pct1 >= 0.05f) { cat = ComfortCategory.Uncomfortable; exceedPct = pct1; }
-                else if (pct0 >= 0.05f) { cat = ComfortCategory.Transitory; exceedPct = pct0; }
-                else { cat = ComfortCategory.Comfortable; exceedPct = pct0; }
+                if (pct3 >= 0.05f) { cat = ComfortCategory.E; exceedPct = pct3; }
+                else if (pct2 >= 0.05f) { cat = ComfortCategory.D; exceedPct = pct2; }
+                else if (pct1 >= 0.05f) { cat = ComfortCategory.C; exceedPct = pct1; }
+                else if (pct0 >= 0.05f) { cat = ComfortCategory.B; exceedPct = pct0; }
+                else { cat = ComfortCategory.A; exceedPct = pct0; }
 
                 assessment.ProbeCategories[p] = cat;
                 assessment.ExceedanceProbabilities[p] = exceedPct;
@@ -208,12 +208,12 @@ public static class WindComfortAssessor
             // Safety uses > 5% of hours over 15 m/s here, unlike the 2.2% limit in the Lawson
             // ladders. The comfort bins use < at 2.5%, 5%, 10% and 20%, so exactly 5% falls in
             // Uncomfortable.
-            if (exceed15Pct > 0.05f) cat = ComfortCategory.Safety;
-            else if (exceed5Pct < 0.025f) cat = ComfortCategory.Comfortable;
-            else if (exceed5Pct < 0.05f) cat = ComfortCategory.Transitory;
-            else if (exceed5Pct < 0.10f) cat = ComfortCategory.Uncomfortable;
-            else if (exceed5Pct < 0.20f) cat = ComfortCategory.ShortTermDiscomfort;
-            else cat = ComfortCategory.LongTermDiscomfort;
+            if (exceed15Pct > 0.05f) cat = ComfortCategory.Unsafe;
+            else if (exceed5Pct < 0.025f) cat = ComfortCategory.A;
+            else if (exceed5Pct < 0.05f) cat = ComfortCategory.B;
+            else if (exceed5Pct < 0.10f) cat = ComfortCategory.C;
+            else if (exceed5Pct < 0.20f) cat = ComfortCategory.D;
+            else cat = ComfortCategory.E;
 
             assessment.ProbeCategories[p] = cat;
         }
@@ -231,12 +231,12 @@ public static class WindComfortAssessor
         //   1.0  → Safety
         return category switch
         {
-            ComfortCategory.Comfortable         => 0.0f,
-            ComfortCategory.Transitory          => 0.2f,
-            ComfortCategory.Uncomfortable       => 0.4f,
-            ComfortCategory.ShortTermDiscomfort => 0.6f,
-            ComfortCategory.LongTermDiscomfort  => 0.8f,
-            ComfortCategory.Safety              => 1.0f,
+            ComfortCategory.A         => 0.0f,
+            ComfortCategory.B          => 0.2f,
+            ComfortCategory.C       => 0.4f,
+            ComfortCategory.D => 0.6f,
+            ComfortCategory.E  => 0.8f,
+            ComfortCategory.Unsafe              => 1.0f,
             _ => 0.5f
         };
     }

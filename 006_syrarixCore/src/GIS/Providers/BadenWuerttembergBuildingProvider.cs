@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using syrarix.Core.Data;
 using syrarix.Core.Geolocation;
 using syrarix.Core.Geometry;
 using System.IO;

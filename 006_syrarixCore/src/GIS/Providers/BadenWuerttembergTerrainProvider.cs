@@ -283,7 +283,7 @@ namespace syrarix.Core.GIS.Providers
                 // Simplification is CPU-bound, so it runs on a dedicated long-running thread to
                 // keep pool threads free.
                 var simplified = await Task.Factory.StartNew(
-                    () => CoreMesh.SimplifyTerrainGrid(tileGrid, tileW, tileH, cornersXY, metersToDoc, maxError, preserveTopology: true),
+                    () => CoreMesh.SimplifyTerrainGrid(tileGrid, tileW, tileH, cornersXY, metersToDoc, maxError, true),
                     ct, TaskCreationOptions.LongRunning, TaskScheduler.Default);
                 
                 if (simplified != null)

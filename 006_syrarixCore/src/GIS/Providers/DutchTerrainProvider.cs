@@ -318,7 +318,7 @@ namespace syrarix.Core.GIS.Providers
             var terrainMaxError = TerrainSimplifySettings.MaxError;
             // A non-positive setting falls back to a 5 cm simplification tolerance.
             if (terrainMaxError <= 0) terrainMaxError = 0.05f;
-            var mesh = CoreMesh.SimplifyTerrainGrid(mergedGrid, gW, gH, corners, metersToDoc, terrainMaxError, limitVertexCount: true);
+            var mesh = CoreMesh.SimplifyTerrainGrid(mergedGrid, gW, gH, corners, metersToDoc, terrainMaxError, true);
 
             if (mesh == null)
                 return [];

@@ -238,7 +238,7 @@ public class GermanyBuildingProvider : IBuildingProvider
             // Welding at 0.01 joins vertices shared across tile borders so buildings cut by tile
             // edges form one connected piece before splitting.
             merged.WeldVertices(0.01f);
-            var individual = merged.SplitByConnectedComponents(minVertices: 0);
+            var individual = merged.SplitByConnectedComponents(minFaceCount: 0);
             if (individual is not null && individual.Count > 0)
             {
                 // The merged mesh is disposed only when the split produced results; otherwise it

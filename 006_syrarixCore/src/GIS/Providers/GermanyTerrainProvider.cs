@@ -504,7 +504,7 @@ namespace syrarix.Core.GIS.Providers
                                 // as a cached tile.
                                 var tileData = await TileDownloadHelper.FetchWithCacheAsync(
                                     _httpClient, url, tempPath, logger,
-                                    sourceName: $"German terrain ({source.StateId})");
+                                    label: $"German terrain ({source.StateId})");
 
                                 if (tileData != null && tileData.Length > 0)
                                 {
@@ -549,7 +549,7 @@ namespace syrarix.Core.GIS.Providers
                         // as a .tif and only fails later at decode time.
                         data = await TileDownloadHelper.FetchWithCacheAsync(
                             _httpClient, url, cachePath, logger,
-                            sourceName: $"German terrain ({source.StateId})");
+                            label: $"German terrain ({source.StateId})");
                     }
 
                     int completed = Interlocked.Increment(ref downloadedCount);
@@ -656,8 +656,8 @@ namespace syrarix.Core.GIS.Providers
 
                             var tileData = await TileDownloadHelper.FetchWithCacheAsync(
                                 _httpClient, url, tempPath, logger,
-                                contentCheck: XyzContentCheck,
-                                sourceName: $"German terrain ({source.StateId})");
+                                validateResponse: XyzContentCheck,
+                                label: $"German terrain ({source.StateId})");
 
                             // The 100-byte limit drops empty or near-empty replies that got past
                             // the content check; the same limit is used again when filtering
@@ -837,10 +837,10 @@ namespace syrarix.Core.GIS.Providers
             Utm32nToWgs84(gEasting, gS, out double swLon, out double swLat);
             Utm32nToWgs84(gEn, gS, out double seLon, out double seLat);
 
-            var nwDoc = CoordinateTransformer.GeographicToUtm(nwLat, nwLon, transformer);
-            var neDoc = CoordinateTransformer.GeographicToUtm(neLat, neLon, transformer);
-            var swDoc = CoordinateTransformer.GeographicToUtm(swLat, swLon, transformer);
-            var seDoc = CoordinateTransformer.GeographicToUtm(seLat, seLon, transformer);
+            var nwDoc = CoordinateTransformer.GeographicToUtm(nwLon, nwLat, transformer);
+            var neDoc = CoordinateTransformer.GeographicToUtm(neLon, neLat, transformer);
+            var swDoc = CoordinateTransformer.GeographicToUtm(swLon, swLat, transformer);
+            var seDoc = CoordinateTransformer.GeographicToUtm(seLon, seLat, transformer);
 
             double[] combinedCorners = new double[]
             {
@@ -860,10 +860,10 @@ namespace syrarix.Core.GIS.Providers
                 elevations: combinedElevations,
                 width: combinedCropWidth,
                 height: combinedCropHeight,
-                cornersDoc: combinedCorners,
+                cornersXY: combinedCorners,
                 metersToDoc: metersToDoc,
                 maxError: terrainMaxError,
-                addSkirt: true);
+                preserveBoundary: true);
 
             if (mesh == null)
             {
@@ -1024,10 +1024,10 @@ namespace syrarix.Core.GIS.Providers
             Utm32nToWgs84(mergedMinEasting, mergedMinNorthing, out double swLon, out double swLat);
             Utm32nToWgs84(mergedMaxEasting, mergedMinNorthing, out double seLon, out double seLat);
 
-            var nwDoc = CoordinateTransformer.GeographicToUtm(nwLat, nwLon, transformer);
-            var neDoc = CoordinateTransformer.GeographicToUtm(neLat, neLon, transformer);
-            var swDoc = CoordinateTransformer.GeographicToUtm(swLat, swLon, transformer);
-            var seDoc = CoordinateTransformer.GeographicToUtm(seLat, seLon, transformer);
+            var nwDoc = CoordinateTransformer.GeographicToUtm(nwLon, nwLat, transformer);
+            var neDoc = CoordinateTransformer.GeographicToUtm(neLon, neLat, transformer);
+            var swDoc = CoordinateTransformer.GeographicToUtm(swLon, swLat, transformer);
+            var seDoc = CoordinateTransformer.GeographicToUtm(seLon, seLat, transformer);
 
             double[] combinedCorners = new double[]
             {
@@ -1045,10 +1045,10 @@ namespace syrarix.Core.GIS.Providers
                 elevations: combinedElevations,
                 width: combinedCropWidth,
                 height: combinedCropHeight,
-                cornersDoc: combinedCorners,
+                cornersXY: combinedCorners,
                 metersToDoc: metersToDoc,
                 maxError: terrainMaxError,
-                addSkirt: true);
+                preserveBoundary: true);
 
             if (terrainMesh == null)
                 return new List<CoreMesh>();
@@ -1155,7 +1155,7 @@ namespace syrarix.Core.GIS.Providers
             string cachedPath = Path.Combine(cacheDir, $"de_{stateId}_{urlHash}.tif");
 
             return await TileDownloadHelper.FetchWithCacheAsync(client, url, cachedPath, logger,
-                contentCheck: WcsXmlErrorCheck, sourceName: $"German terrain ({stateId})");
+                validateResponse: WcsXmlErrorCheck, label: $"German terrain ({stateId})");
         }
 
         /// <summary>

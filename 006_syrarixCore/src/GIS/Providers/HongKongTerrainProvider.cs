@@ -160,16 +160,16 @@ public class HongKongTerrainProvider : ITerrainProvider
         crs.ToWgs84(eMax, nTop, out var neLon, out var neLat);
         crs.ToWgs84(eMin, nBottom, out var swLon, out var swLat);
         crs.ToWgs84(eMax, nBottom, out var seLon, out var seLat);
-        var nw = CoordinateTransformer.GeographicToUtm(nwLat, nwLon, transformer);
-        var ne = CoordinateTransformer.GeographicToUtm(neLat, neLon, transformer);
-        var sw = CoordinateTransformer.GeographicToUtm(swLat, swLon, transformer);
-        var se = CoordinateTransformer.GeographicToUtm(seLat, seLon, transformer);
+        var nw = CoordinateTransformer.GeographicToUtm(nwLon, nwLat, transformer);
+        var ne = CoordinateTransformer.GeographicToUtm(neLon, neLat, transformer);
+        var sw = CoordinateTransformer.GeographicToUtm(swLon, swLat, transformer);
+        var se = CoordinateTransformer.GeographicToUtm(seLon, seLat, transformer);
         var corners = new double[] { nw.X, nw.Y, ne.X, ne.Y, sw.X, sw.Y, se.X, se.Y };
 
         float tol = TerrainSimplifySettings.MaxError;
         // A non-positive configured tolerance falls back to 0.05.
         if (tol <= 0f) tol = 0.05f;
-        var mesh = CoreMesh.SimplifyTerrainGrid(grid, width, height, corners, metersToDoc, tol, hydro: true);
+        var mesh = CoreMesh.SimplifyTerrainGrid(grid, width, height, corners, metersToDoc, tol, true);
         if (mesh == null) return new List<CoreMesh>();
         var inv = CultureInfo.InvariantCulture;
         // Corner coordinates and grid size are stored with the invariant culture so readers parse

@@ -29,7 +29,7 @@ public class OsmBuildingProvider : IBuildingProvider
     {
         var service = new OsmService();
         await service.StreamBuildingsAsync(lat, lon, radiusMeters, cacheDir,
-            onFeaturesReady: (features) =>
+            onTileLoaded: (features) =>
             {
                 var meshes = ConvertFeaturesToMeshes(features, transformer, metersToDoc);
                 if (meshes.Count > 0)

@@ -41,7 +41,7 @@ public class OvertureBuildingProvider : IBuildingProvider
 
         await OvertureBuildingFetcher.TryFetchBuildingFeaturesAsync(
             lat, lon, radiusMeters, cacheDir, logger, ct,
-            onFeaturesReady: features =>
+            onBatchReceived: features =>
             {
                 // Reuses the OSM conversion so buildings from both sources are meshed the same
                 // way.

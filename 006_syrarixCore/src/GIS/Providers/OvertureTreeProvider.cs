@@ -25,7 +25,7 @@ public class OvertureTreeProvider : ITreeProvider
     };
 
     /// <inheritdoc />
-    public async Task<List<(TreeParameters parameters, double centerX, double centerY, double rotation)>> FetchTreesAsync(
+    public async Task<List<(TreeParameters Params, double X, double Y, double Z)>> FetchTreesAsync(
         double lat, double lon, double radiusMeters,
         CoordinateTransformer transformer, double metersToDoc, string cacheDir,
         Action<string>? logger = null, CancellationToken ct = default,
@@ -79,7 +79,7 @@ public class OvertureTreeProvider : ITreeProvider
             onProgress: (processed, total) => onProgress?.Invoke(ScaleProgress(processed, total, 70, 30), 100));
     }
 
-    private List<(TreeParameters parameters, double centerX, double centerY, double rotation)> TransformRecords(
+    private List<(TreeParameters Params, double X, double Y, double Z)> TransformRecords(
         List<OvertureTreeRecord> records, CoordinateTransformer transformer, double metersToDoc, Action<int, int>? onProgress = null)
     {
         // Pre-size: at most one tree per record.

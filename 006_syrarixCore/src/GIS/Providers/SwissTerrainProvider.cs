@@ -256,7 +256,7 @@ namespace syrarix.Core.GIS.Providers
             float maxError = TerrainSimplifySettings.MaxError;
             if (maxError <= 0) maxError = 0.05f;
 
-            var mesh = CoreMesh.SimplifyTerrainGrid(mergedElevations, outGridWidth, outGridHeight, gridCorners, metersToDoc, maxError, fillHoles: true);
+            var mesh = CoreMesh.SimplifyTerrainGrid(mergedElevations, outGridWidth, outGridHeight, gridCorners, metersToDoc, maxError, true);
             if (mesh == null)
             {
                 return new List<CoreMesh>();

@@ -65,7 +65,7 @@ namespace syrarix.Core.ModifierStack.Geometry
                 MinValue = 1.0,
                 MaxValue = 90.0,
                 Increment = 1.0,
-                Unit = Unit.Degrees
+                Unit = Unit.Degree
             };
             FillSlopeAngle = new NumericalBinding
             {
@@ -74,7 +74,7 @@ namespace syrarix.Core.ModifierStack.Geometry
                 MinValue = 1.0,
                 MaxValue = 90.0,
                 Increment = 1.0,
-                Unit = Unit.Degrees
+                Unit = Unit.Degree
             };
             FuseEnabled = new BooleanBinding
             {
@@ -87,7 +87,7 @@ namespace syrarix.Core.ModifierStack.Geometry
                 MinValue = 0.1,
                 MaxValue = 20.0,
                 Increment = 0.1,
-                Unit = Unit.Meters
+                Unit = Unit.Meter
             };
             FuseSegments = new NumericalBinding
             {

@@ -39,7 +39,7 @@ namespace syrarix.Core.ModifierStack.Geometry
                 MinValue = 0.1,
                 MaxValue = 10.0,
                 Increment = 0.01,
-                Unit = Unit.Meters
+                Unit = Unit.Meter
             };
 
             Iterations = new NumericalBinding
@@ -58,7 +58,7 @@ namespace syrarix.Core.ModifierStack.Geometry
                 MinValue = 0.0,
                 MaxValue = 180.0,
                 Increment = 1.0,
-                Unit = Unit.Degrees
+                Unit = Unit.Degree
             };
 
             TargetEdgeLength.PropertyChanged += (s, e) => MarkDirty();
