@@ -7,7 +7,5 @@ namespace syrarix.Core;
 public enum SolarTimeMode
 {
     CivilLocalTime,      // Day boundary at midnight local time (UI default)
-    LocalStandardTime,   // Day boundary at midnight local standard time (no DST, e.g., Singapore Time, China Standard Time)
-    Clock = CivilLocalTime,                  // The wall clock, as the sun light and the weather cache name it
-    LocalReferenceMeridian = LocalStandardTime // Standard time of the zone's reference meridian
+    LocalStandardTime    // Day boundary at midnight local standard time (no DST, e.g., Singapore Time, China Standard Time)
 }
