@@ -58,7 +58,7 @@ internal sealed class AssetPropertiesPanel : StackPanel
     private readonly Label _title;
     private readonly Label _empty;
     private readonly StackPanel _fields;
-    private readonly UnitBinding _percentUnit = new() { Unit = Unit.Percentage };
+    private readonly UnitBinding _percentUnit = new() { Unit = Unit.Percent };
     private readonly List<PropertyRow> _rows = new();
     private ColorBinding _colorBinding;
     private SolidColor _colorSwatch;
@@ -331,8 +331,8 @@ internal sealed class AssetPropertiesPanel : StackPanel
         }
 
         AddSection(Data.Strings.Geometry_Label);
-        AddMetricRow("Height", 1, 1, 40, 0.1, Unit.Meters, value => { var tree = AssetPresetCache.FindTree(SelectedName ?? string.Empty); if (tree != null) tree.Height = value; });
-        AddMetricRow("Crown width", 1, 0.5, 20, 0.1, Unit.Meters, value => { var tree = AssetPresetCache.FindTree(SelectedName ?? string.Empty); if (tree != null) tree.CrownWidth = value; });
+        AddMetricRow("Height", 1, 1, 40, 0.1, Unit.Meter, value => { var tree = AssetPresetCache.FindTree(SelectedName ?? string.Empty); if (tree != null) tree.Height = value; });
+        AddMetricRow("Crown width", 1, 0.5, 20, 0.1, Unit.Meter, value => { var tree = AssetPresetCache.FindTree(SelectedName ?? string.Empty); if (tree != null) tree.CrownWidth = value; });
         AddRatioRow("Bulge", 0, value => { var tree = AssetPresetCache.FindTree(SelectedName ?? string.Empty); if (tree != null) tree.Bulge = value; });
         AddRatioRow("Lift", 0, value => { var tree = AssetPresetCache.FindTree(SelectedName ?? string.Empty); if (tree != null) tree.Lift = value; });
 
@@ -454,13 +454,13 @@ internal sealed class AssetPropertiesPanel : StackPanel
     private void AddRatioRow(string label, double value, Action<double> apply)
     {
         var binding = new NumericalBinding { Name = label, CurrentValue = value, MinValue = 0, MaxValue = 1, Increment = 0.01, Unit = Unit.Ratio };
-        AddSliderRow(label, SliderSettingsLimits.WithSliderSettingsLimits(binding, 0d, 1d, minInclusive: true), _percentUnit, 0.01, apply);
+        AddSliderRow(label, SliderSettingsLimits.WithSliderSettingsLimits(binding, 0d, 1d), _percentUnit, 0.01, apply);
     }
 
     private void AddMetricRow(string label, double value, double min, double max, double increment, Unit unit, Action<double> apply)
     {
         var binding = new NumericalBinding { Name = label, CurrentValue = value, MinValue = min, MaxValue = max, Increment = increment, Unit = unit };
-        AddSliderRow(label, SliderSettingsLimits.WithSliderSettingsLimits(binding, min, double.PositiveInfinity, minInclusive: true), new UnitBinding { Unit = unit }, increment, apply);
+        AddSliderRow(label, SliderSettingsLimits.WithSliderSettingsLimits(binding, min, double.PositiveInfinity), new UnitBinding { Unit = unit }, increment, apply);
     }
 
     private void AddSliderRow(string label, NumericalBinding binding, UnitBinding displayUnit, double increment, Action<double> apply)

@@ -3,7 +3,6 @@ using System.ComponentModel;
 using System.Drawing;
 using SkiaSharp;
 using syrarix.Data;
-using syrarix.UI.Core.Animations;
 using syrarix.UI.Core.Common;
 
 namespace syrarix.UI.Core;

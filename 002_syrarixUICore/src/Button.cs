@@ -5,6 +5,7 @@ using syrarix.Data;
 using syrarix.UI.Core.Common;
 using System.Reactive.Subjects;
 using System.Reactive;
+using Unit = System.Reactive.Unit;
 
 namespace syrarix.UI.Core;
 

@@ -1636,7 +1636,7 @@ public abstract partial class Control : IAnimatable, IDisposable
         return root;
     }
 
-    public PointF GetVisualPosition(PointF localPosition)
+    public PointF GetVisualPosition(PointF localPosition = default)
     {
         float x = localPosition.X;
         float y = localPosition.Y;

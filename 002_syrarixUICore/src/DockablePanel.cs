@@ -1489,10 +1489,7 @@ public class DockablePanel : StackPanel
             canvas,
             layoutSize,
             RenderMorphSnapshot,
-            rect,
-            padding: 1f,
-            inflate: 0f,
-            snapToPixels: true);
+            rect);
         canvas.Restore();
         return drew;
     }

@@ -3,6 +3,7 @@ using System.ComponentModel;
 using System.Drawing;
 using System.Reactive.Linq;
 using syrarix.Data;
+using syrarix.UI.Core.Common;
 using SkiaSharp;
 using System.Linq;
 

@@ -1904,6 +1904,33 @@ namespace syrarix.UI.Core
             return colors[colors.Length - 1];
         }
 
+        /// <summary>
+        /// Stop handles sit on the bar's vertical middle, where GetStopAtLocalPosition hit-tests
+        /// them. They grow in with the editing fraction, and a hovered or dragged stop grows from
+        /// StopRadius to HoverRadius.
+        /// </summary>
+        private void DrawStops(SKCanvas canvas)
+        {
+            const float labelHeightTarget = 15f;
+            float currentLabelHeight = ShowValueLabels ? (labelHeightTarget * SnappedFraction) : 0f;
+            float cy = (Bounds.Height - currentLabelHeight) / 2f;
+            float grow = Math.Clamp(_currentFraction, 0f, 1f);
+
+            using var stroke = new SKPaint { IsAntialias = true, Style = SKPaintStyle.Stroke, StrokeWidth = 1f, Color = _handleStroke };
+            foreach (var stop in _binding!.Stops)
+            {
+                _stopHoverProgress.TryGetValue(stop, out float hover);
+                float radius = (StopRadius + (HoverRadius - StopRadius) * hover) * grow;
+                float cx = stop.Position * Bounds.Width;
+
+                _handleFillPaint!.Color = _handleFill;
+                canvas.DrawCircle(cx, cy, radius + 1.5f, _handleFillPaint);
+                _handleFillPaint.Color = new SKColor(stop.Color.R, stop.Color.G, stop.Color.B, stop.Color.A);
+                canvas.DrawCircle(cx, cy, radius, _handleFillPaint);
+                canvas.DrawCircle(cx, cy, radius + (stop.Selected ? 2.5f : 1.5f), stroke);
+            }
+        }
+
         private void SelectStop(GradientStop stopToSelect)
         {
             if (_binding == null) return;

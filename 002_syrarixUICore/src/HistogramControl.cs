@@ -1,3 +1,4 @@
+using System.Drawing;
 using syrarix.Data.Statistics;
 using SkiaSharp;
 using syrarix.UI.Core.Common;
@@ -123,7 +124,7 @@ public class HistogramControl : Control
                 _animProgress = _isAnimating ? 0f : 1f;
                 if (_isAnimating)
                 {
-                    AnimationManager.Register(this, isInitialAnimation: true);
+                    AnimationManager.Register(this);
                     NeedsAnimation?.Invoke();
                 }
             }

@@ -277,7 +277,7 @@ public class Label : Control
     private SKPaint _textPaint = null!;
     private SKPaint _cursorPaint = null!;
     private SKPaint _highlightPaint = null!;
-    private SKFontMetrics _metrics = null!;
+    private SKFontMetrics _metrics;
     private SKRect _clipRect;
     private float _textWidth, _textHeight, _contentWidth, _contentHeight, _x, _alignedX, _scrollX;
     private float _verticalOffset, _textTop, _y, _highlightY;
@@ -889,7 +889,7 @@ public class Label : Control
             {
                 Data.Unit parsedUnit = default;
                 double parsedNum = default;
-                if (syrarix.Data.Units.GetValueFromTextString(Text, ref parsedUnit, ref parsedNum))
+                if (syrarix.Data.Units.GetValueFromTextString(Text, out parsedUnit, out parsedNum))
                 {
                     // Input parsed as Meter is taken as a bare number in the display unit before
                     // converting to the binding's unit.

@@ -20,4 +20,7 @@ public enum LabelFont
     Large,
     LargeBold,
     DisplayBold,
+    Custom,
+    Caption,
+    Normal = Default,
 }

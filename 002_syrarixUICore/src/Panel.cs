@@ -1,10 +1,7 @@
-using syrarix.UI.Core.Backbase;
-using syrarix.UI.Core.Backbase.System;
 using syrarix.UI.Core.Common;
-using syrarix.UI.Core.Common.Converters;
 using SkiaSharp;
 using System.Drawing;
-using syrarix.UI.Core.Common.Helpers;
+using static syrarix.UI.Core.Common.Helpers;
 using System.Linq;
 
 namespace syrarix.UI.Core;
@@ -617,7 +614,7 @@ public class Panel : Control
             }
             else
             {
-                Opacity = _fadeInProgress.ApplyEasing(GetEffectiveEasing());
+                Opacity = ApplyEasing(_fadeInProgress, GetEffectiveEasing());
             }
 
             MarkDirty();
@@ -645,7 +642,7 @@ public class Panel : Control
             else
             {
                 Opacity = _fadeOutStartOpacity *
-                          (1f - _fadeOutProgress.ApplyEasing(GetEffectiveEasing()));
+                          (1f - ApplyEasing(_fadeOutProgress, GetEffectiveEasing()));
                 MarkDirty();
             }
 
@@ -664,7 +661,7 @@ public class Panel : Control
             }
             else
             {
-                var easedProgress = _slideInProgress.ApplyEasing(GetEffectiveEasing());
+                var easedProgress = ApplyEasing(_slideInProgress, GetEffectiveEasing());
                 var shadowPadding = GetShadowPadding();
                 var panelWidth = Bounds.Width - shadowPadding.Left - shadowPadding.Right;
                 // The slide starts one panel width to the right (excluding shadow padding) and
@@ -686,7 +683,7 @@ public class Panel : Control
             var elapsedSeconds = (DateTime.Now - _gradientAnimationStartTime).TotalSeconds;
             var duration = GetEffectiveDuration() * 6f;
             var fraction = (float)Math.Clamp(elapsedSeconds / duration, 0.0, 1.0);
-            var easedFraction = fraction.ApplyEasing(GetEffectiveEasing());
+            var easedFraction = ApplyEasing(fraction, GetEffectiveEasing());
 
             // The eased value is stored directly as the fraction. RecreatePaintsAndShaders passes
             // it to the interpolation as t, so easing is applied only once.
@@ -720,7 +717,7 @@ public class Panel : Control
             var elapsedSeconds = (DateTime.Now - _fadeStartTime).TotalSeconds;
             var duration = GetEffectiveDuration();
             var fraction = (float)Math.Clamp(elapsedSeconds / duration, 0.0, 1.0);
-            var easedFraction = fraction.ApplyEasing(GetEffectiveEasing());
+            var easedFraction = ApplyEasing(fraction, GetEffectiveEasing());
             // Opacity moves from wherever the previous fade left off toward the target, so
             // reversing mid-fade causes no jump.
             var newOpacity = _startOpacity + easedFraction * (_targetOpacity - _startOpacity);
@@ -1386,10 +1383,10 @@ public class Panel : Control
         {
             Type = a.Type,
             Positions = a.Positions.ToList(),
-            Start = PointHelper.LerpPoint(a.Start, b.Start, t),
-            End = PointHelper.LerpPoint(a.End, b.End, t),
-            Center = PointHelper.LerpPoint(a.Center, b.Center, t),
-            Radius = a.Radius.Lerp(b.Radius, t),
+            Start = LerpPoint(a.Start, b.Start, t),
+            End = LerpPoint(a.End, b.End, t),
+            Center = LerpPoint(a.Center, b.Center, t),
+            Radius = Lerp(a.Radius, b.Radius, t),
             TileMode = a.TileMode,
             BlendMode = a.BlendMode,
             Colors = []
@@ -1397,7 +1394,7 @@ public class Panel : Control
 
         for (var i = 0; i < a.Colors.Count; i++)
         {
-            interpolated.Colors.Add(ColorHelper.LerpColor(a.Colors[i], b.Colors[i], t));
+            interpolated.Colors.Add(LerpColor(a.Colors[i], b.Colors[i], t));
         }
 
         return interpolated;

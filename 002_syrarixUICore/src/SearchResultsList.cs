@@ -1,3 +1,4 @@
+using SkiaSharp;
 namespace syrarix.UI.Core;
 
 public class SearchResultsList : StackPanel

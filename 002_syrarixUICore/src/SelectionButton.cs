@@ -2,6 +2,7 @@ using System;
 using System.ComponentModel;
 using System.Drawing;
 using System.Reactive;
+using Unit = System.Reactive.Unit;
 using System.Reactive.Subjects;
 using SkiaSharp;
 using syrarix.Data;
@@ -330,7 +331,7 @@ namespace syrarix.UI.Core
             // rawT is clamped to 0..1, so a late frame or a restarted start time never overshoots
             // the target.
             float rawT = (float)Math.Clamp(elapsed / duration, 0.0, 1.0);
-            float easedT = rawT.ApplyEasing(GetEffectiveEasing());
+            float easedT = Helpers.ApplyEasing(rawT, GetEffectiveEasing());
             // Example: start 0.2, target 1, eased 0.5 gives progress 0.6.
             _splitProgress = Helpers.Lerp(_startProgress, _targetProgress, easedT);
 

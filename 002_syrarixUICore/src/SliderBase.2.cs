@@ -82,17 +82,18 @@ namespace syrarix.UI.Core
         private SliderSettings ReadSettings()
         {
             // A null Increment stands for Auto.
-            var settings = new SliderSettings { Minimum = Min, Maximum = Max, Increment = AutoAdjustIncrement ? null : Increment };
-            settings.DisplayUnit = ReferenceEquals(_displayUnit, _defaultDisplayUnit) ? null : _displayUnit!.Unit;
-            settings.DecimalPlaces = _manualDecimalPlaces;
-            // Assumes every subclass is either a Slider or a SliderRange; any other type throws on
-            // the cast.
-            settings.ShowValue = this is Slider slider ? slider.ShowValue : ((SliderRange)this).ShowValue;
-            if (this is SliderRange range)
-                settings.AllowWrapping = range.AllowWrapping;
-            settings.DragUnitsPerPixel = (this as Slider)?.DragUnitsPerPixel;
-            settings.WheelIncrement = (this as Slider)?.WheelIncrement;
-            return settings;
+            return new SliderSettings
+            {
+                Minimum = Min, Maximum = Max, Increment = AutoAdjustIncrement ? null : Increment,
+                DisplayUnit = ReferenceEquals(_displayUnit, _defaultDisplayUnit) ? null : _displayUnit!.Unit,
+                DecimalPlaces = _manualDecimalPlaces,
+                // Assumes every subclass is either a Slider or a SliderRange; any other type throws on
+                // the cast.
+                ShowValue = this is Slider slider ? slider.ShowValue : ((SliderRange)this).ShowValue,
+                AllowWrapping = (this as SliderRange)?.AllowWrapping,
+                DragUnitsPerPixel = (this as Slider)?.DragUnitsPerPixel,
+                WheelIncrement = (this as Slider)?.WheelIncrement
+            };
         }
 
         public bool TryApplySettings(SliderSettings settings, out string error)
@@ -188,20 +189,15 @@ namespace syrarix.UI.Core
                 AllowedValue(binding, settings.Maximum)));
 
         public IReadOnlyList<Unit> GetAvailableDisplayUnits() => Enum.GetValues<Unit>()
-            .Where(unit => unit == Unit.none || unit == BaseUnit || (BaseUnit == Unit.none ? unit == DefaultDisplayUnit :
+            .Where(unit => unit == Unit.None || unit == BaseUnit || (BaseUnit == Unit.None ? unit == DefaultDisplayUnit :
                 SliderSettingsLimits.AllowsUnitConversion(CustomizationBinding) && IsLinearConversion(BaseUnit, unit)))
             .OrderBy(unit => DisplayUnitGroup(unit) switch { "Metric" => 1, "Imperial" => 2, _ => 0 })
             .ToArray();
 
         internal static string? DisplayUnitGroup(Unit unit) => unit switch
         {
-            Unit.meter or Unit.decimeter or Unit.centimeter or Unit.millimeter or Unit.micrometer or
-                Unit.nanometer or Unit.picometer or Unit.kilometer or Unit.hectometer or Unit.decameter or
-                Unit.hertz or Unit.kilohertz or Unit.megahertz or
-                Unit.metersPerSecond or Unit.metersPerSecondSquared or Unit.celsius or Unit.pascal => "Metric",
-            Unit.inch or Unit.foot or Unit.yard or Unit.mile or Unit.fathom or Unit.footPerSecond or
-                Unit.hourPerMile or Unit.bushel or Unit.britishThermalUnit or Unit.footPerSecondSquared or
-                Unit.fahrenheit or Unit.inchOfMercury => "Imperial",
+            Unit.Meter or Unit.Centimeter or Unit.Millimeter or Unit.Kilometer or Unit.MeterPerSecond => "Metric",
+            Unit.Inch or Unit.Foot or Unit.Yard or Unit.Mile => "Imperial",
             _ => null
         };
         private static bool IsLinearConversion(Unit from, Unit to) =>

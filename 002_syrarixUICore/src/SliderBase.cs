@@ -56,7 +56,7 @@ namespace syrarix.UI.Core
 
         #region Common Properties
 
-        private UnitBinding _displayUnit = new UnitBinding { Unit = Unit.none };
+        private UnitBinding _displayUnit = new UnitBinding { Unit = Unit.None };
         public UnitBinding DisplayUnit
         {
             get => _displayUnit;

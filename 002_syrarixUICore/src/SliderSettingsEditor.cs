@@ -79,7 +79,7 @@ internal sealed class SliderSettingsEditor : DropDownPanel
     private static string UnitName(Unit unit)
         {
 
-        return unit == Unit.Undefined ? "None" : Units.GetUnitAbbreviation(unit).Trim();
+        return unit == Unit.None ? "None" : Units.GetUnitAbbreviation(unit).Trim();
         }
 
     private static void AddRow(Panel parent, string title, Control input)

@@ -4,7 +4,6 @@ using System.Reactive.Linq;
 using syrarix.Data;
 using syrarix.UI.Core.Common;
 using static syrarix.UI.Core.Common.Helpers;
-using syrarix.UI.Core.Windows;
 
 namespace syrarix.UI.Core;
 
@@ -475,8 +474,8 @@ public class SolidColor : Control
 			// Swap panel
 			var swapPanel = new SwapPanel(
 				categoryBinding,
-				minValue: 0,
-				maxValue: categoryList.Count);
+				0f,
+				categoryList.Count);
 
 			for (var i = 0; i < categoryList.Count; i++)
 			{

@@ -12,5 +12,7 @@ public enum SplitOrientation
     /// <summary>
     /// The first pane spans the full height and the second pane spans the full height
     /// </summary>
-    Columns
+    Columns,
+    Horizontal = Rows,
+    Vertical = Columns
 }

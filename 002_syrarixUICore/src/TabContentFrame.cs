@@ -317,7 +317,7 @@ public class TabContentFrame : StackPanel
             cache.Invalidate();
         }
         cache.Draw(canvas, logicalSize, content.Draw, destination,
-            opacity, blur, ownsBitmaps: false);
+            opacity, blur);
     }
 
     private void WarmUpNextQueuedContent(SKCanvas canvas, float maxSnapshotHeight)

@@ -51,6 +51,11 @@ public sealed class ReportChartStyle
 
 public sealed class WindRosePlot
 {
+    /// <summary>Hours below this speed (m/s) are calm and belong to no sector.</summary>
+    public const float CalmSpeedFloor = 0.5f;
+    /// <summary>Frequencies at or below this are treated as empty bins.</summary>
+    public const float ZeroFrequencyEpsilon = 1e-6f;
+
     public string Title { get; set; } = "";
     public string Subtitle { get; set; } = "";
     public float CalmFrequency { get; set; }

@@ -4,7 +4,6 @@ using System.Drawing;
 using System.Linq;
 using System.Reflection;
 using System.Text.Json;
-using syrarix.UI.Core.Animation;
 using SkiaSharp;
 using Svg.Skia;
 

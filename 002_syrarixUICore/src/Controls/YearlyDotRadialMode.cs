@@ -15,4 +15,5 @@ public enum YearlyDotRadialMode
     Wind,
     /// <summary>UTCI °F; the ring is the hour's UTCI temperature percentile.</summary>
     UTCI,
+    Precipitation,
 }

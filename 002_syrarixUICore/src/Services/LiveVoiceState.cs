@@ -9,4 +9,5 @@ public enum LiveVoiceState
     Starting,
     Active,
     Stopping,
+    Idle = Inactive,
 }

@@ -1,7 +1,6 @@
 using System;
 using System.Drawing;
 using System.Linq;
-using syrarix.Data.Domains.StylishNotes.UI.Controls.Animation;
 using syrarix.UI.Core;
 using syrarix.UI.Core.Common;
 using SkiaSharp;

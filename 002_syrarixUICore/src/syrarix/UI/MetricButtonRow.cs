@@ -1,6 +1,5 @@
 using System.Drawing;
 using System.Linq;
-using syrarix.Data.Domains.StylishNotes.UI.Controls.Animation;
 using syrarix.UI.Core;
 using SkiaSharp;
 

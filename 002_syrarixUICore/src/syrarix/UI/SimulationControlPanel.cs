@@ -740,6 +740,48 @@ public partial class SimulationControlPanel : StackPanel
         return row;
     }
 
+    /// <summary>
+    /// The record and stop icons are stacked and swapped by opacity in SyncRecordButtonState. A
+    /// click while this panel's recording run is active ends the run; otherwise it starts one.
+    /// </summary>
+    private Control CreateRecordButtonRow(ISimulationControllable manager)
+    {
+        var buttonHoverFill = StyleManager.GetColor(ColorKey.ButtonOffHover);
+
+        _recordIcon = Icon.FromEmbeddedResource("syrarix.UI.Core.Icons.Record_Circle.svg");
+        _stopRecordIcon = Icon.FromEmbeddedResource("syrarix.UI.Core.Icons.Stop_Square.svg");
+        var icons = new Panel { FixedWidth = RecordIconSize, FixedHeight = RecordIconSize, EnableDropShadow = false };
+        foreach (var icon in new[] { _recordIcon, _stopRecordIcon })
+        {
+            icon.FixedWidth = RecordIconSize;
+            icon.FixedHeight = RecordIconSize;
+            icon.TintColor = RecordColor;
+            icons.AddChild(icon);
+        }
+
+        _recordStopButton = new Button(icons, null)
+        {
+            FixedWidth = ButtonSize,
+            FixedHeight = ButtonSize,
+            CornerRadius = 4,
+            Padding = new Padding(0),
+            OffColor = buttonHoverFill.WithAlpha(0),
+            OnColor = buttonHoverFill.WithAlpha(0),
+            OffHoverColor = buttonHoverFill,
+            OnHoverColor = buttonHoverFill
+        };
+        _recordStopButton.MouseClick.Subscribe(_ =>
+        {
+            if (IsRecordingRunActive())
+                manager.CancelSimulation();
+            else
+                StartRecordingAfterEntryCollapse(manager);
+        });
+        SyncRecordButtonState();
+
+        return new MetricButtonRow(_recordingElapsedLabel, _recordStopButton, null, ButtonSize);
+    }
+
     private Control CreateLiveButtonRow()
     {
         return new MetricButtonRow(_elapsedLabel, _playPauseButton, _resetButton, ButtonSize);
@@ -818,7 +860,7 @@ public partial class SimulationControlPanel : StackPanel
         var label = _manager.LiveMetricLabel;
         // Plain counts read as a multiplier, e.g. "3.0x label"; a label containing '/' is a rate
         // and uses "label: number" instead.
-        if (_manager.LiveMetricUnit == Unit.Count && !label.Contains('/'))
+        if (_manager.LiveMetricUnit == Unit.Multiplier && !label.Contains('/'))
         {
             return number + "x " + label;
         }

@@ -5,7 +5,6 @@ using System.Drawing;
 using syrarix.Data;
 using syrarix.UI.Core;
 using syrarix.UI.Core.Common;
-using syrarix.Data.Domains.StylishNotes.UI.Controls.Animation;
 using SkiaSharp;
 
 namespace syrarix.UI
@@ -85,7 +84,7 @@ namespace syrarix.UI
         }
 
         /// <param name="spacing">Vertical gap between child controls (matches other containers, default 0).</param>
-        public SwapPanel(BooleanBinding binding, float spacing)
+        public SwapPanel(BooleanBinding binding, float spacing = 0f)
         {
             _boolBinding = binding;
 			_spacing = spacing;

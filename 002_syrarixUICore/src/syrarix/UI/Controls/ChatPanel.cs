@@ -397,7 +397,7 @@ namespace syrarix.UI.Controls
             // The box is cleared after the send is started. userText already holds the captured
             // copy.
             _inputBox.Text = "";
-            _inputBox.StartEditing(replaceText: true); // Keep editing
+            _inputBox.StartEditing(selectAll: true); // Keep editing
         }
 
         // --- Live Voice Mode ---
@@ -484,7 +484,7 @@ namespace syrarix.UI.Controls
         private void FocusInputForAmbientTyping()
         {
             // replaceText is false so ambient typing adds to any draft already in the box.
-            _inputBox.StartEditing(replaceText: false);
+            _inputBox.StartEditing(selectAll: false);
             RequestChatRefresh(needsLayout: false);
         }
 

@@ -500,6 +500,12 @@ namespace syrarix.UI.Controls
             }
         }
 
+        /// <summary>
+        /// A loose list (items separated by blank lines in the source) keeps a blank line between
+        /// its items; a tight one does not.
+        /// </summary>
+        private static bool HasLongItems(ContainerBlock block) => block is ListBlock list && list.IsLoose;
+
         private void ProcessBlock(ContainerBlock block, float indentPixels = 0f)
         {
             int orderedCounter = 1;
