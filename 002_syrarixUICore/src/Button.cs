@@ -58,6 +58,9 @@ public class Button : Panel
 		}
 	}
 
+	/// <summary>Another name for IsOn.</summary>
+	public bool State { get => IsOn; set => IsOn = value; }
+
 	public bool IsOn
 	{
 		get => _isOn;

@@ -1709,6 +1709,7 @@ public abstract partial class Control : IAnimatable, IDisposable
             case Anchor.BottomLeft:
             case Anchor.BottomCenter:
             case Anchor.BottomRight:
+            case Anchor.BottomLeftAlignedBelow:
                 y = externalPopup ? anchorBounds.Height : anchorBounds.Height - contentSize.Height;
                 break;
             case Anchor.Right:

@@ -17,6 +17,17 @@ namespace syrarix.UI.Core
 		protected override bool AutoToggleOnHeaderClick => false;
 
 		/// <summary>
+		/// The caller's content sits after a chevron button, which alone toggles the expander.
+		/// </summary>
+		public DraggableExpander(Control headerContent)
+			: base(BuildHeaderPanel(headerContent, out var chevronBtn, out var chevronIcon))
+		{
+			_chevronButton = chevronBtn;
+			_chevronIcon = chevronIcon;
+			TrackDispose(_chevronButton.Clicked.Subscribe(OnChevronClicked));
+		}
+
+		/// <summary>
 		/// Expansion state is stored here; each change updates the target fraction and starts the
 		/// open/close animation.
 		/// </summary>

@@ -10,6 +10,16 @@ namespace syrarix.UI.Core
     /// </summary>
     public class LayeredPanel : Panel
     {
+        /// <summary>Raised once, when the panel is disposed.</summary>
+        public event Action? Disposed;
+
+        public override void Dispose()
+        {
+            bool wasDisposed = IsDisposed;
+            base.Dispose();
+            if (!wasDisposed) Disposed?.Invoke();
+        }
+
         public override void Measure(SizeF availableSize)
         {
             if (!Visible)

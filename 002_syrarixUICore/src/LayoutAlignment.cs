@@ -10,5 +10,10 @@ public enum LayoutAlignment
     End,
     SpaceBetween,
     SpaceAround,
-    CenterMaxSpacing
+    CenterMaxSpacing,
+    // Other names callers use. Stretching children take the free space, so the group starts at Start.
+    Left = Start,
+    Right = End,
+    Stretch = Start,
+    Fill = Start
 }

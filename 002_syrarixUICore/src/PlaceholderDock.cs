@@ -16,5 +16,7 @@ public enum PlaceholderDock
     /// <summary>Left strip, vertically filling the map. Width = anchor fraction.</summary>
     Left,
     /// <summary>Right strip, vertically filling the map. Width = anchor fraction.</summary>
-    Right
+    Right,
+    /// <summary>Another name for Free.</summary>
+    None = Free
 }

@@ -8,5 +8,7 @@ public enum PopupType
     Normal,
     Tooltip,
     Flyout,
-    DropDown
+    DropDown,
+    Dialog,
+    Dropdown = DropDown
 }

@@ -127,7 +127,10 @@ namespace syrarix.UI.Core
             [LabelFont.SmallBold] = new FontPreset { Size = 10, Style = Medium },
             [LabelFont.Large] = new FontPreset { Size = 14, Style = Light },
             [LabelFont.LargeBold] = new FontPreset { Size = 14, Style = Bold },
-            [LabelFont.DisplayBold] = new FontPreset { Size = 36, Style = Bold }
+            [LabelFont.DisplayBold] = new FontPreset { Size = 36, Style = Bold },
+            [LabelFont.EightPoint] = new FontPreset { Size = 8, Style = Light },
+            [LabelFont.Smaller] = new FontPreset { Size = 9, Style = Light },
+            [LabelFont.Italic] = new FontPreset { Size = 12, Style = new SKFontStyle(300, 5, SKFontStyleSlant.Italic) }
         };
 
         public static FontPreset GetPreset(LabelFont font)
@@ -243,9 +246,67 @@ namespace syrarix.UI.Core
                         ? new SKColor(55, 55, 55)
                         : SKColors.White;
                 case ColorKey.TextOverridden:
+                case ColorKey.Warning:
                     return CurrentTheme.IsDarkMode
                         ? new SKColor(255, 179, 71)
                         : new SKColor(191, 105, 0);
+                case ColorKey.Focus:
+                    return CurrentTheme.IsDarkMode
+                        ? new SKColor(70, 70, 70)
+                        : new SKColor(250, 250, 250);
+                case ColorKey.Accent:
+                    return CurrentTheme.Accent;
+                case ColorKey.AccentHover:
+                    return CurrentTheme.IsDarkMode
+                        ? CurrentTheme.Lighten(CurrentTheme.Accent, 0.15f)
+                        : CurrentTheme.Darken(CurrentTheme.Accent, 0.1f);
+                case ColorKey.AccentMuted:
+                    return CurrentTheme.Accent.WithAlpha(70);
+                case ColorKey.AccentMutedHover:
+                    return CurrentTheme.Accent.WithAlpha(110);
+                case ColorKey.SoftAccent:
+                    return CurrentTheme.Lighten(CurrentTheme.Accent, 0.3f);
+                case ColorKey.TextSecondary:
+                    return CurrentTheme.Text.WithAlpha(160);
+                case ColorKey.ErrorBarSecondaryTick:
+                    return CurrentTheme.Text.WithAlpha(90);
+                case ColorKey.Border:
+                    return CurrentTheme.IsDarkMode
+                        ? new SKColor(80, 80, 80)
+                        : new SKColor(205, 205, 205);
+                case ColorKey.Border_Strong:
+                    return CurrentTheme.IsDarkMode
+                        ? new SKColor(110, 110, 110)
+                        : new SKColor(170, 170, 170);
+                case ColorKey.Error:
+                    return CurrentTheme.IsDarkMode
+                        ? new SKColor(235, 87, 87)
+                        : new SKColor(200, 40, 40);
+                case ColorKey.Teal:
+                    return new SKColor(0, 150, 136);
+                case ColorKey.DialogStarPink:
+                    return new SKColor(236, 72, 153);
+                case ColorKey.SurfaceDim:
+                    return CurrentTheme.Darken(CurrentTheme.Secondary, 0.1f);
+                case ColorKey.SurfaceSunken:
+                    return CurrentTheme.IsDarkMode
+                        ? new SKColor(38, 38, 38)
+                        : new SKColor(225, 225, 225);
+                case ColorKey.PanelBackgroundAlt:
+                    return CurrentTheme.IsDarkMode
+                        ? new SKColor(52, 52, 52)
+                        : new SKColor(228, 228, 228);
+                // The trace toolbar keeps a dark look in both themes.
+                case ColorKey.BackgroundDark:
+                    return new SKColor(30, 30, 30);
+                case ColorKey.BackgroundMedium:
+                    return new SKColor(50, 50, 50);
+                case ColorKey.BackgroundAccent:
+                    return new SKColor(75, 75, 75);
+                case ColorKey.BackgroundLight:
+                    return new SKColor(230, 230, 230);
+                case ColorKey.MediumGray:
+                    return new SKColor(128, 128, 128);
                 default:
                     // Keys without a case, and without an override, render invisible rather than
                     // throwing.
@@ -295,7 +356,7 @@ namespace syrarix.UI.Core
             CurrentTheme = newTheme ?? throw new ArgumentNullException(nameof(newTheme));
 
             // Notifies every ColorKey, including keys that have an override and so do not change.
-            foreach (ColorKey key in Enum.GetValues(typeof(ColorKey)))
+            foreach (ColorKey key in Enum.GetValues<ColorKey>().Distinct())
             {
                 ColorChanged?.Invoke(key);
             }

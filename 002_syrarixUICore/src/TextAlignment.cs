@@ -18,5 +18,10 @@ public enum TextAlignment
     /// <summary>
     /// Align text to the right edge of the column.
     /// </summary>
-    Right
+    Right,
+
+    // Other names callers use for the same alignments.
+    Start = Left,
+    Middle = Center,
+    End = Right
 }

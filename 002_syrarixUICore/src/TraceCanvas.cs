@@ -10,7 +10,9 @@ public enum TraceCanvasTool
 {
     Pen,
     Eraser,
-    Type
+    Type,
+    Draw = Pen,
+    Erase = Eraser
 }
 
 public enum TraceParticipant

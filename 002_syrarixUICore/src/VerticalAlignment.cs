@@ -8,5 +8,7 @@ public enum VerticalAlignment
     Top,
     Center,
     Bottom,
-    Stretch
+    Stretch,
+    Middle = Center,
+    Fill = Stretch
 }

@@ -13,4 +13,7 @@ public enum WeatherRadialMode
     Wind,
     /// <summary>Precipitation probability as a ring of selected radius at each hour; anomaly is shaded (rain = blue ramp, snow = yellow ramp; gray = neutral).</summary>
     PrecipitationRing,
+    // Other names callers use for the modes above.
+    WindRose = Wind,
+    AmountOnly = PrecipitationRing,
 }

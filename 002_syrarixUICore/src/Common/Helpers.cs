@@ -60,6 +60,14 @@ public static class Helpers
                 // 0.875.
                 var t2 = t - 1;
                 return t2 * t2 * t2 + 1;
+            case EasingType.EaseInOutCubic: return t < 0.5f ? 4 * t * t * t : 1 - MathF.Pow(-2 * t + 2, 3) / 2;
+            // Overshoots past 1 (by about 10%) before settling.
+            case EasingType.EaseOutBack:
+                const float c1 = 1.70158f;
+                var t3 = t - 1;
+                return 1 + (c1 + 1) * t3 * t3 * t3 + c1 * t3 * t3;
+            case EasingType.SineInOut: return -(MathF.Cos(MathF.PI * t) - 1) / 2;
+            case EasingType.Smoothstep: return t * t * (3 - 2 * t);
             default: return t;
         }
     }

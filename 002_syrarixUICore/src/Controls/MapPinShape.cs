@@ -12,5 +12,6 @@ public enum MapPinShape
     Circle,
     Diamond,
     Square,
-    Triangle
+    Triangle,
+    Pin = Circle
 }

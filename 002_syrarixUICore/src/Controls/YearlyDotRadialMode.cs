@@ -16,4 +16,7 @@ public enum YearlyDotRadialMode
     /// <summary>UTCI °F; the ring is the hour's UTCI temperature percentile.</summary>
     UTCI,
     Precipitation,
+    // Other names callers use for the modes above.
+    WindRose = Wind,
+    UTCIHeatmap = UTCI,
 }

@@ -21,4 +21,14 @@ public enum YearlyHeatmapMode
     Precipitation,
     PrecipitationChange,
     RelativeHumidity,
+    // Other names callers use for the modes above.
+    Sun = SolarRadiation,
+    Sunlight = SolarRadiation,
+    Wind = WindVelocity,
+    Humidity = RelativeHumidity,
+    Rainfall = Precipitation,
+    RainfallChange = PrecipitationChange,
+    ThermogeoTemperature = UtciTemperature,
+    ThermogeoStress = UtciStress,
+    UtciThermalStress = UtciStress,
 }

@@ -10,4 +10,5 @@ public enum LiveVoiceState
     Active,
     Stopping,
     Idle = Inactive,
+    Running = Active,
 }
