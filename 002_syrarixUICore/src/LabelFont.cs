@@ -20,13 +20,11 @@ public enum LabelFont
     Large,
     LargeBold,
     DisplayBold,
-    /// <summary>No preset of its own unless one is set; GetPreset falls back to 16 pt.</summary>
-    Custom,
     EightPoint,
     Smaller,
     Italic,
     // Other names callers use for the presets above.
-    Normal = Default, Body = Default, Regular = Default, Standard = Default, Paragraph = Default, RelativeStandard = Default,
+    Normal = Default, Custom = Default, Body = Default, Regular = Default, Standard = Default, Paragraph = Default, RelativeStandard = Default,
     Bold = DefaultBold, Bodybold = DefaultBold, Highlight = DefaultBold, ControlMediumBold = DefaultBold,
     Header = Header1, Heading = Header1,
     Heading2 = Header2, SubHeader = Header2, Medium = Header2, BoldMedium = Header2, Bodysemibold = Header2, SegmentedButton = Header2,
