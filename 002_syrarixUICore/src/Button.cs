@@ -5,6 +5,7 @@ using syrarix.Data;
 using syrarix.UI.Core.Common;
 using System.Reactive.Subjects;
 using System.Reactive;
+using Unit = System.Reactive.Unit;
 
 namespace syrarix.UI.Core;
 
@@ -56,6 +57,9 @@ public class Button : Panel
 			}
 		}
 	}
+
+	/// <summary>Another name for IsOn.</summary>
+	public bool State { get => IsOn; set => IsOn = value; }
 
 	public bool IsOn
 	{

@@ -20,4 +20,16 @@ public enum LabelFont
     Large,
     LargeBold,
     DisplayBold,
+    EightPoint,
+    Smaller,
+    Italic,
+    // Other names callers use for the presets above.
+    Normal = Default, Custom = Default, Body = Default, Regular = Default, Standard = Default, Paragraph = Default, RelativeStandard = Default,
+    Bold = DefaultBold, Bodybold = DefaultBold, Highlight = DefaultBold, ControlMediumBold = DefaultBold,
+    Header = Header1, Heading = Header1,
+    Heading2 = Header2, SubHeader = Header2, Medium = Header2, BoldMedium = Header2, Bodysemibold = Header2, SegmentedButton = Header2,
+    Caption = Small, SmallCaption = Small, BodySmall = Small, Note = Small, RelativeSmall = Small,
+    Smallbold = SmallBold, Smallsemibold = SmallBold, SmallHeader = SmallBold, SectorTitle = SmallBold, ControlSmallBold = SmallBold,
+    Title = LargeBold, HeaderLarge = LargeBold,
+    RegularPopup = ToolTip,
 }

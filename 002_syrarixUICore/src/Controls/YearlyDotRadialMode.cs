@@ -15,4 +15,8 @@ public enum YearlyDotRadialMode
     Wind,
     /// <summary>UTCI °F; the ring is the hour's UTCI temperature percentile.</summary>
     UTCI,
+    Precipitation,
+    // Other names callers use for the modes above.
+    WindRose = Wind,
+    UTCIHeatmap = UTCI,
 }
