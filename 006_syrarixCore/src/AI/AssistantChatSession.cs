@@ -232,7 +232,7 @@ internal sealed class AssistantChatSession : IAIChatSession, IDisposable
                     }
                     else
                     {
-                        traceLogger?.LogToolResult(turnIndex, modelCallIndex, requestedToolName, ReadSuccess(readOnlyResult), readOnlyResult, stateAfter: null);
+                        traceLogger?.LogToolResult(turnIndex, modelCallIndex, requestedToolName, ReadSuccess(readOnlyResult), readOnlyResult, delta: null);
                     }
 
                     outputs.Add((toolName!, functionCall.Id, readOnlyResult));
@@ -266,7 +266,7 @@ internal sealed class AssistantChatSession : IAIChatSession, IDisposable
             }
             catch (Exception ex)
             {
-                traceLogger?.LogToolResult(turnIndex, modelCallIndex, requestedToolName, success: false, result: ex.Message, stateAfter: null);
+                traceLogger?.LogToolResult(turnIndex, modelCallIndex, requestedToolName, success: false, result: ex.Message, delta: null);
                 outputs.Add((toolName!, functionCall.Id, new Dictionary<string, object>
                 {
                     ["success"] = false,

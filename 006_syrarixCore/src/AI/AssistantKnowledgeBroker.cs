@@ -26,6 +26,36 @@ public sealed class AssistantKnowledgeBroker
     private readonly IReadOnlyList<ToolDefinition> _modelToolDefinitions;
     private readonly IReadOnlyList<ToolDefinition> _liveToolDefinitions;
 
+    /// <summary>
+    /// Builds the catalog from the three providers' tool lists plus the site-insights tool. The
+    /// model list holds the documentation tools and the search/run router pair; the live list holds
+    /// every catalogued tool and the router pair.
+    /// </summary>
+    public AssistantKnowledgeBroker(
+        IAssistantDocsProvider docsProvider,
+        IAssistantStateProvider stateProvider,
+        IAssistantFunctionExecutor functionExecutor,
+        Func<SiteInsightsSnapshot?>? getSiteInsights = null)
+    {
+        _docsProvider = docsProvider;
+        _stateProvider = stateProvider;
+        _functionExecutor = functionExecutor;
+        _siteInsightsAccessor = getSiteInsights;
+
+        var documentationTools = docsProvider.GetToolDefinitions();
+        _toolCatalog = AssistantToolCatalog.Create(
+            documentationTools,
+            stateProvider.GetToolDefinitions(),
+            functionExecutor.GetToolDefinitions(),
+            CreateSiteInsightsToolDefinition(),
+            functionExecutor.IsStateChangingTool);
+        _toolIndex = new AssistantToolSearchIndex(_toolCatalog.Entries);
+
+        var routerTools = new[] { CreateToolSearchToolDefinition(), CreateToolRunToolDefinition() };
+        _modelToolDefinitions = documentationTools.Concat(routerTools).ToList();
+        _liveToolDefinitions = _toolCatalog.Entries.Select(entry => entry.Tool).Concat(routerTools).ToList();
+    }
+
     public IReadOnlyList<ToolDefinition> ToolDefinitions => _modelToolDefinitions;
 
     public IReadOnlyList<ToolDefinition> LiveToolDefinitions => _liveToolDefinitions;

@@ -142,6 +142,11 @@ namespace syrarix.Core.AI
 
         public IAssistantInteractionLogger? InteractionLogger { get; init; }
 
+        /// <summary>
+        /// The model service that text (HTTP) and live voice (WebSocket on the same host) talk to.
+        /// </summary>
+        public Uri ServiceAddress { get; init; } = new("https://generativelanguage.googleapis.com");
+
         public string VoiceName { get; init; } = "Algenib";
 
         public string ChatThinkingLevel { get; init; } = "low";

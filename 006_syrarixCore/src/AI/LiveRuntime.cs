@@ -128,7 +128,10 @@ namespace syrarix.Core.AI
 
                 var liveModelId = ToLiveModelResourceName(tokenResult.ModelId);
                 var escapedToken = Uri.EscapeDataString(tokenResult.Token);
-                var uri = "wss://generativelanguage.googleapis.com/ws/google.ai.generativelanguage.v1alpha.GenerativeService.BidiGenerateContentConstrained?access_token=" + escapedToken;
+                // The socket goes to the configured service host: ws for an http address, wss for https.
+                var serviceAddress = _options.ServiceAddress;
+                var socketScheme = serviceAddress.Scheme == Uri.UriSchemeHttp ? "ws" : "wss";
+                var uri = socketScheme + "://" + serviceAddress.Authority + "/ws/google.ai.generativelanguage.v1alpha.GenerativeService.BidiGenerateContentConstrained?access_token=" + escapedToken;
                 await liveSocket.ConnectAsync(new Uri(uri), liveCts.Token).ConfigureAwait(false);
 
                 var sysText = AssistantProfile.BuildSystemInstruction(AssistantChannel.Voice);
