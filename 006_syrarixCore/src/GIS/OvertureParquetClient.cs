@@ -35,13 +35,13 @@ internal class OvertureParquetClient
     /// On-disk cache shape, serialized with Newtonsoft.Json; Version must equal the resolved
     /// release or the cache is rebuilt.
     /// </summary>
-    private class SpatialIndex
+    internal class SpatialIndex
     {
         public string? Version { get; set; }
         public List<FileIndex> Files { get; set; } = new();
     }
 
-    private class FileIndex
+    internal class FileIndex
     {
         public string BlobName { get; set; }
         public long ContentLength { get; set; }
@@ -52,7 +52,7 @@ internal class OvertureParquetClient
     /// Extent of one row group taken from column statistics; missing statistics widen to the whole
     /// globe so the group is never wrongly skipped.
     /// </summary>
-    private class RowGroupBbox
+    internal class RowGroupBbox
     {
         public int Index { get; set; }
         public double MinLon { get; set; }
@@ -65,21 +65,21 @@ internal class OvertureParquetClient
     /// <summary>
     /// One file plus only the row groups whose extents overlap the query area.
     /// </summary>
-    private class FileMatch
+    internal class FileMatch
     {
         public string BlobName { get; set; }
         public long ContentLength { get; set; }
         public List<int> RowGroupIndices { get; set; } = new();
     }
 
-    private const string AzureBlobBase = "https://overturemapswestus2.blob.core.windows.net/release";
+    private static string AzureBlobBase => OvertureParquetBuildingClient.BaseAddress;
     private const string ThemePrefix = "theme=base/type=land";
     private const int MaxParallelFileReads = 8;
     /// <summary>
     /// Shared across all instances; one client keeps its connection pool instead of opening new
     /// sockets per request.
     /// </summary>
-    private static readonly HttpClient _httpClient;
+    internal static readonly HttpClient _httpClient;
     /// <summary>
     /// Process-wide result of discovery, so later instances skip the network listing.
     /// </summary>
@@ -553,7 +553,7 @@ internal class OvertureParquetClient
     /// Reads only the parquet footer over HTTP ranges and records each row group's extent. Files
     /// without all four bbox columns give null and drop out of the index.
     /// </summary>
-    private async Task<FileIndex?> ReadFileMetadataAsync(string blobName, long contentLength, CancellationToken ct)
+    internal static async Task<FileIndex?> ReadFileMetadataAsync(string blobName, long contentLength, CancellationToken ct)
     {
         var url = $"{AzureBlobBase}/{blobName}";
         // A known length of 0 or less is passed as null so the stream learns the size itself.
@@ -655,7 +655,7 @@ internal class OvertureParquetClient
         return fileIndex;
     }
 
-    private static List<FileMatch> FindMatchingRowGroups(
+    internal static List<FileMatch> FindMatchingRowGroups(
         SpatialIndex index, double south, double west, double north, double east)
     {
         var matches = new List<FileMatch>();

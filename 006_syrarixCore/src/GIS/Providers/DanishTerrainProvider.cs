@@ -340,7 +340,7 @@ public class DanishTerrainProvider : ITerrainProvider
         return FormattableString.Invariant($"{WcsBaseUrl}?SERVICE=WCS&VERSION=1.0.0&REQUEST=GetCoverage&COVERAGE={CoverageName}&CRS=EPSG:25832&BBOX={tile.MinEasting:F1},{tile.MinNorthing:F1},{tile.MaxEasting:F1},{tile.MaxNorthing:F1}&WIDTH={TilePixels}&HEIGHT={TilePixels}&FORMAT=GTiff&token={WcsToken}");
     }
 
-    private static readonly string WcsToken = "YOUR_DATAFORSYNINGEN_TOKEN";
+    internal static readonly string WcsToken = "YOUR_DATAFORSYNINGEN_TOKEN";
 
     // ─── Tile Helpers ───
 
