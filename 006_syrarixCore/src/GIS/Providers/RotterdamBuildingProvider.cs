@@ -21,7 +21,8 @@ public class RotterdamBuildingProvider : IBuildingProvider
         Categories = GisDataCategory.Buildings,
         Priority = 100,
         CountryCodes = new[] { "NL" },
-        BoundingBox = new BoundingBoxGeo(51.86, 4.38, 51.96, 4.60)
+        // The city centre north of the Maas; the south bank is left to 3DBAG.
+        BoundingBox = new BoundingBoxGeo(51.906, 4.42, 51.96, 4.55)
     };
 
     public Task StreamBuildingsAsync(
