@@ -4,7 +4,7 @@
  * keeps meshes in memory and hands them back as they were given, builds the simple geometry its
  * callers ask for (grids, polygons, extrusions, disks, boxes), rasterizes sample points, and does
  * the plainest thing elsewhere: repair passes leave the mesh as it is, UVs are a planar projection,
- * and the binary terrain and glTF decoders report failure.
+ * and the terrain (LERC, GeoTIFF, XYZ) and glTF decoders report failure.
  */
 #include "syrarix_native.h"
 
