@@ -64,5 +64,7 @@ public enum Unit
     MileCube,
     MillimeterCube,
 
-    YardCube
+    YardCube,
+
+    MetrePerSecond_HorizontalWind3D
 }

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using syrarix.Core;
 using syrarix.Core.GIS;
-using syrarix.Core.Simulation;
 using syrarix.Core.Weather;
 using syrarix.Data;
 using syrarix.UI.Core;

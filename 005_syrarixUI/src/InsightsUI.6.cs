@@ -89,8 +89,6 @@ namespace syrarix.UI
             }
         }
 
-        private readonly record struct UtciExportScenario(bool IncludeSun, bool IncludeWind, string FileNameSuffix, SiteInfoChartKind TemperatureKind, SiteInfoChartKind StressKind);
-
         private sealed class DesignRainfallView
         {
             public Control Root { get; init; }

@@ -16,8 +16,6 @@ public static partial class InsightsUI
 {
     private const int WindRoseSectorCount = 8;
     private const float WindRoseCalmThreshold = 0.5f;
-    private const double MetersPerSecondToMilesPerHour = 2.23693629205440;
-    private const double MillimetersToInches = 0.0393700787;
     private const float InsightsControlLabelWidth = 58f;
     private const int SiteInfoExportHeatmapHeight = 600;
     private const int ReportUtciStressHeatmapHeight = 218;

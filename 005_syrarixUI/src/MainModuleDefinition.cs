@@ -1,6 +1,5 @@
 using System;
 using syrarix.Core;
-using syrarix.Core.Services;
 using syrarix.Data;
 using syrarix.Data.Interfaces;
 

@@ -4,7 +4,6 @@ using syrarix.Data.Interfaces;
 using syrarix.UI.Core;
 using syrarix.UI.Core.Common;
 using SkiaSharp;
-using static syrarix.UI.Core.Extensions;
 
 namespace syrarix.UI
 {
@@ -1036,10 +1035,57 @@ namespace syrarix.UI
             _overlayCurtain!.MarkDirty();
         }
 
+        /// <summary>
+        /// Builds the main UI into a new layered root for the host panel. Initialize runs with a
+        /// context that posts analysis handoffs through the host's UI-thread invoker.
+        /// </summary>
+        public static Panel Build(
+            IGlobalSettings globalSettings,
+            IAuthService authService,
+            IAIService aiService,
+            IClipboardService clipboardService,
+            IGeocodingService geocoder,
+            IStartHandler startHandler,
+            ISunlightManager sunlightManager,
+            IDaylightManager daylightManager,
+            IWindManager windManager,
+            IMicroclimateManager microclimateManager,
+            IEarthworksManager earthworksManager,
+            IViewsManager viewsManager,
+            IStormwaterManager stormwaterManager,
+            IStackLogService stackLogger,
+            IStackUndoService undoService,
+            IUsageLogger usageLogger,
+            Action onOpenInsightsFlyout,
+            Action onLogout,
+            IAppUpdateService appUpdateService,
+            Action<Action> invokeOnUiThread)
+        {
+            var layeredRoot = new LayeredPanel();
+            SynchronizationContext? previous = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(previous ?? new UiThreadSynchronizationContext(invokeOnUiThread));
+            try
+            {
+                Initialize(layeredRoot, aiService, authService, geocoder, clipboardService, startHandler,
+                    stackLogger, undoService, sunlightManager, daylightManager, windManager, microclimateManager,
+                    earthworksManager, viewsManager, stormwaterManager, globalSettings, usageLogger,
+                    appUpdateService, onOpenInsightsFlyout, onLogout);
+            }
+            finally
+            {
+                SynchronizationContext.SetSynchronizationContext(previous);
+            }
+            return layeredRoot;
+        }
+
+        private sealed class UiThreadSynchronizationContext(Action<Action> invoke) : SynchronizationContext
+        {
+            public override void Post(SendOrPostCallback d, object? state) => invoke(() => d(state));
+        }
+
         public static void Initialize(
             LayeredPanel layeredRoot,
             IAIService aiService,
-            IAnalytics analytics,
             IAuthService authService,
             IGeocodingService geocoder,
             IClipboardService clipboardService,
@@ -1055,7 +1101,9 @@ namespace syrarix.UI
             IStormwaterManager stormwaterManager,
             IGlobalSettings globalSettings,
             IUsageLogger usageLogger,
-            IAppUpdateService appUpdateService)
+            IAppUpdateService appUpdateService,
+            Action onOpenInsightsFlyout,
+            Action onLogout)
         {
             // Captured on the thread that calls Initialize, so Initialize has to run on the UI
             // thread. PostToUi throws only when a handoff actually posts and no context was
@@ -1195,7 +1243,7 @@ namespace syrarix.UI
                     _windowingShell = null;
             };
 
-            _onLogout = authService.Logout;
+            _onLogout = onLogout;
 
             {
                 var layeredRootCapture = layeredRoot;
@@ -1204,7 +1252,7 @@ namespace syrarix.UI
                     startHandler, sunlightManager, daylightManager, windManager,
                     microclimateManager, earthworksManager, viewsManager, stormwaterManager,
                     stackLogger, undoService, contentWrapper, root, usageLogger,
-                    onOpenInsightsFlyout: () => _windowingShell?.OpenFlyout<InsightsFlyoutPage>(),
+                    onOpenInsightsFlyout: onOpenInsightsFlyout,
                     onLogout: _onLogout,
                     appUpdateService).ToList();
 

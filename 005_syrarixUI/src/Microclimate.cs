@@ -1,13 +1,8 @@
 using syrarix.Core.Geometry;
 using syrarix.Data;
 using syrarix.Data.Interfaces;
-using syrarix.Data.Models;
 using syrarix.UI.Core;
-using syrarix.UI.Core.Cells;
 using syrarix.UI.Core.Controls;
-using syrarix.UI.Core.Drawing;
-using syrarix.UI.Core.Scrolling;
-using syrarix.UI.Core.Tables;
 using SkiaSharp;
 using System.Reactive.Subjects;
 

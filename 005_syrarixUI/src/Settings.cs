@@ -1,6 +1,4 @@
-using syrarix.Core.Enums.Units;
 using syrarix.Data;
-using syrarix.Data.Collections;
 using syrarix.Data.Interfaces;
 using syrarix.UI.Core;
 
