@@ -1636,7 +1636,7 @@ public abstract partial class Control : IAnimatable, IDisposable
         return root;
     }
 
-    public PointF GetVisualPosition(PointF localPosition)
+    public PointF GetVisualPosition(PointF localPosition = default)
     {
         float x = localPosition.X;
         float y = localPosition.Y;
@@ -1709,6 +1709,7 @@ public abstract partial class Control : IAnimatable, IDisposable
             case Anchor.BottomLeft:
             case Anchor.BottomCenter:
             case Anchor.BottomRight:
+            case Anchor.BottomLeftAlignedBelow:
                 y = externalPopup ? anchorBounds.Height : anchorBounds.Height - contentSize.Height;
                 break;
             case Anchor.Right:

@@ -9,4 +9,6 @@ public enum LiveVoiceState
     Starting,
     Active,
     Stopping,
+    Idle = Inactive,
+    Running = Active,
 }
