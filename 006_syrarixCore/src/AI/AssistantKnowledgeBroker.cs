@@ -1,6 +1,5 @@
 using System.Text;
 using System.Text.Json;
-using syrarix.Core.AI.ToolContracts;
 using syrarix.Data;
 using syrarix.Data.Interfaces;
 
@@ -26,6 +25,36 @@ public sealed class AssistantKnowledgeBroker
     private readonly AssistantToolSearchIndex _toolIndex;
     private readonly IReadOnlyList<ToolDefinition> _modelToolDefinitions;
     private readonly IReadOnlyList<ToolDefinition> _liveToolDefinitions;
+
+    /// <summary>
+    /// Builds the catalog from the three providers' tool lists plus the site-insights tool. The
+    /// model list holds the documentation tools and the search/run router pair; the live list holds
+    /// every catalogued tool and the router pair.
+    /// </summary>
+    public AssistantKnowledgeBroker(
+        IAssistantDocsProvider docsProvider,
+        IAssistantStateProvider stateProvider,
+        IAssistantFunctionExecutor functionExecutor,
+        Func<SiteInsightsSnapshot?>? getSiteInsights = null)
+    {
+        _docsProvider = docsProvider;
+        _stateProvider = stateProvider;
+        _functionExecutor = functionExecutor;
+        _siteInsightsAccessor = getSiteInsights;
+
+        var documentationTools = docsProvider.GetToolDefinitions();
+        _toolCatalog = AssistantToolCatalog.Create(
+            documentationTools,
+            stateProvider.GetToolDefinitions(),
+            functionExecutor.GetToolDefinitions(),
+            CreateSiteInsightsToolDefinition(),
+            functionExecutor.IsStateChangingTool);
+        _toolIndex = new AssistantToolSearchIndex(_toolCatalog.Entries);
+
+        var routerTools = new[] { CreateToolSearchToolDefinition(), CreateToolRunToolDefinition() };
+        _modelToolDefinitions = documentationTools.Concat(routerTools).ToList();
+        _liveToolDefinitions = _toolCatalog.Entries.Select(entry => entry.Tool).Concat(routerTools).ToList();
+    }
 
     public IReadOnlyList<ToolDefinition> ToolDefinitions => _modelToolDefinitions;
 
@@ -217,9 +246,7 @@ public sealed class AssistantKnowledgeBroker
             return true;
         }
 
-        // The state provider takes response by ref, so it sees the value the docs provider left
-        // after failing.
-        if (_stateProvider.TryExecuteTool(toolName, jsonArgs, ref response))
+        if (_stateProvider.TryExecuteTool(toolName, jsonArgs, out response))
         {
             return true;
         }

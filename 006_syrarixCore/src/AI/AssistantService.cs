@@ -1,4 +1,3 @@
-using syrarix.Core.AI.Gemini;
 using syrarix.Data;
 using syrarix.Data.Interfaces;
 using System;
@@ -142,6 +141,11 @@ namespace syrarix.Core.AI
         public Action<AiTokenUsageEvent>? TokenUsageReceived { get; init; }
 
         public IAssistantInteractionLogger? InteractionLogger { get; init; }
+
+        /// <summary>
+        /// The model service that text (HTTP) and live voice (WebSocket on the same host) talk to.
+        /// </summary>
+        public Uri ServiceAddress { get; init; } = new("https://generativelanguage.googleapis.com");
 
         public string VoiceName { get; init; } = "Algenib";
 
