@@ -7,4 +7,5 @@ public static class FeatureFlags {
   public static readonly bool TerrainEnabled = false;
   public static readonly bool VegetationGeneratorsEnabled = true;
   public static readonly bool FlexibleWindowingEnabled = true;
+  public static readonly bool WindowingTestPanelEnabled = false;
 }

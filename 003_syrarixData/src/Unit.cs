@@ -66,5 +66,5 @@ public enum Unit
 
     YardCube,
 
-    MetrePerSecond_HorizontalWind3D
+    Seconds
 }

@@ -56,7 +56,7 @@ public static class Assistant
         {
             ItemsProvider = () => MicrophoneService
                 .GetAvailableDevices()
-                .Select(d => d.Label)
+                .Select(d => d.Name)
                 .ToList(),
             SelectedIndex = chat.MicrophoneService.DeviceNumber,
         };

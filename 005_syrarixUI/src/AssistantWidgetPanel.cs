@@ -178,7 +178,7 @@ public sealed class AssistantWidgetPanel : UI.Core.Panel
             ShadowSigmaX = 2f,
             ShadowSigmaY = 2f
         };
-        _inputShell.MouseDown.Subscribe(_ => _minimalInput.StartEditing(preserveExistingText: false));
+        _inputShell.MouseDown.Subscribe(_ => _minimalInput.StartEditing(selectAll: true));
         _inputShell.AddChild(_minimalInput);
         _inputShell.AddChild(_minimalVoiceButton);
         _inputShell.AddChild(_minimalIconButton);
@@ -234,7 +234,7 @@ public sealed class AssistantWidgetPanel : UI.Core.Panel
     {
         if (_mode == AssistantWidgetMode.Expanded)
         {
-            _minimalInput.StartEditing(preserveExistingText: false);
+            _minimalInput.StartEditing(selectAll: true);
             return;
         }
 
@@ -294,7 +294,7 @@ public sealed class AssistantWidgetPanel : UI.Core.Panel
                 ShowOrganizationNotice();
             }
 
-            _minimalInput.StartEditing(preserveExistingText: false);
+            _minimalInput.StartEditing(selectAll: true);
         }
     }
 

@@ -204,28 +204,28 @@ public partial class DaylightPanel : StackPanel
                                 this._manager.MaxNormalAngle, 0.0, 180.0),
                         new NumericalBinding {
                                 CurrentValue = 0.0,
-                                Unit = syrarix.Data.Unit.Angle
+                                Unit = syrarix.Data.Unit.Degree
                         }, new NumericalBinding {
                                 CurrentValue = 180.0,
-                                Unit = syrarix.Data.Unit.Angle
+                                Unit = syrarix.Data.Unit.Degree
                         }) {
                         FixedHeight = Settings.SliderHeight,
-                        DisplayUnit = new UnitBinding { Unit = syrarix.Data.Unit.Angle },
+                        DisplayUnit = new UnitBinding { Unit = syrarix.Data.Unit.Degree },
                         TooltipAnchor = Anchor.BottomLeftAlignedBelow,
                         TooltipOffset = new SizeF(0.0f, -5f),
                         HorizontalAlignment = HorizontalAlignment.Stretch
                 }.WithDocumentationId("daylight.advanced.normal-angle-range").WithExtendedTooltip();
-                UnitBinding percentUnit = new UnitBinding { Unit = syrarix.Data.Unit.Percentage };
-                UnitBinding unit = new UnitBinding { Unit = syrarix.Data.Unit.Time };
+                UnitBinding percentUnit = new UnitBinding { Unit = syrarix.Data.Unit.Percent };
+                UnitBinding unit = new UnitBinding { Unit = syrarix.Data.Unit.Hour };
                 // The hour range spans 0 to 23, one step per hour of the day. AllowCustomization
                 // is off, so the bounds stay fixed.
                 SliderRange sdaHourRange = new SliderRange(this._manager.SdaStartHour, this._manager.SdaEndHour,
                         new NumericalBinding {
                                 CurrentValue = 0.0,
-                                Unit = syrarix.Data.Unit.Time
+                                Unit = syrarix.Data.Unit.Hour
                         }, new NumericalBinding {
                                 CurrentValue = 23.0,
-                                Unit = syrarix.Data.Unit.Time
+                                Unit = syrarix.Data.Unit.Hour
                         }) {
                         FixedHeight = Settings.SliderHeight,
                         DisplayUnit = unit,
@@ -289,7 +289,7 @@ public partial class DaylightPanel : StackPanel
         // Facade scope shows the angle range. Interior scope nests a second swap on sdaMode, so
         // target lux and the hour range show only for autonomy. Target lux has no upper limit and
         // moves in steps of 50.
-        panel.AddSwappableSection(interiorMode, p => p.AddVerticalSpace(Settings.SpaceSingle).AddHeaderSecondary(Settings_Label).AddDocumentedLabelAndControlsExtended("daylight.advanced.normal-angle-range", "Angle range", new Control[] {angleRange}), p => p.AddSwappableSection(sdaMode, q => { }, q => q.AddVerticalSpace(Settings.SpaceSingle).AddHeaderSecondary(Settings_Label).AddDocumentedLabelAndSliderExtended("daylight.settings.sda-target-illuminance", "Target lux", SliderSettingsLimits.WithSliderSettingsLimits(manager.SdaTargetIlluminance, 0.0, double.PositiveInfinity), PrecisionStep: 50f).AddDocumentedLabelAndControlsExtended("daylight.settings.sda-hours", Hours_Label, new Control[] {sdaHourRange})));
+        panel.AddSwappableSection(interiorMode, p => p.AddVerticalSpace(Settings.SpaceSingle).AddHeaderSecondary(Settings_Label).AddDocumentedLabelAndControlsExtended("daylight.advanced.normal-angle-range", "Angle range", new Control[] {angleRange}), p => p.AddSwappableSection(sdaMode, q => { }, q => q.AddVerticalSpace(Settings.SpaceSingle).AddHeaderSecondary(Settings_Label).AddDocumentedLabelAndSliderExtended("daylight.settings.sda-target-illuminance", "Target lux", SliderSettingsLimits.WithSliderSettingsLimits(manager.SdaTargetIlluminance, 0.0, double.PositiveInfinity), increment: 50f).AddDocumentedLabelAndControlsExtended("daylight.settings.sda-hours", Hours_Label, new Control[] {sdaHourRange})));
         panel.AddVerticalSpace(Settings.SpaceSingle).AddHeaderSecondary(Appearance_Label);
         // Outside autonomy mode there is a single gradient. In autonomy mode the
         // Spectrum/Threshold toggle chooses between the spectrum gradient and a target-time
@@ -298,22 +298,22 @@ public partial class DaylightPanel : StackPanel
         {
           q.AddChild(passFailToggle);
           q.AddVerticalSpace(Settings.SpaceHalf);
-          q.AddSwappableSection(manager.SdaPassFailMode, q2 => q2.AddDocumentedLabelAndControlsExtended("daylight.gradient.vsc", "Daylight", new Control[] {spectrumColor}), q2 => q2.AddDocumentedLabelAndSliderExtended("daylight.settings.sda-target-time", "Target time", SliderSettingsLimits.WithSliderSettingsLimits(manager.SdaTargetTime, 0.0, 100.0), percentUnit, PrecisionStep: 1f).AddDocumentedLabelAndControlsExtended("daylight.appearance.sda-pass-fail-gradient", "Daylight", new Control[] {passFailColor}));
+          q.AddSwappableSection(manager.SdaPassFailMode, q2 => q2.AddDocumentedLabelAndControlsExtended("daylight.gradient.vsc", "Daylight", new Control[] {spectrumColor}), q2 => q2.AddDocumentedLabelAndSliderExtended("daylight.settings.sda-target-time", "Target time", SliderSettingsLimits.WithSliderSettingsLimits(manager.SdaTargetTime, 0.0, 100.0), percentUnit, increment: 1f).AddDocumentedLabelAndControlsExtended("daylight.appearance.sda-pass-fail-gradient", "Daylight", new Control[] {passFailColor}));
         });
         // Everything in this section is hidden unless expert mode is on in the global settings.
         this._expertSection = new ExpertSection(this._settings.ExpertMode, section =>
         {
           // The resolution slider has a lower limit of 0.2 and no upper limit, and it is shown in
           // the user's unit system.
-          section.AddVerticalSpace(Settings.SpaceDouble).AddHeaderSecondary(AdvancedSettings_Label).AddDocumentedLabelAndSliderExtended("daylight.advanced.resolution", Strings.Resolution_Label, SliderSettingsLimits.WithSliderSettingsLimits(manager.Resolution, 0.2, double.PositiveInfinity), globalSettings.UnitSystem, PrecisionStep: -1f);
+          section.AddVerticalSpace(Settings.SpaceDouble).AddHeaderSecondary(AdvancedSettings_Label).AddDocumentedLabelAndSliderExtended("daylight.advanced.resolution", Strings.Resolution_Label, SliderSettingsLimits.WithSliderSettingsLimits(manager.Resolution, 0.2, double.PositiveInfinity), globalSettings.UnitSystem, increment: -1f);
           section.AddDocumentedLabelAndControlsExtended("daylight.advanced.sides", "Sides", new Control[1] {sidesToggle});
           // The facade branch adds max gap and sky samples. The interior branch adds quality and
           // bounces, plus temporal resolution for autonomy only.
           section.AddSwappableSection(interiorMode, this.AddDaylightSettingsSection, p =>
           {
             // Bounces is limited to 0–64 and moves in whole steps.
-            p.AddDocumentedLabelAndControlsExtended("daylight.slider.interior-samples", "Quality", new Control[] {qualityToggle}).AddDocumentedLabelAndSliderExtended("daylight.settings.bounces", "Bounces", SliderSettingsLimits.WithSliderSettingsLimits(manager.Bounces, 0.0, 64.0, true), PrecisionStep: 1f);
-            p.AddSwappableSection(sdaMode, _ => { }, q => q.AddDocumentedLabelAndSliderExtended("daylight.advanced.temporal-resolution", Strings.TemporalResolution_Label, manager.TemporalResolution, PrecisionStep: 10f));
+            p.AddDocumentedLabelAndControlsExtended("daylight.slider.interior-samples", "Quality", new Control[] {qualityToggle}).AddDocumentedLabelAndSliderExtended("daylight.settings.bounces", "Bounces", SliderSettingsLimits.WithSliderSettingsLimits(manager.Bounces, 0.0, 64.0, true), increment: 1f);
+            p.AddSwappableSection(sdaMode, _ => { }, q => q.AddDocumentedLabelAndSliderExtended("daylight.advanced.temporal-resolution", Strings.TemporalResolution_Label, manager.TemporalResolution, increment: 10f));
           });
         });
         this.AddChild(this._expertSection);
@@ -326,7 +326,23 @@ public partial class DaylightPanel : StackPanel
                         "Max gap", this._manager.ReceiverCoverDistance, this._settings.UnitSystem,
                         0.1f, "Exclude samples when another object is closer than this distance. Set to 0 to include all samples.").AddDocumentedLabelAndSliderExtended("daylight.advanced.vsc-direction-count",
                         "Sky samples", this._manager.VscDirectionCount,
-                        PrecisionStep: 64f);
+                        increment: 64f);
+        }
+
+        /// <summary>
+        /// The autonomy run plays through the year: play resumes it, pause stops it and restart
+        /// begins again from the first step.
+        /// </summary>
+        private void AddAutonomySettingsSection(Panel p)
+        {
+                p.AddVerticalSpace(Settings.SpaceSingle).AddHeaderSecondary("Simulation");
+                p.AddChild(new PlaybackControl(this._manager.AutonomyProgress, this._manager.IsAutonomyPlaying,
+                        this._manager.AutonomyDuration, this._manager.IsAutonomyRunning) {
+                        HorizontalAlignment = HorizontalAlignment.Stretch,
+                        PlaybackStartRequested = this._manager.ResumeAutonomyAnalysis,
+                        PlaybackPaused = this._manager.PauseAutonomyAnalysis,
+                        RestartRequested = this._manager.RestartAutonomyAnalysis
+                });
         }
 
         /// <summary>

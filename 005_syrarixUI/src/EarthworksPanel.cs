@@ -69,13 +69,13 @@ public class EarthworksPanel : StackPanel
                 .AddHeaderSecondary(Strings.AdvancedSettings_Label)
                 .AddDocumentedLabelAndSliderExtended("earthworks.slider.resolution", Strings.Resolution_Label, 
                     manager.Resolution.WithSliderSettingsLimits(0.2, double.PositiveInfinity, true), 
-                    globalSettings.UnitSystem, appendSettingsToValues: true)
+                    globalSettings.UnitSystem, allowCustomization: true)
                 .AddDocumentedLabelAndSliderExtended("earthworks.slider.max-depth", "Max depth", 
                     manager.MaxDepth.WithSliderSettingsLimits(0.5, double.PositiveInfinity, true), 
-                    globalSettings.UnitSystem, appendSettingsToValues: true)
+                    globalSettings.UnitSystem, allowCustomization: true)
                 .AddDocumentedLabelAndSliderExtended("earthworks.slider.bin-size", "Bin size", 
                     manager.BinSize.WithSliderSettingsLimits(0.1, double.PositiveInfinity, true), 
-                    globalSettings.UnitSystem, appendSettingsToValues: true);
+                    globalSettings.UnitSystem, allowCustomization: true);
                 
         });
 

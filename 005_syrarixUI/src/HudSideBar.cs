@@ -272,7 +272,7 @@ public static class HudSideBar
     {
         var panel = new SearchControl(
             _globalSettings.LocationPlaceName,
-            isHeadless: false
+            startEditing: false
             )
         {
             BackgroundColor = StyleManager.GetColor(ColorKey.FlyoutBackground),

@@ -433,7 +433,7 @@ public static partial class InsightsUI
             AutoAdjustIncrement = false,
             Increment = 1,
             DecimalPlaces = 0,
-            DisplayUnit = new UnitBinding { Unit = syrarix.Data.Unit.Kelvin },
+            DisplayUnit = new UnitBinding { Unit = syrarix.Data.Unit.Degree },
             TooltipText = "Adjust the balance-point temperature used to accumulate monthly degree days.",
             TooltipAnchor = Anchor.North,
             TooltipOffset = new System.Drawing.SizeF(0, -5),

@@ -24,7 +24,7 @@ public static class LegendBar
             Spacing = itemPadding,
         };
 
-        var wind = new Button("syrarix.UI.Core.Icons.Main_Wind.svg", enabled: null)
+        var wind = new Button("syrarix.UI.Core.Icons.Main_Wind.svg", binding: null)
         {
             FixedHeight = size,
             FixedWidth = size,

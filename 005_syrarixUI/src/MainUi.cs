@@ -3,6 +3,7 @@ using syrarix.Data;
 using syrarix.Data.Interfaces;
 using syrarix.UI.Core;
 using syrarix.UI.Core.Common;
+using Helpers = syrarix.UI.Core.Common.Helpers;
 using SkiaSharp;
 
 namespace syrarix.UI
@@ -985,8 +986,8 @@ namespace syrarix.UI
 
                 _overlayContentContainer.AddSwappableSection(
                     _dialogAnimationState,
-                    onHide: _ => { },
-                    onShow: p => p.AddChild(content));
+                    onDefault: _ => { },
+                    onOption: p => p.AddChild(content));
 
                 _overlayCurtain!.Visible = true;
                 _dialogAnimationState.Active = true;
@@ -1256,15 +1257,7 @@ namespace syrarix.UI
                     onLogout: _onLogout,
                     appUpdateService).ToList();
 
-                // Distinct, because several tabs can share one lifecycle object and the handoff
-                // must see each only once.
-                var handoffLifecycles = tabItems
-                    .Where(t => t.Lifecycle != null)
-                    .Select(t => t.Lifecycle!)
-                    .Distinct()
-                    .ToArray();
                 var handoff = new AnalysisModuleHandoff(
-                    handoffLifecycles,
                     PostToUi,
                     ex => StutterTrace.Emit("analysis.handoff.failure", 0d, ex.Message));
 

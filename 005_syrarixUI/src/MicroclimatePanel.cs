@@ -139,10 +139,10 @@ namespace syrarix.UI
                 addAnalysisButton.AddItem(btn);
             }
 
-            AddAnalysisItem("Pedestrian level", WindAnalysisObjectMode.HorizontalPedestrian);
+            AddAnalysisItem("Pedestrian level", WindAnalysisObjectMode.PedestrianLevel);
             AddAnalysisItem("Horizontal", WindAnalysisObjectMode.Horizontal);
             AddAnalysisItem("Vertical", WindAnalysisObjectMode.Vertical);
-            AddAnalysisItem("Custom", WindAnalysisObjectMode.CustomSurface);
+            AddAnalysisItem("Custom", WindAnalysisObjectMode.Custom);
 
             // Resize handle at the bottom
             var resizeHandleContainer = new StackPanel
@@ -274,7 +274,7 @@ namespace syrarix.UI
             {
                 // Only CurrentValue changes matter here, and other property notifications are
                 // ignored.
-                if (e.PropertyName != nameof(BindableBase<double>.CurrentValue))
+                if (e.PropertyName != nameof(NumericalBinding.CurrentValue))
                 {
                     return;
                 }
@@ -285,7 +285,7 @@ namespace syrarix.UI
             };
             PropertyChangedEventHandler analysisObjectListChangedHandler = (_, e) =>
             {
-                if (e.PropertyName != nameof(BindableBase<double>.CurrentValue))
+                if (e.PropertyName != nameof(NumericalBinding.CurrentValue))
                 {
                     return;
                 }
@@ -425,7 +425,7 @@ namespace syrarix.UI
             UpdateDateHighlight();
 
             // Also update highlight when global sliders move
-            PropertyChangedEventHandler updateDateHighlightHandler = (_, e) => { if (e.PropertyName == nameof(BindableBase<double>.CurrentValue)) UpdateDateHighlight(); };
+            PropertyChangedEventHandler updateDateHighlightHandler = (_, e) => { if (e.PropertyName == nameof(NumericalBinding.CurrentValue)) UpdateDateHighlight(); };
             _manager.UtciMonth.PropertyChanged += updateDateHighlightHandler;
             _manager.UtciDay.PropertyChanged += updateDateHighlightHandler;
             _manager.UtciHour.PropertyChanged += updateDateHighlightHandler;
@@ -484,29 +484,30 @@ namespace syrarix.UI
             // objects exist, or any recording is stored.
             bool ComputeHasAnySimData()
             {
-                return _manager.IsSimulationRunning.Active
+                return ((ISimulationControllable)_manager).IsSimulationRunning.Active
                     || _manager.LatestStatistics != null
                     || _manager.AnalysisObjectCount.CurrentValue > 0
                     || (recordingLibrary?.Recordings.Count ?? 0) > 0;
             }
+
+            // hasSimData is created before its first use by RefreshHasSimData, which runs only
+            // from handlers added after this line.
+            var hasSimData = new BooleanBinding { Active = ComputeHasAnySimData() };
 
             void RefreshHasSimData()
             {
                 hasSimData.Active = ComputeHasAnySimData();
             }
 
-            // hasSimData is created before its first use by RefreshHasSimData, which runs only
-            // from handlers added after this line.
-            var hasSimData = new BooleanBinding { Active = ComputeHasAnySimData() };
             PropertyChangedEventHandler simulationRunningChangedHandler = (_, e) =>
             {
                 if (e.PropertyName == nameof(BooleanBinding.Active)) RefreshHasSimData();
             };
             PropertyChangedEventHandler analysisObjectCountChangedHandler = (_, e) =>
             {
-                if (e.PropertyName == nameof(DoubleBinding.CurrentValue)) RefreshHasSimData();
+                if (e.PropertyName == nameof(NumericalBinding.CurrentValue)) RefreshHasSimData();
             };
-            _manager.IsSimulationRunning.PropertyChanged += simulationRunningChangedHandler;
+            ((ISimulationControllable)_manager).IsSimulationRunning.PropertyChanged += simulationRunningChangedHandler;
             _manager.AnalysisObjectCount.PropertyChanged += analysisObjectCountChangedHandler;
 
             // Subscribe to shared recording list changes (e.g., when Wind panel saves a recording)
@@ -515,7 +516,7 @@ namespace syrarix.UI
             {
                 recordingLibrary.Recordings.ListChanged += recordingsChangedHandler;
             }
-            TrackDispose(() => _manager.IsSimulationRunning.PropertyChanged -= simulationRunningChangedHandler);
+            TrackDispose(() => ((ISimulationControllable)_manager).IsSimulationRunning.PropertyChanged -= simulationRunningChangedHandler);
             TrackDispose(() => _manager.AnalysisObjectCount.PropertyChanged -= analysisObjectCountChangedHandler);
             TrackDispose(() =>
             {
@@ -529,7 +530,7 @@ namespace syrarix.UI
             {
                 p.AddVerticalSpace(Settings.SpaceSingle)
                     .AddHeaderSecondary("Simulation");
-                p.AddChild(new SimulationControlPanel(_manager, _manager, idPrefix: "microclimate.toggle.live-recording"));
+                p.AddChild(new SimulationControlPanel(_manager, _manager, recordingModeDocumentationId: "microclimate.toggle.live-recording"));
             });
 
             this
@@ -562,7 +563,7 @@ namespace syrarix.UI
 
             PropertyChangedEventHandler skyConditionChangedHandler = (_, e) =>
             {
-                if (e.PropertyName != nameof(DoubleBinding.CurrentValue))
+                if (e.PropertyName != nameof(NumericalBinding.CurrentValue))
                 {
                     return;
                 }
@@ -578,13 +579,13 @@ namespace syrarix.UI
                 .AddVerticalSpace(Settings.SpaceSingle)
                 .AddHeaderSecondary(Strings.Settings_Label)
                 .AddDocumentedLabelAndControlsExtended("microclimate.dropdown.sky", Strings.Sky_Label, skyDropDown)
-                .AddDocumentedLabelAndSliderExtended("microclimate.slider.air-temp", Strings.AirTemp_Label, manager.UtciAirTemp.WithSliderSettingsLimits(-273.15, double.PositiveInfinity, false), out var airTempSlider, new UnitBinding { Unit = Unit.Degrees }, referenceValuePrecision: 1, enableFormFieldCoupling: true)
-                .AddDocumentedLabelAndSliderExtended("microclimate.slider.humidity", Strings.Humidity_Label, manager.UtciRelativeHumidity.WithSliderSettingsLimits(0, 100, true), out var humiditySlider, new UnitBinding { Unit = Unit.Percent }, referenceValuePrecision: 1, enableFormFieldCoupling: true);
+                .AddDocumentedLabelAndSliderExtended("microclimate.slider.air-temp", Strings.AirTemp_Label, manager.UtciAirTemp.WithSliderSettingsLimits(-273.15, double.PositiveInfinity, false), out var airTempSlider, new UnitBinding { Unit = Unit.Degree }, increment: 1, allowCustomization: true)
+                .AddDocumentedLabelAndSliderExtended("microclimate.slider.humidity", Strings.Humidity_Label, manager.UtciRelativeHumidity.WithSliderSettingsLimits(0, 100, true), out var humiditySlider, new UnitBinding { Unit = Unit.Percent }, increment: 1, allowCustomization: true);
 
             this
                 .AddVerticalSpace(Settings.SpaceSingle)
                 .AddHeaderSecondary(Strings.Wind_Label)
-                .AddDocumentedLabelAndSliderExtended("microclimate.slider.direction", Strings.Direction_Label, manager.AnalysisMeshRotation.WithSliderSettingsLimits(0, 360, true), out var windDirectionSlider, new UnitBinding { Unit = Unit.Degrees }, referenceValuePrecision: 1, enableFormFieldCoupling: true)
+                .AddDocumentedLabelAndSliderExtended("microclimate.slider.direction", Strings.Direction_Label, manager.AnalysisMeshRotation.WithSliderSettingsLimits(0, 360, true), out var windDirectionSlider, new UnitBinding { Unit = Unit.Degree }, increment: 1, allowCustomization: true)
                 .AddDocumentedLabelAndControlsExtended("microclimate.toggle.average", Strings.Results_Label, modeToggle);
 
             this
@@ -620,7 +621,7 @@ namespace syrarix.UI
 
             PropertyChangedEventHandler monthWeatherChangedHandler = (_, e) =>
             {
-                if (e.PropertyName == nameof(BindableBase<double>.CurrentValue))
+                if (e.PropertyName == nameof(NumericalBinding.CurrentValue))
                 {
                     // The sky is reset before the weather is read, so radiation for the new month
                     // uses the seasonal sky. Any manual sky choice is overwritten by each month
@@ -634,14 +635,14 @@ namespace syrarix.UI
 
             PropertyChangedEventHandler dayWeatherChangedHandler = (_, e) =>
             {
-                if (e.PropertyName == nameof(BindableBase<double>.CurrentValue)) UpdateWeatherFromSlider();
+                if (e.PropertyName == nameof(NumericalBinding.CurrentValue)) UpdateWeatherFromSlider();
             };
             _manager.UtciDay.PropertyChanged += dayWeatherChangedHandler;
             TrackDispose(() => _manager.UtciDay.PropertyChanged -= dayWeatherChangedHandler);
 
             PropertyChangedEventHandler hourWeatherChangedHandler = (_, e) =>
             {
-                if (e.PropertyName == nameof(BindableBase<double>.CurrentValue))
+                if (e.PropertyName == nameof(NumericalBinding.CurrentValue))
                 {
                     UpdateWeatherFromSlider();
                 }
@@ -651,7 +652,7 @@ namespace syrarix.UI
 
             PropertyChangedEventHandler skyWeatherChangedHandler = (_, e) =>
             {
-                if (e.PropertyName == nameof(BindableBase<double>.CurrentValue)) UpdateWeatherFromSlider();
+                if (e.PropertyName == nameof(NumericalBinding.CurrentValue)) UpdateWeatherFromSlider();
             };
             _manager.SkyCondition.PropertyChanged += skyWeatherChangedHandler;
             TrackDispose(() => _manager.SkyCondition.PropertyChanged -= skyWeatherChangedHandler);
@@ -673,12 +674,12 @@ namespace syrarix.UI
                 section
                     .AddVerticalSpace(Settings.SpaceDouble)
                     .AddHeaderSecondary(Strings.AdvancedSettings_Label)
-                    .AddDocumentedLabelAndSliderExtended("microclimate.slider.resolution", Strings.Resolution_Label, manager.Resolution.WithSliderSettingsLimits(0.01, double.PositiveInfinity, true), globalSettings.UnitSystem, referenceValuePrecision: -1, enableFormFieldCoupling: true)
+                    .AddDocumentedLabelAndSliderExtended("microclimate.slider.resolution", Strings.Resolution_Label, manager.Resolution.WithSliderSettingsLimits(0.01, double.PositiveInfinity, true), globalSettings.UnitSystem, increment: -1, allowCustomization: true)
                     .AddVerticalSpace(Settings.SpaceSingle)
                     .AddHeaderSecondary(Strings.SolarRadiation_Label);
-                var radiationUnitBinding = new UnitBinding { Unit = Unit.RadiationIntensity };
-                section.AddDocumentedLabelAndSliderExtended("microclimate.slider.dni", Strings.DNI_Label, manager.UtciDNI.WithSliderSettingsLimits(0, double.PositiveInfinity, true), out dniSlider, radiationUnitBinding, referenceValuePrecision: 10, enableFormFieldCoupling: true);
-                section.AddDocumentedLabelAndSliderExtended("microclimate.slider.dhi", Strings.DHI_Label, manager.UtciDHI.WithSliderSettingsLimits(0, double.PositiveInfinity, true), out dhiSlider, radiationUnitBinding, referenceValuePrecision: 10, enableFormFieldCoupling: true);
+                var radiationUnitBinding = new UnitBinding { Unit = Unit.WattPerMeterSq };
+                section.AddDocumentedLabelAndSliderExtended("microclimate.slider.dni", Strings.DNI_Label, manager.UtciDNI.WithSliderSettingsLimits(0, double.PositiveInfinity, true), out dniSlider, radiationUnitBinding, increment: 10, allowCustomization: true);
+                section.AddDocumentedLabelAndSliderExtended("microclimate.slider.dhi", Strings.DHI_Label, manager.UtciDHI.WithSliderSettingsLimits(0, double.PositiveInfinity, true), out dhiSlider, radiationUnitBinding, increment: 10, allowCustomization: true);
             });
 
             AddChild(_expertSection);
@@ -752,7 +753,7 @@ namespace syrarix.UI
                 else
                 {
                     // Calculate estimated solar radiation based on sky condition
-                    var sunVec = Helpers.GenerateSunVectorAtTime(_settings.Latitude, _settings.Longitude, month, day, hour, SolarTimeMode.ForMicroclimate);
+                    var sunVec = Helpers.GenerateSunVectorAtTime(_settings.Latitude, _settings.Longitude, month, day, hour, SolarTimeMode.LocalStandardTime);
                     var sinAlt = sunVec.Z;
                     
                     // With the sun at or below the horizon there is no direct or diffuse estimate,

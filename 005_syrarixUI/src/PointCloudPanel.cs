@@ -71,7 +71,7 @@ namespace syrarix.UI
 			MaxValue = MaxPrecisionSpacing,
 			CurrentValue = 0,
 			Increment = PrecisionSpacingIncrement,
-			Unit = Unit.kUnitNone
+			Unit = Unit.None
 		};
 
 		private readonly Slider _precisionSlider;
@@ -83,7 +83,7 @@ namespace syrarix.UI
 			MaxValue = MaxPointSize,
 			CurrentValue = DefaultPointSize,
 			Increment = PointSizeIncrement,
-			Unit = Unit.kUnitNone
+			Unit = Unit.None
 		};
 
 		private readonly Slider _pointSizeSlider;
@@ -245,7 +245,7 @@ namespace syrarix.UI
 			classRows.AddChild(_classColorRows);
 
 			colorModeRows.AddPanelContent((int)PointCloudDisplayMode.Elevation, elevationRows);
-			colorModeRows.AddPanelContent((int)PointCloudDisplayMode.Classification, classRows);
+			colorModeRows.AddPanelContent((int)PointCloudDisplayMode.Class, classRows);
 			_editState.AddChild(colorModeRows);
 
 			Extensions.AddVerticalSpace(_editState, Settings.SpaceSingle);
@@ -298,7 +298,7 @@ namespace syrarix.UI
 			// In classification mode, rows are built from the codes that already have colours,
 			// using library names and a count of 0. The per-cloud classification data is not
 			// fetched here; EnsureClassificationsLoaded fetches it later if needed.
-			var classes = appearance.Mode == PointCloudDisplayMode.Classification && appearance.ClassColors.Count > 0
+			var classes = appearance.Mode == PointCloudDisplayMode.Class && appearance.ClassColors.Count > 0
 				? CreateClassesFromColorCodes(appearance.ClassColors.Keys)
 				: Array.Empty<PointCloudClassificationCategory>();
 
@@ -374,7 +374,7 @@ namespace syrarix.UI
 				return;
 			}
 
-			if (GetDisplayMode() == PointCloudDisplayMode.Classification)
+			if (GetDisplayMode() == PointCloudDisplayMode.Class)
 			{
 				EnsureClassificationsLoaded();
 			}
@@ -798,7 +798,7 @@ namespace syrarix.UI
 		{
 			// Uses the measured class width only in Classification mode and only once it has been
 			// measured (above 0).
-			return GetDisplayMode() == PointCloudDisplayMode.Classification && _classLabelColumnWidth > 0
+			return GetDisplayMode() == PointCloudDisplayMode.Class && _classLabelColumnWidth > 0
 				? _classLabelColumnWidth
 				: Settings.LabelWidth;
 		}

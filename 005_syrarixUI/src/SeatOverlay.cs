@@ -29,7 +29,7 @@ public static class SeatOverlay
         SeatState seat = authService.Seat;
         // Requesting is only offered when the seat is held by another device that is online;
         // otherwise the user can only check again or log out.
-        bool canRequest = seat.Block == SeatBlock.HeldElsewhere && seat.HolderOnline;
+        bool canRequest = seat.Block == SeatBlock.Claimable && seat.HolderOnline;
 
         dialogPanel.AddChild(DialogHelpers.CreateHeader("License in use", Describe(seat)));
         dialogPanel.AddVerticalSpace(Settings.SpaceHalf);
@@ -114,7 +114,7 @@ public static class SeatOverlay
 
     private static string Describe(SeatState seat)
     {
-        if (seat.Block == SeatBlock.OutOfSeats)
+        if (seat.Block == SeatBlock.Locked)
             return "No free seat in your organization. Your administrator decides which device keeps one.";
 
         // Blank device names fall back to a generic phrase.

@@ -183,7 +183,7 @@ public static class SideBar
 
     private static Control CreateLocationSearchContent(IGeocodingService geocoder, Action<LocationResult> onSelect)
     {
-        SearchControl searchControl = new(_globalSettings.LocationPlaceName, isEditable: false)
+        SearchControl searchControl = new(_globalSettings.LocationPlaceName, startEditing: false)
         {
             BackgroundColor = StyleManager.GetColor(ColorKey.PanelBackground),
             Padding = new Padding(6, 4),

@@ -137,7 +137,7 @@ namespace syrarix.UI
                         return;
 
                     usageLogger.Log("Start_UpdateSyrarix");
-                    _ = appUpdateService.StartUpdateAsync();
+                    appUpdateService.StartUpdateAsync();
                 });
             }
 
@@ -763,7 +763,7 @@ namespace syrarix.UI
                 MinValue = 100,
                 MaxValue = 2000,
                 Increment = 10,
-                Unit = Data.Unit.Meters
+                Unit = Data.Unit.Meter
             };
             NumericalBinding terrainAccuracyBinding = new()
             {
@@ -771,7 +771,7 @@ namespace syrarix.UI
                 MinValue = 0.02,
                 MaxValue = 0.5,
                 Increment = 0.01f,
-                Unit = Data.Unit.Meters
+                Unit = Data.Unit.Meter
             };
             var page = new StackPanel
             {
@@ -796,7 +796,7 @@ namespace syrarix.UI
                     usageLogger.Log("Start_SiteOutline");
                     globalSettings.SiteSelectionModeActive.Active = true;
                     globalSettings.DisplayViewportMap.Active = true;
-                    _ = startHandler.PickSiteOutlineAsync(contextExtentBinding.CurrentValue);
+                    startHandler.PickSiteOutlineAsync(contextExtentBinding.CurrentValue);
                 },
                 _ =>
                 {
@@ -933,7 +933,7 @@ namespace syrarix.UI
             void OnWeatherDataChanged() => RefreshClimateSourceHint();
             globalSettings.WeatherDataChanged += OnWeatherDataChanged;
             page.TrackDispose(() => globalSettings.WeatherDataChanged -= OnWeatherDataChanged);
-            climateSourceHint.WithTooltip(GetClimateSourceHintContent, offset: default, delayMs: 2000);
+            climateSourceHint.WithTooltip(GetClimateSourceHintContent, offset: default, showDelay: 2000);
 
             PropertyChangedEventHandler? climateLoadingChangedHandler = (_, e) =>
             {
@@ -1060,7 +1060,7 @@ namespace syrarix.UI
                 "North",
                 globalSettings.ProjectNorth.WithSliderSettingsLimits(0, 360),
                 out projectNorthSlider,
-                new UnitBinding { Unit = Data.Unit.Degrees },
+                new UnitBinding { Unit = Data.Unit.Degree },
                 0.01f);
             projectNorthSlider.DecimalPlaces = 2;
             // The handler pushes every extent change to the handler, and the direct call after it
@@ -1166,7 +1166,7 @@ namespace syrarix.UI
                 projectionControl.WithTooltip(
                     "Controls where imported geometry is placed.",
                     () => TooltipFactory.CreateWrappedTextContent("Local origin keeps imported context near 0,0 for lightweight Rhino modeling. Choose a projected EPSG system to preserve geolocated eastings and northings. Search supports EPSG codes, projection names, and regional terms."),
-                    delayMs: 2000);
+                    showDelay: 2000);
                 section.AddDocumentedLabelAndSliderExtended("start.advanced.terrain-accuracy", "Accuracy", terrainAccuracyBinding.WithSliderSettingsLimits(0.02, 0.5),
                     out var terrainAccuracySlider,
                     globalSettings.UnitSystem,
@@ -1177,7 +1177,7 @@ namespace syrarix.UI
                     "Controls terrain simplification.",
                     () => TooltipFactory.CreateWrappedTextContent(
                         "Controls the maximum terrain simplification error. Smaller values keep more terrain detail and produce heavier geometry. Larger values simplify terrain more aggressively, making the import lighter and faster."),
-                    delayMs: 2000);
+                    showDelay: 2000);
             });
             page.AddChild(advancedSection);
             page.AddVerticalSpace(Settings.SpaceDouble);

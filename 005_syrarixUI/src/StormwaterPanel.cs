@@ -119,7 +119,7 @@ public class StormwaterPanel : StackPanel {
             .AddHeaderSecondary(Strings.Settings_Label)
             .AddDocumentedLabelAndSliderExtended("stormwater.slider.rain", Strings.Rain_Label,
                                                  manager.RainIntensity.WithSliderSettingsLimits(0, double.PositiveInfinity, true),
-                                                 new UnitBinding { Unit = Unit.MmPerHour }, 1f);
+                                                 new UnitBinding { Unit = Unit.MillimeterPerHour }, 1f);
 
         // Flowline options appear only in flowlines mode. The count is limited to the range 1000
         // to 20000.

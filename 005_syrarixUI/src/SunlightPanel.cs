@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Reactive;
+using Unit = System.Reactive.Unit;
 using syrarix.Core;
 using syrarix.Data;
 using syrarix.Data.Interfaces;
@@ -424,7 +425,7 @@ namespace syrarix.UI
                 panel.AddDocumentedLabelAndSliderExtended(
                     "sunlight.advanced.resolution",
                     Strings.Resolution_Label,
-                    manager.Resolution.WithSliderSettingsLimits(min: 0.2, max: double.PositiveInfinity, snapToSettings: true),
+                    manager.Resolution.WithSliderSettingsLimits(minimum: 0.2, maximum: double.PositiveInfinity, allowUnitConversion: true),
                     out Slider slider,
                     _settings.UnitSystem,
                     -1f,
@@ -460,7 +461,7 @@ namespace syrarix.UI
 
                 for (int h = 0; h < 24; h++)
                 {
-                    var sunVec = Helpers.GenerateSunVectorAtTime(lat, lon, m, d, h, SolarTimeMode.LocalMean);
+                    var sunVec = Helpers.GenerateSunVectorAtTime(lat, lon, m, d, h, SolarTimeMode.CivilLocalTime);
                     // Z is taken as the up axis; the sun counts as visible only when strictly
                     // above zero, so an hour with the sun exactly on the horizon is excluded.
                     if (sunVec.Z > 0) // Sun is above horizon
@@ -768,7 +769,7 @@ namespace syrarix.UI
                         r.AddDocumentedLabelAndSliderExtended(
                             "sunlight.appearance.sun-path-radius",
                             "Radius",
-                            manager.SunPathRadius.WithSliderSettingsLimits(min: 5, max: double.PositiveInfinity, snapToSettings: true),
+                            manager.SunPathRadius.WithSliderSettingsLimits(minimum: 5, maximum: double.PositiveInfinity, allowUnitConversion: true),
                             _settings.UnitSystem,
                             5,
                             null,
@@ -776,7 +777,7 @@ namespace syrarix.UI
                             .AddDocumentedLabelAndSliderExtended(
                                 "sunlight.appearance.sun-path-arrow",
                                 "Arrow",
-                                manager.SunPathArrowLength.WithSliderSettingsLimits(min: 1, max: double.PositiveInfinity, snapToSettings: true),
+                                manager.SunPathArrowLength.WithSliderSettingsLimits(minimum: 1, maximum: double.PositiveInfinity, allowUnitConversion: true),
                                 _settings.UnitSystem,
                                 5,
                                 null,
@@ -816,9 +817,9 @@ namespace syrarix.UI
                     p.AddDocumentedLabelAndSliderExtended(
                         "sunlight.advanced.temporal-resolution",
                         Strings.TemporalResolution_Label,
-                        manager.TemporalResolution.WithSliderSettingsLimits(min: 10, max: double.PositiveInfinity, snapToSettings: true),
+                        manager.TemporalResolution.WithSliderSettingsLimits(minimum: 10, maximum: double.PositiveInfinity, allowUnitConversion: true),
                         increment: 10,
-                        hide: true);
+                        allowCustomization: false);
                     p.AddSwappableSection(_manager.PlantingMode, pp =>
                     {
                         pp.AddSwappableSection(_manager.SeasonMode, q =>
@@ -830,9 +831,9 @@ namespace syrarix.UI
                                 r.AddDocumentedLabelAndSliderExtended(
                                     "sunlight.advanced.range",
                                     Strings.MaxSunHours_Label,
-                                    manager.MaxSunHours.WithSliderSettingsLimits(min: 0, max: 24, snapToSettings: true),
+                                    manager.MaxSunHours.WithSliderSettingsLimits(minimum: 0, maximum: 24, allowUnitConversion: true),
                                     increment: 1,
-                                    hide: true);
+                                    allowCustomization: false);
                             }, r =>
                             {
                                 // In energy mode the same documentation id and label are reused,
@@ -840,9 +841,9 @@ namespace syrarix.UI
                                 r.AddDocumentedLabelAndSliderExtended(
                                     "sunlight.advanced.range",
                                     Strings.MaxSunHours_Label,
-                                    manager.MaxDayEnergy.WithSliderSettingsLimits(min: 0, max: double.PositiveInfinity, snapToSettings: true),
+                                    manager.MaxDayEnergy.WithSliderSettingsLimits(minimum: 0, maximum: double.PositiveInfinity, allowUnitConversion: true),
                                     increment: 1,
-                                    hide: true);
+                                    allowCustomization: false);
                             });
                         }, q =>
                         {
@@ -853,17 +854,17 @@ namespace syrarix.UI
                                 r.AddDocumentedLabelAndSliderExtended(
                                     "sunlight.advanced.range",
                                     Strings.MaxSunHours_Label,
-                                    manager.MaxSeasonalHours.WithSliderSettingsLimits(min: 0, max: double.PositiveInfinity, snapToSettings: true),
+                                    manager.MaxSeasonalHours.WithSliderSettingsLimits(minimum: 0, maximum: double.PositiveInfinity, allowUnitConversion: true),
                                     increment: 50,
-                                    hide: true);
+                                    allowCustomization: false);
                             }, r =>
                             {
                                 r.AddDocumentedLabelAndSliderExtended(
                                     "sunlight.advanced.range",
                                     Strings.MaxSunHours_Label,
-                                    manager.MaxSeasonalEnergy.WithSliderSettingsLimits(min: 0, max: double.PositiveInfinity, snapToSettings: true),
+                                    manager.MaxSeasonalEnergy.WithSliderSettingsLimits(minimum: 0, maximum: double.PositiveInfinity, allowUnitConversion: true),
                                     increment: 50,
-                                    hide: true);
+                                    allowCustomization: false);
                             });
                         });
                     }, pp =>
@@ -876,7 +877,7 @@ namespace syrarix.UI
                     p.AddDocumentedLabelAndSliderExtended(
                         "sunlight.advanced.receiver-cover-distance",
                         MaxGapLabel,
-                        manager.ReceiverCoverDistance.WithSliderSettingsLimits(min: 0, max: double.PositiveInfinity, snapToSettings: true),
+                        manager.ReceiverCoverDistance.WithSliderSettingsLimits(minimum: 0, maximum: double.PositiveInfinity, allowUnitConversion: true),
                         _settings.UnitSystem,
                         0.1f,
                         MaxGapTooltip,
@@ -898,7 +899,7 @@ namespace syrarix.UI
                         q.AddDocumentedLabelAndSliderExtended(
                             "sunlight.advanced.receiver-cover-distance",
                             MaxGapLabel,
-                            manager.ReceiverCoverDistance.WithSliderSettingsLimits(min: 0, max: double.PositiveInfinity, snapToSettings: true),
+                            manager.ReceiverCoverDistance.WithSliderSettingsLimits(minimum: 0, maximum: double.PositiveInfinity, allowUnitConversion: true),
                             _settings.UnitSystem,
                             0.1f,
                             MaxGapTooltip,
@@ -911,9 +912,9 @@ namespace syrarix.UI
                         q.AddDocumentedLabelAndSliderExtended(
                             "sunlight.advanced.temporal-resolution",
                             Strings.TemporalResolution_Label,
-                            manager.TemporalResolution.WithSliderSettingsLimits(min: 10, max: double.PositiveInfinity, snapToSettings: true),
+                            manager.TemporalResolution.WithSliderSettingsLimits(minimum: 10, maximum: double.PositiveInfinity, allowUnitConversion: true),
                             increment: 10,
-                            hide: true);
+                            allowCustomization: false);
                         q.AddDocumentedLabelAndControlsExtended(
                             "sunlight.advanced.sides",
                             Strings.Sides_Label,
@@ -921,7 +922,7 @@ namespace syrarix.UI
                         q.AddDocumentedLabelAndSliderExtended(
                             "sunlight.advanced.receiver-cover-distance",
                             MaxGapLabel,
-                            manager.ReceiverCoverDistance.WithSliderSettingsLimits(min: 0, max: double.PositiveInfinity, snapToSettings: true),
+                            manager.ReceiverCoverDistance.WithSliderSettingsLimits(minimum: 0, maximum: double.PositiveInfinity, allowUnitConversion: true),
                             _settings.UnitSystem,
                             0.1f,
                             MaxGapTooltip,
@@ -950,6 +951,23 @@ namespace syrarix.UI
                 return 2;
             }
             return _manager.EnergyMode.Active ? 1 : 0;
+        }
+
+        /// <summary>
+        /// The seasonal run plays day by day: play resumes the analysis, pause stops it, and the
+        /// track scrubs through the days already computed.
+        /// </summary>
+        private void AddSeasonPlaybackControls(Panel panel)
+        {
+            var playback = (IPlaybackCapable)_manager;
+            panel.AddVerticalSpace(Settings.SpaceSingle).AddHeaderSecondary("Playback");
+            panel.AddChild(new PlaybackControl(playback.TimelinePosition, playback.IsLive, playback.SimulationDuration, playback.IsSimulationRunning)
+            {
+                HorizontalAlignment = HorizontalAlignment.Stretch,
+                FormatLabel = FormatSimulationDay,
+                PlaybackStartRequested = _manager.ResumeSeasonalAnalysis,
+                PlaybackPaused = PauseSeasonalAnalysisIfRunning
+            });
         }
 
         /// <summary>

@@ -1,5 +1,6 @@
 using System.ComponentModel;
 using System.Reactive;
+using Unit = syrarix.Data.Unit;
 using syrarix.Data;
 using syrarix.Data.Interfaces;
 using syrarix.Core.GIS;
@@ -41,15 +42,15 @@ public class TreePanel : StackPanel
     private IReadOnlyList<(Guid Id, TreeParameters Params)> _selectedTrees = Array.Empty<(Guid, TreeParameters)>();
 
     // Settings
-    private readonly NumericalBinding _height = new() { MinValue = 0.5, MaxValue = 100, CurrentValue = 12, Unit = Unit.Metres };           // 0.5–100 m
-    private readonly NumericalBinding _crownWidth = new() { MinValue = 0.5, MaxValue = 50, CurrentValue = 7.2, Unit = Unit.Metres };       // 0.5–50 m
+    private readonly NumericalBinding _height = new() { MinValue = 0.5, MaxValue = 100, CurrentValue = 12, Unit = Unit.Meter };           // 0.5–100 m
+    private readonly NumericalBinding _crownWidth = new() { MinValue = 0.5, MaxValue = 50, CurrentValue = 7.2, Unit = Unit.Meter };       // 0.5–50 m
     private readonly NumericalBinding _bulge = new() { MinValue = 0.0, MaxValue = 100, CurrentValue = 55, Unit = Unit.Percent };             // 0–100% (internal 0–1)
     private readonly NumericalBinding _complexity = new() { MinValue = 0.0, MaxValue = 100, CurrentValue = 10, Unit = Unit.Percent };        // 0–100% (internal 48–192)
     private readonly NumericalBinding _lift = new() { MinValue = 0.0, MaxValue = 100, CurrentValue = 29, Unit = Unit.Percent };              // 0–100% (internal 0–0.7)
     private readonly NumericalBinding _seed = new() { MinValue = 0, MaxValue = 99999, CurrentValue = 0 };              // Random seed
     private readonly NumericalBinding _porosity = new() { MinValue = 0.0, MaxValue = 100, CurrentValue = 20, Unit = Unit.Percent };         // 0–100% (internal 0–1)
 
-    private readonly UnitBinding _meters = new() { Unit = Unit.Metres };
+    private readonly UnitBinding _meters = new() { Unit = Unit.Meter };
     private readonly UnitBinding _percent = new() { Unit = Unit.Percent };
     private DateTime _sliderInteractionStartedAtUtc = DateTime.MinValue;
     private IReadOnlyList<(Guid Id, TreeParameters Params)> _dynamicPreviewStart = Array.Empty<(Guid, TreeParameters)>();
@@ -62,7 +63,7 @@ public class TreePanel : StackPanel
     private Button? _unifyBtn;
     private TextDropDown? _shapeDropDown;
     private TextDropDown? _seasonDropDown;
-    private CrownStyle _currentCrownStyle = CrownStyle.Cone;
+    private CrownStyle _currentCrownStyle = CrownStyle.Conical;
     private bool _styleVarying;
     // Per-selection season override in the dropdown's three-entry vocabulary:
     // 0 = Auto (clear override), 1 = Summer, 2 = Winter.
@@ -178,7 +179,7 @@ public class TreePanel : StackPanel
             if (_isRefreshing || idx < 0 || idx >= AssetPresetCache.Trees.Count) return;
             var preset = AssetPresetCache.Trees[idx];
             // An unknown preset style name falls back to Cone.
-            _currentCrownStyle = Enum.TryParse<CrownStyle>(preset.CrownStyle, out CrownStyle s) ? s : CrownStyle.Cone;
+            _currentCrownStyle = Enum.TryParse<CrownStyle>(preset.CrownStyle, out CrownStyle s) ? s : CrownStyle.Conical;
             _styleVarying = false;
             // Setting three bindings would otherwise start three separate applies; the suppression
             // makes them land as one Apply below.
@@ -266,7 +267,7 @@ public class TreePanel : StackPanel
                 _adapter.ApplyBatch(updates);
                 _selectedTrees = _adapter.GetSelectedTrees();
             }
-        }, enabled: null).WithDocumentationId("tree.actions.randomize").WithExtendedTooltip();
+        }).WithDocumentationId("tree.actions.randomize").WithExtendedTooltip();
         randomBtn.HorizontalAlignment = HorizontalAlignment.Center;
         _editState.AddChild(randomBtn);
 
@@ -295,7 +296,7 @@ public class TreePanel : StackPanel
             }
             _adapter.ApplyBatch(updates);
             _selectedTrees = _adapter.GetSelectedTrees();
-        }, enabled: null).WithDocumentationId("tree.actions.unify");
+        }).WithDocumentationId("tree.actions.unify");
         _unifyBtn.HorizontalAlignment = HorizontalAlignment.Center;
         _unifyBtn.Visible = false;
         _editState.AddChild(_unifyBtn);

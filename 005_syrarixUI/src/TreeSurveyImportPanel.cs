@@ -120,9 +120,9 @@ public sealed class TreeSurveyImportPanel : StackPanel
     private readonly List<FileContext> _files = [];
     private readonly Action<List<TreeSurveyImportPlan>> _onApply;
     private readonly Action _onCancel;
-    private readonly UnitBinding _meters = new() { Unit = Unit.Meters };
-    private readonly NumericalBinding _heightConstant = new() { CurrentValue = 12.0, MinValue = 0.5, MaxValue = 100, Unit = Unit.Meters };
-    private readonly NumericalBinding _widthConstant = new() { CurrentValue = 7.2, MinValue = 0.5, MaxValue = 50, Unit = Unit.Meters };
+    private readonly UnitBinding _meters = new() { Unit = Unit.Meter };
+    private readonly NumericalBinding _heightConstant = new() { CurrentValue = 12.0, MinValue = 0.5, MaxValue = 100, Unit = Unit.Meter };
+    private readonly NumericalBinding _widthConstant = new() { CurrentValue = 7.2, MinValue = 0.5, MaxValue = 50, Unit = Unit.Meter };
     private readonly TextDropDown _delimiterDropDown;
     private readonly SearchDropDown _crsPicker;
     private readonly TableView _tableView;
@@ -477,9 +477,9 @@ public sealed class TreeSurveyImportPanel : StackPanel
                     return plan.PositionMode == TreeSurveyPositionMode.ProjectedCrs
                         && plan.SourceCrsEpsgCode == crs.EpsgCode;
                 if (item.Label == GeographicOptionLabel)
-                    return plan.PositionMode == TreeSurveyPositionMode.Geographic;
+                    return plan.PositionMode == TreeSurveyPositionMode.GeographicColumns;
                 // Any other selectable item, the local-coordinates option, matches the model mode.
-                return plan.PositionMode == TreeSurveyPositionMode.Model;
+                return plan.PositionMode == TreeSurveyPositionMode.ModelCoordinates;
             },
         };
         picker.SelectionConfirmed += (_, item) =>
@@ -493,11 +493,11 @@ public sealed class TreeSurveyImportPanel : StackPanel
             }
             else if (item.Label == GeographicOptionLabel)
             {
-                plan.PositionMode = TreeSurveyPositionMode.Geographic;
+                plan.PositionMode = TreeSurveyPositionMode.GeographicColumns;
             }
             else
             {
-                plan.PositionMode = TreeSurveyPositionMode.Model;
+                plan.PositionMode = TreeSurveyPositionMode.ModelCoordinates;
                 // Local coordinates clear the EPSG code.
                 plan.SourceCrsEpsgCode = null;
             }
@@ -538,7 +538,7 @@ public sealed class TreeSurveyImportPanel : StackPanel
             "wgs84 4326".Contains(q, StringComparison.OrdinalIgnoreCase))
             options.Add(SearchDropDownItem.Option(GeographicOptionLabel));
 
-        var results = CoordinateReferenceSystemCatalog.Search(q, _siteLat, _siteLon, includeRepresentations: true).ToList();
+        var results = CoordinateReferenceSystemCatalog.Search(q, _siteLat, _siteLon).ToList();
         if (results.Count > 0)
         {
             options.Add(SearchDropDownItem.Header("Search results"));
@@ -558,7 +558,7 @@ public sealed class TreeSurveyImportPanel : StackPanel
     {
         switch (ActiveFile?.Plan?.PositionMode)
         {
-            case TreeSurveyPositionMode.Geographic:
+            case TreeSurveyPositionMode.GeographicColumns:
                 _crsPicker.SetSelectedText(GeographicOptionLabel);
                 break;
             case TreeSurveyPositionMode.ProjectedCrs:

@@ -92,9 +92,9 @@ namespace syrarix.UI
         private IReadOnlyList<VegetationSelectionInfo<TreeParameters>> _selectedVegetation =
             Array.Empty<VegetationSelectionInfo<TreeParameters>>();
         private readonly NumericalBinding _height = new NumericalBinding
-        { MinAllowedValue = 0.5, MinValue = 0.5, MaxValue = 100, CurrentValue = 12, Unit = Unit.Meters };
+        { MinAllowedValue = 0.5, MinValue = 0.5, MaxValue = 100, CurrentValue = 12, Unit = Unit.Meter };
         private readonly NumericalBinding _crownWidth = new NumericalBinding
-        { MinAllowedValue = 0.5, MinValue = 0.5, MaxValue = 50, CurrentValue = 7.2, Unit = Unit.Meters };
+        { MinAllowedValue = 0.5, MinValue = 0.5, MaxValue = 50, CurrentValue = 7.2, Unit = Unit.Meter };
         private readonly NumericalBinding _bulge = new NumericalBinding
         { MinAllowedValue = 0, MaxAllowedValue = 100, MinValue = 0, MaxValue = 100, CurrentValue = 55, Unit = Unit.Percent };
         private readonly NumericalBinding _complexity = new NumericalBinding
@@ -108,14 +108,14 @@ namespace syrarix.UI
         private readonly NumericalBinding _opacity = new NumericalBinding
         { MinAllowedValue = 0, MaxAllowedValue = 100, MinValue = 0, MaxValue = 100, CurrentValue = 100, Unit = Unit.Percent };
         private readonly NumericalBinding _spacing = new NumericalBinding
-        { MinAllowedValue = 1, MinValue = 1, MaxValue = 50, CurrentValue = 7.2, Unit = Unit.Meters };
+        { MinAllowedValue = 1, MinValue = 1, MaxValue = 50, CurrentValue = 7.2, Unit = Unit.Meter };
         private readonly NumericalBinding _jitter = new NumericalBinding
         { MinAllowedValue = 0, MaxAllowedValue = 100, MinValue = 0, MaxValue = 100, CurrentValue = 100, Unit = Unit.Percent };
         private readonly NumericalBinding _scaleMin = new NumericalBinding
         { MinAllowedValue = 40, MinValue = 40, MaxValue = 200, CurrentValue = 80, Unit = Unit.Percent };
         private readonly NumericalBinding _scaleMax = new NumericalBinding
         { MinAllowedValue = 40, MinValue = 40, MaxValue = 200, CurrentValue = 120, Unit = Unit.Percent };
-        private readonly UnitBinding _meters = new UnitBinding { Unit = Unit.Meters };
+        private readonly UnitBinding _meters = new UnitBinding { Unit = Unit.Meter };
         private readonly UnitBinding _percent = new UnitBinding { Unit = Unit.Percent };
         private Guid _stickyGeneratorId = Guid.Empty;
         private DateTime _sliderInteractionStartedAtUtc = DateTime.MinValue;
@@ -209,7 +209,7 @@ namespace syrarix.UI
                     if (!_adapter.TryAddVegetationFromSelection())
                         addGeneratorBtn.IsExpanded = !addGeneratorBtn.IsExpanded;
                 }),
-                hasPersistentState: false)
+                showTriangle: false)
             {
                 HorizontalAlignment = HorizontalAlignment.Stretch,
                 ItemSize = (int)Settings.SliderHeight,
@@ -230,10 +230,10 @@ namespace syrarix.UI
                 b.HorizontalAlignment = HorizontalAlignment.Stretch;
                 addGeneratorBtn.AddItem(b);
             }
-            AddGeneratorOption("Tree", VegetationMode.Points);
+            AddGeneratorOption("Tree", VegetationMode.Point);
             AddGeneratorOption("Line", VegetationMode.Line);
-            AddGeneratorOption("Area", VegetationMode.Polygon);
-            AddGeneratorOption("Group", VegetationMode.Rain);
+            AddGeneratorOption("Area", VegetationMode.Area);
+            AddGeneratorOption("Group", VegetationMode.Group);
 
             var generatorListResizeRow = new StackPanel
             {
@@ -299,7 +299,7 @@ namespace syrarix.UI
                 if (_isRefreshing || idx < 0 || idx >= AssetPresetCache.Trees.Count) return;
                 var preset = AssetPresetCache.Trees[idx];
                 // An unknown preset style name falls back to Broadleave rather than failing.
-                _currentCrownStyle = Enum.TryParse<CrownStyle>(preset.CrownStyle, out var cs) ? cs : CrownStyle.Broadleave;
+                _currentCrownStyle = Enum.TryParse<CrownStyle>(preset.CrownStyle, out var cs) ? cs : CrownStyle.Blob;
                 _styleVarying = false;
 
                 // The preset loads bulge, lift and porosity in one go. Suppressing per-binding
@@ -644,7 +644,7 @@ namespace syrarix.UI
                 // The summary is hidden for a uniform line or area selection, and for a single
                 // item with at most one placement. It shows for point multi-selections and mixed
                 // modes.
-                if (!isDistributed && firstMode != VegetationMode.Points ||
+                if (!isDistributed && firstMode != VegetationMode.Point ||
                     selectedVegetation.Count == 1 && placementCount <= 1)
                 {
                     _countLabel.Visible = false;
@@ -743,8 +743,8 @@ namespace syrarix.UI
 
                 // Distribution rows show only when every selected item is a line or polygon
                 // generator. Jitter shows only for polygons.
-                _distributionSwapState.Active = !isDistributed && (firstMode == VegetationMode.Line || firstMode == VegetationMode.Polygon);
-                _jitterSwapState.Active = !isDistributed && firstMode == VegetationMode.Polygon;
+                _distributionSwapState.Active = !isDistributed && (firstMode == VegetationMode.Line || firstMode == VegetationMode.Area);
+                _jitterSwapState.Active = !isDistributed && firstMode == VegetationMode.Area;
 
                 if (_unifyRow != null)
                     _unifyRow.Visible = selectedVegetation.Count > 1;
@@ -932,7 +932,7 @@ namespace syrarix.UI
             var filtered = new List<VegetationSelectionInfo<TreeParameters>>(selection.Count);
             for (int i = 0; i < selection.Count; i++)
             {
-                if (selection[i].Mode == VegetationMode.Points)
+                if (selection[i].Mode == VegetationMode.Point)
                     filtered.Add(selection[i]);
             }
 
@@ -943,7 +943,7 @@ namespace syrarix.UI
         {
             for (int i = 0; i < selection.Count; i++)
             {
-                if (selection[i].Mode != VegetationMode.Points)
+                if (selection[i].Mode != VegetationMode.Point)
                 {
                     _stickyGeneratorId = selection[i].Id;
                     return;
@@ -1004,7 +1004,7 @@ namespace syrarix.UI
             {
                 for (int i = 0; i < selection.Count; i++)
                 {
-                    if (selection[i].Mode != VegetationMode.Points)
+                    if (selection[i].Mode != VegetationMode.Point)
                         selectedDistributionIds.Add(selection[i].Id);
                 }
             }
@@ -1311,7 +1311,7 @@ namespace syrarix.UI
         {
             for (int i = 0; i < _selectedVegetation.Count; i++)
             {
-                if (_selectedVegetation[i].Mode != VegetationMode.Points)
+                if (_selectedVegetation[i].Mode != VegetationMode.Point)
                     return true;
             }
 
@@ -1596,7 +1596,7 @@ namespace syrarix.UI
 
             _runtimeParameterCommitScheduled = false;
             var updates = BuildUpdates(_selectedVegetation);
-            _adapter.ApplyBatch(updates, preserveDistribution: true,
+            _adapter.ApplyBatch(updates, redraw: true,
                 recordUndo, commitPersistentData, force);
             // Same rule as opacity: only persisted or undoable writes refresh the cached
             // selection.
@@ -1630,7 +1630,7 @@ namespace syrarix.UI
             for (int i = 0; i < _selectedVegetation.Count; i++)
             {
                 // Distributed modes skip the dynamic preview.
-                if (_selectedVegetation[i].Mode != VegetationMode.Points)
+                if (_selectedVegetation[i].Mode != VegetationMode.Point)
                     return false;
             }
 
@@ -1688,7 +1688,7 @@ namespace syrarix.UI
             if (mixedModes)
                 return $"{objectCount} Vegetation Objects Selected";
 
-            if (mode == VegetationMode.Points)
+            if (mode == VegetationMode.Point)
                 return $"{objectCount} Tree{(objectCount == 1 ? string.Empty : "s")} Selected";
 
             var modeLabel = mode == VegetationMode.Line ? "line" : "area";
@@ -1792,13 +1792,13 @@ namespace syrarix.UI
             // distribution to several generators then focuses exactly one.
             int lastEditableIndex = -1;
             for (int i = 0; i < _selectedVegetation.Count; i++)
-                if (_selectedVegetation[i].Mode != VegetationMode.Points)
+                if (_selectedVegetation[i].Mode != VegetationMode.Point)
                     lastEditableIndex = i;
             for (int i = 0; i < _selectedVegetation.Count; i++)
             {
                 var info = _selectedVegetation[i];
                 // Point trees have no distribution, so they are skipped.
-                if (info.Mode == VegetationMode.Points)
+                if (info.Mode == VegetationMode.Point)
                 {
                     // Single tree: spacing/jitter don't apply.
                     continue;

@@ -141,12 +141,12 @@ namespace syrarix.UI
             var angleRange = new SliderRange(
                 _manager.AngleStart.WithSliderSettingsLimits(0.0, 360),
                 _manager.AngleEnd.WithSliderSettingsLimits(0.0, 360),
-                new NumericalBinding { CurrentValue = 0.0, Unit = Unit.Angle },
-                new NumericalBinding { CurrentValue = 360.0, Unit = Unit.Angle })
+                new NumericalBinding { CurrentValue = 0.0, Unit = Unit.Degree },
+                new NumericalBinding { CurrentValue = 360.0, Unit = Unit.Degree })
             {
                 FixedHeight = Settings.SliderHeight,
                 HorizontalAlignment = HorizontalAlignment.Right,
-                DisplayUnit = new UnitBinding { Unit = Unit.Angle },
+                DisplayUnit = new UnitBinding { Unit = Unit.Degree },
                 AutoAdjustIncrement = false,
                 Increment = 1
             };
@@ -205,12 +205,12 @@ namespace syrarix.UI
                                                                 p.AddHeaderSecondary(Strings.Settings_Label);
                                                                 // The distance has no upper limit, only a floor of
                                                                 // 0. It steps by 10 in the document's unit system.
-                                                                p.AddDocumentedLabelAndSliderExtended("views.slider.distance", Strings.Distance_Label, _manager.Distance.WithSliderSettingsLimits(from: 0.0), globalSettings.UnitSystem, 10);
+                                                                p.AddDocumentedLabelAndSliderExtended("views.slider.distance", Strings.Distance_Label, _manager.Distance.WithSliderSettingsLimits(minimum: 0.0), globalSettings.UnitSystem, 10);
                                                                 p.AddDocumentedLabelAndControlsExtended("views.slider.angle", Strings.Angle_Label, angleRange);
                                                                 // Tilt runs from -90 to 90 degrees in 1-degree
                                                                 // steps, so the view can go from straight down to
                                                                 // straight up.
-                                                                p.AddDocumentedLabelAndSliderExtended("views.slider.tilt", Strings.Tilt_Label, _manager.Tilt.WithSliderSettingsLimits(-90, 90), new UnitBinding { Unit = Unit.Angle }, 1);
+                                                                p.AddDocumentedLabelAndSliderExtended("views.slider.tilt", Strings.Tilt_Label, _manager.Tilt.WithSliderSettingsLimits(-90, 90), new UnitBinding { Unit = Unit.Degree }, 1);
 
                                                                 // Playback appears only when the sources include
                                                                 // curves. With no curve sources the empty builder
@@ -247,7 +247,7 @@ namespace syrarix.UI
                                                                 p.AddHeaderSecondary(Strings.Settings_Label);
                                                                 // In Quality mode only a maximum view distance is
                                                                 // set, stepping by 50 from 0.
-                                                                p.AddDocumentedLabelAndSliderExtended("views.slider.max-distance", Strings.Distance_Label, _manager.MaxViewDistance.WithSliderSettingsLimits(from: 0.0), globalSettings.UnitSystem, 50);
+                                                                p.AddDocumentedLabelAndSliderExtended("views.slider.max-distance", Strings.Distance_Label, _manager.MaxViewDistance.WithSliderSettingsLimits(minimum: 0.0), globalSettings.UnitSystem, 50);
                                                             });
 
             // The spacing and Appearance header are added to this panel before the swappable
@@ -295,7 +295,7 @@ namespace syrarix.UI
 
                             // The resolution has a lower limit of 0.2 and no upper limit, and it
                             // is shown in the document's unit system.
-                            p.AddDocumentedLabelAndSliderExtended("views.slider.resolution", Strings.Resolution_Label, _manager.Resolution.WithSliderSettingsLimits(from: 0.2), globalSettings.UnitSystem, -1);
+                            p.AddDocumentedLabelAndSliderExtended("views.slider.resolution", Strings.Resolution_Label, _manager.Resolution.WithSliderSettingsLimits(minimum: 0.2), globalSettings.UnitSystem, -1);
                                 
                             // The range is a percentage from 0 to 100 that steps by 5.
                             p.AddDocumentedLabelAndSliderExtended("views.slider.max-score", "Range", _manager.MaxViewScore.WithSliderSettingsLimits(0.0, 100.0), percentUnit, 5);

@@ -93,17 +93,17 @@ internal static class UtciWeatherEvaluator
 		var rh = ToFinite(weather.RelativeHumidity);
 
 		return MeanRadiantTemperature.Calculate(
-			airTemp: airTemp,
-			dni: dni,
-			dhi: dhi,
-			ghi: ghi,
-			sunAltitude: EstimateSunAltitudeFromRadiation(ghi, dni, dhi),
-			wallEmissivity: 1.0,
-			skyViewFactor: 1.0,
-			wallInternalHeatGain: ghi,
-			albedo: groundAlbedo,
-			personRadiantHeatIntensity: 0.0,
-			humidity: rh);
+			airTemp,
+			dni,
+			dhi,
+			ghi,
+			EstimateSunAltitudeFromRadiation(ghi, dni, dhi),
+			1.0,
+			1.0,
+			ghi,
+			groundAlbedo,
+			0.0,
+			rh);
 	}
 
 	/// <summary>

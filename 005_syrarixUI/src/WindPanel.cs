@@ -638,7 +638,7 @@ namespace syrarix.UI
 
 			var nenSafetyToggle = new SegmentedToggle { Binding = manager.NenSafetyMode, FixedHeight = Settings.SliderHeight, LeftContent = new Label( Strings.Comfort_Label ) { Font = LabelFont.Highlight, IsEditable = false }, RightContent = new Label( "Safety" ) { Font = LabelFont.Highlight, IsEditable = false } }.WithDocumentationId( "wind.toggle.nen-safety" ).WithExtendedTooltip();
 
-			BooleanBinding nenStandardActive = new() { Active = (int)manager.ComfortStandardToggle.CurrentValue == (int)ComfortStandard.NEN };
+			BooleanBinding nenStandardActive = new() { Active = (int)manager.ComfortStandardToggle.CurrentValue == (int)ComfortStandard.NEN8100 };
 
 			// NEN 8100 comfort/safety toggle
 			var nenSafetySection = new StackPanel { Orientation = Orientation.Vertical };
@@ -723,7 +723,7 @@ namespace syrarix.UI
 			// is still on.
 			void UpdateNenSelection()
 			{
-				var isNen = (int)manager.ComfortStandardToggle.CurrentValue == (int)ComfortStandard.NEN;
+				var isNen = (int)manager.ComfortStandardToggle.CurrentValue == (int)ComfortStandard.NEN8100;
 				var isSafety = isNen && manager.NenSafetyMode.Active;
 				nenStandardActive.Active = isNen;
 				comfortGradientLabel.Text = isSafety ? "Safety" : Strings.Comfort_Label;
@@ -749,7 +749,7 @@ namespace syrarix.UI
 			){
 				HorizontalAlignment = HorizontalAlignment.Stretch,
 				FixedHeight = Settings.SliderHeight,
-				DisplayUnit = new UnitBinding { Unit = Unit.Speedup },
+				DisplayUnit = new UnitBinding { Unit = Unit.Multiplier },
 				TooltipAnchor = Anchor.Top,
 				TooltipOffset = new SizeF( 0, -5 )
 			}.WithDocumentationId( "wind.advanced.speedup-range" ).WithExtendedTooltip();
@@ -761,7 +761,7 @@ namespace syrarix.UI
 			){
 				HorizontalAlignment = HorizontalAlignment.Stretch,
 				FixedHeight = Settings.SliderHeight,
-				DisplayUnit = new UnitBinding { Unit = Unit.Velocity },
+				DisplayUnit = new UnitBinding { Unit = Unit.MeterPerSecond },
 				TooltipAnchor = Anchor.Top,
 				TooltipOffset = new SizeF( 0, -5 )
 			}.WithDocumentationId( "wind.advanced.velocity-range" ).WithExtendedTooltip();
@@ -844,10 +844,10 @@ namespace syrarix.UI
 				p.AddDocumentedLabelAndControlsExtended( "wind.button-row.cardinal-directions", "Preset", nButton, neButton, eButton, seButton, sButton, swButton, wButton, nwButton );
 				// The slider is created only here, so UpdateWindDirReference is called right after
 				// it is assigned to give it a reference value at once.
-				p.AddDocumentedLabelAndSliderExtended( "wind.slider.direction", Strings.Direction_Label, SliderSettingsLimits.WithSliderSettingsLimits( _manager.AnalysisMeshRotation, 0, 360, true ), out var wds, new UnitBinding { Unit = Unit.Degrees }, 1f, null, true );
+				p.AddDocumentedLabelAndSliderExtended( "wind.slider.direction", Strings.Direction_Label, SliderSettingsLimits.WithSliderSettingsLimits( _manager.AnalysisMeshRotation, 0, 360, true ), out var wds, new UnitBinding { Unit = Unit.Degree }, 1f, null, true );
 				windDirectionSlider = wds;
 				UpdateWindDirReference();
-				p.AddDocumentedLabelAndSliderExtended( "wind.slider.velocity", Strings.Velocity_Label, SliderSettingsLimits.WithSliderSettingsLimits( _manager.InletVelocity, 0, double.PositiveInfinity, true ), new UnitBinding { Unit = Unit.Velocity }, -1f, null, true ).AddDocumentedLabelAndControlsExtended( "wind.toggle.average", Strings.Results_Label, average );
+				p.AddDocumentedLabelAndSliderExtended( "wind.slider.velocity", Strings.Velocity_Label, SliderSettingsLimits.WithSliderSettingsLimits( _manager.InletVelocity, 0, double.PositiveInfinity, true ), new UnitBinding { Unit = Unit.MeterPerSecond }, -1f, null, true ).AddDocumentedLabelAndControlsExtended( "wind.toggle.average", Strings.Results_Label, average );
 			},
 			p =>
 			{
@@ -895,7 +895,7 @@ namespace syrarix.UI
 					// Option B: Flowlines
 					q =>
 					{
-						q.AddDocumentedLabelAndSliderExtended( "wind.flowlines.emitter-spacing", "Spacing", SliderSettingsLimits.WithSliderSettingsLimits( _manager.EmitterGridSpacing, 0.1, double.PositiveInfinity, true ), new UnitBinding { Unit = Unit.Length }, 0.01f, null, true );
+						q.AddDocumentedLabelAndSliderExtended( "wind.flowlines.emitter-spacing", "Spacing", SliderSettingsLimits.WithSliderSettingsLimits( _manager.EmitterGridSpacing, 0.1, double.PositiveInfinity, true ), new UnitBinding { Unit = Unit.Meter }, 0.01f, null, true );
 						q.AddDocumentedLabelAndSlider( "wind.flowlines.thickness", Strings.Thickness_Label, SliderSettingsLimits.WithSliderSettingsLimits( _manager.StreamlinesThickness, 0.5, double.PositiveInfinity, true ), null, -1f, null );
 						q.AddDocumentedLabelAndSliderExtended( "wind.flowlines.length", Strings.Length_Label, SliderSettingsLimits.WithSliderSettingsLimits( _manager.StreamlinesLength, 1, double.PositiveInfinity, true ), _settings.UnitSystem, 1f, null, true );
 						q.AddDocumentedLabelAndControlsExtended( "wind.gradient.velocity", Strings.Velocity_Label, windColorStreamlines );

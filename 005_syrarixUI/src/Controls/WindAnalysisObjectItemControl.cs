@@ -157,7 +157,7 @@ public sealed class WindAnalysisObjectItemControl : StackPanel
         WindAnalysisObjectMode mode,
         bool isVisible,
         bool isSelected,
-        double? elevation = null, Unit elevationUnit = Unit.MetrePerSecond_HorizontalWind3D)
+        double? elevation = null, Unit elevationUnit = Unit.Meter)
     {
         _state.Name = name;
         _state.Mode = mode;
@@ -186,7 +186,7 @@ public sealed class WindAnalysisObjectItemControl : StackPanel
     /// </summary>
     private bool ShouldShowElevation()
     {
-        return _state.Mode == WindAnalysisObjectMode.Location && _state.Elevation.HasValue;
+        return _state.Mode == WindAnalysisObjectMode.PedestrianLevel && _state.Elevation.HasValue;
     }
 
     private void OnElevationEditingEnded(object sender, EventArgs e)
