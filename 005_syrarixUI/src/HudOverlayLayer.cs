@@ -11,5 +11,13 @@ public enum HudOverlayLayer
     /// </summary>
     Content,
     Chrome,
-    Notification
+    Notification,
+
+    /// <summary>
+    /// The host's names for the layers: the tutorial overlay sits with the content, the HUD
+    /// widgets and the free windows with the chrome, which is hit-tested first.
+    /// </summary>
+    MainOverlay = Content,
+    Highlight = Chrome,
+    DragLayer = Chrome
 }

@@ -29,5 +29,19 @@ namespace syrarix.UI
             NeedsLayout?.Invoke();
             MarkDirty();
         }
+
+        private readonly System.Threading.SynchronizationContext? _uiContext = System.Threading.SynchronizationContext.Current;
+
+        /// <summary>
+        /// Runs the action on the thread the panel was built on, queued behind its current work;
+        /// inline when that thread had no synchronization context.
+        /// </summary>
+        public void PostToMainThread(Action action)
+        {
+            if (_uiContext != null)
+                _uiContext.Post(_ => action(), null);
+            else
+                action();
+        }
     }
 }

@@ -71,7 +71,7 @@ public static partial class InsightsUI
         // when the panel is disposed, so a longer-lived binding does not keep the panel alive.
         PropertyChangedEventHandler bindingChanged = (_, e) =>
         {
-            if (e.PropertyName == binding.PropertyName)
+            if (e.PropertyName == nameof(NumericalBinding.CurrentValue))
             {
                 Sync();
             }

@@ -25,7 +25,7 @@ public static partial class InsightsUI {
     static double _rememberedUtciEndHour = 18;
     static double _rememberedHeatingCelsius = 10;
     static double _rememberedCoolingCelsius = 18;
-    static WindRoseMonthRange[] _rememberedCustomWindRoseRanges = [new(Start: 1, End: 12)];
+    static WindRoseMonthRange[] _rememberedCustomWindRoseRanges = [new(startMonth: 1, endMonth: 12)];
     static int _rememberedDesignReturnPeriodIndex = 2;
 
     /// <summary>
@@ -460,7 +460,7 @@ public static partial class InsightsUI {
             .FirstOrDefault() ?? "calm";
     }
 
-    private static (string Month, double Total) GetWettestMonth(IEnumerable<DailyWeather> daily) {
+    private static (string Label, double Amount) GetWettestMonth(IEnumerable<DailyWeather> daily) {
         var wettest = daily
             .GroupBy(d => {
                 int month = d.Date.Month;

@@ -108,10 +108,10 @@ namespace syrarix.UI
 		        // Captured by the handlers below and replaced when site insights or climate
 		        // analogs change. Read it through this variable, not through a copy taken earlier.
 		        SiteInsightsSnapshot currentInsights = CreateEffectiveSiteInsights(globalSettings, aiService.SiteInsights);
-		        StackPanel tempMetric = CreateMetric("Temperature", out Label tempValue, themedPanels, mutedLabels, DocumentationId("insights.metric.temperature"));
-		        StackPanel windMetric = CreateMetric("Wind", out Label windValue, themedPanels, mutedLabels, DocumentationId("insights.metric.wind"));
-		        StackPanel rainMetric = CreateMetric("Annual precipitation", out Label rainValue, themedPanels, mutedLabels, DocumentationId("insights.metric.precipitation"));
-		        StackPanel humidityMetric = CreateMetric("Avg humidity", out Label humidityValue, themedPanels, mutedLabels, DocumentationId("insights.metric.humidity"));
+		        StackPanel tempMetric = CreateMetric("Temperature", out TextBlock tempValue, themedPanels, mutedLabels, DocumentationId("insights.metric.temperature"));
+		        StackPanel windMetric = CreateMetric("Wind", out TextBlock windValue, themedPanels, mutedLabels, DocumentationId("insights.metric.wind"));
+		        StackPanel rainMetric = CreateMetric("Annual precipitation", out TextBlock rainValue, themedPanels, mutedLabels, DocumentationId("insights.metric.precipitation"));
+		        StackPanel humidityMetric = CreateMetric("Avg humidity", out TextBlock humidityValue, themedPanels, mutedLabels, DocumentationId("insights.metric.humidity"));
 		        // One weight and one minimum width per metric, in AddChild order: temperature and
 		        // wind get the widest share, and humidity the narrowest. Adding or reordering
 		        // metrics means editing both arrays to match.
@@ -150,8 +150,8 @@ namespace syrarix.UI
 		        YearlyHeatmap precipitationHeatmap = CreateHeatmap(YearlyHeatmapMode.Rainfall, heatmapCharts);
 		        YearlyHeatmap precipitationChangeHeatmap = CreateHeatmap(YearlyHeatmapMode.RainfallChange, heatmapCharts);
 		        YearlyHeatmap humidityHeatmap = CreateHeatmap(YearlyHeatmapMode.Humidity, heatmapCharts);
-		        BindableProperty<bool> utciSunBlocked = globalSettings.UtciSunBlocked;
-		        BindableProperty<bool> utciWindBlocked = globalSettings.UtciWindBlocked;
+		        BooleanBinding utciSunBlocked = globalSettings.UtciSunBlocked;
+		        BooleanBinding utciWindBlocked = globalSettings.UtciWindBlocked;
 		        ResponsivePanel utciScenarioControls = CreateUtciScenarioControls(
 		            utciSunBlocked,
 		            utciWindBlocked);
@@ -178,7 +178,7 @@ namespace syrarix.UI
 		        ResponsivePanel utciComfortWindowControls = CreateUtciComfortWindowControls(
 		            utciComfortStartHour,
 		            utciComfortEndHour,
-		            out Label utciComfortValue,
+		            out TextBlock utciComfortValue,
 		            includeDocumentationIds);
 		        ResponsivePanel projectionControls = CreateClimateProjectionControls(globalSettings.ProjectionYear,
 		            globalSettings.ProjectionScenario,
@@ -388,7 +388,7 @@ namespace syrarix.UI
 		        stormwaterGroup.AddChild(CreateThemedCard(themedPanels, DocumentationId("insights.card.precipitation"),
 		            precipitationCardTitle,
 		            precipitationHeatmap));
-		        Card precipitationChangeCard = CreateThemedCard(themedPanels, DocumentationId("insights.card.precipitation-change"),
+		        StackPanel precipitationChangeCard = CreateThemedCard(themedPanels, DocumentationId("insights.card.precipitation-change"),
 		            precipitationChangeCardTitle,
 		            precipitationChangeHeatmap);
 		        // The precipitation change card is built with the others but starts hidden.
@@ -409,8 +409,9 @@ namespace syrarix.UI
 		        root.AddChild(weatherCoverageNote);
 		        root.AddChild(siteTabs);
 		        MicroclimateWeatherFrameCache microclimateWeatherCache = new MicroclimateWeatherFrameCache();
-		        MicroclimateWeatherFrame currentMicroclimateWeather = microclimateWeatherCache.Get(globalSettings);
-		        UtciGridValues? currentUtciValues = null;
+		        InsightWeatherFrame currentMicroclimateWeather = microclimateWeatherCache.Get(globalSettings);
+		        float[]? currentUtciValues = null;
+		        (bool IncludeSun, bool IncludeWind)? currentUtciScenario = null;
 		        int[] currentColdUtciIndices = Array.Empty<int>();
 		        int[] currentHotUtciIndices = Array.Empty<int>();
 		        // Rebuilds everything that depends on the raw weather. The cached UTCI grid and
@@ -427,6 +428,7 @@ namespace syrarix.UI
 		            UpdateUtciWindows(cacheValues: false);
 		            UpdateDesignRainfall();
 		            UpdateDegreeDaysHeatmap();
+		            SetDetails();
 		        }
 		        Action weatherChangedHandler = RefreshWeatherDetails;
 		        globalSettings.WeatherDataChanged += weatherChangedHandler;
@@ -484,7 +486,7 @@ namespace syrarix.UI
 		        {
 		            // A missing ClimateDataRequested binding counts as requested (true), which
 		            // matches IsClimateDataRequested.
-		            LoadingIcon.Active = globalSettings.ClimateDataRequested?.Active ?? true;
+		            worldMap.IsLoading = globalSettings.ClimateDataRequested?.Active ?? true;
 		            UpdateMicroclimateLoadVisibility();
 		        };
 		        globalSettings.ClimateDataRequested.PropertyChanged += climateDataRequestedChangedHandler;
@@ -577,6 +579,167 @@ namespace syrarix.UI
 		        };
 		        globalSettings.ClimateAnalogsChanged += climateAnalogsChangedHandler;
 		        root.TrackDispose(() => globalSettings.ClimateAnalogsChanged -= climateAnalogsChangedHandler);
+
+		        // Refreshes the charts that draw the weather frame. A weather or projection change
+		        // (cacheValues false) takes the frame again and recomputes the UTCI grid; sun, wind and
+		        // comfort-window changes reuse the grid while its scenario still matches.
+		        void UpdateUtciWindows(bool cacheValues = true)
+		        {
+		            bool includeSun = !utciSunBlocked.Active;
+		            bool includeWind = !utciWindBlocked.Active;
+		            if (!cacheValues)
+		            {
+		                currentMicroclimateWeather = microclimateWeatherCache.Get(globalSettings);
+		                currentUtciScenario = null;
+		                temperaturePrecipitationChart.SetData(currentMicroclimateWeather.Daily ?? Array.Empty<DailyWeather>());
+		                UpdateHeatmapData(globalSettings, sunlightHeatmap, windVelocityHeatmap, windDirectionHeatmap, utciTemperatureHeatmap,
+		                    utciStressHeatmap, precipitationHeatmap, humidityHeatmap, includeSun, includeWind, updateUtci: false);
+		                UpdatePrecipitationHeatmap(globalSettings, currentMicroclimateWeather.Hourly, precipitationHeatmap, precipitationChangeHeatmap,
+		                    precipitationCardTitle, precipitationChangeCardTitle, precipitationChangeCard);
+		                UpdateWindRoseData(globalSettings, yearlyWindRose, seasonalWindRoses, dailyWindRoses);
+		                customWindRoses.RefreshData();
+		                // A partial year shows a note; no hours and a full 8,760-hour year both hide it.
+		                int usefulHourCount = Math.Min(CountCalendarHours(globalSettings.HourlyWeatherData), CountCalendarHours(currentMicroclimateWeather.Hourly));
+		                weatherCoverageNote.Visible = usefulHourCount > 0 && usefulHourCount < 8760;
+		                weatherCoverageNote.Text = $"Partial weather year: {usefulHourCount:N0} of 8,760 hours available. Missing hours appear as gaps; summaries use available observations.";
+		            }
+
+		            if (currentUtciScenario != (includeSun, includeWind))
+		            {
+		                (currentUtciValues, currentColdUtciIndices, currentHotUtciIndices) = UpdateUtciHeatmapData(
+		                    currentMicroclimateWeather.Hourly, utciTemperatureHeatmap, utciStressHeatmap, includeSun, includeWind);
+		                currentUtciScenario = (includeSun, includeWind);
+		            }
+
+		            UpdateUtciComfortSummary(currentMicroclimateWeather.Hourly, utciComfortValue, utciComfortStartHour, utciComfortEndHour, includeSun, includeWind);
+		            UpdateUtciTemperatures();
+		        }
+
+		        void UpdateUtciTemperatures()
+		        {
+		            bool useImperial = UseImperialUnits(globalSettings);
+		            UpdateUtciExtremaSummary(utciColdestSummary, utciHottestSummary, currentUtciValues, currentColdUtciIndices, currentHotUtciIndices, useImperial);
+		            UpdateUtciStressRepresentativeTable(extremeColdStressTimestamp, veryStrongColdStressTimestamp, strongColdStressTimestamp,
+		                moderateColdStressTimestamp, extremeHeatStressTimestamp, veryStrongHeatStressTimestamp, strongHeatStressTimestamp,
+		                moderateHeatStressTimestamp, currentUtciValues, useImperial);
+		        }
+
+		        void UpdateDesignRainfall() =>
+		            designRainfallView.Update(DesignRainfallAnalyzer.ForSettings(globalSettings), UseImperialUnits(globalSettings));
+
+		        // The thresholds are remembered in Celsius, so they survive unit flips; values the bindings
+		        // report while their unit is being converted are ignored.
+		        void UpdateDegreeDaysHeatmap()
+		        {
+		            if (updatingDegreeDayThresholdUnits)
+		                return;
+		            UpdateDegreeDayThresholdUnits();
+		            _rememberedHeatingCelsius = ConvertDegreeDayThresholdToCelsius(heatingSetpoint.CurrentValue, degreeDayThresholdsUseImperial);
+		            _rememberedCoolingCelsius = ConvertDegreeDayThresholdToCelsius(coolingSetpoint.CurrentValue, degreeDayThresholdsUseImperial);
+		            UpdateDegreeDaysChart(currentMicroclimateWeather, degreeDaysChart, heatingSetpoint, coolingSetpoint, degreeDayThresholdsUseImperial);
+		        }
+
+		        // Both setpoints are read in the old unit before the flag flips, then reconfigured in the new
+		        // one: heating 0–25 °C, cooling 10–35 °C.
+		        void UpdateDegreeDayThresholdUnits()
+		        {
+		            bool useImperial = UseImperialUnits(globalSettings);
+		            if (degreeDayThresholdsUseImperial == useImperial)
+		                return;
+		            double heatingCelsius = ConvertDegreeDayThresholdToCelsius(heatingSetpoint.CurrentValue, degreeDayThresholdsUseImperial);
+		            double coolingCelsius = ConvertDegreeDayThresholdToCelsius(coolingSetpoint.CurrentValue, degreeDayThresholdsUseImperial);
+		            degreeDayThresholdsUseImperial = useImperial;
+		            updatingDegreeDayThresholdUnits = true;
+		            try
+		            {
+		                ConfigureDegreeDayThresholdBinding(heatingSetpoint, heatingCelsius, 0.0, 25.0, useImperial);
+		                ConfigureDegreeDayThresholdBinding(coolingSetpoint, coolingCelsius, 10.0, 35.0, useImperial);
+		            }
+		            finally
+		            {
+		                updatingDegreeDayThresholdUnits = false;
+		            }
+		            UpdateDegreeDaysChart(currentMicroclimateWeather, degreeDaysChart, heatingSetpoint, coolingSetpoint, degreeDayThresholdsUseImperial);
+		        }
+
+		        void UpdateWindVelocityCardTitle() => windVelocityCardTitle.Text = GetWindVelocityTitle(UseImperialUnits(globalSettings));
+		        void UpdateUtciTemperatureCardTitle() => utciTemperatureCardTitle.Text = GetUtciTemperatureTitle(UseImperialUnits(globalSettings));
+		        void UpdatePrecipitationCardTitle() => precipitationCardTitle.Text = GetPrecipitationTitle(UseImperialUnits(globalSettings));
+		        void UpdatePrecipitationChangeCardTitle() => precipitationChangeCardTitle.Text = GetPrecipitationChangeTitle(UseImperialUnits(globalSettings));
+
+		        // The status text shows only while the scenario data loads, and the drop-downs follow the
+		        // selected scenario.
+		        void UpdateProjectionScenarioStatus()
+		        {
+		            bool loading = globalSettings.ProjectionScenarioLoading?.Active == true;
+		            string statusText = globalSettings.ProjectionScenarioStatus?.Text;
+		            if (string.IsNullOrWhiteSpace(statusText))
+		                statusText = "Preparing climate projection data...";
+		            foreach (TextBlock textBlock in projectionScenarioStatusTexts)
+		            {
+		                textBlock.Text = statusText;
+		                if (textBlock.Visible != loading)
+		                {
+		                    textBlock.Visible = loading;
+		                    textBlock.NeedsLayout?.Invoke();
+		                }
+		            }
+
+		            int selectedIndex = ClimateProjectionScenarios.ClampIndex((int)Math.Round(globalSettings.ProjectionScenario.CurrentValue));
+		            foreach (TextDropDown dropDown in projectionScenarioDropDowns)
+		                dropDown.SelectedIndex = selectedIndex;
+		        }
+
+		        void UpdateClimateAnalogExplanation(IGlobalSettings settings)
+		        {
+		            climateAnalogExplanation.Text = BuildClimateAnalogExplanationText(settings, currentInsights);
+		            worldMap.SetPins(BuildClimateAnalogPins(settings, currentInsights, selectedOnly: false));
+		            if (IsDisplayableClimateAnalog(currentInsights?.ClimateAnalog2050) || IsDisplayableClimateAnalog(currentInsights?.ClimateAnalog2075))
+		                worldMap.ZoomToFitPins(ClimateAnalogMapZoomOutFactor);
+		        }
+
+		        // The map shows its loading state while weather or the analogs of requested projections are
+		        // still on their way.
+		        void UpdateMicroclimateLoadVisibility()
+		        {
+		            worldMap.IsLoading = IsWaitingForWeatherData()
+		                || (IsClimateDataRequested() && HasProjectionClimateData(globalSettings) && currentInsights?.IsComplete != true);
+		        }
+
+		        // Rewrites every text of the details in the current units.
+		        void SetDetails()
+		        {
+		            bool useImperial = UseImperialUnits(globalSettings);
+		            bool includeSun = !utciSunBlocked.Active;
+		            bool includeWind = !utciWindBlocked.Active;
+		            foreach (WeatherRadial chart in weatherCharts) chart.UseImperialUnits = useImperial;
+		            foreach (YearlyHeatmap heatmap in heatmapCharts) heatmap.UseImperialUnits = useImperial;
+		            foreach (DegreeDaysChart chart in degreeDaysCharts) chart.UseImperialUnits = useImperial;
+		            foreach (WindRoseChart chart in windRoseCharts) chart.UseImperialUnits = useImperial;
+
+		            summaryText.Text = !string.IsNullOrEmpty(currentInsights?.Summary)
+		                ? FormatSiteSummary(currentInsights.Summary, useImperial)
+		                : HasWeatherData()
+		                    ? "Climate data is available for this site. The charts below combine annual temperature, rain, wind, humidity, and analog-city signals so early design decisions can respond to the actual weather file rather than a generic climate label."
+		                    : !IsClimateDataRequested()
+		                        ? "Climate data was skipped during setup. The detailed insight view is ready, but weather-driven charts and AI climate analogs are unavailable for this project."
+		                        : "Waiting for weather data. Once the climate package is available, this view can combine the summary, annual patterns, analog cities, and design prompts in one larger workspace.";
+		            sunlightNarrative.Text = BuildSunlightNarrative(globalSettings);
+		            sunlightInterventions.Text = BuildSunlightInterventions(globalSettings);
+		            windNarrative.Text = BuildWindNarrative(globalSettings, useImperial);
+		            windInterventions.Text = BuildWindInterventions(globalSettings, useImperial);
+		            microclimateNarrative.Text = BuildMicroclimateNarrative(currentMicroclimateWeather.Hourly, includeSun, includeWind, useImperial);
+		            microclimateInterventions.Text = BuildMicroclimateInterventions(currentMicroclimateWeather.Hourly, includeSun, includeWind, useImperial);
+		            precipitationNarrative.Text = BuildPrecipitationNarrative(globalSettings, useImperial);
+		            precipitationInterventions.Text = BuildPrecipitationInterventions(currentMicroclimateWeather.Daily, useImperial);
+		            UpdateMetrics(globalSettings, tempValue, windValue, rainValue, humidityValue, useImperial);
+		            UpdateClimateAnalogExplanation(globalSettings);
+		            UpdateMicroclimateLoadVisibility();
+		            UpdateProjectionScenarioStatus();
+		            root.NeedsLayout?.Invoke();
+		            root.MarkDirty();
+		        }
+
 
 		        // Runs once after every handler is wired, so the first fill goes through the same
 		        // path as later weather changes. The theme is applied last so the elements created

@@ -134,12 +134,12 @@ public static partial class InsightsUI
         void OnColorsChanged(ColorKey changedKey)
         {
             if (root.IsDisposed) StyleManager.ColorChanged -= OnColorsChanged;
-            else root.InvalidateVisual();
+            else root.MarkDirty();
         }
 
         void PopulateLoadingState()
         {
-            root.SetContentSpacing(12f);
+            root.Spacing = 12f;
             root.IsScrollable = true;
             loadingDetailsCard.Visible = true;
         }
@@ -181,15 +181,9 @@ public static partial class InsightsUI
                     new UsageTelemetryValue("hour_count", globalSettings.HourlyWeatherData?.Length ?? 0));
             }
 
-            const ProjectionPerformanceMetric requiredMetrics =
-                ProjectionPerformanceMetric.Projection2050c2err50 |
-                ProjectionPerformanceMetric.Projection2075c2err50 |
-                ProjectionPerformanceMetric.Hourly2050c2err50 |
-                ProjectionPerformanceMetric.Hourly2075c2err50 |
-                ProjectionPerformanceMetric.Microclimate2050;
-            // The projection data counts as cached only when every required metric flag is set;
-            // missing any one of them triggers a reload.
-            var projectionWasCached = (globalSettings.ProjectionPerformanceScenario & requiredMetrics) == requiredMetrics;
+            // The projection data counts as cached only when both horizons are loaded; missing
+            // either one triggers a reload.
+            var projectionWasCached = HasProjectionClimateData(globalSettings);
             if (!projectionWasCached)
             {
                 usageLogger.LogDataCheck(UsageDataKeys.ProjectionPerformanceData,
@@ -212,18 +206,8 @@ public static partial class InsightsUI
                 usageLogger.LogDataCheck(UsageDataKeys.ClimateAnalogs, new UsageTelemetryValue("cache_hit", true));
             }
 
-            // Outside site mode the raw weather is used, with no shading and unsheltered hours,
-            // and missing arrays are replaced with empty ones.
-            var conditionFrame = globalSettings.ApplicationMode == ApplicationMode.Site
-                ? ResolveMicroclimateWeather(globalSettings)
-                : new InsightWeatherFrame(
-                    globalSettings.HourlyWeatherData ?? Array.Empty<HourlyWeatherData>(),
-                    globalSettings.WeatherData ?? Array.Empty<DailyWeather>(),
-                    0d,
-                    true);
             usageLogger.LogDataCheck(UsageDataKeys.MicroclimateDetailsData, new UsageTelemetryValue("cache_hit", true));
 
-            var conditionSnapshot = MicroclimateAnalysis.Calculate(globalSettings, conditionFrame.ShadedHours, conditionFrame.UnshelteredHours);
             // Loading can take a while, and the panel may have been closed in the meantime, so
             // content is populated only if it is still alive.
             if (!root.IsDisposed)
@@ -231,10 +215,8 @@ public static partial class InsightsUI
                 PopulateDetailsContent(
                     globalSettings,
                     aiService,
-                    usageLogger,
-                    conditionSnapshot,
-                    conditionFrame.ShadedHours,
-                    conditionFrame.UnshelteredHours,
+                    groupBinding,
+                    includeDocumentationIds,
                     themedPanels,
                     mutedLabels,
                     mutedTextBlocks,
@@ -346,7 +328,7 @@ public static partial class InsightsUI
         weatherRadial.SetLinearMode(weatherChartIsLinear, false);
         weatherRadial.SetData(globalSettings.WeatherData ?? Array.Empty<DailyWeather>());
         ExportPng(
-            SiteInfoChartKind.TemperatureAndPrecipitation,
+            SiteInfoChartKind.TemperaturePrecipitation,
             weatherRadial,
             weatherChartIsLinear ? "temperature-and-precipitation-linear-chart" : "temperature-and-precipitation-radial-chart",
             width: 1440,
@@ -361,7 +343,7 @@ public static partial class InsightsUI
             LabelScale = weatherRadialLabelScale
         };
         precipitationRadial.SetData(globalSettings.WeatherData ?? Array.Empty<DailyWeather>());
-        ExportPng(SiteInfoChartKind.Precipitation, precipitationRadial, "precipitation-radial-chart", width: 1440, height: 1180);
+        ExportPng(SiteInfoChartKind.PrecipitationRadial, precipitationRadial, "precipitation-radial-chart", width: 1440, height: 1180);
 
         var worldMap = new WorldMap
         {
@@ -419,7 +401,7 @@ public static partial class InsightsUI
 
         UpdateHeatmapData(globalSettings, sunHeatmap, windSpeedHeatmap, windDirectionHeatmap, thermalTemperatureHeatmap, thermalStressHeatmap, precipitationHeatmap, humidityHeatmap, true, true, true);
         ExportPng(SiteInfoChartKind.RelativeHumidityHeatmap, humidityHeatmap, "relative-humidity-heatmap", width: 1440, height: SiteInfoExportHeatmapHeight);
-        ExportPng(SiteInfoChartKind.SunHeatmap, sunHeatmap, "sun-hours-heatmap", width: 1440, height: SiteInfoExportHeatmapHeight);
+        ExportPng(SiteInfoChartKind.SunHoursHeatmap, sunHeatmap, "sun-hours-heatmap", width: 1440, height: SiteInfoExportHeatmapHeight);
 
         var continuousRose = CreateExportWindRoseChart(preferredColumns: 1, plotCellHeight: 460, useImperialUnits);
         var seasonalRoses = CreateExportWindRoseChart(preferredColumns: 2, plotCellHeight: 390, useImperialUnits);
@@ -448,7 +430,7 @@ public static partial class InsightsUI
         {
             using var customRoses = CreateExportWindRoseChart(preferredColumns: 2, plotCellHeight: 390, useImperialUnits);
             customRoses.SetData(
-                customRanges.Select(CreateCustomWindRosePlot).ToArray());
+                customRanges.Select((range, i) => BuildCustomWindRosePlot(globalSettings, range, i)).ToArray());
             // The custom rose grid grows with the number of ranges, so it is measured against an
             // unbounded height and the export uses the rounded-up desired height instead of a
             // fixed size.
@@ -486,8 +468,8 @@ public static partial class InsightsUI
             degreeDaysChart,
             new NumericalBinding { CurrentValue = 10d },
             new NumericalBinding { CurrentValue = 18d },
-            animate: false);
-        ExportPng(SiteInfoChartKind.DegreeDays, degreeDaysChart, "heating-and-cooling-degree-days", width: 1440, height: 560);
+            setpointsUseImperial: false);
+        ExportPng(SiteInfoChartKind.HeatingCoolingDegreeDays, degreeDaysChart, "heating-and-cooling-degree-days", width: 1440, height: 560);
         ExportPng(SiteInfoChartKind.PrecipitationHeatmap, precipitationHeatmap, "precipitation-heatmap", width: 1440, height: SiteInfoExportHeatmapHeight);
 
         return exportedPaths;
@@ -514,24 +496,23 @@ public static partial class InsightsUI
                 IsAntialias = true,
                 FilterQuality = SKFilterQuality.High
             };
-            var title = SiteInfoChartKinds.GetTitle(chartKind);
+            var title = SiteInfoChartKinds.GetDisplayName(chartKind);
             if (includeTitle)
             {
-                var titlePaint = new ReportTextPaint(
-                    FontSizes.Size(PanelModuleDefaults.InfoCardTextSize) * Math.Max(1f, chartWidth / 126f),
-                    transparentBackground ? SKColors.Black : SKColors.Black,
-                    reportStyle);
-                titlePaint.DrawCenteredText(
-                    canvas,
-                    title,
-                    new SKRect(0f, 0f, chartWidth, titleHeight));
+                using var titleFont = new SKFont(reportStyle?.Typeface ?? StyleManager.GetTypeface(LabelFont.Bodybold, SKFontStyle.Bold), titleHeight * 0.5f);
+                using var titlePaint = new SKPaint { IsAntialias = true, Color = SKColors.Black };
+                canvas.DrawText(title, chartWidth / 2f, titleHeight * 0.68f, SKTextAlign.Center, titleFont, titlePaint);
             }
 
             using var chartImage = new SKBitmap((int)chartWidth, height);
             using var chartCanvas = new SKCanvas(chartImage);
             chartCanvas.Clear(transparentBackground ? SKColors.Transparent : SKColors.White);
-            using var context = new Graphics(chartCanvas, 1f, new System.Drawing.SizeF(chartWidth, height));
-            chart.Draw(context, new SKRect(0f, 0f, chartWidth, height));
+            if (chart is WeatherRadial radialChart) radialChart.ReportStyle = reportStyle;
+            if (chart is WindRoseChart roseChart) roseChart.ReportStyle = reportStyle;
+            if (chart is YearlyHeatmap heatmapChart) heatmapChart.ReportStyle = reportStyle;
+            chart.Measure(new System.Drawing.SizeF(chartWidth, height));
+            chart.Arrange(new System.Drawing.RectangleF(0f, 0f, chartWidth, height));
+            chart.Draw(chartCanvas);
             canvas.DrawBitmap(chartImage, new SKPoint(0f, titleHeight), paint);
 
             var filePath = Path.Combine(
@@ -602,7 +583,7 @@ public static partial class InsightsUI
         bool includeSun,
         bool includeWind)
     {
-        var utciValues = AnnualWeatherSeries.CreateValues(hourlyData, h => h.ThermalComfort.UniversalThermalClimateIndex);
+        var utciValues = AnnualWeatherSeries.CreateValues(hourlyData, h => UtciWeatherEvaluator.Calculate(h, includeSun, includeWind));
         // When there is no usable hourly data, both heatmaps and their markers are cleared so that
         // stale values from an earlier site are not left on screen.
         if (utciValues is null)
@@ -705,10 +686,10 @@ public static partial class InsightsUI
 
     private static UtciExportScenario[] GetUtciExportScenarios() =>
     [
-        new(IncludeSun: true, IncludeWind: true, "sun-exposed-wind-exposed", SiteInfoChartKind.UtciTemperatureSunExposedWindExposed, SiteInfoChartKind.UtciThermalStressSunExposedWindExposed),
-        new(IncludeSun: false, IncludeWind: true, "shaded-wind-exposed", SiteInfoChartKind.UtciTemperatureShadedWindExposed, SiteInfoChartKind.UtciThermalStressShadedWindExposed),
-        new(IncludeSun: true, IncludeWind: false, "sun-exposed-wind-sheltered", SiteInfoChartKind.UtciTemperatureSunExposedWindSheltered, SiteInfoChartKind.UtciThermalStressSunExposedWindSheltered),
-        new(IncludeSun: false, IncludeWind: false, "shaded-wind-sheltered", SiteInfoChartKind.UtciTemperatureShadedWindSheltered, SiteInfoChartKind.UtciThermalStressShadedWindSheltered)
+        new(IncludeSun: true, IncludeWind: true, "sun-exposed-wind-exposed", SiteInfoChartKind.UtciTemperatureSunWind, SiteInfoChartKind.UtciStressSunWind),
+        new(IncludeSun: false, IncludeWind: true, "shaded-wind-exposed", SiteInfoChartKind.UtciTemperatureShadeWind, SiteInfoChartKind.UtciStressShadeWind),
+        new(IncludeSun: true, IncludeWind: false, "sun-exposed-wind-sheltered", SiteInfoChartKind.UtciTemperatureSunSheltered, SiteInfoChartKind.UtciStressSunSheltered),
+        new(IncludeSun: false, IncludeWind: false, "shaded-wind-sheltered", SiteInfoChartKind.UtciTemperatureShadeSheltered, SiteInfoChartKind.UtciStressShadeSheltered)
     ];
 
     private static SiteInsightsSnapshot? CreateEffectiveSiteInsights(IGlobalSettings globalSettings, SiteInsightsSnapshot? siteInsights)

@@ -110,5 +110,16 @@ namespace syrarix.Data.Interfaces
         /// </summary>
         void EditColor(ColorBinding binding);
         void EditColor(GradientStop stop);
+
+        /// <summary>
+        /// Loads what the insights details read when it is not there yet: the daily and hourly
+        /// weather of the site, the 2050 and 2075 projections of the selected scenario, and the
+        /// climate analogs. Each returns at once when its data is already loaded; the hourly one
+        /// reports whether hourly data is there afterwards.
+        /// </summary>
+        void EnsureWeatherDataLoaded();
+        bool EnsureHourlyWeatherDataLoaded();
+        void EnsureProjection2050DataLoaded();
+        void EnsureClimateAnalogsLoaded();
     }
 }
