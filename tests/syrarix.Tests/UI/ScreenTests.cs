@@ -1,0 +1,187 @@
+using System.Drawing;
+using SkiaSharp;
+using syrarix.Core.Weather;
+using syrarix.Data;
+using syrarix.Data.Interfaces;
+using syrarix.ExampleUI;
+using syrarix.UI;
+using syrarix.UI.Core;
+
+namespace syrarix.Tests.UI;
+
+/// <summary>
+/// The screens share the animation manager and the style manager with the toolkit's tests, so
+/// they run in the same serial collection.
+/// </summary>
+[Collection("UICore")]
+public class ScreenTests : IDisposable
+{
+    private readonly string _work = Directory.CreateTempSubdirectory("syrarix-ui-tests").FullName;
+    private readonly IGlobalSettings _settings;
+
+    public ScreenTests() => _settings = Site.CreateSettings(_work);
+
+    public void Dispose() => Directory.Delete(_work, true);
+
+    private static IEnumerable<Control> Tree(Control control) =>
+        new[] { control }.Concat(control.Children.SelectMany(Tree));
+
+    private static bool IsShown(Control control)
+    {
+        for (var c = control; c != null; c = c.Parent)
+            if (!c.Visible) return false;
+        return true;
+    }
+
+    private static int InkPixels(SKBitmap bitmap)
+    {
+        var background = bitmap.GetPixel(0, 0);
+        int count = 0;
+        for (int y = 0; y < bitmap.Height; y += 2)
+            for (int x = 0; x < bitmap.Width; x += 2)
+                if (bitmap.GetPixel(x, y) != background) count++;
+        return count;
+    }
+
+    /// <summary>
+    /// UICore's TextDropDown has no constructor yet, so its label is null and the screens that
+    /// set a drop-down's selection stop there; these tests wait for it.
+    /// </summary>
+    private const string NeedsTextDropDown = "TextDropDown (UICore) has no constructor yet";
+
+    public static TheoryData<string> Screens => new()
+    {
+        "Daylight", "Wind", "Stormwater", "Earthworks", "Views",
+        "Biodiversity", "Eula", "Seat", "ClaimRequest", "Quota", "LicensePending"
+    };
+
+    public static TheoryData<string> ScreensWithDropDowns => new() { "Sunlight", "Microclimate" };
+
+    private Control BuildScreen(string name)
+    {
+        var clipboard = StandIn.Create<IClipboardService>();
+        var auth = StandIn.Create<IAuthService>();
+        return name switch
+        {
+            "Sunlight" => Sunlight.Build(_settings, StandIn.Create<ISunlightManager>(), StandIn.Create<IAIService>(), clipboard),
+            "Daylight" => Daylight.Build(_settings, StandIn.Create<IDaylightManager>(), clipboard),
+            "Wind" => Wind.Build(_settings, StandIn.Create<IWindManager>(), clipboard),
+            "Microclimate" => Microclimate.Build(_settings, Midsummer(StandIn.Create<IMicroclimateManager>()), clipboard),
+            "Stormwater" => Stormwater.Build(_settings, StandIn.Create<IStormwaterManager>()),
+            "Earthworks" => Earthworks.Build(_settings, StandIn.Create<IEarthworksManager>(), clipboard),
+            "Views" => Views.Build(_settings, StandIn.Create<IViewsManager>()),
+            "Biodiversity" => Biodiversity.Build(),
+            "Eula" => EulaOverlay.Build(auth),
+            "Seat" => SeatOverlay.Build(StandIn.With(auth, nameof(IAuthService.Seat), new SeatState { Block = SeatBlock.Claimable, HolderDevice = "Studio PC", HolderOnline = true }), () => { }),
+            "ClaimRequest" => ClaimRequestOverlay.Build(auth, new SeatClaimRequest { ClaimId = "1", RequesterDeviceName = "Laptop", SecondsRemaining = 30 }, () => { }),
+            "Quota" => QuotaOverlay.Build(DateTime.Today.AddDays(1)),
+            _ => LicensePendingOverlay.Build()
+        };
+    }
+
+    private static IMicroclimateManager Midsummer(IMicroclimateManager manager)
+    {
+        manager.UtciMonth.CurrentValue = 6;
+        manager.UtciDay.CurrentValue = 21;
+        manager.UtciHour.CurrentValue = 12;
+        return manager;
+    }
+
+    [Theory(Skip = NeedsTextDropDown)]
+    [MemberData(nameof(ScreensWithDropDowns))]
+    public void ScreenWithDropDownsBuildsLaysOutAndDraws(string name) => ScreenBuildsLaysOutAndDraws(name);
+
+    [Theory]
+    [MemberData(nameof(Screens))]
+    public void ScreenBuildsLaysOutAndDraws(string name)
+    {
+        var panel = new StackPanel { EnableDropShadow = false };
+        panel.AddChild(BuildScreen(name));
+        var host = new OffscreenHost(panel, 420, 900);
+        host.Settle(0.5f);
+
+        using var bitmap = host.Render();
+        Assert.True(panel.Children[0].Bounds.Height > 0);
+        Assert.True(InkPixels(bitmap) > 500, $"{name} drew next to nothing");
+    }
+
+    [Fact(Skip = NeedsTextDropDown)]
+    public void InsightsLoadsItsDetailsFromTheWeatherAndSwitchesGroupsFromItsMenu()
+    {
+        var screen = (InsightsContentPanel)InsightsUI.Build(_settings, StandIn.Create<IAIService>(), NullUsageLogger.Instance, initialGroupIndex: 0);
+        var host = new OffscreenHost(screen, 1100, 1500);
+        screen.EnsureDetailsLoaded();
+        host.Settle();
+
+        Label GroupTitle(string title) => Tree(screen).OfType<Label>().Single(l => l.Text == title);
+        Assert.True(IsShown(GroupTitle("START")));
+        Assert.False(IsShown(GroupTitle("WIND")));
+        // The metrics read the year of weather: its mean temperature is about 9 °C.
+        Assert.Contains(Tree(screen).OfType<syrarix.UI.Controls.TextBlock>(), t => t.Text.StartsWith("Avg: 9", StringComparison.Ordinal));
+
+        var windButton = screen.ChromeHeader!.Children.OfType<Button>().ElementAt(2);
+        host.Click(OffscreenHost.CenterOf(windButton));
+        host.Settle();
+
+        Assert.True(IsShown(GroupTitle("WIND")));
+        Assert.False(IsShown(GroupTitle("START")));
+        using var bitmap = host.Render();
+        Assert.True(InkPixels(bitmap) > 20000);
+    }
+
+    [Fact]
+    public void DaylightQualityToggleWritesTheSampleCountOfItsManager()
+    {
+        var manager = StandIn.Create<IDaylightManager>();
+        manager.Scope.CurrentValue = 1;
+        manager.InteriorSamples.CurrentValue = 256;
+        _settings.ExpertMode.Active = true;
+        var panel = new StackPanel { EnableDropShadow = false };
+        panel.AddChild(Daylight.Build(_settings, manager, StandIn.Create<IClipboardService>()));
+        var host = new OffscreenHost(panel, 420, 1400);
+        host.Settle();
+
+        var toggle = Tree(panel).OfType<SegmentedToggle>().Single(t => t.DocumentationId == "daylight.slider.interior-samples" && IsShown(t));
+        var origin = toggle.GetVisualPosition();
+        host.Click(new PointF(origin.X + toggle.Bounds.Width * 0.75f, origin.Y + toggle.Bounds.Height / 2));
+        Assert.Equal(16384, manager.InteriorSamples.CurrentValue);
+
+        // A custom count set elsewhere shows as Final and is not snapped back.
+        manager.InteriorSamples.CurrentValue = 4096;
+        Assert.True(toggle.Binding!.Active);
+        Assert.Equal(4096, manager.InteriorSamples.CurrentValue);
+    }
+
+    [Fact]
+    public void InsightsExportWritesTheSelectedReportCharts()
+    {
+        var charts = InsightsUI.ExportSiteInfoChartsForReport(_settings, null, _work,
+            [SiteInfoChartKind.WindRoseYear, SiteInfoChartKind.SunHoursHeatmap, SiteInfoChartKind.HeatingCoolingDegreeDays]);
+
+        Assert.Equal(3, charts.Count);
+        using var rose = SKBitmap.Decode(charts[SiteInfoChartKind.WindRoseYear]);
+        Assert.Equal((1440, 1180), (rose.Width, rose.Height));
+        Assert.True(InkPixels(rose) > 5000);
+        Assert.Equal("sun-hours-heatmap.png", Path.GetFileName(charts[SiteInfoChartKind.SunHoursHeatmap]));
+    }
+
+    [Fact]
+    public void AnnualSeriesPlacesEachHourOnTheCalendarGrid()
+    {
+        HourlyWeatherData Hour(int month, int day, int hour, double value) =>
+            new() { Month = month, Day = day, Hour = hour, DryBulbTemperature = value };
+
+        var values = AnnualWeatherSeries.CreateValues(
+            [Hour(1, 1, 1, 5), Hour(2, 28, 24, 7), Hour(2, 29, 1, 99), Hour(3, 1, 1, 8), Hour(12, 31, 24, double.NaN), Hour(13, 1, 1, 1)],
+            h => h.DryBulbTemperature)!;
+
+        Assert.Equal(8760, values.Length);
+        Assert.Equal(5f, values[0]);
+        Assert.Equal(7f, values[58 * 24 + 23]);
+        // 29 February has no slot; 1 March follows 28 February directly.
+        Assert.Equal(8f, values[59 * 24]);
+        Assert.True(float.IsNaN(values[8759]));
+        Assert.Equal(3, values.Count(float.IsFinite));
+        Assert.Null(AnnualWeatherSeries.CreateValues([Hour(0, 0, 0, 1)], h => h.DryBulbTemperature));
+    }
+}
