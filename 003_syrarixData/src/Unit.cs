@@ -64,5 +64,7 @@ public enum Unit
     MileCube,
     MillimeterCube,
 
-    YardCube
+    YardCube,
+
+    Seconds
 }
