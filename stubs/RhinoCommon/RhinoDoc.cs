@@ -75,6 +75,9 @@ namespace Rhino
         public string Name => Path == null ? null : System.IO.Path.GetFileName(Path);
         public bool Modified { get; set; }
         public bool IsClosing { get; private set; }
+        public bool IsOpening { get; internal set; }
+        public bool IsCreating => false;
+        public bool IsInitializing => false;
         public bool IsHeadless => !Open.Contains(this) || ActiveDoc != this;
         public UnitSystem ModelUnitSystem { get; set; } = UnitSystem.Meters;
         public UnitSystem PageUnitSystem { get; set; } = UnitSystem.Millimeters;
@@ -174,8 +177,10 @@ namespace Rhino
             ActiveDoc = doc;
             ActiveDocumentChanged?.Invoke(null, new DocumentEventArgs(doc));
             var e = new DocumentOpenEventArgs(doc, path, false, false);
+            doc.IsOpening = true;
             BeginOpenDocument?.Invoke(null, e);
             FileIO.File3dm.Read(doc, path);
+            doc.IsOpening = false;
             EndOpenDocument?.Invoke(null, e);
             return doc;
         }

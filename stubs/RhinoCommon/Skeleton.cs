@@ -1,7 +1,4 @@
-namespace Rhino.Geometry.Intersect { internal static class _ns {} }
-namespace Rhino.UI { public abstract class MouseCallback {} public class MouseCallbackEventArgs : EventArgs {} public enum CursorStyle { Default } }
-namespace Rhino.UI.Gumball { internal static class _ns {} }
-namespace Rhino.UI.Controls { internal static class _ns {} }
-namespace Rhino.Render { public class RenderMaterial {} public class RenderPropertyChangedEvent : EventArgs {} public class Sun {} public class RenderMaterialTable { internal RenderMaterialTable(RhinoDoc d) {} } }
-namespace Rhino.Render.ChangeQueue { internal static class _ns {} }
-namespace Rhino.ApplicationSettings { public static class AppearanceSettings {} }
+// Namespaces the plug-in imports that hold no type it uses.
+namespace Rhino.Geometry.Intersect { internal static class NamespaceMarker {} }
+namespace Rhino.UI.Controls { internal static class NamespaceMarker {} }
+namespace Rhino.Render.ChangeQueue { internal static class NamespaceMarker {} }

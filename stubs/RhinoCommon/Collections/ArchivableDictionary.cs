@@ -15,6 +15,13 @@ namespace Rhino.Collections
         public bool ContainsKey(string key) => _items.ContainsKey(key);
         public bool Remove(string key) => _items.Remove(key);
         public void Clear() => _items.Clear();
+        public bool ReplaceContentsWith(ArchivableDictionary source)
+        {
+            if (source == null) return false;
+            _items.Clear();
+            foreach (var kv in source.Clone()) _items[kv.Key] = kv.Value;
+            return true;
+        }
 
         public bool Set(string key, string value) => SetValue(key, value);
         public bool Set(string key, bool value) => SetValue(key, value);

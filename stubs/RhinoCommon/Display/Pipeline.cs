@@ -134,7 +134,28 @@ namespace Rhino.Display
         public PointStyle PointStyle { get; set; } = PointStyle.ControlPoint;
         public bool UseAssignedObjectMaterial { get; set; } = true;
         public bool UseSingleCurveColor { get; set; }
-        internal DisplayPipelineAttributes Copy() => (DisplayPipelineAttributes)MemberwiseClone();
+        public bool ShowMeshEdges { get; set; } = true;
+        public bool ShowMeshNakedEdges { get; set; }
+        public bool ShowMeshNonmanifoldEdges { get; set; }
+        public bool ShowPointClouds { get; set; } = true;
+        public bool ShowSubDBoundary { get; set; }
+        public bool ShowSubDCreases { get; set; }
+        public bool ShowSubDEdges { get; set; }
+        public bool ShowSubDNonmanifoldEdges { get; set; }
+        public bool ShowSubDReflectionPlanePreview { get; set; }
+        public bool ShowSurfaceEdge { get; set; } = true;
+        public bool ShowSurfaceNakedEdge { get; set; }
+        public bool SurfaceIsoShowForFlatFaces { get; set; }
+        public bool UseSectionStyles { get; set; }
+        public ViewDisplayAttributes ViewSpecificAttributes { get; private set; } = new ViewDisplayAttributes();
+        public class ViewDisplayAttributes
+        {
+            public bool DrawGrid { get; set; } = true;
+            public bool DrawGridAxes { get; set; } = true;
+            public bool DrawWorldAxes { get; set; } = true;
+            public bool DrawZAxis { get; set; }
+        }
+        internal DisplayPipelineAttributes Copy() { var c = (DisplayPipelineAttributes)MemberwiseClone(); c.ViewSpecificAttributes = (ViewDisplayAttributes)ViewSpecificAttributes.GetType().GetMethod("MemberwiseClone", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(ViewSpecificAttributes, null); return c; }
     }
 
     /// <summary>The display modes: Wireframe, Shaded and Rendered to begin with; copies and edits are kept.</summary>

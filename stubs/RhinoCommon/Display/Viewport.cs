@@ -106,6 +106,15 @@ namespace Rhino.DocObjects
     }
 }
 
+namespace Rhino.DocObjects
+{
+    public class ConstructionPlane
+    {
+        public Plane Plane { get; set; } = Plane.WorldXY;
+        public string Name { get; set; } = "";
+    }
+}
+
 namespace Rhino.Display
 {
     public enum DefinedViewportProjection { None = 0, Top = 1, Bottom = 2, Left = 3, Right = 4, Front = 5, Back = 6, Perspective = 7, TwoPointPerspective = 8 }
@@ -118,7 +127,18 @@ namespace Rhino.Display
         public RhinoView ParentView { get; }
         public Guid Id { get; } = Guid.NewGuid();
         public string Name { get; set; }
-        public bool IsVisible => true;
+        /// <summary>Whether a point lies in front of the camera and inside the screen port.</summary>
+        public bool IsVisible(Point3d point)
+        {
+            var c = Camera.WorldToClient(point);
+            var port = Camera.ScreenPort;
+            return c.Z > 0 && c.X >= port.Left && c.X <= port.Right && c.Y >= port.Top && c.Y <= port.Bottom;
+        }
+        public bool IsVisible(BoundingBox bbox) => bbox.IsValid && (IsVisible(bbox.Center) || bbox.GetCorners().Any(IsVisible) || bbox.Contains(Camera.CameraLocation));
+        public bool ZoomExtents() => ZoomBoundingBox(ParentView?.Document?.Objects.BoundingBox ?? BoundingBox.Empty);
+        public ConstructionPlane GetConstructionPlane() => new ConstructionPlane { Plane = ConstructionPlane() };
+        public System.Drawing.Point ScreenToClient(System.Drawing.Point screenPoint) => screenPoint;
+        public System.Drawing.Point ClientToScreen(System.Drawing.Point clientPoint) => clientPoint;
         public Size Size
         {
             get => Camera.ScreenPort.Size;
@@ -191,12 +211,10 @@ namespace Rhino.Display
             pixelsPerUnit = Math.Abs(b.X - a.X);
             return pixelsPerUnit > 0;
         }
-        public Transform GetTransform(CoordinateSystem sourceSystem, CoordinateSystem destinationSystem) => Transform.Identity;
         public Transform GetPickTransform(System.Drawing.Point clientPoint) => Transform.Identity;
         public Transform GetPickTransform(Rectangle clientRectangle) => Transform.Identity;
     }
 
-    public enum CoordinateSystem { World = 0, Camera = 1, Clip = 2, Screen = 3 }
 
     public class RhinoView
     {

@@ -54,8 +54,8 @@ namespace Rhino.DocObjects.Tables
                 && (s.NameFilter == null || o.Name == s.NameFilter)).ToList();
         }
         public IEnumerable<RhinoObject> GetSelectedObjects(bool includeLights, bool includeGrips) => _objects.Where(o => o.Selected).ToList();
-        public RhinoObject[] PickObjects(Input.Custom.PickContext pickContext)
-            => _objects.SelectMany(o => o.RaisePick(pickContext)).Select(r => r.Object()).Where(o => o != null).Distinct().ToArray();
+        public ObjRef[] PickObjects(Input.Custom.PickContext pickContext)
+            => _objects.Where(o => o.Visible).SelectMany(o => o.RaisePick(pickContext) ?? Enumerable.Empty<ObjRef>()).ToArray();
 
         // Adding.
         private Guid AddObject(RhinoObject o, ObjectAttributes attributes)
@@ -141,6 +141,21 @@ namespace Rhino.DocObjects.Tables
         public bool Replace(ObjRef objref, Mesh mesh) => Replace(objref.ObjectId, mesh);
         public bool Replace(ObjRef objref, Curve curve) => Replace(objref.ObjectId, curve);
         public bool Replace(ObjRef objref, GeometryBase geometry) => Replace(objref.ObjectId, geometry);
+        /// <summary>Puts a new custom object in the place (and under the id) of the referenced one.</summary>
+        public bool Replace(ObjRef objref, RhinoObject newObject)
+        {
+            var old = _objects.FirstOrDefault(o => o.Id == objref?.ObjectId);
+            if (old == null || newObject == null || newObject == old) return false;
+            newObject.Id = old.Id;
+            newObject.Attributes = old.Attributes;
+            newObject.Document = _doc;
+            _objects[_objects.IndexOf(old)] = newObject;
+            old.IsDeleted = true;
+            _doc.Modified = true;
+            newObject.RaiseAdd(_doc);
+            _doc.RaiseReplace(old, newObject);
+            return true;
+        }
 
         /// <summary>Transforms an object in place (or a copy when deleteOriginal is false); returns the id of the result.</summary>
         public Guid Transform(Guid objectId, Transform xform, bool deleteOriginal)

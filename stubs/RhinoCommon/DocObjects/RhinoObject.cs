@@ -17,6 +17,7 @@ namespace Rhino.DocObjects
         PolysrfFilter = 0x200000, EdgeFilter = 0x400000, PolyedgeFilter = 0x800000, MeshVertex = 0x01000000,
         MeshEdge = 0x02000000, MeshFace = 0x04000000, Cage = 0x08000000, Phantom = 0x10000000,
         ClipPlane = 0x20000000, Extrusion = 0x40000000, AnyObject = 0xFFFFFFFF,
+        MeshType = Mesh,
     }
     public enum MeshType { Default = 0, Render = 1, Analysis = 2, Preview = 3, Any = 4 }
     public enum ActiveSpace { None = 0, ModelSpace = 1, PageSpace = 2 }
@@ -51,6 +52,16 @@ namespace Rhino.DocObjects
         public UserDataList UserData => _userData ??= new UserDataList();
         public ArchivableDictionary UserDictionary => _userDictionary ??= new ArchivableDictionary();
         public int UserStringCount => _userStrings.Count;
+        public Guid ViewportId { get; set; }
+        private List<int> _groups = new List<int>();
+        private Display.DisplayModeDescription _displayModeOverride;
+        public void AddToGroup(int groupIndex) { if (!_groups.Contains(groupIndex)) _groups.Add(groupIndex); }
+        public void RemoveFromGroup(int groupIndex) => _groups.Remove(groupIndex);
+        public int[] GetGroupList() => _groups.Count == 0 ? null : _groups.ToArray();
+        public bool SetDisplayModeOverride(Display.DisplayModeDescription mode) { _displayModeOverride = mode; return mode != null; }
+        public void RemoveDisplayModeOverride() => _displayModeOverride = null;
+        /// <summary>The colour the object is drawn in: its own, or its layer's.</summary>
+        public Color DrawColor(RhinoDoc document) => ColorSource == ObjectColorSource.ColorFromObject ? ObjectColor : document?.Layers[LayerIndex]?.Color ?? ObjectColor;
 
         public bool SetUserString(string key, string value)
         {
@@ -69,13 +80,20 @@ namespace Rhino.DocObjects
         {
             var a = (ObjectAttributes)MemberwiseClone();
             a._userStrings = new Dictionary<string, string>(_userStrings);
+            a._groups = new List<int>(_groups);
             a._userDictionary = _userDictionary?.Clone();
             if (_userData != null) { a._userData = new UserDataList(); foreach (var u in _userData) a._userData.Add(u); }
             return a;
         }
     }
 
-    public class RhinoObject
+    /// <summary>A document component with an id.</summary>
+    public abstract class ModelComponent : Runtime.CommonObject
+    {
+        public virtual Guid Id { get; internal set; }
+    }
+
+    public class RhinoObject : ModelComponent
     {
         private static uint _nextSerial = 1;
         private ObjectAttributes _attributes = new ObjectAttributes();
@@ -85,7 +103,6 @@ namespace Rhino.DocObjects
         protected RhinoObject() { }
         internal RhinoObject(GeometryBase geometry) { GeometryField = geometry; }
 
-        public Guid Id { get; internal set; }
         public uint RuntimeSerialNumber { get; } = _nextSerial++;
         public RhinoDoc Document { get; internal set; }
         public GeometryBase Geometry => GeometryField;
@@ -96,15 +113,18 @@ namespace Rhino.DocObjects
         public bool IsHidden => !_attributes.Visible || _attributes.Mode == ObjectMode.Hidden;
         public bool IsLocked => _attributes.Mode == ObjectMode.Locked;
         public bool Visible => !IsHidden && !IsDeleted;
-        public bool IsPageSpaceObject => _attributes.Space == ActiveSpace.PageSpace;
         public bool GripsOn { get; set; }
+        public Render.RenderMaterial RenderMaterial { get; set; }
+        private readonly Dictionary<int, Render.TextureMapping> _mappings = new Dictionary<int, Render.TextureMapping>();
+        public int SetTextureMapping(int channel, Render.TextureMapping tm) { _mappings[channel] = tm; return channel; }
+        public Render.TextureMapping GetTextureMapping(int channel) => _mappings.TryGetValue(channel, out var m) ? m : null;
         public bool HasDynamicTransform => false;
         public bool GetDynamicTransform(out Transform transform) { transform = Transform.Identity; return false; }
         public int IsSelected(bool checkSubObjects) => Selected ? 2 : 0;
         public int IsHighlighted(bool checkSubObjects) => Selected ? 1 : 0;
         public bool Select(bool on) => Document?.Objects.Select(Id, on) ?? false;
         public bool Highlight(bool enable) => true;
-        public RhinoObject[] GetGrips() => null;
+        public GripObject[] GetGrips() => null;
 
         /// <summary>Writes changed attributes back to the document.</summary>
         public bool CommitChanges() => Document != null && Document.Objects.ModifyAttributes(Id, _attributes, true);
@@ -133,7 +153,13 @@ namespace Rhino.DocObjects
         protected virtual void OnTransform(Transform transform) { }
         protected virtual void OnSelectionChanged() { }
         protected virtual BoundingBox GetBoundingBox(RhinoViewport viewport) => GeometryField?.GetBoundingBox(true) ?? BoundingBox.Empty;
-        protected virtual bool IsActiveInViewport(RhinoViewport viewport) => true;
+        public virtual bool IsActiveInViewport(RhinoViewport viewport) => true;
+        protected virtual bool GetTightBoundingBox(ref BoundingBox tightBox, bool growBox, Transform xform)
+        {
+            var b = GeometryField?.GetBoundingBox(xform) ?? BoundingBox.Empty;
+            if (growBox) tightBox.Union(b); else tightBox = b;
+            return tightBox.IsValid;
+        }
 
         internal void RaiseAdd(RhinoDoc doc) => OnAddToDocument(doc);
         internal void RaiseDelete(RhinoDoc doc) => OnDeleteFromDocument(doc);
@@ -153,6 +179,15 @@ namespace Rhino.DocObjects
             copy.RaiseDuplicate(this);
             return copy;
         }
+    }
+
+    /// <summary>An editing grip of an object with grips on.</summary>
+    public class GripObject : RhinoObject
+    {
+        public Point3d CurrentLocation { get; set; }
+        public Point3d OriginalLocation { get; internal set; }
+        public bool Moved => CurrentLocation != OriginalLocation;
+        public int Index { get; internal set; }
     }
 
     public class InstanceDefinition

@@ -95,7 +95,18 @@ namespace Rhino.DocObjects
         public string FaceName { get; }
         public string FamilyName { get; }
         public string QuartetName => FamilyName;
+        public string RichTextFontName => FamilyName;
         public bool Bold { get; set; }
+        /// <summary>The system's font families.</summary>
+        public static Font[] InstalledFonts() => InstalledFonts(null);
+        public static Font[] InstalledFonts(string familyName)
+        {
+            var names = new List<string>();
+            foreach (var dir in new[] { "/usr/share/fonts", "/usr/local/share/fonts", Environment.GetFolderPath(Environment.SpecialFolder.Fonts) })
+                if (!string.IsNullOrEmpty(dir) && Directory.Exists(dir))
+                    names.AddRange(Directory.EnumerateFiles(dir, "*.*tf", SearchOption.AllDirectories).Select(f => Path.GetFileNameWithoutExtension(f).Split('-')[0]));
+            return names.Distinct().Where(n => familyName == null || n == familyName).Select(n => new Font(n)).ToArray();
+        }
         public bool Italic { get; set; }
     }
 

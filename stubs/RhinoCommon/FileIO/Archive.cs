@@ -10,6 +10,8 @@ namespace Rhino.FileIO
     {
         public int RhinoVersion { get; set; } = 8;
         public bool WriteUserData { get; set; } = true;
+        public bool WriteRenderMeshes { get; set; } = true;
+        public bool WriteAnalysisMeshes { get; set; } = true;
     }
     public class FileWriteOptions
     {

@@ -3,6 +3,22 @@
 // the planar booleans compute on that polyline.
 using Rhino.DocObjects;
 
+namespace Rhino.Geometry.Collections
+{
+    /// <summary>The control points of a (degree 1) NURBS curve: its vertices.</summary>
+    public class NurbsCurvePointList : IEnumerable<ControlPoint>
+    {
+        private readonly NurbsCurve _c;
+        internal NurbsCurvePointList(NurbsCurve c) { _c = c; }
+        public int Count => _c.Pts.Count;
+        public ControlPoint this[int index] { get => new ControlPoint(_c.Pts[index]); set => _c.Pts[index] = value.Location; }
+        public bool SetPoint(int index, Point3d point) { _c.Pts[index] = point; return true; }
+        public bool SetPoint(int index, Point3d point, double weight) => SetPoint(index, point);
+        public IEnumerator<ControlPoint> GetEnumerator() => _c.Pts.Select(p => new ControlPoint(p)).GetEnumerator();
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+}
+
 namespace Rhino.Geometry
 {
     public class Polyline : List<Point3d>
@@ -212,6 +228,7 @@ namespace Rhino.Geometry
         public PointContainment Contains(Point3d testPoint) => Contains(testPoint, TryGetPlane(out var p) ? p : Plane.WorldXY, RhinoMath.SqrtEpsilon);
 
         public CurveOrientation ClosedCurveOrientation() => ClosedCurveOrientation(Plane.WorldXY);
+        public CurveOrientation ClosedCurveOrientation(Vector3d upDirection) => ClosedCurveOrientation(new Plane(Point3d.Origin, upDirection));
         public CurveOrientation ClosedCurveOrientation(Plane upPlane)
         {
             if (!IsClosed) return CurveOrientation.Undefined;
@@ -310,7 +327,16 @@ namespace Rhino.Geometry
     {
         public NurbsCurve(IEnumerable<Point3d> points) : base(points) { }
         public int Degree => 1;
-        public Polyline Points => new Polyline(Pts);
+        public bool IsPeriodic => false;
+        public Collections.NurbsCurvePointList Points => new Collections.NurbsCurvePointList(this);
+    }
+
+    public struct ControlPoint
+    {
+        public ControlPoint(Point3d location, double weight) { Location = location; Weight = weight; }
+        public ControlPoint(Point3d location) : this(location, 1.0) { }
+        public Point3d Location { get; set; }
+        public double Weight { get; set; }
     }
 
     public class LineCurve : Curve

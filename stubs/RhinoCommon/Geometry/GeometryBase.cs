@@ -7,12 +7,7 @@ namespace Rhino.Geometry
 {
     public abstract class GeometryBase : Runtime.CommonObject
     {
-        private UserDataList _userData;
-        private ArchivableDictionary _userDictionary;
-
         public abstract ObjectType ObjectType { get; }
-        public UserDataList UserData => _userData ??= new UserDataList();
-        public ArchivableDictionary UserDictionary => _userDictionary ??= new ArchivableDictionary();
 
         public abstract BoundingBox GetBoundingBox(bool accurate);
         public BoundingBox GetBoundingBox(Transform xform)
@@ -22,6 +17,12 @@ namespace Rhino.Geometry
             return b;
         }
         public abstract bool Transform(Transform xform);
+        /// <summary>The box of the geometry in the plane's coordinates.</summary>
+        public BoundingBox GetBoundingBox(Plane plane)
+        {
+            var toPlane = Geometry.Transform.PlaneToPlane(plane, Plane.WorldXY);
+            return GetBoundingBox(toPlane);
+        }
         public bool Translate(Vector3d translationVector) => Transform(Geometry.Transform.Translation(translationVector));
         public bool Translate(double x, double y, double z) => Transform(Geometry.Transform.Translation(x, y, z));
         public bool Rotate(double angleRadians, Vector3d rotationAxis, Point3d rotationCenter) => Transform(Geometry.Transform.Rotation(angleRadians, rotationAxis, rotationCenter));
@@ -30,17 +31,11 @@ namespace Rhino.Geometry
         public GeometryBase Duplicate()
         {
             var copy = DuplicateShallowCore();
-            if (_userDictionary != null) copy._userDictionary = _userDictionary.Clone();
-            if (_userData != null) { copy._userData = new UserDataList(); foreach (var u in _userData) copy._userData.Add(u); }
+            copy.CopyUserDataFrom(this);
             return copy;
         }
         /// <summary>A deep copy of the geometry itself (user data is copied by <see cref="Duplicate"/>).</summary>
         protected abstract GeometryBase DuplicateShallowCore();
-        internal void CopyUserData(GeometryBase from)
-        {
-            if (from._userDictionary != null) _userDictionary = from._userDictionary.Clone();
-            if (from._userData != null) { _userData = new UserDataList(); foreach (var u in from._userData) _userData.Add(u); }
-        }
     }
 
     /// <summary>A point object.</summary>

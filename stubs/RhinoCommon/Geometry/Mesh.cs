@@ -348,6 +348,43 @@ namespace Rhino.Geometry
             return !((d1 < 0 || d2 < 0 || d3 < 0) && (d1 > 0 || d2 > 0 || d3 > 0));
         }
 
+        /// <summary>Cuts the mesh by a plane; returns the parts on each side (none if the plane misses it).</summary>
+        public Mesh[] Split(Plane plane)
+        {
+            var above = new Mesh(); var below = new Mesh();
+            var tris = F.SelectMany(f => f.IsTriangle ? new[] { (f.A, f.B, f.C) } : new[] { (f.A, f.B, f.C), (f.A, f.C, f.D) });
+            foreach (var (a, b, c) in tris)
+            {
+                var p = new Point3d[] { V[a], V[b], V[c] };
+                var d = p.Select(plane.DistanceTo).ToArray();
+                if (d.All(x => x >= 0)) { AddTriangle(above, p[0], p[1], p[2]); continue; }
+                if (d.All(x => x <= 0)) { AddTriangle(below, p[0], p[1], p[2]); continue; }
+                // Rotate so that p[0] is alone on its side.
+                int lone = d[0] * d[1] > 0 ? 2 : d[0] * d[2] > 0 ? 1 : 0;
+                var q = new[] { p[lone], p[(lone + 1) % 3], p[(lone + 2) % 3] };
+                var e = new[] { d[lone], d[(lone + 1) % 3], d[(lone + 2) % 3] };
+                var x1 = q[0] + (q[1] - q[0]) * (e[0] / (e[0] - e[1]));
+                var x2 = q[0] + (q[2] - q[0]) * (e[0] / (e[0] - e[2]));
+                var loneSide = e[0] > 0 ? above : below; var other = e[0] > 0 ? below : above;
+                AddTriangle(loneSide, q[0], x1, x2);
+                AddTriangle(other, x1, q[1], q[2]);
+                AddTriangle(other, x1, q[2], x2);
+            }
+            var parts = new[] { above, below }.Where(m => m.F.Count > 0).ToList();
+            if (parts.Count < 2) return Array.Empty<Mesh>();
+            foreach (var m in parts) { m.Vertices.CombineIdentical(true, true); m.ComputeVertexNormals(); }
+            return parts.ToArray();
+        }
+        private static void AddTriangle(Mesh m, Point3d a, Point3d b, Point3d c)
+        {
+            int i = m.V.Count;
+            m.V.Add((Point3f)a); m.V.Add((Point3f)b); m.V.Add((Point3f)c);
+            m.F.Add(new MeshFace(i, i + 1, i + 2));
+        }
+        /// <summary>Cutting by another mesh needs a mesh intersector, which this stand-in lacks: it reports no split.</summary>
+        public Mesh[] Split(Mesh mesh) => Array.Empty<Mesh>();
+        public Mesh[] Split(IEnumerable<Mesh> meshes) => Array.Empty<Mesh>();
+
         public static Mesh[] CreateFromBrep(Brep brep, MeshingParameters meshingParameters) => brep?.Faces.Select(f => f.DuplicateMesh()).ToArray() ?? Array.Empty<Mesh>();
         public static Mesh CreateFromSurface(Surface surface, MeshingParameters parameters) => surface?.ToMesh();
         public static Mesh CreateFromExtrusion(Extrusion extrusion, MeshingParameters parameters) => extrusion?.ToMesh();

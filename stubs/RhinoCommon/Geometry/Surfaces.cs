@@ -10,6 +10,12 @@ namespace Rhino.Geometry
     {
         internal abstract Mesh ToMesh();
         public override ObjectType ObjectType => ObjectType.Surface;
+        /// <summary>The surface swept by a profile curve moved along a direction.</summary>
+        public static Surface CreateExtrusion(Curve profile, Vector3d direction)
+        {
+            if (profile == null || profile.Pts.Count < 2 || direction.IsTiny()) return null;
+            return new Extrusion(new Polyline(profile.Pts), direction, false);
+        }
         public override BoundingBox GetBoundingBox(bool accurate) => ToMesh()?.GetBoundingBox(accurate) ?? BoundingBox.Empty;
     }
 
@@ -46,7 +52,10 @@ namespace Rhino.Geometry
             return new Extrusion { _profile = profile, _path = plane.Normal * height, _cap = cap && profile.IsClosed };
         }
 
+        private Extrusion() { }
+        internal Extrusion(Polyline profile, Vector3d path, bool cap) { _profile = profile; _path = path; _cap = cap && profile.IsClosed; }
         public bool IsSolid => _cap;
+        public Mesh GetMesh(MeshType meshType) => ToMesh();
         internal override Mesh ToMesh()
         {
             var m = new Mesh();

@@ -467,9 +467,8 @@ namespace Rhino.Input.Custom
     {
         public RhinoView View { get; set; }
         public Line PickLine { get; set; }
-        public PickMode PickMode { get; set; }
-        public PickStyle PickStyle { get; set; }
-        public MeshPickStyle MeshPickStyle { get; set; }
+        public PickMode PickMode { get; set; } = PickMode.Shaded;
+        public PickStyle PickStyle { get; set; } = PickStyle.PointPick;
         public bool PickGroupsEnabled { get; set; }
         public bool SubObjectSelectionEnabled { get; set; }
         public void SetPickTransform(Transform transform) { }
@@ -489,11 +488,44 @@ namespace Rhino.Input.Custom
             for (int i = 0; i <= 100; i++) if (b.Contains(PickLine.PointAt(i / 100.0))) return true;
             return false;
         }
+        /// <summary>The mesh hit closest along the pick line, if any.</summary>
+        public bool PickFrustumTest(Mesh mesh, MeshPickStyle pickStyle, out Point3d hitPoint, out double depth, out double distance, out int faceIndex)
+        {
+            hitPoint = Point3d.Unset; depth = distance = double.MaxValue; faceIndex = -1;
+            if (mesh == null || !PickLine.IsValid) return false;
+            var dir = PickLine.Direction;
+            for (int fi = 0; fi < mesh.F.Count; fi++)
+            {
+                var f = mesh.F[fi];
+                foreach (var (a, b, c) in f.IsTriangle ? new[] { (f.A, f.B, f.C) } : new[] { (f.A, f.B, f.C), (f.A, f.C, f.D) })
+                {
+                    if (!RayTriangle(PickLine.From, dir, mesh.V[a], mesh.V[b], mesh.V[c], out double t) || t < 0 || t > 1) continue;
+                    double d = t * PickLine.Length;
+                    if (d < depth) { depth = d; distance = 0; hitPoint = PickLine.PointAt(t); faceIndex = fi; }
+                }
+            }
+            return faceIndex >= 0;
+        }
+        internal static bool RayTriangle(Point3d o, Vector3d d, Point3d a, Point3d b, Point3d c, out double t)
+        {
+            t = 0;
+            Vector3d e1 = b - a, e2 = c - a, p = Vector3d.CrossProduct(d, e2);
+            double det = e1 * p;
+            if (Math.Abs(det) < 1e-15) return false;
+            Vector3d s = o - a;
+            double u = (s * p) / det;
+            if (u < 0 || u > 1) return false;
+            Vector3d q = Vector3d.CrossProduct(s, e1);
+            double v = (d * q) / det;
+            if (v < 0 || u + v > 1) return false;
+            t = (e2 * q) / det;
+            return true;
+        }
         public void Dispose() { }
+        public enum MeshPickStyle { WireframePicking = 0, ShadedModePicking = 1, VertexOnlyPicking = 2 }
     }
-    public enum PickMode { Unset = 0, Point = 1, Window = 2, Crossing = 3 }
+    public enum PickMode { Wireframe = 0, Shaded = 1 }
     public enum PickStyle { None = 0, PointPick = 1, WindowPick = 2, CrossingPick = 3 }
-    public enum MeshPickStyle { WireframePicking = 0, ShadedModePicking = 1, VertexOnlyPicking = 2 }
 }
 
 namespace Rhino.Geometry

@@ -7,6 +7,16 @@ namespace Rhino.Runtime
 {
     public abstract class CommonObject : IDisposable
     {
+        private DocObjects.Custom.UserDataList _userData;
+        private Collections.ArchivableDictionary _userDictionary;
+        public DocObjects.Custom.UserDataList UserData => _userData ??= new DocObjects.Custom.UserDataList();
+        public Collections.ArchivableDictionary UserDictionary => _userDictionary ??= new Collections.ArchivableDictionary();
+        public bool HasUserData => (_userData?.Count ?? 0) > 0 || (_userDictionary?.Count ?? 0) > 0;
+        internal void CopyUserDataFrom(CommonObject from)
+        {
+            _userDictionary = from._userDictionary?.Clone();
+            if (from._userData != null) { _userData = new DocObjects.Custom.UserDataList(); foreach (var u in from._userData) _userData.Add(u); }
+        }
         public virtual bool IsValid => true;
         public bool IsDisposed { get; private set; }
         public void Dispose() { Dispose(true); GC.SuppressFinalize(this); }
