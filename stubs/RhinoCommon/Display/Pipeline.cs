@@ -239,33 +239,8 @@ namespace Rhino.Display
 
         // Camera matrices (column-major, as OpenGL takes them), from the viewport's camera.
         public float[] GetOpenGLWorldToCamera(bool includeModelTransform)
-        {
-            Viewport.GetCameraFrame(out var f);
-            var m = Transform.Identity;
-            m.M00 = f.XAxis.X; m.M01 = f.XAxis.Y; m.M02 = f.XAxis.Z;
-            m.M10 = f.YAxis.X; m.M11 = f.YAxis.Y; m.M12 = f.YAxis.Z;
-            m.M20 = f.ZAxis.X; m.M21 = f.ZAxis.Y; m.M22 = f.ZAxis.Z;
-            var o = (Vector3d)f.Origin;
-            m.M03 = -(f.XAxis * o); m.M13 = -(f.YAxis * o); m.M23 = -(f.ZAxis * o);
-            if (includeModelTransform) m = m * ModelTransform;
-            return m.ToFloatArray(false);
-        }
-        public float[] GetOpenGLCameraToClip()
-        {
-            Viewport.GetFrustum(out double l, out double r, out double b, out double t, out double n, out double fa);
-            var m = new Transform();
-            if (Viewport.IsParallelProjection)
-            {
-                m.M00 = 2 / (r - l); m.M11 = 2 / (t - b); m.M22 = -2 / (fa - n);
-                m.M03 = -(r + l) / (r - l); m.M13 = -(t + b) / (t - b); m.M23 = -(fa + n) / (fa - n); m.M33 = 1;
-            }
-            else
-            {
-                m.M00 = 2 * n / (r - l); m.M11 = 2 * n / (t - b); m.M02 = (r + l) / (r - l); m.M12 = (t + b) / (t - b);
-                m.M22 = -(fa + n) / (fa - n); m.M23 = -2 * fa * n / (fa - n); m.M32 = -1;
-            }
-            return m.ToFloatArray(false);
-        }
+            => (includeModelTransform ? Viewport.WorldToCamera() * ModelTransform : Viewport.WorldToCamera()).ToFloatArray(false);
+        public float[] GetOpenGLCameraToClip() => Viewport.CameraToClip().ToFloatArray(false);
         public float[] GetOpenGLWorldToClip(bool includeModelTransform)
         {
             var a = ToTransform(GetOpenGLCameraToClip()); var b = ToTransform(GetOpenGLWorldToCamera(includeModelTransform));

@@ -108,6 +108,8 @@ namespace Rhino.DocObjects
 
 namespace Rhino.DocObjects
 {
+    public enum CoordinateSystem { World = 0, Camera = 1, Clip = 2, Screen = 3 }
+
     public class ConstructionPlane
     {
         public Plane Plane { get; set; } = Plane.WorldXY;
@@ -212,6 +214,56 @@ namespace Rhino.Display
             return pixelsPerUnit > 0;
         }
         public Transform GetPickTransform(System.Drawing.Point clientPoint) => Transform.Identity;
+
+        internal Transform WorldToCamera()
+        {
+            GetCameraFrame(out var f);
+            var m = Transform.Identity;
+            m.M00 = f.XAxis.X; m.M01 = f.XAxis.Y; m.M02 = f.XAxis.Z;
+            m.M10 = f.YAxis.X; m.M11 = f.YAxis.Y; m.M12 = f.YAxis.Z;
+            m.M20 = f.ZAxis.X; m.M21 = f.ZAxis.Y; m.M22 = f.ZAxis.Z;
+            var o = (Vector3d)f.Origin;
+            m.M03 = -(f.XAxis * o); m.M13 = -(f.YAxis * o); m.M23 = -(f.ZAxis * o);
+            return m;
+        }
+        internal Transform CameraToClip()
+        {
+            GetFrustum(out double l, out double r, out double b, out double t, out double n, out double fa);
+            var m = new Transform();
+            if (IsParallelProjection)
+            {
+                m.M00 = 2 / (r - l); m.M11 = 2 / (t - b); m.M22 = -2 / (fa - n);
+                m.M03 = -(r + l) / (r - l); m.M13 = -(t + b) / (t - b); m.M23 = -(fa + n) / (fa - n); m.M33 = 1;
+            }
+            else
+            {
+                m.M00 = 2 * n / (r - l); m.M11 = 2 * n / (t - b); m.M02 = (r + l) / (r - l); m.M12 = (t + b) / (t - b);
+                m.M22 = -(fa + n) / (fa - n); m.M23 = -2 * fa * n / (fa - n); m.M32 = -1;
+            }
+            return m;
+        }
+        private Transform ClipToScreen()
+        {
+            var port = Camera.ScreenPort;
+            var m = Transform.Identity;
+            m.M00 = port.Width / 2.0; m.M03 = port.Left + port.Width / 2.0;
+            m.M11 = -port.Height / 2.0; m.M13 = port.Top + port.Height / 2.0;
+            m.M22 = 0.5; m.M23 = 0.5;
+            return m;
+        }
+        /// <summary>The transform between two of the world, camera, clip and screen systems.</summary>
+        public Transform GetTransform(CoordinateSystem sourceSystem, CoordinateSystem destinationSystem)
+        {
+            Transform ToScreen(CoordinateSystem s) => s switch
+            {
+                CoordinateSystem.World => ClipToScreen() * CameraToClip() * WorldToCamera(),
+                CoordinateSystem.Camera => ClipToScreen() * CameraToClip(),
+                CoordinateSystem.Clip => ClipToScreen(),
+                _ => Transform.Identity,
+            };
+            var toScreen = ToScreen(sourceSystem);
+            return ToScreen(destinationSystem).TryGetInverse(out var fromScreen) ? fromScreen * toScreen : Transform.Unset;
+        }
         public Transform GetPickTransform(Rectangle clientRectangle) => Transform.Identity;
     }
 

@@ -45,7 +45,7 @@ namespace Rhino.DocObjects
         public RhinoObject[] Objects { get; }
         public Transform Transform { get; }
         public bool ObjectsWillBeCopied { get; }
-        public RhinoObject[] Grips => Array.Empty<RhinoObject>();
+        public GripObject[] Grips => Array.Empty<GripObject>();
         public int ObjectCount => Objects.Length;
     }
 }

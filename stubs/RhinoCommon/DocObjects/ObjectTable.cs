@@ -35,7 +35,7 @@ namespace Rhino.DocObjects.Tables
         }
         public RhinoObject[] FindByObjectType(ObjectType filter) => _objects.Where(o => (o.ObjectType & filter) != 0).ToArray();
         public RhinoObject[] FindByLayer(Layer layer) => layer == null ? Array.Empty<RhinoObject>() : _objects.Where(o => o.Attributes.LayerIndex == layer.Index).ToArray();
-        public RhinoObject[] FindClippingPlanesForViewport(RhinoViewport viewport) => _objects.OfType<ClippingPlaneObject>().ToArray();
+        public ClippingPlaneObject[] FindClippingPlanesForViewport(RhinoViewport viewport) => _objects.OfType<ClippingPlaneObject>().ToArray();
 
         public IEnumerable<RhinoObject> GetObjectList(ObjectType typeFilter) => _objects.Where(o => (o.ObjectType & typeFilter) != 0).ToList();
         public IEnumerable<RhinoObject> GetObjectList(Type typeFilter) => _objects.Where(typeFilter.IsInstanceOfType).ToList();

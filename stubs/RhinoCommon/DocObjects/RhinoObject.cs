@@ -122,6 +122,9 @@ namespace Rhino.DocObjects
         public bool GetDynamicTransform(out Transform transform) { transform = Transform.Identity; return false; }
         public int IsSelected(bool checkSubObjects) => Selected ? 2 : 0;
         public int IsHighlighted(bool checkSubObjects) => Selected ? 1 : 0;
+        public bool IsSelectable() => IsSelectable(true, false, false, false);
+        public bool IsSelectable(bool ignoreSelectionState, bool ignoreGripsState, bool ignoreLayerLocking, bool ignoreLayerVisibility)
+            => !IsDeleted && !IsHidden && !IsLocked && (ignoreSelectionState || !Selected);
         public bool Select(bool on) => Document?.Objects.Select(Id, on) ?? false;
         public bool Highlight(bool enable) => true;
         public GripObject[] GetGrips() => null;

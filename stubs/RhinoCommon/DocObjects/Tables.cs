@@ -91,7 +91,11 @@ namespace Rhino.DocObjects
     /// <summary>A font named by its face name.</summary>
     public class Font
     {
-        public Font(string familyName) { FaceName = familyName; FamilyName = familyName; }
+        public Font(string familyName) { FaceName = familyName; FamilyName = familyName; PostScriptName = familyName; }
+        private Font(string familyName, string postScriptName) : this(familyName) { PostScriptName = postScriptName; }
+        public string PostScriptName { get; }
+        public bool IsInstalled { get; private set; }
+        public bool IsSimulated => false;
         public string FaceName { get; }
         public string FamilyName { get; }
         public string QuartetName => FamilyName;
@@ -104,8 +108,9 @@ namespace Rhino.DocObjects
             var names = new List<string>();
             foreach (var dir in new[] { "/usr/share/fonts", "/usr/local/share/fonts", Environment.GetFolderPath(Environment.SpecialFolder.Fonts) })
                 if (!string.IsNullOrEmpty(dir) && Directory.Exists(dir))
-                    names.AddRange(Directory.EnumerateFiles(dir, "*.*tf", SearchOption.AllDirectories).Select(f => Path.GetFileNameWithoutExtension(f).Split('-')[0]));
-            return names.Distinct().Where(n => familyName == null || n == familyName).Select(n => new Font(n)).ToArray();
+                    names.AddRange(Directory.EnumerateFiles(dir, "*.*tf", SearchOption.AllDirectories).Select(Path.GetFileNameWithoutExtension));
+            return names.Distinct().Select(n => new Font(n.Split('-')[0], n) { IsInstalled = true })
+                .Where(f => familyName == null || f.FamilyName == familyName).ToArray();
         }
         public bool Italic { get; set; }
     }

@@ -17,6 +17,7 @@ namespace Rhino.Geometry
             return new Extrusion(new Polyline(profile.Pts), direction, false);
         }
         public override BoundingBox GetBoundingBox(bool accurate) => ToMesh()?.GetBoundingBox(accurate) ?? BoundingBox.Empty;
+        public Brep ToBrep() { var m = ToMesh(); return m == null ? null : new Brep { Faces = { m } }; }
     }
 
     public class PlaneSurface : Surface

@@ -49,6 +49,9 @@ namespace Rhino.Render
         public Vector3d Offset { get; private set; }
         public void SetRepeat(Vector3d value, ChangeContexts changeContext) => Repeat = value;
         public void SetOffset(Vector3d value, ChangeContexts changeContext) => Offset = value;
+        private readonly Dictionary<string, object> _parameters = new Dictionary<string, object>();
+        public bool SetParameter(string parameterName, object value) { _parameters[parameterName] = value; return true; }
+        public object GetParameter(string parameterName) => _parameters.TryGetValue(parameterName, out var v) ? v : null;
     }
 
     public class RenderMaterial : RenderContent
