@@ -10,11 +10,12 @@ namespace Rhino.Geometry
         public abstract ObjectType ObjectType { get; }
 
         public abstract BoundingBox GetBoundingBox(bool accurate);
+        /// <summary>The box of the geometry after the transform.</summary>
         public BoundingBox GetBoundingBox(Transform xform)
         {
-            var b = GetBoundingBox(true);
-            b.Transform(xform);
-            return b;
+            var copy = DuplicateShallowCore();
+            copy.Transform(xform);
+            return copy.GetBoundingBox(true);
         }
         public abstract bool Transform(Transform xform);
         /// <summary>The box of the geometry in the plane's coordinates.</summary>

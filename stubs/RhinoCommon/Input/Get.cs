@@ -340,7 +340,7 @@ namespace Rhino.Input.Custom
         public bool BottomObjectPreference { get; set; }
         public bool ReferenceObjectSelect { get; set; } = true;
         public bool InactiveDetailPickEnabled { get; set; }
-        public void EnablePreSelect(bool enable, bool ignoreUnacceptablePreselectedObjects) => _preSelect = enable;
+        public void EnablePreSelect(bool recognizePreselect, bool noUnselectInitially) => _preSelect = recognizePreselect;
         public void EnablePostSelect(bool enable) { }
         public void EnableHighlight(bool enable) { }
         public void EnableClearObjectsOnEntry(bool enable) { }
@@ -489,9 +489,9 @@ namespace Rhino.Input.Custom
             return false;
         }
         /// <summary>The mesh hit closest along the pick line, if any.</summary>
-        public bool PickFrustumTest(Mesh mesh, MeshPickStyle pickStyle, out Point3d hitPoint, out double depth, out double distance, out int faceIndex)
+        public bool PickFrustumTest(Mesh mesh, MeshPickStyle pickStyle, out Point3d hitPoint, out double depth, out double distance, out MeshHitFlag hitFlag, out int faceIndex)
         {
-            hitPoint = Point3d.Unset; depth = distance = double.MaxValue; faceIndex = -1;
+            hitPoint = Point3d.Unset; depth = distance = double.MaxValue; faceIndex = -1; hitFlag = MeshHitFlag.Face;
             if (mesh == null || !PickLine.IsValid) return false;
             var dir = PickLine.Direction;
             for (int fi = 0; fi < mesh.F.Count; fi++)
@@ -523,6 +523,7 @@ namespace Rhino.Input.Custom
         }
         public void Dispose() { }
         public enum MeshPickStyle { WireframePicking = 0, ShadedModePicking = 1, VertexOnlyPicking = 2 }
+        public enum MeshHitFlag { Invalid = -1, Vertex = 0, Edge = 1, Face = 2 }
     }
     public enum PickMode { Wireframe = 0, Shaded = 1 }
     public enum PickStyle { None = 0, PointPick = 1, WindowPick = 2, CrossingPick = 3 }
