@@ -38,7 +38,7 @@ namespace Rhino
         {
             Objects = new ObjectTable(this);
             Layers = new LayerTable(this);
-            Views = new Display.ViewTable(this);
+            Views = new ViewTable(this);
             NamedViews = new NamedViewTable(this);
             Materials = new MaterialTable(this);
             Strings = new StringTable(this);
@@ -87,7 +87,7 @@ namespace Rhino
 
         public ObjectTable Objects { get; }
         public LayerTable Layers { get; }
-        public Display.ViewTable Views { get; }
+        public ViewTable Views { get; }
         public NamedViewTable NamedViews { get; }
         public MaterialTable Materials { get; }
         public StringTable Strings { get; }

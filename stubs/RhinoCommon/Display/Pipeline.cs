@@ -229,7 +229,8 @@ namespace Rhino.Display
         public double DpiScale => 1.0;
         public Transform ModelTransform => _model.Count > 0 ? _model.Peek() : Transform.Identity;
         public bool ModelTransformIsIdentity => ModelTransform.IsIdentity;
-        public Color[] GetLights() => Array.Empty<Color>();
+        /// <summary>The display's lights: one default light over the camera's shoulder.</summary>
+        public Light[] GetLights() => new[] { new Light { LightStyle = LightStyle.CameraDirectional, Direction = new Vector3d(-1, 1, -3) } };
 
         public static event EventHandler<DrawEventArgs> PreDrawObjects;
         public static event EventHandler<DrawEventArgs> PostDrawObjects;

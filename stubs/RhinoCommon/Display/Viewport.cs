@@ -330,6 +330,15 @@ namespace Rhino.Display
         public RhinoView View { get; }
     }
 
+}
+
+namespace Rhino.DocObjects.Tables
+{
+    using Rhino.Display;
+
+    [Flags]
+    public enum ViewTypeFilter { None = 0, Model = 1, Page = 2, ModelStyleViews = 4, All = 7 }
+
     /// <summary>The document's views: one perspective view to begin with, more as added.</summary>
     public class ViewTable : IEnumerable<RhinoView>
     {
@@ -351,6 +360,8 @@ namespace Rhino.Display
         public void Redraw() { }
         public RhinoView[] GetViewList(bool includeStandardViews, bool includePageViews)
             => _views.Where(v => v is RhinoPageView ? includePageViews : includeStandardViews).ToArray();
+        public RhinoView[] GetViewList(ViewTypeFilter filter)
+            => GetViewList((filter & ViewTypeFilter.Model) != 0, (filter & ViewTypeFilter.Page) != 0);
         public RhinoPageView[] GetPageViews() => _views.OfType<RhinoPageView>().ToArray();
         public RhinoView Find(string mainViewportName, bool compareCaseSensitive)
             => _views.FirstOrDefault(v => string.Equals(v.MainViewport.Name, mainViewportName, compareCaseSensitive ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase));

@@ -191,6 +191,7 @@ namespace Rhino.DocObjects
         public Point3d OriginalLocation { get; internal set; }
         public bool Moved => CurrentLocation != OriginalLocation;
         public int Index { get; internal set; }
+        public Guid OwnerId { get; internal set; }
     }
 
     public class InstanceDefinition

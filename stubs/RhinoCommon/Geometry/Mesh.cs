@@ -385,7 +385,7 @@ namespace Rhino.Geometry
         public Mesh[] Split(Mesh mesh) => Array.Empty<Mesh>();
         public Mesh[] Split(IEnumerable<Mesh> meshes) => Array.Empty<Mesh>();
 
-        public static Mesh[] CreateFromBrep(Brep brep, MeshingParameters meshingParameters) => brep?.Faces.Select(f => f.DuplicateMesh()).ToArray() ?? Array.Empty<Mesh>();
+        public static Mesh[] CreateFromBrep(Brep brep, MeshingParameters meshingParameters) => brep?.FaceMeshes.Select(f => f.DuplicateMesh()).ToArray() ?? Array.Empty<Mesh>();
         public static Mesh CreateFromSurface(Surface surface, MeshingParameters parameters) => surface?.ToMesh();
         public static Mesh CreateFromExtrusion(Extrusion extrusion, MeshingParameters parameters) => extrusion?.ToMesh();
 

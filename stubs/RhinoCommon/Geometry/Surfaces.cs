@@ -17,7 +17,8 @@ namespace Rhino.Geometry
             return new Extrusion(new Polyline(profile.Pts), direction, false);
         }
         public override BoundingBox GetBoundingBox(bool accurate) => ToMesh()?.GetBoundingBox(accurate) ?? BoundingBox.Empty;
-        public Brep ToBrep() { var m = ToMesh(); return m == null ? null : new Brep { Faces = { m } }; }
+        public Brep ToBrep() { var faces = FaceMeshes().Where(m => m != null).ToList(); return faces.Count == 0 ? null : new Brep { FaceMeshes = faces }; }
+        internal virtual IEnumerable<Mesh> FaceMeshes() { yield return ToMesh(); }
     }
 
     public class PlaneSurface : Surface
@@ -57,27 +58,30 @@ namespace Rhino.Geometry
         internal Extrusion(Polyline profile, Vector3d path, bool cap) { _profile = profile; _path = path; _cap = cap && profile.IsClosed; }
         public bool IsSolid => _cap;
         public Mesh GetMesh(MeshType meshType) => ToMesh();
+        /// <summary>One quad for each profile segment, then the two caps.</summary>
+        internal override IEnumerable<Mesh> FaceMeshes()
+        {
+            for (int i = 0; i + 1 < _profile.Count; i++)
+            {
+                var side = new Mesh();
+                side.V.Add((Point3f)_profile[i]); side.V.Add((Point3f)_profile[i + 1]);
+                side.V.Add((Point3f)(_profile[i + 1] + _path)); side.V.Add((Point3f)(_profile[i] + _path));
+                side.F.Add(new MeshFace(0, 1, 2, 3));
+                yield return side;
+            }
+            if (!_cap) yield break;
+            var bottom = Mesh.CreateFromClosedPolyline(_profile);
+            if (bottom == null) yield break;
+            var top = bottom.DuplicateMesh();
+            top.Transform(Geometry.Transform.Translation(_path));
+            bottom.Flip(true, true, true);
+            yield return bottom;
+            yield return top;
+        }
         internal override Mesh ToMesh()
         {
             var m = new Mesh();
-            for (int i = 0; i + 1 < _profile.Count; i++)
-            {
-                int s = m.V.Count;
-                m.V.Add((Point3f)_profile[i]); m.V.Add((Point3f)_profile[i + 1]);
-                m.V.Add((Point3f)(_profile[i + 1] + _path)); m.V.Add((Point3f)(_profile[i] + _path));
-                m.F.Add(new MeshFace(s, s + 1, s + 2, s + 3));
-            }
-            if (_cap)
-            {
-                var bottom = Mesh.CreateFromClosedPolyline(_profile);
-                if (bottom != null)
-                {
-                    var top = bottom.DuplicateMesh();
-                    top.Transform(Geometry.Transform.Translation(_path));
-                    bottom.Flip(true, true, true);
-                    m.Append(bottom); m.Append(top);
-                }
-            }
+            foreach (var f in FaceMeshes()) m.Append(f);
             m.Vertices.CombineIdentical(true, true);
             m.UnifyNormals();
             m.RebuildNormals();
@@ -90,16 +94,17 @@ namespace Rhino.Geometry
     /// <summary>A boundary representation; here only planar regions, each face held as its mesh.</summary>
     public class Brep : GeometryBase
     {
-        internal List<Mesh> Faces = new List<Mesh>();
+        internal List<Mesh> FaceMeshes = new List<Mesh>();
+        public Collections.BrepFaceList Faces => new Collections.BrepFaceList(this);
         public override ObjectType ObjectType => ObjectType.Brep;
         public override BoundingBox GetBoundingBox(bool accurate)
         {
             var b = BoundingBox.Empty;
-            foreach (var f in Faces) b.Union(f.GetBoundingBox(accurate));
+            foreach (var f in FaceMeshes) b.Union(f.GetBoundingBox(accurate));
             return b;
         }
-        public override bool Transform(Transform xform) { foreach (var f in Faces) f.Transform(xform); return true; }
-        protected override GeometryBase DuplicateShallowCore() => new Brep { Faces = Faces.Select(f => f.DuplicateMesh()).ToList() };
+        public override bool Transform(Transform xform) { foreach (var f in FaceMeshes) f.Transform(xform); return true; }
+        protected override GeometryBase DuplicateShallowCore() => new Brep { FaceMeshes = FaceMeshes.Select(f => f.DuplicateMesh()).ToList() };
 
         public static Brep[] CreatePlanarBreps(Curve inputLoop, double tolerance) => CreatePlanarBreps(new[] { inputLoop }, tolerance);
         /// <summary>One planar face for each closed planar curve (inner loops are not cut out).</summary>
@@ -110,7 +115,7 @@ namespace Rhino.Geometry
             {
                 if (c == null || !c.IsClosed || !c.IsPlanar(Math.Max(tolerance, RhinoMath.SqrtEpsilon))) continue;
                 var m = Mesh.CreateFromClosedPolyline(new Polyline(c.Pts));
-                if (m != null) result.Add(new Brep { Faces = { m } });
+                if (m != null) result.Add(new Brep { FaceMeshes = { m } });
             }
             return result.Count == 0 ? null : result.ToArray();
         }
@@ -157,5 +162,52 @@ namespace Rhino.Geometry
             }
             return h;
         }
+    }
+}
+
+namespace Rhino.Geometry.Collections
+{
+    public class BrepFaceList : IEnumerable<BrepFace>
+    {
+        private readonly Brep _brep;
+        internal BrepFaceList(Brep brep) { _brep = brep; }
+        public int Count => _brep.FaceMeshes.Count;
+        public BrepFace this[int index] => new BrepFace(_brep.FaceMeshes[index]);
+        public void RemoveAt(int index) => _brep.FaceMeshes.RemoveAt(index);
+        public IEnumerator<BrepFace> GetEnumerator() => _brep.FaceMeshes.Select(m => new BrepFace(m)).GetEnumerator();
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+}
+
+namespace Rhino.Geometry
+{
+    /// <summary>A face of a brep: a flat or ruled piece, parameterized over [0,1] x [0,1].</summary>
+    public class BrepFace
+    {
+        private readonly Mesh _mesh;
+        internal BrepFace(Mesh mesh) { _mesh = mesh; }
+        public Interval Domain(int direction) => new Interval(0, 1);
+        public bool IsPlanar() => IsPlanar(RhinoMath.ZeroTolerance);
+        public bool IsPlanar(double tolerance)
+        {
+            var n = NormalAt(0.5, 0.5);
+            if (n.IsZero || _mesh.V.Count == 0) return false;
+            var plane = new Plane(_mesh.V[0], n);
+            double tol = Math.Max(tolerance, RhinoMath.SqrtEpsilon * Math.Max(1, _mesh.GetBoundingBox(true).Diagonal.Length));
+            return _mesh.V.All(v => Math.Abs(plane.DistanceTo(v)) <= tol);
+        }
+        /// <summary>The area-weighted normal of the face.</summary>
+        public Vector3d NormalAt(double u, double v)
+        {
+            var n = new Vector3d();
+            foreach (var f in _mesh.F)
+            {
+                Point3d a = _mesh.V[f.A], b = _mesh.V[f.B], c = _mesh.V[f.C], d = _mesh.V[f.D];
+                n += f.IsTriangle ? Vector3d.CrossProduct(b - a, c - a) : Vector3d.CrossProduct(c - a, d - b);
+            }
+            n.Unitize();
+            return n;
+        }
+        public Mesh DuplicateMesh() => _mesh.DuplicateMesh();
     }
 }
