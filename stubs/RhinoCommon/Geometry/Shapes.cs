@@ -7,11 +7,14 @@ namespace Rhino.Geometry
         private Point3d _origin;
         private Vector3d _x, _y, _z;
 
+        /// <summary>A plane through a point with a normal. Its x axis keeps to world x for planes that face
+        /// up or down, and is horizontal for steeper planes, so that their y axis points up.</summary>
         public Plane(Point3d origin, Vector3d normal)
         {
             _origin = origin;
             _z = normal; _z.Unitize();
-            _x = new Vector3d(); _x.PerpendicularTo(_z); _x.Unitize();
+            _x = Math.Abs(_z.Z) > 0.5 ? Vector3d.XAxis - _z * _z.X : Vector3d.CrossProduct(Vector3d.ZAxis, _z);
+            if (!_x.Unitize()) { _x = new Vector3d(); _x.PerpendicularTo(_z); _x.Unitize(); }
             _y = Vector3d.CrossProduct(_z, _x); _y.Unitize();
         }
 
