@@ -4,7 +4,6 @@ using Rhino.Display;
 using Rhino.DocObjects;
 using Rhino.FileIO;
 using Rhino.Geometry;
-using Rhino.UI.Dialogs;
 using SkiaSharp;
 using System;
 using System.Collections.Generic;
@@ -13,7 +12,6 @@ using System.Linq;
 using System.Windows;
 using DocumentEventArgs = Rhino.DocumentEventArgs;
 using syrarix.Exporters.Report;
-using syrarix.Layout;
 using syrarix.License;
 using syrarix.SceneGeneration;
 using syrarix.UI;
@@ -339,5 +337,7 @@ namespace syrarix.Data
         }
         #endregion
 
+        /// <summary>The point-cloud files the last site import fetched; null until one has.</summary>
+        internal static List<syrarix.Core.GIS.Providers.PointCloudProviderFile>? UsageAnalysisPointCloudFiles { get; set; }
     }
 }

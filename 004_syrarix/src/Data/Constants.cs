@@ -1,0 +1,64 @@
+using System;
+using System.IO;
+
+namespace syrarix.Data
+{
+    /// <summary>
+    /// Where the plug-in keeps its files and caches, the services it talks to and the keys and
+    /// account details it sends. Endpoints and keys are settings: each is read from its
+    /// environment variable, and the endpoints default to this machine.
+    /// </summary>
+    internal static class Constants
+    {
+        private static string Directory(string root, string name) =>
+            System.IO.Directory.CreateDirectory(Path.Combine(root, name)).FullName;
+
+        private static string Setting(string variable, string fallback) =>
+            Environment.GetEnvironmentVariable(variable) is { Length: > 0 } value ? value : fallback;
+
+        #region Paths and caches
+        /// <summary>The plug-in's per-user folder (licence store, instance tracker, exports state).</summary>
+        public static string LocalAppDataPath =>
+            Directory(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "syrarix");
+
+        /// <summary>Scratch files: captures, report pages, recordings, exports.</summary>
+        public static string TempDirectoryPath => Directory(Path.GetTempPath(), "syrarix");
+
+        public static string SessionLocalCachePath => Directory(LocalAppDataPath, "Sessions");
+        public static string WeatherDataCache => Directory(LocalAppDataPath, "WeatherData");
+        public static string Cmip6DataCache => Directory(LocalAppDataPath, "Cmip6");
+
+        public static string TempOsmCache => Directory(TempDirectoryPath, "OsmCache");
+        public static string TempEsriCache => Directory(TempDirectoryPath, "EsriCache");
+        public static string TempSwissCache => Directory(TempDirectoryPath, "SwissCache");
+        public static string TempDanishCache => Directory(TempDirectoryPath, "DanishCache");
+        public static string TempGermanCache => Directory(TempDirectoryPath, "GermanCache");
+        public static string TempMapTilesCache => Directory(TempDirectoryPath, "MapTilesCache");
+        public static string TempTerrainCache => Directory(TempDirectoryPath, "TerrainCache");
+        public static string TempBuildingCache => Directory(TempDirectoryPath, "BuildingCache");
+        #endregion
+
+        #region Endpoints and keys
+        /// <summary>Where session telemetry is posted.</summary>
+        public static string TelemetryURL { get; set; } =
+            Setting("SYRARIX_TELEMETRY_URL", "http://127.0.0.1:5080/telemetry");
+
+        /// <summary>The weather file service (answers an EPW archive for ?lat=&amp;lon=).</summary>
+        public static string WeatherApiEndpoint { get; set; } =
+            Setting("SYRARIX_WEATHER_API_ENDPOINT", "http://127.0.0.1:5080/weather");
+
+        /// <summary>The map tile service key; empty when none is set.</summary>
+        public static string ApiKey { get; set; } = Setting("SYRARIX_MAP_API_KEY", string.Empty);
+
+        /// <summary>The Copernicus climate data store key; empty turns the projections off.</summary>
+        public static string CdsApiKey { get; set; } = Setting("SYRARIX_CDS_API_KEY", string.Empty);
+        #endregion
+
+        #region Account (set on sign-in; null before)
+        public static string UserEmail { get; set; }
+        public static string LicenseId { get; set; }
+        public static string LicenseType { get; set; }
+        public static string HardwareId { get; set; }
+        #endregion
+    }
+}
