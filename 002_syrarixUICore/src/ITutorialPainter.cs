@@ -68,7 +68,7 @@ public enum ControlKey { None, Enter, Escape, Backspace, Delete, ArrowLeft, Arro
     Return = Enter, Left = ArrowLeft, Right = ArrowRight, Up = ArrowUp, Down = ArrowDown, CtrlA = A, CtrlC = C, CtrlV = V }
 public enum DaylightOpticalModel { Opaque, ThinGlass, DiffuseTransmitter }
 public enum DockDropKind { None, EdgeStack, MergeAreas, Edge = EdgeStack, DockToEdge = EdgeStack, Merge = MergeAreas }
-public enum DockDropSurface { Hud, Main, World = Hud, Desktop = Hud, Nested = Main }
+public enum DockDropSurface { Hud, Main, World = Hud, Desktop = Hud, Nested = Main, Edge = Hud, Area = Main, Left = Hud }
 /// <summary>
 /// Each member corresponds to one case in Helpers.ApplyEasing. A member without a case there falls
 /// back to linear.

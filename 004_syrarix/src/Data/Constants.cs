@@ -47,6 +47,10 @@ namespace syrarix.Data
         public static string WeatherApiEndpoint { get; set; } =
             Setting("SYRARIX_WEATHER_API_ENDPOINT", "http://127.0.0.1:5080/weather");
 
+        /// <summary>The report payment service (entitlement and redeem requests are posted under it).</summary>
+        public static string ReportPaymentEndpoint { get; set; } =
+            Setting("SYRARIX_REPORT_PAYMENT_URL", "http://127.0.0.1:5080/report-payment/");
+
         /// <summary>The map tile service key; empty when none is set.</summary>
         public static string ApiKey { get; set; } = Setting("SYRARIX_MAP_API_KEY", string.Empty);
 

@@ -1,17 +1,10 @@
-using Syrarix.Rhino8;
 using syrarix.AI;
 using syrarix.Data;
 using syrarix.Data.Interfaces;
-using syrarix.Data.Networking;
-using syrarix.Data.Networking.Api;
 using syrarix.Data.Statistics;
-using syrarix.Documentation;
 using syrarix.Properties;
 using syrarix.Services;
 using syrarix.UI.Core;
-using syrarix.UI.Views;
-using syrarix.UI.Windows;
-using syrarix.UI.WPF;
 using syrarix.Utils;
 using Newtonsoft.Json.Linq;
 using RhinoWindows.Controls;
@@ -283,9 +276,9 @@ namespace syrarix.UI
             // The panel starts hidden. UpdateHudStatsVisibility decides whether to show it once
             // the providers are subscribed.
             _hudStatsPanel.Visible = false;
-            Rebind();
+            UpdateHudAreaUnitLabel();
             UnitBinding unitBinding = SyrarixData.GlobalSettings.UnitSystem;
-            var unitChanged = new System.ComponentModel.PropertyChangedEventHandler((_, _) => Rebind());
+            var unitChanged = new System.ComponentModel.PropertyChangedEventHandler((_, _) => UpdateHudAreaUnitLabel());
             unitBinding.PropertyChanged += unitChanged;
             // The unit handler is detached when the panel is disposed, so a rebuild does not leak
             // handlers on the shared unit binding.

@@ -2,7 +2,6 @@ using Eto.Drawing;
 using Eto.Forms;
 using syrarix.Data;
 using syrarix.Services;
-using syrarix.UI.Controls.GIS;
 using syrarix.Utils;
 using PdfSharp.Pdf.Advanced;
 using Rhino;
@@ -24,9 +23,6 @@ using Newtonsoft.Json;
 using syrarix.UI.Controls;
 using System.Windows.Threading;
 using System.Windows.Media.Animation;
-using DaylightCalibrationSource = syrarix.Data.ContextSource;
-using syrarix.Rhino.Sunlight;
-using syrarix.Core.GIS.IO;
 using System.Net.Http;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
@@ -191,7 +187,7 @@ namespace syrarix.UI
         /// </summary>
         private static void OnManagerToggleChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
-            if (e.PropertyName == nameof(Switch.Active))
+            if (e.PropertyName == nameof(BooleanBinding.Active))
             {
                 QueueHudOverlayUpdate();
             }
@@ -199,7 +195,7 @@ namespace syrarix.UI
 
         private static void OnDisplayStatisticsChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
-            if (e.PropertyName == nameof(Switch.Active))
+            if (e.PropertyName == nameof(BooleanBinding.Active))
             {
                 UpdateHudStatsVisibility();
             }
@@ -207,7 +203,7 @@ namespace syrarix.UI
 
         private static void OnComfortStandardChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
-            if (e.PropertyName == nameof(EnumToggle.CurrentValue))
+            if (e.PropertyName == nameof(NumericalBinding.CurrentValue))
             {
                 QueueHudOverlayUpdate();
             }
@@ -219,7 +215,7 @@ namespace syrarix.UI
         /// </summary>
         private static void OnSeasonInputChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
-            if (e.PropertyName == nameof(syrarix.Data.TextInput.Text) || e.PropertyName == nameof(MinMaxSteps.CurrentValue))
+            if (e.PropertyName == nameof(syrarix.Data.TextInput.Text) || e.PropertyName == nameof(NumericalBinding.CurrentValue))
             {
                 SeasonResolver.ApplyActiveSeasonToAllTrees();
             }
@@ -645,7 +641,7 @@ namespace syrarix.UI
         {
             // The suppress flag lets SetInsightsSlideoutToggle bring the toggle in line with the
             // window without showing or hiding it again.
-            if (e.PropertyName != nameof(Switch.Active) || _suppressInsightsSlideoutToggleChanged)
+            if (e.PropertyName != nameof(BooleanBinding.Active) || _suppressInsightsSlideoutToggleChanged)
             {
                 return;
             }

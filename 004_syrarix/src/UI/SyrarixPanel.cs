@@ -3,6 +3,7 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using syrarix.Data;
 using syrarix.UI.Core;
+using Icon = System.Drawing.Icon;
 
 namespace syrarix.UI
 {

@@ -309,6 +309,9 @@ namespace Rhino.Display
         public static event EventHandler<ViewEventArgs> Rename;
         internal static void RaiseCreate(RhinoView v) => Create?.Invoke(null, new ViewEventArgs(v));
         internal static void RaiseSetActive(RhinoView v) => SetActive?.Invoke(null, new ViewEventArgs(v));
+        /// <summary>The view's window (none here) and its bounds on screen (the client bounds: there are no windows).</summary>
+        public IntPtr Handle => IntPtr.Zero;
+        public Rectangle ScreenRectangle => Bounds;
     }
 
     public class RhinoPageView : RhinoView
