@@ -35,6 +35,17 @@ public class SearchDropDown : Button
 
     private DateTime _lastDropDownMouseDownUtc;
 
+    /// <summary>
+    /// A click opens or closes the search panel; as with <see cref="TextDropDown"/> the panel is
+    /// not a toggle state of the button.
+    /// </summary>
+    public SearchDropDown() : base(CreateContent(out var selectedLabel))
+    {
+        _selectedLabel = selectedLabel;
+        ((Control)this).DropDownContentFactory = CreateDropdownContent;
+        Clicked.Subscribe(OnButtonClicked);
+    }
+
     public void SetSelectedText(string text)
     {
         _selectedLabel.Text = text ?? string.Empty;

@@ -143,6 +143,22 @@ public class TextDropDown : Button
 	private Drawing.SizeF _textOffset;
 	private Drawing.SizeF _arrowOffset;
 
+	/// <summary>
+	/// A click opens or closes the item list; the list is not a toggle state of the button, so
+	/// its factory is set on the control rather than through the button.
+	/// </summary>
+	public TextDropDown() : base(CreateContent(out var textLabel, out var arrowIcon))
+	{
+		_textLabel = textLabel;
+		_arrowIcon = arrowIcon;
+		_items = new List<string>();
+		((Control)this).DropDownContentFactory = CreateDropdownContent;
+		Clicked.Subscribe(OnToggleRequested);
+		StyleManager.ColorChanged += OnDropDownColorChanged;
+		ApplyChromeColors();
+		UpdateDisplayText();
+	}
+
 	private static StackPanel CreateContent(out Label textLabel, out Icon arrowIcon)
 	{
 		// 1. Create Label

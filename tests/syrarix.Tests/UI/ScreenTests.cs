@@ -43,19 +43,11 @@ public class ScreenTests : IDisposable
         return count;
     }
 
-    /// <summary>
-    /// UICore's TextDropDown has no constructor yet, so its label is null and the screens that
-    /// set a drop-down's selection stop there; these tests wait for it.
-    /// </summary>
-    private const string NeedsTextDropDown = "TextDropDown (UICore) has no constructor yet";
-
     public static TheoryData<string> Screens => new()
     {
-        "Daylight", "Wind", "Stormwater", "Earthworks", "Views",
+        "Sunlight", "Daylight", "Wind", "Microclimate", "Stormwater", "Earthworks", "Views",
         "Biodiversity", "Eula", "Seat", "ClaimRequest", "Quota", "LicensePending"
     };
-
-    public static TheoryData<string> ScreensWithDropDowns => new() { "Sunlight", "Microclimate" };
 
     private Control BuildScreen(string name)
     {
@@ -87,10 +79,6 @@ public class ScreenTests : IDisposable
         return manager;
     }
 
-    [Theory(Skip = NeedsTextDropDown)]
-    [MemberData(nameof(ScreensWithDropDowns))]
-    public void ScreenWithDropDownsBuildsLaysOutAndDraws(string name) => ScreenBuildsLaysOutAndDraws(name);
-
     [Theory]
     [MemberData(nameof(Screens))]
     public void ScreenBuildsLaysOutAndDraws(string name)
@@ -105,7 +93,7 @@ public class ScreenTests : IDisposable
         Assert.True(InkPixels(bitmap) > 500, $"{name} drew next to nothing");
     }
 
-    [Fact(Skip = NeedsTextDropDown)]
+    [Fact]
     public void InsightsLoadsItsDetailsFromTheWeatherAndSwitchesGroupsFromItsMenu()
     {
         var screen = (InsightsContentPanel)InsightsUI.Build(_settings, StandIn.Create<IAIService>(), NullUsageLogger.Instance, initialGroupIndex: 0);
