@@ -7,15 +7,19 @@ namespace syrarix.ExampleUI;
 /// <summary>
 /// Hosts a screen the way the plug-in's Skia panel does, without a window: a size in DIPs, the
 /// panel's layout, redraw and animation requests, frame ticks for the animation manager, mouse
-/// input in panel coordinates, and a raster surface that is written out as PNG.
+/// input in panel coordinates, work the host runs between frames (idle), and a raster surface
+/// that is written out as PNG.
 /// </summary>
 public sealed class OffscreenHost
 {
     private const float FrameSeconds = 1f / 60f;
 
-    public OffscreenHost(Panel panel, float width, float height, float scale = 1f)
+    private readonly Action? _idle;
+
+    public OffscreenHost(Panel panel, float width, float height, float scale = 1f, Action? idle = null)
     {
         Panel = panel;
+        _idle = idle;
         Size = new SizeF(width, height);
         Scale = scale;
         panel.NeedsRedraw = () => NeedsRender = true;
@@ -45,6 +49,7 @@ public sealed class OffscreenHost
     {
         for (int i = 0; i < frames; i++)
         {
+            _idle?.Invoke();
             AnimationManager.Instance.Tick(FrameSeconds);
             if (NeedsLayout)
                 Layout();

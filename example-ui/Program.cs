@@ -1,28 +1,25 @@
-using syrarix.Data.Interfaces;
 using syrarix.ExampleUI;
-using syrarix.UI;
 using syrarix.UI.Core;
 
-// Opens the site insights screen for a site with a year of weather, lets its details load, picks
-// the Wind group in its menu with a click and writes the screen to a PNG
-// (default: insights.png in the working directory).
-string output = args.Length > 0 ? args[0] : "insights.png";
+// Builds the main screen as the plug-in's panel does (MainUI.Build with the host's services) for
+// a signed-in user at a site with a year of weather, picks the Wind tab in its menu with a click
+// and writes the screen to a PNG (default: main.png in the working directory). No analysis is
+// licensed here, so the tab shows what an unlicensed user sees.
+string output = args.Length > 0 ? args[0] : "main.png";
 string work = Directory.CreateTempSubdirectory("syrarix-example-ui").FullName;
 try
 {
     var settings = Site.CreateSettings(work);
-    var screen = (InsightsContentPanel)InsightsUI.Build(settings, StandIn.Create<IAIService>(), NullUsageLogger.Instance);
-    var host = new OffscreenHost(screen, 1100, 1500);
-    host.Settle();
-    screen.EnsureDetailsLoaded();
+    var main = new MainScreen(settings) { Auth = StandIn.Create<syrarix.Data.Interfaces.IAuthService>() };
+    main.Auth.IsLoggedIn.Active = true;
+    var host = new OffscreenHost(main.Build(), 480, 1000, idle: main.Ui.Run);
     host.Settle();
 
-    var groupButtons = screen.ChromeHeader!.Children.OfType<Button>().ToList();
-    host.Click(OffscreenHost.CenterOf(groupButtons[2]));
+    host.Click(OffscreenHost.CenterOf(MainScreen.MenuButtons().Single(b => b.Text == "Wind")));
     host.Settle();
 
     host.SavePng(output);
-    Console.WriteLine($"Insights, Wind group: {Path.GetFullPath(output)}");
+    Console.WriteLine($"Main screen, {settings.ActiveTabName.Text} tab: {Path.GetFullPath(output)}");
 }
 finally
 {

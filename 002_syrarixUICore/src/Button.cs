@@ -181,6 +181,16 @@ public class Button : Panel
 
 	public Control Content => _content;
 
+	/// <summary>Looks a button can take on top of its background colours.</summary>
+	public enum Style
+	{
+		Default,
+		/// <summary>An outline in the border colour, in the accent colour while on.</summary>
+		Bordered
+	}
+
+	public Style VisualStyle { get; set; }
+
 	/// <summary>
 	/// Text, Font and TextAlignment affect only label content; with other content their setters do
 	/// nothing.
@@ -415,6 +425,20 @@ public class Button : Panel
 		// Draw our own background
 		BackgroundColor = _currentColor;
 		base.Draw(canvas);
+		if (VisualStyle == Style.Bordered && Visible)
+		{
+			using var border = new SKPaint
+			{
+				Style = SKPaintStyle.Stroke,
+				StrokeWidth = 1f,
+				IsAntialias = true,
+				Color = StyleManager.GetColor(IsOn ? ColorKey.Accent : ColorKey.Border)
+			};
+			var shadow = GetShadowPadding();
+			var rect = new SKRect(shadow.Left, shadow.Top, Bounds.Width - shadow.Right, Bounds.Height - shadow.Bottom);
+			rect.Inflate(-0.5f, -0.5f);
+			canvas.DrawRoundRect(rect, CornerRadius, CornerRadius, border);
+		}
 	}
 
 	internal protected override Control? HitTest(PointF localPoint)

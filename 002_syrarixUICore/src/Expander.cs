@@ -394,6 +394,12 @@ namespace syrarix.UI.Core
                 float contentY = y;
                 if (HeaderPlacement == HeaderPlacement.Top)
                     contentY += headerHeight;
+                else if (HeaderPlacement == HeaderPlacement.Center)
+                {
+                    headerRect.Width = Math.Min(width, _headerButton.DesiredSize.Width);
+                    headerRect.X = x + (width - headerRect.Width) / 2;
+                    contentY += headerHeight;
+                }
                 else if (HeaderPlacement == HeaderPlacement.Bottom)
                 {
                     // With a bottom header, content fills from the top and the header sits at the
@@ -420,6 +426,12 @@ namespace syrarix.UI.Core
                 float contentX = x;
                 if (HeaderPlacement == HeaderPlacement.Left)
                     contentX += headerWidth;
+                else if (HeaderPlacement == HeaderPlacement.Center)
+                {
+                    headerRect.Height = Math.Min(height, _headerButton.DesiredSize.Height);
+                    headerRect.Y = y + (height - headerRect.Height) / 2;
+                    contentX += headerWidth;
+                }
                 else if (HeaderPlacement == HeaderPlacement.Right)
                 {
                     headerRect.X = x + width - headerWidth;

@@ -78,5 +78,7 @@ public enum EasingType { Linear, EaseInQuad, EaseOutQuad, EaseInOutQuad, EaseInC
     // Other names callers use for the curves above.
     EaseOut = EaseOutQuad, QuadraticOut = EaseOutQuad, CubicInOut = EaseInOutCubic, Snappy = EaseOutCubic }
 public enum GradientControlMode { Normal, HUD, Default = Normal, Thin = HUD }
-public enum HeaderPlacement { Left, Right, Top, Bottom }
+public enum HeaderPlacement { Left, Right, Top, Bottom,
+    /// <summary>Before the content like Left or Top, centred across the strip at its own size.</summary>
+    Center }
 public enum HorizontalAlignment { Left, Center, Right, Stretch, Fill = Stretch }

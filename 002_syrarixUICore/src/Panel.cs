@@ -333,6 +333,26 @@ public class Panel : Control
 
     private float _fadeOutStartOpacity = 1f;
 
+    private bool _forceHighContrast;
+
+    /// <summary>
+    /// Draws the plain background colour without its gradient layers (see
+    /// <see cref="Behaviour.HighContrast"/>).
+    /// </summary>
+    public bool ForceHighContrast
+    {
+        get => _forceHighContrast;
+        set
+        {
+            if (_forceHighContrast != value)
+            {
+                _forceHighContrast = value;
+                _paintsInvalid = true;
+                MarkDirty();
+            }
+        }
+    }
+
     public List<GradientConfig> GradientConfigs { get; } = new();
     private List<GradientConfig> _previousGradientConfigs = new();
     private float _gradientTransitionFraction = 1.0f;
@@ -1088,9 +1108,9 @@ public class Panel : Control
 
         var layeredShaders = new List<SKShader>();
 
-        var needsShaderLayer =
-            GradientConfigs.Count > 0 || (BackgroundGradientType != GradientType.None &&
-                                          GradientColors.Count >= 2);
+        var needsShaderLayer = !ForceHighContrast &&
+            (GradientConfigs.Count > 0 || (BackgroundGradientType != GradientType.None &&
+                                           GradientColors.Count >= 2));
 
         // A solid background is added as the bottom shader layer only when gradients exist, so it
         // blends under them. Otherwise the paint colour alone is used.
@@ -1099,7 +1119,7 @@ public class Panel : Control
             layeredShaders.Add(SKShader.CreateColor(BackgroundColor));
         }
 
-        if (GradientConfigs.Count > 0)
+        if (needsShaderLayer && GradientConfigs.Count > 0)
         {
             // Per-layer interpolation only runs when the old and new config lists have the same
             // length; otherwise the new configs are drawn directly with no transition. Pairs are
@@ -1127,7 +1147,7 @@ public class Panel : Control
                 }
             }
         }
-        else if (BackgroundGradientType != GradientType.None && GradientColors.Count >= 2)
+        else if (needsShaderLayer)
         {
             var config = new GradientConfig
             {

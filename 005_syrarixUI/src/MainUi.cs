@@ -1119,10 +1119,12 @@ namespace syrarix.UI
 
             InitializeOverlayStructure();
 
-            _windowingShell = new MainWindowingShell(layeredRoot, globalSettings);
-            var mainLayer = _windowingShell.MainTabPanel;
+            var mainLayer = new MainTabPanel();
+            var shell = _windowingShell = new MainWindowingShell(mainLayer);
+            layeredRoot.AddChild(shell);
             mainLayer.ForceHighContrast = Behaviour.HighContrast;
             _overlayCurtain!.ForceHighContrast = Behaviour.HighContrast;
+            layeredRoot.AddChild(_overlayCurtain);
 
             var contentWrapper = mainLayer.ContentFrame;
             _authService = authService;
@@ -1240,7 +1242,7 @@ namespace syrarix.UI
                 authService.RequiresEulaAcceptance.PropertyChanged -= eulaChangedHandler;
                 authService.SeatChanged -= seatChangedHandler;
                 authService.SeatClaimRequested -= seatClaimHandler;
-                if (ReferenceEquals(_windowingShell, mainLayer))
+                if (ReferenceEquals(_windowingShell, shell))
                     _windowingShell = null;
             };
 
@@ -1265,7 +1267,8 @@ namespace syrarix.UI
                 // A saved title that matches no tab gives -1 from FindIndex, which falls back to
                 // the first tab.
                 int initialIndex = Math.Max(0, tabItems.FindIndex(t => t.Page.Title == savedName));
-                int selectedIndex = initialIndex;
+                // Nothing is selected until the first switch below shows the initial tab.
+                int selectedIndex = -1;
 
                 List<Button> menuButtons = [];
 
@@ -1585,13 +1588,10 @@ namespace syrarix.UI
                     var btn = new Button
                     {
                         Text = tabItems[i].Page.Title,
-                        LayoutMode = LayoutMode.Responsive,
-                        WidthWeight = 1f,
                         VisualStyle = Button.Style.Bordered,
                         TextAlignment = TextAlignment.Center,
-                        FontSize = StyleManager.CurrentTheme.FontSizeSmall,
-                        Margin = new Thickness { Left = 3, Right = 3 },
-                        Padding = Thickness.Zero,
+                        Font = LabelFont.Small,
+                        Padding = new Padding(0),
                         HorizontalAlignment = HorizontalAlignment.Stretch
                     };
                     // A menu click is the one path that may proceed without site data.
@@ -1634,6 +1634,7 @@ namespace syrarix.UI
                     }
 
                     menuButtons.Add(btn);
+                    mainLayer.Header.AddChild(btn);
                 }
 
                 // Entering or leaving site selection starts or stops the start-tab colour cycle.
