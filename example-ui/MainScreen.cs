@@ -28,8 +28,11 @@ public sealed class MainScreen(IGlobalSettings settings)
         ((MainTabPanel)MainUI.WindowingShell!.Children[0]).Header.Children.OfType<Button>().ToList();
 }
 
-/// <summary>The host's UI thread: work handed to InvokeOnUiThread runs between frames.</summary>
-public sealed class UiThread
+/// <summary>
+/// The host's UI thread: work handed to InvokeOnUiThread, and continuations posted to it as the
+/// thread's synchronization context, run between frames.
+/// </summary>
+public sealed class UiThread : SynchronizationContext
 {
     private readonly Queue<Action> _work = new();
 
@@ -37,6 +40,8 @@ public sealed class UiThread
     {
         lock (_work) _work.Enqueue(action);
     }
+
+    public override void Post(SendOrPostCallback d, object? state) => Invoke(() => d(state));
 
     public void Run()
     {

@@ -1,7 +1,7 @@
 // Stand-in for the services the plug-in (004) hands the screens: its GlobalSettings, the analysis
 // managers, the sign-in, assistant and clipboard services. Every property keeps what is set on it;
-// an unset binding property gets one fresh binding of its type, collections come empty and every
-// other member answers its default.
+// an unset binding property gets one fresh binding of its type, collections come empty, a method
+// answers what With set under its name, and every other member answers its default.
 // Events are kept so Raise can fire them.
 using System.Reflection;
 using syrarix.Data;
@@ -15,7 +15,10 @@ public class StandIn : DispatchProxy
 
     public static T Create<T>() where T : class => Create<T, StandIn>();
 
-    /// <summary>Sets a property of a stand-in, also one the interface only lets callers read.</summary>
+    /// <summary>
+    /// Sets a property of a stand-in, also one the interface only lets callers read, or what a
+    /// method of that name answers.
+    /// </summary>
     public static T With<T>(T standIn, string property, object? value) where T : class
     {
         ((StandIn)(object)standIn)._values[property] = value;
@@ -48,7 +51,7 @@ public class StandIn : DispatchProxy
             _events[key] = add ? Delegate.Combine(_events.GetValueOrDefault(key), handler) : Delegate.Remove(_events.GetValueOrDefault(key), handler);
             return null;
         }
-        return NewValue(method.ReturnType, binding: false);
+        return _values.TryGetValue(name, out var answer) ? answer : NewValue(method.ReturnType, binding: false);
     }
 
     private static object? NewValue(Type type, bool binding = true)

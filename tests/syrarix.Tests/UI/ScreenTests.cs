@@ -118,6 +118,30 @@ public class ScreenTests : IDisposable
     }
 
     [Fact]
+    public void LegendBarOpensItsSwatchFromTheSunButtonsTriangle()
+    {
+        var panel = new StackPanel { EnableDropShadow = false };
+        panel.AddChild(LegendBar.Build(24, 4));
+        var host = new OffscreenHost(panel, 420, 60);
+        host.Settle(0.5f);
+        var split = Tree(panel).OfType<SplitButton>().Single();
+        Assert.Equal(24, split.Bounds.Width);
+
+        // The expand triangle sits in the sun button's lower left corner.
+        var origin = split.Header.GetVisualPosition();
+        host.Click(new PointF(origin.X + 3, origin.Y + split.Header.Bounds.Height - 3));
+        for (int i = 0; i < 100 && split.Bounds.Width < 228; i++)
+        {
+            Thread.Sleep(10);
+            host.Tick();
+        }
+
+        using var bitmap = host.Render();
+        Assert.Equal(228, split.Bounds.Width, 0.5f);
+        Assert.True(bitmap.Pixels.Count(p => p == SKColors.Magenta) > 150 * 20);
+    }
+
+    [Fact]
     public void DaylightQualityToggleWritesTheSampleCountOfItsManager()
     {
         var manager = StandIn.Create<IDaylightManager>();
