@@ -158,16 +158,16 @@ namespace syrarix
             _filteredIndexCount = indices.Count;
             _useFilteredIndices = true;
 
-            GLWrapper.glBindBuffer(GLConstants.GL_ELEMENT_ARRAY_BUFFER, _filteredIbo);
+            GLWrapper.glBindBuffer(GLWrapper.GL_ELEMENT_ARRAY_BUFFER, _filteredIbo);
             // When every triangle is culled, a zero-length buffer is uploaded and drawing uses a
             // count of 0.
             if (indices.Count == 0)
             {
                 GLWrapper.glBufferData(
-                    GLConstants.GL_ELEMENT_ARRAY_BUFFER,
+                    GLWrapper.GL_ELEMENT_ARRAY_BUFFER,
                     IntPtr.Zero,
                     IntPtr.Zero,
-                    GLConstants.GL_STATIC_DRAW);
+                    GLWrapper.GL_STATIC_DRAW);
             }
             else
             {
@@ -175,13 +175,13 @@ namespace syrarix
                 fixed (int* ptr = arr)
                 {
                     GLWrapper.glBufferData(
-                        GLConstants.GL_ELEMENT_ARRAY_BUFFER,
+                        GLWrapper.GL_ELEMENT_ARRAY_BUFFER,
                         new IntPtr(arr.Length * sizeof(int)),
                         (IntPtr)ptr,
-                        GLConstants.GL_STATIC_DRAW);
+                        GLWrapper.GL_STATIC_DRAW);
                 }
             }
-            GLWrapper.glBindBuffer(GLConstants.GL_ELEMENT_ARRAY_BUFFER, 0);
+            GLWrapper.glBindBuffer(GLWrapper.GL_ELEMENT_ARRAY_BUFFER, 0);
         }
 
         private static void AddTriangle(List<int> indices, int a, int b, int c)

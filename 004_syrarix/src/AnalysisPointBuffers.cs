@@ -29,12 +29,12 @@ namespace syrarix
             PointCount = pointCount;
             GLWrapper.glGenBuffers(1, out var buffers);
             VboVertices = buffers[0];
-            GLWrapper.glBindBuffer(GLConstants.GL_ARRAY_BUFFER, VboVertices);
+            GLWrapper.glBindBuffer(GLWrapper.GL_ARRAY_BUFFER, VboVertices);
             GLWrapper.glBufferData(
-                GLConstants.GL_ARRAY_BUFFER,
+                GLWrapper.GL_ARRAY_BUFFER,
                 new IntPtr(pointCount * 3L * sizeof(float)),
                 scenePoints,
-                GLConstants.GL_STATIC_DRAW);
+                GLWrapper.GL_STATIC_DRAW);
             ConfigureVAO();
         }
 
@@ -46,11 +46,11 @@ namespace syrarix
             GLWrapper.glGenVertexArrays(1, out var vaos);
             VaoId = vaos[0];
             GLWrapper.glBindVertexArray(VaoId);
-            GLWrapper.glEnableClientState(GLConstants.GL_VERTEX_ARRAY);
-            GLWrapper.glBindBuffer(GLConstants.GL_ARRAY_BUFFER, VboVertices);
-            GLWrapper.glVertexPointer(3, GLConstants.GL_FLOAT, 0, IntPtr.Zero);
+            GLWrapper.glEnableClientState(GLWrapper.GL_VERTEX_ARRAY);
+            GLWrapper.glBindBuffer(GLWrapper.GL_ARRAY_BUFFER, VboVertices);
+            GLWrapper.glVertexPointer(3, GLWrapper.GL_FLOAT, 0, IntPtr.Zero);
             GLWrapper.glBindVertexArray(0);
-            GLWrapper.glBindBuffer(GLConstants.GL_ARRAY_BUFFER, 0);
+            GLWrapper.glBindBuffer(GLWrapper.GL_ARRAY_BUFFER, 0);
         }
     }
 }

@@ -3,7 +3,6 @@ using Rhino.DocObjects;
 using Rhino.Geometry;
 using OpenGL;
 using syrarix.Data;
-using syrarix.Gh;
 using syrarix.Utils;
 using System;
 using System.Collections.Generic;
@@ -891,16 +890,16 @@ namespace syrarix
                 using var effectStateScope = new OpenGLStateScope(saveRenderingAssets: true);
                 using var _ = new OpenGLClippingPlaneScope(e);
 
-                GLWrapper.glMatrixMode(GLConstants.GL_PROJECTION);
+                GLWrapper.glMatrixMode(GLWrapper.GL_PROJECTION);
                 GLWrapper.glLoadMatrixf(dp.GetOpenGLCameraToClip());
 
                 _modelMatrix = dp.GetOpenGLWorldToCamera(true);
-                GLWrapper.glMatrixMode(GLConstants.GL_MODELVIEW);
+                GLWrapper.glMatrixMode(GLWrapper.GL_MODELVIEW);
                 GLWrapper.glLoadMatrixf(_modelMatrix);
 
-                GLWrapper.glDepthFunc(GLConstants.GL_LEQUAL);
-                GLWrapper.glDisable(GLConstants.GL_TEXTURE_2D);
-                GLWrapper.glPolygonMode(GLConstants.GL_FRONT_AND_BACK, GLConstants.GL_LINE);
+                GLWrapper.glDepthFunc(GLWrapper.GL_LEQUAL);
+                GLWrapper.glDisable(GLWrapper.GL_TEXTURE_2D);
+                GLWrapper.glPolygonMode(GLWrapper.GL_FRONT_AND_BACK, GLWrapper.GL_LINE);
                 GLWrapper.glLineWidth(request.AlwaysInFront ? 2.0f : 1.0f);
                 GLWrapper.glColor4f(
                     request.Color.R / 255.0f,
@@ -908,8 +907,8 @@ namespace syrarix
                     request.Color.B / 255.0f,
                     FilteredSurfaceAlpha);
                 GLWrapper.glBindVertexArray(buffers.VaoId);
-                GLWrapper.glBindBuffer(GLConstants.GL_ELEMENT_ARRAY_BUFFER, buffers.Ibo);
-                GLWrapper.glDrawElements(GLConstants.GL_TRIANGLES, buffers.IndexCount, GLConstants.GL_UNSIGNED_INT, IntPtr.Zero);
+                GLWrapper.glBindBuffer(GLWrapper.GL_ELEMENT_ARRAY_BUFFER, buffers.Ibo);
+                GLWrapper.glDrawElements(GLWrapper.GL_TRIANGLES, buffers.IndexCount, GLWrapper.GL_UNSIGNED_INT, IntPtr.Zero);
             }
             finally
             {
@@ -1140,32 +1139,32 @@ namespace syrarix
                 using (new OpenGLStateScope(saveRenderingAssets: true))
                 using (new OpenGLClippingPlaneScope(e))
                 {
-                    GLWrapper.glMatrixMode(GLConstants.GL_PROJECTION);
+                    GLWrapper.glMatrixMode(GLWrapper.GL_PROJECTION);
                     GLWrapper.glLoadMatrixf(dp.GetOpenGLCameraToClip());
 
                     if (blend)
                     {
-                        GLWrapper.glDepthFunc(GLConstants.GL_LEQUAL);
-                        GLWrapper.glEnable(GLConstants.GL_POLYGON_OFFSET_FILL);
+                        GLWrapper.glDepthFunc(GLWrapper.GL_LEQUAL);
+                        GLWrapper.glEnable(GLWrapper.GL_POLYGON_OFFSET_FILL);
                         GLWrapper.glPolygonOffset(-1.0f, -1.0f);
-                        GLWrapper.glEnable(GLConstants.GL_BLEND);
+                        GLWrapper.glEnable(GLWrapper.GL_BLEND);
                         // Multiply blending: the result texture tints whatever Rhino already drew
                         // beneath it.
-                        GLWrapper.glBlendFunc(GLConstants.GL_DST_COLOR, GLConstants.GL_ZERO);
+                        GLWrapper.glBlendFunc(GLWrapper.GL_DST_COLOR, GLWrapper.GL_ZERO);
                     }
                     else
                     {
-                        GLWrapper.glDepthFunc(GLConstants.GL_LEQUAL);
-                        GLWrapper.glEnable(GLConstants.GL_BLEND);
-                        GLWrapper.glBlendFunc(GLConstants.GL_SRC_ALPHA, GLConstants.GL_ONE_MINUS_SRC_ALPHA);
+                        GLWrapper.glDepthFunc(GLWrapper.GL_LEQUAL);
+                        GLWrapper.glEnable(GLWrapper.GL_BLEND);
+                        GLWrapper.glBlendFunc(GLWrapper.GL_SRC_ALPHA, GLWrapper.GL_ONE_MINUS_SRC_ALPHA);
                     }
 
                     GLWrapper.glColor4f(1f, 1f, 1f, 1f);
-                    GLWrapper.glEnable(GLConstants.GL_TEXTURE_2D);
-                    GLWrapper.glEnable(GLConstants.GL_ALPHA_TEST);
+                    GLWrapper.glEnable(GLWrapper.GL_TEXTURE_2D);
+                    GLWrapper.glEnable(GLWrapper.GL_ALPHA_TEST);
                     // Alpha test drops texels with alpha 0, so transparent parts of the result
                     // texture leave the surface below visible.
-                    GLWrapper.glAlphaFunc(GLConstants.GL_GREATER, 0.0f);
+                    GLWrapper.glAlphaFunc(GLWrapper.GL_GREATER, 0.0f);
 
                     foreach (AnalysisDrawRequest request in requests)
                     {
@@ -1193,7 +1192,7 @@ namespace syrarix
                             modelTransformPushed = true;
                             pushedModelTransform = displayTransform;
                             _modelMatrix = dp.GetOpenGLWorldToCamera(true);
-                            GLWrapper.glMatrixMode(GLConstants.GL_MODELVIEW);
+                            GLWrapper.glMatrixMode(GLWrapper.GL_MODELVIEW);
                             GLWrapper.glLoadMatrixf(_modelMatrix);
                         }
                         DrawAnalysisMeshBuffers(analysisMesh, buffers, excludedBasePass: !blend);
@@ -1207,8 +1206,8 @@ namespace syrarix
                         modelTransformPushed = false;
                     }
                     GLWrapper.glBindVertexArray(0);
-                    GLWrapper.glBindTexture(GLConstants.GL_TEXTURE_2D, 0);
-                    GLWrapper.glDisable(GLConstants.GL_TEXTURE_2D);
+                    GLWrapper.glBindTexture(GLWrapper.GL_TEXTURE_2D, 0);
+                    GLWrapper.glDisable(GLWrapper.GL_TEXTURE_2D);
                     DrawAnalysisPointClouds(e, requests);
                 }
 
@@ -1299,41 +1298,41 @@ namespace syrarix
                     using var _ = new OpenGLClippingPlaneScope(e);
 
                     // Set up projection matrix
-                    GLWrapper.glMatrixMode(GLConstants.GL_PROJECTION);
+                    GLWrapper.glMatrixMode(GLWrapper.GL_PROJECTION);
                     GLWrapper.glLoadMatrixf(dp.GetOpenGLCameraToClip());
 
                     _modelMatrix = dp.GetOpenGLWorldToCamera(true);
-                    GLWrapper.glMatrixMode(GLConstants.GL_MODELVIEW);
+                    GLWrapper.glMatrixMode(GLWrapper.GL_MODELVIEW);
                     GLWrapper.glLoadMatrixf(_modelMatrix);
 
                     if (blend)
                     {
-                        GLWrapper.glBlendFunc(GLConstants.GL_DST_COLOR, GLConstants.GL_ZERO);
+                        GLWrapper.glBlendFunc(GLWrapper.GL_DST_COLOR, GLWrapper.GL_ZERO);
                     }
                     else
                     {
                         // Standard alpha blending for first pass
-                        GLWrapper.glBlendFunc(GLConstants.GL_SRC_ALPHA, GLConstants.GL_ONE_MINUS_SRC_ALPHA);
+                        GLWrapper.glBlendFunc(GLWrapper.GL_SRC_ALPHA, GLWrapper.GL_ONE_MINUS_SRC_ALPHA);
                     }
 
                     // Configure depth and blending state
-                    GLWrapper.glDepthFunc(GLConstants.GL_LEQUAL);
-                    GLWrapper.glEnable(GLConstants.GL_POLYGON_OFFSET_FILL);
+                    GLWrapper.glDepthFunc(GLWrapper.GL_LEQUAL);
+                    GLWrapper.glEnable(GLWrapper.GL_POLYGON_OFFSET_FILL);
                     GLWrapper.glPolygonOffset(-1.0f, -1.0f);
-                    GLWrapper.glEnable(GLConstants.GL_BLEND);
-                    GLWrapper.glEnable(GLConstants.GL_ALPHA_TEST);
-                    GLWrapper.glAlphaFunc(GLConstants.GL_GREATER, 0.0f);  // Discard only fully transparent (alpha = 0) pixels
+                    GLWrapper.glEnable(GLWrapper.GL_BLEND);
+                    GLWrapper.glEnable(GLWrapper.GL_ALPHA_TEST);
+                    GLWrapper.glAlphaFunc(GLWrapper.GL_GREATER, 0.0f);  // Discard only fully transparent (alpha = 0) pixels
 
                     // Bind VAO and use IBO for drawing
                     GLWrapper.glBindVertexArray(buffers.VaoId);
-                    GLWrapper.glBindBuffer(GLConstants.GL_ELEMENT_ARRAY_BUFFER, buffers.DrawIbo);
+                    GLWrapper.glBindBuffer(GLWrapper.GL_ELEMENT_ARRAY_BUFFER, buffers.DrawIbo);
 
                     // Draw the mesh with shaders already bound by the analysis pipeline
                     DrawAnalysisMeshBuffers(analysisMesh, buffers, excludedBasePass: !blend);
 
                     // Restore state
                     GLWrapper.glBindVertexArray(0);
-                    GLWrapper.glBindTexture(GLConstants.GL_TEXTURE_2D, 0);
+                    GLWrapper.glBindTexture(GLWrapper.GL_TEXTURE_2D, 0);
                 }
                 finally
                 {
@@ -1364,7 +1363,7 @@ namespace syrarix
             }
 
             GLWrapper.glBindVertexArray(buffers.VaoId);
-            GLWrapper.glBindBuffer(GLConstants.GL_ELEMENT_ARRAY_BUFFER, buffers.DrawIbo);
+            GLWrapper.glBindBuffer(GLWrapper.GL_ELEMENT_ARRAY_BUFFER, buffers.DrawIbo);
 
             // The excluded base pass fills every triangle with flat grey first; the textured pass
             // then draws over it where results are visible.
@@ -1375,19 +1374,19 @@ namespace syrarix
                 // the alpha test. Draw the excluded geometry through that same
                 // alpha channel, but with neutral luminance and an opaque alpha
                 // sample so the base surface stays constant for every view.
-                GLWrapper.glDisable(GLConstants.GL_TEXTURE_2D);
+                GLWrapper.glDisable(GLWrapper.GL_TEXTURE_2D);
                 GLWrapper.glColor4f(
                     FilteredSurfaceShade,
                     FilteredSurfaceShade,
                     FilteredSurfaceShade,
                     FilteredSurfaceAlpha);
                 GLWrapper.glDrawElements(
-                    (uint)GLPrimitiveType.TRIANGLES,
+                    (uint)GLWrapper.GL_TRIANGLES,
                     buffers.DrawIndexCount,
-                    (uint)DataType.UNSIGNED_INT,
+                    (uint)GLWrapper.GL_UNSIGNED_INT,
                     IntPtr.Zero);
                 GLWrapper.glColor4f(1.0f, 1.0f, 1.0f, FilteredSurfaceAlpha);
-                GLWrapper.glEnable(GLConstants.GL_TEXTURE_2D);
+                GLWrapper.glEnable(GLWrapper.GL_TEXTURE_2D);
             }
 
             // Front and back results are drawn with opposite face culling, each with its own
@@ -1400,25 +1399,25 @@ namespace syrarix
                 // correctly in both active and inactive back-face modes.
                 if (buffers is MeshBuffers meshBuffers && meshBuffers.BackTextureId != 0)
                 {
-                    GLWrapper.glEnable(GLConstants.GL_CULL_FACE);
-                    GLWrapper.glCullFace(GLConstants.GL_BACK);
+                    GLWrapper.glEnable(GLWrapper.GL_CULL_FACE);
+                    GLWrapper.glCullFace(GLWrapper.GL_BACK);
                     GLWrapper.glColor4f(1.0f, 1.0f, 1.0f, 1.0f);
-                    GLWrapper.glEnable(GLConstants.GL_TEXTURE_2D);
-                    GLWrapper.glBindTexture(GLConstants.GL_TEXTURE_2D, meshBuffers.TextureId);
+                    GLWrapper.glEnable(GLWrapper.GL_TEXTURE_2D);
+                    GLWrapper.glBindTexture(GLWrapper.GL_TEXTURE_2D, meshBuffers.TextureId);
                     GLWrapper.glDrawElements(
-                        (uint)GLPrimitiveType.TRIANGLES,
+                        (uint)GLWrapper.GL_TRIANGLES,
                         meshBuffers.DrawIndexCount,
-                        (uint)DataType.UNSIGNED_INT,
+                        (uint)GLWrapper.GL_UNSIGNED_INT,
                         IntPtr.Zero);
 
-                    GLWrapper.glCullFace(GLConstants.GL_FRONT);
-                    GLWrapper.glBindTexture(GLConstants.GL_TEXTURE_2D, meshBuffers.BackTextureId);
+                    GLWrapper.glCullFace(GLWrapper.GL_FRONT);
+                    GLWrapper.glBindTexture(GLWrapper.GL_TEXTURE_2D, meshBuffers.BackTextureId);
                     GLWrapper.glDrawElements(
-                        (uint)GLPrimitiveType.TRIANGLES,
+                        (uint)GLWrapper.GL_TRIANGLES,
                         meshBuffers.DrawIndexCount,
-                        (uint)DataType.UNSIGNED_INT,
+                        (uint)GLWrapper.GL_UNSIGNED_INT,
                         IntPtr.Zero);
-                    GLWrapper.glDisable(GLConstants.GL_CULL_FACE);
+                    GLWrapper.glDisable(GLWrapper.GL_CULL_FACE);
                     return;
                 }
             }
@@ -1433,12 +1432,12 @@ namespace syrarix
             else
             {
                 GLWrapper.glColor4f(1.0f, 1.0f, 1.0f, 1.0f);
-                GLWrapper.glEnable(GLConstants.GL_TEXTURE_2D);
-                GLWrapper.glBindTexture(GLConstants.GL_TEXTURE_2D, buffers.TextureId);
+                GLWrapper.glEnable(GLWrapper.GL_TEXTURE_2D);
+                GLWrapper.glBindTexture(GLWrapper.GL_TEXTURE_2D, buffers.TextureId);
                 GLWrapper.glDrawElements(
-                    (uint)GLPrimitiveType.TRIANGLES,
+                    (uint)GLWrapper.GL_TRIANGLES,
                     buffers.DrawIndexCount,
-                    (uint)DataType.UNSIGNED_INT,
+                    (uint)GLWrapper.GL_UNSIGNED_INT,
                     IntPtr.Zero);
             }
 
@@ -1450,29 +1449,29 @@ namespace syrarix
         /// </summary>
         private static void DrawSingleSidedAnalysisMeshWithInactiveBackFace(GLBuffersBase buffers)
         {
-            GLWrapper.glEnable(GLConstants.GL_CULL_FACE);
-            GLWrapper.glCullFace(GLConstants.GL_BACK);
+            GLWrapper.glEnable(GLWrapper.GL_CULL_FACE);
+            GLWrapper.glCullFace(GLWrapper.GL_BACK);
             GLWrapper.glColor4f(1.0f, 1.0f, 1.0f, 1.0f);
-            GLWrapper.glEnable(GLConstants.GL_TEXTURE_2D);
-            GLWrapper.glBindTexture(GLConstants.GL_TEXTURE_2D, buffers.TextureId);
+            GLWrapper.glEnable(GLWrapper.GL_TEXTURE_2D);
+            GLWrapper.glBindTexture(GLWrapper.GL_TEXTURE_2D, buffers.TextureId);
             GLWrapper.glDrawElements(
-                (uint)GLPrimitiveType.TRIANGLES,
+                (uint)GLWrapper.GL_TRIANGLES,
                 buffers.DrawIndexCount,
-                (uint)DataType.UNSIGNED_INT,
+                (uint)GLWrapper.GL_UNSIGNED_INT,
                 IntPtr.Zero);
 
-            GLWrapper.glCullFace(GLConstants.GL_FRONT);
-            GLWrapper.glBindTexture(GLConstants.GL_TEXTURE_2D, 0);
-            GLWrapper.glDisable(GLConstants.GL_TEXTURE_2D);
+            GLWrapper.glCullFace(GLWrapper.GL_FRONT);
+            GLWrapper.glBindTexture(GLWrapper.GL_TEXTURE_2D, 0);
+            GLWrapper.glDisable(GLWrapper.GL_TEXTURE_2D);
             GLWrapper.glColor4f(InactiveBackFaceShade, InactiveBackFaceShade, InactiveBackFaceShade, 1.0f);
             GLWrapper.glDrawElements(
-                (uint)GLPrimitiveType.TRIANGLES,
+                (uint)GLWrapper.GL_TRIANGLES,
                 buffers.DrawIndexCount,
-                (uint)DataType.UNSIGNED_INT,
+                (uint)GLWrapper.GL_UNSIGNED_INT,
                 IntPtr.Zero);
             GLWrapper.glColor4f(1.0f, 1.0f, 1.0f, 1.0f);
-            GLWrapper.glEnable(GLConstants.GL_TEXTURE_2D);
-            GLWrapper.glDisable(GLConstants.GL_CULL_FACE);
+            GLWrapper.glEnable(GLWrapper.GL_TEXTURE_2D);
+            GLWrapper.glDisable(GLWrapper.GL_CULL_FACE);
         }
     }
 }

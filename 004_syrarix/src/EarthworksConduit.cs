@@ -496,41 +496,41 @@ namespace syrarix
                     {
                         using (new OpenGLClippingPlaneScope(e))
                         {
-                            OpenGL.GLWrapper.glMatrixMode((uint)GL.PROJECTION);
+                            OpenGL.GLWrapper.glMatrixMode((uint)OpenGL.GLWrapper.GL_PROJECTION);
                             OpenGL.GLWrapper.glLoadMatrixf(pipeline.GetOpenGLCameraToClip());
 
                             _modelMatrix = pipeline.GetOpenGLWorldToCamera(true);
-                            OpenGL.GLWrapper.glMatrixMode((uint)GL.MODELVIEW);
+                            OpenGL.GLWrapper.glMatrixMode((uint)OpenGL.GLWrapper.GL_MODELVIEW);
                             OpenGL.GLWrapper.glLoadMatrixf(_modelMatrix);
 
                             if (blend)
                             {
-                                OpenGL.GLWrapper.glDepthFunc((uint)GL.LEQUAL);
-                                OpenGL.GLWrapper.glEnable((uint)GL.POLYGON_OFFSET_FILL);
+                                OpenGL.GLWrapper.glDepthFunc((uint)OpenGL.GLWrapper.GL_LEQUAL);
+                                OpenGL.GLWrapper.glEnable((uint)OpenGL.GLWrapper.GL_POLYGON_OFFSET_FILL);
                                 // Negative offset pulls the overlay toward the camera so it wins
                                 // the depth test against the coincident shaded surface.
                                 OpenGL.GLWrapper.glPolygonOffset(-1.0f, -1.0f);
-                                OpenGL.GLWrapper.glEnable((uint)GL.BLEND);
+                                OpenGL.GLWrapper.glEnable((uint)OpenGL.GLWrapper.GL_BLEND);
                                 // Destination-colour times source with a zero destination factor
                                 // multiplies the texture into the existing pixel colour.
-                                OpenGL.GLWrapper.glBlendFunc((uint)GL.DST_COLOR, 0);
+                                OpenGL.GLWrapper.glBlendFunc((uint)OpenGL.GLWrapper.GL_DST_COLOR, 0);
                             }
 
-                            OpenGL.GLWrapper.glEnable((uint)GL.TEXTURE_2D);
-                            OpenGL.GLWrapper.glEnable((uint)GL.ALPHA_TEST);
+                            OpenGL.GLWrapper.glEnable((uint)OpenGL.GLWrapper.GL_TEXTURE_2D);
+                            OpenGL.GLWrapper.glEnable((uint)OpenGL.GLWrapper.GL_ALPHA_TEST);
                             // Texels with zero alpha are discarded, leaving gaps where there is no
                             // result.
-                            OpenGL.GLWrapper.glAlphaFunc((uint)GL.GREATER, 0.0f);
+                            OpenGL.GLWrapper.glAlphaFunc((uint)OpenGL.GLWrapper.GL_GREATER, 0.0f);
 
-                            OpenGL.GLWrapper.glBindTexture((uint)GL.TEXTURE_2D, buffers.TextureId);
+                            OpenGL.GLWrapper.glBindTexture((uint)OpenGL.GLWrapper.GL_TEXTURE_2D, buffers.TextureId);
                             OpenGL.GLWrapper.glBindVertexArray(buffers.VaoId);
-                            OpenGL.GLWrapper.glBindBuffer((uint)GL.ELEMENT_ARRAY_BUFFER, buffers.DrawIbo);
+                            OpenGL.GLWrapper.glBindBuffer((uint)OpenGL.GLWrapper.GL_ELEMENT_ARRAY_BUFFER, buffers.DrawIbo);
                             // Index count and element type must match how the index buffer was
                             // filled.
-                            OpenGL.GLWrapper.glDrawElements((uint)GL.TRIANGLES, buffers.DrawIndexCount, 0x1405U, IntPtr.Zero);
+                            OpenGL.GLWrapper.glDrawElements((uint)OpenGL.GLWrapper.GL_TRIANGLES, buffers.DrawIndexCount, 0x1405U, IntPtr.Zero);
 
                             OpenGL.GLWrapper.glBindVertexArray(0);
-                            OpenGL.GLWrapper.glBindTexture((uint)GL.TEXTURE_2D, 0);
+                            OpenGL.GLWrapper.glBindTexture((uint)OpenGL.GLWrapper.GL_TEXTURE_2D, 0);
                         }
                     }
                 }

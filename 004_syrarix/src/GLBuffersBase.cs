@@ -85,26 +85,26 @@ namespace syrarix
 			GLWrapper.glBindVertexArray(VaoId);
 
 			// Enable client states
-			GLWrapper.glEnableClientState(GLConstants.GL_VERTEX_ARRAY);
+			GLWrapper.glEnableClientState(GLWrapper.GL_VERTEX_ARRAY);
 			// The texture-coordinate array is always enabled, so VboUvs must be filled before this
 			// is called.
-			GLWrapper.glEnableClientState(GLConstants.GL_TEXTURE_COORD_ARRAY);
+			GLWrapper.glEnableClientState(GLWrapper.GL_TEXTURE_COORD_ARRAY);
 
 			// Bind vertices to VAO
-			GLWrapper.glBindBuffer(GLConstants.GL_ARRAY_BUFFER, VboVertices);
-			GLWrapper.glVertexPointer(3, GLConstants.GL_FLOAT, 0, IntPtr.Zero);
+			GLWrapper.glBindBuffer(GLWrapper.GL_ARRAY_BUFFER, VboVertices);
+			GLWrapper.glVertexPointer(3, GLWrapper.GL_FLOAT, 0, IntPtr.Zero);
 
-			GLWrapper.glBindBuffer(GLConstants.GL_ARRAY_BUFFER, VboUvs);
-			GLWrapper.glTexCoordPointer(2, GLConstants.GL_FLOAT, 0, IntPtr.Zero);
+			GLWrapper.glBindBuffer(GLWrapper.GL_ARRAY_BUFFER, VboUvs);
+			GLWrapper.glTexCoordPointer(2, GLWrapper.GL_FLOAT, 0, IntPtr.Zero);
 
 			// The element buffer binding is recorded in the VAO. That binding must be made while
 			// the VAO is still bound.
-			GLWrapper.glBindBuffer(GLConstants.GL_ELEMENT_ARRAY_BUFFER, Ibo);
+			GLWrapper.glBindBuffer(GLWrapper.GL_ELEMENT_ARRAY_BUFFER, Ibo);
 
 			// Unbind
 			GLWrapper.glBindVertexArray(0);
-			GLWrapper.glBindBuffer(GLConstants.GL_ARRAY_BUFFER, 0);
-			GLWrapper.glBindBuffer(GLConstants.GL_ELEMENT_ARRAY_BUFFER, 0);
+			GLWrapper.glBindBuffer(GLWrapper.GL_ARRAY_BUFFER, 0);
+			GLWrapper.glBindBuffer(GLWrapper.GL_ELEMENT_ARRAY_BUFFER, 0);
 		}
 
 		/// <summary>
@@ -131,16 +131,16 @@ namespace syrarix
 				return;
 			}
 
-			GLWrapper.glBindTexture(GLConstants.GL_TEXTURE_2D, textureId);
-			GLWrapper.glTexParameteri(GLConstants.GL_TEXTURE_2D, GLConstants.GL_TEXTURE_MIN_FILTER, GLConstants.GL_NEAREST);
-			GLWrapper.glTexParameteri(GLConstants.GL_TEXTURE_2D, GLConstants.GL_TEXTURE_MAG_FILTER, GLConstants.GL_NEAREST);
+			GLWrapper.glBindTexture(GLWrapper.GL_TEXTURE_2D, textureId);
+			GLWrapper.glTexParameteri(GLWrapper.GL_TEXTURE_2D, GLWrapper.GL_TEXTURE_MIN_FILTER, GLWrapper.GL_NEAREST);
+			GLWrapper.glTexParameteri(GLWrapper.GL_TEXTURE_2D, GLWrapper.GL_TEXTURE_MAG_FILTER, GLWrapper.GL_NEAREST);
 			fixed (byte* p = pixels)
 			{
 				// The pixels are expected in BGRA byte order, four bytes per texel, and must cover
 				// width times height.
-				GLWrapper.glTexImage2D(GLConstants.GL_TEXTURE_2D, 0, GLConstants.GL_RGBA8, width, height, 0, GLConstants.GL_BGRA, GLConstants.GL_UNSIGNED_BYTE, (IntPtr)p);
+				GLWrapper.glTexImage2D(GLWrapper.GL_TEXTURE_2D, 0, GLWrapper.GL_RGBA8, width, height, 0, GLWrapper.GL_BGRA, GLWrapper.GL_UNSIGNED_BYTE, (IntPtr)p);
 			}
-			GLWrapper.glBindTexture(GLConstants.GL_TEXTURE_2D, 0);
+			GLWrapper.glBindTexture(GLWrapper.GL_TEXTURE_2D, 0);
 		}
 
 		/// <summary>
@@ -152,14 +152,14 @@ namespace syrarix
 			GLWrapper.glGenTextures(1, texIds);
 			var textureId = texIds[0];
 
-			GLWrapper.glBindTexture(GLConstants.GL_TEXTURE_2D, textureId);
-			GLWrapper.glTexParameteri(GLConstants.GL_TEXTURE_2D, GLConstants.GL_TEXTURE_MIN_FILTER, GLConstants.GL_NEAREST);
-			GLWrapper.glTexParameteri(GLConstants.GL_TEXTURE_2D, GLConstants.GL_TEXTURE_MAG_FILTER, GLConstants.GL_NEAREST);
+			GLWrapper.glBindTexture(GLWrapper.GL_TEXTURE_2D, textureId);
+			GLWrapper.glTexParameteri(GLWrapper.GL_TEXTURE_2D, GLWrapper.GL_TEXTURE_MIN_FILTER, GLWrapper.GL_NEAREST);
+			GLWrapper.glTexParameteri(GLWrapper.GL_TEXTURE_2D, GLWrapper.GL_TEXTURE_MAG_FILTER, GLWrapper.GL_NEAREST);
 			fixed (byte* p = pixels)
 			{
-				GLWrapper.glTexImage2D(GLConstants.GL_TEXTURE_2D, 0, GLConstants.GL_RGBA8, width, height, 0, GLConstants.GL_BGRA, GLConstants.GL_UNSIGNED_BYTE, (IntPtr)p);
+				GLWrapper.glTexImage2D(GLWrapper.GL_TEXTURE_2D, 0, GLWrapper.GL_RGBA8, width, height, 0, GLWrapper.GL_BGRA, GLWrapper.GL_UNSIGNED_BYTE, (IntPtr)p);
 			}
-			GLWrapper.glBindTexture(GLConstants.GL_TEXTURE_2D, 0);
+			GLWrapper.glBindTexture(GLWrapper.GL_TEXTURE_2D, 0);
 
 			return textureId;
 		}
@@ -173,18 +173,18 @@ namespace syrarix
 			GLWrapper.glGenTextures(1, texIds);
 			var textureId = texIds[0];
 
-			GLWrapper.glBindTexture(GLConstants.GL_TEXTURE_2D, textureId);
-			GLWrapper.glTexParameteri(GLConstants.GL_TEXTURE_2D, GLConstants.GL_TEXTURE_MIN_FILTER, GLConstants.GL_NEAREST);
-			GLWrapper.glTexParameteri(GLConstants.GL_TEXTURE_2D, GLConstants.GL_TEXTURE_MAG_FILTER, GLConstants.GL_NEAREST);
-			GLWrapper.glTexParameteri(GLConstants.GL_TEXTURE_2D, GLConstants.GL_TEXTURE_WRAP_S, GLConstants.GL_CLAMP_TO_EDGE);
-			GLWrapper.glTexParameteri(GLConstants.GL_TEXTURE_2D, GLConstants.GL_TEXTURE_WRAP_T, GLConstants.GL_CLAMP_TO_EDGE);
+			GLWrapper.glBindTexture(GLWrapper.GL_TEXTURE_2D, textureId);
+			GLWrapper.glTexParameteri(GLWrapper.GL_TEXTURE_2D, GLWrapper.GL_TEXTURE_MIN_FILTER, GLWrapper.GL_NEAREST);
+			GLWrapper.glTexParameteri(GLWrapper.GL_TEXTURE_2D, GLWrapper.GL_TEXTURE_MAG_FILTER, GLWrapper.GL_NEAREST);
+			GLWrapper.glTexParameteri(GLWrapper.GL_TEXTURE_2D, GLWrapper.GL_TEXTURE_WRAP_S, GLWrapper.GL_CLAMP_TO_EDGE);
+			GLWrapper.glTexParameteri(GLWrapper.GL_TEXTURE_2D, GLWrapper.GL_TEXTURE_WRAP_T, GLWrapper.GL_CLAMP_TO_EDGE);
 			fixed (float* p = pixels)
 			{
 				// The data is one 32-bit float per texel. Edge clamping keeps samples at the
 				// borders from wrapping to the opposite side.
-				GLWrapper.glTexImage2D(GLConstants.GL_TEXTURE_2D, 0, GLConstants.GL_R32F, width, height, 0, GLConstants.GL_RED, GLConstants.GL_FLOAT, (IntPtr)p);
+				GLWrapper.glTexImage2D(GLWrapper.GL_TEXTURE_2D, 0, GLWrapper.GL_R32F, width, height, 0, GLWrapper.GL_RED, GLWrapper.GL_FLOAT, (IntPtr)p);
 			}
-			GLWrapper.glBindTexture(GLConstants.GL_TEXTURE_2D, 0);
+			GLWrapper.glBindTexture(GLWrapper.GL_TEXTURE_2D, 0);
 
 			return textureId;
 		}
@@ -210,12 +210,12 @@ namespace syrarix
 				return;
 			}
 
-			GLWrapper.glBindTexture(GLConstants.GL_TEXTURE_2D, textureId);
+			GLWrapper.glBindTexture(GLWrapper.GL_TEXTURE_2D, textureId);
 			fixed (byte* p = pixels)
 			{
-				GLWrapper.glTexSubImage2D(GLConstants.GL_TEXTURE_2D, 0, 0, 0, width, height, GLConstants.GL_BGRA, GLConstants.GL_UNSIGNED_BYTE, (IntPtr)p);
+				GLWrapper.glTexSubImage2D(GLWrapper.GL_TEXTURE_2D, 0, 0, 0, width, height, GLWrapper.GL_BGRA, GLWrapper.GL_UNSIGNED_BYTE, (IntPtr)p);
 			}
-			GLWrapper.glBindTexture(GLConstants.GL_TEXTURE_2D, 0);
+			GLWrapper.glBindTexture(GLWrapper.GL_TEXTURE_2D, 0);
 		}
 
 		/// <summary>
@@ -229,12 +229,12 @@ namespace syrarix
 				return;
 			}
 
-			GLWrapper.glBindTexture(GLConstants.GL_TEXTURE_2D, textureId);
+			GLWrapper.glBindTexture(GLWrapper.GL_TEXTURE_2D, textureId);
 			fixed (float* p = pixels)
 			{
-				GLWrapper.glTexSubImage2D(GLConstants.GL_TEXTURE_2D, 0, 0, 0, width, height, GLConstants.GL_RED, GLConstants.GL_FLOAT, (IntPtr)p);
+				GLWrapper.glTexSubImage2D(GLWrapper.GL_TEXTURE_2D, 0, 0, 0, width, height, GLWrapper.GL_RED, GLWrapper.GL_FLOAT, (IntPtr)p);
 			}
-			GLWrapper.glBindTexture(GLConstants.GL_TEXTURE_2D, 0);
+			GLWrapper.glBindTexture(GLWrapper.GL_TEXTURE_2D, 0);
 		}
 	}
 }

@@ -393,15 +393,15 @@ namespace syrarix
                 {
                     using (new OpenGLStateScope())
                     {
-                        GLWrapper.glDisable(GLWrapper.TEXTURE_2D);
-                        GLWrapper.glEnable(GLWrapper.BLEND);
-                        GLWrapper.glBlendFunc(GLWrapper.SRC_ALPHA, GLWrapper.ONE_MINUS_SRC_ALPHA);
-                        GLWrapper.glMatrixMode(GLWrapper.PROJECTION);
+                        GLWrapper.glDisable(GLWrapper.GL_TEXTURE_2D);
+                        GLWrapper.glEnable(GLWrapper.GL_BLEND);
+                        GLWrapper.glBlendFunc(GLWrapper.GL_SRC_ALPHA, GLWrapper.GL_ONE_MINUS_SRC_ALPHA);
+                        GLWrapper.glMatrixMode(GLWrapper.GL_PROJECTION);
                         // Loads the viewport's camera matrices into fixed-function GL, so
                         // world-space vertices below land in the same place as Rhino's own
                         // geometry.
                         GLWrapper.glLoadMatrixf(pipeline.GetOpenGLCameraToClip());
-                        GLWrapper.glMatrixMode(GLWrapper.MODELVIEW);
+                        GLWrapper.glMatrixMode(GLWrapper.GL_MODELVIEW);
                         GLWrapper.glLoadMatrixf(pipeline.GetOpenGLWorldToCamera(useDepthRangeScaling: true));
                         GLWrapper.glUseProgram(_siteImportStrokeProgram);
                         if (_siteImportStrokeTimeUniform >= 0)
@@ -501,7 +501,7 @@ namespace syrarix
             double outerRadius = effectiveRadius + (width * 0.5);
             double lift = GetSiteImportSurfaceLift();
 
-            GLWrapper.glBegin(GLWrapper.TRIANGLE_STRIP);
+            GLWrapper.glBegin(GLWrapper.GL_TRIANGLE_STRIP);
             for (int i = 0; i <= SiteImportStrokeSegments; i++)
             {
                 float u = i / (float)SiteImportStrokeSegments;
@@ -537,7 +537,7 @@ namespace syrarix
             float head = (time * SiteImportSpinCyclesPerSecond) % 1.0f;
             float breathing = 0.92f + (0.08f * MathF.Sin(time * 2.6f));
 
-            GLWrapper.glBegin(GLWrapper.TRIANGLE_STRIP);
+            GLWrapper.glBegin(GLWrapper.GL_TRIANGLE_STRIP);
             for (int i = 0; i <= SiteImportStrokeSegments; i++)
             {
                 float u = i / (float)SiteImportStrokeSegments;
@@ -605,7 +605,7 @@ namespace syrarix
 
             BuildSiteOutlineStrokeEdges(halfWidth, out Point3d[] leftEdge, out Point3d[] rightEdge);
 
-            GLWrapper.glBegin(GLWrapper.TRIANGLE_STRIP);
+            GLWrapper.glBegin(GLWrapper.GL_TRIANGLE_STRIP);
             // The loop runs one step past the last corner and wraps to index 0, so the triangle
             // strip closes back on the first corner.
             for (int cornerIndex = 0; cornerIndex <= closedCornerCount; cornerIndex++)

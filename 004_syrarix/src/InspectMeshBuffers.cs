@@ -29,37 +29,37 @@ namespace syrarix
 
             // 1. Upload Vertices
             GLWrapper.glGenBuffers(1, out buffers); VboVertices = buffers[0];
-            GLWrapper.glBindBuffer(GL.ARRAY_BUFFER, VboVertices);
-            GLWrapper.glBufferData(GL.ARRAY_BUFFER, vertexCount * 3 * sizeof(float), mesh.GetVertexArrayPointer(), GL.STATIC_DRAW);
+            GLWrapper.glBindBuffer(GLWrapper.GL_ARRAY_BUFFER, VboVertices);
+            GLWrapper.glBufferData(GLWrapper.GL_ARRAY_BUFFER, vertexCount * 3 * sizeof(float), mesh.GetVertexArrayPointer(), GLWrapper.GL_STATIC_DRAW);
 
             // 2. Upload Indices
             GLWrapper.glGenBuffers(1, out buffers); Ibo = buffers[0];
-            GLWrapper.glBindBuffer(GL.ELEMENT_ARRAY_BUFFER, Ibo);
+            GLWrapper.glBindBuffer(GLWrapper.GL_ELEMENT_ARRAY_BUFFER, Ibo);
             // Pin the index array so the collector cannot move it while the driver copies from the
             // pointer.
             fixed (int* iPtr = faceIndices)
             {
-                GLWrapper.glBufferData(GL.ELEMENT_ARRAY_BUFFER, faceIndices.Length * sizeof(int), (nint)iPtr, GL.STATIC_DRAW);
+                GLWrapper.glBufferData(GLWrapper.GL_ELEMENT_ARRAY_BUFFER, faceIndices.Length * sizeof(int), (nint)iPtr, GLWrapper.GL_STATIC_DRAW);
             }
 
             // 3. Setup VAO
             GLWrapper.glGenVertexArrays(1, out buffers); VaoId = buffers[0];
             GLWrapper.glBindVertexArray(VaoId);
 
-            GLWrapper.glEnableClientState(GL.VERTEX_ARRAY);
-            GLWrapper.glBindBuffer(GL.ARRAY_BUFFER, VboVertices);
-            GLWrapper.glVertexPointer(3, GL.FLOAT, 0, IntPtr.Zero);
+            GLWrapper.glEnableClientState(GLWrapper.GL_VERTEX_ARRAY);
+            GLWrapper.glBindBuffer(GLWrapper.GL_ARRAY_BUFFER, VboVertices);
+            GLWrapper.glVertexPointer(3, GLWrapper.GL_FLOAT, 0, IntPtr.Zero);
 
             // The element buffer binding is stored in the VAO, so it must be bound while the VAO
             // is still bound.
-            GLWrapper.glBindBuffer(GL.ELEMENT_ARRAY_BUFFER, Ibo);
+            GLWrapper.glBindBuffer(GLWrapper.GL_ELEMENT_ARRAY_BUFFER, Ibo);
 
             // Unbind
             GLWrapper.glBindVertexArray(0);
             // Unbind only after the VAO is unbound, or these calls would clear the VAO's recorded
             // element buffer.
-            GLWrapper.glBindBuffer(GL.ARRAY_BUFFER, 0);
-            GLWrapper.glBindBuffer(GL.ELEMENT_ARRAY_BUFFER, 0);
+            GLWrapper.glBindBuffer(GLWrapper.GL_ARRAY_BUFFER, 0);
+            GLWrapper.glBindBuffer(GLWrapper.GL_ELEMENT_ARRAY_BUFFER, 0);
         }
 
         public void Cleanup()

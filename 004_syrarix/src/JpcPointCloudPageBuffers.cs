@@ -72,20 +72,20 @@ internal sealed class JpcPointCloudPageBuffers : GLBuffersBase
 
         GLWrapper.glGenBuffers(1, out var vertices);
         VboVertices = vertices[0];
-        GLWrapper.glBindBuffer(GL.ARRAY_BUFFER, VboVertices);
+        GLWrapper.glBindBuffer(GLWrapper.GL_ARRAY_BUFFER, VboVertices);
         fixed (float* ptr = pageData.Positions)
         {
-            GLWrapper.glBufferData(GL.ARRAY_BUFFER, PointCount * 3 * sizeof(float), (nint)ptr, GL.STATIC_DRAW);
+            GLWrapper.glBufferData(GLWrapper.GL_ARRAY_BUFFER, PointCount * 3 * sizeof(float), (nint)ptr, GLWrapper.GL_STATIC_DRAW);
         }
 
         GLWrapper.glGenBuffers(1, out var colors);
         _vboColors = colors[0];
-        GLWrapper.glBindBuffer(GL.ARRAY_BUFFER, _vboColors);
+        GLWrapper.glBindBuffer(GLWrapper.GL_ARRAY_BUFFER, _vboColors);
         fixed (byte* ptr = rgbaBytes)
         {
             // Four bytes per point, matching the four unsigned-byte components given to
             // glColorPointer.
-            GLWrapper.glBufferData(GL.ARRAY_BUFFER, PointCount * 4, (nint)ptr, GL.STATIC_DRAW);
+            GLWrapper.glBufferData(GLWrapper.GL_ARRAY_BUFFER, PointCount * 4, (nint)ptr, GLWrapper.GL_STATIC_DRAW);
         }
 
         ConfigureVAO();
@@ -119,16 +119,16 @@ internal sealed class JpcPointCloudPageBuffers : GLBuffersBase
         VaoId = vaos[0];
         GLWrapper.glBindVertexArray(VaoId);
 
-        GLWrapper.glEnableClientState(GL.VERTEX_ARRAY);
-        GLWrapper.glBindBuffer(GL.ARRAY_BUFFER, VboVertices);
-        GLWrapper.glVertexPointer(3, GL.FLOAT, 0, IntPtr.Zero);
+        GLWrapper.glEnableClientState(GLWrapper.GL_VERTEX_ARRAY);
+        GLWrapper.glBindBuffer(GLWrapper.GL_ARRAY_BUFFER, VboVertices);
+        GLWrapper.glVertexPointer(3, GLWrapper.GL_FLOAT, 0, IntPtr.Zero);
 
-        GLWrapper.glEnableClientState(GL.COLOR_ARRAY);
-        GLWrapper.glBindBuffer(GL.ARRAY_BUFFER, _vboColors);
-        GLWrapper.glColorPointer(4, GL.UNSIGNED_BYTE, 0, IntPtr.Zero);
+        GLWrapper.glEnableClientState(GLWrapper.GL_COLOR_ARRAY);
+        GLWrapper.glBindBuffer(GLWrapper.GL_ARRAY_BUFFER, _vboColors);
+        GLWrapper.glColorPointer(4, GLWrapper.GL_UNSIGNED_BYTE, 0, IntPtr.Zero);
 
         GLWrapper.glBindVertexArray(0);
-        GLWrapper.glBindBuffer(GL.ARRAY_BUFFER, 0);
+        GLWrapper.glBindBuffer(GLWrapper.GL_ARRAY_BUFFER, 0);
     }
 
     private void UpdateEstimatedSpacing(

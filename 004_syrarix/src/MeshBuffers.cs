@@ -49,11 +49,11 @@ class MeshBuffers : GLBuffersBase
         ReleaseInteropTextureState();
         CleanupTexture(ref TextureId);
         TextureId = AllocateTexture(null, width, height);
-        GLWrapper.glBindTexture(GLEnum.GL_TEXTURE_2D, TextureId);
+        GLWrapper.glBindTexture(GLWrapper.GL_TEXTURE_2D, TextureId);
         // Swapping R and B makes a texture written in BGRA order sample as RGBA.
-        GLWrapper.glTexParameteri(GLEnum.GL_TEXTURE_2D, GLEnum.GL_TEXTURE_SWIZZLE_R, (int)GLEnum.GL_BLUE);
-        GLWrapper.glTexParameteri(GLEnum.GL_TEXTURE_2D, GLEnum.GL_TEXTURE_SWIZZLE_B, (int)GLEnum.GL_RED);
-        GLWrapper.glBindTexture(GLEnum.GL_TEXTURE_2D, 0);
+        GLWrapper.glTexParameteri(GLWrapper.GL_TEXTURE_2D, GLWrapper.GL_TEXTURE_SWIZZLE_R, (int)GLWrapper.GL_BLUE);
+        GLWrapper.glTexParameteri(GLWrapper.GL_TEXTURE_2D, GLWrapper.GL_TEXTURE_SWIZZLE_B, (int)GLWrapper.GL_RED);
+        GLWrapper.glBindTexture(GLWrapper.GL_TEXTURE_2D, 0);
 
         TextureWidth = width;
         TextureHeight = height;
@@ -94,10 +94,10 @@ class MeshBuffers : GLBuffersBase
         ReleaseInteropBackTextureState();
         CleanupTexture(ref BackTextureId);
         BackTextureId = AllocateTexture(null, width, height);
-        GLWrapper.glBindTexture(GLEnum.GL_TEXTURE_2D, BackTextureId);
-        GLWrapper.glTexParameteri(GLEnum.GL_TEXTURE_2D, GLEnum.GL_TEXTURE_SWIZZLE_R, (int)GLEnum.GL_BLUE);
-        GLWrapper.glTexParameteri(GLEnum.GL_TEXTURE_2D, GLEnum.GL_TEXTURE_SWIZZLE_B, (int)GLEnum.GL_RED);
-        GLWrapper.glBindTexture(GLEnum.GL_TEXTURE_2D, 0);
+        GLWrapper.glBindTexture(GLWrapper.GL_TEXTURE_2D, BackTextureId);
+        GLWrapper.glTexParameteri(GLWrapper.GL_TEXTURE_2D, GLWrapper.GL_TEXTURE_SWIZZLE_R, (int)GLWrapper.GL_BLUE);
+        GLWrapper.glTexParameteri(GLWrapper.GL_TEXTURE_2D, GLWrapper.GL_TEXTURE_SWIZZLE_B, (int)GLWrapper.GL_RED);
+        GLWrapper.glBindTexture(GLWrapper.GL_TEXTURE_2D, 0);
 
         BackTextureWidth = width;
         BackTextureHeight = height;
@@ -169,16 +169,16 @@ class MeshBuffers : GLBuffersBase
         #region Vertices Buffer
         GLWrapper.glGenBuffers(1, out uint[] vbo);
         VboVertices = vbo[0];
-        GLWrapper.glBindBuffer(GLEnum.GL_ARRAY_BUFFER, VboVertices);
+        GLWrapper.glBindBuffer(GLWrapper.GL_ARRAY_BUFFER, VboVertices);
         // Sizes assume three floats per vertex and two per UV, matching the arrays Rhino exposes.
-        GLWrapper.glBufferData(GLEnum.GL_ARRAY_BUFFER, displayMesh.Vertices.Count * 3 * sizeof(float), displayMesh.GetVertexArrayPointer(), GLEnum.GL_STATIC_DRAW);
+        GLWrapper.glBufferData(GLWrapper.GL_ARRAY_BUFFER, displayMesh.Vertices.Count * 3 * sizeof(float), displayMesh.GetVertexArrayPointer(), GLWrapper.GL_STATIC_DRAW);
         #endregion
 
         #region UVs Buffer
         GLWrapper.glGenBuffers(1, out vbo);
         VboUvs = vbo[0];
-        GLWrapper.glBindBuffer(GLEnum.GL_ARRAY_BUFFER, VboUvs);
-        GLWrapper.glBufferData(GLEnum.GL_ARRAY_BUFFER, displayMesh.TextureCoordinates.Count * 2 * sizeof(float), displayMesh.GetUVsArrayPointer(), GLEnum.GL_STATIC_DRAW);
+        GLWrapper.glBindBuffer(GLWrapper.GL_ARRAY_BUFFER, VboUvs);
+        GLWrapper.glBufferData(GLWrapper.GL_ARRAY_BUFFER, displayMesh.TextureCoordinates.Count * 2 * sizeof(float), displayMesh.GetUVsArrayPointer(), GLWrapper.GL_STATIC_DRAW);
         #endregion
 
         #region Indexes Buffer
@@ -188,10 +188,10 @@ class MeshBuffers : GLBuffersBase
         IndexCount = indices.Length;
         GLWrapper.glGenBuffers(1, out vbo);
         Ibo = vbo[0];
-        GLWrapper.glBindBuffer(GLEnum.GL_ELEMENT_ARRAY_BUFFER, Ibo);
+        GLWrapper.glBindBuffer(GLWrapper.GL_ELEMENT_ARRAY_BUFFER, Ibo);
         fixed (int* indicesPtr = indices)
         {
-            GLWrapper.glBufferData(GLEnum.GL_ELEMENT_ARRAY_BUFFER, indices.Length * sizeof(int), (IntPtr)indicesPtr, GLEnum.GL_STATIC_DRAW);
+            GLWrapper.glBufferData(GLWrapper.GL_ELEMENT_ARRAY_BUFFER, indices.Length * sizeof(int), (IntPtr)indicesPtr, GLWrapper.GL_STATIC_DRAW);
         }
         #endregion
 
@@ -251,11 +251,11 @@ class MeshBuffers : GLBuffersBase
         else
         {
             Mesh displayMesh = analysisMesh.DisplayMesh;
-            GLWrapper.glBindBuffer(GLEnum.GL_ARRAY_BUFFER, VboUvs);
+            GLWrapper.glBindBuffer(GLWrapper.GL_ARRAY_BUFFER, VboUvs);
             // Overwrites from offset zero without resizing, so the UV count must not grow past the
             // original upload.
-            GLWrapper.glBufferSubData(GLEnum.GL_ARRAY_BUFFER, IntPtr.Zero, displayMesh.TextureCoordinates.Count * 2 * sizeof(float), displayMesh.GetUVsArrayPointer());
-            GLWrapper.glBindBuffer(GLEnum.GL_ARRAY_BUFFER, 0);
+            GLWrapper.glBufferSubData(GLWrapper.GL_ARRAY_BUFFER, IntPtr.Zero, displayMesh.TextureCoordinates.Count * 2 * sizeof(float), displayMesh.GetUVsArrayPointer());
+            GLWrapper.glBindBuffer(GLWrapper.GL_ARRAY_BUFFER, 0);
             if (profilingEnabled)
                 SunlightProfiling.MarkElapsed("mesh_buffers_update_uvs", profileStart, $"id={analysisMesh.Id};uvs={displayMesh.TextureCoordinates.Count}");
         }
@@ -442,18 +442,18 @@ internal sealed class PointCloudBuffers : GLBuffersBase
 
         GLWrapper.glGenBuffers(1, out uint[] vbos);
         VboVertices = vbos[0];
-        GLWrapper.glBindBuffer(GLEnum.GL_ARRAY_BUFFER, VboVertices);
+        GLWrapper.glBindBuffer(GLWrapper.GL_ARRAY_BUFFER, VboVertices);
         fixed (float* verticesPtr = vertices)
         {
-            GLWrapper.glBufferData(GLEnum.GL_ARRAY_BUFFER, PointCount * 3 * sizeof(float), (IntPtr)verticesPtr, GLEnum.GL_STATIC_DRAW);
+            GLWrapper.glBufferData(GLWrapper.GL_ARRAY_BUFFER, PointCount * 3 * sizeof(float), (IntPtr)verticesPtr, GLWrapper.GL_STATIC_DRAW);
         }
 
         GLWrapper.glGenBuffers(1, out vbos);
         _vboColors = vbos[0];
-        GLWrapper.glBindBuffer(GLEnum.GL_ARRAY_BUFFER, _vboColors);
+        GLWrapper.glBindBuffer(GLWrapper.GL_ARRAY_BUFFER, _vboColors);
         fixed (byte* colorsPtr = colors)
         {
-            GLWrapper.glBufferData(GLEnum.GL_ARRAY_BUFFER, PointCount * 4, (IntPtr)colorsPtr, GLEnum.GL_STATIC_DRAW);
+            GLWrapper.glBufferData(GLWrapper.GL_ARRAY_BUFFER, PointCount * 4, (IntPtr)colorsPtr, GLWrapper.GL_STATIC_DRAW);
         }
 
         ConfigureVAO();
@@ -477,7 +477,7 @@ internal sealed class PointCloudBuffers : GLBuffersBase
         if (pixels == null || pixels.Length == 0)
             return;
 
-        GLWrapper.glActiveTexture(GLEnum.GL_TEXTURE0);
+        GLWrapper.glActiveTexture(GLWrapper.GL_TEXTURE0);
         UpdateTexturePixels(pixels, pixels.Length / 4, 1);
         UploadedGradientVersion = gradientVersion;
     }
@@ -505,16 +505,16 @@ internal sealed class PointCloudBuffers : GLBuffersBase
         VaoId = vaos[0];
         GLWrapper.glBindVertexArray(VaoId);
 
-        GLWrapper.glEnableClientState(GLEnum.GL_VERTEX_ARRAY);
-        GLWrapper.glBindBuffer(GLEnum.GL_ARRAY_BUFFER, VboVertices);
-        GLWrapper.glVertexPointer(3, GLEnum.GL_FLOAT, 0, IntPtr.Zero);
+        GLWrapper.glEnableClientState(GLWrapper.GL_VERTEX_ARRAY);
+        GLWrapper.glBindBuffer(GLWrapper.GL_ARRAY_BUFFER, VboVertices);
+        GLWrapper.glVertexPointer(3, GLWrapper.GL_FLOAT, 0, IntPtr.Zero);
 
-        GLWrapper.glEnableClientState(GLEnum.GL_COLOR_ARRAY);
-        GLWrapper.glBindBuffer(GLEnum.GL_ARRAY_BUFFER, _vboColors);
-        GLWrapper.glColorPointer(4, GLEnum.GL_UNSIGNED_BYTE, 0, IntPtr.Zero);
+        GLWrapper.glEnableClientState(GLWrapper.GL_COLOR_ARRAY);
+        GLWrapper.glBindBuffer(GLWrapper.GL_ARRAY_BUFFER, _vboColors);
+        GLWrapper.glColorPointer(4, GLWrapper.GL_UNSIGNED_BYTE, 0, IntPtr.Zero);
 
         GLWrapper.glBindVertexArray(0);
-        GLWrapper.glBindBuffer(GLEnum.GL_ARRAY_BUFFER, 0);
+        GLWrapper.glBindBuffer(GLWrapper.GL_ARRAY_BUFFER, 0);
     }
 
     private void UpdateEstimatedSpacing()

@@ -334,15 +334,15 @@ namespace syrarix
         // Fixed-function matrices are loaded from Rhino's camera because the buffers are drawn
         // with legacy client-state arrays.
         p = displayPipeline.GetOpenGLCameraToClip();
-        OpenGL.GLWrapper.glMatrixMode(OpenGL.MatrixMode.Projection);
+        OpenGL.GLWrapper.glMatrixMode(OpenGL.GLWrapper.GL_PROJECTION);
         OpenGL.GLWrapper.glLoadMatrixf(p);
         p = displayPipeline.GetOpenGLWorldToCamera(true);
 
-        OpenGL.GLWrapper.glMatrixMode(OpenGL.MatrixMode.Modelview);
+        OpenGL.GLWrapper.glMatrixMode(OpenGL.GLWrapper.GL_MODELVIEW);
         OpenGL.GLWrapper.glLoadMatrixf(p);
 
         bool hasColors = data.VboColors != 0;
-        OpenGL.GLWrapper.glEnable(EnableCap.PolygonOffsetFill);
+        OpenGL.GLWrapper.glEnable(GLWrapper.GL_POLYGON_OFFSET_FILL);
         // The polygon offset pushes the filled faces back, so the wireframe pass over the same
         // triangles is not z-fought.
         OpenGL.GLWrapper.glPolygonOffset(1f, 1f);
@@ -351,18 +351,18 @@ namespace syrarix
 
         OpenGL.GLWrapper.glBindVertexArray(data.VaoId);
         OpenGL.GLWrapper.glDrawElements(
-            OpenGL.BeginMode.Triangles,
+            OpenGL.GLWrapper.GL_TRIANGLES,
             data.IndexCount,
-            OpenGL.DrawElementsType.UnsignedInt,
+            OpenGL.GLWrapper.GL_UNSIGNED_INT,
             IntPtr.Zero
         );
-        OpenGL.GLWrapper.glDisable(EnableCap.PolygonOffsetFill);
+        OpenGL.GLWrapper.glDisable(GLWrapper.GL_POLYGON_OFFSET_FILL);
 
         // The color array is turned off so the single wire color applies, and it is turned back on
         // after the wire pass.
-        if (hasColors) OpenGL.GLWrapper.glDisableClientState(EnableCap.ColorArray);
+        if (hasColors) OpenGL.GLWrapper.glDisableClientState(GLWrapper.GL_COLOR_ARRAY);
 
-        OpenGL.GLWrapper.glPolygonMode(OpenGL.MaterialFace.FrontAndBack, OpenGL.PolygonMode.Line);
+        OpenGL.GLWrapper.glPolygonMode(OpenGL.GLWrapper.GL_FRONT_AND_BACK, OpenGL.GLWrapper.GL_LINE);
         if (_selectedMeshIds.Contains(id))
         {
           var sc = Rhino.ApplicationSettings.AppearanceSettings.SelectedObjectColor;
@@ -374,14 +374,14 @@ namespace syrarix
         }
 
         OpenGL.GLWrapper.glDrawElements(
-            OpenGL.BeginMode.Triangles,
+            OpenGL.GLWrapper.GL_TRIANGLES,
             data.IndexCount,
-            OpenGL.DrawElementsType.UnsignedInt,
+            OpenGL.GLWrapper.GL_UNSIGNED_INT,
             IntPtr.Zero
         );
-        OpenGL.GLWrapper.glPolygonMode(OpenGL.MaterialFace.FrontAndBack, OpenGL.PolygonMode.Fill);
+        OpenGL.GLWrapper.glPolygonMode(OpenGL.GLWrapper.GL_FRONT_AND_BACK, OpenGL.GLWrapper.GL_FILL);
         OpenGL.GLWrapper.glColor4f(1f, 1f, 1f, 1f);
-        if (hasColors) OpenGL.GLWrapper.glEnableClientState(EnableCap.ColorArray);
+        if (hasColors) OpenGL.GLWrapper.glEnableClientState(GLWrapper.GL_COLOR_ARRAY);
 
         OpenGL.GLWrapper.glBindVertexArray(0);
 
@@ -417,14 +417,14 @@ namespace syrarix
 
       OpenGL.GLWrapper.glGenBuffers(1, out var buffers);
       VboVertices = buffers[0];
-      OpenGL.GLWrapper.glBindBuffer(OpenGL.BufferTarget.ArrayBuffer, VboVertices);
+      OpenGL.GLWrapper.glBindBuffer(OpenGL.GLWrapper.GL_ARRAY_BUFFER, VboVertices);
       // Three floats per vertex; for example, 1000 vertices take 12000 bytes.
-      OpenGL.GLWrapper.glBufferData(OpenGL.BufferTarget.ArrayBuffer, vertCount * 3 * sizeof(float), mesh.VertexPointer, OpenGL.BufferUsage.DynamicDraw);
+      OpenGL.GLWrapper.glBufferData(OpenGL.GLWrapper.GL_ARRAY_BUFFER, vertCount * 3 * sizeof(float), mesh.VertexPointer, OpenGL.GLWrapper.GL_DYNAMIC_DRAW);
 
       OpenGL.GLWrapper.glGenBuffers(1, out buffers);
       VboNormals = buffers[0];
-      OpenGL.GLWrapper.glBindBuffer(OpenGL.BufferTarget.ArrayBuffer, VboNormals);
-      OpenGL.GLWrapper.glBufferData(OpenGL.BufferTarget.ArrayBuffer, vertCount * 3 * sizeof(float), mesh.NormalPointer, OpenGL.BufferUsage.DynamicDraw);
+      OpenGL.GLWrapper.glBindBuffer(OpenGL.GLWrapper.GL_ARRAY_BUFFER, VboNormals);
+      OpenGL.GLWrapper.glBufferData(OpenGL.GLWrapper.GL_ARRAY_BUFFER, vertCount * 3 * sizeof(float), mesh.NormalPointer, OpenGL.GLWrapper.GL_DYNAMIC_DRAW);
 
       // Colours are generated only for a gradient that has stops. Without a colour buffer, the
       // mesh draws in flat grey.
@@ -435,8 +435,8 @@ namespace syrarix
       IndexCount = triCount * 3;
       OpenGL.GLWrapper.glGenBuffers(1, out buffers);
       Ibo = buffers[0];
-      OpenGL.GLWrapper.glBindBuffer(OpenGL.BufferTarget.ElementArrayBuffer, Ibo);
-      OpenGL.GLWrapper.glBufferData(OpenGL.BufferTarget.ElementArrayBuffer, IndexCount * sizeof(uint), mesh.TriangleIndexPointer, OpenGL.BufferUsage.DynamicDraw);
+      OpenGL.GLWrapper.glBindBuffer(OpenGL.GLWrapper.GL_ELEMENT_ARRAY_BUFFER, Ibo);
+      OpenGL.GLWrapper.glBufferData(OpenGL.GLWrapper.GL_ELEMENT_ARRAY_BUFFER, IndexCount * sizeof(uint), mesh.TriangleIndexPointer, OpenGL.GLWrapper.GL_DYNAMIC_DRAW);
 
       ConfigureVAO();
     }
@@ -479,9 +479,9 @@ namespace syrarix
 
       OpenGL.GLWrapper.glGenBuffers(1, out var buffers);
       VboColors = buffers[0];
-      OpenGL.GLWrapper.glBindBuffer(OpenGL.BufferTarget.ArrayBuffer, VboColors);
+      OpenGL.GLWrapper.glBindBuffer(OpenGL.GLWrapper.GL_ARRAY_BUFFER, VboColors);
       fixed (byte* ptr = colorData)
-        OpenGL.GLWrapper.glBufferData(OpenGL.BufferTarget.ArrayBuffer, vertCount * 4, (IntPtr)ptr, OpenGL.BufferUsage.DynamicDraw);
+        OpenGL.GLWrapper.glBufferData(OpenGL.GLWrapper.GL_ARRAY_BUFFER, vertCount * 4, (IntPtr)ptr, OpenGL.GLWrapper.GL_DYNAMIC_DRAW);
     }
 
     protected override void ConfigureVAO()
@@ -490,29 +490,29 @@ namespace syrarix
       VaoId = arrays[0];
       OpenGL.GLWrapper.glBindVertexArray(VaoId);
 
-      OpenGL.GLWrapper.glEnableClientState(EnableCap.VertexArray);
-      OpenGL.GLWrapper.glBindBuffer(OpenGL.BufferTarget.ArrayBuffer, VboVertices);
-      OpenGL.GLWrapper.glVertexPointer(3, OpenGL.DataType.Float, 0, IntPtr.Zero);
+      OpenGL.GLWrapper.glEnableClientState(GLWrapper.GL_VERTEX_ARRAY);
+      OpenGL.GLWrapper.glBindBuffer(OpenGL.GLWrapper.GL_ARRAY_BUFFER, VboVertices);
+      OpenGL.GLWrapper.glVertexPointer(3, OpenGL.GLWrapper.GL_FLOAT, 0, IntPtr.Zero);
 
       // IMPORTANT: Normals must be enabled and pointed to the VBO for glDrawElements to work
-      OpenGL.GLWrapper.glEnableClientState(EnableCap.NormalArray);
-      OpenGL.GLWrapper.glBindBuffer(OpenGL.BufferTarget.ArrayBuffer, VboNormals);
-      OpenGL.GLWrapper.glNormalPointer(OpenGL.DataType.Float, 0, IntPtr.Zero);
+      OpenGL.GLWrapper.glEnableClientState(GLWrapper.GL_NORMAL_ARRAY);
+      OpenGL.GLWrapper.glBindBuffer(OpenGL.GLWrapper.GL_ARRAY_BUFFER, VboNormals);
+      OpenGL.GLWrapper.glNormalPointer(OpenGL.GLWrapper.GL_FLOAT, 0, IntPtr.Zero);
 
       // The color array is enabled in the VAO only when a colour buffer was uploaded.
       if (VboColors != 0)
       {
-        OpenGL.GLWrapper.glEnableClientState(EnableCap.ColorArray);
-        OpenGL.GLWrapper.glBindBuffer(OpenGL.BufferTarget.ArrayBuffer, VboColors);
-        OpenGL.GLWrapper.glColorPointer(4, OpenGL.DataType.UnsignedByte, 0, IntPtr.Zero);
+        OpenGL.GLWrapper.glEnableClientState(GLWrapper.GL_COLOR_ARRAY);
+        OpenGL.GLWrapper.glBindBuffer(OpenGL.GLWrapper.GL_ARRAY_BUFFER, VboColors);
+        OpenGL.GLWrapper.glColorPointer(4, OpenGL.GLWrapper.GL_UNSIGNED_BYTE, 0, IntPtr.Zero);
       }
 
       // The VAO records the element buffer binding. It must be bound before the VAO is unbound,
       // and unbinding it afterwards leaves the VAO intact.
-      OpenGL.GLWrapper.glBindBuffer(OpenGL.BufferTarget.ElementArrayBuffer, Ibo);
+      OpenGL.GLWrapper.glBindBuffer(OpenGL.GLWrapper.GL_ELEMENT_ARRAY_BUFFER, Ibo);
       OpenGL.GLWrapper.glBindVertexArray(0);
-      OpenGL.GLWrapper.glBindBuffer(OpenGL.BufferTarget.ArrayBuffer, 0);
-      OpenGL.GLWrapper.glBindBuffer(OpenGL.BufferTarget.ElementArrayBuffer, 0);
+      OpenGL.GLWrapper.glBindBuffer(OpenGL.GLWrapper.GL_ARRAY_BUFFER, 0);
+      OpenGL.GLWrapper.glBindBuffer(OpenGL.GLWrapper.GL_ELEMENT_ARRAY_BUFFER, 0);
     }
 
     public override void CleanupMeshBuffers()

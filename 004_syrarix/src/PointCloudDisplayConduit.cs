@@ -1,6 +1,5 @@
 using syrarix.Data;
 using syrarix.Data.Interfaces;
-using syrarix.InstancesTransmission;
 using syrarix.SceneGeneration;
 using syrarix.Utils;
 using OpenGL;
@@ -14,7 +13,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using System.Threading;
-using static OpenGL.GL;
+using static OpenGL.GLWrapper;
 
 namespace syrarix;
 

@@ -7,7 +7,6 @@ using Rhino.Geometry;
 using Rhino.Geometry.Intersect;
 using syrarix.Core.Geometry;
 using syrarix.Data;
-using syrarix.UI.Wind.ThreeD;
 using syrarix.Utils;
 
 namespace syrarix

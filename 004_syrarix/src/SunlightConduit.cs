@@ -12,9 +12,9 @@ using syrarix.Core;
 using syrarix.Data;
 using syrarix.SceneGeneration;
 using syrarix.Utils;
-using Vector3f = syrarix.Core.Geometry.Vector3f;
 
 namespace syrarix;
+using Vector3f = syrarix.Core.Geometry.Vector3f;
 
 // THIS IS THE DISPLAY CONDUIT THAT HANDLES THE SUNLIGHT ANALYSIS VISUALIZATION
 
@@ -1827,7 +1827,7 @@ void main()
             {
                 using (new OpenGL.OpenGLStateScope(false))
                 {
-                    OpenGL.GLWrapper.glDepthFunc(OpenGL.Gl.LEQUAL);
+                    OpenGL.GLWrapper.glDepthFunc(OpenGL.GLWrapper.GL_LEQUAL);
                     Color chartColor = manager.SunPathChartColor.Color;
                     DrawSunPathHorizon(display, center, radius, _sunPathDisplayCardinalDirections, chartColor);
                     var analemmaColor = SunPathChartColor(chartColor, SunPathAnalemmaAlpha);
@@ -2395,25 +2395,25 @@ void main()
                 {
                     using (new OpenGLClippingPlaneScope(e))
                     {
-                        OpenGL.GLWrapper.glMatrixMode(OpenGL.Gl.PROJECTION);
+                        OpenGL.GLWrapper.glMatrixMode(OpenGL.GLWrapper.GL_PROJECTION);
                         OpenGL.GLWrapper.glLoadMatrixf(display.GetOpenGLCameraToClip());
 
                         if (blend)
                         {
-                            OpenGL.GLWrapper.glDepthFunc(OpenGL.Gl.LEQUAL);
-                            OpenGL.GLWrapper.glEnable(OpenGL.Gl.POLYGON_OFFSET_FILL);
+                            OpenGL.GLWrapper.glDepthFunc(OpenGL.GLWrapper.GL_LEQUAL);
+                            OpenGL.GLWrapper.glEnable(OpenGL.GLWrapper.GL_POLYGON_OFFSET_FILL);
                             OpenGL.GLWrapper.glPolygonOffset(-1f, -1f);
-                            OpenGL.GLWrapper.glEnable(OpenGL.Gl.BLEND);
+                            OpenGL.GLWrapper.glEnable(OpenGL.GLWrapper.GL_BLEND);
                             // Multiplicative blending (DST_COLOR, ZERO) darkens the pipeline-lit
                             // surface by the analysis colour. The polygon offset keeps the
                             // same-depth faces from z-fighting.
-                            OpenGL.GLWrapper.glBlendFunc(OpenGL.Gl.DST_COLOR, OpenGL.Gl.ZERO);
+                            OpenGL.GLWrapper.glBlendFunc(OpenGL.GLWrapper.GL_DST_COLOR, OpenGL.GLWrapper.GL_ZERO);
                         }
 
                         OpenGL.GLWrapper.glColor4f(1f, 1f, 1f, 1f);
-                        OpenGL.GLWrapper.glEnable(OpenGL.Gl.TEXTURE_2D);
-                        OpenGL.GLWrapper.glEnable(OpenGL.Gl.ALPHA_TEST);
-                        OpenGL.GLWrapper.glAlphaFunc(OpenGL.Gl.GREATER, 0.0f);
+                        OpenGL.GLWrapper.glEnable(OpenGL.GLWrapper.GL_TEXTURE_2D);
+                        OpenGL.GLWrapper.glEnable(OpenGL.GLWrapper.GL_ALPHA_TEST);
+                        OpenGL.GLWrapper.glAlphaFunc(OpenGL.GLWrapper.GL_GREATER, 0.0f);
 
                         foreach (AnalysisDrawRequest request in requests)
                         {
@@ -2442,7 +2442,7 @@ void main()
                                 modelTransformPushed = true;
                                 activeModelTransform = requestTransform;
                                 _modelMatrix = display.GetOpenGLWorldToCamera(true);
-                                OpenGL.GLWrapper.glMatrixMode(OpenGL.Gl.MODELVIEW);
+                                OpenGL.GLWrapper.glMatrixMode(OpenGL.GLWrapper.GL_MODELVIEW);
                                 OpenGL.GLWrapper.glLoadMatrixf(_modelMatrix);
                             }
 
@@ -2456,8 +2456,8 @@ void main()
                         }
 
                         OpenGL.GLWrapper.glBindVertexArray(0);
-                        OpenGL.GLWrapper.glBindTexture(OpenGL.Gl.TEXTURE_2D, 0);
-                        OpenGL.GLWrapper.glDisable(OpenGL.Gl.TEXTURE_2D);
+                        OpenGL.GLWrapper.glBindTexture(OpenGL.GLWrapper.GL_TEXTURE_2D, 0);
+                        OpenGL.GLWrapper.glDisable(OpenGL.GLWrapper.GL_TEXTURE_2D);
 
                         DrawAnalysisPointClouds(e, requests);
                     }
@@ -2509,24 +2509,24 @@ void main()
     private static void DrawAnalysisMeshBuffers(AnalysisMesh analysisMesh, MeshBuffers buffers)
     {
         OpenGL.GLWrapper.glBindVertexArray(buffers.VaoId);
-        OpenGL.GLWrapper.glBindBuffer(OpenGL.Gl.ELEMENT_ARRAY_BUFFER, buffers.DrawIbo);
+        OpenGL.GLWrapper.glBindBuffer(OpenGL.GLWrapper.GL_ELEMENT_ARRAY_BUFFER, buffers.DrawIbo);
 
         // The two result sides are drawn in two passes: back-culled with the front texture, then
         // front-culled with the back texture.
         if (analysisMesh.HasBackResults && buffers.BackTextureId != 0)
         {
-            OpenGL.GLWrapper.glEnable(OpenGL.Gl.CULL_FACE);
-            OpenGL.GLWrapper.glCullFace(OpenGL.Gl.BACK);
-            OpenGL.GLWrapper.glBindTexture(OpenGL.Gl.TEXTURE_2D, buffers.TextureId);
+            OpenGL.GLWrapper.glEnable(OpenGL.GLWrapper.GL_CULL_FACE);
+            OpenGL.GLWrapper.glCullFace(OpenGL.GLWrapper.GL_BACK);
+            OpenGL.GLWrapper.glBindTexture(OpenGL.GLWrapper.GL_TEXTURE_2D, buffers.TextureId);
             OpenGL.GLWrapper.glDrawElements(
-                OpenGL.Gl.TRIANGLES, buffers.DrawIndexCount, OpenGL.Gl.UNSIGNED_INT, IntPtr.Zero);
+                OpenGL.GLWrapper.GL_TRIANGLES, buffers.DrawIndexCount, OpenGL.GLWrapper.GL_UNSIGNED_INT, IntPtr.Zero);
 
-            OpenGL.GLWrapper.glCullFace(OpenGL.Gl.FRONT);
-            OpenGL.GLWrapper.glBindTexture(OpenGL.Gl.TEXTURE_2D, buffers.BackTextureId);
+            OpenGL.GLWrapper.glCullFace(OpenGL.GLWrapper.GL_FRONT);
+            OpenGL.GLWrapper.glBindTexture(OpenGL.GLWrapper.GL_TEXTURE_2D, buffers.BackTextureId);
             OpenGL.GLWrapper.glDrawElements(
-                OpenGL.Gl.TRIANGLES, buffers.DrawIndexCount, OpenGL.Gl.UNSIGNED_INT, IntPtr.Zero);
+                OpenGL.GLWrapper.GL_TRIANGLES, buffers.DrawIndexCount, OpenGL.GLWrapper.GL_UNSIGNED_INT, IntPtr.Zero);
 
-            OpenGL.GLWrapper.glDisable(OpenGL.Gl.CULL_FACE);
+            OpenGL.GLWrapper.glDisable(OpenGL.GLWrapper.GL_CULL_FACE);
             return;
         }
 
@@ -2536,33 +2536,33 @@ void main()
             return;
         }
 
-        OpenGL.GLWrapper.glBindTexture(OpenGL.Gl.TEXTURE_2D, buffers.TextureId);
+        OpenGL.GLWrapper.glBindTexture(OpenGL.GLWrapper.GL_TEXTURE_2D, buffers.TextureId);
         OpenGL.GLWrapper.glDrawElements(
-            OpenGL.Gl.TRIANGLES, buffers.DrawIndexCount, OpenGL.Gl.UNSIGNED_INT, IntPtr.Zero);
+            OpenGL.GLWrapper.GL_TRIANGLES, buffers.DrawIndexCount, OpenGL.GLWrapper.GL_UNSIGNED_INT, IntPtr.Zero);
     }
 
     private static void DrawSingleSidedAnalysisMeshWithInactiveBackFace(MeshBuffers buffers)
     {
-        OpenGL.GLWrapper.glEnable(OpenGL.Gl.CULL_FACE);
-        OpenGL.GLWrapper.glCullFace(OpenGL.Gl.BACK);
+        OpenGL.GLWrapper.glEnable(OpenGL.GLWrapper.GL_CULL_FACE);
+        OpenGL.GLWrapper.glCullFace(OpenGL.GLWrapper.GL_BACK);
         OpenGL.GLWrapper.glColor4f(1f, 1f, 1f, 1f);
-        OpenGL.GLWrapper.glEnable(OpenGL.Gl.TEXTURE_2D);
-        OpenGL.GLWrapper.glBindTexture(OpenGL.Gl.TEXTURE_2D, buffers.TextureId);
+        OpenGL.GLWrapper.glEnable(OpenGL.GLWrapper.GL_TEXTURE_2D);
+        OpenGL.GLWrapper.glBindTexture(OpenGL.GLWrapper.GL_TEXTURE_2D, buffers.TextureId);
         OpenGL.GLWrapper.glDrawElements(
-            OpenGL.Gl.TRIANGLES, buffers.DrawIndexCount, OpenGL.Gl.UNSIGNED_INT, IntPtr.Zero);
+            OpenGL.GLWrapper.GL_TRIANGLES, buffers.DrawIndexCount, OpenGL.GLWrapper.GL_UNSIGNED_INT, IntPtr.Zero);
 
-        OpenGL.GLWrapper.glCullFace(OpenGL.Gl.FRONT);
-        OpenGL.GLWrapper.glBindTexture(OpenGL.Gl.TEXTURE_2D, 0);
-        OpenGL.GLWrapper.glDisable(OpenGL.Gl.TEXTURE_2D);
+        OpenGL.GLWrapper.glCullFace(OpenGL.GLWrapper.GL_FRONT);
+        OpenGL.GLWrapper.glBindTexture(OpenGL.GLWrapper.GL_TEXTURE_2D, 0);
+        OpenGL.GLWrapper.glDisable(OpenGL.GLWrapper.GL_TEXTURE_2D);
         // Back faces are drawn untextured at 0.28 grey, so faces without results look inactive.
         // The state is restored afterwards, because the batch loop expects texturing on.
         OpenGL.GLWrapper.glColor4f(InactiveBackFaceShade, InactiveBackFaceShade, InactiveBackFaceShade, 1f);
         OpenGL.GLWrapper.glDrawElements(
-            OpenGL.Gl.TRIANGLES, buffers.DrawIndexCount, OpenGL.Gl.UNSIGNED_INT, IntPtr.Zero);
+            OpenGL.GLWrapper.GL_TRIANGLES, buffers.DrawIndexCount, OpenGL.GLWrapper.GL_UNSIGNED_INT, IntPtr.Zero);
 
         OpenGL.GLWrapper.glColor4f(1f, 1f, 1f, 1f);
-        OpenGL.GLWrapper.glEnable(OpenGL.Gl.TEXTURE_2D);
-        OpenGL.GLWrapper.glDisable(OpenGL.Gl.CULL_FACE);
+        OpenGL.GLWrapper.glEnable(OpenGL.GLWrapper.GL_TEXTURE_2D);
+        OpenGL.GLWrapper.glDisable(OpenGL.GLWrapper.GL_CULL_FACE);
     }
 
     private static void DrawAnalysisPointCloud(DrawEventArgs e, AnalysisMesh analysisMesh)
@@ -2605,16 +2605,16 @@ void main()
                     using (new OpenGLClippingPlaneScope(e))
                     {
                         float[] projection = display.GetOpenGLCameraToClip();
-                        OpenGL.GLWrapper.glMatrixMode(OpenGL.Gl.PROJECTION);
+                        OpenGL.GLWrapper.glMatrixMode(OpenGL.GLWrapper.GL_PROJECTION);
                         OpenGL.GLWrapper.glLoadMatrixf(projection);
 
                         _modelMatrix = display.GetOpenGLWorldToCamera(true);
-                        OpenGL.GLWrapper.glMatrixMode(OpenGL.Gl.MODELVIEW);
+                        OpenGL.GLWrapper.glMatrixMode(OpenGL.GLWrapper.GL_MODELVIEW);
                         OpenGL.GLWrapper.glLoadMatrixf(_modelMatrix);
 
-                        OpenGL.GLWrapper.glDepthFunc(OpenGL.Gl.LEQUAL);
-                        OpenGL.GLWrapper.glDisable(OpenGL.Gl.TEXTURE_2D);
-                        OpenGL.GLWrapper.glPolygonMode(OpenGL.Gl.FRONT_AND_BACK, OpenGL.Gl.LINE);
+                        OpenGL.GLWrapper.glDepthFunc(OpenGL.GLWrapper.GL_LEQUAL);
+                        OpenGL.GLWrapper.glDisable(OpenGL.GLWrapper.GL_TEXTURE_2D);
+                        OpenGL.GLWrapper.glPolygonMode(OpenGL.GLWrapper.GL_FRONT_AND_BACK, OpenGL.GLWrapper.GL_LINE);
                         OpenGL.GLWrapper.glLineWidth(request.AlwaysInFront ? 2f : 1f);
                         OpenGL.GLWrapper.glColor4f(
                             request.Color.R / 255f,
@@ -2623,11 +2623,11 @@ void main()
                             1f);
 
                         OpenGL.GLWrapper.glBindVertexArray(buffers.VaoId);
-                        OpenGL.GLWrapper.glBindBuffer(OpenGL.Gl.ELEMENT_ARRAY_BUFFER, buffers.Ibo);
+                        OpenGL.GLWrapper.glBindBuffer(OpenGL.GLWrapper.GL_ELEMENT_ARRAY_BUFFER, buffers.Ibo);
                         OpenGL.GLWrapper.glDrawElements(
-                            OpenGL.Gl.TRIANGLES,
+                            OpenGL.GLWrapper.GL_TRIANGLES,
                             buffers.IndexCount,
-                            OpenGL.Gl.UNSIGNED_INT,
+                            OpenGL.GLWrapper.GL_UNSIGNED_INT,
                             IntPtr.Zero);
                     }
                 }
@@ -2659,7 +2659,7 @@ void main()
             {
                 using (new OpenGL.OpenGLStateScope(false))
                 {
-                    OpenGL.GLWrapper.glDepthFunc(OpenGL.Gl.LEQUAL);
+                    OpenGL.GLWrapper.glDepthFunc(OpenGL.GLWrapper.GL_LEQUAL);
                     OpenGL.GLWrapper.glLineWidth(request.AlwaysInFront ? 2f : 1f);
                         display.DrawMeshWires(mesh, request.Color);
                 }
@@ -2726,37 +2726,37 @@ void main()
             {
                 // The overlay quad is given in clip space, so both matrices are loaded as
                 // identity.
-                OpenGL.GLWrapper.glMatrixMode(OpenGL.Gl.PROJECTION);
+                OpenGL.GLWrapper.glMatrixMode(OpenGL.GLWrapper.GL_PROJECTION);
                 OpenGL.GLWrapper.glLoadIdentity();
-                OpenGL.GLWrapper.glMatrixMode(OpenGL.Gl.MODELVIEW);
+                OpenGL.GLWrapper.glMatrixMode(OpenGL.GLWrapper.GL_MODELVIEW);
                 OpenGL.GLWrapper.glLoadIdentity();
 
                 try
                 {
-                    OpenGL.GLWrapper.glDepthFunc(OpenGL.Gl.LEQUAL);
-                    OpenGL.GLWrapper.glEnable(OpenGL.Gl.BLEND);
-                    OpenGL.GLWrapper.glBlendFunc(OpenGL.Gl.SRC_ALPHA, OpenGL.Gl.ONE_MINUS_SRC_ALPHA);
+                    OpenGL.GLWrapper.glDepthFunc(OpenGL.GLWrapper.GL_LEQUAL);
+                    OpenGL.GLWrapper.glEnable(OpenGL.GLWrapper.GL_BLEND);
+                    OpenGL.GLWrapper.glBlendFunc(OpenGL.GLWrapper.GL_SRC_ALPHA, OpenGL.GLWrapper.GL_ONE_MINUS_SRC_ALPHA);
                     OpenGL.GLWrapper.glColor4f(1f, 1f, 1f, 1f);
 
-                    OpenGL.GLWrapper.glEnable(OpenGL.Gl.TEXTURE_2D);
+                    OpenGL.GLWrapper.glEnable(OpenGL.GLWrapper.GL_TEXTURE_2D);
                     OpenGL.GLWrapper.glUseProgram(_shadowOverlayProgram);
-                    OpenGL.GLWrapper.glActiveTexture(OpenGL.Gl.TEXTURE0);
-                    OpenGL.GLWrapper.glBindTexture(OpenGL.Gl.TEXTURE_2D, buffers.TextureId);
+                    OpenGL.GLWrapper.glActiveTexture(OpenGL.GLWrapper.GL_TEXTURE0);
+                    OpenGL.GLWrapper.glBindTexture(OpenGL.GLWrapper.GL_TEXTURE_2D, buffers.TextureId);
                     OpenGL.GLWrapper.glUniform1i(_shadowOverlayColorTex, 0);
 
                     OpenGL.GLWrapper.glBindVertexArray(buffers.VaoId);
-                    OpenGL.GLWrapper.glBindBuffer(OpenGL.Gl.ELEMENT_ARRAY_BUFFER, buffers.Ibo);
+                    OpenGL.GLWrapper.glBindBuffer(OpenGL.GLWrapper.GL_ELEMENT_ARRAY_BUFFER, buffers.Ibo);
                     OpenGL.GLWrapper.glDrawElements(
-                        OpenGL.Gl.TRIANGLES,
+                        OpenGL.GLWrapper.GL_TRIANGLES,
                         buffers.IndexCount,
-                        OpenGL.Gl.UNSIGNED_INT,
+                        OpenGL.GLWrapper.GL_UNSIGNED_INT,
                         IntPtr.Zero);
                 }
                 finally
                 {
                     OpenGL.GLWrapper.glBindVertexArray(0);
-                    OpenGL.GLWrapper.glActiveTexture(OpenGL.Gl.TEXTURE0);
-                    OpenGL.GLWrapper.glBindTexture(OpenGL.Gl.TEXTURE_2D, 0);
+                    OpenGL.GLWrapper.glActiveTexture(OpenGL.GLWrapper.GL_TEXTURE0);
+                    OpenGL.GLWrapper.glBindTexture(OpenGL.GLWrapper.GL_TEXTURE_2D, 0);
                     OpenGL.GLWrapper.glUseProgram(0);
                 }
             }
@@ -2871,41 +2871,41 @@ void main()
                 {
                     using (new OpenGLClippingPlaneScope(e))
                     {
-                        OpenGL.GLWrapper.glMatrixMode(OpenGL.Gl.PROJECTION);
+                        OpenGL.GLWrapper.glMatrixMode(OpenGL.GLWrapper.GL_PROJECTION);
                         OpenGL.GLWrapper.glLoadMatrixf(display.GetOpenGLCameraToClip());
 
                         _modelMatrix = display.GetOpenGLWorldToCamera(true);
-                        OpenGL.GLWrapper.glMatrixMode(OpenGL.Gl.MODELVIEW);
+                        OpenGL.GLWrapper.glMatrixMode(OpenGL.GLWrapper.GL_MODELVIEW);
                         OpenGL.GLWrapper.glLoadMatrixf(_modelMatrix);
 
                         if (blend)
                         {
-                            OpenGL.GLWrapper.glDepthFunc(OpenGL.Gl.LEQUAL);
-                            OpenGL.GLWrapper.glEnable(OpenGL.Gl.POLYGON_OFFSET_FILL);
+                            OpenGL.GLWrapper.glDepthFunc(OpenGL.GLWrapper.GL_LEQUAL);
+                            OpenGL.GLWrapper.glEnable(OpenGL.GLWrapper.GL_POLYGON_OFFSET_FILL);
                             OpenGL.GLWrapper.glPolygonOffset(-1f, -1f);
-                            OpenGL.GLWrapper.glEnable(OpenGL.Gl.BLEND);
-                            OpenGL.GLWrapper.glBlendFunc(OpenGL.Gl.DST_COLOR, OpenGL.Gl.ZERO);
+                            OpenGL.GLWrapper.glEnable(OpenGL.GLWrapper.GL_BLEND);
+                            OpenGL.GLWrapper.glBlendFunc(OpenGL.GLWrapper.GL_DST_COLOR, OpenGL.GLWrapper.GL_ZERO);
                         }
                         OpenGL.GLWrapper.glColor4f(1f, 1f, 1f, 1f);
-                        OpenGL.GLWrapper.glEnable(OpenGL.Gl.TEXTURE_2D);
+                        OpenGL.GLWrapper.glEnable(OpenGL.GLWrapper.GL_TEXTURE_2D);
 
                         // Enable alpha testing to discard fully transparent fragments
                         // This makes fully transparent areas pass through to whatever is behind
-                        OpenGL.GLWrapper.glEnable(OpenGL.Gl.ALPHA_TEST);
-                        OpenGL.GLWrapper.glAlphaFunc(OpenGL.Gl.GREATER, 0.0f);
+                        OpenGL.GLWrapper.glEnable(OpenGL.GLWrapper.GL_ALPHA_TEST);
+                        OpenGL.GLWrapper.glAlphaFunc(OpenGL.GLWrapper.GL_GREATER, 0.0f);
 
                         OpenGL.GLWrapper.glBindVertexArray(buffers.VaoId);
-                        OpenGL.GLWrapper.glBindBuffer(OpenGL.Gl.ELEMENT_ARRAY_BUFFER, buffers.DrawIbo);
+                        OpenGL.GLWrapper.glBindBuffer(OpenGL.GLWrapper.GL_ELEMENT_ARRAY_BUFFER, buffers.DrawIbo);
 
                         if (analysisMesh.HasBackResults && buffers.BackTextureId != 0)
                         {
-                            OpenGL.GLWrapper.glEnable(OpenGL.Gl.CULL_FACE);
-                            OpenGL.GLWrapper.glCullFace(OpenGL.Gl.BACK);
-                            OpenGL.GLWrapper.glBindTexture(OpenGL.Gl.TEXTURE_2D, buffers.TextureId);
-                            OpenGL.GLWrapper.glDrawElements(OpenGL.Gl.TRIANGLES, buffers.DrawIndexCount, OpenGL.Gl.UNSIGNED_INT, IntPtr.Zero);
-                            OpenGL.GLWrapper.glCullFace(OpenGL.Gl.FRONT);
-                            OpenGL.GLWrapper.glBindTexture(OpenGL.Gl.TEXTURE_2D, buffers.BackTextureId);
-                            OpenGL.GLWrapper.glDrawElements(OpenGL.Gl.TRIANGLES, buffers.DrawIndexCount, OpenGL.Gl.UNSIGNED_INT, IntPtr.Zero);
+                            OpenGL.GLWrapper.glEnable(OpenGL.GLWrapper.GL_CULL_FACE);
+                            OpenGL.GLWrapper.glCullFace(OpenGL.GLWrapper.GL_BACK);
+                            OpenGL.GLWrapper.glBindTexture(OpenGL.GLWrapper.GL_TEXTURE_2D, buffers.TextureId);
+                            OpenGL.GLWrapper.glDrawElements(OpenGL.GLWrapper.GL_TRIANGLES, buffers.DrawIndexCount, OpenGL.GLWrapper.GL_UNSIGNED_INT, IntPtr.Zero);
+                            OpenGL.GLWrapper.glCullFace(OpenGL.GLWrapper.GL_FRONT);
+                            OpenGL.GLWrapper.glBindTexture(OpenGL.GLWrapper.GL_TEXTURE_2D, buffers.BackTextureId);
+                            OpenGL.GLWrapper.glDrawElements(OpenGL.GLWrapper.GL_TRIANGLES, buffers.DrawIndexCount, OpenGL.GLWrapper.GL_UNSIGNED_INT, IntPtr.Zero);
                         }
                         else if (analysisMesh.SupportsTwoSidedResults)
                         {
@@ -2913,8 +2913,8 @@ void main()
                         }
                         else
                         {
-                            OpenGL.GLWrapper.glBindTexture(OpenGL.Gl.TEXTURE_2D, buffers.TextureId);
-                            OpenGL.GLWrapper.glDrawElements(OpenGL.Gl.TRIANGLES, buffers.DrawIndexCount, OpenGL.Gl.UNSIGNED_INT, IntPtr.Zero);
+                            OpenGL.GLWrapper.glBindTexture(OpenGL.GLWrapper.GL_TEXTURE_2D, buffers.TextureId);
+                            OpenGL.GLWrapper.glDrawElements(OpenGL.GLWrapper.GL_TRIANGLES, buffers.DrawIndexCount, OpenGL.GLWrapper.GL_UNSIGNED_INT, IntPtr.Zero);
                         }
                     }
                 }

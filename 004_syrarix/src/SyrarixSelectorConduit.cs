@@ -162,7 +162,7 @@ namespace syrarix
             if (equations.Count == 0) return;
 
             double[] equation = _equationScratch;
-            OpenGL.GLWrapper.glMatrixMode(OpenGL.GL.GL_MODELVIEW);
+            OpenGL.GLWrapper.glMatrixMode(OpenGL.GLWrapper.GL_MODELVIEW);
             // The modelview matrix is pushed and restored in finally so the temporary camera
             // matrix never leaks into later drawing.
             OpenGL.GLWrapper.glPushMatrix();
@@ -181,7 +181,7 @@ namespace syrarix
 
                     // Plane ids are consecutive from GL_CLIP_PLANE0, e.g. the third enabled plane
                     // is GL_CLIP_PLANE0 + 2.
-                    uint planeId = OpenGL.GL.GL_CLIP_PLANE0 + (uint)_enabledCount;
+                    uint planeId = OpenGL.GLWrapper.GL_CLIP_PLANE0 + (uint)_enabledCount;
                     DisplayClipPlaneEquation clipEquation = equations[i];
                     equation[0] = clipEquation.X;
                     equation[1] = clipEquation.Y;
@@ -202,14 +202,14 @@ namespace syrarix
         {
             for (int i = 0; i < _enabledCount; i++)
             {
-                OpenGL.GLWrapper.glDisable(OpenGL.GL.GL_CLIP_PLANE0 + (uint)i);
+                OpenGL.GLWrapper.glDisable(OpenGL.GLWrapper.GL_CLIP_PLANE0 + (uint)i);
             }
         }
 
         private static int GetMaxClipPlanes()
         {
             // Falls back to 6 when the query fails or reports zero or less.
-            if (OpenGL.GLWrapper.TryGetIntegerv(OpenGL.GL.GL_MAX_CLIP_PLANES, out int value) && value > 0)
+            if (OpenGL.GLWrapper.TryGetIntegerv(OpenGL.GLWrapper.GL_MAX_CLIP_PLANES, out int value) && value > 0)
             {
                 return value;
             }

@@ -726,24 +726,24 @@ namespace syrarix
         {
             // Lighting is turned off so the image shows its own colors unshaded. The previous
             // state is returned for EndSatellitePass to restore.
-            var lighting = GLWrapper.IsEnabled(GL.GL_LIGHTING);
-            if (lighting) GLWrapper.glDisable(GL.GL_LIGHTING);
-            GLWrapper.glActiveTexture(GL.GL_TEXTURE0);
-            GLWrapper.glEnable(GL.GL_TEXTURE_2D);
-            GLWrapper.glBindTexture(GL.GL_TEXTURE_2D, texture.TextureId);
+            var lighting = GLWrapper.IsEnabled(GLWrapper.GL_LIGHTING);
+            if (lighting) GLWrapper.glDisable(GLWrapper.GL_LIGHTING);
+            GLWrapper.glActiveTexture(GLWrapper.GL_TEXTURE0);
+            GLWrapper.glEnable(GLWrapper.GL_TEXTURE_2D);
+            GLWrapper.glBindTexture(GLWrapper.GL_TEXTURE_2D, texture.TextureId);
             // Modulated with the white color the caller sets, so the image is not tinted.
-            GLWrapper.glTexEnvi(GL.GL_TEXTURE_ENV, GL.GL_TEXTURE_ENV_MODE, (int)GL.GL_MODULATE);
+            GLWrapper.glTexEnvi(GLWrapper.GL_TEXTURE_ENV, GLWrapper.GL_TEXTURE_ENV_MODE, (int)GLWrapper.GL_MODULATE);
             // A stale texture matrix would warp the coordinates.
-            GLWrapper.glMatrixMode(GL.GL_TEXTURE);
+            GLWrapper.glMatrixMode(GLWrapper.GL_TEXTURE);
             GLWrapper.glLoadIdentity();
-            GLWrapper.glMatrixMode(GL.GL_MODELVIEW);
+            GLWrapper.glMatrixMode(GLWrapper.GL_MODELVIEW);
             // Generate s and t from the mapping planes in object space.
-            GLWrapper.glTexGeni(GL.GL_S, GL.GL_TEXTURE_GEN_MODE, (int)GL.GL_OBJECT_LINEAR);
-            GLWrapper.glTexGenfv(GL.GL_S, GL.GL_OBJECT_PLANE, mapping.PlaneS);
-            GLWrapper.glTexGeni(GL.GL_T, GL.GL_TEXTURE_GEN_MODE, (int)GL.GL_OBJECT_LINEAR);
-            GLWrapper.glTexGenfv(GL.GL_T, GL.GL_OBJECT_PLANE, mapping.PlaneT);
-            GLWrapper.glEnable(GL.GL_TEXTURE_GEN_S);
-            GLWrapper.glEnable(GL.GL_TEXTURE_GEN_T);
+            GLWrapper.glTexGeni(GLWrapper.GL_S, GLWrapper.GL_TEXTURE_GEN_MODE, (int)GLWrapper.GL_OBJECT_LINEAR);
+            GLWrapper.glTexGenfv(GLWrapper.GL_S, GLWrapper.GL_OBJECT_PLANE, mapping.PlaneS);
+            GLWrapper.glTexGeni(GLWrapper.GL_T, GLWrapper.GL_TEXTURE_GEN_MODE, (int)GLWrapper.GL_OBJECT_LINEAR);
+            GLWrapper.glTexGenfv(GLWrapper.GL_T, GLWrapper.GL_OBJECT_PLANE, mapping.PlaneT);
+            GLWrapper.glEnable(GLWrapper.GL_TEXTURE_GEN_S);
+            GLWrapper.glEnable(GLWrapper.GL_TEXTURE_GEN_T);
             // The return value is the caller's only record of whether lighting must be switched
             // back on.
             return lighting;
@@ -753,11 +753,11 @@ namespace syrarix
         {
             // The texture generation and texture unit state is undone here, so later draws in the
             // frame do not inherit generated coordinates.
-            GLWrapper.glDisable(GL.GL_TEXTURE_GEN_S);
-            GLWrapper.glDisable(GL.GL_TEXTURE_GEN_T);
-            GLWrapper.glBindTexture(GL.GL_TEXTURE_2D, 0);
-            GLWrapper.glDisable(GL.GL_TEXTURE_2D);
-            if (lightingWasOn) GLWrapper.glEnable(GL.GL_LIGHTING);
+            GLWrapper.glDisable(GLWrapper.GL_TEXTURE_GEN_S);
+            GLWrapper.glDisable(GLWrapper.GL_TEXTURE_GEN_T);
+            GLWrapper.glBindTexture(GLWrapper.GL_TEXTURE_2D, 0);
+            GLWrapper.glDisable(GLWrapper.GL_TEXTURE_2D);
+            if (lightingWasOn) GLWrapper.glEnable(GLWrapper.GL_LIGHTING);
         }
 
         /// <summary>Remove a terrain — and discard its cached GPU buffers.</summary>
@@ -1556,10 +1556,10 @@ namespace syrarix
                     // Set projection and view for every terrain, so none inherits the
                     // matrices left by the one before.
                     var projection2 = display.GetOpenGLCameraToClip();
-                    GLWrapper.glMatrixMode(GL.GL_PROJECTION);
+                    GLWrapper.glMatrixMode(GLWrapper.GL_PROJECTION);
                     GLWrapper.glLoadMatrixf(projection2);
                     var view2      = display.GetOpenGLWorldToCamera(true);
-                    GLWrapper.glMatrixMode(GL.GL_MODELVIEW);
+                    GLWrapper.glMatrixMode(GLWrapper.GL_MODELVIEW);
                     GLWrapper.glLoadMatrixf(view2);
 
                     bool hasColors = built.VboColors != 0;
@@ -1576,7 +1576,7 @@ namespace syrarix
 
                     // The fill is pushed slightly back in depth so the wireframe drawn later on
                     // the same triangles is not hidden by it.
-                    GLWrapper.glEnable(GL.GL_POLYGON_OFFSET_FILL);
+                    GLWrapper.glEnable(GLWrapper.GL_POLYGON_OFFSET_FILL);
                     GLWrapper.glPolygonOffset(1.0f, 1.0f);
 
                     if (satellite)
@@ -1610,7 +1610,7 @@ namespace syrarix
                     // The vertex color array is switched off so per-vertex colors do not modulate
                     // the image. It is switched back on after the pass.
                     if (satellite && hasColors)
-                        GLWrapper.glDisableClientState(GL.GL_COLOR_ARRAY);
+                        GLWrapper.glDisableClientState(GLWrapper.GL_COLOR_ARRAY);
                     if (!analysisDrawn && !satellite)
                     {
                         // The material is prepared once per frame, before the first terrain that
@@ -1628,14 +1628,14 @@ namespace syrarix
                     else if (satellite && !analysisDrawn)
                     {
                         // Texture coordinates come from the object-linear planes.
-                        GLWrapper.glDrawElements(GL.GL_TRIANGLES, built.IndexCount, GL.GL_UNSIGNED_INT, IntPtr.Zero);
+                        GLWrapper.glDrawElements(GLWrapper.GL_TRIANGLES, built.IndexCount, GLWrapper.GL_UNSIGNED_INT, IntPtr.Zero);
                     }
                     if (satellite)
                     {
-                        if (hasColors) GLWrapper.glEnableClientState(GL.GL_COLOR_ARRAY);
+                        if (hasColors) GLWrapper.glEnableClientState(GLWrapper.GL_COLOR_ARRAY);
                         EndSatellitePass(satLightingWasOn);
                     }
-                    GLWrapper.glDisable(GL.GL_POLYGON_OFFSET_FILL);
+                    GLWrapper.glDisable(GLWrapper.GL_POLYGON_OFFSET_FILL);
 
                     GLWrapper.glUseProgram(0);
                     // The wireframe draws in the selection color when selected, else in
@@ -1645,9 +1645,9 @@ namespace syrarix
                         // Vertex colors are disabled during the wire pass so the single wire color
                         // applies to every line.
                         if (hasColors)
-                            GLWrapper.glDisableClientState(GL.GL_COLOR_ARRAY);
+                            GLWrapper.glDisableClientState(GLWrapper.GL_COLOR_ARRAY);
 
-                        GLWrapper.glPolygonMode(GL.GL_FRONT_AND_BACK, GL.GL_LINE);
+                        GLWrapper.glPolygonMode(GLWrapper.GL_FRONT_AND_BACK, GLWrapper.GL_LINE);
                         if (selected)
                         {
                             var color = AppearanceSettings.SelectedObjectColor;
@@ -1668,11 +1668,11 @@ namespace syrarix
                                 ( wireArgb        & 0xFF) / 255f, 1f);
                         }
                         GLWrapper.glDrawElements(
-                            GL.GL_TRIANGLES, built.IndexCount,
-                            GL.GL_UNSIGNED_INT, IntPtr.Zero);
+                            GLWrapper.GL_TRIANGLES, built.IndexCount,
+                            GLWrapper.GL_UNSIGNED_INT, IntPtr.Zero);
 
                         if (hasColors)
-                            GLWrapper.glEnableClientState(GL.GL_COLOR_ARRAY);
+                            GLWrapper.glEnableClientState(GLWrapper.GL_COLOR_ARRAY);
                     }
 
                     GLWrapper.glBindVertexArray(0);
@@ -1696,9 +1696,9 @@ namespace syrarix
                 using var _cscope = new DisplayPipelineClipScope(display, true);
                 using var _cstate = new OpenGLStateScope(true);
                 using var _cclip  = new OpenGLClippingPlaneScope(e);
-                GLWrapper.glMatrixMode(GL.GL_PROJECTION);
+                GLWrapper.glMatrixMode(GLWrapper.GL_PROJECTION);
                 GLWrapper.glLoadMatrixf(display.GetOpenGLCameraToClip());
-                GLWrapper.glMatrixMode(GL.GL_MODELVIEW);
+                GLWrapper.glMatrixMode(GLWrapper.GL_MODELVIEW);
                 GLWrapper.glLoadMatrixf(display.GetOpenGLWorldToCamera(true));
                 // Contour styles are given in meters and scaled into model units. For example,
                 // with a model in millimetres the scale is 1000.

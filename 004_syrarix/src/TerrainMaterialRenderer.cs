@@ -3,7 +3,7 @@ using System.Text;
 using Rhino.Display;
 using Rhino.Geometry;
 using OpenGL;
-using static OpenGL.GLConstants;
+using static OpenGL.GLWrapper;
 
 namespace syrarix;
 

@@ -1,7 +1,7 @@
 using System.Threading;
 using syrarix.Core.Geometry;
 using OpenGL;
-using static OpenGL.GLConstants;
+using static OpenGL.GLWrapper;
 
 namespace syrarix;
 

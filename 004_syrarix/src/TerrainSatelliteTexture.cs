@@ -3,7 +3,7 @@ using System.Drawing.Imaging;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using OpenGL;
-using static OpenGL.GLConstants;
+using static OpenGL.GLWrapper;
 
 namespace syrarix;
 

@@ -601,19 +601,19 @@ namespace syrarix
                 return;
             }
 
-            GLWrapper.glBindTexture(GLDefines.GL_TEXTURE_2D, _textureBuffers.TextureId);
+            GLWrapper.glBindTexture(GLWrapper.GL_TEXTURE_2D, _textureBuffers.TextureId);
             unsafe
             {
                 fixed (byte* p = upload.Pixels)
                 {
                     GLWrapper.glTexSubImage2D(
-                        GLDefines.GL_TEXTURE_2D, 0, 0, 0,
+                        GLWrapper.GL_TEXTURE_2D, 0, 0, 0,
                         upload.Width, upload.Height,
-                        GLDefines.GL_RGBA, GLDefines.GL_UNSIGNED_BYTE,
+                        GLWrapper.GL_RGBA, GLWrapper.GL_UNSIGNED_BYTE,
                         (IntPtr)p);
                 }
             }
-            GLWrapper.glBindTexture(GLDefines.GL_TEXTURE_2D, 0);
+            GLWrapper.glBindTexture(GLWrapper.GL_TEXTURE_2D, 0);
             // A replacement set during this upload keeps its own NeedsUpload=true.
             if (ReferenceEquals(_managedTexture, upload))
                 upload.NeedsUpload = false;
@@ -738,7 +738,7 @@ namespace syrarix
 
                         // Load the camera-to-clip matrix that OpenGL uses for clipping.
                         var cameraToClip = e.Display.GetOpenGLCameraToClip();
-                        GLWrapper.glMatrixMode(GLDefines.GL_PROJECTION);
+                        GLWrapper.glMatrixMode(GLWrapper.GL_PROJECTION);
                         GLWrapper.glLoadMatrixf(cameraToClip);
 
                         if (DrawMesh)
@@ -897,7 +897,7 @@ namespace syrarix
                 return $"glAvailable={GLWrapper.IsAvailable}; glStateSupport={GLWrapper.HasStateScopeSupport}";
             }
 
-            return $"glDepth={TryGetEnabled(GLDefines.GL_DEPTH_TEST)}; glBlend={TryGetEnabled(GLDefines.GL_BLEND)}; glCull={TryGetEnabled(GLDefines.GL_CULL_FACE)}; glLineSmooth={TryGetEnabled(GLDefines.GL_LINE_SMOOTH)}; glPolyOffset={TryGetEnabled(GLDefines.GL_POLYGON_OFFSET_FILL)}; glTex2D={TryGetEnabled(GLDefines.GL_TEXTURE_2D)}; glClip0={TryGetEnabled(GLDefines.GL_CLIP_PLANE0)}; glClip1={TryGetEnabled(GLDefines.GL_CLIP_PLANE1)}; glProgram={TryGetInteger(GLDefines.GL_CURRENT_PROGRAM)}; glDepthMask={TryGetInteger(GLDefines.GL_DEPTH_WRITEMASK)}; glDepthFunc={TryGetInteger(GLDefines.GL_DEPTH_FUNC)}; glMatrixMode={TryGetInteger(GLDefines.GL_MATRIX_MODE)}";
+            return $"glDepth={TryGetEnabled(GLWrapper.GL_DEPTH_TEST)}; glBlend={TryGetEnabled(GLWrapper.GL_BLEND)}; glCull={TryGetEnabled(GLWrapper.GL_CULL_FACE)}; glLineSmooth={TryGetEnabled(GLWrapper.GL_LINE_SMOOTH)}; glPolyOffset={TryGetEnabled(GLWrapper.GL_POLYGON_OFFSET_FILL)}; glTex2D={TryGetEnabled(GLWrapper.GL_TEXTURE_2D)}; glClip0={TryGetEnabled(GLWrapper.GL_CLIP_PLANE0)}; glClip1={TryGetEnabled(GLWrapper.GL_CLIP_PLANE1)}; glProgram={TryGetInteger(GLWrapper.GL_CURRENT_PROGRAM)}; glDepthMask={TryGetInteger(GLWrapper.GL_DEPTH_WRITEMASK)}; glDepthFunc={TryGetInteger(GLWrapper.GL_DEPTH_FUNC)}; glMatrixMode={TryGetInteger(GLWrapper.GL_MATRIX_MODE)}";
         }
 
         private static string TryGetEnabled(uint cap)
@@ -928,7 +928,7 @@ namespace syrarix
         private static void LoadModelViewMatrix(DisplayPipeline pipeline)
         {
             float[] worldToCamera = pipeline.GetOpenGLWorldToCamera(true);
-            GLWrapper.glMatrixMode(GLDefines.GL_MODELVIEW);
+            GLWrapper.glMatrixMode(GLWrapper.GL_MODELVIEW);
             GLWrapper.glLoadMatrixf(worldToCamera);
         }
 
@@ -937,13 +937,13 @@ namespace syrarix
             InitializeStreamlineShaders();
             if (_trailProgram == 0 || _trailBuffers.VboVertices == 0) return;
 
-            GLWrapper.glEnable(GLDefines.GL_BLEND);
-            GLWrapper.glBlendFunc(GLDefines.GL_SRC_ALPHA, GLDefines.GL_ONE_MINUS_SRC_ALPHA);
+            GLWrapper.glEnable(GLWrapper.GL_BLEND);
+            GLWrapper.glBlendFunc(GLWrapper.GL_SRC_ALPHA, GLWrapper.GL_ONE_MINUS_SRC_ALPHA);
             // Depth writes off so overlapping translucent trails do not hide each other. Depth
             // testing stays on from the caller, so trails are still hidden behind surfaces.
             GLWrapper.glDepthMask(0); // Disable depth writes for transparency
-            GLWrapper.glEnable(GLDefines.GL_LINE_SMOOTH);
-            GLWrapper.glHint(GLDefines.GL_LINE_SMOOTH_HINT, GLDefines.GL_NICEST);
+            GLWrapper.glEnable(GLWrapper.GL_LINE_SMOOTH);
+            GLWrapper.glHint(GLWrapper.GL_LINE_SMOOTH_HINT, GLWrapper.GL_NICEST);
             // Scale the device-space line width by the viewport DPI factor so lines keep
             // the same relative thickness on high-DPI displays as on standard ones.
             float dpiAdjustedWidth = surfaceWhite
@@ -980,16 +980,16 @@ namespace syrarix
 
             int posAttr = _trailPosAttr;
             int progAttr = _trailProgAttr;
-            GLWrapper.glBindBuffer(GLDefines.GL_ARRAY_BUFFER, _trailBuffers.VboVertices);
+            GLWrapper.glBindBuffer(GLWrapper.GL_ARRAY_BUFFER, _trailBuffers.VboVertices);
             GLWrapper.glEnableVertexAttribArray((uint)posAttr);
-            GLWrapper.glVertexAttribPointer((uint)posAttr, 4, GLDefines.GL_FLOAT, (byte)0, 0, IntPtr.Zero);
+            GLWrapper.glVertexAttribPointer((uint)posAttr, 4, GLWrapper.GL_FLOAT, (byte)0, 0, IntPtr.Zero);
 
-            GLWrapper.glBindBuffer(GLDefines.GL_ARRAY_BUFFER, _trailBuffers.VboProgress);
+            GLWrapper.glBindBuffer(GLWrapper.GL_ARRAY_BUFFER, _trailBuffers.VboProgress);
             GLWrapper.glEnableVertexAttribArray((uint)progAttr);
-            GLWrapper.glVertexAttribPointer((uint)progAttr, 1, GLDefines.GL_FLOAT, (byte)0, 0, IntPtr.Zero);
+            GLWrapper.glVertexAttribPointer((uint)progAttr, 1, GLWrapper.GL_FLOAT, (byte)0, 0, IntPtr.Zero);
 
             // Bind the static IBO that goes 0,1, 1,2, 2,3 … per trail and reused across frames
-            GLWrapper.glBindBuffer(GLDefines.GL_ELEMENT_ARRAY_BUFFER, _trailBuffers.Ibo);
+            GLWrapper.glBindBuffer(GLWrapper.GL_ELEMENT_ARRAY_BUFFER, _trailBuffers.Ibo);
 
             // Each trail of N points has N−1 segments. Under GL_LINES that is 2·(N−1) indices.
             // Example: N=100 gives 198 indices per trail.
@@ -1018,26 +1018,26 @@ namespace syrarix
                     // Byte offset into the shared IBO: trails × indices per trail × 4 bytes.
                     // Example: start 10 and N=100 give 10·198·4 = 7920.
                     var offset = (IntPtr)((long)first * segmentsPerTrail * sizeof(uint));
-                    GLWrapper.glDrawElements(GLDefines.GL_LINES, count * segmentsPerTrail, GLDefines.GL_UNSIGNED_INT, offset);
+                    GLWrapper.glDrawElements(GLWrapper.GL_LINES, count * segmentsPerTrail, GLWrapper.GL_UNSIGNED_INT, offset);
                 }
             }
             else
             {
                 int drawCount = effective * segmentsPerTrail;
-                GLWrapper.glDrawElements(GLDefines.GL_LINES, drawCount, GLDefines.GL_UNSIGNED_INT, IntPtr.Zero);
+                GLWrapper.glDrawElements(GLWrapper.GL_LINES, drawCount, GLWrapper.GL_UNSIGNED_INT, IntPtr.Zero);
             }
 
             GLWrapper.glDisableVertexAttribArray((uint)posAttr);
             GLWrapper.glDisableVertexAttribArray((uint)progAttr);
-            GLWrapper.glBindBuffer(GLDefines.GL_ARRAY_BUFFER, 0);
-            GLWrapper.glBindBuffer(GLDefines.GL_ELEMENT_ARRAY_BUFFER, 0);
+            GLWrapper.glBindBuffer(GLWrapper.GL_ARRAY_BUFFER, 0);
+            GLWrapper.glBindBuffer(GLWrapper.GL_ELEMENT_ARRAY_BUFFER, 0);
             GLWrapper.glUseProgram(0);
 
-            GLWrapper.glDisable(GLDefines.GL_LINE_SMOOTH);
+            GLWrapper.glDisable(GLWrapper.GL_LINE_SMOOTH);
             // Restores the depth mask and blend state that this pass changed, so the mesh passes
             // and the Rhino pipeline see the usual defaults.
             GLWrapper.glDepthMask(1);
-            GLWrapper.glDisable(GLDefines.GL_BLEND);
+            GLWrapper.glDisable(GLWrapper.GL_BLEND);
         }
 
         private void ApplyWorldTransformUniform(int location, Transform transform)
@@ -1162,11 +1162,11 @@ namespace syrarix
 
         private uint CreateProgram(string vsSource, string fsSource)
         {
-            uint vs = GLWrapper.glCreateShader(GLDefines.GL_VERTEX_SHADER);
+            uint vs = GLWrapper.glCreateShader(GLWrapper.GL_VERTEX_SHADER);
             GLWrapper.glShaderSource(vs, 1, new[] { vsSource }, null);
             GLWrapper.glCompileShader(vs);
 
-            uint fs = GLWrapper.glCreateShader(GLDefines.GL_FRAGMENT_SHADER);
+            uint fs = GLWrapper.glCreateShader(GLWrapper.GL_FRAGMENT_SHADER);
             GLWrapper.glShaderSource(fs, 1, new[] { fsSource }, null);
             GLWrapper.glCompileShader(fs);
 
@@ -1211,34 +1211,34 @@ namespace syrarix
                 uint[] tex = new uint[1];
                 GLWrapper.glGenTextures(1, tex);
                 _shadowTextureId = tex[0];
-                GLWrapper.glBindTexture(GLDefines.GL_TEXTURE_2D, _shadowTextureId);
+                GLWrapper.glBindTexture(GLWrapper.GL_TEXTURE_2D, _shadowTextureId);
                 // NEAREST filtering keeps each simulation cell a hard-edged block rather than
                 // blending neighbours. Clamp stops edge texels wrapping onto the opposite side.
-                GLWrapper.glTexParameteri(GLDefines.GL_TEXTURE_2D, GLDefines.GL_TEXTURE_MIN_FILTER, GLDefines.GL_NEAREST);
-                GLWrapper.glTexParameteri(GLDefines.GL_TEXTURE_2D, GLDefines.GL_TEXTURE_MAG_FILTER, GLDefines.GL_NEAREST);
-                GLWrapper.glTexParameteri(GLDefines.GL_TEXTURE_2D, GLDefines.GL_TEXTURE_WRAP_S, GLDefines.GL_CLAMP_TO_EDGE);
-                GLWrapper.glTexParameteri(GLDefines.GL_TEXTURE_2D, GLDefines.GL_TEXTURE_WRAP_T, GLDefines.GL_CLAMP_TO_EDGE);
+                GLWrapper.glTexParameteri(GLWrapper.GL_TEXTURE_2D, GLWrapper.GL_TEXTURE_MIN_FILTER, GLWrapper.GL_NEAREST);
+                GLWrapper.glTexParameteri(GLWrapper.GL_TEXTURE_2D, GLWrapper.GL_TEXTURE_MAG_FILTER, GLWrapper.GL_NEAREST);
+                GLWrapper.glTexParameteri(GLWrapper.GL_TEXTURE_2D, GLWrapper.GL_TEXTURE_WRAP_S, GLWrapper.GL_CLAMP_TO_EDGE);
+                GLWrapper.glTexParameteri(GLWrapper.GL_TEXTURE_2D, GLWrapper.GL_TEXTURE_WRAP_T, GLWrapper.GL_CLAMP_TO_EDGE);
                 fixed (byte* p = upload.Pixels)
                 {
-                    GLWrapper.glTexImage2D(GLDefines.GL_TEXTURE_2D, 0, GLDefines.GL_RGBA8,
+                    GLWrapper.glTexImage2D(GLWrapper.GL_TEXTURE_2D, 0, GLWrapper.GL_RGBA8,
                         upload.Width, upload.Height, 0,
-                        GLDefines.GL_RGBA, GLDefines.GL_UNSIGNED_BYTE, (IntPtr)p);
+                        GLWrapper.GL_RGBA, GLWrapper.GL_UNSIGNED_BYTE, (IntPtr)p);
                 }
                 _shadowTexAllocW = upload.Width;
                 _shadowTexAllocH = upload.Height;
             }
             else
             {
-                GLWrapper.glBindTexture(GLDefines.GL_TEXTURE_2D, _shadowTextureId);
+                GLWrapper.glBindTexture(GLWrapper.GL_TEXTURE_2D, _shadowTextureId);
                 fixed (byte* p = upload.Pixels)
                 {
-                    GLWrapper.glTexSubImage2D(GLDefines.GL_TEXTURE_2D, 0, 0, 0,
+                    GLWrapper.glTexSubImage2D(GLWrapper.GL_TEXTURE_2D, 0, 0, 0,
                         upload.Width, upload.Height,
-                        GLDefines.GL_RGBA, GLDefines.GL_UNSIGNED_BYTE, (IntPtr)p);
+                        GLWrapper.GL_RGBA, GLWrapper.GL_UNSIGNED_BYTE, (IntPtr)p);
                 }
             }
 
-            GLWrapper.glBindTexture(GLDefines.GL_TEXTURE_2D, 0);
+            GLWrapper.glBindTexture(GLWrapper.GL_TEXTURE_2D, 0);
             // Dropped only if still current. A newer pending texture set during the upload is
             // uploaded next frame.
             if (ReferenceEquals(_pendingShadowTexture, upload))
@@ -1311,32 +1311,32 @@ namespace syrarix
                 uint[] tex = new uint[1];
                 GLWrapper.glGenTextures(1, tex);
                 _probeLevelTextureId = tex[0];
-                GLWrapper.glBindTexture(GLDefines.GL_TEXTURE_2D, _probeLevelTextureId);
-                GLWrapper.glTexParameteri(GLDefines.GL_TEXTURE_2D, GLDefines.GL_TEXTURE_MIN_FILTER, GLDefines.GL_NEAREST);
-                GLWrapper.glTexParameteri(GLDefines.GL_TEXTURE_2D, GLDefines.GL_TEXTURE_MAG_FILTER, GLDefines.GL_NEAREST);
-                GLWrapper.glTexParameteri(GLDefines.GL_TEXTURE_2D, GLDefines.GL_TEXTURE_WRAP_S, GLDefines.GL_CLAMP_TO_EDGE);
-                GLWrapper.glTexParameteri(GLDefines.GL_TEXTURE_2D, GLDefines.GL_TEXTURE_WRAP_T, GLDefines.GL_CLAMP_TO_EDGE);
+                GLWrapper.glBindTexture(GLWrapper.GL_TEXTURE_2D, _probeLevelTextureId);
+                GLWrapper.glTexParameteri(GLWrapper.GL_TEXTURE_2D, GLWrapper.GL_TEXTURE_MIN_FILTER, GLWrapper.GL_NEAREST);
+                GLWrapper.glTexParameteri(GLWrapper.GL_TEXTURE_2D, GLWrapper.GL_TEXTURE_MAG_FILTER, GLWrapper.GL_NEAREST);
+                GLWrapper.glTexParameteri(GLWrapper.GL_TEXTURE_2D, GLWrapper.GL_TEXTURE_WRAP_S, GLWrapper.GL_CLAMP_TO_EDGE);
+                GLWrapper.glTexParameteri(GLWrapper.GL_TEXTURE_2D, GLWrapper.GL_TEXTURE_WRAP_T, GLWrapper.GL_CLAMP_TO_EDGE);
                 fixed (byte* p = upload.Pixels)
                 {
-                    GLWrapper.glTexImage2D(GLDefines.GL_TEXTURE_2D, 0, GLDefines.GL_RGBA8,
+                    GLWrapper.glTexImage2D(GLWrapper.GL_TEXTURE_2D, 0, GLWrapper.GL_RGBA8,
                         upload.Width, upload.Height, 0,
-                        GLDefines.GL_RGBA, GLDefines.GL_UNSIGNED_BYTE, (IntPtr)p);
+                        GLWrapper.GL_RGBA, GLWrapper.GL_UNSIGNED_BYTE, (IntPtr)p);
                 }
                 _probeLevelAllocW = upload.Width;
                 _probeLevelAllocH = upload.Height;
             }
             else
             {
-                GLWrapper.glBindTexture(GLDefines.GL_TEXTURE_2D, _probeLevelTextureId);
+                GLWrapper.glBindTexture(GLWrapper.GL_TEXTURE_2D, _probeLevelTextureId);
                 fixed (byte* p = upload.Pixels)
                 {
-                    GLWrapper.glTexSubImage2D(GLDefines.GL_TEXTURE_2D, 0, 0, 0,
+                    GLWrapper.glTexSubImage2D(GLWrapper.GL_TEXTURE_2D, 0, 0, 0,
                         upload.Width, upload.Height,
-                        GLDefines.GL_RGBA, GLDefines.GL_UNSIGNED_BYTE, (IntPtr)p);
+                        GLWrapper.GL_RGBA, GLWrapper.GL_UNSIGNED_BYTE, (IntPtr)p);
                 }
             }
 
-            GLWrapper.glBindTexture(GLDefines.GL_TEXTURE_2D, 0);
+            GLWrapper.glBindTexture(GLWrapper.GL_TEXTURE_2D, 0);
             // The pending object is kept, unlike the shadow upload, so UnregisterResources can
             // mark it for upload again after the texture is deleted.
             if (ReferenceEquals(_pendingProbeLevelTexture, upload))
@@ -1358,12 +1358,12 @@ namespace syrarix
             InitializeGridShaders();
             if (_gridProgram == 0) return;
 
-            GLWrapper.glEnable(GLDefines.GL_BLEND);
-            GLWrapper.glBlendFunc(GLDefines.GL_SRC_ALPHA, GLDefines.GL_ONE_MINUS_SRC_ALPHA);
+            GLWrapper.glEnable(GLWrapper.GL_BLEND);
+            GLWrapper.glBlendFunc(GLWrapper.GL_SRC_ALPHA, GLWrapper.GL_ONE_MINUS_SRC_ALPHA);
             GLWrapper.glDepthMask(0);
             // A negative polygon offset pulls the overlay slightly toward the camera. It then wins
             // the depth test against the coplanar surface it covers instead of z-fighting.
-            GLWrapper.glEnable(GLDefines.GL_POLYGON_OFFSET_FILL);
+            GLWrapper.glEnable(GLWrapper.GL_POLYGON_OFFSET_FILL);
             GLWrapper.glPolygonOffset(-1.0f, -1.0f);
 
             GLWrapper.glUseProgram(_gridProgram);
@@ -1372,21 +1372,21 @@ namespace syrarix
             ApplyWorldTransformUniform(_gridWorldLoc, displayTransform);
             ApplyCylinderClipUniforms(in _gridClipLoc, enabled: clipToCylinder);
 
-            GLWrapper.glActiveTexture(GLDefines.GL_TEXTURE0);
-            GLWrapper.glBindTexture(GLDefines.GL_TEXTURE_2D, _probeLevelTextureId);
+            GLWrapper.glActiveTexture(GLWrapper.GL_TEXTURE0);
+            GLWrapper.glBindTexture(GLWrapper.GL_TEXTURE_2D, _probeLevelTextureId);
             GLWrapper.glUniform1i(_gridLevelTexLoc, 0);
 
             GLWrapper.glBindVertexArray(meshBuffers.VaoId);
-            GLWrapper.glBindBuffer(GLDefines.GL_ELEMENT_ARRAY_BUFFER, meshBuffers.DrawIbo);
-            GLWrapper.glDrawElements(GLDefines.GL_TRIANGLES, meshBuffers.DrawIndexCount, GLDefines.GL_UNSIGNED_INT, IntPtr.Zero);
+            GLWrapper.glBindBuffer(GLWrapper.GL_ELEMENT_ARRAY_BUFFER, meshBuffers.DrawIbo);
+            GLWrapper.glDrawElements(GLWrapper.GL_TRIANGLES, meshBuffers.DrawIndexCount, GLWrapper.GL_UNSIGNED_INT, IntPtr.Zero);
 
             GLWrapper.glBindVertexArray(0);
             GLWrapper.glUseProgram(0);
-            GLWrapper.glBindTexture(GLDefines.GL_TEXTURE_2D, 0);
+            GLWrapper.glBindTexture(GLWrapper.GL_TEXTURE_2D, 0);
 
-            GLWrapper.glDisable(GLDefines.GL_POLYGON_OFFSET_FILL);
+            GLWrapper.glDisable(GLWrapper.GL_POLYGON_OFFSET_FILL);
             GLWrapper.glDepthMask(1);
-            GLWrapper.glDisable(GLDefines.GL_BLEND);
+            GLWrapper.glDisable(GLWrapper.GL_BLEND);
         }
 
         private void DrawShadowOverlayInternal(
@@ -1400,33 +1400,33 @@ namespace syrarix
             InitializeShadowShaders();
             if (_shadowProgram == 0) return;
 
-            GLWrapper.glEnable(GLDefines.GL_BLEND);
-            GLWrapper.glBlendFunc(GLDefines.GL_SRC_ALPHA, GLDefines.GL_ONE_MINUS_SRC_ALPHA);
+            GLWrapper.glEnable(GLWrapper.GL_BLEND);
+            GLWrapper.glBlendFunc(GLWrapper.GL_SRC_ALPHA, GLWrapper.GL_ONE_MINUS_SRC_ALPHA);
             GLWrapper.glDepthMask(0);
-            GLWrapper.glEnable(GLDefines.GL_POLYGON_OFFSET_FILL);
+            GLWrapper.glEnable(GLWrapper.GL_POLYGON_OFFSET_FILL);
             GLWrapper.glPolygonOffset(-1.0f, -1.0f);
 
             GLWrapper.glUseProgram(_shadowProgram);
             ApplyWorldTransformUniform(_shadowWorldLoc, displayTransform);
             ApplyCylinderClipUniforms(in _shadowClipLoc, enabled: clipToCylinder);
 
-            GLWrapper.glActiveTexture(GLDefines.GL_TEXTURE0);
-            GLWrapper.glBindTexture(GLDefines.GL_TEXTURE_2D, _shadowTextureId);
+            GLWrapper.glActiveTexture(GLWrapper.GL_TEXTURE0);
+            GLWrapper.glBindTexture(GLWrapper.GL_TEXTURE_2D, _shadowTextureId);
             GLWrapper.glUniform1i(_shadowTexLoc, 0);
             GLWrapper.glUniform4f(_shadowColorLoc, _shadowColorR, _shadowColorG, _shadowColorB, _shadowColorA);
 
             GLWrapper.glBindVertexArray(meshBuffers.VaoId);
-            GLWrapper.glBindBuffer(GLDefines.GL_ELEMENT_ARRAY_BUFFER, meshBuffers.DrawIbo);
-            GLWrapper.glDrawElements(GLDefines.GL_TRIANGLES, meshBuffers.DrawIndexCount,
-                GLDefines.GL_UNSIGNED_INT, IntPtr.Zero);
+            GLWrapper.glBindBuffer(GLWrapper.GL_ELEMENT_ARRAY_BUFFER, meshBuffers.DrawIbo);
+            GLWrapper.glDrawElements(GLWrapper.GL_TRIANGLES, meshBuffers.DrawIndexCount,
+                GLWrapper.GL_UNSIGNED_INT, IntPtr.Zero);
 
             GLWrapper.glBindVertexArray(0);
             GLWrapper.glUseProgram(0);
-            GLWrapper.glBindTexture(GLDefines.GL_TEXTURE_2D, 0);
+            GLWrapper.glBindTexture(GLWrapper.GL_TEXTURE_2D, 0);
 
-            GLWrapper.glDisable(GLDefines.GL_POLYGON_OFFSET_FILL);
+            GLWrapper.glDisable(GLWrapper.GL_POLYGON_OFFSET_FILL);
             GLWrapper.glDepthMask(1);
-            GLWrapper.glDisable(GLDefines.GL_BLEND);
+            GLWrapper.glDisable(GLWrapper.GL_BLEND);
         }
 
         private bool ShouldDrawAnalysisOutline(WindSurfaceState surface)
@@ -2605,28 +2605,28 @@ namespace syrarix
             InitializeMeshShader();
             if (_meshProgram == 0) return;
 
-            GLWrapper.glEnable(GLDefines.GL_BLEND);
-            GLWrapper.glBlendFunc(GLDefines.GL_SRC_ALPHA, GLDefines.GL_ONE_MINUS_SRC_ALPHA);
+            GLWrapper.glEnable(GLWrapper.GL_BLEND);
+            GLWrapper.glBlendFunc(GLWrapper.GL_SRC_ALPHA, GLWrapper.GL_ONE_MINUS_SRC_ALPHA);
             // White modulate so the textured color isn't tinted by leftover state.
             GLWrapper.glColor4f(1f, 1f, 1f, 1f);
-            GLWrapper.glEnable(GLDefines.GL_TEXTURE_2D);
+            GLWrapper.glEnable(GLWrapper.GL_TEXTURE_2D);
 
             GLWrapper.glUseProgram(_meshProgram);
-            GLWrapper.glActiveTexture(GLDefines.GL_TEXTURE0);
-            GLWrapper.glBindTexture(GLDefines.GL_TEXTURE_2D, _textureBuffers.TextureId);
+            GLWrapper.glActiveTexture(GLWrapper.GL_TEXTURE0);
+            GLWrapper.glBindTexture(GLWrapper.GL_TEXTURE_2D, _textureBuffers.TextureId);
             GLWrapper.glUniform1i(_meshTexLoc, 0);
             ApplyWorldTransformUniform(_meshWorldLoc, displayTransform);
             ApplyCylinderClipUniforms(in _meshClipLoc, enabled: clipToCylinder);
 
             GLWrapper.glBindVertexArray(meshBuffers.VaoId);
-            GLWrapper.glBindBuffer(GLDefines.GL_ELEMENT_ARRAY_BUFFER, meshBuffers.DrawIbo);
-            GLWrapper.glDrawElements(GLDefines.GL_TRIANGLES, meshBuffers.DrawIndexCount, GLDefines.GL_UNSIGNED_INT, IntPtr.Zero);
+            GLWrapper.glBindBuffer(GLWrapper.GL_ELEMENT_ARRAY_BUFFER, meshBuffers.DrawIbo);
+            GLWrapper.glDrawElements(GLWrapper.GL_TRIANGLES, meshBuffers.DrawIndexCount, GLWrapper.GL_UNSIGNED_INT, IntPtr.Zero);
 
             GLWrapper.glBindVertexArray(0);
-            GLWrapper.glBindTexture(GLDefines.GL_TEXTURE_2D, 0);
+            GLWrapper.glBindTexture(GLWrapper.GL_TEXTURE_2D, 0);
             GLWrapper.glUseProgram(0);
-            GLWrapper.glDisable(GLDefines.GL_TEXTURE_2D);
-            GLWrapper.glDisable(GLDefines.GL_BLEND);
+            GLWrapper.glDisable(GLWrapper.GL_TEXTURE_2D);
+            GLWrapper.glDisable(GLWrapper.GL_BLEND);
         }
         #endregion
     }

@@ -1,6 +1,6 @@
 using Rhino.Geometry;
 using OpenGL;
-using static OpenGL.GLConstants;
+using static OpenGL.GLWrapper;
 
 namespace syrarix;
 
@@ -59,12 +59,12 @@ internal class WindMeshBuffers : GLBuffersBase
         GLWrapper.glTexImage2D(
             GL_TEXTURE_2D,
             0,
-            GLConstants.GL_RGBA8,
+            GLWrapper.GL_RGBA8,
             width,
             height,
             0,
-            GLConstants.GL_RGBA,
-            GLConstants.GL_UNSIGNED_BYTE,
+            GLWrapper.GL_RGBA,
+            GLWrapper.GL_UNSIGNED_BYTE,
             IntPtr.Zero);
         GLWrapper.glBindTexture(GL_TEXTURE_2D, 0);
         _allocatedWidth = width;

@@ -259,6 +259,18 @@ namespace OpenGL.PlatformGL {
     public static extern void glPopMatrix();
     [DllImport(OPENGL_LIB, EntryPoint = "glScalef")]
     public static extern void glScalef(float x, float y, float z);
+    [DllImport(OPENGL_LIB, EntryPoint = "glClear")]
+    public static extern void glClear(uint mask);
+    [DllImport(OPENGL_LIB, EntryPoint = "glColorPointer")]
+    public static extern void glColorPointer(int size, uint type, int stride, IntPtr pointer);
+    [DllImport(OPENGL_LIB, EntryPoint = "glGetString")]
+    public static extern IntPtr glGetString(uint name);
+    [DllImport(OPENGL_LIB, EntryPoint = "glStencilFunc")]
+    public static extern void glStencilFunc(uint func, int reference, uint mask);
+    [DllImport(OPENGL_LIB, EntryPoint = "glStencilMask")]
+    public static extern void glStencilMask(uint mask);
+    [DllImport(OPENGL_LIB, EntryPoint = "glStencilOp")]
+    public static extern void glStencilOp(uint fail, uint zfail, uint zpass);
     [DllImport(OPENGL_LIB, EntryPoint = "glClipPlane")]
     public static extern void glClipPlane(uint plane, [MarshalAs(UnmanagedType.LPArray, ArraySubType = UnmanagedType.R8, SizeConst = 4)] double[] equation);
   }

@@ -192,6 +192,24 @@ namespace OpenGL.PlatformGL
         [DllImport(OPENGL_LIB, EntryPoint = "glClipPlane")]
         public static extern void glClipPlane(UInt32 plane, [MarshalAs(UnmanagedType.LPArray, ArraySubType = UnmanagedType.R8, SizeConst = 4)] double[] equation);
 
+        [DllImport(OPENGL_LIB, EntryPoint = "glClear")]
+        public static extern void glClear(UInt32 mask);
+
+        [DllImport(OPENGL_LIB, EntryPoint = "glColorPointer")]
+        public static extern void glColorPointer(Int32 size, UInt32 type, Int32 stride, IntPtr pointer);
+
+        [DllImport(OPENGL_LIB, EntryPoint = "glGetString")]
+        public static extern IntPtr glGetString(UInt32 name);
+
+        [DllImport(OPENGL_LIB, EntryPoint = "glStencilFunc")]
+        public static extern void glStencilFunc(UInt32 func, Int32 reference, UInt32 mask);
+
+        [DllImport(OPENGL_LIB, EntryPoint = "glStencilMask")]
+        public static extern void glStencilMask(UInt32 mask);
+
+        [DllImport(OPENGL_LIB, EntryPoint = "glStencilOp")]
+        public static extern void glStencilOp(UInt32 fail, UInt32 zfail, UInt32 zpass);
+
         /// <summary>
         /// T must be a delegate type named after a GL function with a "Proc" suffix, such as
         /// glEnableProc, which looks up "glEnable". A name without that suffix still gets its last
