@@ -298,7 +298,7 @@ namespace syrarix
             {
                 if (!activeManager.SetLiveDynamicTransformInBvhOrQueue(id, Transform.Identity))
                 {
-                    activeManager.RefreshAndReplaceInBVH(id, mesh is AnalysisMesh, qualifiedForDynamic: false);
+                    activeManager.RefreshAndReplaceInBVH(id, mesh is AnalysisMesh, false);
                 }
 
                 ClearDynamicTrackingState(id);
@@ -332,7 +332,7 @@ namespace syrarix
                 _timer?.Stop();
                 return;
             }
-            AnalysisViewportUpdateScheduler.RequestRedraw(invalidateDaylight: false, updateGhCache: false);
+            AnalysisViewportUpdateScheduler.RequestRedraw();
         }
 
         private void ScheduleAnalysis()
@@ -887,7 +887,7 @@ namespace syrarix
 
             try
             {
-                using var effectStateScope = new OpenGLStateScope(saveRenderingAssets: true);
+                using var effectStateScope = new OpenGLStateScope(true);
                 using var _ = new OpenGLClippingPlaneScope(e);
 
                 GLWrapper.glMatrixMode(GLWrapper.GL_PROJECTION);
@@ -1136,7 +1136,7 @@ namespace syrarix
             Transform pushedModelTransform = Transform.Unset;
             try
             {
-                using (new OpenGLStateScope(saveRenderingAssets: true))
+                using (new OpenGLStateScope(true))
                 using (new OpenGLClippingPlaneScope(e))
                 {
                     GLWrapper.glMatrixMode(GLWrapper.GL_PROJECTION);
@@ -1294,7 +1294,7 @@ namespace syrarix
 
                 try
                 {
-                    using var effectStateScope = new OpenGLStateScope(saveRenderingAssets: true);
+                    using var effectStateScope = new OpenGLStateScope(true);
                     using var _ = new OpenGLClippingPlaneScope(e);
 
                     // Set up projection matrix

@@ -733,7 +733,7 @@ namespace syrarix
 
                 // The GL state is saved and restored around the raw GL calls, so the host pipeline
                 // gets its state back even if drawing throws.
-                using var stateScope = new OpenGLStateScope(restoreOpenGlState: true);
+                using var stateScope = new OpenGLStateScope(true);
                 using var clippingScope = new OpenGLClippingPlaneScope(e);
                 try
                 {

@@ -402,7 +402,7 @@ namespace syrarix
                         // geometry.
                         GLWrapper.glLoadMatrixf(pipeline.GetOpenGLCameraToClip());
                         GLWrapper.glMatrixMode(GLWrapper.GL_MODELVIEW);
-                        GLWrapper.glLoadMatrixf(pipeline.GetOpenGLWorldToCamera(useDepthRangeScaling: true));
+                        GLWrapper.glLoadMatrixf(pipeline.GetOpenGLWorldToCamera(true));
                         GLWrapper.glUseProgram(_siteImportStrokeProgram);
                         if (_siteImportStrokeTimeUniform >= 0)
                         {

@@ -168,7 +168,7 @@ void main()
             double pointSize,
             int version)
         {
-            bool usesClasses = mode == PointCloudDisplayMode.ClassColors;
+            bool usesClasses = mode == PointCloudDisplayMode.Class;
             return new PointCloudAppearance
             {
                 Mode = mode,
@@ -264,7 +264,7 @@ void main()
                 // An RGB cloud with no thinning, default size and no asset file looks the same as
                 // the host's own drawing, so its appearance entry is dropped and the host draws it
                 // natively.
-                if (mode == PointCloudDisplayMode.RgbColor &&
+                if (mode == PointCloudDisplayMode.Rgb &&
                     (!double.IsFinite(precisionSpacing) || precisionSpacing <= 0) &&
                     Math.Abs(NormalizePointSizeMeters(pointSize) - DefaultPointSizeMeters) <= 1e-6 &&
                     !HasAssetBackedPointCloud(id))
@@ -653,8 +653,8 @@ void main()
             // colour alpha, anything else uses the elevation gradient.
             GLWrapper.glUniform1i(_uMode, appearance.Mode switch
             {
-                PointCloudDisplayMode.RgbColor => 0,
-                PointCloudDisplayMode.ClassColors => 2,
+                PointCloudDisplayMode.Rgb => 0,
+                PointCloudDisplayMode.Class => 2,
                 _ => 1
             });
 

@@ -152,10 +152,10 @@ namespace syrarix
                 OpenGL.GLWrapper.glShaderSource(shader, 1, new[]{"#version 430\r\n" +
                     "layout(local_size_x=256) in;\r\nlayout(std430,binding=0) buffer Positions { float p[]; };\r\nlayout(std430,binding=1) buffer Normals { float n[]; };\r\n" +
                     "struct Update { uint id; float x,y,z,nx,ny,nz; };\r\nlayout(std430,binding=2) readonly buffer Updates { Update u[]; };\r\nuniform int count;\r\n" +
-                    "void main(){uint i=gl_GlobalInvocationID.x;if(i>=uint(count))return;\r\n    uint v=3*u[i].id;p[v]=u[i].x;p[v+1]=u[i].y;p[v+2]=u[i].z;\r\n    n[v]=u[i].nx;n[v+1]=u[i].ny;n[v+2]=u[i].nz;}"}, new[]{"#version 430\r\n" +
+                    "void main(){uint i=gl_GlobalInvocationID.x;if(i>=uint(count))return;\r\n    uint v=3*u[i].id;p[v]=u[i].x;p[v+1]=u[i].y;p[v+2]=u[i].z;\r\n    n[v]=u[i].nx;n[v+1]=u[i].ny;n[v+2]=u[i].nz;}"}, new[]{("#version 430\r\n" +
                     "layout(local_size_x=256) in;\r\nlayout(std430,binding=0) buffer Positions { float p[]; };\r\nlayout(std430,binding=1) buffer Normals { float n[]; };\r\n" +
                     "struct Update { uint id; float x,y,z,nx,ny,nz; };\r\nlayout(std430,binding=2) readonly buffer Updates { Update u[]; };\r\nuniform int count;\r\n" +
-                    "void main(){uint i=gl_GlobalInvocationID.x;if(i>=uint(count))return;\r\n    uint v=3*u[i].id;p[v]=u[i].x;p[v+1]=u[i].y;p[v+2]=u[i].z;\r\n    n[v]=u[i].nx;n[v+1]=u[i].ny;n[v+2]=u[i].nz;}".Length});
+                    "void main(){uint i=gl_GlobalInvocationID.x;if(i>=uint(count))return;\r\n    uint v=3*u[i].id;p[v]=u[i].x;p[v+1]=u[i].y;p[v+2]=u[i].z;\r\n    n[v]=u[i].nx;n[v+1]=u[i].ny;n[v+2]=u[i].nz;}").Length});
                 OpenGL.GLWrapper.glCompileShader(shader);
                 OpenGL.GLWrapper.glAttachShader(program, shader); OpenGL.GLWrapper.glLinkProgram(program);
                 OpenGL.GLWrapper.glGetProgramiv(program, OpenGL.GLWrapper.GL_LINK_STATUS, out int ok);

@@ -1530,8 +1530,7 @@ void main()
                         VegetationElement.DrawPreviewMeshGlShaded(
                             display,
                             branchMesh,
-                            ContextTreeTrunkMaterial,
-                            useViewport: true);
+                            ContextTreeTrunkMaterial.Diffuse);
                     }
 
                     if (crownMesh is not null)
@@ -1539,8 +1538,7 @@ void main()
                         VegetationElement.DrawPreviewMeshGlShaded(
                             display,
                             crownMesh,
-                            ContextTreeCrownMaterial,
-                            useViewport: true);
+                            ContextTreeCrownMaterial.Diffuse);
                     }
                 }
 
@@ -1715,8 +1713,7 @@ void main()
                     e.Viewport,
                     cameraToClip,
                     renderWidth,
-                    renderHeight,
-                    showAnalysisMapInSections: false)) ||
+                    renderHeight)) ||
                 (manager.Enabled && HasDrawableShadowOverlay(manager)))
             {
                 if (manager.ShadowMapBuffers.VboVertices != 0)
@@ -1929,7 +1926,7 @@ void main()
                     month,
                     day,
                     hour,
-                    SolarTimeMode.ShadowMode),
+                    SolarTimeMode.CivilLocalTime),
                 projectNorth);
 
             _sunPathGeometryCache = new SunPathGeometryCache(dayPath, analemmas, keyDates, currentSun);
@@ -2108,7 +2105,7 @@ void main()
             time.Hour,
             time.Minute,
             true,
-            SolarTimeMode.Geometry);
+            SolarTimeMode.CivilLocalTime);
         return Helpers.ApplyProjectNorthRotation(rawSun, projectNorth);
     }
 

@@ -130,7 +130,7 @@ namespace syrarix
             out Core.Geometry.SculptHit hit, out TerrainAnalysisMode mode)
         {
             hit = default;
-            mode = TerrainAnalysisMode.Height;
+            mode = TerrainAnalysisMode.Elevation;
             if (!Enabled || !ray.IsValid) return false;
             var direction = ray.Direction;
             if (!direction.Unitize()) return false;
@@ -176,7 +176,7 @@ namespace syrarix
             // hits past the far clip are never accepted. With no clip planes this is infinity.
             double closest = far - near;
             Core.Geometry.SculptHit closestHit = default;
-            var closestMode = TerrainAnalysisMode.Height;
+            var closestMode = TerrainAnalysisMode.Elevation;
             var found = false;
             // Both the terrain list and the picker cache are read under the lock, so publishing
             // threads cannot swap meshes mid-search.
@@ -225,7 +225,7 @@ namespace syrarix
                 // from the clipped origin.
                 closestHit = candidate with { Distance = candidate.Distance + near };
                 // The mode follows the settings of whichever terrain owns the closest hit.
-                closestMode = settings.Slope ? TerrainAnalysisMode.Slope : TerrainAnalysisMode.Height;
+                closestMode = settings.Slope ? TerrainAnalysisMode.Slope : TerrainAnalysisMode.Elevation;
             }
             // Raycast a mesh whose bounds the ray reaches within the closest distance so far.
             void Candidate(Guid terrainId, CoreMesh mesh, TerrainAnalysisRenderer.Settings settings)

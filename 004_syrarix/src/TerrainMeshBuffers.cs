@@ -34,7 +34,7 @@ internal class TerrainMeshBuffers : GLBuffersBase
     }
 
     internal SectionCache ContourSections { get; } = new();
-    internal BoundingBox Bounds;
+    internal syrarix.Core.Geometry.BoundingBox Bounds;
     public uint VboNormals;
     public uint VboColors;
 

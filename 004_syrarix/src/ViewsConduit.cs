@@ -956,7 +956,7 @@ class ViewsConduit : Rhino.Display.DisplayConduit
         if (dot is null)
             return;
 
-        Point pt = SyrarixData.MouseCallback.GetValueLabelScreenPoint(e.Display.DpiScale);
+        System.Drawing.Point pt = SyrarixData.MouseCallback.GetValueLabelScreenPoint(e.Display.DpiScale);
         e.Display.DrawDot(pt.X, pt.Y, "  " + dot.Text + "  ",
             System.Drawing.Color.Black, System.Drawing.Color.White);
     }

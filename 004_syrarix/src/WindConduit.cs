@@ -549,9 +549,8 @@ namespace syrarix
             {
                 if (_textureBuffers.TextureId != 0)
                 {
-                    _textureRegistered = solver.TryRegisterGLTexture(_textureBuffers.TextureId);
-                    if (!_textureRegistered)
-                        return;
+                    solver.RegisterGLTexture(_textureBuffers.TextureId);
+                    _textureRegistered = true;
                 }
             }
 
@@ -667,13 +666,10 @@ namespace syrarix
                 _trailBuffers.RebuildStaticBuffers(effectiveParticleCount, _gpuTrailLength);
             }
 
-            // Registration can fail; the method then returns without uploading, and the next frame
-            // retries because _trailsRegistered stays false.
             if (!_trailsRegistered)
             {
-                _trailsRegistered = solver.TryRegisterTrailVBO(_trailBuffers.VboVertices);
-                if (!_trailsRegistered)
-                    return;
+                solver.RegisterTrailVBO(_trailBuffers.VboVertices);
+                _trailsRegistered = true;
             }
 
             // The version is read before the upload. A frame marked during the upload therefore
@@ -725,7 +721,7 @@ namespace syrarix
                 // In inspect selection mode none of the surface, trail or outline drawing happens.
                 if (!inspectSelectionModeActive)
                 {
-                    using DisplayPipelineClipScope pipelineClipScope = new(e.Display, suppressDefaultClipPlanes: false);
+                    using DisplayPipelineClipScope pipelineClipScope = new(e.Display);
                     // Force depth test/write on regardless of what the previous conduit left in
                     // the Rhino display pipeline.
                     e.Display.PushDepthTesting(true);
@@ -733,7 +729,7 @@ namespace syrarix
                     e.Display.PushCullFaceMode(CullFaceMode.DrawFrontAndBack);
                     try
                     {
-                        using var _ = new OpenGLStateScope(setupStandardRenderState: true);
+                        using var _ = new OpenGLStateScope(true);
                         using var clippingPlaneScope = new OpenGLClippingPlaneScope(e);
 
                         // Load the camera-to-clip matrix that OpenGL uses for clipping.
@@ -1811,7 +1807,7 @@ namespace syrarix
         #region Update Methods
         private void DrawVoxelsInternal(DisplayPipeline pipeline)
         {
-            using DisplayPipelineClipScope pipelineClipScope = new(pipeline, suppressDefaultClipPlanes: false);
+            using DisplayPipelineClipScope pipelineClipScope = new(pipeline);
             for (int i = 0; i < _voxelMeshes.Length; i++)
             {
                 var m = _voxelMeshes[i];
@@ -2117,7 +2113,7 @@ namespace syrarix
                 ? SelectedAnalysisOutlineColor
                 : AnalysisOutlineColor;
 
-            using DisplayPipelineClipScope pipelineClipScope = new(pipeline, suppressDefaultClipPlanes: false);
+            using DisplayPipelineClipScope pipelineClipScope = new(pipeline);
             pipeline.PushDepthTesting(true);
             pipeline.PushDepthWriting(false);
             try

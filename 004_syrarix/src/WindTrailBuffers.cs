@@ -36,14 +36,14 @@ internal class WindTrailBuffers : GLBuffersBase
             GLWrapper.glGenBuffers(1, out uint[] ids0); VboVertices = ids0[0];
         }
 
-        GLWrapper.glBindBuffer(constants.BetterConstants.GL_ARRAY_BUFFER, VboVertices);
+        GLWrapper.glBindBuffer(GLWrapper.GL_ARRAY_BUFFER, VboVertices);
         // Four floats per trail vertex, one vertex per trail step; 1000 particles × 32 steps gives
         // 128,000 floats (512,000 bytes). The long math keeps the product from overflowing int
         // before the size is passed.
         long vertexBytes = (long)particleCount * trailLength * 4L * sizeof(float);
         // STREAM_DRAW: data rewritten every frame.
-        GLWrapper.glBufferData(constants.BetterConstants.GL_ARRAY_BUFFER, (nint)vertexBytes, IntPtr.Zero, constants.BetterConstants.GL_STREAM_DRAW);
-        GLWrapper.glBindBuffer(constants.BetterConstants.GL_ARRAY_BUFFER, 0);
+        GLWrapper.glBufferData(GLWrapper.GL_ARRAY_BUFFER, (nint)vertexBytes, IntPtr.Zero, GLWrapper.GL_STREAM_DRAW);
+        GLWrapper.glBindBuffer(GLWrapper.GL_ARRAY_BUFFER, 0);
     }
 
     /// <summary>
@@ -82,14 +82,14 @@ internal class WindTrailBuffers : GLBuffersBase
             GLWrapper.glGenBuffers(1, out uint[] iboIds); Ibo = iboIds[0];
         }
 
-        GLWrapper.glBindBuffer(constants.BetterConstants.GL_ELEMENT_ARRAY_BUFFER, Ibo);
+        GLWrapper.glBindBuffer(GLWrapper.GL_ELEMENT_ARRAY_BUFFER, Ibo);
 
         fixed (uint* pIdx = indices)
         {
-            GLWrapper.glBufferData(constants.BetterConstants.GL_ELEMENT_ARRAY_BUFFER, indices.Length * sizeof(uint), (nint)pIdx, constants.BetterConstants.GL_STATIC_DRAW);
+            GLWrapper.glBufferData(GLWrapper.GL_ELEMENT_ARRAY_BUFFER, indices.Length * sizeof(uint), (nint)pIdx, GLWrapper.GL_STATIC_DRAW);
         }
 
-        GLWrapper.glBindBuffer(constants.BetterConstants.GL_ELEMENT_ARRAY_BUFFER, 0);
+        GLWrapper.glBindBuffer(GLWrapper.GL_ELEMENT_ARRAY_BUFFER, 0);
 
         float[] progress = new float[particleCount * trailLength];
         // Progress runs from 0 at the first trail index to 1 at the last; trailLength 5 gives 0,
@@ -109,14 +109,14 @@ internal class WindTrailBuffers : GLBuffersBase
             GLWrapper.glGenBuffers(1, out uint[] progressIds); VboProgress = progressIds[0];
         }
 
-        GLWrapper.glBindBuffer(constants.BetterConstants.GL_ARRAY_BUFFER, VboProgress);
+        GLWrapper.glBindBuffer(GLWrapper.GL_ARRAY_BUFFER, VboProgress);
 
         fixed (float* pProg = progress)
         {
-            GLWrapper.glBufferData(constants.BetterConstants.GL_ARRAY_BUFFER, progress.Length * sizeof(float), (nint)pProg, constants.BetterConstants.GL_STATIC_DRAW);
+            GLWrapper.glBufferData(GLWrapper.GL_ARRAY_BUFFER, progress.Length * sizeof(float), (nint)pProg, GLWrapper.GL_STATIC_DRAW);
         }
 
-        GLWrapper.glBindBuffer(constants.BetterConstants.GL_ARRAY_BUFFER, 0);
+        GLWrapper.glBindBuffer(GLWrapper.GL_ARRAY_BUFFER, 0);
 
         // These are set only after both buffers upload, so a -1 value means no layout is ready.
         LayoutParticleCount = particleCount;

@@ -111,6 +111,7 @@ namespace OpenGL
         public const int GL_SHADER_STORAGE_BUFFER_START = 0x90D4;
         public const int GL_SRC_ALPHA = 0x0302;
         public const int GL_STATIC_DRAW = 0x88E4;
+        public const int GL_STREAM_DRAW = 0x88E0;
         public const int GL_STENCIL_BUFFER_BIT = 0x00000400;
         public const int GL_STENCIL_TEST = 0x0B90;
         public const int GL_T = 0x2001;

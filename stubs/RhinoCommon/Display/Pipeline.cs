@@ -226,7 +226,7 @@ namespace Rhino.Display
         public bool IsDynamicDisplay => false;
         public bool SupportsShading => true;
         public bool ShadingRequired { get; set; }
-        public double DpiScale => 1.0;
+        public float DpiScale => 1f;
         public Transform ModelTransform => _model.Count > 0 ? _model.Peek() : Transform.Identity;
         public bool ModelTransformIsIdentity => ModelTransform.IsIdentity;
         /// <summary>The display's lights: one default light over the camera's shoulder.</summary>
