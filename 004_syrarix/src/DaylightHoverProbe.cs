@@ -7,6 +7,7 @@ using Rhino.Display;
 using Rhino.Geometry;
 using Rhino.Input.Custom;
 using Rhino.Runtime;
+using Point = System.Drawing.Point;
 
 namespace syrarix
 {

@@ -12,13 +12,8 @@ using Eto.Forms;
 using syrarix.Core;
 using syrarix.Core.Geometry;
 using syrarix.Data;
-using syrarix.Data.ExtensionMethods;
 using syrarix.Data.Interfaces;
 using syrarix.UI;
-using syrarix.UI.Wpf.Models;
-using syrarix.UI.Wpf.Utilities;
-using syrarix.UI.Wpf.ViewModels.Charts;
-using syrarix.UI.Wpf.Views;
 using syrarix.Utils;
 using Rhino;
 using Rhino.Display;
@@ -26,9 +21,9 @@ using Rhino.DocObjects;
 using Rhino.Geometry;
 using Rhino.UI;
 using Mesh = Rhino.Geometry.Mesh;
-using Vector3f = syrarix.Core.Geometry.Vector3f;
 
 namespace syrarix;
+using Vector3f = syrarix.Core.Geometry.Vector3f;
 
 internal partial class DaylightManager : AnalysisManager, IDaylightManager
 {

@@ -41,12 +41,6 @@ partial class DaylightManager
         System.Runtime.CompilerServices.ConditionalWeakTable<AnalysisMesh, SpatialComponentEntry>
         SpatialComponentCache = new();
 
-    private sealed record DeferredDaylightOptics(
-        BaseMesh Mesh,
-        Color Albedo,
-        float EvaporativeFraction,
-        syrarix.Core.Geometry.DaylightMaterial Material);
-
     private void PublishDaylightDisplayFramesCore(
         AnalysisMesh[] meshes,
         float[] scores,

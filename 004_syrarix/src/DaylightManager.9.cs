@@ -56,15 +56,5 @@ namespace syrarix
         }
 
         private readonly record struct SpatialVertex(float X, float Y, float Z);
-
-        /// <summary>
-        /// Component grouping cached per core mesh; GeometryVersion records the geometry it was
-        /// computed from, so a different version means the entry is out of date.
-        /// </summary>
-        private sealed record SpatialComponentEntry(
-            Core.Geometry.CoreMesh Core,
-            int GeometryVersion,
-            uint[] FaceIds,
-            int[] Components);
     }
 }

@@ -11,7 +11,6 @@ using syrarix.Data.Statistics;
 using System.Runtime.InteropServices;
 using System.Buffers;
 using syrarix.Core.Geometry;
-using BoundingBox = Rhino.Geometry.BoundingBox;
 using Transform = Rhino.Geometry.Transform;
 using Line = Rhino.Geometry.Line;
 

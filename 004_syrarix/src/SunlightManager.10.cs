@@ -27,7 +27,6 @@ using RhinoResult = Rhino.Commands.Result;
 using RhinoUI = Rhino.UI;
 using syrarix.Utils;
 using EtoApplication = Eto.Forms.Application;
-using EtoCancelEventArgs = Eto.Forms.CancelEventArgs;
 using EtoDialog = Eto.Forms.Dialog;
 using EtoWindow = Eto.Forms.Window;
 using EtoWindowState = Eto.Forms.WindowState;

@@ -356,7 +356,7 @@ namespace syrarix
                         else
                         {
                             var vectors = Helpers.GenerateSunVectors(latitude, longitude, month, dayOfMonth,
-                                0, 0, minuteStep, SolarTimeMode.Apparent);
+                                0, 0, minuteStep, SolarTimeMode.CivilLocalTime);
                             totalVectors += vectors.Length;
                         }
                     }
@@ -742,7 +742,7 @@ namespace syrarix
 
         private Vector3f GenerateProjectSunVectorAtTime(double latitude, double longitude, int month, int day, int hour)
         {
-            var apparent = Helpers.GenerateSunVectorAtTime(latitude, longitude, month, day, hour, SolarTimeMode.Apparent);
+            var apparent = Helpers.GenerateSunVectorAtTime(latitude, longitude, month, day, hour, SolarTimeMode.CivilLocalTime);
             return Helpers.ApplyProjectNorthRotation(apparent, ProjectNorthDegrees);
         }
 
@@ -941,7 +941,7 @@ namespace syrarix
 
         private Vector3f[] GenerateProjectSunVectors(double latitude, double longitude, int month, int day,
             int startHour, int endHour, out int numMorningDirections, int minuteStep,
-            SolarTimeMode timeMode = SolarTimeMode.Apparent)
+            SolarTimeMode timeMode = SolarTimeMode.CivilLocalTime)
         {
             var apparent = Helpers.GenerateSunVectors(latitude, longitude, month, day, startHour, endHour, out numMorningDirections, minuteStep, timeMode);
             double northDegrees = ProjectNorthDegrees;

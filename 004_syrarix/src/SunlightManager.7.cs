@@ -11,9 +11,6 @@ using syrarix.Core;
 using syrarix.Core.Geometry;
 using Data;
 using Data.Interfaces;
-using Data.Managers;
-using Data.Rhino;
-using Display;
 using UI;
 using Utils;
 
@@ -195,7 +192,7 @@ internal partial class SunlightManager : AnalysisManager, ISunlightManager
         minuteStep = Math.Clamp(minuteStep, 1, 60);
         int durationMinutes = fullDay ? 1440 : GetHourRangeDurationMinutes(startHour, endHour);
         int startMinuteOfDay = (fullDay ? 0 : Math.Clamp(startHour, 0, 23)) * 60;
-        SolarTimeMode solarTimeMode = sky == (int)SkyConditions.TimeBased ? SolarTimeMode.Time : SolarTimeMode.Luminance;
+        SolarTimeMode solarTimeMode = sky == (int)SkyConditions.TimeBased ? SolarTimeMode.LocalStandardTime : SolarTimeMode.CivilLocalTime;
         TimeZoneInfo solarTimeZone = Helpers.GetTimeZoneInfoForLocation(latitude, longitude);
         DateTime solarDate = CreateSolarDateTime(month, day);
         HourlyWeatherData[]? hourlyWeatherData = sky == (int)SkyConditions.TimeBased
@@ -384,7 +381,7 @@ internal partial class SunlightManager : AnalysisManager, ISunlightManager
                     endHour,
                     out _numMorningDirections,
                     (int)TemporalResolution.CurrentValue,
-                    SolarTimeMode.Luminance);
+                    SolarTimeMode.CivilLocalTime);
             _sunEnergyWeights = null;
             ComputeEnergy();
         }
@@ -452,7 +449,7 @@ internal partial class SunlightManager : AnalysisManager, ISunlightManager
             0,
             out float[] solarTimes,
             (int)TemporalResolution.CurrentValue,
-            SolarTimeMode.Luminance);
+            SolarTimeMode.CivilLocalTime);
 
         double solarNoonTime = Helpers.EstimateSolarNoonLocalHour(latitude, longitude, month, day);
         solarHours = new float[solarTimes.Length];

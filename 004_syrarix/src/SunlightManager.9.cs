@@ -16,12 +16,11 @@ using syrarix.Data.Interfaces;
 using System.Threading;
 using System.Linq;
 using syrarix.Core.Geometry;
-using syrarix.Interfaces;
 using syrarix.UI;
-using Vector3f = syrarix.Core.Geometry.Vector3f;
 
 namespace syrarix
 {
+    using Vector3f = syrarix.Core.Geometry.Vector3f;
     internal partial class SunlightManager : AnalysisManager, ISunlightManager
     {
         /// <summary>Returns sun vectors filtered to the dual-color gradient range. Also counts how many of the filtered vectors are in the morning (before noon).</summary>

@@ -11,7 +11,7 @@ namespace syrarix.Core.Geometry
     /// Provides managed support for scene BVH compilation and CUDA-accelerated
     /// ray-intersection queries.
     /// </summary>
-    public class OptixManager : IDisposable
+    public partial class OptixManager : IDisposable
     {
         public sealed class CudaMemoryInfo
         {
