@@ -15,7 +15,6 @@ using Rhino.DocObjects;
 using Rhino.Geometry;
 using RhinoObject = Rhino.DocObjects.RhinoObject;
 using RayHit = syrarix.Core.Geometry.RayHit;
-using Vector3f = syrarix.Core.Geometry.Vector3f;
 using Mesh = Rhino.Geometry.Mesh;
 using Color = System.Drawing.Color;
 
@@ -368,8 +367,8 @@ namespace syrarix
                 else
                     offsetOrigin += sun * offsetDistanceWorld;
 
-                var origin = new Vector3f((float)offsetOrigin.X, (float)offsetOrigin.Y, (float)offsetOrigin.Z);
-                var rayDirection = new Vector3f((float)sun.X, (float)sun.Y, (float)sun.Z);
+                var origin = new[] { (float)offsetOrigin.X, (float)offsetOrigin.Y, (float)offsetOrigin.Z };
+                var rayDirection = new[] { (float)sun.X, (float)sun.Y, (float)sun.Z };
                 var tNear = 0f;
 
                 // Up to 16 hits are stepped through. Hits on the face's own mesh and on analysis

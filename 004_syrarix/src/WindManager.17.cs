@@ -8,31 +8,17 @@ using System.Diagnostics.Tracing;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Runtime.CompilerServices;
-using syrarix.AssetManagement;
 using syrarix.Core;
-using syrarix.Core.Extensions;
 using syrarix.Core.Geometry;
-using syrarix.Core.Import;
-using syrarix.Core.Lighting;
-using syrarix.Core.Simulation;
-using syrarix.Core.Solver;
 using syrarix.Data;
-using syrarix.Data.DEVS;
-using syrarix.Data.Enums;
-using syrarix.Data.Extensions;
-using syrarix.Data.Helpers;
 using syrarix.Data.Interfaces;
-using syrarix.Data.MessageBus;
 using syrarix.SceneGeneration;
 using syrarix.UI;
-using syrarix.UI.Dialogs;
 using syrarix.Utils;
-using Vortice.Direct3D9;
 using Vortice.DXGI;
 using Color = System.Drawing.Color;
 using DateTime = System.DateTime;
 using Point3d = Rhino.Geometry.Point3d;
-using Vector3d = Rhino.Geometry.Vector3d;
 using WindowsWindow = System.Windows.Window;
 
 namespace syrarix;
@@ -42,7 +28,7 @@ internal partial class WindManager : AnalysisManager, IWindManager
 	/// <summary>
 	/// Emitter grid settings, with the size given as percentages rather than model units.
 	/// </summary>
-	internal sealed class EmitterGrid
+	internal sealed partial class EmitterGrid
 	{
 		public Guid Id { get; } = Guid.NewGuid();
 		/// <summary>

@@ -2,7 +2,6 @@ using Eto.Forms;
 using syrarix.Data;
 using syrarix.Data.Interfaces;
 using syrarix.Data.Statistics;
-using syrarix.UI.MenuComponents;
 using syrarix.Utils;
 using Rhino;
 using Rhino.Commands;
@@ -19,7 +18,6 @@ using System.Timers;
 using static syrarix.UI.SyrarixPanel;
 using Brushes = System.Drawing.Brushes;
 using Color = System.Drawing.Color;
-using ListView = Eto.Forms.ListView;
 
 namespace syrarix
 {

@@ -1,9 +1,6 @@
 using syrarix.Data;
-using syrarix.Data.Helper;
-using syrarix.Core.Analysis;
 using syrarix.Core.Geometry;
 using syrarix.Telemetry;
-using syrarix.UI.Core.Feature;
 using Rhino;
 using Rhino.Display;
 using Rhino.Geometry;
@@ -12,7 +9,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Drawing;
 using System.Runtime.InteropServices;
-using KDTree;
 using syrarix.Data.Interfaces;
 using Newtonsoft.Json;
 
@@ -709,6 +705,127 @@ namespace syrarix {
         private string _stopError = string.Empty;
         private string _lastStartOutcome = "not-requested";
         private readonly List<string> _stopTimings = new();
+
+        // Solver and run state
+        private syrarix.Core.Geometry.LBMManager _solver;
+        private volatile bool _isRunning;
+        private volatile bool _isDisposed;
+        private int _simulationTickActive;
+        private int _gridWidth;
+        private int _gridHeight;
+        private float[] _colorTableFlat;
+        private Transform _inverseTranslationXform = Transform.Identity;
+        private Transform _inverseRotationXform = Transform.Identity;
+        private ulong _lastIterationCount;
+        private long _lastLivePresentationTicks;
+        private double _lastAcceptedWindResolutionMeters;
+        private bool _restoringResolutionAfterGpuLimit;
+
+        // Stop and start lifecycle, guarded by _simulationLifecycleLock
+        private int _stopInProgress;
+        private int _stopGeneration;
+        private int _pendingSimulationStart;
+        private long _stopStartedTicks;
+        private long _stopStageTicks;
+        private double _lastStopElapsedMs;
+        private TaskCompletionSource<bool> _simulationStopCompletion;
+
+        // Probes on the analysis surfaces
+        private float[] _probePositionsWorld;
+        private float[] _probeAreaSqM;
+        private bool[] _surfaceRasterProbeMask;
+        private bool[] _surfaceProbeMask;
+        private byte[] _probeDomainStatusBuffer;
+        private float[] _previewPositions;
+        private int[] _previewSurfaceIds;
+        private float[] _statsFieldBuffer;
+        private bool _surfaceFlowlinesActive;
+
+        // Dynamic (dragged) analysis meshes
+        private bool _dynamicAnalysisFrameDirty;
+        private long _lastAnalysisObjectsChangedTicks;
+        private long _lastDynamicAnalysisPreviewTicks;
+        private long _lastDynamicPreviewEndTicks;
+        private double _lastDynamicPreviewCostMs;
+        private bool _nativeGumballRefreshScheduled;
+        private string _pendingRuntimeAnalysisMeshesJson;
+
+        // Emitters
+        private double _emitterGridAlong;
+        private double _emitterGridLateral;
+        private double _emitterGridHeight;
+        private bool _emitterGridInitialized;
+        private bool _emittersDefaulted;
+        private bool _suppressEmitterGridChange;
+        private bool _isApplyingAutomaticEmitterEdit;
+
+        // Recording and playback
+        private bool _recordingCaptureEnabled;
+        private bool _recordingEntryCreatedForCurrentRun;
+        private SimulationRecordingEntry _activeRecordingEntry;
+        private PropertyChangedEventHandler _activeRecordingPositionChanged;
+        private SimulationRecordingFiles.WindSurfaceRecording _activePersistedWindRecording;
+        private WindFrameSnapshot _displayedFrame;
+        private long _recordedFrameMemoryBytes;
+        private long _nextRecordingSampleFrameIndex;
+        private double _recordingSecondsPerIteration;
+        private string _recordingSpillDirectory;
+        private string _recordingSpillDataPath;
+        private bool _deferInteropTextureResume;
+        private bool _isScrubbing;
+        private bool _isLiveFollowing;
+        private bool _suppressPlaybackBindingHandlers;
+        private float[] _recordedAverageAccumulator;
+        private float[] _recordedAverageValues;
+        private long _recordedAverageTotalWeight;
+        private RecordedFieldKind _recordedAverageKind = RecordedFieldKind.Velocity;
+        private WindFrameSnapshot _lastManagedPresentationFrame;
+        private int _lastManagedPresentationStateHash;
+        private byte[] _lastManagedPresentationPixels;
+
+        // Wind comfort study
+        private bool _windComfortStartPending;
+        private bool _windComfortCompletionHandled;
+        private bool _suppressWindComfortPeriodChange;
+        private bool _changingComfortDisplay;
+        private int _previousComfortStandardIndex;
+        private float[][] _cachedSpeedRatios;
+        private WindComfortAssessment _cachedLawson2001Assessment;
+        private WindComfortAssessment _cachedLawsonLddcAssessment;
+        private WindComfortAssessment _cachedNenAssessment;
+        private float[] _cachedLawson2001Values;
+        private float[] _cachedLawsonLddcValues;
+        private float[] _cachedNenValues;
+        private float[] _cachedNenSafetyValues;
+
+        // Microclimate (UTCI) inputs
+        private int _utciModeUpdateVersion;
+        private int _radianceGeneration;
+        private bool _opticalPropertiesRefreshPending;
+        private Vector3f _currentSunVector;
+        private float[] _displayShadowFactors;
+        private float[] _currentCombinedSvf;
+        private float[] _currentCombinedSunlitFractions;
+        private float[] _currentCombinedShadedFractions;
+        private float[] _currentCombinedAlbedos;
+        private float[] _currentCombinedEvaporativeFractions;
+        private float[] _currentCombinedDirFactors;
+
+        // Debounced edits
+        private Timer _inletParamTimer;
+        private bool _inletParamPending;
+        private bool _inletParamDirectionChanged;
+        private int _inletParamVersion;
+        private Timer _resolutionRebuildTimer;
+        private bool _resolutionRebuildPending;
+        private int _resolutionRebuildVersion;
+        private bool _resolutionEditActive;
+        private bool _resolutionEditPending;
+        private UiDebouncer _statsRefreshDebounce;
+        private UiDebouncer _streamlineCountDebounce;
+        private UiDebouncer _surfaceFlowCountDebounce;
+        private UiDebouncer _comfortDirectionsDebounce;
+        private UiDebouncer _comfortPeriodDebounce;
 
         /// <summary>
         /// Builds the conduit and timer and seeds the colour ranges. Nothing starts here: the timer
