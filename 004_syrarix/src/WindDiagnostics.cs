@@ -6,6 +6,7 @@ using System.Globalization;
 using System.Threading;
 using Rhino;
 using Rhino.Display;
+using Rhino.DocObjects.Tables;
 using Rhino.Geometry;
 
 namespace syrarix;

@@ -776,7 +776,7 @@ namespace syrarix
             }
 
             RefreshAutomaticHelperObjectDisplay();
-            SyrarixData.ObjectEventManager?.RefreshWindSimulationDomainMembership(redraw: false);
+            SyrarixData.ObjectEventManager?.RefreshWindSimulationDomainMembership(triggerAnalysis: false);
             TriggerAnalysis(new ObjectManagementEventArgs
             {
                 BaseMeshChanged = true,

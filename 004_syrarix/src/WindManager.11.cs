@@ -116,10 +116,10 @@ namespace syrarix
                 dialog = new syrarix.UI.SyrarixSkiaModalDialog(
                     content,
                     "Wind Domain Too Large",
-                    width: 440,
-                    preferredHeight: contentHeight,
-                    minHeight: contentHeight,
-                    maxHeight: 360);
+                    dialogWidth: 440,
+                    initialContentHeight: contentHeight,
+                    maxContentHeight: contentHeight,
+                    maxWindowHeight: 360);
                 dialog.ShowDialog();
             }));
         }

@@ -76,7 +76,7 @@ namespace syrarix
                     voxelizedIds.Add(contextMesh.Id);
                 }
 
-                _solver!.VoxelizeMeshes(solverMeshes.ToArray(), voxelizationMode: 1);
+                _solver!.VoxelizeMeshes(solverMeshes.ToArray(), type: 1);
                 // Ids are recorded only after the solver call returns; a throw leaves the previous
                 // set.
                 _voxelizedContextIds = voxelizedIds;
@@ -776,7 +776,7 @@ namespace syrarix
             // scene-space positions for display.
             _solver.SetSelectedPoints(probePositionsLocal, (ulong)gridSize);
             _solver.SetSelectedPointSurfaceIds(probeSurfaceIds, gridSize);
-            RefreshSurfaceProbeMaskFromNativeStatuses(gridSize, forceRebuild: true);
+            RefreshSurfaceProbeMaskFromNativeStatuses(gridSize, force: true);
             _conduit.SetGridDimensions(_gridWidth, _gridHeight);
             RefreshConduitProbeLevels();
         }

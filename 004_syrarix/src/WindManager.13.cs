@@ -255,7 +255,7 @@ namespace syrarix
 
     private void SurfaceFlowlines_PropertyChanged(object sender, PropertyChangedEventArgs e)
     {
-      if (e.PropertyName != nameof(SettingToggle.Active))
+      if (e.PropertyName != nameof(BooleanBinding.Active))
       {
         return;
       }
@@ -337,7 +337,7 @@ namespace syrarix
 
     private void SurfaceFlowlineLength_PropertyChanged(object sender, PropertyChangedEventArgs e)
     {
-      if (e.PropertyName != nameof(RangeS.CurrentValue))
+      if (e.PropertyName != nameof(NumericalBinding.CurrentValue))
       {
         return;
       }
@@ -356,7 +356,7 @@ namespace syrarix
 
     private void SurfaceFlowlineParams_PropertyChanged(object sender, PropertyChangedEventArgs e)
     {
-      if (e.PropertyName != nameof(RangeS.CurrentValue))
+      if (e.PropertyName != nameof(NumericalBinding.CurrentValue))
       {
         return;
       }
@@ -378,7 +378,7 @@ namespace syrarix
 
     private void SurfaceFlowlineCount_PropertyChanged(object sender, PropertyChangedEventArgs e)
     {
-      if (e.PropertyName != nameof(RangeS.CurrentValue))
+      if (e.PropertyName != nameof(NumericalBinding.CurrentValue))
       {
         return;
       }
@@ -680,14 +680,14 @@ namespace syrarix
       bool restartAsRecording = recordingRequested ?? _recordingCaptureEnabled;
       // A restart drops probe counts and caches but keeps the baked export in comfort mode and
       // keeps the streamline state, so both survive the restart.
-      StopSimulation(preserveProbeCounts: false, preserveCaches: false, preserveBakedExport: WindComfortMode.Active, preserveStreamlines: StreamlinesMode.Active, preserveUiRunningState: preserveUiRunningState, preserveAnalysisMeshCache: false);
+      StopSimulation(clearDisplayedResults: false, preserveWindComfortResults: WindComfortMode.Active, preserveStreamlines: StreamlinesMode.Active, preserveUiRunningState: preserveUiRunningState);
       beforeRestart?.Invoke();
       StartSimulation(restartAsRecording);
     }
 
     private void IsRecordingMode_PropertyChanged(object sender, PropertyChangedEventArgs e)
     {
-      if (e.PropertyName != nameof(SettingToggle.Active))
+      if (e.PropertyName != nameof(BooleanBinding.Active))
       {
         return;
       }
@@ -705,7 +705,7 @@ namespace syrarix
       bool needsRestart = false;
       lock (_solverLock)
       {
-        ResetRecordingPlayback(resetNativeAveraging: !IsRecordingCaptureModeLocked());
+        ResetRecordingPlayback(useInteropTexture: !IsRecordingCaptureModeLocked());
         SyncNativeAveragingLocked();
         if (_isRunning)
         {
@@ -724,7 +724,7 @@ namespace syrarix
       {
         // Entering recording mode stops the run; recording must then start from a clean
         // simulation.
-        StopSimulation(true, false, false, false, false, false, null);
+        StopSimulation();
         RhinoApp.WriteLine("Recording mode selected. Press Record to begin recording from a clean simulation.");
       }
       RefreshLiveStatistics();
@@ -733,7 +733,7 @@ namespace syrarix
 
     private void TimelinePosition_PropertyChanged(object sender, PropertyChangedEventArgs e)
     {
-      if (e.PropertyName != nameof(RangeS.CurrentValue) || _isLiveFollowing || _suppressPlaybackBindingHandlers) { return; }
+      if (e.PropertyName != nameof(NumericalBinding.CurrentValue) || _isLiveFollowing || _suppressPlaybackBindingHandlers) { return; }
 
       lock (_solverLock)
       {
@@ -819,7 +819,7 @@ namespace syrarix
 
     private void IsLive_PropertyChanged(object sender, PropertyChangedEventArgs e)
     {
-      if (e.PropertyName != nameof(SettingToggle.Active) || _suppressPlaybackBindingHandlers) { return; }
+      if (e.PropertyName != nameof(BooleanBinding.Active) || _suppressPlaybackBindingHandlers) { return; }
 
       bool disableOfflineFollow = false;
       lock (_solverLock)
@@ -871,7 +871,7 @@ namespace syrarix
           _isScrubbing = true;
           _lastDisplayedFrameIndex = -1;
           _displayedTimelineFrameIndex = -1L;
-          ((BindableBase)TimelinePosition).InvokePropertyChange(nameof(RangeS.CurrentValue));
+          ((BindableBase)TimelinePosition).InvokePropertyChange(nameof(NumericalBinding.CurrentValue));
         }
       }
 
@@ -925,7 +925,7 @@ namespace syrarix
 
     private void MicroclimateToggle_PropertyChanged(object sender, PropertyChangedEventArgs e)
     {
-      if (e.PropertyName != nameof(SettingToggle.Active))
+      if (e.PropertyName != nameof(BooleanBinding.Active))
       {
         return;
       }
@@ -1093,7 +1093,7 @@ namespace syrarix
 
     private void Resolution_PropertyChanged(object sender, PropertyChangedEventArgs e)
     {
-      if (e.PropertyName != nameof(RangeS.CurrentValue))
+      if (e.PropertyName != nameof(NumericalBinding.CurrentValue))
       {
         return;
       }

@@ -212,8 +212,8 @@ namespace syrarix
                 return;
 
             RestartSimulationForRuntimeChange(
-                reset: true,
-                geometryChanges: directionChanged ? RotateManagedWindDirectionObjectsToCurrentDirection : null);
+                preserveUiRunningState: true,
+                beforeRestart: directionChanged ? RotateManagedWindDirectionObjectsToCurrentDirection : null);
         }
 
         /// <summary>
@@ -234,8 +234,8 @@ namespace syrarix
             }
 
             RestartSimulationForRuntimeChange(
-                reset: true,
-                geometryChanges: RotateManagedWindDirectionObjectsToCurrentDirection);
+                preserveUiRunningState: true,
+                beforeRestart: RotateManagedWindDirectionObjectsToCurrentDirection);
         }
 
         /// <summary>
@@ -306,7 +306,7 @@ namespace syrarix
                 {
                     // The grid is rebuilt without a full refresh, and the conduit meshes are then
                     // synced to the rotated analysis geometry.
-                    CreateGrid(_currentScale, fullRefresh: false);
+                    CreateGrid(_currentScale, lockDimensions: false);
                     UpdateConduitAnalysisMeshes();
                 }
 
@@ -314,7 +314,7 @@ namespace syrarix
                     ReseedSurfaceFlowlinesLocked();
 
                 if (StreamlinesMode.Active)
-                    UpdateEmitters(_currentSimulationTransform, _currentScale, forceClear: false);
+                    UpdateEmitters(_currentSimulationTransform, _currentScale, reseed: false);
 
                 _solver.StartSimulation();
 
@@ -407,7 +407,7 @@ namespace syrarix
                                 int desired = StreamlinesNodeCount();
                                 solver.SetTrailLength(desired);
                                 _activeTrailLength = desired;
-                                UpdateEmitters(_currentSimulationTransform, _currentScale, forceClear: false);
+                                UpdateEmitters(_currentSimulationTransform, _currentScale, reseed: false);
                             }
                             else
                             {
@@ -447,13 +447,13 @@ namespace syrarix
         private void ApplyStreamlinesCountChange()
         {
             if (!_isRunning || _solver == null || !StreamlinesMode.Active) return;
-            UpdateEmitters(_currentSimulationTransform, _currentScale, forceClear: false);
+            UpdateEmitters(_currentSimulationTransform, _currentScale, reseed: false);
             AnalysisViewportUpdateScheduler.RequestRedraw();
         }
 
         private int StreamlinesNodeCount()
         {
-            double spacing = _solver?.GetVolumetricTrailNodeSpacingMeters(direction: 1) ?? 0.0;
+            double spacing = _solver?.GetVolumetricTrailNodeSpacingMeters(trailStride: 1) ?? 0.0;
             // Trail nodes are length divided by node spacing, clamped to 8..StreamlinesMaxNodes;
             // for example 30 m at 0.5 m spacing gives 60. With no valid spacing, the maximum is
             // used.
@@ -550,7 +550,7 @@ namespace syrarix
 
             // The recording is kept while capture mode is on, and otherwise cleared, because the
             // results it holds no longer match the mode.
-            ResetRecordingPlayback(clearRecording: !IsRecordingCaptureModeLocked());
+            ResetRecordingPlayback(useInteropTexture: !IsRecordingCaptureModeLocked());
 
             lock (_solverLock)
             {
@@ -565,7 +565,7 @@ namespace syrarix
                 else
                 {
                     _windComfortStartPending = false;
-                    StopWindComfortStudyLocked(stopSimulation: true);
+                    StopWindComfortStudyLocked(restoreStandardPresentation: true);
                 }
             }
 
@@ -695,10 +695,10 @@ namespace syrarix
                 speedRatios, probeCount, hourlyData, ComfortStandard.Lawson2001);
 
             var assessLddc = Core.Weather.WindComfortAssessor.Assess(
-                speedRatios, probeCount, hourlyData, ComfortStandard.LawsonLDDC2025);
+                speedRatios, probeCount, hourlyData, ComfortStandard.LawsonLDDC);
 
             var assessNen = Core.Weather.WindComfortAssessor.Assess(
-                speedRatios, probeCount, hourlyData, ComfortStandard.NEN81002020);
+                speedRatios, probeCount, hourlyData, ComfortStandard.NEN8100);
 
             int cc = assessLawson.ProbeCategories.Length;
             // All arrays are sized from the Lawson result, and the loop assumes every assessment
@@ -707,8 +707,8 @@ namespace syrarix
             for (int j = 0; j < cc; j++)
             {
                 vL[j] = Core.Weather.WindComfortAssessor.CategoryToNormalized(assessLawson.ProbeCategories[j], ComfortStandard.Lawson2001);
-                vD[j] = Core.Weather.WindComfortAssessor.CategoryToNormalized(assessLddc.ProbeCategories[j], ComfortStandard.LawsonLDDC2025);
-                vN[j] = Core.Weather.WindComfortAssessor.CategoryToNormalized(assessNen.ProbeCategories[j], ComfortStandard.NEN81002020);
+                vD[j] = Core.Weather.WindComfortAssessor.CategoryToNormalized(assessLddc.ProbeCategories[j], ComfortStandard.LawsonLDDC);
+                vN[j] = Core.Weather.WindComfortAssessor.CategoryToNormalized(assessNen.ProbeCategories[j], ComfortStandard.NEN8100);
                 vNs[j] = Core.Weather.WindComfortAssessor.SafetyCategoryToNormalized(assessNen.SafetyCategories[j]);
             }
 
@@ -770,8 +770,8 @@ namespace syrarix
         {
             switch ((int)ComfortStandardToggle.CurrentValue)
             {
-                case 1: return ComfortStandard.LawsonLDDC2025;
-                case 2: return ComfortStandard.NEN81002020;
+                case 1: return ComfortStandard.LawsonLDDC;
+                case 2: return ComfortStandard.NEN8100;
                 default: return ComfortStandard.Lawson2001;
             }
         }
@@ -780,8 +780,8 @@ namespace syrarix
         {
             switch (GetActiveStandard())
             {
-                case ComfortStandard.LawsonLDDC2025: return _cachedLawsonLddcAssessment;
-                case ComfortStandard.NEN81002020: return _cachedNenAssessment;
+                case ComfortStandard.LawsonLDDC: return _cachedLawsonLddcAssessment;
+                case ComfortStandard.NEN8100: return _cachedNenAssessment;
                 default: return _cachedLawson2001Assessment;
             }
         }
@@ -790,10 +790,10 @@ namespace syrarix
         {
             switch (GetActiveStandard())
             {
-                case ComfortStandard.LawsonLDDC2025: return _cachedLawsonLddcValues;
+                case ComfortStandard.LawsonLDDC: return _cachedLawsonLddcValues;
                 // With NEN, the safety toggle selects between the safety and comfort categories;
                 // the other standards have no safety layer.
-                case ComfortStandard.NEN81002020: return IsNenSafetyDisplay ? _cachedNenSafetyValues : _cachedNenValues;
+                case ComfortStandard.NEN8100: return IsNenSafetyDisplay ? _cachedNenSafetyValues : _cachedNenValues;
                 default: return _cachedLawson2001Values;
             }
         }
@@ -802,8 +802,8 @@ namespace syrarix
         {
             switch (standard)
             {
-                case ComfortStandard.LawsonLDDC2025: return Gradients.LawsonLDDC;
-                case ComfortStandard.NEN81002020: return Gradients.NEN8100;
+                case ComfortStandard.LawsonLDDC: return Gradients.LawsonLDDC;
+                case ComfortStandard.NEN8100: return Gradients.NEN8100;
                 default: return Gradients.Lawson2001;
             }
         }
@@ -819,9 +819,9 @@ namespace syrarix
         {
             switch (standard)
             {
-                case ComfortStandard.LawsonLDDC2025:
+                case ComfortStandard.LawsonLDDC:
                     return ComfortGradientLddc;
-                case ComfortStandard.NEN81002020:
+                case ComfortStandard.NEN8100:
                     return (safetyMode ?? NenSafetyMode.Active) ? SafetyGradientNen : ComfortGradientNen;
                 default:
                     return ComfortGradientLawson;
@@ -854,10 +854,10 @@ namespace syrarix
                     // single 5 m/s limit repeated to fill the four slots.
                     customThresh = new float[] { 4, 6, 8, 10 };
                     break;
-                case ComfortStandard.LawsonLDDC2025:
+                case ComfortStandard.LawsonLDDC:
                     customThresh = new float[] { 2.5f, 4, 6, 8 };
                     break;
-                case ComfortStandard.NEN81002020:
+                case ComfortStandard.NEN8100:
                     customThresh = new float[] { 5, 5, 5, 5 };
                     break;
                 default:
@@ -980,7 +980,7 @@ namespace syrarix
                 }));
             });
 
-            string err = _solver.StartWindComfort(directionCount, warmupSteps, averageSteps, weights, fullRefresh: true);
+            string err = _solver.StartWindComfort(directionCount, warmupSteps, averageSteps, weights, headedMode: true);
             if (err != null)
             {
                 RhinoApp.WriteLine("Wind Comfort: " + err);

@@ -13,7 +13,7 @@ namespace syrarix
     internal partial class WindManager : AnalysisManager, IWindManager
     {
         // Number of normalized direction-factor channels stored per probe.
-        private const int DirectionFactorChannels = 54;
+        private const int DirectionFactorChannels = MeanRadiantTemperature.DirectionStride;
 
         private void StopWindComfortStudyLocked(bool restoreStandardPresentation)
         {
@@ -61,9 +61,9 @@ namespace syrarix
         // Axis legend labels per safety bucket.
         private static string FormatSafetyCategory(WindSafetyCategory category) => category switch
         {
-            WindSafetyCategory.None =>
+            WindSafetyCategory.NoRisk =>
                 "No Risk",
-            WindSafetyCategory.Limited =>
+            WindSafetyCategory.LimitedRisk =>
                 "Limited Risk",
             _ =>
                 "Dangerous"
@@ -91,7 +91,7 @@ namespace syrarix
                 return "Unsafe";
             return activeStd switch
             {
-                ComfortStandard.UTCI => cat switch
+                ComfortStandard.Lawson2001 => cat switch
                 {
                     ComfortCategory.A => "A – Sitting",
                     ComfortCategory.B => "B – Standing",
@@ -100,7 +100,7 @@ namespace syrarix
                     ComfortCategory.E => "E – Uncomfortable",
                     _ => cat.ToString()
                 },
-                ComfortStandard.PET => cat switch
+                ComfortStandard.LawsonLDDC => cat switch
                 {
                     ComfortCategory.A => "A – Frequent Sitting",
                     ComfortCategory.B => "B – Occasional Sitting",
@@ -109,7 +109,7 @@ namespace syrarix
                     ComfortCategory.E => "E – Uncomfortable",
                     _ => cat.ToString()
                 },
-                ComfortStandard.NEN => cat switch
+                ComfortStandard.NEN8100 => cat switch
                 {
                     ComfortCategory.A => "A – Excellent",
                     ComfortCategory.B => "B – Good",
@@ -166,9 +166,9 @@ namespace syrarix
             // the index is overwritten, or its edits would be stored under the new standard.
             ComfortStandard prevStandard = _previousComfortStandardIndex switch
             {
-                1 => ComfortStandard.PET,
-                2 => ComfortStandard.NEN,
-                _ => ComfortStandard.UTCI
+                1 => ComfortStandard.LawsonLDDC,
+                2 => ComfortStandard.NEN8100,
+                _ => ComfortStandard.Lawson2001
             };
             SaveComfortGradientToSlot(prevStandard);
 
@@ -180,11 +180,11 @@ namespace syrarix
             global::System.ComponentModel.PropertyChangedEventArgs e)
         {
             if (e.PropertyName != "Active") return;
-            if (GetActiveStandard() != ComfortStandard.NEN) return;
+            if (GetActiveStandard() != ComfortStandard.NEN8100) return;
 
             // The NEN slot is saved with the safety flag as it was before this toggle (the
             // negation of the new state), so comfort and safety edits are kept apart.
-            SaveComfortGradientToSlot(ComfortStandard.NEN, !NenSafetyMode.Active);
+            SaveComfortGradientToSlot(ComfortStandard.NEN8100, !NenSafetyMode.Active);
             ApplyComfortDisplaySelection();
         }
 
@@ -525,14 +525,14 @@ namespace syrarix
             _currentSunVector = GenerateProjectSunVectorAtTime(lat, lon, month, day, hour);
         }
 
-        private Vector3f GenerateProjectSunVectorAtTime(
+        private Core.Geometry.Vector3f GenerateProjectSunVectorAtTime(
             double latitude,
             double longitude,
             int month,
             int day,
             int hour)
         {
-            Vector3f sunVec = Helpers.GenerateSunVectorAtTime(latitude, longitude, month, day, hour, SolarTimeMode.Standard);
+            var sunVec = Helpers.GenerateSunVectorAtTime(latitude, longitude, month, day, hour, SolarTimeMode.LocalStandardTime);
             return Helpers.ApplyProjectNorthRotation(sunVec, ProjectNorthDegrees);
         }
 
@@ -812,10 +812,6 @@ namespace syrarix
             }
             float[] dir = new float[] { _currentSunVector.X, _currentSunVector.Y, _currentSunVector.Z };
 
-            uint[] surfaceIds = new uint[_analysisSurfaceStates.Count];
-            for (int i = 0; i < _analysisSurfaceStates.Count; i++)
-                surfaceIds[i] = _analysisSurfaceStates[i].EngineId;
-
             // The single-surface path runs over the whole probe grid with the shared computer, and
             // all combined arrays are rebuilt so callers see one layout whatever the surface
             // count.
@@ -823,7 +819,7 @@ namespace syrarix
             {
                 _currentCombinedSvf = _radianceProbeComputer.RunBatch(OptixManager,
                     _probePositionsWorld, N, clearance, outdoorDepth,
-                    dir, _analysisSurfaceStates[0].EngineId, surfaceIds);
+                    dir, _analysisSurfaceStates[0].EngineId);
                 _currentCombinedSunlitFractions = new float[N];
                 _currentCombinedShadedFractions = new float[N];
                 _currentCombinedAlbedos = new float[N];
@@ -871,7 +867,7 @@ namespace syrarix
 
                 RadianceProbeComputer rp = GetSurfaceRadianceProbeComputer(current.Id);
                 float[] localSvf = rp.RunBatch(OptixManager, origins, count,
-                    clearance, outdoorDepth, dir, current.EngineId, surfaceIds);
+                    clearance, outdoorDepth, dir, current.EngineId);
                 bool explicitAlbedo = TryResolveExplicitGround(current.Id, out float compositeAlbedo,
                     out float compositeEvaporativeFraction);
                 for (int i = 0; i < count && i < localSvf.Length; i++)

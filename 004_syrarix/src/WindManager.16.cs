@@ -10,6 +10,9 @@ using syrarix.Core.Geometry;
 using syrarix.UI.Core;
 using syrarix.Data;
 using syrarix.Data.Interfaces;
+using syrarix.Data.Statistics;
+using syrarix.Utils;
+using System.ComponentModel;
 using Rhino;
 using Rhino.DocObjects;
 using Rhino.Geometry;
@@ -200,6 +203,555 @@ namespace syrarix
                 return;
 
             StartSimulation(pendingStart == 2);
+        }
+
+        public void StartSimulation()
+        {
+            StartSimulation(false);
+        }
+
+        public void StartRecording()
+        {
+            StartSimulation(true);
+        }
+
+        /// <summary>
+        /// Builds a new solver and starts the timer. A start asked for while a stop is still
+        /// completing is queued, and CompleteQueuedSimulationStop runs it afterwards.
+        /// </summary>
+        private void StartSimulation(bool recordingRequested)
+        {
+            if (DeferSimulationStartUntilStopped(recordingRequested))
+                return;
+
+            // Recording capture needs recording mode; without it the run is live.
+            _recordingCaptureEnabled = recordingRequested && IsRecordingMode.Active;
+            _recordingEntryCreatedForCurrentRun = false;
+            RebuildSolver(WindComfortMode.Active);
+        }
+
+        private void RebuildSolver(bool preserveWindComfortMode)
+        {
+            if (_isDisposed)
+                return;
+
+            RebuildSolverCore(preserveWindComfortMode);
+        }
+
+        public void PauseSimulation()
+        {
+            if (!_isRunning)
+                return;
+
+            // The timer stops first so no tick runs while the solver is held.
+            StopSimulationRefreshTimer();
+            lock (_solverLock)
+            {
+                _solver?.PauseSimulation();
+            }
+            IsPaused.Active = true;
+        }
+
+        public void ResumeSimulation()
+        {
+            if (!_isRunning)
+                return;
+
+            ResumeSimulationEngine();
+        }
+
+        private void ResumeSimulationEngine()
+        {
+            lock (_solverLock)
+            {
+                _solver?.ResumeSimulation();
+            }
+            IsPaused.Active = false;
+            UpdateTimerInterval();
+            StartSimulationRefreshTimer();
+        }
+
+        public void CancelSimulation()
+        {
+            QueueCancelSimulation();
+        }
+
+        /// <summary>
+        /// Begins a tracked stop on the calling thread and finishes it on a pool thread;
+        /// SimulationStopCompletion reports when it is done. A stop already in flight serves
+        /// this request too.
+        /// </summary>
+        private void QueueCancelSimulation()
+        {
+            if (!TryBeginQueuedSimulationStop(out int generation))
+                return;
+
+            // The timer and the running flag stop right away, so no tick uses the solver while
+            // the teardown runs.
+            StopSimulationRefreshTimer();
+            _isRunning = false;
+            Task.Run(() =>
+            {
+                try
+                {
+                    StopSimulation(onStopped: error => CompleteQueuedSimulationStop(generation, error));
+                }
+                catch (Exception ex)
+                {
+                    CompleteQueuedSimulationStop(generation, ex);
+                }
+            });
+        }
+
+        private void StopSimulationIfActive()
+        {
+            if (_isRunning || _solver != null)
+                StopSimulation();
+        }
+
+        /// <summary>
+        /// Stops the timer and disposes the solver. A stopped recording capture is saved and kept
+        /// for playback. clearDisplayedResults false keeps the last image and statistics for a
+        /// rebuild; preserveWindComfortResults keeps the finished comfort assessment;
+        /// preserveStreamlines keeps the emitter particles' state; preserveUiRunningState leaves
+        /// the running flag of the UI on for a restart. Binding updates run on the UI thread, and
+        /// onStopped is called there, with the error if any.
+        /// </summary>
+        private void StopSimulation(
+            bool clearDisplayedResults = true,
+            bool preserveWindComfortResults = false,
+            bool preserveStreamlines = false,
+            bool preserveUiRunningState = false,
+            Action<Exception> onStopped = null)
+        {
+            Exception stopError = null;
+            bool preservedPlayback = false;
+            double latestTimeSeconds = 0.0;
+            double playbackDurationSeconds = 0.0;
+            try
+            {
+                RecordSimulationStopStage("timer");
+                StopSimulationRefreshTimer();
+                _isRunning = false;
+                _windComfortStartPending = false;
+
+                RecordSimulationStopStage("solver");
+                lock (_solverLock)
+                {
+                    // A capture with frames is kept for playback and saved below.
+                    preservedPlayback = IsRecordingCaptureModeLocked() && _recordedFrames.Count > 0;
+                    if (preservedPlayback)
+                    {
+                        latestTimeSeconds = _recordedFrames[_recordedFrames.Count - 1].PlaybackTimeSeconds;
+                        playbackDurationSeconds = ResolveRecordedPlaybackDurationSecondsLocked(latestTimeSeconds);
+                    }
+
+                    _conduit.DynamicTransformChanged -= UpdateDynamicAnalysis;
+                    _conduit.DynamicTransformFrameStarted -= BeginDynamicAnalysisFrame;
+                    _conduit.DynamicTransformFrameEnded -= EndDynamicAnalysisFrame;
+                    _dynamicAnalysisMeshTransforms.Clear();
+                    _dynamicAnalysisIdsThisFrame.Clear();
+                    _dynamicAnalysisFrameDirty = false;
+
+                    if (_surfaceFlowlinesActive)
+                        DisableSurfaceFlowlinesLocked();
+                    if (!preserveStreamlines)
+                        DisableParticlesLocked();
+                    if (!preserveWindComfortResults)
+                        ClearWindComfortAssessmentCache();
+
+                    if (_solver != null)
+                    {
+                        _solver.SetWindComfortProgressCallback(null);
+                        _solver.SetWindComfortLogCallback(null);
+                        _solver.StopSimulation();
+                        // The conduit keeps the old solver until a new one replaces it when the
+                        // last image stays on screen.
+                        if (clearDisplayedResults)
+                            _conduit.DetachSolver();
+                        _solver.Dispose();
+                        _solver = null;
+                    }
+
+                    if (clearDisplayedResults && !preservedPlayback)
+                    {
+                        ResetRecordingPlayback(useInteropTexture: true);
+                        _conduit.ClearData();
+                        _conduit.Enabled = false;
+                        _statsFieldBuffer = null;
+                    }
+                    else if (preservedPlayback && _displayedFrame != null)
+                    {
+                        UpdateManagedPresentationLocked(_displayedFrame);
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                stopError = ex;
+            }
+
+            RecordSimulationStopStage("ui");
+            RhinoApp.InvokeOnUiThread(() =>
+            {
+                try
+                {
+                    IsPaused.Active = false;
+                    if (!preserveUiRunningState)
+                        IsSimulationRunning.Active = false;
+                    LiveMetric.CurrentValue = 0;
+
+                    if (preservedPlayback)
+                    {
+                        // The saved recording is shown from its last frame, scrubbing.
+                        RegisterRecordingEntryIfNeeded(latestTimeSeconds, playbackDurationSeconds);
+                        _isLiveFollowing = true;
+                        TimelinePosition.CurrentValue = latestTimeSeconds;
+                        _isLiveFollowing = false;
+                        _isScrubbing = true;
+                        IsLive.Active = false;
+                    }
+                    else if (clearDisplayedResults)
+                    {
+                        ClearStatistics();
+                    }
+
+                    _recordingCaptureEnabled = false;
+                }
+                catch (Exception ex)
+                {
+                    stopError ??= ex;
+                }
+                finally
+                {
+                    if (stopError != null && onStopped == null)
+                        RhinoApp.WriteLine("Wind Simulation Stop Error: " + stopError.Message);
+                    onStopped?.Invoke(stopError);
+                    RequestViewportRedraw();
+                }
+            });
+        }
+
+        private void StartSimulationRefreshTimer()
+        {
+            _conduit.SetSimulationRefreshActive(true);
+            _timer.Start();
+        }
+
+        private void StopSimulationRefreshTimer()
+        {
+            _timer.Stop();
+            _conduit.SetSimulationRefreshActive(false);
+        }
+
+        private bool IsOfflineSurfaceRecordingModeLocked()
+        {
+            // Recording mode records surface frames only; flowlines stay live.
+            return IsRecordingMode.Active && !StreamlinesMode.Active;
+        }
+
+        private bool IsRecordingCaptureModeLocked()
+        {
+            return _recordingCaptureEnabled && IsOfflineSurfaceRecordingModeLocked();
+        }
+
+        private void RequestViewportRedraw()
+        {
+            AnalysisViewportUpdateScheduler.RequestRedraw(null, false, true);
+        }
+
+        private void ScheduleLiveStatisticsRefresh()
+        {
+            (_statsRefreshDebounce ??= new UiDebouncer(150, RefreshLiveStatistics)).Schedule();
+        }
+
+        /// <summary>
+        /// A paused solver gets no ticks, so a display change is presented once here.
+        /// </summary>
+        private void RefreshPausedLivePresentation()
+        {
+            if (!_isRunning || !IsPaused.Active)
+                return;
+
+            AnalysisStatisticsResult statistics = null;
+            bool publishStatistics = false;
+            bool redrawViewports = false;
+            lock (_solverLock)
+            {
+                if (_solver == null || ShouldUseManagedSurfacePresentationLocked())
+                    return;
+
+                UpdateLiveDirectPresentationLocked(ref statistics, ref publishStatistics, ref redrawViewports, true);
+            }
+
+            if (publishStatistics && statistics != null)
+                PublishStatistics(statistics);
+            if (redrawViewports)
+                RequestViewportRedraw();
+        }
+
+        /// <summary>
+        /// Live presentation: the solver draws the surface texture (or the streamline trails) on
+        /// the device for the conduit, and the statistics are read from the probes. A finishing
+        /// tick always publishes, so the final results are shown.
+        /// </summary>
+        private void UpdateLiveDirectPresentationLocked(
+            ref AnalysisStatisticsResult statistics,
+            ref bool publishStatistics,
+            ref bool redrawViewports,
+            bool finishingThisTick)
+        {
+            if (_solver == null)
+                return;
+
+            if (StreamlinesMode.Active || _surfaceFlowlinesActive)
+            {
+                if (_activeParticleCount > 0)
+                {
+                    _solver.GenerateTrailsOnGPU((ulong)_activeParticleCount, _activeTrailLength);
+                    _conduit.MarkTrailFrameReady();
+                }
+            }
+
+            if (!StreamlinesMode.Active && _gridWidth > 0 && _gridHeight > 0)
+            {
+                GetLiveTextureRange(out float minValue, out float maxValue);
+                _solver.GenerateTextureOnGPU(_gridWidth, _gridHeight, minValue, maxValue);
+                _conduit.MarkTextureFrameReady();
+
+                statistics = BuildLiveStatisticsLocked();
+                publishStatistics = statistics != null || finishingThisTick;
+            }
+
+            redrawViewports = true;
+        }
+
+        // The value range the solver maps onto the colour table: UTCI in degrees, comfort
+        // classes on 0..1, speed-up as a ratio, velocity in m/s.
+        private void GetLiveTextureRange(out float minValue, out float maxValue)
+        {
+            if (UtciMode.Active)
+            {
+                minValue = (float)UtciGradient.MinValue.CurrentValue;
+                maxValue = (float)UtciGradient.MaxValue.CurrentValue;
+            }
+            else if (WindComfortMode.Active)
+            {
+                minValue = 0f;
+                maxValue = 1f;
+            }
+            else if (SpeedupMode.Active && !StreamlinesMode.Active)
+            {
+                minValue = (float)MinSpeedup.CurrentValue;
+                maxValue = (float)MaxSpeedup.CurrentValue;
+            }
+            else
+            {
+                minValue = (float)MinVelocity.CurrentValue;
+                maxValue = (float)MaxVelocity.CurrentValue;
+            }
+        }
+
+        /// <summary>
+        /// Shows a newly captured recording frame, following the timeline while live.
+        /// </summary>
+        private void FollowRecordedFrameLocked(
+            WindFrameSnapshot frame,
+            ref AnalysisStatisticsResult statistics,
+            ref bool publishStatistics,
+            ref bool redrawViewports)
+        {
+            _displayedFrame = frame;
+            _lastDisplayedFrameIndex = _recordedFrames.Count - 1;
+            _displayedTimelineFrameIndex = frame.PlaybackFrameIndex;
+            UpdateManagedPresentationLocked(frame);
+            statistics = BuildRecordedStatistics(frame);
+            publishStatistics = statistics != null;
+            redrawViewports = true;
+
+            double timeSeconds = frame.PlaybackTimeSeconds;
+            RhinoApp.InvokeOnUiThread(() =>
+            {
+                _isLiveFollowing = true;
+                TimelinePosition.CurrentValue = timeSeconds;
+                _isLiveFollowing = false;
+            });
+        }
+
+        /// <summary>
+        /// RGBA pixels of a surface frame, coloured with the gradient of its kind over the range
+        /// the live display uses. Probes outside the analysis are transparent and excluded probes
+        /// take the excluded colour.
+        /// </summary>
+        private byte[] CreateDisplayPixels(WindFrameSnapshot frame, bool? speedupModeOverride = null)
+        {
+            int count = frame.Width * frame.Height;
+            if (count <= 0 || !TryGetResolvedFrameValuesLocked(frame, out float[] values) || values.Length < count)
+                return Array.Empty<byte>();
+
+            bool speedup = speedupModeOverride ?? (SpeedupMode.Active && !StreamlinesMode.Active);
+            GradientBinding gradient;
+            float minValue;
+            float maxValue;
+            float scale = 1f;
+            switch (frame.Kind)
+            {
+                case RecordedFieldKind.Utci:
+                    gradient = UtciGradient;
+                    minValue = (float)UtciGradient.MinValue.CurrentValue;
+                    maxValue = (float)UtciGradient.MaxValue.CurrentValue;
+                    break;
+                case RecordedFieldKind.Comfort:
+                case RecordedFieldKind.NenComfortAndSafety:
+                    gradient = ComfortGradient;
+                    minValue = 0f;
+                    maxValue = 1f;
+                    break;
+                default:
+                    gradient = speedup ? SpeedupGradient : Gradient;
+                    minValue = (float)(speedup ? MinSpeedup.CurrentValue : MinVelocity.CurrentValue);
+                    maxValue = (float)(speedup ? MaxSpeedup.CurrentValue : MaxVelocity.CurrentValue);
+                    // Speed-up is the probe speed over the inlet speed; no inlet gives zero.
+                    if (speedup)
+                        scale = InletVelocity.CurrentValue > 0.0 ? 1f / (float)InletVelocity.CurrentValue : 0f;
+                    break;
+            }
+
+            Color[] colors = gradient.ToArray(COLOR_TABLE_SIZE);
+            GradientBinding.ApplyFilter(colors, gradient.FilterStart.CurrentValue, gradient.FilterEnd.CurrentValue, _mutedColor);
+            float span = maxValue > minValue ? maxValue - minValue : 1f;
+            var pixels = new byte[count * 4];
+            for (int i = 0; i < count; i++)
+            {
+                float value = values[i];
+                if (float.IsNaN(value) || float.IsInfinity(value) || !IsSurfaceProbeIncluded(i))
+                {
+                    // Cells outside every surface stay transparent; excluded probes on a surface
+                    // are marked.
+                    if (_surfaceRasterProbeMask != null && i < _surfaceRasterProbeMask.Length && _surfaceRasterProbeMask[i])
+                        WritePixel(pixels, i, _excludedProbeColor);
+                    continue;
+                }
+
+                float t = Math.Clamp((value * scale - minValue) / span, 0f, 1f);
+                WritePixel(pixels, i, colors[(int)MathF.Round(t * (colors.Length - 1))]);
+            }
+
+            return pixels;
+        }
+
+        private static void WritePixel(byte[] pixels, int index, Color color)
+        {
+            int p = index * 4;
+            pixels[p] = color.R;
+            pixels[p + 1] = color.G;
+            pixels[p + 2] = color.B;
+            pixels[p + 3] = color.A;
+        }
+
+        /// <summary>
+        /// Everything besides the frame and the timeline index that changes the managed pixels.
+        /// </summary>
+        private int ComputeManagedPresentationStateHash(WindFrameSnapshot frame, long timelineFrameIndex)
+        {
+            int hash = 17;
+            CombineHash(frame.Kind, ref hash);
+            CombineHash(timelineFrameIndex, ref hash);
+            CombineHash(IsNenSafetyDisplay, ref hash);
+            CombineHash(SpeedupMode.Active && !StreamlinesMode.Active, ref hash);
+            CombineHash(AverageResults.Active, ref hash);
+            CombineHash(InletVelocity.CurrentValue, ref hash);
+            CombineHash(MinVelocity.CurrentValue, ref hash);
+            CombineHash(MaxVelocity.CurrentValue, ref hash);
+            CombineHash(MinSpeedup.CurrentValue, ref hash);
+            CombineHash(MaxSpeedup.CurrentValue, ref hash);
+            CombineHash(UtciGradient.MinValue.CurrentValue, ref hash);
+            CombineHash(UtciGradient.MaxValue.CurrentValue, ref hash);
+            // A new colour table is built whenever a gradient or its filter changes.
+            CombineHash(_colorTableFlat, ref hash);
+            return hash;
+        }
+
+        private void RefreshConduitProbeLevels()
+        {
+            if (_solver == null || _gridWidth <= 0 || _gridHeight <= 0)
+                return;
+
+            var levels = new byte[_gridWidth * _gridHeight];
+            if (_solver.TryGetSelectedPointLevels(levels))
+                _conduit.SetProbeLevels(levels, _gridWidth, _gridHeight);
+        }
+
+        private void AmrParameter_PropertyChanged(object sender, PropertyChangedEventArgs e)
+        {
+            if (e.PropertyName != nameof(BooleanBinding.Active) && e.PropertyName != nameof(NumericalBinding.CurrentValue))
+                return;
+
+            // The adaptive grid is fixed when the solver is built, so a running solver is rebuilt.
+            if (_isRunning)
+                RebuildSolver(WindComfortMode.Active);
+        }
+
+        private void DisplayPointCloud_PropertyChanged(object sender, PropertyChangedEventArgs e)
+        {
+            if (e.PropertyName == nameof(BooleanBinding.Active))
+                RequestViewportRedraw();
+        }
+
+        /// <summary>
+        /// Turns the adaptive grid on for the new solver. Returns false when AMR is off or the
+        /// solver refuses it, and the solver then runs its uniform grid.
+        /// </summary>
+        private bool ApplyAmrParamsToSolverLocked()
+        {
+            if (_solver == null || !AMRMode.Active)
+                return false;
+
+            if (_solver.TryEnableAmr((int)AMRLevelCount.CurrentValue, out string? failureReason))
+                return true;
+
+            RhinoApp.WriteLine("Wind Simulation: adaptive grid unavailable (" + failureReason + ").");
+            return false;
+        }
+
+        private bool TryEstimateAmrPeakBytes(double simWidth, double simDepth, double simHeight, double cellsPerMeter, double unitScale, out long peakBytes)
+        {
+            peakBytes = 0L;
+            if (!LBMManager.TryEstimateAmrMemory(simWidth, simDepth, simHeight, cellsPerMeter, unitScale, (int)AMRLevelCount.CurrentValue, out ulong bytes) ||
+                bytes > long.MaxValue)
+                return false;
+
+            peakBytes = (long)bytes;
+            return true;
+        }
+
+        private void ReportAmrGridLocked(WindSolverBudget budget)
+        {
+            for (int level = 0; level < budget.AmrLevelCount; level++)
+            {
+                if (!_solver.TryGetAmrLevelInfo(level, out LBMManager.AmrLevelInfo info))
+                    break;
+
+                RhinoApp.WriteLine($"Level {level}: {info.DimX} x {info.DimY} x {info.DimZ}, {info.CellSizeMeters:F2}m cells, {info.ActiveCells:N0} active");
+            }
+        }
+
+        private void ReportAmrUniformFallbackLocked(WindSolverBudget budget)
+        {
+            RhinoApp.WriteLine($"Adaptive grid not active: uniform grid {_solver.GridWidth} x {_solver.GridDepth} x {_solver.GridHeight} instead of {budget.AmrLevelCount} levels.");
+        }
+
+        private static string FormatAmrCapacityMessage(WindSolverBudget budget)
+        {
+            return $"Adaptive grid needs about {FormatGigabytes(budget.PeakBytes)} of the {FormatGigabytes(budget.GpuBudgetBytes)} available on {FormatGpuDescription(budget)}.";
+        }
+
+        private static string BuildAmrGpuLimitMessage(long requiredBytes, long availableBytes)
+        {
+            return "Requested adaptive wind grid is too large to fit on your GPU.\n\n" +
+                   $"It needs about {FormatGigabytes(requiredBytes)} of GPU memory; " +
+                   "about " + FormatGigabytes(availableBytes) + " is currently available for the solver.\n\n" +
+                   "Increase voxel size, use fewer resolution steps, or reduce the simulation domain.";
         }
 
         internal static string FormatMaterialSurfaceTemperature(string? materialName, double surfaceTempC)
@@ -571,11 +1123,11 @@ namespace syrarix
 
         private bool IsUsableAnalysisObject(RhinoObject obj) => obj != null && CanUseAsAnalysisMesh(obj);
 
-        private static void CombineHash(object? value, ref ge accumulator)
+        private static void CombineHash(object? value, ref int accumulator)
         {
             // Multiply-by-31 accumulation. A null value contributes 0, so the order of values
             // affects the result.
-            accumulator.hash = (accumulator.hash * 31) + (value?.GetHashCode() ?? 0);
+            accumulator = (accumulator * 31) + (value?.GetHashCode() ?? 0);
         }
 
         private bool IsRuntimeEntryRegistered(RuntimeAnalysisObjectAddEntry entry) =>

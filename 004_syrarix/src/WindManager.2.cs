@@ -407,13 +407,12 @@ namespace syrarix {
             _surfaceFlowCountDebounce?.Dispose();
             _comfortDirectionsDebounce?.Dispose();
             _comfortPeriodDebounce?.Dispose();
-            // Stops without detaching the conduit, clearing the grid or refreshing the display.
             // The base Dispose that follows handles the rest of the teardown.
-            StopSimulation(resetTime: true, detachConduit: false, clearGrid: false, blankStatisticsText: false, refreshDisplay: false);
+            StopSimulation();
             // Recording playback is reset under the solver lock so it cannot run at the same time
             // as a solver step. The particle system is kept here.
             lock (_solverLock) {
-                ResetRecordingPlayback(disposeParticleSystem: false);
+                ResetRecordingPlayback(useInteropTexture: false);
             }
 
             // Release mesh lock

@@ -25,7 +25,7 @@ namespace syrarix
         {
             ExtensionMethods.RunWithRhinoFocus(() =>
             {
-                Commands.SyrarixAddSimulationDomain.Execute(RhinoDoc.ActiveDoc, this, editExistingDomain: false);
+                Commands.SyrarixAddSimulationDomain.Execute(RhinoDoc.ActiveDoc, this, startFromExistingDomain: false);
             }, true);
         }
 
@@ -33,7 +33,7 @@ namespace syrarix
         {
             ExtensionMethods.RunWithRhinoFocus(() =>
             {
-                Commands.SyrarixAddSimulationDomain.Execute(RhinoDoc.ActiveDoc, this, editExistingDomain: true);
+                Commands.SyrarixAddSimulationDomain.Execute(RhinoDoc.ActiveDoc, this, startFromExistingDomain: true);
             }, true);
         }
 
@@ -42,7 +42,7 @@ namespace syrarix
             ResetWindDomainGpuLimitWarning();
             // Simulation stops before the domain and its meshes are torn down, so no running step
             // reads state that is being removed.
-            StopSimulation(true, false, false, false, false, false, null);
+            StopSimulation();
             ClearDomainSelectorObjects(RhinoDoc.ActiveDoc);
             SimulationDomain = BoundingBox.Empty;
             RefreshDomainObjectCount();
@@ -255,7 +255,7 @@ namespace syrarix
             if (added > 0 && triggerAnalysis)
             {
                 SelectRuntimeAnalysisMesh(changedIds.LastOrDefault());
-                SyrarixData.ObjectEventManager?.RefreshWindSimulationDomainMembership(refreshViewports: false);
+                SyrarixData.ObjectEventManager?.RefreshWindSimulationDomainMembership(triggerAnalysis: false);
                 TriggerAnalysis(new ObjectManagementEventArgs
                 {
                     BaseMeshChanged = true,
@@ -308,7 +308,7 @@ namespace syrarix
         {
             switch (mode)
             {
-                case WindAnalysisObjectMode.AutoDomain:
+                case WindAnalysisObjectMode.PedestrianLevel:
                     return RuntimeAnalysisMeshKindDomainTerrainOffset;
                 case WindAnalysisObjectMode.Horizontal:
                     return RuntimeAnalysisMeshKindHorizontal;
@@ -326,7 +326,7 @@ namespace syrarix
             switch (state.Kind)
             {
                 case RuntimeAnalysisMeshKindDomainTerrainOffset:
-                    return WindAnalysisObjectMode.AutoDomain;
+                    return WindAnalysisObjectMode.PedestrianLevel;
                 case RuntimeAnalysisMeshKindHorizontal:
                     return WindAnalysisObjectMode.Horizontal;
                 case RuntimeAnalysisMeshKindVertical:
@@ -341,7 +341,7 @@ namespace syrarix
             string baseName;
             switch (mode)
             {
-                case WindAnalysisObjectMode.AutoDomain:
+                case WindAnalysisObjectMode.PedestrianLevel:
                     baseName = "Pedestrian level";
                     break;
                 case WindAnalysisObjectMode.Horizontal:
@@ -617,7 +617,7 @@ namespace syrarix
                 if (TryGetAnalysisMesh(state.Id, out AnalysisMesh analysisMesh))
                 {
                     analysisMesh.SetRuntimeWorldMesh(state.Mesh);
-                    RefreshAndReplaceInBVH(state.Id, flipHorizontal: true, triggerAnalysis: true);
+                    RefreshAndReplaceInBVH(state.Id, deferAnalysisMeshDisplayUpdate: true, clearCache: true);
                 }
             }
 
@@ -746,7 +746,7 @@ namespace syrarix
                 EnsureConsistentAnalysisMeshWinding(updatedMesh);
                 state.Mesh = updatedMesh;
                 analysisMesh.SetRuntimeWorldMesh(state.Mesh);
-                RefreshAndReplaceInBVH(id, flipHorizontal: true, triggerAnalysis: true);
+                RefreshAndReplaceInBVH(id, deferAnalysisMeshDisplayUpdate: true, clearCache: true);
                 TriggerAnalysis(new ObjectManagementEventArgs { AnalysisMeshChanged = true, ChangedObjectIds = new[] { id } });
                 UpdateConduitAnalysisMeshes();
                 RequestViewportRedraw();

@@ -26,12 +26,11 @@ namespace syrarix
                 return ids;
             }
 
-            // Legacy helper meshes are found by their user-string tag. exactMatch is false, so the
-            // match is not limited to an exact "auto" value.
+            // Legacy helper meshes are found by their user-string tag, in any letter case.
             RhinoObject[] objects = doc.Objects.FindByUserString(
                 DomainAnalysisMeshUserStringKey,
                 "auto",
-                exactMatch: false);
+                caseSensitive: false);
             if (objects == null)
             {
                 return ids;
@@ -180,9 +179,9 @@ namespace syrarix
                     record.Id,
                     mesh,
                     kind,
-                    addToDocument: false,
+                    triggerAnalysis: false,
                     orientationDegrees: record.OrientationDegrees,
-                    makeThisMeshVisible: record.IsVisible))
+                    isVisible: record.IsVisible))
                 {
                     continue;
                 }
@@ -191,10 +190,10 @@ namespace syrarix
                     record.Id,
                     mesh,
                     kind,
-                    addToDocument: false,
+                    triggerAnalysis: false,
                     orientationDegrees: record.OrientationDegrees,
-                    makeThisMeshVisible: record.IsVisible,
-                    attachedTo: record.SourceObjectId,
+                    isVisible: record.IsVisible,
+                    sourceObjectId: record.SourceObjectId,
                     groundOffset: record.GroundOffset);
             }
         }
@@ -339,7 +338,7 @@ namespace syrarix
             RhinoObject[] objects = doc.Objects.FindByUserString(
                 AutomaticEmitterUserStringKey,
                 "auto",
-                exactMatch: false);
+                caseSensitive: false);
             if (objects != null)
             {
                 foreach (RhinoObject rhinoObject in objects)

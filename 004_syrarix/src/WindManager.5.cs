@@ -21,6 +21,8 @@ using Rhino;
 using Rhino.DocObjects;
 using Rhino.Geometry;
 using Point3d = Rhino.Geometry.Point3d;
+using BoundingBox = Rhino.Geometry.BoundingBox;
+using Vector3d = Rhino.Geometry.Vector3d;
 
 internal partial class WindManager : AnalysisManager, IWindManager
 {

@@ -992,7 +992,7 @@ namespace syrarix
             var category = assessment.ProbeCategories[index];
             string categoryLabel = FormatComfortCategory(category);
             // Unacceptable cells report the safety exceedance in place of the comfort exceedance.
-            if (category == ComfortCategory.Unacceptable)
+            if (category == ComfortCategory.Unsafe)
             {
                 float safetyExceedance = assessment.SafetyExceedance[index];
                 label = $"{categoryLabel} (P₁₅ = {safetyExceedance:P3})";
@@ -1000,7 +1000,7 @@ namespace syrarix
             }
 
             float exceedance = assessment.ExceedanceProbabilities[index];
-            if (GetActiveStandard() == ComfortStandard.CiBSE)
+            if (GetActiveStandard() == ComfortStandard.NEN8100)
             {
                 label = $"{categoryLabel} (P = {exceedance:P1})";
                 if (assessment.SafetyCategories?[index] == WindSafetyCategory.LimitedRisk)

@@ -445,12 +445,12 @@ namespace syrarix
         {
             return bucket switch
             {
-                0 => ComfortCategory.Tooverwarm,
-                1 => ComfortCategory.Slightlywarm,
-                2 => ComfortCategory.Comfortable,
-                3 => ComfortCategory.Slightlycold,
-                4 => ComfortCategory.Tooverycold,
-                _ => ComfortCategory.BelowMinimumCcomfortvelocity
+                0 => ComfortCategory.A,
+                1 => ComfortCategory.B,
+                2 => ComfortCategory.C,
+                3 => ComfortCategory.D,
+                4 => ComfortCategory.E,
+                _ => ComfortCategory.Unsafe
             };
         }
 
@@ -624,7 +624,7 @@ namespace syrarix
             // into one value per cell, so playback can switch between them without recording
             // again.
             if (captureKind == RecordedFieldKind.Comfort
-                && GetActiveStandard() == ComfortStandard.NenNorm8100203)
+                && GetActiveStandard() == ComfortStandard.NEN8100)
             {
                 captureKind = RecordedFieldKind.NenComfortAndSafety;
                 try

@@ -322,7 +322,7 @@ namespace syrarix
                     number,
                     0.0,
                     latestTimeSeconds,
-                    Unit.Second,
+                    Unit.Seconds,
                     PlaybackTimeUnitScale,
                     playbackDurationSeconds,
                     _gridWidth,
@@ -451,16 +451,10 @@ namespace syrarix
             }
 
             // A saved recording with frames replaces the live frame buffer, so a running
-            // simulation is stopped first. The live recording data is kept and no save is started.
+            // simulation is stopped first.
             if (entry.HasPersistedFrames && _isRunning)
             {
-                StopSimulation(
-                    finishRecordedFrame: true,
-                    deferTextureForSeekRestore: false,
-                    finalizeRecordingSave: false,
-                    captureFinalSampleIfNeeded: false,
-                    resetTransientStateBeforeSave: false,
-                    discardActiveRecordingData: false);
+                StopSimulation();
             }
 
             DetachActiveRecording();
@@ -499,7 +493,7 @@ namespace syrarix
             // so DetachActiveRecording can remove exactly this delegate.
             _activeRecordingPositionChanged = (_, e) =>
             {
-                if (e.PropertyName == nameof(BindableValue<double>.CurrentValue))
+                if (e.PropertyName == nameof(NumericalBinding.CurrentValue))
                 {
                     TimelinePosition.CurrentValue = entry.TimelinePosition.CurrentValue;
                 }

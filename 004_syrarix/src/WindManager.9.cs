@@ -137,9 +137,8 @@ namespace syrarix
             {
                 StopSimulation(
                     clearDisplayedResults: false,
-                    exportSiteMetrics: false,
-                    restorePreviousWindComfortMode: restorePreviousWindComfortMode,
-                    StreamlinesMode.Active);
+                    preserveWindComfortResults: restorePreviousWindComfortMode,
+                    preserveStreamlines: StreamlinesMode.Active);
             }
             else if (wasWindComfort)
             {
@@ -186,7 +185,7 @@ namespace syrarix
                     _activeTrailLength = desiredTrailLen;
                     // The grid and colour table are built before StartSimulation so the first
                     // solver frame already has colours to write.
-                    CreateGrid(_currentScale, doNotCheckResolutionChange: false);
+                    CreateGrid(_currentScale, lockDimensions: false);
                     GenerateActivePresentationColors();
                     _solver.SetColors(_colorTableFlat);
                     _conduit.SetColors(_colorTableFlat);
@@ -917,7 +916,7 @@ namespace syrarix
                 {
                     // The grid is rebuilt only when the document mesh was replaced now and a
                     // solver exists.
-                    CreateGrid(_currentScale, doNotCheckResolutionChange: false);
+                    CreateGrid(_currentScale, lockDimensions: false);
                     ReseedSurfaceFlowlinesLocked();
                 }
 

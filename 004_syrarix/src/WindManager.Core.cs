@@ -65,7 +65,7 @@ namespace syrarix
                     && runtimeState?.Mesh is not null)
                 {
                     runtimeAnalysisMesh.SetRuntimeWorldMesh(runtimeState.Mesh);
-                    RefreshAndReplaceInBVH(runtimeMeshId, refreshZBounds: true, fromProcessingThread: true);
+                    RefreshAndReplaceInBVH(runtimeMeshId, deferAnalysisMeshDisplayUpdate: true, clearCache: true);
                 }
             }
 
@@ -411,7 +411,7 @@ namespace syrarix
 
                 var mesh = mode switch
                 {
-                    WindAnalysisObjectMode.Domain => CreateDomainAnalysisMesh(doc, SimulationDomain),
+                    WindAnalysisObjectMode.PedestrianLevel => CreateDomainAnalysisMesh(doc, SimulationDomain),
                     WindAnalysisObjectMode.Horizontal => CreateHorizontalAnalysisMesh(doc),
                     WindAnalysisObjectMode.Vertical => CreateVerticalAnalysisMesh(doc),
                     _ => null,
@@ -428,7 +428,7 @@ namespace syrarix
                 var undoRecord = doc.BeginUndoRecord("Add Wind Analysis Object");
                 try
                 {
-                    var added = RegisterRuntimeAnalysisMesh(id, mesh, kind, visible: true, documentOrientationDegrees: initialOrientation);
+                    var added = RegisterRuntimeAnalysisMesh(id, mesh, kind, triggerAnalysis: true, orientationDegrees: initialOrientation);
 
                     if (!added)
                         return;
@@ -523,7 +523,7 @@ namespace syrarix
 
             var mesh = mode switch
             {
-                WindAnalysisObjectMode.Domain => CreateDomainAnalysisMesh(doc, SimulationDomain),
+                WindAnalysisObjectMode.PedestrianLevel => CreateDomainAnalysisMesh(doc, SimulationDomain),
                 WindAnalysisObjectMode.Horizontal => CreateHorizontalAnalysisMesh(doc),
                 WindAnalysisObjectMode.Vertical => CreateVerticalAnalysisMesh(doc),
                 _ => null,
@@ -535,7 +535,7 @@ namespace syrarix
             var id = CreateRuntimeAnalysisMeshId();
             string kind = GetRuntimeAnalysisMeshKind(mode);
             double? orientation = GetInitialRuntimeAnalysisMeshOrientation(kind, mesh);
-            var added = RegisterRuntimeAnalysisMesh(id, mesh, kind, visible: true, documentOrientationDegrees: orientation);
+            var added = RegisterRuntimeAnalysisMesh(id, mesh, kind, triggerAnalysis: true, orientationDegrees: orientation);
             return added ? id : Guid.Empty;
         }
 
@@ -557,7 +557,7 @@ namespace syrarix
         /// <summary>Stops the simulation and removes every wind analysis surface.</summary>
         public void ClearAnalysisObjects()
         {
-            StopSimulation(updateMetricsUi: true);
+            StopSimulation();
             // Display overrides are released before the meshes are cleared, while they are still
             // listed.
             foreach (var mesh in AnalysisMeshes)
@@ -589,7 +589,7 @@ namespace syrarix
                 modeCounters.TryGetValue(mode, out var modeIndex);
                 modeIndex++;
                 modeCounters[mode] = modeIndex;
-                double? elevation = mode == WindAnalysisObjectMode.Domain
+                double? elevation = mode == WindAnalysisObjectMode.PedestrianLevel
                     && TryGetAnalysisObjectGroundElevation(id, out var elevationValue)
                     ? elevationValue
                     : null;
@@ -664,7 +664,7 @@ namespace syrarix
             double requested = elevationDocUnits - groundOffset;
 
             // Clamp to the handle's allowed translation range.
-            if (TryGetRuntimeAnalysisMeshHandleInfo(id, includeZ: false, out var handleInfo) && handleInfo.ClampTranslation)
+            if (TryGetRuntimeAnalysisMeshHandleInfo(id, includePreviewTransform: false, out var handleInfo) && handleInfo.ClampTranslation)
                 requested = Math.Clamp(requested, handleInfo.MinimumTranslation, handleInfo.MaximumTranslation);
 
             // A request that clamps to zero movement does not commit, so no simulation restart is
@@ -672,7 +672,7 @@ namespace syrarix
             if (Math.Abs(requested) <= RhinoMath.ZeroTolerance)
                 return;
 
-            CommitRuntimeAnalysisMeshTransform(id, Transform.Translation(0.0, 0.0, requested), restartSimulation: true);
+            CommitRuntimeAnalysisMeshTransform(id, Transform.Translation(0.0, 0.0, requested), recordUndo: true);
         }
 
         public void SelectAnalysisObject(Guid id)
@@ -791,7 +791,7 @@ namespace syrarix
             // When a refresh is due, the wind update inside Remove is skipped and the single
             // TriggerAnalysis below does it instead.
             if (AnalysisMeshesContainsKey(id))
-                Remove(id, updateWind: !emitRefresh);
+                Remove(id, triggerAnalysis: !emitRefresh);
 
             if (emitRefresh)
             {

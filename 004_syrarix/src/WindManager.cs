@@ -10,6 +10,7 @@ using System.ComponentModel;
 using System.Drawing;
 using System.Runtime.InteropServices;
 using syrarix.Data.Interfaces;
+using syrarix.Data.Statistics;
 using Newtonsoft.Json;
 
 namespace syrarix {
@@ -28,7 +29,7 @@ namespace syrarix {
             MaxValue = 4,
             CurrentValue = 3,
             Increment = 1,
-            Unit = Unit.Number
+            Unit = Unit.None
         };
         /// <summary>
         /// Held while the grid is rebuilt for a new resolution, so a rebuild does not race with a
@@ -260,7 +261,7 @@ namespace syrarix {
             MaxValue = 36,
             CurrentValue = 4,
             Increment = 4,
-            Unit = Unit.Number
+            Unit = Unit.None
         };
 
         [Persistable]
@@ -352,7 +353,7 @@ namespace syrarix {
             MaxValue = 2,
             CurrentValue = 0,
             Increment = 1,
-            Unit = Unit.Number
+            Unit = Unit.None
         };
 
         [Persistable]
@@ -400,7 +401,7 @@ namespace syrarix {
             MaxValue = 360,
             CurrentValue = 0.0,
             Increment = 1,
-            Unit = Unit.Degrees
+            Unit = Unit.Degree
         };
 
         [Persistable]
@@ -411,7 +412,7 @@ namespace syrarix {
             MaxValue = 20.0,
             CurrentValue = 5.0,
             Increment = 0.5,
-            Unit = Unit.MetersPerSecond
+            Unit = Unit.MeterPerSecond
         };
 
         [Persistable]
@@ -453,7 +454,7 @@ namespace syrarix {
             MaxValue = 30,
             CurrentValue = 24,
             Increment = 1,
-            Unit = Unit.Number
+            Unit = Unit.None
         };
 
         [Persistable]
@@ -480,7 +481,7 @@ namespace syrarix {
             MaxValue = 10.0,
             CurrentValue = 0,
             Increment = 0.1,
-            Unit = Unit.MetersPerSecond
+            Unit = Unit.MeterPerSecond
         };
 
         /// <summary>
@@ -495,7 +496,7 @@ namespace syrarix {
             MaxValue = 15.0,
             CurrentValue = 15.0,
             Increment = 0.1,
-            Unit = Unit.MetersPerSecond
+            Unit = Unit.MeterPerSecond
         };
 
         // --- Speedup ---
@@ -511,7 +512,7 @@ namespace syrarix {
             MaxValue = 3.0,
             CurrentValue = 0,
             Increment = 0.1,
-            Unit = Unit.Scalar
+            Unit = Unit.None
         };
 
         [Persistable]
@@ -522,7 +523,7 @@ namespace syrarix {
             MaxValue = 5.0,
             CurrentValue = 2.0,
             Increment = 0.1,
-            Unit = Unit.Scalar
+            Unit = Unit.None
         };
 
         [Persistable]
@@ -538,7 +539,7 @@ namespace syrarix {
         [Persistable]
         [LogUsage("Wind_UtciAirTemp")]
         public NumericalBinding UtciAirTemp { get; private set; } = new() {
-            Name = "Air Temp", MinValue = -40, MaxValue = 60, CurrentValue = 20, Increment = 1, Unit = Unit.Degrees
+            Name = "Air Temp", MinValue = -40, MaxValue = 60, CurrentValue = 20, Increment = 1, Unit = Unit.Degree
         };
 
         [Persistable]
@@ -550,13 +551,13 @@ namespace syrarix {
         [Persistable]
         [LogUsage("Wind_UtciDNI")]
         public NumericalBinding UtciDNI { get; private set; } = new() {
-            Name = "DNI", MinValue = 0, MaxValue = 1200, CurrentValue = 500, Increment = 10, Unit = Unit.Number
+            Name = "DNI", MinValue = 0, MaxValue = 1200, CurrentValue = 500, Increment = 10, Unit = Unit.None
         };
 
         [Persistable]
         [LogUsage("Wind_UtciDHI")]
         public NumericalBinding UtciDHI { get; private set; } = new() {
-            Name = "DHI", MinValue = 0, MaxValue = 600, CurrentValue = 100, Increment = 10, Unit = Unit.Number
+            Name = "DHI", MinValue = 0, MaxValue = 600, CurrentValue = 100, Increment = 10, Unit = Unit.None
         };
 
         [Persistable]
@@ -611,31 +612,31 @@ namespace syrarix {
         public BooleanBinding IsPaused { get; } = new() { Active = false };
 
         public NumericalBinding LiveMetric { get; } = new() {
-            Name = "Iterations/s", MinValue = 0, MaxValue = 100000, CurrentValue = 0, Unit = Unit.Scalar
+            Name = "Iterations/s", MinValue = 0, MaxValue = 100000, CurrentValue = 0, Unit = Unit.None
         };
 
         /// <summary>
         /// Starts with a maximum of 0. The upper bound is raised as frames are recorded.
         /// </summary>
         public NumericalBinding TimelinePosition { get; } = new() {
-            Name = "Time", MinValue = 0, MaxValue = 0, CurrentValue = 0, Increment = 1, Unit = Unit.Number
+            Name = "Time", MinValue = 0, MaxValue = 0, CurrentValue = 0, Increment = 1, Unit = Unit.None
         };
 
         public BooleanBinding IsLive { get; } = new() { Active = true };
 
         public NumericalBinding SimulationDuration { get; } = new() {
-            Name = "Duration", MinValue = 0, MaxValue = 0, CurrentValue = 0, Increment = 1, Unit = Unit.Number
+            Name = "Duration", MinValue = 0, MaxValue = 0, CurrentValue = 0, Increment = 1, Unit = Unit.None
         };
 
         /// <summary>
         /// Unbounded above, because playback and elapsed time have no natural limit.
         /// </summary>
         public NumericalBinding PlaybackDuration { get; } = new() {
-            Name = "Playback", MinValue = 0, MaxValue = double.PositiveInfinity, CurrentValue = 0, Increment = 1, Unit = Unit.Number
+            Name = "Playback", MinValue = 0, MaxValue = double.PositiveInfinity, CurrentValue = 0, Increment = 1, Unit = Unit.None
         };
 
         public NumericalBinding RunElapsedTime { get; } = new() {
-            Name = "Elapsed", MinValue = 0, MaxValue = double.PositiveInfinity, CurrentValue = 0, Increment = 1, Unit = Unit.Number
+            Name = "Elapsed", MinValue = 0, MaxValue = double.PositiveInfinity, CurrentValue = 0, Increment = 1, Unit = Unit.None
         };
 
         public BindingList<SimulationRecordingEntry> Recordings { get; } = new();
@@ -747,7 +748,7 @@ namespace syrarix {
         private long _lastDynamicAnalysisPreviewTicks;
         private long _lastDynamicPreviewEndTicks;
         private double _lastDynamicPreviewCostMs;
-        private bool _nativeGumballRefreshScheduled;
+        private static bool _nativeGumballRefreshScheduled;
         private string _pendingRuntimeAnalysisMeshesJson;
 
         // Emitters
@@ -802,7 +803,7 @@ namespace syrarix {
         private int _utciModeUpdateVersion;
         private int _radianceGeneration;
         private bool _opticalPropertiesRefreshPending;
-        private Vector3f _currentSunVector;
+        private syrarix.Core.Geometry.Vector3f _currentSunVector;
         private float[] _displayShadowFactors;
         private float[] _currentCombinedSvf;
         private float[] _currentCombinedSunlitFractions;
@@ -826,6 +827,76 @@ namespace syrarix {
         private UiDebouncer _surfaceFlowCountDebounce;
         private UiDebouncer _comfortDirectionsDebounce;
         private UiDebouncer _comfortPeriodDebounce;
+
+        // Colour table entries sent to the solver and the conduit (the GPU kernels' table size).
+        private const int COLOR_TABLE_SIZE = 64;
+        // Recorded playback runs at 24 frames per second.
+        private const int OFFLINE_PLAYBACK_FRAME_RATE = 24;
+        private const double OFFLINE_PLAYBACK_FRAMES_PER_SECOND = OFFLINE_PLAYBACK_FRAME_RATE;
+        private const double OFFLINE_PLAYBACK_FRAME_SECONDS = 1.0 / OFFLINE_PLAYBACK_FRAMES_PER_SECOND;
+        private const long MAX_RECORDED_FRAME_MEMORY_BYTES = 512L * 1024L * 1024L;
+        // Bytes of GPU memory per lattice cell (two sets of distributions plus flags and fields).
+        private const long LBM_BYTES_PER_CELL = 64L;
+        private const double LBM_GPU_HEADROOM_TOTAL_FRACTION = 0.1;
+        private const int INLET_PARAM_DEBOUNCE_MS = 250;
+        private const int COMFORT_RESTART_DEBOUNCE_MS = 500;
+        private const int CONTINUOUS_STATS_BUCKET_COUNT = 10;
+        // Pinned streamline seeds never expire.
+        private const float PERMANENT_LIFESPAN = float.MaxValue;
+        private const int StreamlinesMaxNodes = 256;
+        private const float SurfaceFlowlineLifespanFrames = 120f;
+        // Speeds and shares are given in percent, up to 100.
+        private const double SurfaceFlowlineSpeedPercentMax = 100.0;
+        private const float SurfaceSunOcclusionStep = 1e-3f;
+        private const float WindUvRasterHitMargin = 1e-4f;
+        private const int EmitterMaxTotalDots = 4096;
+        // Pedestrian level: the automatic analysis surface sits 1.5 m above the terrain.
+        private const double DomainAnalysisMeshOffsetMeters = 1.5;
+        private const double MaxReasonableGeneratedMeshCoordinate = 1.0e7;
+        private const double UtciRangeTrimFraction = 0.01;
+        // The weather year of the comfort period (not a leap year, like the hourly data).
+        private const int WindComfortDateYear = 2001;
+        private const string RuntimeAnalysisMeshKindDomainTerrainOffset = "DomainTerrainOffset";
+        private const string RuntimeAnalysisMeshKindHorizontal = "Horizontal";
+        private const string RuntimeAnalysisMeshKindVertical = "Vertical";
+        private const string RuntimeAnalysisMeshKindCustom = "Custom";
+        private const string RuntimeAnalysisMeshKindGrasshopper = "Grasshopper";
+        private const string AutomaticEmitterUserStringKey = "SyrarixWindAutomaticEmitter";
+        private const string DomainAnalysisMeshUserStringKey = "SyrarixWindDomainAnalysisMesh";
+        private const string ImportedTerrainUserStringKey = "SyrarixImportedTerrain";
+        private const string SolverVoxelDebugUserStringKey = "SyrarixWindSolverVoxels";
+        private const string SolverVoxelDebugUserStringValue = "debug";
+        private const string VelocityStatisticsVariantKey = "wind:velocity";
+        private const string SpeedupStatisticsVariantKey = "wind:speedup";
+        private const string UtciStatisticsVariantKey = "wind:utci";
+        private const string SolidCellLabel = "Inside geometry";
+        private const string ExcludedFromAnalysisLabel = "Excluded from analysis";
+
+        public override FeatureName FeatureName => FeatureName.Wind;
+
+        public BoundingBox SimulationDomain { get; set; } = BoundingBox.Empty;
+
+        public AnalysisStatisticsResult LatestStatistics { get; private set; }
+        public event EventHandler<AnalysisStatisticsResult> StatisticsUpdated;
+        public HashSet<Guid> StatisticsSelection { get; private set; }
+
+        public string LiveMetricLabel => LiveMetric.Name;
+        public Unit LiveMetricUnit => LiveMetric.Unit;
+        // The timeline runs in simulated seconds.
+        public double PlaybackTimeUnitScale => 1.0;
+        public SimulationElapsedTimeFormat ElapsedTimeFormat => SimulationElapsedTimeFormat.MinutesSeconds;
+
+        public BooleanBinding ShadowOverlay => MicroclimateShadowOverlay;
+        public ColorBinding ShadowOverlayColor => MicroclimateShadowOverlayColor;
+
+        private EmitterGrid ActiveEmitter => _emitters.Find(e => e.Id == _activeEmitterId);
+
+        // The NEN 8100 standard shows either its comfort classes or its safety classes.
+        private bool IsNenSafetyDisplay => GetActiveStandard() == ComfortStandard.NEN8100 && NenSafetyMode.Active;
+
+        private bool IsSolverAtTargetResolution => _solver != null && _solver.IsAtTargetResolution;
+
+        private double ProjectNorthDegrees => SyrarixData.GlobalSettings?.ProjectNorth?.CurrentValue ?? 0;
 
         /// <summary>
         /// Builds the conduit and timer and seeds the colour ranges. Nothing starts here: the timer

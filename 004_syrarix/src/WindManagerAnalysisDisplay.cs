@@ -563,7 +563,7 @@ namespace syrarix
             // The total row's percentage uses the filtered area, while its area sums only the
             // displayed bands.
             double totalPercent = totalProbeArea > 0.0 ? SurfaceFlowlineSpeedPercentMax * filteredProbeArea / totalProbeArea : 0.0;
-            statistics.Add(new AnalysisStatistic("Total", displayedTotalArea * areaScale, totalPercent, 0.0, IsTotal: true));
+            statistics.Add(new AnalysisStatistic("Total", displayedTotalArea * areaScale, totalPercent, 0.0, 0, isTotalRow: true));
 
             string? emptyFilterMessage = hasFilter
                 ? "Legend filter active. Percentages still refer to the full model."
@@ -642,7 +642,7 @@ namespace syrarix
             }
 
             double totalPercent = totalProbeArea > 0.0 ? SurfaceFlowlineSpeedPercentMax * filteredProbeArea / totalProbeArea : 0.0;
-            statistics.Add(new AnalysisStatistic("Total", displayedTotalArea * areaScale, totalPercent, 0.0, IsTotal: true));
+            statistics.Add(new AnalysisStatistic("Total", displayedTotalArea * areaScale, totalPercent, 0.0, 0, isTotalRow: true));
 
             string? emptyFilterMessage = hasFilter
                 ? "Legend filter active. Percentages still refer to the full model."
@@ -738,7 +738,7 @@ namespace syrarix
             }
 
             double totalPercent = totalProbeArea > 0.0 ? SurfaceFlowlineSpeedPercentMax * filteredProbeArea / totalProbeArea : 0.0;
-            statistics.Add(new AnalysisStatistic("Total", displayedTotalArea * areaScale, totalPercent, 0.0, IsTotal: true));
+            statistics.Add(new AnalysisStatistic("Total", displayedTotalArea * areaScale, totalPercent, 0.0, 0, isTotalRow: true));
 
             string? emptyFilterMessage = hasFilter
                 ? "Legend filter active. Percentages still refer to the full model."
@@ -749,10 +749,10 @@ namespace syrarix
 
             return new AnalysisStatisticsResult(
                 statistics.AsReadOnly(), localCounts, totalProbeCount, bucketCount, emptyFilterMessage, variantKey,
-                populationMin: populationMin,
-                populationMax: populationMax,
-                rangeTrimMin: trimmedMin,
-                rangeTrimMax: trimmedMax);
+                minValue: populationMin,
+                maxValue: populationMax,
+                trimmedMinValue: trimmedMin,
+                trimmedMaxValue: trimmedMax);
         }
 
         private (double trimmedMin, double trimmedMax) GetUtciTrimmedRange(

@@ -448,7 +448,7 @@ namespace syrarix
             // Scan the hours of the day to find the bounding range of daylight.
             for (int h = 0; h < OFFLINE_PLAYBACK_FRAME_RATE; h++)
             {
-                Vector3f sun = GenerateProjectSunVectorAtTime(lat, lon, month, day, h);
+                var sun = GenerateProjectSunVectorAtTime(lat, lon, month, day, h);
                 if (sun.Z > 0f)
                 {
                     if (minHour == -1) minHour = h;

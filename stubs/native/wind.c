@@ -279,3 +279,6 @@ EXPORT void GenerateTrailsOnGPULBM(Lbm *s, uint64_t n, int trail) { (void)s; (vo
 EXPORT void RegisterTrailVBOLBM(Lbm *s, uint32_t vbo) { (void)s; (void)vbo; }
 EXPORT void UpdateTrailsFromInteropLBM(Lbm *s, uint64_t n, int trail) { (void)s; (void)n; (void)trail; }
 EXPORT void UnregisterResourcesLBM(Lbm *s) { (void)s; }
+
+/* The comfort export's safety mode is taken and has no effect: every category value is zero. */
+EXPORT void SetComfortSafetyModeLBM(Lbm *s, int safety) { (void)s; (void)safety; }

@@ -1659,5 +1659,14 @@ namespace syrarix.Core.Geometry
             }
         }
 
+        /// <summary>
+        /// Switches the comfort category export between the comfort classes and the NEN 8100
+        /// safety classes.
+        /// </summary>
+        public void SetComfortSafetyMode(bool safety)
+        {
+            if (_handle == IntPtr.Zero) return;
+            NativeMethods.SetComfortSafetyModeLBM(_handle, safety ? 1 : 0);
+        }
     }
 }

@@ -745,5 +745,6 @@ namespace syrarix.Core.Geometry
         public static extern int JpcAssetStreamWriterAddXyzRgbClass(JpcAssetWriterHandle writer, double[] positionsXyz, int[] colorRefs, double[] classValues, ulong pointCount);
         [DllImport(PointCloudDll, CallingConvention = Cdecl)] public static extern int JpcFinishAssetStreamWriter(JpcAssetWriterHandle writer);
         [DllImport(PointCloudDll, CallingConvention = Cdecl)] public static extern void JpcDestroyAssetStreamWriter(IntPtr writer);
+        [DllImport(WindDll, CallingConvention = Cdecl)] public static extern void SetComfortSafetyModeLBM(IntPtr handle, int safety);
     }
 }

@@ -391,5 +391,68 @@ namespace syrarix.Core.Weather
                     break;
             }
         }
+
+        // Global horizontal irradiance from its direct and diffuse parts; sunZ is the sine of the
+        // sun altitude (the Z of the unit sun vector), so a sun at or below the horizon adds no
+        // direct part.
+        public static double GlobalHorizontalIrradiance(double dni, double dhi, double sunZ)
+        {
+            return Math.Max(0.0, dni) * Math.Max(0.0, sunZ) + Math.Max(0.0, dhi);
+        }
+
+        // Share of the sky hemisphere a surface faces, from the Z of its unit normal: 1 facing
+        // up, 0.5 for a wall, 0 facing down.
+        public static double SkyShare(double normalZ)
+        {
+            return (1.0 + Math.Clamp(normalZ, -1.0, 1.0)) * 0.5;
+        }
+
+        // Shortwave reaching a tilted surface: the direct beam times its projected sunlit share,
+        // the diffuse sky over the visible sky the surface faces, and the surroundings' reflected
+        // radiosity over the rest of its view.
+        public static double SurfaceIrradiance(double dni, double dhi, double directShare,
+            double skyShare, double skyViewFactor, double environmentRadiosity)
+        {
+            double skySeen = Math.Clamp(skyShare, 0.0, 1.0) * Math.Clamp(skyViewFactor, 0.0, 1.0);
+            return Math.Max(0.0, dni) * Math.Clamp(directShare, 0.0, 1.0) +
+                Math.Max(0.0, dhi) * skySeen +
+                Math.Max(0.0, environmentRadiosity) * (1.0 - skySeen);
+        }
+
+        // Shortwave radiosity of what a point sees that is not sky: hit surfaces reflect global
+        // irradiance where sunlit and diffuse where shaded, the virtual ground reflects global
+        // irradiance by day (dni above zero) and diffuse otherwise. The person face weights
+        // average the six faces. Without factors for the point, the open ground is assumed,
+        // seen over the part of the view that is not sky.
+        public static double EnvironmentRadiosity(float[] factors, int pointIndex, double dni, double dhi,
+            double ghi, double skyViewFactor, double virtualGroundAlbedo)
+        {
+            virtualGroundAlbedo = Math.Clamp(virtualGroundAlbedo, 0.0, 1.0);
+            dhi = Math.Max(0.0, dhi);
+            ghi = Math.Max(0.0, ghi);
+            double groundIrradiance = dni > 0.0 ? ghi : dhi;
+            int basePoint = pointIndex * DirectionStride;
+            if (factors == null || pointIndex < 0 || basePoint + DirectionStride > factors.Length)
+                return (1.0 - Math.Clamp(skyViewFactor, 0.0, 1.0)) * virtualGroundAlbedo * groundIrradiance;
+
+            double reflected = 0.0;
+            double seen = 0.0;
+            for (int face = 0; face < DirectionFaceCount; face++)
+            {
+                int faceOffset = basePoint + face * DirectionChannelCount;
+                double weight = PersonDirectionWeights[face];
+                double missGround = Math.Max(0.0, (double)factors[faceOffset + ChanMissGroundCos]);
+                reflected += weight * (
+                    Math.Max(0.0, (double)factors[faceOffset + ChanSunlitAlbCos]) * ghi +
+                    Math.Max(0.0, (double)factors[faceOffset + ChanShadedAlbCos]) * dhi +
+                    missGround * virtualGroundAlbedo * groundIrradiance);
+                seen += weight * (
+                    Math.Max(0.0, (double)factors[faceOffset + ChanSunlitCos]) +
+                    Math.Max(0.0, (double)factors[faceOffset + ChanShadedCos]) +
+                    missGround);
+            }
+
+            return seen > 1e-12 ? reflected / seen : 0.0;
+        }
     }
 }

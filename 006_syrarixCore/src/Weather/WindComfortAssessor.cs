@@ -203,6 +203,12 @@ public static class WindComfortAssessor
             // the category is Safety.
             assessment.ExceedanceProbabilities[p] = exceed5Pct;
             assessment.SafetyExceedance[p] = exceed15Pct;
+            // NEN 8100 safety: more than 0.3% of hours above 15 m/s is dangerous, more than 0.05%
+            // a limited risk.
+            assessment.SafetyCategories ??= new WindSafetyCategory[numProbes];
+            assessment.SafetyCategories[p] = exceed15Pct > 0.003f ? WindSafetyCategory.Dangerous
+                : exceed15Pct > 0.0005f ? WindSafetyCategory.LimitedRisk
+                : WindSafetyCategory.NoRisk;
 
             ComfortCategory cat;
             // Safety uses > 5% of hours over 15 m/s here, unlike the 2.2% limit in the Lawson
@@ -240,4 +246,8 @@ public static class WindComfortAssessor
             _ => 0.5f
         };
     }
+
+    /// <summary>Places a safety category on the same 0..1 colour scale: no risk 0, limited risk
+    /// 0.5, dangerous 1.</summary>
+    public static float SafetyCategoryToNormalized(WindSafetyCategory category) => (int)category / 2f;
 }
