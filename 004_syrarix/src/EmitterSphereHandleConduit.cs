@@ -1,3 +1,4 @@
+using Rhino;
 using Rhino.Display;
 using Rhino.Geometry;
 using Rhino.Geometry.Intersect;
@@ -261,7 +262,7 @@ namespace syrarix
             return mesh;
         }
 
-        internal bool TryPick(RhinoViewport viewport, Point point, out EmitterSpherePick pick)
+        internal bool TryPick(RhinoViewport viewport, System.Drawing.Point point, out EmitterSpherePick pick)
         {
             pick = new EmitterSpherePick(EmitterSphereGripKind.None, Point3d.Unset, Vector3d.Unset);
             var manager = GetWindManager();

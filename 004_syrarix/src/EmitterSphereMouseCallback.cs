@@ -264,7 +264,7 @@ internal sealed class EmitterSphereMouseCallback : MouseCallback
             case EmitterSphereGripKind.WidthRight:
             case EmitterSphereGripKind.WidthLeft:
                 bool right = _dragKind == EmitterSphereGripKind.WidthRight;
-                windManager.SetEmitterGridWidthEdge(right, _startEdge + delta);
+                windManager.SetEmitterGridWidthEdge(right, _startEdge + delta, true);
 
                 if (windManager.TryGetEmitterGridWidthEdges(out double leftEdge, out double rightEdge))
                 {
@@ -278,7 +278,7 @@ internal sealed class EmitterSphereMouseCallback : MouseCallback
             case EmitterSphereGripKind.HeightTop:
             case EmitterSphereGripKind.HeightBottom:
                 bool top = _dragKind == EmitterSphereGripKind.HeightTop;
-                windManager.SetEmitterGridHeightEdge(top, _startEdge + delta);
+                windManager.SetEmitterGridHeightEdge(top, _startEdge + delta, true);
 
                 if (windManager.TryGetEmitterGridHeightEdges(out double bottomEdge, out double topEdge))
                 {
@@ -288,7 +288,7 @@ internal sealed class EmitterSphereMouseCallback : MouseCallback
                 break;
 
             default:
-                windManager.SetEmitterGridAlong(_startAlong + delta);
+                windManager.SetEmitterGridAlong(_startAlong + delta, true);
 
                 if (windManager.TryGetEmitterGridCoords(out double along, out _))
                 {
@@ -349,8 +349,8 @@ internal sealed class EmitterSphereMouseCallback : MouseCallback
         double newHeight = _moveAxisIndex == 1 ? _startHeight + vertParam : _startHeight;
 
         // Lateral skips its own redraw because the vertical update follows straight after.
-        windManager.SetEmitterGridLateralMove(newLat, redrawViewports: false);
-        windManager.SetEmitterGridVerticalMove(newHeight);
+        windManager.SetEmitterGridLateralMove(newLat, live: false);
+        windManager.SetEmitterGridVerticalMove(newHeight, true);
 
         Vector3d displayAxis = _moveAxisIndex == 1 ? Vector3d.ZAxis : _moveLateralAxis;
         double displayDelta = 0.0;

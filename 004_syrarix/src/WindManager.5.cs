@@ -1042,7 +1042,7 @@ internal partial class WindManager : AnalysisManager, IWindManager
     }
     private void RefreshEmitterGridConduit()
     {
-        EmitterSphereHandleConduit?.RefreshEnabled();
+        SyrarixData.EmitterSphereHandleConduit?.RefreshEnabled();
         AnalysisViewportUpdateScheduler.RequestOverlayRedraw();
     }
 
