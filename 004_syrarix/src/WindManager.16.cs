@@ -493,7 +493,7 @@ namespace syrarix
         /// <summary>
         /// Live presentation: the solver draws the surface texture (or the streamline trails) on
         /// the device for the conduit, and the statistics are read from the probes. A finishing
-        /// tick always publishes, so the final results are shown.
+        /// tick first asks the solver to refresh its display buffers with the final results.
         /// </summary>
         private void UpdateLiveDirectPresentationLocked(
             ref AnalysisStatisticsResult statistics,
@@ -503,6 +503,9 @@ namespace syrarix
         {
             if (_solver == null)
                 return;
+
+            if (finishingThisTick)
+                _solver.RequestDisplayRefresh();
 
             if (StreamlinesMode.Active || _surfaceFlowlinesActive)
             {
@@ -520,7 +523,7 @@ namespace syrarix
                 _conduit.MarkTextureFrameReady();
 
                 statistics = BuildLiveStatisticsLocked();
-                publishStatistics = statistics != null || finishingThisTick;
+                publishStatistics = statistics != null;
             }
 
             redrawViewports = true;
@@ -650,7 +653,7 @@ namespace syrarix
         }
 
         /// <summary>
-        /// Everything besides the frame and the timeline index that changes the managed pixels.
+        /// The display state the managed pixels of a frame depend on.
         /// </summary>
         private int ComputeManagedPresentationStateHash(WindFrameSnapshot frame, long timelineFrameIndex)
         {

@@ -4,9 +4,6 @@ using System.ComponentModel;
 using Transform = Rhino.Geometry.Transform;
 using static syrarix.Data.SyrarixData;
 using static syrarix.Utils.ExtensionMethods;
-using static syrarix.Utils.MathShorthand;
-using static syrarix.Utils.MessageBoxHelpers;
-using static syrarix.Utils.Utils;
 
 namespace syrarix;
 
