@@ -393,7 +393,7 @@ internal sealed class TerrainSculptTool : ISculptTool
         if (!Ready) return false;
         // Picking prefers the mesh after the full stack so the brush lands on what is displayed.
         // It uses the session's own mesh only when no final preview exists.
-        return _finalPicker?.TryRaycast(origin, direction, out hit)
+        return _finalPicker?.TryRaycast(origin, direction, ref hit)
             ?? _session!.TryRaycast(origin, direction, out hit);
     }
     internal static Line CameraRay(RhinoViewport viewport, Point point)

@@ -187,6 +187,12 @@ namespace syrarix.Core.ModifierStack
 
 
         /// <summary>
+        /// True until the next run recomputes; its change is announced as "IsDirty".
+        /// </summary>
+        [JsonIgnore]
+        public bool IsDirty => _isDirty;
+
+        /// <summary>
         /// Marks the modifier configuration as dirty, invalidating the cached result.
         /// </summary>
         protected void MarkDirty()

@@ -222,5 +222,60 @@ namespace syrarix.Core.ModifierStack
                 RaisePipelineChanged();
             }
         }
+    
+
+        /// <summary>
+        /// Runs the modifiers evaluated before <paramref name="modifier"/> (those below it in the
+        /// list) on the source, giving the input that modifier sees.
+        /// </summary>
+        public IStackDataState ExecuteBefore(IModifier modifier, IStackDataState source)
+        {
+            int index = IndexOf(modifier);
+            IStackDataState current = source;
+            for (int i = this.Count - 1; i > index; i--)
+            {
+                current = this[i].Process(current);
+            }
+            return current;
+        }
+
+        /// <summary>
+        /// Runs the modifiers evaluated after <paramref name="modifier"/> (those above it) on the
+        /// given state, giving the stack's final result.
+        /// </summary>
+        public IStackDataState ExecuteAfter(IModifier modifier, IStackDataState state)
+        {
+            IStackDataState current = state;
+            for (int i = IndexOf(modifier) - 1; i >= 0; i--)
+            {
+                current = this[i].Process(current);
+            }
+            return current;
+        }
+
+        /// <summary>
+        /// Replaces every modifier with the given ones, raising PipelineChanged once.
+        /// </summary>
+        public void ReplaceAll(IEnumerable<IModifier> modifiers)
+        {
+            _isRestoring = true;
+            try
+            {
+                // Removed one by one, since a Reset carries no old items to unsubscribe.
+                while (Count > 0)
+                {
+                    RemoveAt(Count - 1);
+                }
+                foreach (var modifier in modifiers)
+                {
+                    Add(modifier);
+                }
+            }
+            finally
+            {
+                _isRestoring = false;
+                RaisePipelineChanged();
+            }
+        }
     }
 }
