@@ -9,7 +9,6 @@ using syrarix.Core.ModifierStack.Geometry;
 using SkiaSharp;
 using syrarix.Data;
 using syrarix.Data.Interfaces;
-using syrarix.UI.Contexts;
 using syrarix.UI.Controls;
 using syrarix.UI.Core;
 using Control = syrarix.UI.Core.Control;
@@ -408,9 +407,9 @@ namespace syrarix.UI.Adapters
             {
                 // The lower limits set here are 0.1 for edge length, 1 to 10 for iterations and 0
                 // to 180 degrees for crease angle.
-                expander.Content.AddLabelAndSlider(remesh.TargetEdgeLength.Name, remesh.TargetEdgeLength.WithSliderSettingsLimits(0.1, double.PositiveInfinity), new UnitBinding { Unit = Unit.Meters }, 0.01f);
+                expander.Content.AddLabelAndSlider(remesh.TargetEdgeLength.Name, remesh.TargetEdgeLength.WithSliderSettingsLimits(0.1, double.PositiveInfinity), new UnitBinding { Unit = Unit.Meter }, 0.01f);
                 expander.Content.AddLabelAndSlider(remesh.Iterations.Name, remesh.Iterations.WithSliderSettingsLimits(1, 10));
-                expander.Content.AddLabelAndSlider(remesh.CreaseAngle.Name, remesh.CreaseAngle.WithSliderSettingsLimits(0, 180), new UnitBinding { Unit = Unit.Degrees });
+                expander.Content.AddLabelAndSlider(remesh.CreaseAngle.Name, remesh.CreaseAngle.WithSliderSettingsLimits(0, 180), new UnitBinding { Unit = Unit.Degree });
             }
             else if (mod is EmbedStructureModifier embedMod)
             {
@@ -454,8 +453,8 @@ namespace syrarix.UI.Adapters
                 };
 
                 expander.Content.AddLabelAndControls("Structure", selectStructureBtn);
-                expander.Content.AddLabelAndSlider(embedMod.CutSlopeAngle.Name, embedMod.CutSlopeAngle.WithSliderSettingsLimits(1, 90), new UnitBinding { Unit = Unit.Degrees });
-                expander.Content.AddLabelAndSlider(embedMod.FillSlopeAngle.Name, embedMod.FillSlopeAngle.WithSliderSettingsLimits(1, 90), new UnitBinding { Unit = Unit.Degrees });
+                expander.Content.AddLabelAndSlider(embedMod.CutSlopeAngle.Name, embedMod.CutSlopeAngle.WithSliderSettingsLimits(1, 90), new UnitBinding { Unit = Unit.Degree });
+                expander.Content.AddLabelAndSlider(embedMod.FillSlopeAngle.Name, embedMod.FillSlopeAngle.WithSliderSettingsLimits(1, 90), new UnitBinding { Unit = Unit.Degree });
 
                 // Fuse selector — presented as an off/active choice.
                 var fuseMode = new NumericalBinding
@@ -503,7 +502,7 @@ namespace syrarix.UI.Adapters
                 // The value is clamped into the new range. For example, a stored 3.5 becomes 2.
                 embedMod.FuseWidth.CurrentValue = Math.Clamp(embedMod.FuseWidth.CurrentValue, 0, 2);
                 expander.Content.AddLabelAndSlider(embedMod.FuseWidth.Name, embedMod.FuseWidth.WithSliderSettingsLimits(0, double.PositiveInfinity),
-                    out var fuseWidthSlider, new UnitBinding { Unit = Unit.Meters }, 0.01f);
+                    out var fuseWidthSlider, new UnitBinding { Unit = Unit.Meter }, 0.01f);
                 fuseWidthSlider.DecimalPlaces = 2;
                 var fuseDetailRows = expander.Content.Children.Skip(fuseDetailStart).ToList();
                 void ApplyFuseVisibility()
@@ -686,7 +685,7 @@ namespace syrarix.UI.Adapters
                 curveRow.AddChild(pickBtn);
                 expander.AddChild(curveRow);
 
-                expander.Content.AddLabelAndSlider("Slope", slopeMod.SlopeAngle.WithSliderSettingsLimits(0, 90), new UnitBinding { Unit = Unit.Degrees });
+                expander.Content.AddLabelAndSlider("Slope", slopeMod.SlopeAngle.WithSliderSettingsLimits(0, 90), new UnitBinding { Unit = Unit.Degree });
 
                 var keepRow = new StackPanel { Orientation = Orientation.Horizontal, ChildAlignment = LayoutAlignment.Start };
                 var keepLabel = new Label("Interior") { FixedWidth = Settings.LabelWidth, HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Center, Alignment = TextAlignment.Left, IsEditable = false };

@@ -51,7 +51,7 @@ public sealed class CorridorModifier : ModifierBase
 
     [JsonIgnore] public int CurveCount => Curves.Count;
     [JsonIgnore] public bool HasCurves => Curves.Count > 0;
-    [JsonIgnore] public IEnumerable<Guid> CurveObjectIds => Curves.Select(c => c.CurveId);
+    [JsonIgnore] public IReadOnlyList<Guid> CurveObjectIds => Curves.Select(c => c.CurveId).ToList();
     [JsonIgnore] public IReadOnlyList<CorridorJunction> Intersections => _intersections;
 
     [JsonIgnore] public double LastRoadArea { get; private set; }

@@ -41,7 +41,7 @@ public sealed class LandCoverLayerModifier : ModifierBase
         set => _rings = value ?? new();
     }
 
-    [JsonIgnore] public IEnumerable<Guid> CurveObjectIds => _rings.Keys;
+    [JsonIgnore] public IReadOnlyList<Guid> CurveObjectIds => _rings.Keys.ToList();
     [JsonIgnore] public int CurveCount => _rings.Count;
     [JsonIgnore] public bool HasCurves => _rings.Count > 0;
     [JsonIgnore] public int PolygonCount => Polygons.Count;
