@@ -186,7 +186,7 @@ namespace syrarix
                         Porosity      = preset.Porosity,
                         Complexity    = TreeParameters.Default.Complexity,
                         Seed          = 0,
-                        CrownStyle    = Enum.TryParse<CrownStyle>(preset.CrownStyle, out var s) ? s : CrownStyle.Volumetric,
+                        CrownStyle    = Enum.TryParse<CrownStyle>(preset.CrownStyle, out var s) ? s : CrownStyle.Blob,
                         Season        = TreeSeason.Summer,
                         Transparency  = 0d
                     };
@@ -329,10 +329,7 @@ namespace syrarix
                                 if (spec.SeasonOverride.HasValue)
                                 {
                                     VegetationElement.SetSeasonOverride(createdTree, spec.SeasonOverride);
-                                    createdTree.SetActiveSeason(
-                                        spec.SeasonOverride!.Value,
-                                        removeData: true,
-                                        syncUserPreference: false);
+                                    createdTree.SetActiveSeason(spec.SeasonOverride!.Value);
                                 }
                             }
                         }
@@ -350,14 +347,14 @@ namespace syrarix
                 {
                     // Parameter changes are applied in one batch so the rebuild happens once,
                     // after the moves and additions.
-                    new VegetationAdapter().ApplyBatch(changes, generateOcclusion: false);
+                    new VegetationAdapter().ApplyBatch(changes);
                 }
 
                 // The sweep runs once for any number of override changes rather than once per
                 // tree.
                 if (seasonsChanged)
                 {
-                    SeasonResolver.ApplyActiveSeasonToAllTrees(removeData: false);
+                    SeasonResolver.ApplyActiveSeasonToAllTrees();
                 }
             }
             finally

@@ -680,7 +680,7 @@ namespace syrarix
                 return false;
             }
 
-            return activeCollection.Any(manager => manager.FeatureName != FeatureName.Performance);
+            return true;
         }
 
         // Command Handlers

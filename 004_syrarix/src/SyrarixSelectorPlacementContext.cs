@@ -4,6 +4,7 @@ using System.Linq;
 using Rhino;
 using Rhino.Display;
 using Rhino.Geometry;
+using Point = System.Drawing.Point;
 
 namespace syrarix;
 

@@ -168,7 +168,7 @@ internal sealed class TerrainSculptTool : ISculptTool
                 display = session.Snapshot();
                 display.EnsureRenderData();
                 var preview = new SculptPreviewBuffers(display, session.GetPositions(), session.GetNormals(),
-                    null, Colors(input), ownsIndices: true);
+                    null, Colors(input), ownsInitial: true);
                 // Ownership of the display mesh has passed to the preview buffers, so clearing the
                 // local keeps the catch block from disposing it a second time.
                 display = null;
@@ -314,9 +314,9 @@ internal sealed class TerrainSculptTool : ISculptTool
                     System.Runtime.InteropServices.Marshal.Copy(mesh.NormalPointer, normals, 0, normals.Length);
                 }
                 var picker = new TerrainBVH(mesh);
-                // ownsIndices is false because the indices belong to the stack output mesh, which
+                // ownsInitial is false because the indices belong to the stack output mesh, which
                 // _finalState keeps alive.
-                var preview = new SculptPreviewBuffers(mesh, positions, normals, null, Colors(output), ownsIndices: false);
+                var preview = new SculptPreviewBuffers(mesh, positions, normals, null, Colors(output), ownsInitial: false);
                 _finalPreview?.Dispose();
                 _finalPicker?.Dispose();
                 _finalPreview = preview;

@@ -55,7 +55,7 @@ namespace syrarix.Commands
                 // shared scene stays owned by the caller, which lets one scene serve every pass of
                 // the placement loop.
                 _ownsRaycastScene = sharedScene == null;
-                _raycastScene = sharedScene ?? ViewportOptixRaycastScene.CreateRenderableScene(doc, lightweight: true);
+                _raycastScene = sharedScene ?? ViewportOptixRaycastScene.CreateRenderableScene(doc, excludeVegetation: true);
                 var element = VegetationElement.BuildPoint(parameters, new Plane(Point3d.Origin, Vector3d.ZAxis), doc?.Layers.CurrentLayerIndex ?? -1);
                 // When no element is built, the preview mesh stays null and Draw still receives
                 // that null mesh.
@@ -190,7 +190,7 @@ namespace syrarix.Commands
             {
                 VegetationMode.Line => ExecuteLine(doc),
                 VegetationMode.Area => ExecuteArea(doc),
-                VegetationMode.GroupPoints => PlantTreesAtSelectedPoints(doc),
+                VegetationMode.Group => PlantTreesAtSelectedPoints(doc),
                 _ => Execute(doc)
             };
         }
@@ -240,7 +240,7 @@ namespace syrarix.Commands
             var showModeOption = handleModeOption != null;
             // One raycast scene is built for the whole command and shared by every preview. Each
             // loop pass creates and disposes its own preview against it.
-            using var previewRaycastScene = ViewportOptixRaycastScene.CreateRenderableScene(doc, lightweight: true);
+            using var previewRaycastScene = ViewportOptixRaycastScene.CreateRenderableScene(doc, excludeVegetation: true);
             while (true)
             {
                 var gp = new GetPoint();
@@ -790,7 +790,7 @@ namespace syrarix.Commands
                 Bulge        = preset.Bulge,
                 Complexity   = _complexity,
                 Seed         = 0,
-                CrownStyle   = Enum.TryParse<CrownStyle>(preset.CrownStyle, out var cs) ? cs : CrownStyle.Ellipsoid,
+                CrownStyle   = Enum.TryParse<CrownStyle>(preset.CrownStyle, out var cs) ? cs : CrownStyle.Blob,
                 Porosity     = preset.Porosity,
                 Season       = _seasonIndex == SeasonWinterIndex ? TreeSeason.Winter : TreeSeason.Summer,
             };
@@ -807,7 +807,7 @@ namespace syrarix.Commands
                 Bulge        = preset.Bulge,
                 Complexity   = _complexity,
                 Seed         = usePositionSeed ? HashPoint(origin) : 0,
-                CrownStyle   = Enum.TryParse<CrownStyle>(preset.CrownStyle, out var cs) ? cs : CrownStyle.Ellipsoid,
+                CrownStyle   = Enum.TryParse<CrownStyle>(preset.CrownStyle, out var cs) ? cs : CrownStyle.Blob,
                 Porosity     = preset.Porosity,
                 Season       = _seasonIndex == SeasonWinterIndex ? TreeSeason.Winter : TreeSeason.Summer,
             };
@@ -825,7 +825,7 @@ namespace syrarix.Commands
             if (vegObj == null) return;
             var season = _seasonIndex == SeasonWinterIndex ? TreeSeason.Winter : TreeSeason.Summer;
             VegetationElement.SetSeasonOverride(vegObj, season);
-            vegObj.SetActiveSeason(season, redraw: true);
+            vegObj.SetActiveSeason(season);
         }
     }
 }

@@ -12,6 +12,7 @@ namespace syrarix.SceneGeneration
     using syrarix.Core.Geometry;
     using syrarix.Data.Interfaces;
     using syrarix.Data;
+    using BoundingBox = Rhino.Geometry.BoundingBox;
 
     /// <summary>
     /// Adapts Rhino point cloud objects to the Syrarix point cloud adapter contract.
@@ -97,7 +98,7 @@ namespace syrarix.SceneGeneration
         /// <inheritdoc />
         public PointCloudAppearanceInfo GetAppearance(IReadOnlyList<Guid> ids, IReadOnlyList<PointCloudClassificationCategory> classifications)
         {
-            var displayMode = PointCloudDisplayMode.Default;
+            var displayMode = PointCloudDisplayMode.Rgb;
             var elevationGradient = GradientDefaults.CreatePointCloudElevation();
             bool hasElevationGradient = false;
             var classColors = CreateDefaultClassColors(classifications);
@@ -395,7 +396,7 @@ namespace syrarix.SceneGeneration
                 return false;
             }
 
-            var mode = PointCloudDisplayMode.Default;
+            var mode = PointCloudDisplayMode.Rgb;
             if (dict.ContainsKey(DisplayModeMetadataKey))
             {
                 // A present but unparsable or undefined mode makes the whole record unreadable,
@@ -421,7 +422,7 @@ namespace syrarix.SceneGeneration
                 : DefaultPointSizeMeters;
             // A cloud with an attached asset always reports persisted settings, even when all
             // values are defaults. This keeps asset-backed clouds distinguishable from plain ones.
-            if (mode == PointCloudDisplayMode.Default
+            if (mode == PointCloudDisplayMode.Rgb
                 && precisionSpacing <= 0.0
                 && IsDefaultPointSize(pointSize)
                 && !TryReadAssetMetadata(obj, out _))
@@ -495,7 +496,7 @@ namespace syrarix.SceneGeneration
                 // For a plain cloud in a fully default state, every display key is removed instead
                 // of storing defaults, so a reset leaves no trace. Asset-backed clouds keep
                 // explicit keys.
-                if (mode == PointCloudDisplayMode.Default
+                if (mode == PointCloudDisplayMode.Rgb
                     && precisionSpacing <= 0.0
                     && IsDefaultPointSize(pointSize)
                 && !hasAssetMetadata)
@@ -699,7 +700,7 @@ namespace syrarix.SceneGeneration
             gradient = new GradientBinding(stops.OrderBy(stop => stop.Position), string.Empty, stepped != 0)
             {
                 ShowLabels = true,
-                Unit = Unit.METER
+                Unit = Unit.Meter
             };
             gradient.MinValue.CurrentValue = min;
             gradient.MaxValue.CurrentValue = max;

@@ -8,6 +8,7 @@ using Rhino.Display;
 using Rhino.Geometry;
 using Rhino.Geometry.Intersect;
 using Rhino.UI;
+using Point = System.Drawing.Point;
 
 namespace syrarix.SceneGeneration
 {

@@ -35,8 +35,8 @@ internal static class SeasonResolver
         bool leafOn = dayOfYear >= LeafOnStart && dayOfYear < LeafOffStart;
         // Southern hemisphere inverts the northern result, e.g. June 1 is leaf-on north and
         // leaf-off south; March 21 itself is leaf-off south.
-        return isSouthernHemisphere ? (!leafOn ? TreeSeason.LeafOn : TreeSeason.LeafOff)
-                                    : (leafOn ? TreeSeason.LeafOn : TreeSeason.LeafOff);
+        return isSouthernHemisphere ? (!leafOn ? TreeSeason.Summer : TreeSeason.Winter)
+                                    : (leafOn ? TreeSeason.Summer : TreeSeason.Winter);
     }
 
     public static TreeSeason DeriveActiveSeason()
@@ -210,11 +210,11 @@ internal static class SeasonResolver
                     // A season-only change swaps the tree's seasonal geometry in place; otherwise
                     // analysis meshes need a full rebuild and base meshes only a refresh.
                     if (seasonOnly)
-                        manager.ApplyActiveTreeSeasonInBVH(id, includeDescendants: false);
+                        manager.ApplyActiveTreeSeasonInBVH(id);
                     else if (isAnalysis)
-                        manager.RefreshAndReplaceInBVH(id, rebuild: true, resetResults: false);
+                        manager.RefreshAndReplaceInBVH(id);
                     else
-                        manager.RefreshAndReplaceInBVH(id, rebuild: false, resetResults: false);
+                        manager.RefreshAndReplaceInBVH(id);
                 }
                 else
                 {

@@ -88,7 +88,7 @@ public class TerrainAdapter : ITerrainAdapter, ISculptTool, IRoadEditingAdapter,
     public void TriggerAddTerrainCommand()
     {
         // Returns without waiting for the command to finish.
-        ExtensionMethods.RunScriptWithRhinoFocus("_syrarixAddTerrain", waitForInput: false);
+        ExtensionMethods.RunScriptWithRhinoFocus("_syrarixAddTerrain");
     }
 
     #endregion
@@ -116,7 +116,7 @@ public class TerrainAdapter : ITerrainAdapter, ISculptTool, IRoadEditingAdapter,
         return mgr is null ? new() : new List<Guid>(mgr.RegisteredElementIds);
     }
 
-    public (int ObjectCount, Guid[] MeshIds) GetSelectionState()
+    public (int Count, Guid[] Ids) GetSelectionState()
     {
         var doc = RhinoDoc.ActiveDoc;
         if (doc is null) return (0, Array.Empty<Guid>());
@@ -309,12 +309,12 @@ public class TerrainAdapter : ITerrainAdapter, ISculptTool, IRoadEditingAdapter,
     public void PickCutCurve()
     {
         // These pick commands wait for user input before the call returns.
-        ExtensionMethods.RunScriptWithRhinoFocus("_syrarixPickCutCurve", waitForInput: true);
+        ExtensionMethods.RunScriptWithRhinoFocus("_syrarixPickCutCurve");
     }
 
     public void PickSlopeCutCurve()
     {
-        ExtensionMethods.RunScriptWithRhinoFocus("_syrarixPickSlopeCutCurve", waitForInput: true);
+        ExtensionMethods.RunScriptWithRhinoFocus("_syrarixPickSlopeCutCurve");
     }
 
     /// <summary>Stops tracking the cut curve in the scene element manager.</summary>
@@ -327,7 +327,7 @@ public class TerrainAdapter : ITerrainAdapter, ISculptTool, IRoadEditingAdapter,
 
     public void PickStructureMesh()
     {
-        ExtensionMethods.RunScriptWithRhinoFocus("_syrarixPickTerrainStructure", waitForInput: true);
+        ExtensionMethods.RunScriptWithRhinoFocus("_syrarixPickTerrainStructure");
     }
 
     public void CleanUpStructureModifier(Guid structureId)
@@ -349,7 +349,7 @@ public class TerrainAdapter : ITerrainAdapter, ISculptTool, IRoadEditingAdapter,
 
     public void PickLandCoverCurves()
     {
-        ExtensionMethods.RunScriptWithRhinoFocus("_syrarixPickLandCoverCurves", waitForInput: true);
+        ExtensionMethods.RunScriptWithRhinoFocus("_syrarixPickLandCoverCurves");
     }
 
     /// <summary>Stops tracking each of the given curves in the scene element manager.</summary>
@@ -363,7 +363,7 @@ public class TerrainAdapter : ITerrainAdapter, ISculptTool, IRoadEditingAdapter,
 
     public void PickRoadCurves()
     {
-        ExtensionMethods.RunScriptWithRhinoFocus("_syrarixPickRoadCurves", waitForInput: true);
+        ExtensionMethods.RunScriptWithRhinoFocus("_syrarixPickRoadCurves");
     }
 
     public void CleanUpRoadCurves(IReadOnlyList<Guid> curveIds)
@@ -378,7 +378,7 @@ public class TerrainAdapter : ITerrainAdapter, ISculptTool, IRoadEditingAdapter,
     /// Returns the modifier stack and last input mesh state for a terrain, or
     /// null if the id is not registered.
     /// </summary>
-    public (object Stack, object? LastInput)? GetStackForMesh(Guid meshId)
+    public (object, object)? GetStackForMesh(Guid meshId)
     {
         var element = SyrarixData.SceneElementManager?.GetElement<TerrainElement>(meshId);
         return element is null ? null : (element.Stack, element.LastInput);
@@ -405,7 +405,7 @@ public class TerrainAdapter : ITerrainAdapter, ISculptTool, IRoadEditingAdapter,
     #region IRoadEditingAdapter
 
     public Unit RoadLengthUnit =>
-        (RhinoDoc.ActiveDoc?.ModelUnitSystem ?? UnitSystem.None).UnitSystemConverter();
+        ExtensionMethods.UnitSystemConverter(RhinoDoc.ActiveDoc?.ModelUnitSystem ?? UnitSystem.None);
 
     public event EventHandler? RoadSelectionChanged;
 

@@ -26,7 +26,7 @@ public sealed class TerrainElement : SceneElement
 
     public TerrainElement(Guid meshId) : base(meshId)
     {
-        Stack = new ModifierStack();
+        Stack = new syrarix.Core.ModifierStack.ModifierStack();
     }
 
     internal static bool IsTerrainObject(RhinoObject obj)
@@ -79,7 +79,7 @@ public sealed class TerrainElement : SceneElement
 
     public override string ElementType => "Terrain";
 
-    public ModifierStack Stack { get; }
+    public syrarix.Core.ModifierStack.ModifierStack Stack { get; }
 
     /// <summary>
     /// 前回処理の入力状態。
@@ -244,15 +244,14 @@ public sealed class TerrainElement : SceneElement
             if (slopeBinding != null) Definition.SlopeGradient.ReadAllValuesFromBinding(slopeBinding);
             // The unit is forced after reading, so whatever unit the stored binding carried is
             // replaced.
-            Definition.SlopeGradient.Unit = Unit.RatePercent;
+            Definition.SlopeGradient.Unit = Unit.Percent;
         }
 
         if (ArchiveMinorVersion >= 8)
             Definition.WireframeColorArgb = archive.ReadInt();
 
-        // Only wireframe survives loading; every other stored display mode comes back as a flat
-        // mesh.
-        if (Definition.DisplayMode != TerrainDisplayMode.Wireframe)
-            Definition.DisplayMode = TerrainDisplayMode.FlatMesh;
+        // Every stored display mode comes back as the material display (wireframe is its own
+        // switch, ShowWireframe).
+        Definition.DisplayMode = TerrainDisplayMode.Material;
     }
 }

@@ -157,7 +157,7 @@ namespace syrarix.SceneGeneration
             int areaCount = 0;
             foreach (var obj in doc.Objects.GetObjectList(settings))
             {
-                if (obj is not VegetationElement vegetation || vegetation.Mode == VegetationPlacementMode.None)
+                if (obj is not VegetationElement vegetation || vegetation.Mode == VegetationPlacementMode.Point)
                     continue;
 
                 var docParameters = vegetation.Parameters;
@@ -392,7 +392,7 @@ namespace syrarix.SceneGeneration
             if (doc is null || id == Guid.Empty || spacing <= 0)
                 return;
 
-            if (doc.Objects.FindId(id) is not VegetationElement vegetation || vegetation.Mode == VegetationPlacementMode.None)
+            if (doc.Objects.FindId(id) is not VegetationElement vegetation || vegetation.Mode == VegetationPlacementMode.Point)
                 return;
 
             double spacingDoc = spacing * MetersToDoc;
@@ -535,7 +535,7 @@ namespace syrarix.SceneGeneration
             foreach (var pair in pending)
             {
                 if (doc.Objects.FindId(pair.Key) is VegetationElement vegetation &&
-                    vegetation.Mode != VegetationPlacementMode.None)
+                    vegetation.Mode != VegetationPlacementMode.Point)
                 {
                     vegetation.UpdateDistributionRuntimeFromTrackedSource(
                         doc,
@@ -553,7 +553,7 @@ namespace syrarix.SceneGeneration
             BeginDynamicPreview(GetIds(baseline));
         }
 
-        public void PreviewDynamicBatch(IReadOnlyList<(Guid Id, TreeParameters Parameters)> updates)
+        public void PreviewDynamicBatch(IReadOnlyList<(Guid Id, TreeParameters NewParams)> updates)
         {
             var doc = RhinoDoc.ActiveDoc;
             if (doc is null || updates.Count == 0)
@@ -597,7 +597,7 @@ namespace syrarix.SceneGeneration
         }
 
         public void ApplyBatch(
-            IReadOnlyList<(Guid Id, TreeParameters Parameters)> updates,
+            IReadOnlyList<(Guid Id, TreeParameters NewParams)> updates,
             bool redraw = true,
             bool recordUndo = true,
             bool commitPersistentData = true,
@@ -665,7 +665,7 @@ namespace syrarix.SceneGeneration
                         // Instance draw data is refreshed for every line or area generator. For
                         // single trees it is refreshed only when the batch holds one item, which
                         // avoids repeated refreshes in large selections.
-                        bool refreshInstanceDrawData = vegetation.Mode != VegetationPlacementMode.None || updates.Count <= 1;
+                        bool refreshInstanceDrawData = vegetation.Mode != VegetationPlacementMode.Point || updates.Count <= 1;
                         applied = ApplyRuntimeParameters(vegetation, docParameters, activeSeason, commitPersistentData, force, refreshInstanceDrawData);
                     }
                     if (applied)
@@ -722,7 +722,7 @@ namespace syrarix.SceneGeneration
             }
         }
 
-        public void ApplyPorosityBatch(IReadOnlyList<(Guid Id, double Porosity)> updates)
+        public void ApplyPorosityBatch(IReadOnlyList<(Guid Id, double NewPorosity)> updates)
         {
             var doc = RhinoDoc.ActiveDoc;
             if (doc is null || updates.Count == 0)
@@ -763,7 +763,7 @@ namespace syrarix.SceneGeneration
             }
         }
 
-        public void ApplyTransparencyBatch(IReadOnlyList<(Guid Id, double Transparency)> updates, bool recordUndo = true, bool commitPersistentData = true)
+        public void ApplyTransparencyBatch(IReadOnlyList<(Guid Id, double NewTransparency)> updates, bool recordUndo = true, bool commitPersistentData = true)
         {
             var doc = RhinoDoc.ActiveDoc;
             if (doc is null || updates.Count == 0)
@@ -1064,7 +1064,7 @@ namespace syrarix.SceneGeneration
             {
                 VegetationPlacementMode.Line => VegetationMode.Line,
                 VegetationPlacementMode.Area => VegetationMode.Area,
-                _ => VegetationMode.Single
+                _ => VegetationMode.Point
             };
         }
 
@@ -1090,9 +1090,9 @@ namespace syrarix.SceneGeneration
                     if (doc.Objects.FindId(id) is VegetationElement v)
                         VegetationElement.SetSeasonOverride(v, season);
                 }
-                // Overrides are stored first, then the resolved season is applied to every tree
-                // with record false. The season change is then covered only by this undo record.
-                SeasonResolver.ApplyActiveSeasonToAllTrees(record: false);
+                // Overrides are stored first, then the resolved season is applied to every tree.
+                // The season change is then covered only by this undo record.
+                SeasonResolver.ApplyActiveSeasonToAllTrees();
             }
             finally
             {

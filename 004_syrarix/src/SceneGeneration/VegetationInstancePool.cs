@@ -386,16 +386,16 @@ namespace syrarix.SceneGeneration
             bool selection = kind == PoolPass.Selection;
             var slot = selection
                 ? VegetationInstanceRenderer.PooledSlot.Selection
-                : VegetationInstanceRenderer.PooledSlot.Standard;
+                : VegetationInstanceRenderer.PooledSlot.Main;
             // Selection passes are never begun as transparent, and their colors below keep the
             // selection color without the bucket's opacity.
             using var pass = VegetationInstanceRenderer.BeginPooledPass(
                 e,
                 slot,
-                surfaces: surfaces,
-                wires: surfaces,
+                fill: surfaces,
+                useLighting: surfaces,
                 1.0f,
-                transparent: transparent && !selection);
+                blend: transparent && !selection);
             // A null pass means the renderer could not start; that pass then draws nothing and
             // counts nothing.
             if (pass == null)

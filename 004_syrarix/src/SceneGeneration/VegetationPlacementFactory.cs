@@ -115,11 +115,11 @@ namespace syrarix.SceneGeneration
                         gridSpacing,
                         distributionSeed,
                         (float)jitter,
-                        ref resolvedSeed,
-                        ref gridWidth,
-                        ref bounds,
-                        ref originX,
-                        ref originY);
+                        out resolvedSeed,
+                        out gridWidth,
+                        out bounds,
+                        out originX,
+                        out originY);
                 }
                 if (gridPoints.Length == 0)
                     return Array.Empty<VegetationPlacement>();

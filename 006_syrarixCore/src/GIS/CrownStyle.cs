@@ -10,5 +10,7 @@ public enum CrownStyle
     Columnar,
     Umbrella,
     Palm,
-    Bush
+    Bush,
+    Weeping,
+    FlameTouched
 }

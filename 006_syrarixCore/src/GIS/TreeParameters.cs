@@ -36,4 +36,7 @@ public struct TreeParameters
         Porosity = 0.2,
         Transparency = 0.0
     };
+
+    /// <summary>Crown opacity for display, the complement of <see cref="Transparency"/>.</summary>
+    public float GetDisplayOpacity() => (float)(1.0 - Math.Clamp(Transparency, 0.0, 1.0));
 }

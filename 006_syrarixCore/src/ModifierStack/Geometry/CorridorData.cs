@@ -124,6 +124,9 @@ public sealed class CorridorJunction
     public double X { get; init; }
     public double Y { get; init; }
     public double Z { get; init; }
+    /// <summary>Plan direction of one approach, where the viewport puts the junction's grip.</summary>
+    public double DirectionX { get; init; }
+    public double DirectionY { get; init; }
     /// <summary>Number of road approaches meeting here.</summary>
     public int ArmCount { get; init; }
     /// <summary>Two road ends joined end to end, blending one cross-section into the other.</summary>

@@ -159,12 +159,12 @@ public sealed class CorridorModifier : ModifierBase
     /// <summary>Finds the crossings anew and raises IntersectionsChanged when their set changed.</summary>
     public IReadOnlyList<CorridorJunction> RefreshIntersections()
     {
-        var found = new List<(double x, double y, double z, int arms, double approach)>();
-        void Add(double x, double y, double z, int arms, double approach)
+        var found = new List<(double x, double y, double z, int arms, double approach, double dx, double dy)>();
+        void Add(double x, double y, double z, int arms, double approach, double dx, double dy)
         {
             int i = found.FindIndex(f => Math.Abs(f.x - x) <= Snap && Math.Abs(f.y - y) <= Snap);
-            if (i < 0) found.Add((x, y, z, arms, approach));
-            else found[i] = (found[i].x, found[i].y, found[i].z, found[i].arms + arms, Math.Min(found[i].approach, approach));
+            if (i < 0) found.Add((x, y, z, arms, approach, dx, dy));
+            else found[i] = found[i] with { arms = found[i].arms + arms, approach = Math.Min(found[i].approach, approach) };
         }
         for (int a = 0; a < Curves.Count; a++)
         {
@@ -175,6 +175,9 @@ public sealed class CorridorModifier : ModifierBase
                 foreach (int end in new[] { 0, ca.PointCount - 1 })
                 {
                     double x = ca.Points[3 * end], y = ca.Points[3 * end + 1], z = ca.Points[3 * end + 2];
+                    // The approach direction points from the end into the road.
+                    int inner = end == 0 ? 1 : end - 1;
+                    double dx = ca.Points[3 * inner] - x, dy = ca.Points[3 * inner + 1] - y;
                     for (int b = 0; b < Curves.Count; b++)
                     {
                         if (b == a) continue;
@@ -185,19 +188,21 @@ public sealed class CorridorModifier : ModifierBase
                         double lengthB = Stations(Curves[b])[^1];
                         bool atEnd = !Curves[b].Closed && (near.station <= Snap || near.station >= lengthB - Snap);
                         if (atEnd && b < a) continue;
-                        Add(x, y, z, 1 + (atEnd ? 1 : 2), Math.Min(lengthA, lengthB) / 2);
+                        Add(x, y, z, 1 + (atEnd ? 1 : 2), Math.Min(lengthA, lengthB) / 2, dx, dy);
                     }
                 }
             // Two centrelines crossing through their middles.
             for (int b = a + 1; b < Curves.Count; b++)
-                foreach (var (x, y, za, zb) in Crossings(ca, Curves[b]))
+                foreach (var (x, y, za, zb, dx, dy) in Crossings(ca, Curves[b]))
                     if (Math.Abs(za - zb) <= MaxAtGradeElevationDifference.CurrentValue)
-                        Add(x, y, (za + zb) / 2, 4, Math.Min(lengthA, Stations(Curves[b])[^1]) / 2);
+                        Add(x, y, (za + zb) / 2, 4, Math.Min(lengthA, Stations(Curves[b])[^1]) / 2, dx, dy);
         }
         var junctions = found.Select(f => new CorridorJunction
         {
             Id = JunctionId(f.x, f.y),
             X = f.x, Y = f.y, Z = f.z,
+            DirectionX = f.dx,
+            DirectionY = f.dy,
             ArmCount = Math.Max(2, f.arms),
             TransitionLength = f.approach
         }).GroupBy(j => j.Id).Select(g => g.First()).ToList();
@@ -255,7 +260,7 @@ public sealed class CorridorModifier : ModifierBase
         return best;
     }
 
-    private static IEnumerable<(double x, double y, double za, double zb)> Crossings(CorridorCurveData a, CorridorCurveData b)
+    private static IEnumerable<(double x, double y, double za, double zb, double dx, double dy)> Crossings(CorridorCurveData a, CorridorCurveData b)
     {
         int na = a.PointCount, nb = b.PointCount;
         int sa = na < 2 ? 0 : a.Closed ? na : na - 1, sb = nb < 2 ? 0 : b.Closed ? nb : nb - 1;
@@ -276,7 +281,7 @@ public sealed class CorridorModifier : ModifierBase
                 // Strictly inside both segments; touching ends are handled as junction ends.
                 if (t <= 1e-9 || t >= 1 - 1e-9 || u <= 1e-9 || u >= 1 - 1e-9) continue;
                 yield return (p[3 * i] + rx * t, p[3 * i + 1] + ry * t,
-                    p[3 * i + 2] + (p[3 * i2 + 2] - p[3 * i + 2]) * t, q[3 * k + 2] + (q[3 * k2 + 2] - q[3 * k + 2]) * u);
+                    p[3 * i + 2] + (p[3 * i2 + 2] - p[3 * i + 2]) * t, q[3 * k + 2] + (q[3 * k2 + 2] - q[3 * k + 2]) * u, rx, ry);
             }
         }
     }
