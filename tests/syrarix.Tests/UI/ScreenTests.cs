@@ -43,19 +43,11 @@ public class ScreenTests : IDisposable
         return count;
     }
 
-    /// <summary>
-    /// UICore's TextDropDown has no constructor yet, so its label is null and the screens that
-    /// set a drop-down's selection stop there; these tests wait for it.
-    /// </summary>
-    private const string NeedsTextDropDown = "TextDropDown (UICore) has no constructor yet";
-
     public static TheoryData<string> Screens => new()
     {
-        "Daylight", "Wind", "Stormwater", "Earthworks", "Views",
+        "Sunlight", "Daylight", "Wind", "Microclimate", "Stormwater", "Earthworks", "Views",
         "Biodiversity", "Eula", "Seat", "ClaimRequest", "Quota", "LicensePending"
     };
-
-    public static TheoryData<string> ScreensWithDropDowns => new() { "Sunlight", "Microclimate" };
 
     private Control BuildScreen(string name)
     {
@@ -87,10 +79,6 @@ public class ScreenTests : IDisposable
         return manager;
     }
 
-    [Theory(Skip = NeedsTextDropDown)]
-    [MemberData(nameof(ScreensWithDropDowns))]
-    public void ScreenWithDropDownsBuildsLaysOutAndDraws(string name) => ScreenBuildsLaysOutAndDraws(name);
-
     [Theory]
     [MemberData(nameof(Screens))]
     public void ScreenBuildsLaysOutAndDraws(string name)
@@ -105,7 +93,7 @@ public class ScreenTests : IDisposable
         Assert.True(InkPixels(bitmap) > 500, $"{name} drew next to nothing");
     }
 
-    [Fact(Skip = NeedsTextDropDown)]
+    [Fact]
     public void InsightsLoadsItsDetailsFromTheWeatherAndSwitchesGroupsFromItsMenu()
     {
         var screen = (InsightsContentPanel)InsightsUI.Build(_settings, StandIn.Create<IAIService>(), NullUsageLogger.Instance, initialGroupIndex: 0);
@@ -127,6 +115,30 @@ public class ScreenTests : IDisposable
         Assert.False(IsShown(GroupTitle("START")));
         using var bitmap = host.Render();
         Assert.True(InkPixels(bitmap) > 20000);
+    }
+
+    [Fact]
+    public void LegendBarOpensItsSwatchFromTheSunButtonsTriangle()
+    {
+        var panel = new StackPanel { EnableDropShadow = false };
+        panel.AddChild(LegendBar.Build(24, 4));
+        var host = new OffscreenHost(panel, 420, 60);
+        host.Settle(0.5f);
+        var split = Tree(panel).OfType<SplitButton>().Single();
+        Assert.Equal(24, split.Bounds.Width);
+
+        // The expand triangle sits in the sun button's lower left corner.
+        var origin = split.Header.GetVisualPosition();
+        host.Click(new PointF(origin.X + 3, origin.Y + split.Header.Bounds.Height - 3));
+        for (int i = 0; i < 100 && split.Bounds.Width < 228; i++)
+        {
+            Thread.Sleep(10);
+            host.Tick();
+        }
+
+        using var bitmap = host.Render();
+        Assert.Equal(228, split.Bounds.Width, 0.5f);
+        Assert.True(bitmap.Pixels.Count(p => p == SKColors.Magenta) > 150 * 20);
     }
 
     [Fact]
