@@ -91,18 +91,17 @@ namespace syrarix.Commands
                     continue;
                 }
 
-                // Vertex normals are applied only when the UVs are
-                // homogeneous with the vertices.
+                // UVs are carried over only when there is one per vertex.
                 bool smoothAware = coreMesh.UVCount == coreMesh.VertexCount;
 
-                var outMesh = coreMesh.ToRhinoMesh(applyVertexNormals: smoothAware);
+                var outMesh = coreMesh.ToRhinoMesh(includeUVs: smoothAware);
 
-                // A failed conversion is retried once without normals, and only when normals were
+                // A failed conversion is retried once without UVs, and only when UVs were
                 // requested the first time.
                 if (outMesh == null && smoothAware)
                 {
-                    // Geometry without normals is still a valid bake.
-                    outMesh = coreMesh.ToRhinoMesh(applyVertexNormals: false);
+                    // Geometry without UVs is still a valid bake.
+                    outMesh = coreMesh.ToRhinoMesh(includeUVs: false);
                 }
 
                 if (outMesh == null)
