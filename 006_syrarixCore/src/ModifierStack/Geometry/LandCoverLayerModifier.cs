@@ -5,15 +5,6 @@ using syrarix.Data.LandCover;
 namespace syrarix.Core.ModifierStack.Geometry;
 
 /// <summary>
-/// One outline with its holes, as flat x,y pairs.
-/// </summary>
-public sealed class LandCoverPolygonData
-{
-    public float[] Outer { get; set; } = Array.Empty<float>();
-    public List<float[]> Holes { get; set; } = new();
-}
-
-/// <summary>
 /// Modifier that assigns its land-cover class to the terrain triangles inside its outlines.
 /// The outlines are the rings of tracked document curves when there are any, else the
 /// polygons it was seeded with. Rings and polygons are read even-odd, so a ring inside another
@@ -64,11 +55,11 @@ public sealed class LandCoverLayerModifier : ModifierBase
         }
     }
 
-    public static LandCoverLayerModifier FromLayer(LandCoverLayerData layer, double cellSize) => new()
+    public static LandCoverLayerModifier FromLayer(LandCoverLayer layer, double cellSize) => new()
     {
         Name = LandCoverTaxonomy.GetName(layer.Class),
         Class = layer.Class,
-        MaterialName = layer.MaterialName ?? LandCoverTaxonomy.GetName(layer.Class),
+        MaterialName = layer.Name,
         CellSize = cellSize,
         Polygons = layer.Polygons.ToList()
     };
