@@ -33,8 +33,6 @@ namespace syrarix.Commands
     /// </summary>
     public partial class ImportSiteContextCommand : Command
     {
-        private static readonly SemaphoreSlim ImportGate = new(1, 1);
-
         private readonly struct TreePointLayout
         {
             public TreePointLayout(int xIndex, int yIndex, int zIndex, bool isGeographic)

@@ -37,6 +37,8 @@ namespace syrarix.Core.GIS
             List<GeoJsonFeature> list = new List<GeoJsonFeature>();
             list.AddRange(keptShells);
             list.AddRange(parts);
+            foreach (var f in list)
+                (f.Properties ??= new Dictionary<string, object>())[ResolvedKey] = true;
             return list;
         }
 
@@ -264,6 +266,11 @@ namespace syrarix.Core.GIS
             foreach (var p in b) { if (p.Item1 < bx1) bx1 = p.Item1; if (p.Item1 > bx2) bx2 = p.Item1; if (p.Item2 < by1) by1 = p.Item2; if (p.Item2 > by2) by2 = p.Item2; }
             return ax1 <= bx2 && ax2 >= bx1 && ay1 <= by2 && ay2 >= by1;
         }
+
+        /// <summary>Property ResolveBatch sets on every feature it returns.</summary>
+        public const string ResolvedKey = "syrarix:structure_resolved";
+
+        public static bool IsStructureResolved(GeoJsonFeature f) => f?.Properties?.ContainsKey(ResolvedKey) == true;
 
         private class PartInfo
         {

@@ -380,4 +380,26 @@ public static class BuildingTerrainRegistration
             && bbox.Min.Y <= bbox.Max.Y
             && bbox.Min.Z <= bbox.Max.Z;
     }
+
+    /// <summary>
+    /// Seats a mesh whose heights are relative to the ground: it is lifted by the lowest terrain
+    /// height under its vertices. False, and the mesh left as it is, when no vertex has terrain.
+    /// </summary>
+    public static bool PlaceGroundRelativeBuilding(CoreMesh mesh, Func<double, double, double> terrainHeightMeters, double metersToDoc)
+    {
+        if (mesh == null || terrainHeightMeters == null || metersToDoc <= 0.0 || mesh.VertexCount <= 0 || mesh.VertexPointer == IntPtr.Zero)
+            return false;
+        var vertices = new float[checked(mesh.VertexCount * 3)];
+        Marshal.Copy(mesh.VertexPointer, vertices, 0, vertices.Length);
+        var ground = double.PositiveInfinity;
+        for (var i = 0; i < vertices.Length; i += 3)
+        {
+            var h = terrainHeightMeters(vertices[i] / metersToDoc, vertices[i + 1] / metersToDoc);
+            if (double.IsFinite(h)) ground = Math.Min(ground, h);
+        }
+        if (double.IsPositiveInfinity(ground))
+            return false;
+        ApplyVerticalOffset(mesh, ground, metersToDoc);
+        return true;
+    }
 }

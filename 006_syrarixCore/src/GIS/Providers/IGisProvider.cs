@@ -23,6 +23,9 @@ public interface IBuildingProvider
 
     /// <summary>Mesh-repair parameters tuned for this provider's data.</summary>
     BuildingRepairProfile RepairProfile => BuildingRepairProfile.Full();
+
+    /// <summary>True when the provider's mesh heights are above the ground, not above sea level.</summary>
+    bool HeightsRelativeToGround => false;
 }
 
 public class ProviderCoverage
