@@ -45,6 +45,13 @@ namespace syrarix.Data
             );
         public int? OutputProjectionEpsgCode { get; set; }
         public int TreeSeason { get; set; }
+        /// <summary>How the site's extent is chosen: a radius around its centre.</summary>
+        public SiteBoundsStrategy BoundsStrategy { get; set; }
+    }
+
+    public enum SiteBoundsStrategy
+    {
+        Radius,
     }
 
     /// <summary>

@@ -4,7 +4,8 @@
  * keeps meshes in memory and hands them back as they were given, builds the simple geometry its
  * callers ask for (grids, polygons, extrusions, disks, boxes), rasterizes sample points, and does
  * the plainest thing elsewhere: repair passes leave the mesh as it is, UVs are a planar projection,
- * and the terrain (LERC, GeoTIFF, XYZ) and glTF decoders report failure.
+ * GeoTIFF and XYZ terrain is decoded in its plainest form, and the LERC and glTF decoders report
+ * failure.
  */
 #include "syrarix_native.h"
 
@@ -1018,27 +1019,134 @@ EXPORT Mesh *SimplifyTerrainGrid(const float *elevations, int width, int height,
     return terrain_grid(elevations, width, height, cornersXY, metersToDoc);
 }
 
-/* The LERC, GeoTIFF, XYZ and glTF decoders are not part of the stand-in: they report failure. */
+/* GeoTIFF: the plainest form is decoded, one band of uncompressed 32-bit floats in strips, either
+ * byte order; any other form reports failure. XYZ: "x y z" text lines on a regular grid. The LERC
+ * and glTF decoders are not part of the stand-in: they report failure. */
+static uint32_t tiff_u(const uint8_t *d, int n, int le, int at, int bytes)
+{
+    if (at < 0 || at + bytes > n) return 0;
+    uint32_t v = 0;
+    for (int i = 0; i < bytes; i++) v |= (uint32_t)d[at + (le ? i : bytes - 1 - i)] << (8 * i);
+    return v;
+}
+
+static float *decode_tiff(const uint8_t *d, int n, int *w, int *h)
+{
+    *w = *h = 0;
+    if (!d || n < 8 || !((d[0] == 'I' && d[1] == 'I') || (d[0] == 'M' && d[1] == 'M'))) return NULL;
+    int le = d[0] == 'I';
+    if (tiff_u(d, n, le, 2, 2) != 42) return NULL;
+    int ifd = (int)tiff_u(d, n, le, 4, 4), count = (int)tiff_u(d, n, le, ifd, 2);
+    uint32_t width = 0, height = 0, bits = 0, compression = 1, format = 1, rowsPerStrip = 0, strips = 0;
+    int offsetsAt = 0, offsetsType = 4;
+    for (int i = 0; i < count; i++) {
+        int e = ifd + 2 + 12 * i, type = (int)tiff_u(d, n, le, e + 2, 2), cnt = (int)tiff_u(d, n, le, e + 4, 4);
+        uint32_t tag = tiff_u(d, n, le, e, 2), value = tiff_u(d, n, le, e + 8, type == 3 ? 2 : 4);
+        switch (tag) {
+        case 256: width = value; break;
+        case 257: height = value; break;
+        case 258: bits = value; break;
+        case 259: compression = value; break;
+        case 278: rowsPerStrip = value; break;
+        case 339: format = value; break;
+        case 273:
+            strips = (uint32_t)cnt; offsetsType = type;
+            offsetsAt = cnt * (type == 3 ? 2 : 4) <= 4 ? e + 8 : (int)tiff_u(d, n, le, e + 8, 4);
+            break;
+        }
+    }
+    if (!width || !height || bits != 32 || compression != 1 || format != 3 || !strips) return NULL;
+    if (!rowsPerStrip || rowsPerStrip > height) rowsPerStrip = height;
+    float *grid = malloc(sizeof(float) * width * height);
+    for (uint32_t s = 0; s < strips; s++) {
+        int at = (int)tiff_u(d, n, le, offsetsAt + (int)s * (offsetsType == 3 ? 2 : 4), offsetsType == 3 ? 2 : 4);
+        for (uint32_t r = s * rowsPerStrip; r < height && r < (s + 1) * rowsPerStrip; r++)
+            for (uint32_t c = 0; c < width; c++, at += 4) {
+                if (at + 4 > n) { free(grid); return NULL; }
+                uint32_t u = tiff_u(d, n, le, at, 4);
+                memcpy(grid + r * width + c, &u, 4);
+            }
+    }
+    *w = (int)width; *h = (int)height;
+    return grid;
+}
+
+/* Rows r0..r1 and columns c0..c1 (ends excluded), clamped to the raster. */
+static float *crop_grid(float *grid, int w, int h, int r0, int r1, int c0, int c1, int *cw, int *ch)
+{
+    *cw = *ch = 0;
+    if (!grid) return NULL;
+    r0 = r0 < 0 ? 0 : r0; c0 = c0 < 0 ? 0 : c0;
+    r1 = r1 > h ? h : r1; c1 = c1 > w ? w : c1;
+    if (r1 <= r0 || c1 <= c0) { free(grid); return NULL; }
+    float *out = malloc(sizeof(float) * (r1 - r0) * (c1 - c0));
+    for (int r = r0; r < r1; r++) memcpy(out + (r - r0) * (c1 - c0), grid + r * w + c0, sizeof(float) * (c1 - c0));
+    free(grid);
+    *cw = c1 - c0; *ch = r1 - r0;
+    return out;
+}
+
+static Mesh *tiff_terrain(const uint8_t *d, int n, const double *c, double s, int crop, int r0, int r1, int c0, int c1)
+{
+    int w, h;
+    float *grid = decode_tiff(d, n, &w, &h);
+    if (crop) grid = crop_grid(grid, w, h, r0, r1, c0, c1, &w, &h);
+    Mesh *m = grid ? terrain_grid(grid, w, h, c, s) : NULL;
+    free(grid);
+    return m;
+}
+
 EXPORT Mesh *CreateTerrainFromLerc(const uint8_t *d, int n, const double *c, double s) { (void)d; (void)n; (void)c; (void)s; return NULL; }
-EXPORT Mesh *CreateTerrainFromGeoTiff(const uint8_t *d, int n, const double *c, double s) { (void)d; (void)n; (void)c; (void)s; return NULL; }
+EXPORT Mesh *CreateTerrainFromGeoTiff(const uint8_t *d, int n, const double *c, double s) { return tiff_terrain(d, n, c, s, 0, 0, 0, 0, 0); }
 EXPORT Mesh *CreateTerrainFromGeoTiffCropped(const uint8_t *d, int n, const double *c, double s, int r0, int r1, int c0, int c1)
 {
-    (void)d; (void)n; (void)c; (void)s; (void)r0; (void)r1; (void)c0; (void)c1;
-    return NULL;
+    return tiff_terrain(d, n, c, s, 1, r0, r1, c0, c1);
 }
 EXPORT float *DecodeLercElevations(const uint8_t *d, int n, int *w, int *h) { (void)d; (void)n; *w = *h = 0; return NULL; }
-EXPORT float *DecodeGeoTiffElevations(const uint8_t *d, int n, int *w, int *h) { (void)d; (void)n; *w = *h = 0; return NULL; }
+EXPORT float *DecodeGeoTiffElevations(const uint8_t *d, int n, int *w, int *h) { return decode_tiff(d, n, w, h); }
 EXPORT float *DecodeGeoTiffElevationsCropped(const uint8_t *d, int n, int r0, int r1, int c0, int c1, int *w, int *h)
 {
-    (void)d; (void)n; (void)r0; (void)r1; (void)c0; (void)c1;
-    *w = *h = 0;
-    return NULL;
+    float *grid = decode_tiff(d, n, w, h);
+    return crop_grid(grid, *w, *h, r0, r1, c0, c1, w, h);
 }
+/* The grid spans the points' extent at the given spacing, row 0 at the north; its origin is the
+ * north-west sample. Cells no point falls on take the mean height. */
 EXPORT float *DecodeXyzElevations(const uint8_t *d, int n, double res, int *w, int *h, double *e, double *north)
 {
-    (void)d; (void)n; (void)res;
     *w = *h = 0; *e = *north = 0;
-    return NULL;
+    if (!d || n <= 0 || !(res > 0)) return NULL;
+    char *text = malloc((size_t)n + 1);
+    memcpy(text, d, (size_t)n); text[n] = 0;
+    for (char *p = text; *p; p++) if (*p == ',' || *p == ';' || *p == '\t') *p = ' ';
+    int cap = 1024, count = 0;
+    double *pts = malloc(sizeof(double) * 3 * cap);
+    for (char *line = strtok(text, "\r\n"); line; line = strtok(NULL, "\r\n")) {
+        double x, y, z;
+        if (sscanf(line, "%lf %lf %lf", &x, &y, &z) != 3) continue;
+        if (count == cap) { cap *= 2; pts = realloc(pts, sizeof(double) * 3 * cap); }
+        pts[3 * count] = x; pts[3 * count + 1] = y; pts[3 * count + 2] = z;
+        count++;
+    }
+    free(text);
+    if (count < 4) { free(pts); return NULL; }
+    double minX = pts[0], maxX = pts[0], minY = pts[1], maxY = pts[1], sum = 0;
+    for (int i = 0; i < count; i++) {
+        minX = fmin(minX, pts[3 * i]); maxX = fmax(maxX, pts[3 * i]);
+        minY = fmin(minY, pts[3 * i + 1]); maxY = fmax(maxY, pts[3 * i + 1]);
+        sum += pts[3 * i + 2];
+    }
+    int gw = (int)llround((maxX - minX) / res) + 1, gh = (int)llround((maxY - minY) / res) + 1;
+    if (gw < 2 || gh < 2 || (double)gw * gh > 1e8) { free(pts); return NULL; }
+    float *grid = malloc(sizeof(float) * gw * gh);
+    for (int i = 0; i < gw * gh; i++) grid[i] = NAN;
+    for (int i = 0; i < count; i++) {
+        int c = (int)llround((pts[3 * i] - minX) / res), r = (int)llround((maxY - pts[3 * i + 1]) / res);
+        grid[r * gw + c] = (float)pts[3 * i + 2];
+    }
+    for (int i = 0; i < gw * gh; i++) if (isnan(grid[i])) grid[i] = (float)(sum / count);
+    free(pts);
+    *w = gw; *h = gh; *e = minX; *north = maxY;
+    return grid;
 }
 EXPORT void FreeElevationGrid(float *grid) { free(grid); }
 EXPORT int GetLercElevationRange(const uint8_t *d, int n, double *zMin, double *zMax, int *w, int *h)
@@ -1052,15 +1160,16 @@ EXPORT Mesh *SimplifyTerrainFromLerc(const uint8_t *d, int n, const double *c, d
     (void)d; (void)n; (void)c; (void)s; (void)e; (void)p;
     return NULL;
 }
+/* As SimplifyTerrainGrid, the grid is kept whole. */
 EXPORT Mesh *SimplifyTerrainFromGeoTiff(const uint8_t *d, int n, const double *c, double s, float e, int p)
 {
-    (void)d; (void)n; (void)c; (void)s; (void)e; (void)p;
-    return NULL;
+    (void)e; (void)p;
+    return tiff_terrain(d, n, c, s, 0, 0, 0, 0, 0);
 }
 EXPORT Mesh *SimplifyTerrainFromGeoTiffCropped(const uint8_t *d, int n, const double *c, double s, float e, int p, int r0, int r1, int c0, int c1)
 {
-    (void)d; (void)n; (void)c; (void)s; (void)e; (void)p; (void)r0; (void)r1; (void)c0; (void)c1;
-    return NULL;
+    (void)e; (void)p;
+    return tiff_terrain(d, n, c, s, 1, r0, r1, c0, c1);
 }
 EXPORT Mesh *ParseGlb(const uint8_t *data, int length) { (void)data; (void)length; return NULL; }
 EXPORT Mesh **ParseGlbAll(const uint8_t *data, int length, int *count) { (void)data; (void)length; *count = 0; return NULL; }

@@ -37,7 +37,7 @@ namespace syrarix.Commands
         /// missing terrain boundary or any other exception hides the progress display with a
         /// message and returns false.
         /// </summary>
-        private static async Task<bool> ExecuteImportAsync(
+        internal static async Task<bool> ExecuteImportAsync(
             RhinoDoc doc,
             double lat,
             double lon,
@@ -301,10 +301,10 @@ namespace syrarix.Commands
                         var capturedProvider = provider;
                         if (capturedProvider == null) continue;
                         var task = Task.Run(
-                            () => capturedProvider.FetchTreesForDistrictAsync(
+                            () => capturedProvider.FetchTreesAsync(
                                 lat, lon, radiusMeters,
-                                transformer, metersToDoc,
-                                combinedLogger, OnTreeProviderComplete, token), token);
+                                transformer, metersToDoc, Constants.TempOsmCache,
+                                combinedLogger, token, OnTreeProviderComplete), token);
                         if (IsCanopyDerivedTreeProvider(capturedProvider))
                             canopyTreeDownloadTasks.Add((capturedProvider, task));
                         else
@@ -501,7 +501,7 @@ namespace syrarix.Commands
                 // objects to the document.
                 token.ThrowIfCancellationRequested();
 
-                Func<double, double, double>? heightProvider = CreateHeightProvider(hasTerrain, terrainMeshes, metersToDoc);
+                Func<Point3d, double>? heightProvider = CreateHeightProvider(hasTerrain, terrainMeshes, metersToDoc);
 
                 List<Curve>? clippingBoundariesDoc = null;
                 List<Curve>? clippingBoundariesMeters = null;
@@ -619,7 +619,7 @@ namespace syrarix.Commands
                             doc, buildingCoreBatches, buildingProvider,
                             clippingBoundariesDoc, coreClippingBoundariesDoc, plotBoundary,
                             progress, combinedLogger, metersToDoc, token, radiusMeters,
-                            hasTerrain ? (lx, ly) => heightProvider!(lx, ly) : null);
+                            hasTerrain ? (lx, ly) => heightProvider!(new Point3d(lx, ly, 0)) : null);
                     }
                     else
                     {
@@ -763,7 +763,7 @@ namespace syrarix.Commands
                         treeCount += ProcessAndBakeTrees(
                             doc, localTreeData, metersToDoc, heightProvider,
                             plotBoundary, progress,
-                            GetTreeSeason(options), buildingFootprintIndex: null,
+                            GetTreeSeason(options), buildingFootprints: null,
                             logger: combinedLogger, token: token);
                     }
 

@@ -26,7 +26,7 @@ namespace syrarix.Commands
         /// <summary>
         /// Leaves the modal import on the Diagram tab at the newly imported extents.
         /// </summary>
-        private static void ActivateDiagramPreviewAfterImport(RhinoDoc doc)
+        internal static void ActivateDiagramPreviewAfterImport(RhinoDoc doc)
         {
             if (doc == null) return;
 
@@ -56,7 +56,7 @@ namespace syrarix.Commands
             }
         }
 
-        private static Task<bool> ConfirmPointCloudDownloadAsync(
+        internal static Task<bool> ConfirmPointCloudDownloadAsync(
             RhinoDoc doc,
             PointCloudDownloadInfo info,
             CancellationToken token)
@@ -245,7 +245,7 @@ namespace syrarix.Commands
                     }
 
                     // CoreMeshBoundaryClipper handles disposing the old one internally if new mesh is created
-                    var coreMesh = CoreMeshBoundaryClipper.ClipToBoundary(core, coreClippingBoundaries, (float)Math.Max(doc.ModelAbsoluteTolerance, 0.001), BoundaryClipMode.Trim);
+                    var coreMesh = CoreMeshBoundaryClipper.ClipToBoundary(core, coreClippingBoundaries, (float)Math.Max(doc.ModelAbsoluteTolerance, 0.001), BoundaryClipMode.Cut);
                     progress.SetProgress(++processedFeatures, totalFeatures, 0.5, 0.5);
 
                     if (coreMesh != null)
@@ -521,7 +521,7 @@ namespace syrarix.Commands
                     feature,
                     1d,
                     transformer,
-                    strokeHolder: null,
+                    null,
                     heightProvider,
                     clippingBoundaries,
                     onFragmentBake);

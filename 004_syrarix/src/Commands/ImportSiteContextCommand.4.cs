@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Globalization;
+using System.IO;
 using System.Threading;
 using syrarix.Core.GIS;
 using syrarix.Core.GIS.Providers;
@@ -144,7 +145,7 @@ public partial class ImportSiteContextCommand : Rhino.Commands.Command
                     .Where(id => !before.Contains(id))
                     .ToList();
 
-                SiteContextBaker.AssignImportedBuildings(doc, addedIds, createMissingDisplayLayers: false);
+                SiteContextBaker.AssignImportedBuildings(doc, addedIds, isPlot: false);
                 importedObjectCount += addedIds.Count;
                 logger?.Invoke($"Imported {displayName}: {addedIds.Count} objects.");
                 progress.SetProgress(index + 1, files.Count);
@@ -446,9 +447,8 @@ public partial class ImportSiteContextCommand : Rhino.Commands.Command
         PointCloudImporter.PointCloudData cloud;
         using (var builder = new PointCloudImporter.StreamingPointCloudDataBuilder(
             temporaryAssetPath,
-            progressIntervalPoints: 131_072,
-            maximumProxyPoints: PointCloudProxyPointLimit,
-            writeProxyNormals: true))
+            131_072,
+            PointCloudProxyPointLimit))
         {
             // All workers feed one shared builder, so points from different files interleave in
             // the asset in whatever order the workers run; file order is not kept.
@@ -474,8 +474,8 @@ public partial class ImportSiteContextCommand : Rhino.Commands.Command
                             transformer,
                             metersToDoc,
                             targetProjectionEpsgCode,
-                            intensityCallback: null,
-                            progressCallback: (processed, total) =>
+                            logger,
+                            (processed, total) =>
                             {
                                 // Prefer the header's point count over the reader's running total
                                 // so every progress report for a file is bounded by the same
@@ -499,7 +499,7 @@ public partial class ImportSiteContextCommand : Rhino.Commands.Command
                             providerFile.ClipBounds,
                             providerFile.GeographicClipBounds,
                             providerFile.SourceProjectionEpsgCode,
-                            classificationFilter: null);
+                            filter: null);
                     }
                     catch (OperationCanceledException)
                     {
@@ -597,7 +597,7 @@ public partial class ImportSiteContextCommand : Rhino.Commands.Command
             doc,
             pointCloud,
             "Point Cloud",
-            createMissingDisplayLayer: true,
+            redraw: true,
             assetPath,
             assetInfo,
             cloud.ClassificationCounts,

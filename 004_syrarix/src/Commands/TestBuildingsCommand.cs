@@ -93,7 +93,7 @@ namespace syrarix.Commands
 
                     await provider.StreamBuildingsAsync(
                         loc.Lat, loc.Lon, radius, utmTransform, metersToDoc, cachePath,
-                        onBatch: batch =>
+                        onBatchReady: batch =>
                         {
                             // Batches may arrive from several threads, hence the ConcurrentBag and
                             // Interlocked counters.
@@ -119,7 +119,7 @@ namespace syrarix.Commands
                                 }
                             }
                         },
-                        onLog: msg => RhinoApp.InvokeOnUiThread(() =>
+                        logger: msg => RhinoApp.InvokeOnUiThread(() =>
                             RhinoApp.WriteLine($"  [{loc.Name}] {msg}")));
 
                     var meshes = rhinoMeshes.ToList();

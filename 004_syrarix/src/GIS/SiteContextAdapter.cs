@@ -75,6 +75,20 @@ namespace syrarix.GIS
             return new syrarix.Core.Geometry.Polygon2D(coords);
         }
 
+        /// <summary>
+        /// Reads local elevation models (GeoTIFF, XYZ) into terrain meshes in document units;
+        /// files that cannot be read are logged and left out.
+        /// </summary>
+        public static List<CoreMesh> ImportLocalTerrainFiles(
+            IReadOnlyList<string> paths,
+            CoordinateTransformer transformer,
+            double metersToDoc,
+            Action<string>? logger,
+            CancellationToken ct)
+        {
+            return LocalDemImporter.ReadAsCoreMeshes(paths, transformer, metersToDoc, logger, ct);
+        }
+
         public static async Task<RhinoSiteContextResult> FetchAndConvertAsync(
             double lat, double lon, double radiusMeters,
             string countryCode,

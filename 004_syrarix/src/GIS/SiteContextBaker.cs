@@ -251,7 +251,7 @@ internal static class SiteContextBaker
         });
     }
 
-    public static void BakeTrees(RhinoDoc doc, IEnumerable<(TreeParameters Params, Point3d Location)> trees, bool isPlot)
+    public static void BakeTrees(RhinoDoc doc, IEnumerable<(TreeParameters Params, Point3d Location)> trees, bool isPlot = false)
     {
         if (trees == null) return;
         SiteImportUi.Invoke(doc, () =>
@@ -268,7 +268,7 @@ internal static class SiteContextBaker
     public static void BakeTrees(
         RhinoDoc doc,
         IEnumerable<(TreeParameters Params, Point3d Location, IReadOnlyDictionary<string, string> Metadata)> trees,
-        bool isPlot)
+        bool isPlot = false)
     {
         if (trees == null) return;
 

@@ -27,7 +27,7 @@ public class MapPanMouseCallback : MouseCallback
     /// </summary>
     private static double GetDocToMetersScale(MouseCallbackEventArgs e)
     {
-        return 1.0.ConvertDocumentUnitsToMetersOrDefault(e.View?.Document);
+        return ExtensionMethods.ConvertDocumentUnitsToMetersOrDefault(1.0, e.View?.Document);
     }
 
     /// <summary>

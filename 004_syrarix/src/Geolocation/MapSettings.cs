@@ -17,7 +17,7 @@ public class MapSettings
     /// </summary>
     public int? ProjectionEpsgCode { get; private set; }
 
-    public Vector3d OriginPoint
+    public syrarix.Core.Geometry.Vector3d OriginPoint
     {
         // Assembled from the three bindings on every read, so it always reflects their current
         // values.
@@ -53,7 +53,7 @@ public class MapSettings
             MaxValue = 100000000,
             CurrentValue = 0,
             Increment = 100,
-            Unit = Unit.Meters
+            Unit = Unit.Meter
         };
 
         OriginY = new NumericalBinding
@@ -62,7 +62,7 @@ public class MapSettings
             MaxValue = 100000000,
             CurrentValue = 0,
             Increment = 100,
-            Unit = Unit.Meters
+            Unit = Unit.Meter
         };
 
         OriginZ = new NumericalBinding
@@ -71,7 +71,7 @@ public class MapSettings
             MaxValue = 10000,
             CurrentValue = 0,
             Increment = 1,
-            Unit = Unit.Meters
+            Unit = Unit.Meter
         };
 
         Opacity = new NumericalBinding
@@ -89,7 +89,7 @@ public class MapSettings
             MaxValue = 60,
             CurrentValue = 32,
             Increment = 1,
-            Unit = Unit.NoUnit
+            Unit = Unit.None
         };
 
         IsNorthernHemisphere = new BooleanBinding
@@ -98,7 +98,7 @@ public class MapSettings
         };
 
         CoordinateSystem = CoordinateSystem.UTM;
-        MapType = MapType.GoogleRoadmap;
+        MapType = MapType.Roads;
         LocalCoordinatesEnabled = new BooleanBinding { Active = false };
 
         // Opacity only needs a redraw; the other bindings also refresh the tile conduit.
@@ -120,7 +120,7 @@ public class MapSettings
         var transformer = new syrarix.Core.Geolocation.CoordinateTransformer();
         transformer.UpdateUtmSettings(zone, isNorth);
 
-        var worldCoords = transformer.WorldToProjected(new Vector3d(longitude, latitude, 0));
+        var worldCoords = transformer.WorldToProjected(new syrarix.Core.Geometry.Vector3d(longitude, latitude, 0));
         // Returns early when already UTM in the same zone and hemisphere with the origin within 1
         // cm, so repeated calls skip the conduit reset and reload.
         if (CoordinateSystem == CoordinateSystem.UTM
@@ -146,7 +146,7 @@ public class MapSettings
             conduitTransformer.UpdateUtmSettings(zone, isNorth);
             // The conduit origin is zeroed before the new OriginPoint is applied, so the offset is
             // computed from an absolute position rather than from the old one.
-            conduitTransformer.OriginPoint = new Vector3d(0, 0, 0); // Reset to force absolute calculation
+            conduitTransformer.OriginPoint = new syrarix.Core.Geometry.Vector3d(0, 0, 0); // Reset to force absolute calculation
         }
 
         // Update the offset to the freshly calculated location
@@ -165,14 +165,14 @@ public class MapSettings
         ProjectionEpsgCode = projection.EpsgCode;
         // Coordinates from the previous system mean nothing in the new one, so the origin returns
         // to zero.
-        OriginPoint = new Vector3d(0, 0, 0);
+        OriginPoint = new syrarix.Core.Geometry.Vector3d(0, 0, 0);
 
         var conduit = SyrarixData.MapTileViewerConduit;
         var conduitTransformer = conduit?.GetCoordinateTransformer();
         if (conduitTransformer is not null)
         {
             conduitTransformer.UpdateCoordinateReferenceSystem(projection);
-            conduitTransformer.OriginPoint = new Vector3d(0, 0, 0);
+            conduitTransformer.OriginPoint = new syrarix.Core.Geometry.Vector3d(0, 0, 0);
             conduitTransformer.ProjectNorthDegrees = 0;
         }
 
