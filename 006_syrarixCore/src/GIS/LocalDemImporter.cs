@@ -7,164 +7,241 @@ using syrarix.Core.GIS.Providers;
 namespace syrarix.Core.GIS;
 
 /// <summary>
-/// Reads local elevation models into terrain meshes: GeoTIFF rasters (georeferenced by their
-/// tie point and pixel scale, in the CRS their GeoKeys name) and XYZ text grids (in the import's
-/// projected CRS).
+/// Terrain from elevation files on disk: GeoTIFF rasters (.tif, .tiff) and ASCII XYZ grids
+/// (.asc), decoded by the shared terrain decoders and meshed through
+/// <see cref="CoreMesh.SimplifyTerrainGrid"/> like the downloaded terrain.
 /// </summary>
 public static class LocalDemImporter
 {
-    private const ushort TagModelPixelScale = 33550;
-    private const ushort TagModelTiepoint = 33922;
     private const ushort TagGeoKeyDirectory = 34735;
-    private const ushort GeoKeyProjectedCsType = 3072;
+    private const ushort ProjectedCrsGeoKey = 3072;
+    private const ushort UserDefinedGeoKeyValue = 32767;
 
-    public static bool IsSupportedFile(string path)
-    {
-        var ext = Path.GetExtension(path ?? string.Empty).ToLowerInvariant();
-        return ext is ".tif" or ".tiff" or ".xyz";
-    }
+    private static readonly string[] GeoTiffExtensions = [".tif", ".tiff"];
+    private static readonly string[] XyzExtensions = [".asc"];
 
-    /// <summary>The projected CRS a GeoTIFF's ProjectedCSTypeGeoKey names; false for other files.</summary>
+    public static bool IsSupportedFile(string path) =>
+        IsGeoTiff(path) || XyzExtensions.Contains(Path.GetExtension(path), StringComparer.OrdinalIgnoreCase);
+
+    private static bool IsGeoTiff(string path) =>
+        GeoTiffExtensions.Contains(Path.GetExtension(path), StringComparer.OrdinalIgnoreCase);
+
+    /// <summary>
+    /// The projected CRS a GeoTIFF names in its ProjectedCSTypeGeoKey, when the catalogue knows
+    /// it. Files without one (XYZ grids, user-defined systems) and unreadable files give false.
+    /// </summary>
     public static bool TryGetProjectedCoordinateReferenceSystem(string path, out CoordinateReferenceSystemInfo projection)
     {
         projection = null!;
+        if (!IsGeoTiff(path))
+            return false;
+        int? epsg;
         try
         {
-            if (!IsSupportedFile(path) || Path.GetExtension(path).ToLowerInvariant() == ".xyz" || !File.Exists(path))
-                return false;
-            var tags = ReadTiffTags(File.ReadAllBytes(path));
-            return tags.TryGetValue(TagGeoKeyDirectory, out var keys) && GeoKey(keys, GeoKeyProjectedCsType) is int epsg
-                && CoordinateReferenceSystemCatalog.TryGetProjected(epsg, out projection);
+            using var stream = File.OpenRead(path);
+            epsg = ReadProjectedEpsgCode(stream);
         }
-        catch (Exception ex) when (ex is IOException or InvalidDataException or ArgumentException or IndexOutOfRangeException)
-        {
-            return false;
-        }
+        catch (IOException) { return false; }
+        catch (UnauthorizedAccessException) { return false; }
+        return epsg.HasValue && CoordinateReferenceSystemCatalog.TryGetProjected(epsg.Value, out projection);
     }
 
-    /// <summary>One terrain mesh per readable file, in document units; unreadable files are logged and skipped.</summary>
+    /// <summary>
+    /// One terrain mesh per readable file, placed through the transformer. A file without its own
+    /// CRS is taken to be in the output projection when one is given, else its coordinates are
+    /// used as model metres.
+    /// </summary>
     public static List<CoreMesh> ReadAsCoreMeshes(
-        IReadOnlyList<string> paths, CoordinateTransformer transformer, double metersToDoc,
-        Action<string>? logger = null, CancellationToken ct = default)
+        IReadOnlyList<string> paths,
+        CoordinateTransformer transformer,
+        double metersToDoc,
+        int? outputProjectionEpsgCode,
+        Action<string>? logger = null,
+        Action<int, int>? onProgress = null,
+        CancellationToken ct = default)
     {
         var meshes = new List<CoreMesh>();
-        foreach (var path in paths ?? Array.Empty<string>())
+        for (int i = 0; i < paths.Count; i++)
         {
             ct.ThrowIfCancellationRequested();
-            try
-            {
-                var mesh = Path.GetExtension(path).ToLowerInvariant() == ".xyz"
-                    ? ReadXyz(path, transformer, metersToDoc)
-                    : ReadGeoTiff(path, transformer, metersToDoc);
-                if (mesh == null)
-                    logger?.Invoke($"Local DEM '{Path.GetFileName(path)}': no elevation grid could be read.");
-                else
-                    meshes.Add(mesh);
-            }
-            catch (Exception ex) when (ex is IOException or InvalidDataException or ArgumentException or IndexOutOfRangeException or UnauthorizedAccessException)
-            {
-                logger?.Invoke($"Local DEM '{Path.GetFileName(path)}' failed: {ex.Message}");
-            }
+            string path = paths[i];
+            string name = Path.GetFileName(path);
+            var mesh = IsSupportedFile(path) && File.Exists(path)
+                ? ReadFile(path, name, transformer, metersToDoc, outputProjectionEpsgCode, logger)
+                : null;
+            if (mesh != null)
+                meshes.Add(mesh);
+            else
+                logger?.Invoke($"{name}: no terrain read");
+            onProgress?.Invoke(i + 1, paths.Count);
         }
         return meshes;
     }
 
-    private static CoreMesh? ReadGeoTiff(string path, CoordinateTransformer transformer, double metersToDoc)
+    private static CoreMesh? ReadFile(string path, string name, CoordinateTransformer transformer,
+        double metersToDoc, int? outputProjectionEpsgCode, Action<string>? logger)
     {
-        var data = File.ReadAllBytes(path);
-        var tags = ReadTiffTags(data);
-        if (!tags.TryGetValue(TagModelPixelScale, out var scale) || !tags.TryGetValue(TagModelTiepoint, out var tie))
-            throw new InvalidDataException("the GeoTIFF has no tie point or pixel scale");
-        var grid = CoreMesh.DecodeGeoTiffElevations(data, out int w, out int h);
-        if (grid == null || w < 2 || h < 2) return null;
-        CoordinateTransformer? source = null;
-        if (tags.TryGetValue(TagGeoKeyDirectory, out var keys) && GeoKey(keys, GeoKeyProjectedCsType) is int epsg
-            && CoordinateReferenceSystemCatalog.TryGetProjected(epsg, out var crs))
+        byte[] data = File.ReadAllBytes(path);
+        float[]? grid;
+        int width, height;
+        double west, north, pixelSize;
+        if (IsGeoTiff(path))
         {
-            source = new CoordinateTransformer();
-            source.UpdateCoordinateReferenceSystem(crs);
+            if (!HongKongTerrainProvider.TryReadPlacement(data, out width, out height, out west, out north, out pixelSize))
+            {
+                logger?.Invoke($"{name}: no GeoTIFF placement (pixel scale and tie point)");
+                return null;
+            }
+            grid = CoreMesh.DecodeGeoTiffElevations(data, out int decodedWidth, out int decodedHeight);
+            if (grid != null && (decodedWidth != width || decodedHeight != height))
+                grid = null;
         }
-        // Pixel centres: the tie point gives the raster's outer corner.
-        double west = tie[3] - tie[0] * scale[0] + scale[0] / 2, north = tie[4] + tie[1] * scale[1] - scale[1] / 2;
-        return Mesh(grid, w, h, west, north, scale[0], scale[1], source ?? transformer, transformer, metersToDoc);
-    }
-
-    private static CoreMesh? ReadXyz(string path, CoordinateTransformer transformer, double metersToDoc)
-    {
-        var data = File.ReadAllBytes(path);
-        double res = XyzResolution(File.ReadLines(path));
-        if (!(res > 0)) throw new InvalidDataException("the XYZ points do not lie on a regular grid");
-        var grid = CoreMesh.DecodeXyzElevations(data, res, out int w, out int h, out double east, out double north);
-        if (grid == null || w < 2 || h < 2) return null;
-        return Mesh(grid, w, h, east, north, res, res, transformer, transformer, metersToDoc);
-    }
-
-    /// <summary>The grid spacing: the smallest step between neighbouring x values of one row.</summary>
-    private static double XyzResolution(IEnumerable<string> lines)
-    {
-        double best = double.MaxValue, lastX = double.NaN, lastY = double.NaN;
-        int count = 0;
-        foreach (var line in lines)
+        else
         {
-            var f = line.Split(new[] { ' ', '\t', ',', ';' }, StringSplitOptions.RemoveEmptyEntries);
-            if (f.Length < 3 || !double.TryParse(f[0], NumberStyles.Float, CultureInfo.InvariantCulture, out var x)
-                || !double.TryParse(f[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var y)) continue;
-            if (y == lastY && Math.Abs(x - lastX) > 1e-9) best = Math.Min(best, Math.Abs(x - lastX));
-            lastX = x; lastY = y;
-            if (++count > 100000) break;
+            pixelSize = EstimateXyzSpacing(data);
+            grid = null;
+            width = height = 0;
+            west = north = 0;
+            if (pixelSize > 0)
+            {
+                grid = CoreMesh.DecodeXyzElevations(data, pixelSize, out width, out height, out west, out double southEdge);
+                // The decoder's origin is the grid's south-west corner; its rows run from the north.
+                north = southEdge + height * pixelSize;
+            }
         }
-        return best == double.MaxValue ? 0 : best;
-    }
 
-    /// <summary>The grid as a terrain mesh, its corner samples carried from the file's CRS into model space.</summary>
-    private static CoreMesh? Mesh(float[] grid, int w, int h, double west, double north, double dx, double dy,
-        CoordinateTransformer source, CoordinateTransformer target, double metersToDoc)
-    {
-        double east = west + (w - 1) * dx, south = north - (h - 1) * dy;
-        var corners = new List<double>();
-        foreach (var (x, y) in new[] { (west, north), (east, north), (west, south), (east, south) })
+        if (grid == null || width < 2 || height < 2)
         {
-            var model = target.WorldToModel(source.ProjectedToWorld(new Vector3d(x, y, 0)));
-            corners.Add(model.X);
-            corners.Add(model.Y);
+            logger?.Invoke($"{name}: elevations could not be decoded");
+            return null;
         }
-        float maxError = TerrainSimplifySettings.MaxError > 0f ? TerrainSimplifySettings.MaxError : 0.05f;
-        return CoreMesh.SimplifyTerrainGrid(grid, w, h, corners.ToArray(), metersToDoc, maxError, true);
+
+        CoordinateReferenceSystemInfo? source = null;
+        if (TryGetProjectedCoordinateReferenceSystem(path, out var own))
+            source = own;
+        else if (outputProjectionEpsgCode.HasValue &&
+                 CoordinateReferenceSystemCatalog.TryGetProjected(outputProjectionEpsgCode.Value, out var output))
+            source = output;
+
+        double east = west + width * pixelSize;
+        double south = north - height * pixelSize;
+        (double X, double Y)[] rawCorners = [(west, north), (east, north), (west, south), (east, south)];
+        var corners = new double[8];
+        var geographic = new (double Lon, double Lat)[4];
+        CoordinateTransformer? sourceTransformer = null;
+        if (source != null)
+        {
+            sourceTransformer = new CoordinateTransformer();
+            sourceTransformer.UpdateCoordinateReferenceSystem(source);
+            logger?.Invoke($"{name}: EPSG:{source.EpsgCode} {source.Name}");
+        }
+        else
+        {
+            logger?.Invoke($"{name}: no CRS found; importing raw coordinates.");
+        }
+
+        for (int c = 0; c < 4; c++)
+        {
+            Vector3d model;
+            if (sourceTransformer != null)
+            {
+                // Source units to metres, then through longitude/latitude into the target frame.
+                double unit = sourceTransformer.ProjectedUnitMetersPerUnit;
+                var world = sourceTransformer.ProjectedToWorld(new Vector3d(rawCorners[c].X * unit, rawCorners[c].Y * unit, 0));
+                geographic[c] = (world.X, world.Y);
+                model = CoordinateTransformer.GeographicToUtm(world.X, world.Y, transformer);
+            }
+            else
+            {
+                model = new Vector3d(rawCorners[c].X, rawCorners[c].Y, 0);
+            }
+            corners[2 * c] = model.X;
+            corners[2 * c + 1] = model.Y;
+        }
+
+        float tolerance = TerrainSimplifySettings.MaxError;
+        if (tolerance <= 0f) tolerance = 0.05f;
+        var mesh = CoreMesh.SimplifyTerrainGrid(grid, width, height, corners, metersToDoc, tolerance, true);
+        if (mesh == null)
+            return null;
+
+        var inv = CultureInfo.InvariantCulture;
+        if (sourceTransformer != null)
+        {
+            string[] keys = ["Nw", "Ne", "Sw", "Se"];
+            for (int c = 0; c < 4; c++)
+            {
+                mesh.Metadata[$"Terrain{keys[c]}Lon"] = geographic[c].Lon.ToString(inv);
+                mesh.Metadata[$"Terrain{keys[c]}Lat"] = geographic[c].Lat.ToString(inv);
+            }
+        }
+        mesh.Metadata["GridWidth"] = width.ToString(inv);
+        mesh.Metadata["GridHeight"] = height.ToString(inv);
+        return mesh;
     }
 
-    private static int? GeoKey(double[] keys, int id)
+    /// <summary>
+    /// Grid spacing of an XYZ file: the smallest step between neighbouring X values of its first
+    /// lines, which run along a row.
+    /// </summary>
+    private static double EstimateXyzSpacing(byte[] data)
     {
-        // header: version, revision, minor, key count; then four shorts a key
-        for (int i = 4; i + 3 < keys.Length; i += 4)
-            if ((int)keys[i] == id && (int)keys[i + 1] == 0) return (int)keys[i + 3];
+        using var reader = new StreamReader(new MemoryStream(data, writable: false));
+        double spacing = double.MaxValue;
+        double? previousX = null;
+        for (int i = 0; i < 1000 && reader.ReadLine() is { } line; i++)
+        {
+            var fields = line.Split([' ', '\t', ',', ';'], StringSplitOptions.RemoveEmptyEntries);
+            if (fields.Length < 3 || !double.TryParse(fields[0], NumberStyles.Float, CultureInfo.InvariantCulture, out double x))
+                continue;
+            if (previousX.HasValue && Math.Abs(x - previousX.Value) > 1e-9)
+                spacing = Math.Min(spacing, Math.Abs(x - previousX.Value));
+            previousX = x;
+        }
+        return spacing == double.MaxValue ? 0 : spacing;
+    }
+
+    /// <summary>
+    /// The ProjectedCSTypeGeoKey of a little-endian GeoTIFF's first directory, read without
+    /// loading the raster. User-defined systems give null.
+    /// </summary>
+    private static int? ReadProjectedEpsgCode(Stream stream)
+    {
+        var header = new byte[8];
+        if (stream.Read(header, 0, 8) != 8 || header[0] != (byte)'I' || header[1] != (byte)'I' ||
+            BinaryPrimitives.ReadUInt16LittleEndian(header.AsSpan(2)) != 42)
+            return null;
+        stream.Position = BinaryPrimitives.ReadUInt32LittleEndian(header.AsSpan(4));
+        var countBytes = new byte[2];
+        if (stream.Read(countBytes, 0, 2) != 2)
+            return null;
+        var entries = new byte[BinaryPrimitives.ReadUInt16LittleEndian(countBytes) * 12];
+        if (stream.Read(entries, 0, entries.Length) != entries.Length)
+            return null;
+        for (int pos = 0; pos < entries.Length; pos += 12)
+        {
+            if (BinaryPrimitives.ReadUInt16LittleEndian(entries.AsSpan(pos)) != TagGeoKeyDirectory)
+                continue;
+            // SHORT values; the directory (four header shorts plus four per key) is always longer
+            // than the four inline bytes, so the value field is its offset.
+            uint count = BinaryPrimitives.ReadUInt32LittleEndian(entries.AsSpan(pos + 4));
+            stream.Position = BinaryPrimitives.ReadUInt32LittleEndian(entries.AsSpan(pos + 8));
+            var keys = new byte[count * 2];
+            if (count < 4 || stream.Read(keys, 0, keys.Length) != keys.Length)
+                return null;
+            int keyCount = BinaryPrimitives.ReadUInt16LittleEndian(keys.AsSpan(6));
+            for (int k = 0; k < keyCount && 8 + k * 8 + 8 <= keys.Length; k++)
+            {
+                var key = keys.AsSpan(8 + k * 8);
+                ushort value = BinaryPrimitives.ReadUInt16LittleEndian(key[6..]);
+                // A tag location of 0 keeps the value in the entry itself.
+                if (BinaryPrimitives.ReadUInt16LittleEndian(key) == ProjectedCrsGeoKey &&
+                    BinaryPrimitives.ReadUInt16LittleEndian(key[2..]) == 0 &&
+                    value > 0 && value != UserDefinedGeoKeyValue)
+                    return value;
+            }
+            return null;
+        }
         return null;
-    }
-
-    /// <summary>The numeric tags of a TIFF's first image, as doubles.</summary>
-    private static Dictionary<ushort, double[]> ReadTiffTags(byte[] d)
-    {
-        if (d.Length < 8) throw new InvalidDataException("not a TIFF file");
-        bool le = d[0] == (byte)'I';
-        ushort U16(int o) => le ? BinaryPrimitives.ReadUInt16LittleEndian(d.AsSpan(o)) : BinaryPrimitives.ReadUInt16BigEndian(d.AsSpan(o));
-        uint U32(int o) => le ? BinaryPrimitives.ReadUInt32LittleEndian(d.AsSpan(o)) : BinaryPrimitives.ReadUInt32BigEndian(d.AsSpan(o));
-        double F64(int o) => BitConverter.Int64BitsToDouble(le ? BinaryPrimitives.ReadInt64LittleEndian(d.AsSpan(o)) : BinaryPrimitives.ReadInt64BigEndian(d.AsSpan(o)));
-        if (U16(2) != 42) throw new InvalidDataException("not a TIFF file");
-        int ifd = (int)U32(4);
-        var tags = new Dictionary<ushort, double[]>();
-        int n = U16(ifd);
-        for (int i = 0; i < n; i++)
-        {
-            int e = ifd + 2 + 12 * i;
-            ushort tag = U16(e), type = U16(e + 2);
-            int count = (int)U32(e + 4);
-            int size = type switch { 3 => 2, 4 => 4, 12 => 8, _ => 0 };
-            if (size == 0) continue;
-            int at = size * count <= 4 ? e + 8 : (int)U32(e + 8);
-            var values = new double[count];
-            for (int k = 0; k < count; k++)
-                values[k] = type switch { 3 => U16(at + 2 * k), 4 => U32(at + 4 * k), _ => F64(at + 8 * k) };
-            tags[tag] = values;
-        }
-        return tags;
     }
 }
