@@ -1109,8 +1109,9 @@ EXPORT float *DecodeGeoTiffElevationsCropped(const uint8_t *d, int n, int r0, in
     float *grid = decode_tiff(d, n, w, h);
     return crop_grid(grid, *w, *h, r0, r1, c0, c1, w, h);
 }
-/* The grid spans the points' extent at the given spacing, row 0 at the north; its origin is the
- * north-west sample. Cells no point falls on take the mean height. */
+/* The grid spans the points' extent at the given spacing, row 0 at the north; the origin returned
+ * is its outer south-west corner (west and south edges, half a spacing beyond the outer samples),
+ * as its callers read it. Cells no point falls on take the mean height. */
 EXPORT float *DecodeXyzElevations(const uint8_t *d, int n, double res, int *w, int *h, double *e, double *north)
 {
     *w = *h = 0; *e = *north = 0;
@@ -1145,7 +1146,7 @@ EXPORT float *DecodeXyzElevations(const uint8_t *d, int n, double res, int *w, i
     }
     for (int i = 0; i < gw * gh; i++) if (isnan(grid[i])) grid[i] = (float)(sum / count);
     free(pts);
-    *w = gw; *h = gh; *e = minX; *north = maxY;
+    *w = gw; *h = gh; *e = minX - res / 2; *north = minY - res / 2;
     return grid;
 }
 EXPORT void FreeElevationGrid(float *grid) { free(grid); }

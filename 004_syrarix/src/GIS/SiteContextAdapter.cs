@@ -76,8 +76,8 @@ namespace syrarix.GIS
         }
 
         /// <summary>
-        /// Reads local elevation models (GeoTIFF, XYZ) into terrain meshes in document units;
-        /// files that cannot be read are logged and left out.
+        /// Reads local elevation models (GeoTIFF, ASCII XYZ) into terrain meshes in document
+        /// units; files that cannot be read are logged and left out.
         /// </summary>
         public static List<CoreMesh> ImportLocalTerrainFiles(
             IReadOnlyList<string> paths,
@@ -86,7 +86,7 @@ namespace syrarix.GIS
             Action<string>? logger,
             CancellationToken ct)
         {
-            return LocalDemImporter.ReadAsCoreMeshes(paths, transformer, metersToDoc, logger, ct);
+            return LocalDemImporter.ReadAsCoreMeshes(paths, transformer, metersToDoc, null, logger, null, ct);
         }
 
         public static async Task<RhinoSiteContextResult> FetchAndConvertAsync(
