@@ -2704,11 +2704,11 @@ namespace syrarix.SceneGeneration
                 // Fixed-function state: no shader program and no texture, so glColor4f modulates
                 // the false-color vertex colors.
                 GLWrapper.glUseProgram(0);
-                GLWrapper.glDisable(GL.GL_TEXTURE_2D);
+                GLWrapper.glDisable(GLWrapper.GL_TEXTURE_2D);
                 if (baseColor.A < 255)
                 {
-                    GLWrapper.glEnable(GL.GL_BLEND);
-                    GLWrapper.glBlendFunc(GL.GL_SRC_ALPHA, GL.GL_ONE_MINUS_SRC_ALPHA);
+                    GLWrapper.glEnable(GLWrapper.GL_BLEND);
+                    GLWrapper.glBlendFunc(GLWrapper.GL_SRC_ALPHA, GLWrapper.GL_ONE_MINUS_SRC_ALPHA);
                 }
                 // Multiply with the false-color vertex colors so the per-vertex shading stays visible.
                 GLWrapper.glColor4f(1f, 1f, 1f, baseColor.A / 255f);
