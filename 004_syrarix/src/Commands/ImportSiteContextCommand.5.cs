@@ -12,6 +12,7 @@ namespace syrarix.Commands
     using syrarix.GIS;
     using Rhino;
     using Rhino.Commands;
+    using Rhino.DocObjects;
     using Rhino.Geometry;
     using Rhino.Geometry.Collections;
     using Rhino.Geometry.Intersect;

@@ -50,7 +50,8 @@ public sealed class CanopyHeightWindow
 /// </summary>
 public static class MetaCanopyHeightReader
 {
-	private const string BaseUrl = "https://dataforgood-fb-data.s3.amazonaws.com/forests/v2/global/dinov3_global_chm_v2_ml3/chm/";
+	/// <summary>The canopy height tiles: a setting, pointing at this machine's site-data server unless changed.</summary>
+	public static string BaseUrl { get; set; } = "http://127.0.0.1:5090/canopy/";
 
 	/// <summary>Quadkey zoom of the file grid: 2^10 x 2^10 files covering the world.</summary>
 	private const int QuadKeyZoom = 10;

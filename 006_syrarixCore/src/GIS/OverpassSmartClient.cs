@@ -28,19 +28,13 @@ namespace syrarix.Core.GIS
             _httpClient.Timeout = TimeSpan.FromSeconds(120);
         }
 
-        private readonly List<string> _endpoints = new List<string>
-        {
-            "https://overpass.query.openstreetmap.net/api",
-            "https://overpass-api.de/api",
-            "https://lz4.overpass-api.de/api",
-            "https://overpass.kumi.systems/api",
-            "https://overpass.osm.ch/api",
-            "https://overpass.be/api",
-            "https://overpass.openstreetmap.fr/api",
-            "https://overpass.cyclosm.org/api",
-            "https://overpass.nchc.org.tw/api",
-            "https://overpass.larkin.me/api"
-        };
+        /// <summary>
+        /// The Overpass servers queried, best first: a setting, pointing at this machine's
+        /// site-data server unless changed.
+        /// </summary>
+        public static List<string> DefaultEndpoints { get; set; } = new List<string> { "http://127.0.0.1:5090/overpass/api" };
+
+        private readonly List<string> _endpoints = new List<string>(DefaultEndpoints);
 
         /// <summary>
         /// Executes an Overpass query intelligently across available mirrors.

@@ -13,7 +13,7 @@ public sealed class OvertureParquetBuildingClient
     /// <summary>
     /// Blob container that holds the Overture releases; both Overture clients read from it.
     /// </summary>
-    public static string BaseAddress { get; set; } = "https://overturemapswestus2.blob.core.windows.net/release";
+    public static string BaseAddress { get; set; } = "http://127.0.0.1:5090/overture/release";
 
     private const string ThemePrefix = "theme=buildings/type=building";
 

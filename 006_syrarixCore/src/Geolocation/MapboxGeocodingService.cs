@@ -14,6 +14,12 @@ namespace syrarix.Core.Geolocation
         private readonly ConcurrentDictionary<string, Lazy<Task<GeocodingResult?>>> _reverseRequests = new();
         private string _mapboxApiKey = "";
 
+        /// <summary>The Mapbox geocoding service: a setting, pointing at this machine's site-data server unless changed.</summary>
+        public static string MapboxBaseAddress { get; set; } = "http://127.0.0.1:5090/mapbox";
+
+        /// <summary>The Photon geocoder used without a Mapbox key: a setting, pointing at this machine's site-data server unless changed.</summary>
+        public static string PhotonBaseAddress { get; set; } = "http://127.0.0.1:5090/photon";
+
         // Fallback to Photon API if no API key is configured
         private bool IsConfigured => !string.IsNullOrWhiteSpace(_mapboxApiKey);
 
@@ -79,7 +85,7 @@ namespace syrarix.Core.Geolocation
         private async Task<List<GeocodingResult>> MapboxSearchCoreAsync(string query, int limit)
         {
             var encodedQuery = WebUtility.UrlEncode(query);
-            var requestUrl = $"https://api.mapbox.com/geocoding/v5/mapbox.places/{encodedQuery}.json?access_token={_mapboxApiKey}&limit={limit}";
+            var requestUrl = $"{MapboxBaseAddress}/geocoding/v5/mapbox.places/{encodedQuery}.json?access_token={_mapboxApiKey}&limit={limit}";
 
             var languageCode = GeocodingLanguage.DetectFromQuery(query);
             if (languageCode != null)
@@ -135,7 +141,7 @@ namespace syrarix.Core.Geolocation
         {
             var lon = longitude.ToString(CultureInfo.InvariantCulture);
             var lat = latitude.ToString(CultureInfo.InvariantCulture);
-            var requestUrl = $"https://api.mapbox.com/geocoding/v5/mapbox.places/{lon},{lat}.json?access_token={_mapboxApiKey}";
+            var requestUrl = $"{MapboxBaseAddress}/geocoding/v5/mapbox.places/{lon},{lat}.json?access_token={_mapboxApiKey}";
 
             try
             {
@@ -175,7 +181,7 @@ namespace syrarix.Core.Geolocation
             var encodedQuery = WebUtility.UrlEncode(query);
             // Photon receives a fixed English language, unlike the detected language sent to
             // Mapbox.
-            var requestUrl = $"https://photon.komoot.io/api/?q={encodedQuery}&limit={limit}&lang=en";
+            var requestUrl = $"{PhotonBaseAddress}/api/?q={encodedQuery}&limit={limit}&lang=en";
 
             try
             {
@@ -195,7 +201,7 @@ namespace syrarix.Core.Geolocation
         {
             var lon = longitude.ToString(CultureInfo.InvariantCulture);
             var lat = latitude.ToString(CultureInfo.InvariantCulture);
-            var requestUrl = $"https://photon.komoot.io/reverse?lon={lon}&lat={lat}&lang=en";
+            var requestUrl = $"{PhotonBaseAddress}/reverse?lon={lon}&lat={lat}&lang=en";
 
             try
             {

@@ -332,12 +332,15 @@ namespace Rhino.Display
 
 }
 
+namespace Rhino.Display
+{
+    [Flags]
+    public enum ViewTypeFilter { None = 0, Model = 1, Page = 2, ModelStyleViews = 4, All = 7 }
+}
+
 namespace Rhino.DocObjects.Tables
 {
     using Rhino.Display;
-
-    [Flags]
-    public enum ViewTypeFilter { None = 0, Model = 1, Page = 2, ModelStyleViews = 4, All = 7 }
 
     /// <summary>The document's views: one perspective view to begin with, more as added.</summary>
     public class ViewTable : IEnumerable<RhinoView>

@@ -11,8 +11,8 @@ namespace syrarix.Core.GIS.Providers;
 /// </summary>
 public class EsriTerrainProvider : ITerrainProvider
 {
-    private const string EsriBaseUrl = "https://elevation3d.arcgis.com/" +
-        "arcgis/rest/services/WorldElevation3D/Terrain3D/ImageServer/tile/";
+    /// <summary>The tile service ({level}/{row}/{column} is appended): a setting, pointing at this machine's site-data server unless changed.</summary>
+    public static string BaseAddress { get; set; } = "http://127.0.0.1:5090/esri/tile/";
     private const int EsriZoom = 16;
     private const float NoDataBelow = -1000f;
 
@@ -48,7 +48,7 @@ public class EsriTerrainProvider : ITerrainProvider
         {
             ct.ThrowIfCancellationRequested();
             byte[]? data = await TileDownloadHelper.FetchWithCacheAsync(
-                _httpClient, $"{EsriBaseUrl}{EsriZoom}/{y}/{x}", Path.Combine(tileCache, $"esri_{EsriZoom}_{x}_{y}.lerc"),
+                _httpClient, $"{BaseAddress}{EsriZoom}/{y}/{x}", Path.Combine(tileCache, $"esri_{EsriZoom}_{x}_{y}.lerc"),
                 logger, label: "Esri terrain", ct: ct);
             onProgress?.Invoke(++done, tiles.Count);
             if (data == null) continue;
