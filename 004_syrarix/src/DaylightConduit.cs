@@ -3,7 +3,6 @@ using Rhino.DocObjects;
 using Rhino.Geometry;
 using OpenGL;
 using syrarix.Data;
-using syrarix.Gh;
 using syrarix.Utils;
 using System;
 using System.Collections.Generic;

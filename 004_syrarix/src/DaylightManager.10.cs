@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using Eto.Drawing;
 using syrarix.Core.Geometry;
-using syrarix.Data.Enums;
 using syrarix.Data.Interfaces;
 using syrarix.Utils;
 using Rhino.Geometry;

@@ -3,7 +3,6 @@ using System.Drawing;
 using syrarix.Core.Geometry;
 using syrarix.Data;
 using syrarix.Data.Statistics;
-using syrarix.UI.Core.Analysis;
 using syrarix.Utils;
 using Rhino;
 using Rhino.Display;

@@ -3,32 +3,15 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reactive.Linq;
-using syrarix.Data.Entries;
-using syrarix.Data.Entries.Document;
 using syrarix.Data.Interfaces;
-using syrarix.Data.Models;
 using System.Diagnostics.CodeAnalysis;
 using Eto.Forms;
 using syrarix.Core.Geometry;
 using syrarix.Services;
-using syrarix.Services.Cancellation;
-using syrarix.Services.Rendering;
 using syrarix.UI.Core;
-using syrarix.UI.Shared.Controllers;
 using Rhino;
-using AnalysisColorLevels = syrarix.Data.Models.DaylightColorLevels;
-using MeshAppearanceDocument = syrarix.Rhino3dm.MeshAppearanceDocument;
-using PointCloudDocument = syrarix.Rhino3dm.PointCloudDocument;
-using PointCloudPayload = syrarix.Rhino3dm.PointCloudPayload;
-using RhinoMeshPlatePayload = syrarix.Rhino3dm.RhinoMeshPlatePayload;
 using Rhino.Geometry;
-using SensorTargetSettings = syrarix.Data.Entries.Analysis.DaylightSensorTargetSettings;
 using Vortice.Direct3D11;
-using syrarix.UI.Interop;
-using syrarix.Core.Listable;
-using syrarix.Data.Interfaces.Facades;
-using syrarix.Rhino.Analysis;
-using syrarix.UI.Adapters;
 
 namespace syrarix
 {

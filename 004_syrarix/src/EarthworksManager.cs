@@ -12,8 +12,6 @@ using syrarix.Core.Geometry;
 using Rhino;
 using Rhino.Geometry;
 using System.ComponentModel;
-using syrarix.Data.UI;
-using syrarix.Rhino;
 
 
 namespace syrarix

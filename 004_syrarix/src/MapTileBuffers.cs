@@ -4,9 +4,7 @@ using Rhino;
 using Rhino.Display;
 using Rhino.Geometry;
 using syrarix.Core;
-using syrarix.Core.Analysis;
 using syrarix.Core.Geometry;
-using syrarix.Core.Rendering;
 using static OpenGL.GLWrapper;
 using Point = Rhino.Geometry.Point;
 

@@ -1,6 +1,5 @@
 using syrarix.Data;
 using syrarix.Data.Interfaces;
-using syrarix.InstancesTransmission;
 using syrarix.SceneGeneration;
 using syrarix.Utils;
 using OpenGL;

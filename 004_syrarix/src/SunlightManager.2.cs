@@ -7,7 +7,6 @@ using syrarix.UI.Core;
 using syrarix.Utils;
 using syrarix.Data.Interfaces;
 using syrarix.Data.Statistics;
-using syrarix.Modules.Shared.Rendering;
 using Newtonsoft.Json;
 using Rhino;
 using Rhino.DocObjects;

@@ -9,8 +9,6 @@ using System.Drawing.Imaging;
 using System.Linq;
 using syrarix.Data;
 using syrarix.Data.Interfaces;
-using syrarix.Logging;
-using syrarix.Rendering;
 using syrarix.SceneGeneration;
 using syrarix.Telemetry;
 

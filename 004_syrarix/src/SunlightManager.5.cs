@@ -20,13 +20,11 @@ using SkiaSharp;
 using Enum = System.Enum;
 using Forms = Eto.Forms;
 using Mesh = Rhino.Geometry.Mesh;
-using syrarix.UI.Converters;
 using syrarix.UI;
 using PixelFormat = Eto.Drawing.PixelFormat;
 
 namespace syrarix;
 
-using Dto = syrarix.Data.Dto;
 
 internal partial class SunlightManager : AnalysisManager, ISunlightManager
 {

@@ -11,9 +11,6 @@ using syrarix.Core;
 using syrarix.Core.Geometry;
 using Data;
 using Data.Interfaces;
-using Data.Managers;
-using Data.Rhino;
-using Display;
 using UI;
 using Utils;
 

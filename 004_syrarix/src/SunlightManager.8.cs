@@ -2,8 +2,6 @@ using System.Diagnostics;
 using System.Runtime.InteropServices;
 using syrarix.Utils;
 using syrarix.Core;
-using syrarix.Core.Analysers;
-using syrarix.Core.AnalysisModes;
 using syrarix.Core.Geometry;
 using syrarix.Data;
 using syrarix.Data.Interfaces;
@@ -16,20 +14,13 @@ using Rhino.Geometry;
 using Rhino.UI;
 using Rhino.UI.Gumball;
 using DocObjects = Rhino.DocObjects;
-using syrarix.Data.InteropServices;
 using DocObjRender = Rhino.DocObjects.Custom;
-using syrarix.Utils.Display;
-using syrarix.Utils.Geometry;
-using syrarix.Utils.InteropServices;
-using syrarix.Utils.Misc;
 using Color = System.Drawing.Color;
 using ColorTranslator = System.Drawing.ColorTranslator;
-using syrarix.UI.Geometry;
 using System.Diagnostics.CodeAnalysis;
 using syrarix.UI.Core;
 using Point3d = Rhino.Geometry.Point3d;
 using System.Collections.Concurrent;
-using syrarix.Core.Utils;
 
 namespace syrarix
 {

@@ -16,7 +16,6 @@ using syrarix.Data.Interfaces;
 using System.Threading;
 using System.Linq;
 using syrarix.Core.Geometry;
-using syrarix.Interfaces;
 using syrarix.UI;
 using Vector3f = syrarix.Core.Geometry.Vector3f;
 

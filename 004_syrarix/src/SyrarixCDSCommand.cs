@@ -1,3 +1,4 @@
+using System.IO;
 using syrarix.Core.Weather;
 using syrarix.Core.Geolocation;
 using Rhino;

@@ -9,7 +9,6 @@ using syrarix.Data;
 using Eto.Wpf.Forms.Controls;
 using Rhino;
 using syrarix.Core.Geometry;
-using Terrain = syrarix.Core.Terrain;
 using syrarix.UI.Core;
 using Rhino.Commands;
 

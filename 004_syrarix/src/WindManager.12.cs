@@ -24,8 +24,6 @@ using System.Xml.Linq;
 using Color = System.Drawing.Color;
 using ConduitChangeType = syrarix.WindConduit.ChangeType;
 using CoreMesh = syrarix.Core.Geometry.CoreMesh;
-using SchemaVariableType = syrarix.Data.VariableType;
-using ModelVariableType = syrarix.Data.VariableType;
 using CoreBoundingBox = syrarix.Core.Geometry.BoundingBox;
 using BoundingBox = Rhino.Geometry.BoundingBox;
 using Mesh = Rhino.Geometry.Mesh;

@@ -3,11 +3,7 @@ namespace syrarix
     using syrarix.Data;
     using syrarix.Data.Interfaces;
     using syrarix.Core;
-    using syrarix.Core.Emitters;
     using syrarix.Core.Geometry;
-    using syrarix.Core.Rendering;
-    using syrarix.Core.Topography;
-    using syrarix.Main.Conduits;
     using syrarix.SceneGeneration;
     using syrarix.Utils;
     using Rhino;

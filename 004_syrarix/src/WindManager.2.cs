@@ -7,14 +7,10 @@ using SkiaSharp;
 using System;
 using System.Collections.Generic;
 using System.Text.Json;
-using syrarix.Analysis;
 using syrarix.Core;
 using syrarix.Telemetry;
 using syrarix.Data;
 using syrarix.Data.Interfaces;
-using syrarix.OctreeTools;
-using static syrarix.SyrarixAssets;
-using static syrarix.Rendering.SyrarixLegendGenerator;
 
 // ============================================================================
 // WIND MANAGER - Real-Time Aerodynamic Analysis

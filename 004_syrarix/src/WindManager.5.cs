@@ -2,14 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using Transform = Rhino.Geometry.Transform;
-using static syrarix.CoreApp;
 using static syrarix.Data.SyrarixData;
-using static syrarix.UI.Core.Utils.FormHelpers;
-using static syrarix.Utils.DisplayHelpers;
 using static syrarix.Utils.ExtensionMethods;
-using static syrarix.Utils.MathShorthand;
-using static syrarix.Utils.MessageBoxHelpers;
-using static syrarix.Utils.Utils;
 
 namespace syrarix;
 
@@ -17,11 +11,8 @@ using syrarix.Commands;
 using syrarix.Core.Geometry;
 using syrarix.Data;
 using syrarix.Data.Interfaces;
-using syrarix.Geometry.Generation;
-using syrarix.Interfaces;
 using syrarix.SceneGeneration;
 using syrarix.UI.Core.Controls;
-using syrarix.UI.Core.Utils;
 using syrarix.UI.Wind;
 using syrarix.Utils;
 using Rhino;

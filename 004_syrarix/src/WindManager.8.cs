@@ -9,15 +9,10 @@ using System.IO.Compression;
 using System.Linq;
 using System.Reactive.Linq;
 using System.Runtime.InteropServices;
-using syrarix.Collections;
 using syrarix.Core.Geometry;
 using syrarix.Data;
-using syrarix.Data.Computations;
 using syrarix.Data.Interfaces;
-using syrarix.Data.Settings;
-using syrarix.Interoperability;
 using syrarix.UI.Core;
-using static syrarix.Core.Events.LoggingEvents;
 
 namespace syrarix
 {

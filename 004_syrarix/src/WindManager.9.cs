@@ -2,7 +2,6 @@ using Eto.Forms;
 using syrarix.Data;
 using syrarix.Data.Interfaces;
 using syrarix.Data.Statistics;
-using syrarix.UI.MenuComponents;
 using syrarix.Utils;
 using Rhino;
 using Rhino.Commands;

@@ -18,10 +18,7 @@ using Eto.Forms;
 using syrarix.Commands;
 using syrarix.Core;
 using syrarix.Data;
-using syrarix.UI.Components;
 using syrarix.Core.Geometry;
-using syrarix.Graphics;
-using syrarix.UI.Windows;
 using syrarix;
 using syrarix.Utils;
 

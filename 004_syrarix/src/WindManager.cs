@@ -1,9 +1,6 @@
 using syrarix.Data;
-using syrarix.Data.Helper;
-using syrarix.Core.Analysis;
 using syrarix.Core.Geometry;
 using syrarix.Telemetry;
-using syrarix.UI.Core.Feature;
 using Rhino;
 using Rhino.Display;
 using Rhino.Geometry;

@@ -13,7 +13,6 @@ using System.Windows.Controls;
 using syrarix.UI.Controls;
 using syrarix.Utils;
 using syrarix.Data;
-using syrarix.Localization;
 using syrarix.SceneGeneration;
 using syrarix.Data.Interfaces;
 using syrarix.Core.Geometry;

@@ -281,14 +281,14 @@ namespace syrarix.AI
                             // Picking sunlight analysis objects switches the host into sunlight
                             // mode first, so the picks land in the active analysis.
                             ActivateSunlightIfTargetingSunlightAnalysis(managers, manager);
-                            return Commands.SyrarixAddAnalysisGeometry.Execute(manager, false, true, bypassCurrentObjectSelection: true);
+                            return Commands.SyrarixAddAnalysisGeometry.Execute(manager, false, true);
                         };
                         return true;
                     case "addanalysisobjects":
                         execute = () =>
                         {
                             ActivateSunlightIfTargetingSunlightAnalysis(managers, manager);
-                            return Commands.SyrarixAddAnalysisGeometry.Execute(manager, true, true, bypassCurrentObjectSelection: true);
+                            return Commands.SyrarixAddAnalysisGeometry.Execute(manager, true, true);
                         };
                         return true;
                     case "removeanalysisobjects":
@@ -353,7 +353,7 @@ namespace syrarix.AI
         {
             if (ReferenceEquals(manager, managers.SunlightManager))
             {
-                RhinoAnalysisModeController.SetActive(managers, RhinoAssistantAnalysisMode.Sunlight, raiseEvents: true);
+                RhinoAnalysisModeController.SetActive(managers, RhinoAssistantAnalysisMode.Sunlight, isActive: true);
             }
         }
 

@@ -21,11 +21,8 @@ using syrarix.Core.GIS.LandCover;
 using syrarix.Core.Geometry;
 using syrarix.Core.Geolocation;
 using syrarix.Data;
-using syrarix.EPW;
 using syrarix.GIS;
-using syrarix.Rendalix.ViewModels;
 using syrarix.UI;
-using syrarix.UI.Core.ViewModels;
 namespace syrarix.Commands
 {
     /// <summary>

@@ -18,7 +18,6 @@ using Rhino.Display;
 using Rhino.Geometry;
 using CoreMesh = syrarix.Core.Geometry.CoreMesh;
 using CoreMeshBoundaryClipper = syrarix.Core.Geometry.CoreMeshBoundaryClipper;
-using CorePoint = syrarix.Core.Geometry.CorePoint;
 
 namespace syrarix.Commands
 {

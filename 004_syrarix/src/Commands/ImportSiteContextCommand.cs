@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using syrarix.Data;
 using syrarix.Data.Interfaces;
 using syrarix.Services;
-using syrarix.UI.Events;
 using Rhino;
 using Rhino.Commands;
 using Rhino.Geometry;

@@ -17,12 +17,7 @@ using syrarix.Data;
 using syrarix.Utils;
 using syrarix.Exporters;
 using syrarix.Data.Statistics;
-using syrarix.Data.Statistics.Daylight;
-using syrarix.Data.Statistics.Stormwater;
-using syrarix.Data.Statistics.Sunlight;
-using syrarix.Data.Statistics.Wind;
 using syrarix.Core;
-using syrarix.Core.Stormwater;
 
 namespace syrarix.Commands
 {

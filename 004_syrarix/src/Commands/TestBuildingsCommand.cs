@@ -13,13 +13,8 @@ using syrarix.Core.Geometry;
 using syrarix.Core.Geolocation;
 using syrarix.Core.GIS.Providers;
 using syrarix.Core.GIS.Testing;
-using syrarix.Interfaces;
 using syrarix.Telemetry;
-using syrarix.Telemetry.Models;
 using syrarix.UI;
-using syrarix.UI.Core.Utils;
-using syrarix.UI.Dialogs;
-using syrarix.UI.Utils;
 using syrarix.Utils;
 
 namespace syrarix.Commands

@@ -273,7 +273,7 @@ namespace syrarix.Data
             ProjectNorth = new NumericalBinding
             {
                 Name = "Project North", MinValue = 0, MaxValue = 359.99,
-                CurrentValue = 0, Increment = 0.01, Unit = Unit.Degrees,
+                CurrentValue = 0, Increment = 0.01, Unit = Unit.Degree,
             };
             DisplayViewportMap = new BooleanBinding { Active = false };
             MapPanEnabled = new BooleanBinding { Active = false };
@@ -889,7 +889,42 @@ namespace syrarix.Data
 
         private static Rhino.Display.RhinoView[] GetModelViews(RhinoDoc doc)
         {
-            return doc?.Views.GetViewList(ViewTypeFilter.Model) ?? Array.Empty<Rhino.Display.RhinoView>();
+            return doc?.Views.GetViewList(Rhino.DocObjects.Tables.ViewTypeFilter.Model) ?? Array.Empty<Rhino.Display.RhinoView>();
+        }
+
+        // The insights details load what they read through these; the weather pipeline of LocTime
+        // fetches the site's weather and its projections in the background.
+        public void EnsureWeatherDataLoaded()
+        {
+            if (WeatherData is { Length: > 0 }) return;
+            LocTime?.EnsureWeatherPipelineForCurrentLocation();
+        }
+
+        public bool EnsureHourlyWeatherDataLoaded()
+        {
+            if (HourlyWeatherData is not { Length: > 0 })
+                LocTime?.EnsureWeatherPipelineForCurrentLocation();
+            return HourlyWeatherData is { Length: > 0 };
+        }
+
+        public void EnsureProjection2050DataLoaded()
+        {
+            if (Projection2050Data is { Length: > 0 } && Projection2075Data is { Length: > 0 }) return;
+            LocTime?.EnsureWeatherPipelineForCurrentLocation();
+        }
+
+        // The analogs are matched as the assistant's site insights match them, once both
+        // projections are there.
+        public void EnsureClimateAnalogsLoaded()
+        {
+            if (ClimateAnalog2050 != null && ClimateAnalog2075 != null) return;
+            if (Projection2050Data is not { Length: > 0 } || Projection2075Data is not { Length: > 0 }) return;
+            var matcher = Core.Weather.ClimateAnalogMatcher.TryLoadEmbedded();
+            if (matcher == null) return;
+            var analog2050 = matcher.FindAnalog(Latitude, Longitude, Projection2050Data, excludeCityName: null);
+            ClimateAnalog2075 = matcher.FindAnalog(Latitude, Longitude, Projection2075Data,
+                excludeCityName: analog2050 is { NoAnalogExists: false } ? analog2050.CityName : null);
+            ClimateAnalog2050 = analog2050;
         }
     }
 }

@@ -72,7 +72,7 @@ namespace syrarix.Data
         public LocTimeData()
         {
             _mapboxService = new MapboxGeocodingService();
-            GeocoderAdapter = new global::MapBoxAdapter(_mapboxService);
+            GeocoderAdapter = new MapBoxAdapter(_mapboxService);
             _ = Task.Run(() => InitializeIPLocation());
         }
 
@@ -277,7 +277,7 @@ namespace syrarix.Data
                 return;
 
             if (replaceLocalEpw || !HasLocalEpwSource)
-                SyrarixData.GlobalSettings?.SetClimateDataSource(ClimateDataSources.WeatherService);
+                SyrarixData.GlobalSettings?.SetClimateDataSource(GlobalSettings.ClimateDataSourceImport);
 
             // The cached apply passes HasLocalEpwSource twice. With a local EPW it only attaches
             // the scenario and marks the document modified, and without one it also switches
@@ -315,7 +315,7 @@ namespace syrarix.Data
 
                 using (GeocodingRequestContext.PushOrigin("ProjectPlace"))
                 {
-                    var result = await GeocoderAdapter.ReverseSearchAsync(location.Item2, location.Item1);
+                    var result = await GeocoderAdapter.ReverseSearchAsync(location.Item2, location.Item1, CancellationToken.None);
                     RhinoApp.InvokeOnUiThread(new Action(() =>
                     {
                         // Drops the result if a newer location change or search happened, or if
@@ -346,7 +346,7 @@ namespace syrarix.Data
             {
                 using (GeocodingRequestContext.PushOrigin("IPPlace"))
                 {
-                    var result = await GeocoderAdapter.ReverseSearchAsync(IPLocation.Item2, IPLocation.Item1);
+                    var result = await GeocoderAdapter.ReverseSearchAsync(IPLocation.Item2, IPLocation.Item1, CancellationToken.None);
                     if (!string.IsNullOrWhiteSpace(result?.Label))
                         IPPlaceName = result.Label;
                 }
@@ -636,7 +636,7 @@ namespace syrarix.Data
                 if (SyrarixData.GlobalSettings?.ClimateDataRequested != null)
                     SyrarixData.GlobalSettings.ClimateDataRequested.Active = true;
                 if (!HasLocalEpwSource)
-                    SyrarixData.GlobalSettings?.SetClimateDataSource(ClimateDataSources.WeatherService);
+                    SyrarixData.GlobalSettings?.SetClimateDataSource(GlobalSettings.ClimateDataSourceImport);
                 _ = Task.Run(() => RunWeatherPipeline(replaceLocalEpw: false));
             }
             else
@@ -666,7 +666,7 @@ namespace syrarix.Data
                     SyrarixData.GlobalSettings.ClimateDataRequested.Active = false;
             }
             if (markClimateDataSkipped)
-                SyrarixData.GlobalSettings?.SetClimateDataSource(ClimateDataSources.None);
+                SyrarixData.GlobalSettings?.SetClimateDataSource(GlobalSettings.ClimateDataSourceSkip);
 
             lock (_pipelineLock)
             {
@@ -755,7 +755,7 @@ namespace syrarix.Data
                         if (!ShouldApplyDeferredRestoreCommit(queuedDocSerial, queuedUserGeneration, "EPW-fallback"))
                             return;
                         // Fall back to live data if the embedded EPW can't be applied.
-                        SyrarixData.GlobalSettings?.SetClimateDataSource(ClimateDataSources.WeatherService);
+                        SyrarixData.GlobalSettings?.SetClimateDataSource(GlobalSettings.ClimateDataSourceImport);
                         EnsureWeatherPipelineForCurrentLocation();
                     }));
                 }
@@ -921,8 +921,8 @@ namespace syrarix.Data
             if (SyrarixData.GlobalSettings?.ClimateDataRequested != null)
                 SyrarixData.GlobalSettings.ClimateDataRequested.Active = true;
             SyrarixData.GlobalSettings?.SetClimateDataSource(isLocalSource
-                ? ClimateDataSources.LocalEpw
-                : ClimateDataSources.WeatherService);
+                ? GlobalSettings.ClimateDataSourceLocal
+                : GlobalSettings.ClimateDataSourceImport);
 
             if (markDocumentModified && RhinoDoc.ActiveDoc != null)
                 RhinoDoc.ActiveDoc.Modified = true;
@@ -1111,7 +1111,7 @@ namespace syrarix.Data
             if (scenarioSet.DesignRainfallBaseline == null || scenarioSet.DesignRainfallBaseline.IsEmpty)
             {
                 var hourOffset = Core.Geolocation.Helpers.FindTimeDifferenceToUTCTime(
-                    Location.Item1, Location.Item2, month: 6, day: 15, hour: 12, solarTimeMode: SolarTimeMode.LocalReferenceMeridian);
+                    Location.Item1, Location.Item2, month: 6, day: 15, hour: 12, solarTimeMode: SolarTimeMode.LocalStandardTime);
                 scenarioSet.DesignRainfallBaseline = DesignRainfallAnalyzer.TryFromWeatherCache(
                     Constants.WeatherDataCache, Location.Item1, Location.Item2, (int)hourOffset);
             }
@@ -1128,7 +1128,7 @@ namespace syrarix.Data
                 ClearLocalEpwSource();
                 var selectedYear = SyrarixData.GlobalSettings?.ProjectionYear?.CurrentValue ?? 2050;
                 ApplyScenarioYearToCurrentWeather((int)selectedYear);
-                SyrarixData.GlobalSettings?.SetClimateDataSource(ClimateDataSources.WeatherService);
+                SyrarixData.GlobalSettings?.SetClimateDataSource(GlobalSettings.ClimateDataSourceImport);
             }
 
             ClearProjectionScenarioLoadingIfCurrent(scenarioSet.ProjectionScenarioId);
@@ -1394,7 +1394,7 @@ namespace syrarix.Data
                 CurrentHourlyWeatherData = baseline.Hourly;
                 CurrentWeatherData = baseline.Daily;
                 CurrentEpwPath = baseline.EpwPath;
-                SyrarixData.GlobalSettings?.SetClimateDataSource(ClimateDataSources.WeatherService);
+                SyrarixData.GlobalSettings?.SetClimateDataSource(GlobalSettings.ClimateDataSourceImport);
                 WeatherDataChanged?.Invoke();
             }));
         }
@@ -1821,7 +1821,7 @@ namespace syrarix.Data
                     CurrentEpwPath = epwPath;
                     CurrentHourlyWeatherData = hourlyRecords.ToArray();
                     CurrentWeatherData = dailyRecords;
-                    SyrarixData.GlobalSettings?.SetClimateDataSource(ClimateDataSources.WeatherService);
+                    SyrarixData.GlobalSettings?.SetClimateDataSource(GlobalSettings.ClimateDataSourceImport);
                     WeatherDataChanged?.Invoke();
                 }));
             }
@@ -1877,7 +1877,7 @@ namespace syrarix.Data
             if (HasLocalEpwSource)
                 return;
             ApplyScenarioYearToCurrentWeather(year);
-            SyrarixData.GlobalSettings?.SetClimateDataSource(ClimateDataSources.WeatherService);
+            SyrarixData.GlobalSettings?.SetClimateDataSource(GlobalSettings.ClimateDataSourceImport);
             RhinoApp.InvokeOnUiThread(new Action(() => { WeatherDataChanged?.Invoke(); }));
         }
 
@@ -1907,7 +1907,7 @@ namespace syrarix.Data
                     _date.Month,
                     _date.Day,
                     _date.Hour,
-                    SolarTimeMode.Clock);
+                    SolarTimeMode.CivilLocalTime);
                 if (SyrarixData.GlobalSettings?.ProjectNorth != null)
                     sun.North = Core.Helpers.ProjectNorthToXAxisAngleDegrees(SyrarixData.GlobalSettings.ProjectNorth.CurrentValue);
             }

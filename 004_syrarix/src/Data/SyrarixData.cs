@@ -13,7 +13,6 @@ using System.Linq;
 using System.Windows;
 using DocumentEventArgs = Rhino.DocumentEventArgs;
 using syrarix.Exporters.Report;
-using syrarix.Layout;
 using syrarix.License;
 using syrarix.SceneGeneration;
 using syrarix.UI;

@@ -3,7 +3,6 @@ using Rhino.Geometry;
 using syrarix.Core.GIS;
 using Eto.Forms;
 using Eto.Drawing;
-using syrarix.Core.Utils;
 using Rhino.Display;
 
 namespace syrarix.GIS

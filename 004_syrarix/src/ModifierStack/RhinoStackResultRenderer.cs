@@ -1,5 +1,4 @@
 using System;
-using syrarix.Core.Data;
 using syrarix.Core.ModifierStack;
 using syrarix.Core.ModifierStack.Geometry;
 using syrarix.Data;

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using syrarix.Data;
-using syrarix.Extensions;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Rhino;
@@ -10,7 +9,6 @@ using Rhino.Display;
 using Rhino.Geometry;
 
 namespace syrarix.Reports;
-using static syrarix.Data.Constants;
 
 internal class ReportLayout
 {

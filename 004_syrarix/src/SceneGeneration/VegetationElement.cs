@@ -8,7 +8,6 @@ using syrarix.UI;
 using syrarix.Core.GIS;
 using System.Globalization;
 using syrarix.Core.Geometry;
-using syrarix.SceneGeneration.SourceGeometry;
 using Rhino;
 using Rhino.DocObjects.Custom;
 using Rhino.DocObjects;

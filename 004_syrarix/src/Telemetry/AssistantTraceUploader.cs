@@ -1,3 +1,4 @@
+using System.IO;
 using syrarix.Data;
 using System.Security.Cryptography;
 using System.Text;

@@ -6,7 +6,6 @@ using Rhino.Geometry;
 using Rhino.UI;
 using System;
 using System.Resources;
-using syrarix.Data.Extensions;
 
 namespace syrarix.Telemetry
 {

@@ -1,17 +1,11 @@
-using Syrarix.Rhino8;
 using syrarix.AI;
 using syrarix.Data;
 using syrarix.Data.Interfaces;
-using syrarix.Data.Networking;
-using syrarix.Data.Networking.Api;
 using syrarix.Data.Statistics;
-using syrarix.Documentation;
 using syrarix.Properties;
 using syrarix.Services;
 using syrarix.UI.Core;
 using syrarix.UI.Views;
-using syrarix.UI.Windows;
-using syrarix.UI.WPF;
 using syrarix.Utils;
 using Newtonsoft.Json.Linq;
 using RhinoWindows.Controls;

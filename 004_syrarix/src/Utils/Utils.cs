@@ -3,7 +3,6 @@ using System.IO;
 using System.Runtime.InteropServices;
 using Vortice.Direct3D;
 using Vortice.Direct3D11;
-using Vortice.DirectComposition;
 using Vortice.DXGI;
 using syrarix.Core.Geometry;
 using System.Drawing;
@@ -24,20 +23,15 @@ using System.Linq;
 using System.Dynamic;
 using Newtonsoft.Json;
 using Command = Rhino.Commands.Command;
-using BoundingBox = Rhino.Geometry.BoundingBox;
 using Eto.Forms;
 using Eto.Drawing;
 using Rhino.PlugIns;
-using DY = syrarix.DynamicConfigurator;
 using Rhino.Collections;
 using Rhino.UI;
 using Brushes = System.Windows.Media.Brushes;
 using syrarix.Utils;
 using System.Threading.Tasks;
 using syrarix.UI.Core;
-using syrarix.Libs;
-using static syrarix.DynamicConfigurator;
-using syrarix.UI.Submenus;
 using syrarix.UI;
 using syrarix.SceneGeneration;
 using syrarix.Data;
@@ -55,7 +49,7 @@ namespace syrarix.Utils
             // first-class RhinoCommon values needed for selection-menu candidate
             // drawing.
             return display.DepthMode == DepthMode.AlwaysInFront
-                && ApplicationSettings.ChooseOneObjectSettings.DynamicHighlight;
+                && Rhino.ApplicationSettings.ChooseOneObjectSettings.DynamicHighlight;
         }
 
         public static bool IsPageSpaceObject(this RhinoObject obj)
@@ -166,18 +160,18 @@ namespace syrarix.Utils
 
         internal static Data.Unit UnitSystemConverter(UnitSystem unitSystem)
         {
-            // Unit systems without a counterpart map to Data.Unit.none rather than throwing.
+            // Unit systems without a counterpart map to Data.Unit.None rather than throwing.
             return unitSystem switch
             {
-                UnitSystem.Millimeters => Data.Unit.mm,
-                UnitSystem.Meters => Data.Unit.m,
-                UnitSystem.Inches => Data.Unit.inch,
-                UnitSystem.Centimeters => Data.Unit.cm,
-                UnitSystem.Yards => Data.Unit.yd,
-                UnitSystem.Miles => Data.Unit.miles,
-                UnitSystem.Kilometers => Data.Unit.km,
-                UnitSystem.Feet => Data.Unit.Ft,
-                _ => Data.Unit.none
+                UnitSystem.Millimeters => Data.Unit.Millimeter,
+                UnitSystem.Meters => Data.Unit.Meter,
+                UnitSystem.Inches => Data.Unit.Inch,
+                UnitSystem.Centimeters => Data.Unit.Centimeter,
+                UnitSystem.Yards => Data.Unit.Yard,
+                UnitSystem.Miles => Data.Unit.Mile,
+                UnitSystem.Kilometers => Data.Unit.Kilometer,
+                UnitSystem.Feet => Data.Unit.Foot,
+                _ => Data.Unit.None
             };
         }
 
@@ -187,9 +181,9 @@ namespace syrarix.Utils
             // unmapped unit system or a failed conversion also returns the input as is.
             doc ??= RhinoDoc.ActiveDoc;
             Data.Unit target = doc is null
-                ? Data.Unit.m
+                ? Data.Unit.Meter
                 : UnitSystemConverter(doc.ModelUnitSystem);
-            return Data.Units.ConvertUnit(meters, Data.Unit.m, target, out double value)
+            return Data.Units.ConvertUnit(meters, Data.Unit.Meter, target, out double value)
                 ? value
                 : meters;
         }
@@ -200,9 +194,9 @@ namespace syrarix.Utils
             // conversion, the input comes back unchanged.
             doc ??= RhinoDoc.ActiveDoc;
             Data.Unit source = doc is null
-                ? Data.Unit.m
+                ? Data.Unit.Meter
                 : UnitSystemConverter(doc.ModelUnitSystem);
-            return Data.Units.ConvertUnit(documentUnits, source, Data.Unit.m, out double value)
+            return Data.Units.ConvertUnit(documentUnits, source, Data.Unit.Meter, out double value)
                 ? value
                 : documentUnits;
         }
@@ -211,14 +205,14 @@ namespace syrarix.Utils
         {
             return rhinoUnitSystem switch
             {
-                UnitSystem.Millimeters => unitSystem == Data.Unit.mm,
-                UnitSystem.Meters => unitSystem == Data.Unit.m,
-                UnitSystem.Inches => unitSystem == Data.Unit.inch,
-                UnitSystem.Centimeters => unitSystem == Data.Unit.cm,
-                UnitSystem.Yards => unitSystem == Data.Unit.yd,
-                UnitSystem.Miles => unitSystem == Data.Unit.miles,
-                UnitSystem.Kilometers => unitSystem == Data.Unit.km,
-                UnitSystem.Feet => unitSystem == Data.Unit.Ft,
+                UnitSystem.Millimeters => unitSystem == Data.Unit.Millimeter,
+                UnitSystem.Meters => unitSystem == Data.Unit.Meter,
+                UnitSystem.Inches => unitSystem == Data.Unit.Inch,
+                UnitSystem.Centimeters => unitSystem == Data.Unit.Centimeter,
+                UnitSystem.Yards => unitSystem == Data.Unit.Yard,
+                UnitSystem.Miles => unitSystem == Data.Unit.Mile,
+                UnitSystem.Kilometers => unitSystem == Data.Unit.Kilometer,
+                UnitSystem.Feet => unitSystem == Data.Unit.Foot,
                 _ => false
             };
         }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using syrarix.Core.Models;
 using Rhino;
 using Rhino.DocObjects;
 using Rhino.Geometry;

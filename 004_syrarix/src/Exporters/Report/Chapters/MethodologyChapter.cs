@@ -1,4 +1,3 @@
-using syrarix.UI.Draw;
 using System.Drawing;
 
 namespace syrarix.Exporters.Report.Chapters;
