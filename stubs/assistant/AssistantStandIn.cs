@@ -6,7 +6,8 @@
 // read from the words after its name: `param=value` for a declared parameter (a JSON value, or a bare
 // word), and for a required string parameter not given that way, the remaining words. When every
 // named tool has answered, or none is named, the reply is text that repeats the request and the tool
-// answers. Usage metadata counts words. Telemetry posts are kept and reported.
+// answers. Usage metadata counts words. Telemetry posts are kept and reported. The IP location
+// lookup answers the caller's address without coordinates, as a loopback caller has none.
 using System.Net;
 using System.Net.Sockets;
 using System.Text.Encodings.Web;
@@ -91,6 +92,17 @@ public sealed class AssistantServer : IDisposable
                 TelemetryReceived?.Invoke(body);
                 response.ContentType = "application/json";
                 await WriteAsync(response, "{}");
+            }
+            else if (context.Request.HttpMethod == "GET" && path == "/iplocation")
+            {
+                // A loopback caller has no place on the map: its address, and no coordinates.
+                response.ContentType = "application/json";
+                await WriteAsync(response, new JsonObject
+                {
+                    ["ip"] = context.Request.RemoteEndPoint.Address.ToString(),
+                    ["latitude"] = 0.0,
+                    ["longitude"] = 0.0,
+                }.ToJsonString());
             }
             else
             {
@@ -262,18 +274,25 @@ public static class StandInModel
         return space < 0 ? text.Length : space;
     }
 
+    /// <summary>
+    /// A JSON value; an object typed on a command line that dropped its quotes ({year:2060}) has
+    /// its names quoted again; anything else is kept as text.
+    /// </summary>
     private static JsonNode? Value(string raw, string? type)
     {
-        try
+        foreach (var text in new[] { raw, Regex.Replace(raw, @"([{,]\s*)([A-Za-z_]\w*)\s*:", "$1\"$2\":") })
         {
-            var node = JsonNode.Parse(raw);
-            if (type == "string" && node is JsonValue value && value.GetValueKind() != JsonValueKind.String)
-                return raw;
-            return node;
+            try
+            {
+                var node = JsonNode.Parse(text);
+                if (type == "string" && node is JsonValue value && value.GetValueKind() != JsonValueKind.String)
+                    return raw;
+                return node;
+            }
+            catch (JsonException)
+            {
+            }
         }
-        catch (JsonException)
-        {
-            return raw;
-        }
+        return raw;
     }
 }

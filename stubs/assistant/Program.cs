@@ -1,8 +1,8 @@
 // Starts the assistant stand-in (see AssistantStandIn.cs) on a loopback port until Ctrl+C:
-// `dotnet run --project stubs/assistant -- [port]` (default 8765).
+// `dotnet run --project stubs/assistant -- [port]` (default 5080, where the plug-in's settings point).
 using AssistantStandIn;
 
-int port = args.Length > 0 && int.TryParse(args[0], out var p) ? p : 8765;
+int port = args.Length > 0 && int.TryParse(args[0], out var p) ? p : 5080;
 using var server = AssistantServer.Start(port);
 server.TelemetryReceived += json => Console.WriteLine("telemetry: " + json);
 server.RequestAnswered += answer => Console.WriteLine("model: " + answer);

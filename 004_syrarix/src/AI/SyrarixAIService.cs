@@ -40,6 +40,7 @@ namespace syrarix.AI
                 TokenUsageReceived = AiTokenUsageLogger.Instance.Log,
                 InteractionLogger = CreateInteractionLogger(),
                 Dispatcher = action => RhinoApp.InvokeOnUiThread((Action)action),
+                ServiceAddress = new Uri(Constants.AssistantServiceAddress),
             };
             _inner = new AssistantService(docsProvider, _stateProvider, executor, options);
             // Only this handler is removed in Dispose; the forwarding lambdas stay attached to the
