@@ -25,6 +25,8 @@ namespace syrarix
 
       string apiKey = "YOUR_CDS_API_KEY"; // Replace with actual key
 
+      // The data store is reached where the settings point.
+      Era5LandClient.BaseAddress = syrarix.Data.Constants.CdsApiUrl;
       var client = new Era5LandClient(apiKey);
 
       // Download and processing run on a worker thread so the command returns at once; messages to

@@ -18,7 +18,7 @@ namespace syrarix.Services
     /// </summary>
     internal sealed class SyrarixPackageUpdateService : IAppUpdateService
     {
-        const string VersionsEndpoint = "https://yak.rhino3d.com/packages/syrarix";
+        static string VersionsEndpoint => Constants.PackageVersionsUrl;
         const string OfficialPackageSource = "https://yak.rhino3d.com";
         const string RetiredPackageSource = "https://legacy-packages.example/yak/packages";
         static readonly HttpClient Http = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };

@@ -16,7 +16,10 @@ namespace syrarix.Core.Weather;
 public class Era5LandClient
 {
     private readonly HttpClient _httpClient;
-    private const string BaseUrl = "https://cds.climate.copernicus.eu/api/retrieve/v1";
+    /// <summary>
+    /// The climate data store's retrieve API; a setting of the host points it elsewhere.
+    /// </summary>
+    public static string BaseAddress { get; set; } = "https://cds.climate.copernicus.eu/api/retrieve/v1";
 
     public Era5LandClient(string apiKey)
     {
@@ -79,7 +82,7 @@ public class Era5LandClient
             }
         };
 
-        string requestUrl = "https://cds.climate.copernicus.eu/api/retrieve/v1/processes/reanalysis-era5-land-timeseries/execution";
+        string requestUrl = BaseAddress + "/processes/reanalysis-era5-land-timeseries/execution";
         string downloadUrl = await SubmitAndMonitorJob(requestUrl, payload);
         
         // The download is written to a temp name first so an interrupted transfer never leaves a
@@ -149,7 +152,7 @@ public class Era5LandClient
     /// </summary>
     private async Task<string> PollJobUntilComplete(string jobId)
     {
-        string monitorUrl = "https://cds.climate.copernicus.eu/api/retrieve/v1/jobs/" + jobId;
+        string monitorUrl = BaseAddress + "/jobs/" + jobId;
         int errorCount = 0;
 
         while (true)
