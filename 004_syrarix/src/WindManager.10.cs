@@ -8,9 +8,7 @@ using syrarix.Data;
 using syrarix.Data.Interfaces;
 using syrarix.Utils;
 using syrarix.Core.Geometry;
-using syrarix.UI.Interfaces;
 using Newtonsoft.Json;
-using syrarix.Data.Simulation;
 using Rhino;
 using Rhino.Display;
 using Rhino.Geometry;
@@ -778,7 +776,7 @@ namespace syrarix
             }
 
             RefreshAutomaticHelperObjectDisplay();
-            SyrarixData.ObjectEventManager?.RefreshWindSimulationDomainMembership(redraw: false);
+            SyrarixData.ObjectEventManager?.RefreshWindSimulationDomainMembership(triggerAnalysis: false);
             TriggerAnalysis(new ObjectManagementEventArgs
             {
                 BaseMeshChanged = true,

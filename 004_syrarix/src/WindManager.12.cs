@@ -22,12 +22,8 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Xml.Linq;
 using Color = System.Drawing.Color;
-using ConduitChangeType = syrarix.WindConduit.ChangeType;
 using CoreMesh = syrarix.Core.Geometry.CoreMesh;
-using SchemaVariableType = syrarix.Data.VariableType;
-using ModelVariableType = syrarix.Data.VariableType;
 using CoreBoundingBox = syrarix.Core.Geometry.BoundingBox;
-using BoundingBox = Rhino.Geometry.BoundingBox;
 using Mesh = Rhino.Geometry.Mesh;
 using Point = Rhino.Geometry.Point;
 using Point2d = Rhino.Geometry.Point2d;
@@ -80,7 +76,7 @@ namespace syrarix
                     voxelizedIds.Add(contextMesh.Id);
                 }
 
-                _solver!.VoxelizeMeshes(solverMeshes.ToArray(), voxelizationMode: 1);
+                _solver!.VoxelizeMeshes(solverMeshes.ToArray(), type: 1);
                 // Ids are recorded only after the solver call returns; a throw leaves the previous
                 // set.
                 _voxelizedContextIds = voxelizedIds;
@@ -780,7 +776,7 @@ namespace syrarix
             // scene-space positions for display.
             _solver.SetSelectedPoints(probePositionsLocal, (ulong)gridSize);
             _solver.SetSelectedPointSurfaceIds(probeSurfaceIds, gridSize);
-            RefreshSurfaceProbeMaskFromNativeStatuses(gridSize, forceRebuild: true);
+            RefreshSurfaceProbeMaskFromNativeStatuses(gridSize, force: true);
             _conduit.SetGridDimensions(_gridWidth, _gridHeight);
             RefreshConduitProbeLevels();
         }

@@ -2,14 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using Transform = Rhino.Geometry.Transform;
-using static syrarix.CoreApp;
 using static syrarix.Data.SyrarixData;
-using static syrarix.UI.Core.Utils.FormHelpers;
-using static syrarix.Utils.DisplayHelpers;
 using static syrarix.Utils.ExtensionMethods;
-using static syrarix.Utils.MathShorthand;
-using static syrarix.Utils.MessageBoxHelpers;
-using static syrarix.Utils.Utils;
 
 namespace syrarix;
 
@@ -17,17 +11,15 @@ using syrarix.Commands;
 using syrarix.Core.Geometry;
 using syrarix.Data;
 using syrarix.Data.Interfaces;
-using syrarix.Geometry.Generation;
-using syrarix.Interfaces;
 using syrarix.SceneGeneration;
 using syrarix.UI.Core.Controls;
-using syrarix.UI.Core.Utils;
-using syrarix.UI.Wind;
 using syrarix.Utils;
 using Rhino;
 using Rhino.DocObjects;
 using Rhino.Geometry;
 using Point3d = Rhino.Geometry.Point3d;
+using BoundingBox = Rhino.Geometry.BoundingBox;
+using Vector3d = Rhino.Geometry.Vector3d;
 
 internal partial class WindManager : AnalysisManager, IWindManager
 {
@@ -1047,7 +1039,7 @@ internal partial class WindManager : AnalysisManager, IWindManager
     }
     private void RefreshEmitterGridConduit()
     {
-        EmitterSphereHandleConduit?.RefreshEnabled();
+        SyrarixData.EmitterSphereHandleConduit?.RefreshEnabled();
         AnalysisViewportUpdateScheduler.RequestOverlayRedraw();
     }
 
