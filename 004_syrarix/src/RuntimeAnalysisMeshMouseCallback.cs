@@ -154,7 +154,7 @@ internal sealed class RuntimeAnalysisMeshMouseCallback : MouseCallback
         // flicker back.
         if (e.IsOverGumball() != GumballMode.None)
         {
-            SyrarixData.RuntimeAnalysisMeshHandleConduit?.ClearHover(suppress: true);
+            SyrarixData.RuntimeAnalysisMeshHandleConduit?.ClearHover();
             return;
         }
 
@@ -511,7 +511,7 @@ internal sealed class RuntimeAnalysisMeshMouseCallback : MouseCallback
 
         if (e.IsOverGumball() != GumballMode.None)
         {
-            SyrarixData.RuntimeAnalysisMeshHandleConduit?.ClearHover(suppress: true);
+            SyrarixData.RuntimeAnalysisMeshHandleConduit?.ClearHover();
             return;
         }
 

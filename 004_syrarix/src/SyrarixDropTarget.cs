@@ -422,7 +422,7 @@ namespace syrarix
                 Bulge = preset.Bulge,
                 Complexity = TreeParameters.Default.Complexity,
                 Seed = usePositionSeed ? HashPoint(origin) : 0,
-                CrownStyle = Enum.TryParse(preset.CrownStyle, out CrownStyle crownStyle) ? crownStyle : CrownStyle.Round,
+                CrownStyle = Enum.TryParse(preset.CrownStyle, out CrownStyle crownStyle) ? crownStyle : CrownStyle.Blob,
                 Porosity = preset.Porosity,
                 Season = SeasonResolver.DeriveActiveSeason()
             };

@@ -189,7 +189,7 @@ namespace syrarix.SceneGeneration
             terrain.Definition.IsVisible = visible;
             if (!visible)
                 SyrarixData.TerrainConduit?.RemoveTerrain(id);
-            else if (terrain.CachedCoreMesh ?? terrain.GenerateMesh() is { } mesh)
+            else if ((terrain.CachedCoreMesh ?? terrain.GenerateMesh()) is { } mesh)
                 PublishTerrainMesh(terrain, mesh);
             RaiseRegistryChanged();
         }

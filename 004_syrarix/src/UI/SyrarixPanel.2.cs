@@ -113,7 +113,7 @@ namespace syrarix.UI
         }
 
         /// <summary>Primary inset strips plus nested free-edge previews (tool cursor, HUD heights).</summary>
-        static (float left, float top, float right, float bottom) GetWindowingDockInsets(bool includeFreeEdgePreviews = true)
+        static (float Left, float Top, float Right, float Bottom) GetWindowingDockInsets(bool includeFreeEdgePreviews = true)
         {
             var left = 0f;
             var top = 0f;
@@ -192,10 +192,10 @@ namespace syrarix.UI
         }
 
         /// <summary>Committed hosts + committed free docks only — no folding previews.</summary>
-        static (float left, float top, float right, float bottom) GetCommittedWindowingDockInsets() =>
+        static (float Left, float Top, float Right, float Bottom) GetCommittedWindowingDockInsets() =>
             GetWindowingDockInsets(includeFreeEdgePreviews: false);
 
-        static (float left, float top, float right, float bottom) GetDisplayedWindowingDockInsets() =>
+        static (float Left, float Top, float Right, float Bottom) GetDisplayedWindowingDockInsets() =>
             (_windowingDispLeft, _windowingDispTop, _windowingDispRight, _windowingDispBottom);
 
         /// <summary>
@@ -449,8 +449,8 @@ namespace syrarix.UI
                 FreeWidth = freeWidth,
                 FreeHeight = Math.Max(160f, 360f),
             };
-            content.HorizontalAlignment = HorizontalAlignment.Stretch;
-            content.VerticalAlignment = VerticalAlignment.Stretch;
+            content.HorizontalAlignment = Core.HorizontalAlignment.Stretch;
+            content.VerticalAlignment = Core.VerticalAlignment.Stretch;
             win.SetContent(content);
             WireWindowingFreePanelEvents(win);
             return win;
@@ -513,7 +513,7 @@ namespace syrarix.UI
                 CommitDropOntoMain(
                     panel,
                     DockDropTarget.MainEdgeStack(edge),
-                    insertOuterSlice: false);
+                    animateSettle: false);
                 ApplyMainStripThickness(panel, thickness);
             }
             else
@@ -848,11 +848,11 @@ namespace syrarix.UI
         {
             bounds = RectangleF.Empty;
             if (ReferenceEquals(panel, _editWindow))
-                return HudSideBar.TryGetEditHudBounds(ref bounds);
+                return HudSideBar.TryGetEditHudBounds(out bounds);
             if (ReferenceEquals(panel, _insightsWindow))
-                return HudSideBar.TryGetInsightsHudBounds(ref bounds);
+                return HudSideBar.TryGetInsightsHudBounds(out bounds);
             if (ReferenceEquals(panel, _assetsWindow))
-                return HudSideBar.TryGetAssetsHudBounds(ref bounds);
+                return HudSideBar.TryGetAssetsHudBounds(out bounds);
             return false;
         }
 

@@ -740,7 +740,7 @@ public partial class SyrarixPanel : UserControl
         }
 
         BeginFreePanelRestoreMorph(panel);
-        RegisterFreeWindowingPanel(panel, animate: false);
+        RegisterFreeWindowingPanel(panel, false);
         // Runs after registration, so it sees the panel's final free origin and size.
         SnapStrandedFreePanelIntoView(panel);
         OnWindowingPlacementChanged();
@@ -971,7 +971,7 @@ public partial class SyrarixPanel : UserControl
             StutterTrace.Emit(
                 "tooltip.show",
                 shownHudPoint.Y,
-                detail: $"{shownHudPoint.X:0},{shownHudPoint.Y:0}");
+                aux: $"{shownHudPoint.X:0},{shownHudPoint.Y:0}");
         }
         return true;
     }
@@ -994,7 +994,7 @@ public partial class SyrarixPanel : UserControl
                 StutterTrace.Emit(
                     "tooltip.hide",
                     0,
-                    detail: animate ? "animate" : "instant");
+                    aux: animate ? "animate" : "instant");
             }
         }
 

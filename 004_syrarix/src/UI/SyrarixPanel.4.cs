@@ -87,7 +87,7 @@ namespace syrarix.UI
             {
                 return;
             }
-            EnsureDesktopOverlayHost(forceLayout: true, loadPersistedState: true);
+            EnsureDesktopOverlayHost(forceLayoutWhenUnchanged: true);
             if (_desktopOverlayPanel == null)
             {
                 return;
@@ -286,13 +286,13 @@ namespace syrarix.UI
             _hudOverlayPanel.SetEntry(
                 HudStatsKey,
                 _hudStatsPanel,
-                viewport => new SizeF(desiredWidth, Math.Min(desiredMaxHeight, GetHudStatsMaxHeight(viewport))),
+                viewport => new SizeF(desiredWidth, Math.Min(desiredMaxHeight, GetHudSideBarHeight(viewport))),
                 (viewport, measured) =>
                 {
                     // The measured height is clamped again here, since the viewport can shrink
                     // after measuring. The Y position is anchored at the bottom, shifted by the
                     // animated legend offset and the bottom dock inset.
-                    float height = Math.Min(measured.Height, GetHudStatsMaxHeight(viewport));
+                    float height = Math.Min(measured.Height, GetHudSideBarHeight(viewport));
                     var inset = GetDisplayedWindowingDockInsets();
                     float bottomClearance = inset.Item4 > 0 ? 4f : 0f;
                     return new RectangleF(

@@ -215,7 +215,7 @@ namespace syrarix.UI
         /// </summary>
         private static void OnSeasonInputChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
-            if (e.PropertyName == nameof(syrarix.Data.TextInput.Text) || e.PropertyName == nameof(NumericalBinding.CurrentValue))
+            if (e.PropertyName == nameof(syrarix.Data.StringBinding.Text) || e.PropertyName == nameof(NumericalBinding.CurrentValue))
             {
                 SeasonResolver.ApplyActiveSeasonToAllTrees();
             }
@@ -388,11 +388,11 @@ namespace syrarix.UI
             {
                 // When hiding, the legend slides out first and only then does the stats panel move
                 // into the freed space, so the two never overlap during the animation.
-                HudLegend.SlideOut(() => UpdateHudStatsOffset(animate: true, onComplete: () => CompleteHudLegendTransition(transitionVersion)));
+                HudLegend.SlideOut(() => UpdateHudStatsOffset(false, animate: true, onComplete: () => CompleteHudLegendTransition(transitionVersion)));
             }
             else
             {
-                UpdateHudStatsOffset(animate: true, onComplete: () => CompleteHudLegendTransition(transitionVersion));
+                UpdateHudStatsOffset(false, animate: true, onComplete: () => CompleteHudLegendTransition(transitionVersion));
             }
         }
 
@@ -499,8 +499,8 @@ namespace syrarix.UI
             float editWidth = ResolveRememberedEditWidth();
             EnsureHudOverlay();
             _editWindow = CreateProductionWindow(WindowingEditKey, "Edit", editPanel,
-                minWidth: editWidth,
-                defaultWidth: Math.Max(400f, editWidth));
+                dockThickness: editWidth,
+                freeWidth: Math.Max(400f, editWidth));
             _editWindow.TitleLeftInset = editPanel.Padding.Left;
             if (editPanel is EditContentPanel editHeader)
             {
@@ -616,8 +616,8 @@ namespace syrarix.UI
             float insightsWidth = ResolveRememberedInsightsWidth();
             EnsureHudOverlay();
             _insightsWindow = CreateProductionWindow(WindowingInsightsKey, Strings.Insights_Label, insightsPanel,
-                minWidth: insightsWidth,
-                defaultWidth: Math.Max(insightsWidth, InsightsWindowDefaultWidth));
+                dockThickness: insightsWidth,
+                freeWidth: Math.Max(insightsWidth, InsightsWindowDefaultWidth));
             _insightsWindow.TitleLeftInset = insightsPanel.Padding.Left;
             _insightsWindow.SetHeaderAccessory(_insightsFlyoutContent?.ChromeHeader);
             _insightsWindow.CloseRequested += () => SetInsightsWindowBinding(false);

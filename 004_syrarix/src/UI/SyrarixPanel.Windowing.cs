@@ -74,7 +74,7 @@ public partial class SyrarixPanel : System.Windows.Controls.UserControl
     if (wasMainShell && shell is not null)
     {
       // Main-window strip: pop-out opens local UI only — never a Rhino floater.
-      shell.ExtractArea(panel, toHudOverlay: false);
+      shell.ExtractArea(panel);
       shell.ClearEdgePreview();
     }
     else if (sourceHost is not null)
@@ -561,7 +561,7 @@ public partial class SyrarixPanel : System.Windows.Controls.UserControl
 
       var edge = panel.PreviewDrop.Edge;
       float thickness = panel.GetLayoutThickness();
-      var insets = GetWindowingDockInsets(includePreview: true);
+      var insets = GetWindowingDockInsets(includeFreeEdgePreviews: true);
       // The right-edge shift is used as an absolute amount subtracted from the width, whatever its
       // sign.
       int shift = Math.Abs(_hudRightEdgeHorizontalShift);
@@ -686,7 +686,7 @@ public partial class SyrarixPanel : System.Windows.Controls.UserControl
 
   static System.Drawing.SizeF MeasureWindowingHost(DockHostPanel host, System.Drawing.SizeF viewport)
   {
-    var insets = GetWindowingDockInsets(includePreview: true);
+    var insets = GetWindowingDockInsets(includeFreeEdgePreviews: true);
     int shift = Math.Abs(_hudRightEdgeHorizontalShift);
     float measuredThickness = PreferredHostThickness(host);
     // Only the right edge is fitted against the sidebar. Other edges keep their own thickness with
@@ -732,7 +732,7 @@ public partial class SyrarixPanel : System.Windows.Controls.UserControl
     System.Drawing.SizeF viewport,
     string excludeHostId)
   {
-    var insets = GetWindowingDockInsets(includePreview: true);
+    var insets = GetWindowingDockInsets(includeFreeEdgePreviews: true);
     int rightShift = Math.Abs(_hudRightEdgeHorizontalShift);
     float stackOffset = GetWindowingHostStackOffsetOutside(edge, stackOrder, excludeHostId);
     float leftPad = insets.Left > 0f ? insets.Left + 6f : 6f;

@@ -264,16 +264,16 @@ namespace syrarix.UI
       var oldPanel = _sideBarPanel;
       _sideBarPanel = HudSideBar.Build(
         SyrarixData.GlobalSettings,
-        geocoderAdapter: SyrarixData.GlobalSettings.LocTime.GeocoderAdapter,
-        selectionHandler: _selectionHandler,
-        iconSize: _iconSize,
+        geocoder: SyrarixData.GlobalSettings.LocTime.GeocoderAdapter,
+        onLocationSelected: _selectionHandler,
+        size: _iconSize,
         panelPadding: _panelPadding,
-        editWindowToggling: _editWindowToggle,
-        insightsSlideoutToggling: _insightsSlideoutToggle,
-        assetsWindowToggling: _assetsWindowToggle,
-        downloadAnalysisIconCallback: () => Rhino.RhinoApp.RunScript("_syrarixExportAnalysis", false),
-        assistantWidgetIcon: CreateAssistantWidgetIconBitmap(),
-        spawnAssistantWidgetCallback: SpawnAssistantWidgetFromSidebar,
+        editBinding: _editWindowToggle,
+        insightsBinding: _insightsSlideoutToggle,
+        assetsBinding: _assetsWindowToggle,
+        onExportClicked: () => Rhino.RhinoApp.RunScript("_syrarixExportAnalysis", false),
+        assistantIcon: CreateAssistantWidgetIconBitmap(),
+        onAssistantClicked: SpawnAssistantWidgetFromSidebar,
         authService: SyrarixData.AuthService);
 
       _hudOverlayPanel.SetEntry(
@@ -320,7 +320,7 @@ namespace syrarix.UI
     static global::syrarix.UI.Core.PlaceholderPanel CreateWindowingFreePanel(string key, int colorIndex)
     {
       // Dock None makes this a free-floating panel that is not attached to any edge.
-      var panel = new global::syrarix.UI.Core.PlaceholderPanel(key, colorIndex, label: null)
+      var panel = new global::syrarix.UI.Core.PlaceholderPanel(key, colorIndex, title: null)
       {
         Dock = global::syrarix.UI.Core.PlaceholderDock.None,
         IsNestedArea = false,
@@ -429,7 +429,7 @@ namespace syrarix.UI
         panel,
         viewport => MeasureWindowingFreePanel(panel, viewport),
         (viewport, size) => ArrangeWindowingFreePanel(panel, viewport, size),
-        hitTestFilter: null,
+        containsInteractivePoint: null,
         layer: HudOverlayLayer.DragLayer);
       if (!panel.IsLayoutAnimating)
         panel.Bounds = new RectangleF(panel.FreeOrigin.X, panel.FreeOrigin.Y,

@@ -251,7 +251,7 @@ namespace syrarix.UI
 			_hudOverlayPanel?.SetEntry(
 				key,
 				host,
-				measure: viewport => MeasureWindowingHost(host, viewport),
+				measureAvailable: viewport => MeasureWindowingHost(host, viewport),
 				arrange: (viewport, size) => ArrangeWindowingHost(host, viewport, size));
 			panel.ClearPreviewDrop();
 			OnWindowingPlacementChanged();

@@ -541,8 +541,8 @@ public class SyrarixSkiaControl : UserControl
             ISyrarixGpuPresenter presenter = kind switch
             {
                 PresenterKind.DComp => new SyrarixDCompPresenter(),
-                PresenterKind.Readback => new SyrarixD3DImageControl(GpuPresentationMode.Readback),
-                _ => new SyrarixD3DImageControl(GpuPresentationMode.HardwarePreferred)
+                PresenterKind.Readback => new SyrarixD3DImageControl(GpuPresentationMode.ReadbackBitmap),
+                _ => new SyrarixD3DImageControl(GpuPresentationMode.D3DImage)
             };
             presenter.ClearColor = GetSurfaceClearColor();
             // Readback has no failure handler because nothing lower remains to fall back to.

@@ -92,8 +92,8 @@ namespace syrarix.UI
             double initialBody = Math.Max(1d, Math.Min(initialContentHeight, maxBody));
             return new SkiaModalDialogSurface(content, title, dialogWidth, initialBody, maxBody, TitleBarHeight)
             {
-                HorizontalAlignment = HorizontalAlignment.Stretch,
-                VerticalAlignment = VerticalAlignment.Stretch
+                HorizontalAlignment = Core.HorizontalAlignment.Stretch,
+                VerticalAlignment = Core.VerticalAlignment.Stretch
             };
         }
 

@@ -38,7 +38,7 @@ internal static class GpuFrameReadback
             ctx.CopyResource(staging, source);
 
             // Map blocks until the copy is done, which makes this call synchronous with the GPU.
-            var mapped = ctx.Map(staging, 0, MapMode.Read, MapFlags.None);
+            var mapped = ctx.Map(staging, 0, MapMode.Read, Vortice.Direct3D11.MapFlags.None);
             try
             {
                 var bitmap = new SKBitmap(new SKImageInfo(width, height, SKColorType.Bgra8888, SKAlphaType.Premul));
