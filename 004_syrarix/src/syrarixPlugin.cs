@@ -12,6 +12,7 @@ using Rhino.DocObjects.Custom;
 using Rhino.Geometry;
 using Rhino.UI;
 using System.Net.Http;
+using System.Runtime.CompilerServices;
 using System.Net.Http.Json;
 using System.Text.Json;
 using Rhino.FileIO;
@@ -162,9 +163,7 @@ namespace syrarix
             SyrarixData.MapTileViewerConduit = new ViewportMapConduit();
             SyrarixData.MapPanMouseCallback = new MapPanMouseCallback();
             SyrarixData.ObjectGripsMouseCallback = new ObjectGripsMouseCallback();
-            SyrarixData.RuntimeAnalysisMeshMouseCallback = new RuntimeAnalysisMeshMouseCallback();
             SyrarixData.EmitterSphereMouseCallback = new EmitterSphereMouseCallback();
-            SyrarixData.DropTarget = new SyrarixDropTarget();
             SyrarixData.HelperConduit = new HelperConduit();
             SyrarixData.DiagramConduit = new DiagramConduit();
             SyrarixData.SelectorConduit = new SyrarixSelectorConduit();
@@ -176,9 +175,10 @@ namespace syrarix
             SyrarixData.PointCloudDisplayConduit = new PointCloudDisplayConduit();
             ConnectDocumentData();
 
-            Panels.RegisterPanel(this, typeof(SyrarixPanel), "Syrarix", Resources.panelIcon);
-            Panels.Show += OnPanelShow;
-            SyrarixData.SetSyrarixPanelVisible(Panels.IsPanelVisible(typeof(SyrarixPanel).GUID));
+            // The WPF panel, the drag-and-drop target and the keyboard hook exist only in Rhino for
+            // Windows; elsewhere the plug-in runs its commands without them.
+            if (OperatingSystem.IsWindows())
+                LoadWindowsParts();
 
             RhinoDoc.NewDocument += OnNewDocument;
             RhinoDoc.BeginOpenDocument += OnBeginOpenDocument;
@@ -186,11 +186,20 @@ namespace syrarix
             return LoadReturnCode.Success;
         }
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void LoadWindowsParts()
+        {
+            SyrarixData.RuntimeAnalysisMeshMouseCallback = new RuntimeAnalysisMeshMouseCallback();
+            SyrarixData.DropTarget = new SyrarixDropTarget();
+            Panels.RegisterPanel(this, typeof(SyrarixPanel), "Syrarix", Resources.panelIcon);
+            Panels.Show += OnPanelShow;
+            SyrarixData.SetSyrarixPanelVisible(Panels.IsPanelVisible(typeof(SyrarixPanel).GUID));
+        }
+
         protected override void OnShutdown()
         {
             _reportPaymentLifetime.Cancel();
             SessionMonitor.Instance.Stop();
-            Panels.Show -= OnPanelShow;
             RhinoDoc.NewDocument -= OnNewDocument;
             RhinoDoc.BeginOpenDocument -= OnBeginOpenDocument;
             RhinoDoc.EndOpenDocument -= OnEndOpenDocument;

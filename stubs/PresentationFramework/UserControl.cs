@@ -1,0 +1,10 @@
+// Runtime stand-in for WPF's PresentationFramework on a system without WPF (Linux), loaded only by the
+// programs that host the plug-in here (example/, the tests). The plug-in's panel derives from
+// UserControl; with this base class present the panel's static members that commands and the scene
+// code call (context switch, edit panel refresh) run, while nothing of WPF is ever created or drawn.
+namespace System.Windows.Controls
+{
+    public class UserControl
+    {
+    }
+}
