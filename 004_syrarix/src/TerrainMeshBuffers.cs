@@ -1,7 +1,7 @@
 using System.Threading;
 using syrarix.Core.Geometry;
 using OpenGL;
-using static OpenGL.GLConstants;
+using static OpenGL.GLWrapper;
 
 namespace syrarix;
 
@@ -34,7 +34,7 @@ internal class TerrainMeshBuffers : GLBuffersBase
     }
 
     internal SectionCache ContourSections { get; } = new();
-    internal BoundingBox Bounds;
+    internal syrarix.Core.Geometry.BoundingBox Bounds;
     public uint VboNormals;
     public uint VboColors;
 

@@ -2,7 +2,6 @@ using Eto.Forms;
 using syrarix.Data;
 using syrarix.Data.Interfaces;
 using syrarix.Data.Statistics;
-using syrarix.UI.MenuComponents;
 using syrarix.Utils;
 using Rhino;
 using Rhino.Commands;
@@ -19,7 +18,6 @@ using System.Timers;
 using static syrarix.UI.SyrarixPanel;
 using Brushes = System.Drawing.Brushes;
 using Color = System.Drawing.Color;
-using ListView = Eto.Forms.ListView;
 
 namespace syrarix
 {
@@ -139,9 +137,8 @@ namespace syrarix
             {
                 StopSimulation(
                     clearDisplayedResults: false,
-                    exportSiteMetrics: false,
-                    restorePreviousWindComfortMode: restorePreviousWindComfortMode,
-                    StreamlinesMode.Active);
+                    preserveWindComfortResults: restorePreviousWindComfortMode,
+                    preserveStreamlines: StreamlinesMode.Active);
             }
             else if (wasWindComfort)
             {
@@ -188,7 +185,7 @@ namespace syrarix
                     _activeTrailLength = desiredTrailLen;
                     // The grid and colour table are built before StartSimulation so the first
                     // solver frame already has colours to write.
-                    CreateGrid(_currentScale, doNotCheckResolutionChange: false);
+                    CreateGrid(_currentScale, lockDimensions: false);
                     GenerateActivePresentationColors();
                     _solver.SetColors(_colorTableFlat);
                     _conduit.SetColors(_colorTableFlat);
@@ -919,7 +916,7 @@ namespace syrarix
                 {
                     // The grid is rebuilt only when the document mesh was replaced now and a
                     // solver exists.
-                    CreateGrid(_currentScale, doNotCheckResolutionChange: false);
+                    CreateGrid(_currentScale, lockDimensions: false);
                     ReseedSurfaceFlowlinesLocked();
                 }
 
