@@ -12,6 +12,7 @@ using syrarix.Core.Geometry;
 using syrarix.Core.GIS.LandCover;
 using syrarix.Core.GIS.Providers;
 using syrarix.Core.ModifierStack.Geometry;
+using syrarix.Data;
 using syrarix.GIS;
 
 namespace syrarix.Commands
