@@ -58,13 +58,20 @@ public static class SkeletonRoof
             if (n < 3) continue;
             var ids = Enumerable.Range(0, n).Select(i => Node(ring[i], true)).ToList();
             for (int i = 0; i < n; i++)
-            {
-                AddEdge(ids[i], ids[(i + 1) % n]);
                 ringEdges.Add((ids[i], ids[(i + 1) % n]));
-            }
         }
         foreach (var (a, b) in skeleton)
             AddEdge(Node(a, false), Node(b, false));
+        // Outline edges are split where a skeleton segment ends on them (a ridge meeting a gable wall).
+        foreach (var (a, b) in ringEdges)
+        {
+            var on = Enumerable.Range(0, nodes.Count)
+                .Where(k => k != a && k != b && !onRing[k] && SegmentDistance(nodes[k], nodes[a], nodes[b]) <= snapTolerance)
+                .OrderBy(k => Math.Pow(nodes[k].x - nodes[a].x, 2) + Math.Pow(nodes[k].y - nodes[a].y, 2))
+                .ToList();
+            int from = a;
+            foreach (int k in on.Append(b)) { AddEdge(from, k); from = k; }
+        }
 
         // Heights: outline corners at the eaves, skeleton nodes by their distance to the outline.
         var dist = nodes.Select((p, i) => onRing[i] ? 0.0 : ringEdges.Min(e => SegmentDistance(p, nodes[e.Item1], nodes[e.Item2]))).ToList();

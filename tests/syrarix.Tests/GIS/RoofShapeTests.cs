@@ -1,0 +1,71 @@
+using syrarix.Core.GIS;
+
+namespace syrarix.Tests.GIS;
+
+public class RoofShapeTests
+{
+    private static GeoJsonFeature Building(params (string Key, object Value)[] tags) =>
+        new() { Properties = tags.ToDictionary(t => t.Key, t => t.Value) };
+
+    [Fact]
+    public void Massing_SplitsTheHeightIntoWallsAndRoofByTheTags()
+    {
+        var tagged = BuildingMassing.Resolve(Building(("height", "12"), ("roof:shape", "gable"), ("roof:height", "3")), 10f);
+        Assert.Equal(("gabled", 0f, 9f, 12f), (tagged.RoofShape, tagged.MinHeight, tagged.WallTop, tagged.RoofTop));
+
+        // no roof height: two roof levels, else a 30° pitch over half the footprint's width
+        Assert.Equal(6f, BuildingMassing.Resolve(Building(("height", "12"), ("roof:shape", "hipped"), ("roof:levels", "2")), 10f).RoofTop
+            - BuildingMassing.Resolve(Building(("height", "12"), ("roof:shape", "hipped"), ("roof:levels", "2")), 10f).WallTop);
+        Assert.Equal(12 - 5 * Math.Tan(Math.PI / 6), BuildingMassing.Resolve(Building(("height", "12"), ("roof:shape", "pyramid")), 10f).WallTop, 4);
+
+        // a roof never reaches below the part's base; flat and unknown shapes have walls to the top
+        var part = BuildingMassing.Resolve(Building(("height", "12"), ("min_height", "10"), ("roof:shape", "gabled"), ("roof:height", "5")), 10f);
+        Assert.Equal((10f, 10f), (part.MinHeight, part.WallTop));
+        var odd = BuildingMassing.Resolve(Building(("building:levels", "4"), ("roof:shape", "zigzag")), 10f);
+        Assert.Equal(("flat", 12f, 12f), (odd.RoofShape, odd.WallTop, odd.RoofTop));
+        Assert.Equal("skillion", BuildingMassing.NormalizeShape("Lean_To"));
+    }
+
+    [Fact]
+    public void FootprintBox_FollowsTheLongSideOfATurnedRectangle()
+    {
+        double c = Math.Cos(0.5), s = Math.Sin(0.5);
+        var pts = new[] { (0.0, 0.0), (20.0, 0.0), (20.0, 8.0), (0.0, 8.0) }.Select(p => (p.Item1 * c - p.Item2 * s, p.Item1 * s + p.Item2 * c)).ToList();
+        var box = FootprintBox.Of(pts);
+        Assert.Equal((20.0, 8.0), (Math.Round(box.Length, 6), Math.Round(box.Width, 6)));
+        Assert.Equal(1.0, Math.Abs(box.AxisX * c + box.AxisY * s), 6);
+        Assert.Equal(10 * c - 4 * s, box.CenterX, 6);
+        Assert.Equal(10 * s + 4 * c, box.CenterY, 6);
+    }
+
+    [Theory]
+    [InlineData("hipped", 6, 15.0)]
+    [InlineData("gabled", 4, 15.0)]
+    public void SkeletonRoof_LiftsTheRidgeAndTriangulatesEachPlane(string shape, int triangles, double ridgeZ)
+    {
+        var ring = new List<(double x, double y)> { (0, 0), (20, 0), (20, 10), (0, 10) };
+        var skeleton = shape == "hipped"
+            ? new List<((double, double), (double, double))> { ((5, 5), (15, 5)), ((0, 0), (5, 5)), ((0, 10), (5, 5)), ((20, 0), (15, 5)), ((20, 10), (15, 5)) }
+            : new List<((double, double), (double, double))> { ((0, 5), (20, 5)) };
+
+        var roof = SkeletonRoof.Build(new List<IReadOnlyList<(double x, double y)>> { ring }, skeleton, shape, 10, 5, 0.01);
+
+        Assert.NotNull(roof);
+        Assert.Equal(triangles, roof!.Triangles.Count / 3);
+        Assert.All(roof.Vertices.Where(v => v.Y == 5), v => Assert.Equal(ridgeZ, v.Z));
+        Assert.All(roof.Vertices.Where(v => v.Y != 5), v => Assert.Equal(10.0, v.Z));
+        for (int i = 0; i < roof.Triangles.Count; i += 3)
+        {
+            var (a, b, c) = (roof.Vertices[roof.Triangles[i]], roof.Vertices[roof.Triangles[i + 1]], roof.Vertices[roof.Triangles[i + 2]]);
+            Assert.True((b.X - a.X) * (c.Y - a.Y) - (b.Y - a.Y) * (c.X - a.X) > 0, "every roof face faces up");
+        }
+        // the faces cover the footprint once
+        double area = 0;
+        for (int i = 0; i < roof.Triangles.Count; i += 3)
+        {
+            var (a, b, c) = (roof.Vertices[roof.Triangles[i]], roof.Vertices[roof.Triangles[i + 1]], roof.Vertices[roof.Triangles[i + 2]]);
+            area += ((b.X - a.X) * (c.Y - a.Y) - (b.Y - a.Y) * (c.X - a.X)) / 2;
+        }
+        Assert.Equal(200, area, 6);
+    }
+}
