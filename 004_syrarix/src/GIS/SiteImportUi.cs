@@ -2,7 +2,6 @@ using Rhino;
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Windows.Threading;
 
 namespace syrarix.GIS
 {
@@ -52,24 +51,16 @@ namespace syrarix.GIS
             // callback.
             var completion = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
 
-            // async void is used because every exception is caught here and passed to the
-            // completion.
-            async void run()
+            // Every exception is caught here and passed to the completion.
+            void run()
             {
                 try
                 {
-                    var dispatcher = Dispatcher.CurrentDispatcher;
-                    if (dispatcher.HasShutdownStarted || dispatcher.HasShutdownFinished)
-                        throw new OperationCanceledException("Rhino is shutting down.", token);
-
-                    var result = await dispatcher.InvokeAsync(() =>
-                    {
-                        ValidateDocument(doc, token);
-                        // The document is checked again inside the dispatched call, since it may
-                        // have closed while the call was queued.
-                        return action();
-                    }, DispatcherPriority.Background).Task.ConfigureAwait(false);
-                    completion.TrySetResult(result);
+                    // run is on Rhino's UI thread (posted through InvokeOnUiThread below, or
+                    // called there), so the action runs here; the document is checked again
+                    // first, since it may have closed while the call was queued.
+                    ValidateDocument(doc, token);
+                    completion.TrySetResult(action());
                 }
                 catch (OperationCanceledException ex)
                 {
