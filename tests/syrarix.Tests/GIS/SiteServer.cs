@@ -9,8 +9,14 @@ namespace syrarix.Tests.GIS;
 
 /// <summary>
 /// The site-data server on a free loopback port, with the GIS address settings pointed at it for
-/// the tests of one class; the settings are put back afterwards.
+/// the tests of its collection, which run one at a time; the settings are put back afterwards.
 /// </summary>
+[CollectionDefinition(Name)]
+public sealed class SiteServerCollection : ICollectionFixture<SiteServer>
+{
+    public const string Name = "site server";
+}
+
 public sealed class SiteServer : IDisposable
 {
     public const double Lat = -1.2864, Lon = 36.8172;

@@ -6,7 +6,8 @@ using syrarix.Core.GIS.Providers;
 
 namespace syrarix.Tests.GIS;
 
-public class TerrainImportTests : IClassFixture<SiteServer>
+[Collection(SiteServerCollection.Name)]
+public class TerrainImportTests
 {
     private static float[] Vertices(CoreMesh mesh)
     {

@@ -63,8 +63,8 @@ namespace syrarix.Core.GIS.Providers
                         p.Height *= metersToDoc;
                         p.CrownWidth *= metersToDoc;
 
-                        // Scale position to Document units.
-                        trees.Add((p, utm.X * metersToDoc, utm.Y * metersToDoc, 0));
+                        // Scale position to Document units. Tiles arrive on several threads at once.
+                        lock (trees) trees.Add((p, utm.X * metersToDoc, utm.Y * metersToDoc, 0));
                     }
                 }
             }, logger, onProgress, ct);
