@@ -302,6 +302,8 @@ namespace OpenGL
         public static glPopMatrixProc glPopMatrix;
         public delegate void glPushMatrixProc();
         public static glPushMatrixProc glPushMatrix;
+        public delegate void glReadPixelsProc(int x, int y, int width, int height, uint format, uint type, IntPtr pixels);
+        public static glReadPixelsProc glReadPixels;
         public delegate void glShaderSourceProc(uint shader, int count, string[] source, int[] length);
         public static glShaderSourceProc glShaderSource;
         public delegate void glStencilFuncProc(uint func, int reference, uint mask);

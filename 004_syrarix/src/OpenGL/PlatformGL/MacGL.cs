@@ -265,6 +265,8 @@ namespace OpenGL.PlatformGL {
     public static extern void glColorPointer(int size, uint type, int stride, IntPtr pointer);
     [DllImport(OPENGL_LIB, EntryPoint = "glGetString")]
     public static extern IntPtr glGetString(uint name);
+    [DllImport(OPENGL_LIB, EntryPoint = "glReadPixels")]
+    public static extern void glReadPixels(int x, int y, int width, int height, uint format, uint type, IntPtr pixels);
     [DllImport(OPENGL_LIB, EntryPoint = "glStencilFunc")]
     public static extern void glStencilFunc(uint func, int reference, uint mask);
     [DllImport(OPENGL_LIB, EntryPoint = "glStencilMask")]

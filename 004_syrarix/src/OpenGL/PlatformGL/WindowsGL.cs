@@ -201,6 +201,9 @@ namespace OpenGL.PlatformGL
         [DllImport(OPENGL_LIB, EntryPoint = "glGetString")]
         public static extern IntPtr glGetString(UInt32 name);
 
+        [DllImport(OPENGL_LIB, EntryPoint = "glReadPixels")]
+        public static extern void glReadPixels(Int32 x, Int32 y, Int32 width, Int32 height, UInt32 format, UInt32 type, IntPtr pixels);
+
         [DllImport(OPENGL_LIB, EntryPoint = "glStencilFunc")]
         public static extern void glStencilFunc(UInt32 func, Int32 reference, UInt32 mask);
 
