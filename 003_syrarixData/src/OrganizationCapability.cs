@@ -10,4 +10,5 @@ public enum OrganizationCapability
     /// Miro is a capability kept apart from the features.
     /// </summary>
     Miro,
+    MiroExport = Miro,
 }

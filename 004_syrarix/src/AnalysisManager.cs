@@ -197,7 +197,7 @@ namespace syrarix
 
         protected virtual bool SuppressSupersededCompletion => false;
         public bool IgnoreBVH { get; set; }
-        public virtual AnalysisEngine AnalysisEngine => AnalysisEngine.None;
+        public virtual AnalysisEngine AnalysisEngine => AnalysisEngine.Optix;
         public virtual AnalysisHandlingFlags AnalysisHandlingFlags => AnalysisHandlingFlags.Default;
 
         public OptixManager OptixManager => _optixManager;
@@ -352,7 +352,7 @@ namespace syrarix
         protected float ToSceneY(double worldY) => (float)(_hasSceneOrigin ? worldY - _sceneOriginWorld.Y : worldY);
         protected float ToSceneZ(double worldZ) => (float)(_hasSceneOrigin ? worldZ - _sceneOriginWorld.Z : worldZ);
 
-        internal Vector3f ToSceneCoreVectorf(Point3d worldPoint) =>
+        internal syrarix.Core.Geometry.Vector3f ToSceneCoreVectorf(Point3d worldPoint) =>
             ToScenePoint(worldPoint).ToCoreVectorf();
 
         protected Transform GetSceneToWorldTransform()
@@ -2080,12 +2080,12 @@ namespace syrarix
                 }
                 if (value is AnalysisMesh analysisMesh)
                 {
-                    value.AddUserData(Id, tint: false);
+                    value.AddUserData(Id, isBaseMesh: false);
                     _analysisMeshes[key] = analysisMesh;
                 }
                 else
                 {
-                    value.AddUserData(Id, tint: true);
+                    value.AddUserData(Id, isBaseMesh: true);
                     _baseMeshes[key] = value;
                 }
             }
@@ -2137,7 +2137,7 @@ namespace syrarix
                 _analysisMeshesCache = null;
                 isAnalysisMesh = true;
                 if (Enabled && UsesAnalysisMeshDisplayOverride)
-                    analysisMesh.OverrideDisplayAttributes(overrideIt: true);
+                    analysisMesh.OverrideDisplayAttributes(enable: true);
             }
             else
             {
@@ -2199,7 +2199,7 @@ namespace syrarix
                     {
                         analysisMeshAdded = true;
                         if (Enabled && UsesAnalysisMeshDisplayOverride)
-                            newAnalysisMesh.OverrideDisplayAttributes(overrideIt: true);
+                            newAnalysisMesh.OverrideDisplayAttributes(enable: true);
                     }
                     else
                     {

@@ -62,12 +62,12 @@ namespace syrarix
             // instance, so the list order is the order used when iterating managers.
             _collection         = new List<AnalysisManager>
             {
-                _sunlightManager     = new SunlightManager(),
-                _daylightManager     = new DaylightManager(),
-                _windManager         = new WindManager(),
-                _earthworksManager   = new EarthworksManager(),
-                _viewsManager        = new ViewsManager(),
-                _stormwaterManager   = new StormwaterManager()
+                (_sunlightManager     = new SunlightManager()),
+                (_daylightManager     = new DaylightManager()),
+                (_windManager         = new WindManager()),
+                (_earthworksManager   = new EarthworksManager()),
+                (_viewsManager        = new ViewsManager()),
+                (_stormwaterManager   = new StormwaterManager())
             };
             _activeCollection = new List<AnalysisManager>();
         }
@@ -90,7 +90,7 @@ namespace syrarix
                 if (analysisManager.Enabled && baseMesh.HasPendingChanges)
                 {
                     baseMesh.Refresh();
-                    analysisManager.ReplaceInBVH(baseMesh.Id, updateSeasonCount: true);
+                    analysisManager.ReplaceInBVH(baseMesh.Id, clearCache: true);
                     baseMesh.HasPendingChanges        = false;
                     baseMesh.HasPendingSeasonChange   = false;
                 }
@@ -133,9 +133,9 @@ namespace syrarix
             if (refreshSeasonIds == null) return;
             foreach (var id in refreshSeasonIds)
             {
-                // updateActiveSeasonCount is false here, unlike the full refresh above, which
-                // passes updateSeasonCount: true.
-                analysisManager.ApplyActiveTreeSeasonInBVH(id, updateActiveSeasonCount: false);
+                // clearCache is false here, unlike the full refresh above, which passes
+                // clearCache: true.
+                analysisManager.ApplyActiveTreeSeasonInBVH(id, clearCache: false);
             }
         }
 
@@ -317,7 +317,7 @@ namespace syrarix
                                     }
                                     catch { }
 
-                                    count.StatusBarUpdatePercentage(total, ref invokeCount, "Processing", "");
+                                    ExtensionMethods.StatusBarUpdatePercentage(count, total, ref invokeCount, "Processing", "");
                                     count++;
                                 }
                             }
@@ -336,7 +336,7 @@ namespace syrarix
                                     {
                                     }
 
-                                    count.StatusBarUpdatePercentage(total, ref invokeCount, "Processing", "");
+                                    ExtensionMethods.StatusBarUpdatePercentage(count, total, ref invokeCount, "Processing", "");
                                     count++;
                                 }
                             }
@@ -398,7 +398,7 @@ namespace syrarix
             StopIfBlocked(FeatureName.Microclimate, _windManager.MicroclimateToggle);
             StopIfBlocked(FeatureName.Earthworks, _earthworksManager.Toggle);
             StopIfBlocked(FeatureName.Views, _viewsManager.Toggle);
-            StopIfBlocked(FeatureName.Storm, _stormwaterManager.Toggle);
+            StopIfBlocked(FeatureName.Stormwater, _stormwaterManager.Toggle);
         }
         #endregion
 

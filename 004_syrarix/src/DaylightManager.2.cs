@@ -72,11 +72,11 @@ partial class DaylightManager : AnalysisManager, IDaylightManager
 
     [Persistable]
     [LogUsage("Daylight_MinNormalAngle")]
-    public NumericalBinding MinNormalAngle { get; private set; } = new() { Name = "Min angle", MinValue = 0, MaxValue = 180, CurrentValue = 0, Increment = 1, Unit = Unit.Degrees };
+    public NumericalBinding MinNormalAngle { get; private set; } = new() { Name = "Min angle", MinValue = 0, MaxValue = 180, CurrentValue = 0, Increment = 1, Unit = Unit.Degree };
 
     [Persistable]
     [LogUsage("Daylight_MaxNormalAngle")]
-    public NumericalBinding MaxNormalAngle { get; private set; } = new() { Name = "Max angle", MinValue = 0, MaxValue = 180, CurrentValue = 110, Increment = 1, Unit = Unit.Degrees };
+    public NumericalBinding MaxNormalAngle { get; private set; } = new() { Name = "Max angle", MinValue = 0, MaxValue = 180, CurrentValue = 110, Increment = 1, Unit = Unit.Degree };
 
     [Persistable]
     [LogUsage("Daylight_ReceiverCoverDistance")]
@@ -175,21 +175,21 @@ partial class DaylightManager : AnalysisManager, IDaylightManager
     {
         // The ids are captured after the interactive command returns, so the active scope's saved
         // list reflects its result.
-        this.RunWithRhinoFocus(() => SyrarixAddAnalysisGeometry.Execute(this, false, allowInteractiveBaseSelection: true, finalizeOperation: true), true);
+        ExtensionMethods.RunWithRhinoFocus(() => SyrarixAddAnalysisGeometry.Execute(this, false, allowPreselection: true, triggerAnalysis: true), true);
         CaptureActiveAnalysisIds();
     }
 
     [AiTool("Prompts the user to add surfaces to the current daylight analysis in the Rhino viewport. Interactive.")]
     public void AddAnalysisObjects()
     {
-        this.RunWithRhinoFocus(() => SyrarixAddAnalysisGeometry.Execute(this, appendToExistingSelection: true, allowInteractiveBaseSelection: true, finalizeOperation: true), true);
+        ExtensionMethods.RunWithRhinoFocus(() => SyrarixAddAnalysisGeometry.Execute(this, appendMode: true, allowPreselection: true, triggerAnalysis: true), true);
         CaptureActiveAnalysisIds();
     }
 
     [AiTool("Prompts the user to remove selected surfaces from the current daylight analysis in the Rhino viewport. Interactive.")]
     public void RemoveAnalysisObjects()
     {
-        this.RunWithRhinoFocus(() => SyrarixRemoveGeometry.RemoveAnalysis(this), true);
+        ExtensionMethods.RunWithRhinoFocus(() => SyrarixRemoveGeometry.RemoveAnalysis(this), true);
         CaptureActiveAnalysisIds();
     }
 
@@ -207,19 +207,19 @@ partial class DaylightManager : AnalysisManager, IDaylightManager
     [AiTool("Prompts the user to select obstruction context geometry for daylight analysis in the Rhino viewport. Interactive.")]
     public void SelectContextObjects()
     {
-        this.RunWithRhinoFocus(() => SyrarixAddContextGeometry.Execute(this, false, true), true);
+        ExtensionMethods.RunWithRhinoFocus(() => SyrarixAddContextGeometry.Execute(this, false, true), true);
     }
 
     [AiTool("Prompts the user to add obstruction context geometry to the current daylight analysis in the Rhino viewport. Interactive.")]
     public void AddContextObjects()
     {
-        this.RunWithRhinoFocus(() => SyrarixAddContextGeometry.Execute(this, true, true), true);
+        ExtensionMethods.RunWithRhinoFocus(() => SyrarixAddContextGeometry.Execute(this, true, true), true);
     }
 
     [AiTool("Prompts the user to remove selected obstruction context objects from the current daylight analysis in the Rhino viewport. Interactive.")]
     public void RemoveContextObjects()
     {
-        this.RunWithRhinoFocus(() => SyrarixRemoveGeometry.RemoveContext(this), true);
+        ExtensionMethods.RunWithRhinoFocus(() => SyrarixRemoveGeometry.RemoveContext(this), true);
     }
 
     public void ClearContextObjects()
@@ -244,7 +244,7 @@ partial class DaylightManager : AnalysisManager, IDaylightManager
 
     public void SelectStatisticsArea()
     {
-        this.RunWithRhinoFocus(() => SyrarixSelectStatsArea.Execute(this), true);
+        ExtensionMethods.RunWithRhinoFocus(() => SyrarixSelectStatsArea.Execute(this), true);
     }
 
     public void ClearStatisticsSelection()

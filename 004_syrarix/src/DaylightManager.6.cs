@@ -410,7 +410,7 @@ namespace syrarix
         // A buffer needs prewarming when it has no VAO or texture yet, or when a mesh or texture
         // update is still pending.
         if (buffers is not null && (buffers.VaoId == 0 || buffers.TextureId == 0 ||
-            buffers.MeshUpdate != UpdateStatus.None || buffers.TextureUpdate != UpdateStatus.None))
+            buffers.MeshUpdate != UpdateType.None || buffers.TextureUpdate != UpdateType.None))
         {
           return true;
         }

@@ -608,7 +608,7 @@ namespace syrarix
         public event EventHandler<AnalysisStatisticsResult> StatisticsUpdated;
         public HashSet<Guid> StatisticsSelection { get; private set; }
 
-        public override FeatureName FeatureName => FeatureName.daylight;
+        public override FeatureName FeatureName => FeatureName.Daylight;
 
         public override bool Enabled => Toggle.Active;
 

@@ -136,16 +136,16 @@ namespace syrarix
         public BooleanBinding Toggle { get; private set; } = new BooleanBinding() { Active = false };
 
         [LogUsage("Earthworks_Resolution")]
-        public NumericalBinding Resolution { get; private set; } = new NumericalBinding() { Name = Strings.Resolution_Label, MinValue = 0.2, MaxValue = 5.0, CurrentValue = 1.0, Increment = 0.1, Unit = Unit.p_Dimensionless_Integer };
+        public NumericalBinding Resolution { get; private set; } = new NumericalBinding() { Name = Strings.Resolution_Label, MinValue = 0.2, MaxValue = 5.0, CurrentValue = 1.0, Increment = 0.1, Unit = Unit.None };
 
         [LogUsage("Earthworks_Gradient")]
         public GradientBinding Gradient { get; private set; } = GradientDefaults.CreateEarthworksCutFill(2.0);
 
         [LogUsage("Earthworks_MaxDepth")]
-        public NumericalBinding MaxDepth { get; private set; } = new NumericalBinding() { Name = "Max depth", MinValue = 0.5, MaxValue = 10.0, CurrentValue = 2.0, Increment = 0.5, Unit = Unit.p_Dimensionless_Integer };
+        public NumericalBinding MaxDepth { get; private set; } = new NumericalBinding() { Name = "Max depth", MinValue = 0.5, MaxValue = 10.0, CurrentValue = 2.0, Increment = 0.5, Unit = Unit.None };
 
         [LogUsage("Earthworks_BinSize")]
-        public NumericalBinding BinSize { get; private set; } = new NumericalBinding() { Name = "Bin size", MinValue = 0.1, MaxValue = 0.5, CurrentValue = 0.2, Increment = 0.1, Unit = Unit.p_Dimensionless_Integer };
+        public NumericalBinding BinSize { get; private set; } = new NumericalBinding() { Name = "Bin size", MinValue = 0.1, MaxValue = 0.5, CurrentValue = 0.2, Increment = 0.1, Unit = Unit.None };
 
         [Persistable]
         [LogUsage("Earthworks_StatisticsExpanded")]
@@ -448,7 +448,7 @@ namespace syrarix
 
                 mesh.SwapBuffers();
                 mesh.MarkHostBitmapAuthoritative();
-                mesh.CommitPendingUpdates(useCpuAnalysisBitmapInterop: true);
+                mesh.CommitPendingUpdates(true);
             }
         }
 
@@ -532,7 +532,7 @@ namespace syrarix
                         0,
                         noDataColor,
                         noDataColor,
-                        isEarthworks: true))
+                        true))
                 {
                     // One failed mesh sends the caller to a full rerun. Meshes recoloured before
                     // it stay committed.

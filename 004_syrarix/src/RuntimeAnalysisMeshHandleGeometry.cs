@@ -1,3 +1,4 @@
+using Rhino;
 using Rhino.Display;
 using Rhino.Geometry;
 using System;

@@ -99,7 +99,7 @@ class StormwaterManager : AnalysisManager, IStormwaterManager
         MaxValue = 200,
         CurrentValue = 50,
         Increment = 5,
-        Unit = Unit.MillimetresPerHour
+        Unit = Unit.MillimeterPerHour
     };
 
     [Persistable]
@@ -115,7 +115,7 @@ class StormwaterManager : AnalysisManager, IStormwaterManager
         MaxValue = 1000,      // 1000mm = 1.0m maximum
         CurrentValue = 500, // 500mm = 0.5m default range
         Increment = 10, // 10mm increments
-        Unit = Unit.Millimetres
+        Unit = Unit.Millimeter
     };
 
     // --- Velocity visualization ---
@@ -137,7 +137,7 @@ class StormwaterManager : AnalysisManager, IStormwaterManager
         MaxValue = 10,
         CurrentValue = 2,
         Increment = 0.1,
-        Unit = Unit.MetersPerSecond
+        Unit = Unit.MeterPerSecond
     };
 
     [Persistable]
@@ -186,7 +186,7 @@ class StormwaterManager : AnalysisManager, IStormwaterManager
         MaxValue = 100,
         CurrentValue = 50,
         Increment = 1,
-        Unit = Unit.Meters
+        Unit = Unit.Meter
     };
 
     [Persistable]
@@ -209,7 +209,7 @@ class StormwaterManager : AnalysisManager, IStormwaterManager
         MaxValue = 24,
         CurrentValue = 4,
         Increment = 0.5,
-        Unit = Unit.Hours 
+        Unit = Unit.Hour 
     };
 
     public NumericalBinding TimelinePosition { get; private set; } = new()
@@ -219,7 +219,7 @@ class StormwaterManager : AnalysisManager, IStormwaterManager
         MaxValue = 0,
         CurrentValue = 0,
         Increment = 1,
-        Unit = Unit.Minutes
+        Unit = Unit.Minute
     };
 
     public BooleanBinding IsSimulationRunning { get; private set; } = new() { Active = false };
@@ -237,13 +237,13 @@ class StormwaterManager : AnalysisManager, IStormwaterManager
         MinValue = 0,
         MaxValue = 1000,
         CurrentValue = 0,
-        Unit = Unit.RealTimeFactor
+        Unit = Unit.Multiplier
     };
 
     public string LiveMetricLabel => "real-time";
-    public Unit LiveMetricUnit => Unit.RealTimeFactor;
+    public Unit LiveMetricUnit => Unit.Multiplier;
     public double PlaybackTimeUnitScale => 60.0;
-    public SimulationElapsedTimeFormat ElapsedTimeFormat => SimulationElapsedTimeFormat.Clock;
+    public SimulationElapsedTimeFormat ElapsedTimeFormat => SimulationElapsedTimeFormat.HoursMinutesSeconds;
     public int CurrentIteration => _solver?.Iteration ?? 0;
     public double CurrentSimulationSeconds => _solver?.SimulationTime ?? 0.0;
     public double TargetDurationSeconds => SimulationDuration.CurrentValue * 3600.0;
@@ -282,7 +282,7 @@ class StormwaterManager : AnalysisManager, IStormwaterManager
         MaxValue = 2,
         CurrentValue = 1,
         Increment = 0.1,
-        Unit = Unit.Meters
+        Unit = Unit.Meter
     };
 
     public override bool Enabled => Toggle.Active;
@@ -659,7 +659,7 @@ class StormwaterManager : AnalysisManager, IStormwaterManager
                 number,
                 0,
                 latestTimeMin,
-                Unit.Minutes,
+                Unit.Minute,
                 PlaybackTimeUnitScale,
                 playbackDurationSeconds,
                 _terrain,
@@ -1296,7 +1296,7 @@ class StormwaterManager : AnalysisManager, IStormwaterManager
             rangePercentOfTotal,
             0,
             0,
-            isTotal: true));
+            isTotalRow: true));
 
         var note = filterActive
             ? "Legend filter active. Percentages still refer to the full model."
@@ -2742,27 +2742,27 @@ class StormwaterManager : AnalysisManager, IStormwaterManager
                     SampleTerrainAndStart(resetModeToLive: true);
                 }
             },
-            revealViewport: true);
+            cancelActiveCommand: true);
     }
 
     public void RemoveTerrainMesh()
     {
         ExtensionMethods.RunWithRhinoFocus(
             () => SyrarixRemoveGeometry.RemoveAnalysis(this),
-            revealViewport: true);
+            cancelActiveCommand: true);
     }
     public void ClearTerrainMesh()
     {
         StopSimulation();
-        ClearAnalysisMeshes(showPreviewOnFailure: true);
+        ClearAnalysisMeshes(triggerAnalysis: true);
     }
     public void AddBuildingObjects() => ExtensionMethods.RunWithRhinoFocus(
-        () => SyrarixAddContextGeometry.Execute(this, appendMode: true, showPreviewOnFailure: true),
-        revealViewport: true);
+        () => SyrarixAddContextGeometry.Execute(this, appendMode: true, allowPreselection: true),
+        cancelActiveCommand: true);
     public void RemoveBuildingObjects() => ExtensionMethods.RunWithRhinoFocus(
         () => SyrarixRemoveGeometry.RemoveContext(this),
-        revealViewport: true);
-    public void ClearBuildingObjects() => ClearBaseMeshes(showPreviewOnFailure: true);
+        cancelActiveCommand: true);
+    public void ClearBuildingObjects() => ClearBaseMeshes(triggerAnalysis: true);
     public void SetRainRate(float rateMillimetersPerHour)
     {
         lock (_solverLock)

@@ -87,7 +87,7 @@ namespace syrarix
                     // restored, so stale day images never appear in live view.
                     if (!IsSeasonalRecordingCurrent())
                     {
-                        ResetSeasonalPlaybackState(discardResults: true);
+                        ResetSeasonalPlaybackState(clearSnapshots: true);
                         return;
                     }
 
@@ -105,7 +105,7 @@ namespace syrarix
                     // enough.
                     if (!RestoreSeasonalSnapshot(analysisMeshes, todaysSnapshot, todaysBackSnapshot))
                     {
-                        ResetSeasonalPlaybackState(discardResults: true);
+                        ResetSeasonalPlaybackState(clearSnapshots: true);
                         return;
                     }
 
@@ -197,7 +197,7 @@ namespace syrarix
             _displayPrewarmRequested = false;
             // The analysis is stopped before shadow and GPU resources are released so no running
             // step uses freed buffers.
-            RequestSeasonalAnalysisStop(discardLatents: false);
+            RequestSeasonalAnalysisStop();
             _conduit.Enabled = false;
             ReleaseShadowInterop();
             ShadowMapBuffers.Cleanup();

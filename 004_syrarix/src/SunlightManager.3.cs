@@ -155,7 +155,7 @@ namespace syrarix
             }
 
             AddAreaStatisticRows(stats, rows, totalArea);
-            stats.Add(new syrarix.Data.Statistics.AnalysisStatistic("Total", totalArea, 100.0, 0.0, 0, IsTotalRow: true));
+            stats.Add(new syrarix.Data.Statistics.AnalysisStatistic("Total", totalArea, 100.0, 0.0, 0, isTotalRow: true));
             return true;
         }
 
@@ -287,7 +287,7 @@ namespace syrarix
             };
 
             AddAreaStatisticRows(stats, rows, totalArea);
-            stats.Add(new syrarix.Data.Statistics.AnalysisStatistic("Total", totalArea, 100.0, 0.0, 0, IsTotalRow: true));
+            stats.Add(new syrarix.Data.Statistics.AnalysisStatistic("Total", totalArea, 100.0, 0.0, 0, isTotalRow: true));
             return true;
         }
 
@@ -390,7 +390,7 @@ namespace syrarix
             };
 
             AddAreaStatisticRows(stats, rows, totalArea);
-            stats.Add(new syrarix.Data.Statistics.AnalysisStatistic("Total", totalArea, 100.0, 0.0, 0, IsTotalRow: true));
+            stats.Add(new syrarix.Data.Statistics.AnalysisStatistic("Total", totalArea, 100.0, 0.0, 0, isTotalRow: true));
             return true;
         }
 

@@ -43,13 +43,13 @@ namespace syrarix
         [LogUsage("Sunlight_ShadowHour")]  
         [Persistable] public NumericalBinding ShadowHour { get; private set; } = new() { Name = Strings.Hours_Label, MinValue = 0, MaxValue = 23, CurrentValue = 11, Increment = 1 };
         [LogUsage("Sunlight_Resolution")]  
-        [Persistable] public NumericalBinding Resolution { get; private set; } = new() { Name = Strings.Resolution_Label, MinValue = 0.2, MaxValue = 2.5, CurrentValue = 1, Increment = 0.1, Unit = Unit.Meters };
+        [Persistable] public NumericalBinding Resolution { get; private set; } = new() { Name = Strings.Resolution_Label, MinValue = 0.2, MaxValue = 2.5, CurrentValue = 1, Increment = 0.1, Unit = Unit.Meter };
         [LogUsage("Sunlight_TemporalResolution")] 
-        [Persistable] public NumericalBinding TemporalResolution { get; private set; } = new() { Name = Strings.TemporalResolution_Label, MinValue = 10, MaxValue = 60, CurrentValue = 60, Increment = 10, Unit = Unit.Minutes};
+        [Persistable] public NumericalBinding TemporalResolution { get; private set; } = new() { Name = Strings.TemporalResolution_Label, MinValue = 10, MaxValue = 60, CurrentValue = 60, Increment = 10, Unit = Unit.Minute};
         [LogUsage("Sunlight_DoubleSidedAnalysis")] 
         [Persistable] public BooleanBinding DoubleSidedAnalysis { get; private set; } = new() { Active = false };
         [LogUsage("Sunlight_ReceiverCoverDistance")] 
-        [Persistable] public NumericalBinding ReceiverCoverDistance { get; private set; } = new() { Name = "Max gap", MinValue = 0, MaxValue = 5, CurrentValue = 1, Increment = 0.1, Unit = Unit.Meters };
+        [Persistable] public NumericalBinding ReceiverCoverDistance { get; private set; } = new() { Name = "Max gap", MinValue = 0, MaxValue = 5, CurrentValue = 1, Increment = 0.1, Unit = Unit.Meter };
         [LogUsage("Sunlight_Gradient")]    
         [Persistable] public GradientBinding Gradient { get; private set; } = GradientDefaults.CreateSunlight();
         [LogUsage("Sunlight_ShadowColor")] 
@@ -82,7 +82,7 @@ namespace syrarix
             MaxValue = 500,
             CurrentValue = 50,
             Increment = 5,
-            Unit = Unit.Meters
+            Unit = Unit.Meter
         };
         [LogUsage("Sunlight_SunPathArrowLength")]
         [Persistable] public NumericalBinding SunPathArrowLength { get; private set; } = new()
@@ -92,7 +92,7 @@ namespace syrarix
             MaxValue = 500,
             CurrentValue = 40,
             Increment = 5,
-            Unit = Unit.Meters
+            Unit = Unit.Meter
         };
         private double _energyGradientMax = 10;
         [LogUsage("Sunlight_EnergyMode")] 

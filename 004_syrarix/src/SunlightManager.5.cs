@@ -217,7 +217,7 @@ internal partial class SunlightManager : AnalysisManager, ISunlightManager
     /// </summary>
     private void ShadowMode_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
     {
-        if (e.PropertyName != nameof(NumericalBinding.Active))
+        if (e.PropertyName != nameof(BooleanBinding.Active))
         {
             return;
         }
@@ -266,7 +266,7 @@ internal partial class SunlightManager : AnalysisManager, ISunlightManager
         Data.SyrarixData.GlobalSettings.LocTime.Date = CreateSolarDateTime(year, day, GetRhinoSunSyncHour());
         // Trees are switched to the active season without redrawing here; the returned arguments
         // name the objects that changed, and are null when nothing changed.
-        var seasonArgs = SceneGeneration.SeasonResolver.ApplyActiveSeasonToAllTrees(updateVisuals: false, seasonalUiManager: this);
+        var seasonArgs = SceneGeneration.SeasonResolver.ApplyActiveSeasonToAllTrees(false, this);
 
         RefreshConduitEnabled();
 
@@ -316,7 +316,7 @@ internal partial class SunlightManager : AnalysisManager, ISunlightManager
     /// </summary>
     private void SeasonMode_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
     {
-        if (e.PropertyName != nameof(NumericalBinding.Active))
+        if (e.PropertyName != nameof(BooleanBinding.Active))
         {
             return;
         }
@@ -351,7 +351,7 @@ internal partial class SunlightManager : AnalysisManager, ISunlightManager
             }
             else
             {
-                ResetSeasonalPlaybackState(clearCachedSolutions: true);
+                ResetSeasonalPlaybackState(clearSnapshots: true);
             }
         }
 
@@ -367,7 +367,7 @@ internal partial class SunlightManager : AnalysisManager, ISunlightManager
 
         // The manager is passed only while analysis is on, so seasonal UI feedback is given only
         // when results will follow.
-        var combinedArgs = SceneGeneration.SeasonResolver.ApplyActiveSeasonToAllTrees(updateVisuals: false, seasonalUiManager: Toggle.Active ? this : null);
+        var combinedArgs = SceneGeneration.SeasonResolver.ApplyActiveSeasonToAllTrees(false, Toggle.Active ? this : null);
         if (!Toggle.Active)
         {
             return;
@@ -489,7 +489,7 @@ internal partial class SunlightManager : AnalysisManager, ISunlightManager
     /// </summary>
     private void MultipleColorsMode_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
     {
-        if (e.PropertyName == nameof(NumericalBinding.Active))
+        if (e.PropertyName == nameof(BooleanBinding.Active))
         {
             ClearStatisticsAndInvalidate();
         }
@@ -500,7 +500,7 @@ internal partial class SunlightManager : AnalysisManager, ISunlightManager
 
     private void FocusShadowAddedOnly_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
     {
-        if (e.PropertyName != nameof(NumericalBinding.Active))
+        if (e.PropertyName != nameof(BooleanBinding.Active))
         {
             return;
         }
@@ -518,7 +518,7 @@ internal partial class SunlightManager : AnalysisManager, ISunlightManager
 
     private void DoubleSidedAnalysis_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
     {
-        if (e.PropertyName != nameof(NumericalBinding.Active))
+        if (e.PropertyName != nameof(BooleanBinding.Active))
         {
             return;
         }
@@ -591,9 +591,9 @@ internal partial class SunlightManager : AnalysisManager, ISunlightManager
     {
         // Only visibility, numeric and colour changes affect the sun path drawing; other
         // notifications are ignored.
-        if (e.PropertyName != nameof(NumericalBinding.Active)
+        if (e.PropertyName != nameof(BooleanBinding.Active)
             && e.PropertyName != nameof(NumericalBinding.CurrentValue)
-            && e.PropertyName != nameof(NumericalBinding.Color))
+            && e.PropertyName != nameof(ColorBinding.Color))
         {
             return;
         }
@@ -608,7 +608,7 @@ internal partial class SunlightManager : AnalysisManager, ISunlightManager
     /// </summary>
     private void EnergyMode_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
     {
-        if (e.PropertyName != nameof(NumericalBinding.Active))
+        if (e.PropertyName != nameof(BooleanBinding.Active))
         {
             return;
         }
@@ -635,7 +635,7 @@ internal partial class SunlightManager : AnalysisManager, ISunlightManager
 
     private void PlantingMode_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
     {
-        if (e.PropertyName != nameof(NumericalBinding.Active))
+        if (e.PropertyName != nameof(BooleanBinding.Active))
         {
             return;
         }
@@ -661,7 +661,7 @@ internal partial class SunlightManager : AnalysisManager, ISunlightManager
 
     private void PlantingColor_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
     {
-        if (e.PropertyName != nameof(NumericalBinding.Color))
+        if (e.PropertyName != nameof(ColorBinding.Color))
         {
             return;
         }

@@ -22,6 +22,7 @@ using Eto.Forms;
 
 namespace syrarix
 {
+    using Vector3f = syrarix.Core.Geometry.Vector3f;
     /// <summary>
     /// Manages sunlight analysis functionality for the 3D viewport.
     /// </summary>
@@ -126,7 +127,7 @@ namespace syrarix
             SunlightProfiling.Mark("apply_resolution_change_start", $"value={Resolution.CurrentValue:R}");
             // A new spacing changes the receiver grid, so eligibility and basis statistics are
             // marked dirty before Spacing is set.
-            MarkReceiverEligibilityDirty(resetBasisStatistics: true);
+            MarkReceiverEligibilityDirty(true);
             if (IsSeasonalAnalysisModeActive())
                 ResetSeasonalAnalysisForInputChange();
 
@@ -274,12 +275,12 @@ namespace syrarix
             {
                 // Still colour geometry with the new season even when analysis is off
                 if (startDateChanged)
-                    SeasonResolver.ApplyActiveSeasonToAllTrees(recolor: false);
+                    SeasonResolver.ApplyActiveSeasonToAllTrees(false);
                 return;
             }
 
             // Colour geometry with the new season before kicking off analysis
-            var seasonArgs = startDateChanged ? SeasonResolver.ApplyActiveSeasonToAllTrees(recolor: false, manager: this) : null;
+            var seasonArgs = startDateChanged ? SeasonResolver.ApplyActiveSeasonToAllTrees(false, this) : null;
             TriggerAnalysis(seasonArgs ?? new ObjectManagementEventArgs());
         }
 
@@ -350,7 +351,7 @@ namespace syrarix
                         if (isEnergy)
                         {
                             var series = GenerateProjectSunEnergySeries(latitude, longitude, month, dayOfMonth,
-                                startHour, endHour, minuteStep, sky, smoothMorning: true);
+                                startHour, endHour, minuteStep, sky, fullDay: false);
                             totalVectors += series.Vectors.Length;
                         }
                         else
@@ -460,7 +461,7 @@ namespace syrarix
                 int month = dt.Month;
                 int day = dt.Day;
                 var series = GenerateProjectSunEnergySeries(latitude, longitude, month, day,
-                    startHour, endHour, minuteStep, sky, smoothMorning: true);
+                    startHour, endHour, minuteStep, sky, fullDay: false);
                 daily[i] = series.TotalEnergy;
             }
 
@@ -557,7 +558,7 @@ namespace syrarix
         private void ClearSeasonalAnalysisStateForInputChange()
         {
             _seasonalAnalysisStartRequested = false;
-            RequestSeasonalAnalysisStop("Seasonal sunlight settings changed", clearPending: false, preserveResults: false, liveFollow: false);
+            RequestSeasonalAnalysisStop("Seasonal sunlight settings changed", updateLiveBinding: false, pause: false);
             ClearPendingAnalysisRerun();
             ResetSeasonalPlaybackState(clearSnapshots: true);
         }

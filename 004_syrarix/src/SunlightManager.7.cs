@@ -1,4 +1,5 @@
 namespace syrarix;
+using Vector3f = syrarix.Core.Geometry.Vector3f;
 
 using System.Collections.Concurrent;
 using System.Drawing;
@@ -143,7 +144,7 @@ internal partial class SunlightManager : AnalysisManager, ISunlightManager
     /// vector seen is kept. Non-positive, NaN and infinite weights are dropped. Inputs that are
     /// null, empty or of unequal length come back unchanged, with null replaced by an empty array.
     /// </summary>
-    private static (Vector3f[] Vectors, float[] Weights) CompactWeightedEnergyDirections(Vector3f[]? vectors, float[]? weights)
+    private static (Vector3f[] Directions, float[] Weights) CompactWeightedEnergyDirections(Vector3f[]? vectors, float[]? weights)
     {
         if (vectors == null || weights == null || vectors.Length == 0 || weights.Length != vectors.Length)
             return (vectors ?? Array.Empty<Vector3f>(), weights ?? Array.Empty<float>());
@@ -192,10 +193,10 @@ internal partial class SunlightManager : AnalysisManager, ISunlightManager
         minuteStep = Math.Clamp(minuteStep, 1, 60);
         int durationMinutes = fullDay ? 1440 : GetHourRangeDurationMinutes(startHour, endHour);
         int startMinuteOfDay = (fullDay ? 0 : Math.Clamp(startHour, 0, 23)) * 60;
-        SolarTimeMode solarTimeMode = sky == (int)SkyConditions.TimeBased ? SolarTimeMode.LocalStandardTime : SolarTimeMode.CivilLocalTime;
+        SolarTimeMode solarTimeMode = sky == (int)SkyStatus.AsPerWeather ? SolarTimeMode.LocalStandardTime : SolarTimeMode.CivilLocalTime;
         TimeZoneInfo solarTimeZone = Helpers.GetTimeZoneInfoForLocation(latitude, longitude);
-        DateTime solarDate = CreateSolarDateTime(month, day);
-        HourlyWeatherData[]? hourlyWeatherData = sky == (int)SkyConditions.TimeBased
+        DateTime solarDate = CreateSolarDateTime(month, day, 0);
+        HourlyWeatherData[]? hourlyWeatherData = sky == (int)SkyStatus.AsPerWeather
             ? SyrarixData.GlobalSettings?.HourlyWeatherData
             : null;
 
@@ -229,7 +230,7 @@ internal partial class SunlightManager : AnalysisManager, ISunlightManager
                 midpointDate.Day,
                 midpointHour,
                 midpointMinute,
-                solarTimeMode: solarTimeMode);
+                false, solarTimeMode);
 
             // Steps with the sun at or below the horizon add no energy, no direction and no
             // morning count.
@@ -787,14 +788,14 @@ internal partial class SunlightManager : AnalysisManager, ISunlightManager
             return false;
         // Snapshots from older inputs cannot be resumed and are discarded first.
         if (_daySnapshots != null && _daySnapshots.Count > 0 && !IsSeasonalRecordingCurrent())
-            ResetSeasonalPlaybackState(restoreInputCache: true);
+            ResetSeasonalPlaybackState(clearSnapshots: true);
         // A completed run that already holds every day, duration plus one snapshots, has nothing
         // left to resume.
         if (_seasonalAnalysisCompleted && !_seasonalAnalysisPaused &&
             _daySnapshots != null && _daySnapshots.Count == (int)Math.Round(SimulationDuration.CurrentValue) + 1)
             return false;
         if (_seasonalAnalysisCompleted && !_seasonalAnalysisPaused)
-            ResetSeasonalPlaybackState(restoreInputCache: true);
+            ResetSeasonalPlaybackState(clearSnapshots: true);
 
         _seasonalResumeStartIndex = _seasonalAnalysisInProgress
             ? GetSeasonalResumeStartIndexFromTimeline()
@@ -845,7 +846,7 @@ internal partial class SunlightManager : AnalysisManager, ISunlightManager
 
         if (!IsSeasonalRecordingCurrent())
         {
-            ResetSeasonalPlaybackState(restoreInputCache: true);
+            ResetSeasonalPlaybackState(clearSnapshots: true);
             return 0;
         }
 
@@ -866,7 +867,7 @@ internal partial class SunlightManager : AnalysisManager, ISunlightManager
             : null;
         if (!RestoreSeasonalSnapshot(analysisMeshes, snapshot, backSnapshot))
         {
-            ResetSeasonalPlaybackState(restoreInputCache: true);
+            ResetSeasonalPlaybackState(clearSnapshots: true);
             return 0;
         }
 
@@ -896,7 +897,7 @@ internal partial class SunlightManager : AnalysisManager, ISunlightManager
             return false;
         if (!IsSeasonalRecordingCurrent())
         {
-            ResetSeasonalPlaybackState(restoreInputCache: true);
+            ResetSeasonalPlaybackState(clearSnapshots: true);
             return false;
         }
 
@@ -909,7 +910,7 @@ internal partial class SunlightManager : AnalysisManager, ISunlightManager
             : null;
         if (!RestoreSeasonalSnapshot(analysisMeshes, snapshot, backSnapshot))
         {
-            ResetSeasonalPlaybackState(restoreInputCache: true);
+            ResetSeasonalPlaybackState(clearSnapshots: true);
             return false;
         }
 

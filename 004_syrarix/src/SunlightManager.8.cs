@@ -49,7 +49,7 @@ namespace syrarix
             // Season data is refreshed before anything else so its mesh changes are merged into
             // data. Those changes then drive the receiver dirtiness marking below. Invalidation
             // and rerun are suppressed because this call is already the rerun.
-            var seasonRefresh = EnsureActiveTreeSeasonsCurrent(deferInvalidation: true, requestAnalysisRerun: false);
+            var seasonRefresh = SceneGeneration.SeasonResolver.ApplyActiveSeasonToAllTrees(false, this);
             if (seasonRefresh != null)
             {
                 data = MergeAnalysisArgs(data, seasonRefresh);
@@ -85,7 +85,7 @@ namespace syrarix
                 }
                 else
                 {
-                    MarkReceiverEligibilityDirty();
+                    MarkReceiverEligibilityDirty(true);
                 }
             }
             long receiverEligibilityStart = profile ? Stopwatch.GetTimestamp() : 0;
@@ -148,7 +148,7 @@ namespace syrarix
                 SunlightProfiling.MarkElapsed("sunlight_analysis_end_superseded_after_setup", profileStart);
                 return;
             }
-            Vector3f[] dualColorDirections = null;
+            syrarix.Core.Geometry.Vector3f[] dualColorDirections = null;
             int numMornDirs = 0;
             // Dual colour needs both shadow mode and multiple colours. Plain shadow mode traces
             // only the current sun direction, and every other mode traces the full sun path.
@@ -166,7 +166,7 @@ namespace syrarix
             // before the occlusion inputs and any planting buffers are sized.
             if (IsPlantingModeActive) directionsOb = EnsureCurrentPlantingInputs(directionsOb);
             long occlusionStart = profile ? Stopwatch.GetTimestamp() : 0;
-            PrepareOcclusionInputs(meshesOb, useBackInputs: false, out var occlusionMeshes,
+            PrepareOcclusionInputs(meshesOb, backSide: false, out var occlusionMeshes,
                                    out var occlusionBuffers, out var widths,
                                    out var heights, out var fixedIrr, out var latIrr,
                                    out var latDirect, out var seeds, out var densities);
@@ -203,7 +203,7 @@ namespace syrarix
 
                     if (twoSidedMeshes.Length != 0)
                     {
-                        PrepareOcclusionInputs(twoSidedMeshes, useBackInputs: true, out var occlusionMeshesBack,
+                        PrepareOcclusionInputs(twoSidedMeshes, backSide: true, out var occlusionMeshesBack,
                                               out var occlusionBuffersBack, out var widthsBack,
                                               out var heightsBack, out var fixedIrrBack,
                                               out var latIrrBack, out var latDirectBack, out var seedsBack,
@@ -222,7 +222,7 @@ namespace syrarix
                             fixedIrrBack, latIrrBack, latDirectBack,
                             out var backMorn, out var backAfter,
                             out var backCountMorn, out var backCountAfter,
-                            seedsBack, unitsMultiplier, backSide: true, densitiesBack);
+                            seedsBack, unitsMultiplier, true, densitiesBack);
                         ApplyDualShadowStatisticMaps(twoSidedMeshes, backCountMorn, backCountAfter, backMorn, backAfter, backSide: true);
                     }
                 }
@@ -270,27 +270,27 @@ namespace syrarix
                         fixedIrr,
                         latIrr,
                         latDirect,
-                        hybridConstantBuffer: null,
+                        null,
                         out var frontWeightedExposure,
                         out var frontExposureTotals,
                         out var frontPointCounts,
                         out var frontPointSums,
                         out var frontExposureThreshold,
-                        keepOnDevice: true,
-                        trackSelectedShadows: trackSelectedShadows,
-                        seeds: seeds,
-                        unitsMultiplier: unitsMultiplier,
-                        backSide: false,
-                        selectedExclusionBuffers: null,
-                        targetSizes: densities,
-                        trackAddedShadowOnly: FocusShadowAddedOnly.Active,
-                        energyWeights: useEnergyWeights ? _sunEnergyWeights : null,
-                        energyMaxSumLux: weightedMax,
-                        plantingLutBase: plantingLut,
-                        plantingMaxBridgeSteps: maxBridgeSteps,
-                        plantingMinLitSteps: plantingMinLitSteps,
-                        plantingDirectSamples: plantingFrontSamples,
-                        plantingPointSamples: plantingFrontPoints);
+                        true,
+                        trackSelectedShadows,
+                        seeds,
+                        unitsMultiplier,
+                        false,
+                        null,
+                        densities,
+                        FocusShadowAddedOnly.Active,
+                        useEnergyWeights ? _sunEnergyWeights : null,
+                        weightedMax,
+                        plantingLut,
+                        maxBridgeSteps,
+                        plantingMinLitSteps,
+                        plantingFrontSamples,
+                        plantingFrontPoints);
                     SunlightProfiling.MarkElapsed("sunlight_analysis_optix_front", frontOptixStart, $"meshes={meshesOb.Length};directions={directionsOb.Length};trackSelected={trackSelectedShadows}");
 
                     long frontExposureStart = profile ? Stopwatch.GetTimestamp() : 0;
@@ -301,18 +301,18 @@ namespace syrarix
                         ApplyPlantingLatentMaps(meshesOb, widths, heights,
                             frontPointCounts, frontPointSums, plantingFrontSamples,
                             plantingSampleWords, plantingFrontPoints, plantingLut,
-                            plantingSolarHours, plantingStepHours, useBackResults: false);
+                            plantingSolarHours, plantingStepHours, backSide: false);
                     }
                     else if (useEnergyWeights)
                     {
                         ApplyWeightedExposureLatentMaps(meshesOb, widths, heights,
-                            frontPointCounts, frontPointSums, frontWeightedExposure, useBackResults: false);
+                            frontPointCounts, frontPointSums, frontWeightedExposure, backSide: false);
                     }
                     else
                     {
                         ApplyExposureLatentMaps(meshesOb, widths, heights,
                             frontPointCounts, frontPointSums, frontExposureTotals,
-                            directionsOb.Length, useBackResults: false);
+                            directionsOb.Length, backSide: false);
                     }
                     SunlightProfiling.MarkElapsed("sunlight_analysis_apply_exposure_front", frontExposureStart, $"meshes={meshesOb.Length}");
 
@@ -321,7 +321,7 @@ namespace syrarix
                         ApplySingleShadowStatisticMaps(meshesOb, frontPointCounts, frontPointSums, frontExposureThreshold);
                         if (twoSidedMeshes.Length != 0)
                         {
-                            PrepareOcclusionInputs(twoSidedMeshes, useBackInputs: true, out var occlusionMeshesBack,
+                            PrepareOcclusionInputs(twoSidedMeshes, backSide: true, out var occlusionMeshesBack,
                                                   out var occlusionBuffersBack, out var widthsBack,
                                                   out var heightsBack, out var fixedIrrBack,
                                                   out var latIrrBack, out var latDirectBack, out var seedsBack,
@@ -339,23 +339,24 @@ namespace syrarix
                                 fixedIrrBack,
                                 latIrrBack,
                                 latDirectBack,
-                                hybridConstantBuffer: null,
+                                null,
                                 out var backWeightedExposure,
                                 out var backExposureTotals,
                                 out var backPointCounts,
                                 out var backPointSums,
                                 out var backExposureAdded,
-                                keepOnDevice: true,
-                                 trackSelectedShadows: trackSelectedShadows,
-                                 seeds: seedsBack,
-                                 unitsMultiplier: unitsMultiplier,
-                                 backSide: true,
-                                 targetSizes: densitiesBack,
-                                 trackAddedShadowOnly: FocusShadowAddedOnly.Active);
+                                true,
+                                 trackSelectedShadows,
+                                 seedsBack,
+                                 unitsMultiplier,
+                                 true,
+null,
+                                 densitiesBack,
+                                 FocusShadowAddedOnly.Active);
                             ApplyExposureLatentMaps(twoSidedMeshes, widthsBack, heightsBack,
                                 backPointCounts, backPointSums, backExposureTotals,
-                                directionsOb.Length, useBackResults: true);
-                            ApplySingleShadowStatisticMaps(twoSidedMeshes, backPointCounts, backPointSums, backExposureAdded, useBackResults: true);
+                                directionsOb.Length, backSide: true);
+                            ApplySingleShadowStatisticMaps(twoSidedMeshes, backPointCounts, backPointSums, backExposureAdded, backSide: true);
                         }
                     }
                     else
@@ -363,7 +364,7 @@ namespace syrarix
                         ClearShadowStatisticMaps(meshesOb);
                         if (twoSidedMeshes.Length != 0)
                         {
-                            PrepareOcclusionInputs(twoSidedMeshes, useBackInputs: true, out var occlusionMeshesBack,
+                            PrepareOcclusionInputs(twoSidedMeshes, backSide: true, out var occlusionMeshesBack,
                                                   out var occlusionBuffersBack, out var widthsBack,
                                                   out var heightsBack, out var fixedIrrBack,
                                                   out var latIrrBack, out var latDirectBack, out var seedsBack,
@@ -381,43 +382,44 @@ namespace syrarix
                                 fixedIrrBack,
                                 latIrrBack,
                                 latDirectBack,
-                                hybridConstantBuffer: null,
+                                null,
                                 out var backWeightedExposure,
                                 out var backExposureTotals,
                                 out var backPointCounts,
                                 out var backPointSums,
                                 out _,
-                                keepOnDevice: true,
-                                 trackSelectedShadows: false,
-                                seeds: seedsBack,
-                                unitsMultiplier: unitsMultiplier,
-                                backSide: true,
-                                targetSizes: densitiesBack,
-                                trackAddedShadowOnly: false,
-                                energyWeights: useEnergyWeights ? _sunEnergyWeights : null,
-                                energyMaxSumLux: weightedMax,
-                                plantingLutBase: plantingLut,
-                                plantingMaxBridgeSteps: maxBridgeSteps,
-                                plantingMinLitSteps: plantingMinLitSteps,
-                                plantingDirectSamples: backPlantingSamples,
-                                plantingPointSamples: backPlantingPoints);
+                                true,
+                                 false,
+                                seedsBack,
+                                unitsMultiplier,
+                                true,
+null,
+                                densitiesBack,
+                                false,
+                                useEnergyWeights ? _sunEnergyWeights : null,
+                                weightedMax,
+                                plantingLut,
+                                maxBridgeSteps,
+                                plantingMinLitSteps,
+                                backPlantingSamples,
+                                backPlantingPoints);
                             if (usePlanting)
                             {
                                 ApplyPlantingLatentMaps(twoSidedMeshes, widthsBack, heightsBack,
                                     backPointCounts, backPointSums, backPlantingSamples,
                                     plantingSampleWords, backPlantingPoints, plantingLut,
-                                    plantingSolarHours, plantingStepHours, useBackResults: true);
+                                    plantingSolarHours, plantingStepHours, backSide: true);
                             }
                             else if (useEnergyWeights)
                             {
                                 ApplyWeightedExposureLatentMaps(twoSidedMeshes, widthsBack, heightsBack,
-                                    backPointCounts, backPointSums, backWeightedExposure, useBackResults: true);
+                                    backPointCounts, backPointSums, backWeightedExposure, backSide: true);
                             }
                             else
                             {
                                 ApplyExposureLatentMaps(twoSidedMeshes, widthsBack, heightsBack,
                                     backPointCounts, backPointSums, backExposureTotals,
-                                    directionsOb.Length, useBackResults: true);
+                                    directionsOb.Length, backSide: true);
                             }
                         }
                     }
@@ -436,9 +438,7 @@ namespace syrarix
                 return;
             }
             long publishStart = profile ? Stopwatch.GetTimestamp() : 0;
-            // Statistics are not published in single-shadow-hour mode, where the map holds one
-            // instant rather than accumulated exposure.
-            PublishCompletedAnalysisBuffers(meshesOb, publishStatistics: !IsSingleShadowHourMode);
+            PublishCompletedAnalysisBuffers(meshesOb);
             SunlightProfiling.MarkElapsed("sunlight_analysis_publish_buffers", publishStart, $"meshes={meshesOb.Length}");
 
             if (SyrarixData.CommandLineLogging)
@@ -558,7 +558,7 @@ namespace syrarix
                 var buffers = mesh?.MeshBuffers;
                 if (buffers is null) continue;
                 // A zero VAO or texture id means the GPU resource has not been created yet.
-                if (buffers.VaoId == 0 || buffers.TextureId == 0 || buffers.MeshUpdate != MeshUpdateType.None)
+                if (buffers.VaoId == 0 || buffers.TextureId == 0 || buffers.MeshUpdate != UpdateType.None)
                 {
                     return true;
                 }
@@ -608,7 +608,7 @@ namespace syrarix
                         // checked before the weights are used in the trace.
                         var series = GenerateProjectSunEnergySeries(latitude, longitude,
                             startMonth, startDay, startHour, endHour, (int)TemporalResolution.CurrentValue,
-                            (int)SkyCondition.CurrentValue);
+                            (int)SkyCondition.CurrentValue, false);
                         _sunVectors = series.Vectors;
                         _sunEnergyWeights = series.Weights;
                         _totalClearSkyEnergy = series.TotalEnergy;

@@ -223,18 +223,15 @@ namespace syrarix
                     RhinoApp.InvokeOnUiThread(() =>
                     {
                         UpdateSeasonalPlaybackState();
-                        var p = PropertiesPanel;
-                        if (p?.SeasonalPlaybackRow != null) p.SeasonalPlaybackRow.Visible = false;
-                        if (p?.SeasonalTimelineSlider != null)
-                        {
-                            // While resuming, the slider only reaches the last kept day. Otherwise
-                            // it covers the whole range.
-                            bool resumable = days.Count > resumeStartIndex;
-                            p.SeasonalTimelineSlider.MaxValue = resumable
-                                ? Math.Max(0, resumeStartIndex - 1)
-                                : Math.Max(0, days.Count - 1);
-                            p.SeasonalTimelineSlider.Value = 0;
-                        }
+                        // While resuming, the slider only reaches the last kept day. Otherwise
+                        // it covers the whole range.
+                        bool resumable = days.Count > resumeStartIndex;
+                        _isLiveFollowing = true;
+                        TimelinePosition.MaxValue = resumable
+                            ? Math.Max(0, resumeStartIndex - 1)
+                            : Math.Max(0, days.Count - 1);
+                        TimelinePosition.CurrentValue = 0;
+                        _isLiveFollowing = false;
                     });
 
                     var allVectors = new List<Vector3f>(totalV);
@@ -272,6 +269,30 @@ namespace syrarix
                     var chunkVectors = new List<Vector3f>(Math.Max(1, totalV / Math.Max(1, days.Count)));
                     var chunkWeights = energyMode ? new List<float>(chunkVectors.Capacity) : null;
 
+                    // Traces the sun directions gathered since the last call, adds them to the
+                    // cumulative maps, colours them and records the day's images. False once the
+                    // run is cancelled or superseded.
+                    bool AddChunkAndCaptureSnapshots(int dayIndex, bool importantFrame)
+                    {
+                        var chunk = chunkVectors.ToArray();
+                        float[] weights = energyMode ? chunkWeights!.ToArray() : null;
+                        chunkVectors.Clear();
+                        chunkWeights?.Clear();
+                        TraceSeasonalChunk(analysisMeshes, false, chunk, weights, unitsMultiplier, (float)niceMaxEnergy);
+                        if (twoSidedMeshes.Length > 0)
+                            TraceSeasonalChunk(twoSidedMeshes, true, chunk, weights, unitsMultiplier, (float)niceMaxEnergy);
+                        if (!ShouldContinueSeasonalAnalysis(generation, cts.Token))
+                            return false;
+                        RecolorSeasonalPreviewFromLatents(analysisMeshes, twoSidedMeshes.Length > 0);
+                        _daySnapshots.Add(analysisMeshes.Select(m => (byte[])m?.BitmapPixels?.Clone()).ToArray());
+                        _dayBackSnapshots.Add(analysisMeshes.Select(m => m is not null && m.HasBackResults ? (byte[])m.BackBitmapPixels?.Clone() : null).ToArray());
+                        if (importantFrame)
+                            lastRenderedDayIndex = dayIndex;
+                        AnalysisViewportUpdateScheduler.WaitForUiIdleOrTimeout(cts.Token, importantFrame ? 24 : 6);
+                        RhinoApp.InvokeOnUiThread(() => UpdateSeasonalColorsForDay(dayIndex));
+                        return ShouldContinueSeasonalAnalysis(generation, cts.Token);
+                    }
+
                     bool restarting = false;
                     for (int i = 0; i < days.Count; i++)
                     {
@@ -294,7 +315,7 @@ namespace syrarix
                         var (m, d) = days[i];
                         if (isE)
                         {
-                            var series = GenerateProjectSunEnergySeries(lat, lon, m, d, sh, eh, mTL, sky, includeSkyPatches: true);
+                            var series = GenerateProjectSunEnergySeries(lat, lon, m, d, sh, eh, mTL, sky, fullDay: false);
                             allVectors.AddRange(series.Vectors);
                             allEnergyWeights!.AddRange(series.Weights);
                             chunkVectors.AddRange(series.Vectors);
@@ -676,7 +697,7 @@ namespace syrarix
 
         private void TimelinePosition_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
-            if (e.PropertyName != (nameof(SliderValue.CurrentValue))) return;
+            if (e.PropertyName != (nameof(NumericalBinding.CurrentValue))) return;
             if (_isLiveFollowing) return;
             if (_daySnapshots == null || _daySnapshots.Count == 0) return;
 

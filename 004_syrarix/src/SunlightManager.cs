@@ -25,6 +25,7 @@ using Vortice.Direct3D;
 
 namespace syrarix
 {
+    using Vector3f = syrarix.Core.Geometry.Vector3f;
     internal partial class SunlightManager : AnalysisManager, ISunlightManager
     {
         /// <summary>

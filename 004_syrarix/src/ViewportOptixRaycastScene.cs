@@ -6,6 +6,7 @@ using Rhino;
 using Rhino.Display;
 using Rhino.DocObjects;
 using Rhino.Geometry;
+using syrarix.Utils;
 
 namespace syrarix;
 

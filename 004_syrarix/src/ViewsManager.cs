@@ -17,6 +17,7 @@ using Point3d = Rhino.Geometry.Point3d;
 
 namespace syrarix
 {
+    using Vector3f = syrarix.Core.Geometry.Vector3f;
     internal class ViewsManager : AnalysisManager, IViewsManager
     {
         #region Constants & Resources
@@ -72,7 +73,7 @@ namespace syrarix
         {
             Name = Strings.Resolution_Label,
             MinValue = 0.2, MaxValue = 5.0, CurrentValue = 1.0, Increment = 0.1,
-            Unit = Unit.Meters
+            Unit = Unit.Meter
         };
 
         [LogUsage("Views_Distance")]
@@ -80,7 +81,7 @@ namespace syrarix
         {
             Name = Strings.Distance_Label,
             MinValue = 50, MaxValue = 500, CurrentValue = 250, Increment = 10,
-            Unit = Unit.Meters
+            Unit = Unit.Meter
         };
 
         [LogUsage("Views_MaxViewDistance")]
@@ -88,7 +89,7 @@ namespace syrarix
         {
             Name = Strings.Distance_Label,
             MinValue = 50, MaxValue = 2000, CurrentValue = 500, Increment = 50,
-            Unit = Unit.Meters
+            Unit = Unit.Meter
         };
 
         [LogUsage("Views_MaxViewScore")]
@@ -107,7 +108,7 @@ namespace syrarix
         {
             Name = Strings.Angle_Label,
             MinValue = 0, MaxValue = 360, CurrentValue = 0, Increment = 1,
-            Unit = Unit.Degrees
+            Unit = Unit.Degree
         };
 
         [LogUsage("Views_AngleEnd")]
@@ -115,7 +116,7 @@ namespace syrarix
         {
             Name = Strings.Angle_Label,
             MinValue = 0, MaxValue = 360, CurrentValue = 360, Increment = 1,
-            Unit = Unit.Degrees
+            Unit = Unit.Degree
         };
 
         [LogUsage("Views_Tilt")]
@@ -123,7 +124,7 @@ namespace syrarix
         {
             Name = Strings.Tilt_Label,
             MinValue = -90, MaxValue = 90, CurrentValue = 0, Increment = 1,
-            Unit = Unit.Degrees
+            Unit = Unit.Degree
         };
 
         [LogUsage("Views_Opacity")]
@@ -648,10 +649,10 @@ namespace syrarix
                         instanceIds,
                         modelUnitsMultiplier,
                         maximumDistanceModelUnits,
-                        partialSkipBackFaces: false,
+                        false,
                         partialFornt,
-                        ref meshValidCounts,
-                        ref validIndicesOut,
+                        out meshValidCounts,
+                        out validIndicesOut,
                         sampleTransforms: sampleTransforms);
 
                     if (!IsAnalysisRunCurrent(generation))
@@ -678,10 +679,10 @@ namespace syrarix
                             backInstanceIds,
                             modelUnitsMultiplier,
                             maximumDistanceModelUnits,
-                            partialSkipBackFaces: true,
+                            true,
                             partialBack,
-                            ref backMeshValidCounts,
-                            ref backValidIndicesOut,
+                            out backMeshValidCounts,
+                            out backValidIndicesOut,
                             sampleTransforms: backSampleTransforms);
 
                         if (!IsAnalysisRunCurrent(generation))
@@ -1024,7 +1025,7 @@ namespace syrarix
                     mesh.LatentMap = latentMap;
                     mesh.SwapBuffers();
                 }
-                mesh.CommitPendingUpdates(recomputeNormals: true);
+                mesh.CommitPendingUpdates(true);
             }
         }
 
@@ -1044,7 +1045,7 @@ namespace syrarix
                 if (!changedMesh)
                     continue;
 
-                mesh.CommitPendingUpdates(recomputeNormals: true);
+                mesh.CommitPendingUpdates(true);
                 changed = true;
             }
 
@@ -1135,7 +1136,7 @@ namespace syrarix
                 mesh.ValidPointCount = 0;
                 mesh.ClearBackResults();
                 mesh.SwapBuffers();
-                mesh.CommitPendingUpdates(recomputeNormals: true);
+                mesh.CommitPendingUpdates(true);
             }
         }
 
@@ -1352,7 +1353,7 @@ namespace syrarix
             }
 
             double statedPercent = totalArea > 0 ? 100f * statedArea / totalArea : 0;
-            items.Add(new AnalysisStatistic("Total", statedArea, statedPercent, 0, 0, isTotal: true));
+            items.Add(new AnalysisStatistic("Total", statedArea, statedPercent, 0, 0, isTotalRow: true));
 
             var result = new AnalysisStatisticsResult(items.AsReadOnly(), statedCounts, validPointCount, labels.Length, note,
                 lineOfSight ? LineOfSightStatsVariantKey : ExtentStatsVariantKey);
@@ -1780,7 +1781,7 @@ namespace syrarix
         public void SelectAnalysisObjects() => ExtensionMethods.RunWithRhinoFocus(() => SyrarixAddAnalysisGeometry.Execute(this));
 
         [syrarix.Data.AiTool("Prompts the user to add surfaces to the current views analysis in the Rhino viewport. Interactive.")]
-        public void AddAnalysisObjects() => ExtensionMethods.RunWithRhinoFocus(() => SyrarixAddAnalysisGeometry.Execute(this, withAppend: true));
+        public void AddAnalysisObjects() => ExtensionMethods.RunWithRhinoFocus(() => SyrarixAddAnalysisGeometry.Execute(this, appendMode: true));
 
         [syrarix.Data.AiTool("Prompts the user to remove selected surfaces from the current views analysis in the Rhino viewport. Interactive.")]
         public void RemoveAnalysisObjects() => ExtensionMethods.RunWithRhinoFocus(() => SyrarixRemoveGeometry.RemoveAnalysis(this));
@@ -1812,7 +1813,7 @@ namespace syrarix
         public void SelectContextObjects() => ExtensionMethods.RunWithRhinoFocus(() => SyrarixAddContextGeometry.Execute(this));
 
         [syrarix.Data.AiTool("Prompts the user to add context geometry to the current views analysis in the Rhino viewport. Interactive.")]
-        public void AddContextObjects() => ExtensionMethods.RunWithRhinoFocus(() => SyrarixAddContextGeometry.Execute(this, withAppend: true));
+        public void AddContextObjects() => ExtensionMethods.RunWithRhinoFocus(() => SyrarixAddContextGeometry.Execute(this, appendMode: true));
 
         [syrarix.Data.AiTool("Prompts the user to remove selected context objects from the current views analysis in the Rhino viewport. Interactive.")]
         public void RemoveContextObjects() => ExtensionMethods.RunWithRhinoFocus(() => SyrarixRemoveGeometry.RemoveContext(this));
@@ -1844,7 +1845,7 @@ namespace syrarix
         public void SelectFocusObjects() => ExtensionMethods.RunWithRhinoFocus(() => SyrarixAddViewFocus.Execute(this));
 
         [syrarix.Data.AiTool("Prompts the user to add focus (target) geometry for the views analysis in the Rhino viewport. Interactive.")]
-        public void AddFocusObjects() => ExtensionMethods.RunWithRhinoFocus(() => SyrarixAddViewFocus.Execute(this, withAppend: true));
+        public void AddFocusObjects() => ExtensionMethods.RunWithRhinoFocus(() => SyrarixAddViewFocus.Execute(this, appendMode: true));
 
         [syrarix.Data.AiTool("Prompts the user to remove selected focus objects from the current views analysis in the Rhino viewport. Interactive.")]
         public void RemoveFocusObjects() => ExtensionMethods.RunWithRhinoFocus(() => SyrarixRemoveGeometry.RemoveFocus(this));
@@ -1922,7 +1923,7 @@ namespace syrarix
         public void SelectSourceObjects() => ExtensionMethods.RunWithRhinoFocus(() => SyrarixAddViewSource.Execute(this));
 
         [syrarix.Data.AiTool("Prompts the user to add points or curves to the current view sources in the Rhino viewport. Interactive.")]
-        public void AddSourceObjects() => ExtensionMethods.RunWithRhinoFocus(() => SyrarixAddViewSource.Execute(this, append: true));
+        public void AddSourceObjects() => ExtensionMethods.RunWithRhinoFocus(() => SyrarixAddViewSource.Execute(this, appendMode: true));
 
         [syrarix.Data.AiTool("Prompts the user to remove selected view sources in the Rhino viewport. Interactive.")]
         public void RemoveSourceObjects() => ExtensionMethods.RunWithRhinoFocus(() => SyrarixRemoveGeometry.RemoveSources(this));

@@ -60,7 +60,7 @@ namespace syrarix.Commands
                 {
                     using (var placementContext = new SyrarixSelectorPlacementContext(doc))
                     {
-                        Point? lastWindowPoint = null;
+                        System.Drawing.Point? lastWindowPoint = null;
                         RhinoViewport lastViewport = null;
                         var gp = new GetPoint();
                         gp.SetCommandPrompt("Set point to create domain");

@@ -249,8 +249,8 @@ namespace syrarix.Commands
                     break;
                 case BakeAnalysisKind.Stormwater:
                     items = (selected.Manager as StormwaterManager)?.CreateBakeItems(
-                        velocityMode: selected.UseCurrentDisplayMode ? null : GetStormwaterVelocityModeOverride(selected.Target),
-                        onStatisticsReady: onStatistics) ?? new List<AnalysisBakeItem>();
+                        selected.UseCurrentDisplayMode ? null : GetStormwaterVelocityModeOverride(selected.Target),
+                        onStatistics) ?? new List<AnalysisBakeItem>();
                     break;
                 default:
                     items = CreateAnalysisMeshBakeItems(selected.Manager);
@@ -410,7 +410,7 @@ namespace syrarix.Commands
                 }
             }
 
-            return SingleShadowBakeSpacing.ComputeMeters(manager.SpacingMeters, bitmapSizes);
+            return SingleShadowBakeSpacing.ComputeMeters(manager.SpacingMeters, bitmapSizes, AnalysisMesh.MaxBitmapDimension, AnalysisMesh.MaxBitmapPixelCount);
         }
 
         private static List<AnalysisBakeItem> CaptureSingleShadowBakeItems(SunlightManager manager)

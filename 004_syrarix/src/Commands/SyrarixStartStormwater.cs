@@ -127,7 +127,7 @@ namespace syrarix.Commands
 
             // Start simulation (with outlet boundaries at grid edges)
             swManager.StartSimulation(heightField, gridW, gridH, cellSize,
-                infiltrationRate: 0.01f, oilFilmThickness: 30f, z_manhole: 0, z_terrain_rim: 0);
+                0.01f, 30f, 0, 0);
             // Boundaries and rain are set after StartSimulation, which takes neither as
             // parameters.
             swManager.SetOpenBoundaries();
