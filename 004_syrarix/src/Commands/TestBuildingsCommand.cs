@@ -13,13 +13,8 @@ using syrarix.Core.Geometry;
 using syrarix.Core.Geolocation;
 using syrarix.Core.GIS.Providers;
 using syrarix.Core.GIS.Testing;
-using syrarix.Interfaces;
 using syrarix.Telemetry;
-using syrarix.Telemetry.Models;
 using syrarix.UI;
-using syrarix.UI.Core.Utils;
-using syrarix.UI.Dialogs;
-using syrarix.UI.Utils;
 using syrarix.Utils;
 
 namespace syrarix.Commands
@@ -98,7 +93,7 @@ namespace syrarix.Commands
 
                     await provider.StreamBuildingsAsync(
                         loc.Lat, loc.Lon, radius, utmTransform, metersToDoc, cachePath,
-                        onBatch: batch =>
+                        onBatchReady: batch =>
                         {
                             // Batches may arrive from several threads, hence the ConcurrentBag and
                             // Interlocked counters.
@@ -124,7 +119,7 @@ namespace syrarix.Commands
                                 }
                             }
                         },
-                        onLog: msg => RhinoApp.InvokeOnUiThread(() =>
+                        logger: msg => RhinoApp.InvokeOnUiThread(() =>
                             RhinoApp.WriteLine($"  [{loc.Name}] {msg}")));
 
                     var meshes = rhinoMeshes.ToList();
