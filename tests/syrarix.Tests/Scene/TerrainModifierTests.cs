@@ -116,15 +116,18 @@ public class TerrainModifierTests
             session.Apply(new SculptDab(new SculptPoint(4, 4, 5), new SculptPoint(0, 0, 1), 2, 2, SculptBrushMode.Volume, falloff: 1));
             session.CommitStroke(input);
         }
-        var stack = new Stack { roads, sculpt };
+        var layer = new LandCoverLayerModifier { Class = LandCoverClass.Water };
+        layer.SetRing(Guid.NewGuid(), new float[] { 0, 0, 6, 0, 6, 6, 0, 6 });
+        var stack = new Stack { layer, roads, sculpt };
         var expected = (MeshDataState)stack.Execute(input);
 
         var read = new Stack();
         read.RestoreStack(stack.SerializeStack());
-        Assert.Equal(new[] { typeof(CorridorModifier), typeof(SculptModifier) }, read.Select(m => m.GetType()));
-        var readRoads = (CorridorModifier)read[0];
+        Assert.Equal(new[] { typeof(LandCoverLayerModifier), typeof(CorridorModifier), typeof(SculptModifier) }, read.Select(m => m.GetType()));
+        var readRoads = (CorridorModifier)read[1];
         Assert.Equal(("Main", 2.0), (readRoads.GetCurve(road)!.Name, readRoads.GetCurve(road)!.Width!.Value));
         var actual = (MeshDataState)read.Execute(input);
+        Assert.Equal(((LandCoverMeshState)expected).TriangleCountByClass, ((LandCoverMeshState)actual).TriangleCountByClass);
         foreach (var (x, y) in new[] { (10.0, 10.0), (4.0, 4.0), (10.0, 11.0), (15.0, 15.0) })
             Assert.Equal(HeightAt(expected, x, y), HeightAt(actual, x, y), 3);
     }

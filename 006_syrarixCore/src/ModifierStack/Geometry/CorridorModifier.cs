@@ -159,6 +159,15 @@ public sealed class CorridorModifier : ModifierBase
     /// <summary>Finds the crossings anew and raises IntersectionsChanged when their set changed.</summary>
     public IReadOnlyList<CorridorJunction> RefreshIntersections()
     {
+        var junctions = Discover();
+        bool changed = !junctions.Select(j => (j.Id, j.ArmCount)).SequenceEqual(_intersections.Select(j => (j.Id, j.ArmCount)));
+        _intersections = junctions;
+        if (changed) IntersectionsChanged?.Invoke(this, EventArgs.Empty);
+        return _intersections;
+    }
+
+    private List<CorridorJunction> Discover()
+    {
         var found = new List<(double x, double y, double z, int arms, double approach, double dx, double dy)>();
         void Add(double x, double y, double z, int arms, double approach, double dx, double dy)
         {
@@ -197,7 +206,7 @@ public sealed class CorridorModifier : ModifierBase
                     if (Math.Abs(za - zb) <= MaxAtGradeElevationDifference.CurrentValue)
                         Add(x, y, (za + zb) / 2, 4, Math.Min(lengthA, Stations(Curves[b])[^1]) / 2, dx, dy);
         }
-        var junctions = found.Select(f => new CorridorJunction
+        return found.Select(f => new CorridorJunction
         {
             Id = JunctionId(f.x, f.y),
             X = f.x, Y = f.y, Z = f.z,
@@ -206,10 +215,6 @@ public sealed class CorridorModifier : ModifierBase
             ArmCount = Math.Max(2, f.arms),
             TransitionLength = f.approach
         }).GroupBy(j => j.Id).Select(g => g.First()).ToList();
-        bool changed = !junctions.Select(j => (j.Id, j.ArmCount)).SequenceEqual(_intersections.Select(j => (j.Id, j.ArmCount)));
-        _intersections = junctions;
-        if (changed) IntersectionsChanged?.Invoke(this, EventArgs.Empty);
-        return _intersections;
     }
 
     private static ulong JunctionId(double x, double y)
@@ -287,11 +292,12 @@ public sealed class CorridorModifier : ModifierBase
     }
 
     /// <summary>Road surface height at a plan position of a road, with crossing grade blends.</summary>
-    private double RoadHeight(CorridorCurveData curve, (double distance, double station, double z, double side) near, CorridorSectionData section)
+    private double RoadHeight(CorridorCurveData curve, (double distance, double station, double z, double side) near, CorridorSectionData section,
+        IReadOnlyList<CorridorJunction> junctions)
     {
         double z = near.z + section.ElevationOffset - Math.Abs(section.Crossfall) * near.distance;
         var (px, py) = Project(curve, near.station);
-        foreach (var junction in _intersections)
+        foreach (var junction in junctions)
         {
             var edit = GetIntersectionOverride(junction.Id);
             if (edit?.Elevation is not double elevation) continue;
@@ -333,6 +339,8 @@ public sealed class CorridorModifier : ModifierBase
             if (indices.Length > 0) Marshal.Copy(mesh.TriangleIndexPointer, indices, 0, indices.Length);
             var original = (float[])positions.Clone();
             var onRoad = new bool[positions.Length / 3];
+            // Found anew here, since a restored network has no crossings until they are refreshed.
+            var junctions = Discover();
             double cutRun = 1 / Math.Tan(CutSlopeAngle.CurrentValue * Math.PI / 180);
             double fillRun = 1 / Math.Tan(FillSlopeAngle.CurrentValue * Math.PI / 180);
             for (int v = 0; v < onRoad.Length; v++)
@@ -345,7 +353,7 @@ public sealed class CorridorModifier : ModifierBase
                     var near = Nearest(curve, x, y);
                     var section = curve.CrossSectionAt(near.station, Width.CurrentValue);
                     double half = near.side > 0 ? section.LeftWidth : section.RightWidth;
-                    double road = RoadHeight(curve, near, section);
+                    double road = RoadHeight(curve, near, section, junctions);
                     double z;
                     if (near.distance <= half)
                     {
