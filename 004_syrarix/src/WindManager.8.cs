@@ -9,15 +9,10 @@ using System.IO.Compression;
 using System.Linq;
 using System.Reactive.Linq;
 using System.Runtime.InteropServices;
-using syrarix.Collections;
 using syrarix.Core.Geometry;
 using syrarix.Data;
-using syrarix.Data.Computations;
 using syrarix.Data.Interfaces;
-using syrarix.Data.Settings;
-using syrarix.Interoperability;
 using syrarix.UI.Core;
-using static syrarix.Core.Events.LoggingEvents;
 
 namespace syrarix
 {
@@ -327,7 +322,7 @@ namespace syrarix
                     number,
                     0.0,
                     latestTimeSeconds,
-                    Unit.Second,
+                    Unit.Seconds,
                     PlaybackTimeUnitScale,
                     playbackDurationSeconds,
                     _gridWidth,
@@ -456,16 +451,10 @@ namespace syrarix
             }
 
             // A saved recording with frames replaces the live frame buffer, so a running
-            // simulation is stopped first. The live recording data is kept and no save is started.
+            // simulation is stopped first.
             if (entry.HasPersistedFrames && _isRunning)
             {
-                StopSimulation(
-                    finishRecordedFrame: true,
-                    deferTextureForSeekRestore: false,
-                    finalizeRecordingSave: false,
-                    captureFinalSampleIfNeeded: false,
-                    resetTransientStateBeforeSave: false,
-                    discardActiveRecordingData: false);
+                StopSimulation();
             }
 
             DetachActiveRecording();
@@ -504,7 +493,7 @@ namespace syrarix
             // so DetachActiveRecording can remove exactly this delegate.
             _activeRecordingPositionChanged = (_, e) =>
             {
-                if (e.PropertyName == nameof(BindableValue<double>.CurrentValue))
+                if (e.PropertyName == nameof(NumericalBinding.CurrentValue))
                 {
                     TimelinePosition.CurrentValue = entry.TimelinePosition.CurrentValue;
                 }
