@@ -60,5 +60,29 @@ namespace syrarix.Data
         public static string LicenseType { get; set; }
         public static string HardwareId { get; set; }
         #endregion
+
+        #region Services of the assistant, the weather command, the site textures and updates
+        /// <summary>The assistant's model service: text over HTTP, live voice over a WebSocket on the same host.</summary>
+        public static string AssistantServiceAddress { get; set; } =
+            Setting("SYRARIX_ASSISTANT_SERVICE", "http://127.0.0.1:5080");
+
+        /// <summary>The IP location lookup (answers the caller's address and coordinates).</summary>
+        public static string IpLocationUrl { get; set; } =
+            Setting("SYRARIX_IP_LOCATION_URL", "http://127.0.0.1:5080/iplocation");
+
+        /// <summary>The Copernicus climate data store's retrieve API.</summary>
+        public static string CdsApiUrl { get; set; } =
+            Setting("SYRARIX_CDS_API_URL", "http://127.0.0.1:5081/api/retrieve/v1");
+
+        /// <summary>Map tiles of the site textures; {z}, {x}, {y} and {key} are filled in.</summary>
+        public static string SatelliteTileUrl { get; set; } =
+            Setting("SYRARIX_SATELLITE_TILE_URL", "http://127.0.0.1:5080/tiles/satellite/{z}/{x}/{y}.png?key={key}");
+        public static string LandUseTileUrl { get; set; } =
+            Setting("SYRARIX_LAND_USE_TILE_URL", "http://127.0.0.1:5080/tiles/landuse/{z}/{x}/{y}.png?key={key}");
+
+        /// <summary>The package registry's list of the plug-in's versions.</summary>
+        public static string PackageVersionsUrl { get; set; } =
+            Setting("SYRARIX_PACKAGE_VERSIONS_URL", "http://127.0.0.1:5080/packages/syrarix");
+        #endregion
     }
 }

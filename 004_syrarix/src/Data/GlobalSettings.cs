@@ -889,7 +889,7 @@ namespace syrarix.Data
 
         private static Rhino.Display.RhinoView[] GetModelViews(RhinoDoc doc)
         {
-            return doc?.Views.GetViewList(Rhino.DocObjects.Tables.ViewTypeFilter.Model) ?? Array.Empty<Rhino.Display.RhinoView>();
+            return doc?.Views.GetViewList(ViewTypeFilter.Model) ?? Array.Empty<Rhino.Display.RhinoView>();
         }
 
         // The insights details load what they read through these; the weather pipeline of LocTime

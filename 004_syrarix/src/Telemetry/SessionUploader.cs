@@ -1,4 +1,5 @@
 using System.IO;
+using syrarix.Data;
 using Newtonsoft.Json;
 using System.Net.Http;
 using System.Text.Json.Serialization;
