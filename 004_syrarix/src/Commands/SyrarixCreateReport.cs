@@ -4,7 +4,8 @@ using System.Drawing;
 using System.Linq;
 using Eto;
 using syrarix.Data;
-using syrarix.Reports;
+using syrarix.Exporters;
+using syrarix.Exporters.Report;
 using syrarix.Telemetry;
 using Rhino;
 using Rhino.Commands;
@@ -348,7 +349,7 @@ public class SyrarixCreateReport : Command
         popup.UpdateProgress(percent: 100, message: "Collecting pages to export");
         popup.Close();
         var logName = "paramReport";
-        ReportHelpers.ReportPrint(report, logName);
+        ReportHelpers.ReportPrint(report, System.IO.Path.Combine(Constants.TempDirectoryPath, $"{logName}{DateTime.Now:yyMMdd_HHmmss}.pdf"));
 
         return Result.Success;
     }

@@ -31,6 +31,17 @@ namespace syrarix.Exporters
 
         private const int BaseHeight = 130; // text + progress bar + cancel button
         private const int HeadlineHeight = 30; // extra row for a headline
+        private const int PopupWidth = 360;
+
+        public ReportProgressPopup(string title, string message, string headline = null)
+            : base(BuildContent(message, headline, out var messageLabel, out var progressBar, out var cancelBtn),
+                title, PopupWidth, BaseHeight + (string.IsNullOrEmpty(headline) ? 0 : HeadlineHeight))
+        {
+            _messageLabel = messageLabel;
+            _progressBar = progressBar;
+            cancelBtn.Clicked.Subscribe(OnCancel);
+            Loaded += OnLoaded;
+        }
 
         /// <summary>
         /// Only flags the cancel; the running export has to poll Cancelled and stop on its own. The

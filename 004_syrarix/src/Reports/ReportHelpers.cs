@@ -3,7 +3,6 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.Globalization;
 using System.Threading;
-using Eto.Forms;
 using syrarix.Data;
 using Rhino;
 using Rhino.Display;
@@ -12,11 +11,10 @@ using Rhino.FileIO;
 using Rhino.Geometry;
 using Rhino.Render.ChangeQueue;
 using Rhino.UI.Controls;
-using Timer = Eto.Forms.Timer;
 
-namespace syrarix.Reports;
+namespace syrarix.Exporters.Report;
 
-internal static class ReportHelpers
+internal static partial class ReportHelpers
 {
     /// <summary>
     /// Only day and month are used in the report text; the year 2000 is arbitrary.
@@ -52,32 +50,35 @@ internal static class ReportHelpers
         };
     }
 
-    public static void ReportAddLine(this RhinoDoc doc, Point3d start, Point3d end, ObjectAttributes attributes)
+    public static void ReportAddLine(this RhinoDoc doc, Point3d start, Point3d end, ObjectAttributes attributes, int displayOrder = 0)
     {
         var line = new Line(start, end);
-        doc.Objects.AddLine(line, attributes);
+        if (ReportRasterContext.Current == null)
+            doc.Objects.AddLine(line, WithDisplayOrder(attributes, displayOrder));
+        ReportSink.Current?.AddLine(start, end, attributes.ObjectColor, attributes.PlotWeight);
     }
 
-    public static void ReportDrawRectangle(this RhinoDoc doc, Point3d targetPosition, double width, double height, ObjectAttributes attributes)
+    public static void ReportDrawRectangle(this RhinoDoc doc, Point3d targetPosition, double width, double height, ObjectAttributes attributes, int displayOrder = 0)
     {
+        ReportSink.Current?.AddOutlinedRectangle(targetPosition, width, height, attributes.ObjectColor);
+        if (ReportRasterContext.Current != null)
+            return;
         var xy_plane = new Plane(targetPosition, Vector3d.XAxis, Vector3d.YAxis);
         // The rectangle grows downward from targetPosition, so the point is its top-left corner in
         // page space.
         var rect = new Rectangle3d(xy_plane, new Interval(0, width), new Interval(-height, 0));
-        doc.Objects.AddRectangle(rect, attributes);
+        doc.Objects.AddRectangle(rect, WithDisplayOrder(attributes, displayOrder));
     }
 
-    public static void ReportAddTextEntity(this RhinoDoc doc, string text, Point3d position, double textHeight, ObjectAttributes attributes, TextJustification justification = TextJustification.TopLeft, string fontName = "Arial")
+    public static void ReportAddTextEntity(this RhinoDoc doc, string text, Point3d position, double textHeight, ObjectAttributes attributes, TextJustification textJust = TextJustification.TopLeft, string fontFace = "Arial",
+        double wrapWidth = 0, double wrapHeightTwoLines = 0, int displayOrder = 0, double angleDeg = 0)
     {
-        var textEntity = new TextEntity
-        {
-            PlainText = text,
-            TextHeight = textHeight,
-            Font = new Rhino.DocObjects.Font(fontName),
-            Plane = new Plane(position, Vector3d.ZAxis),
-            Justification = justification
-        };
-        doc.Objects.Add(textEntity, attributes);
+        // Native text goes into the layout unless a raster pass draws the page; the sink gets the
+        // same text either way.
+        if (ReportRasterContext.Current == null)
+            ReportText.AddParagraph(doc, text ?? "", position, textHeight, textJust, fontFace, wrapWidth, angleDeg,
+                WithDisplayOrder(attributes, displayOrder));
+        ReportSink.Current?.AddText(position, text ?? "", textHeight, (int)textJust, fontFace, wrapWidth, attributes.ObjectColor, angleDeg);
     }
 
     public static void ReportImportAndPositionSvg(this RhinoDoc doc, string path, Point3d targetPosition)
@@ -127,21 +128,44 @@ internal static class ReportHelpers
         doc.Views.Redraw();
     }
 
-    public static void ReportBitmapToLayoutPictureFrame(this RhinoDoc doc, string bitmapPath, Point3d targetPosition, Size pictureFrameSize = new())
+    public static void ReportBitmapToLayoutPictureFrame(this RhinoDoc doc, string bitmapPath, Point3d targetPosition, Size pictureFrameSize = new(),
+        int displayOrder = 0, bool preserveAspect = true, string layerName = null)
     {
         // A default Size means no frame size was given; 96 by 96 is used instead.
         if (pictureFrameSize == new Size())
             pictureFrameSize = new Size(96, 96);
+        double width = pictureFrameSize.Width, height = pictureFrameSize.Height;
+        // Keeping the aspect fits the picture inside the frame size, anchored at its top-left.
+        if (preserveAspect && ImagePixelSize(bitmapPath) is { Width: > 0, Height: > 0 } pixels)
+        {
+            double scale = Math.Min(width / pixels.Width, height / pixels.Height);
+            width = pixels.Width * scale;
+            height = pixels.Height * scale;
+        }
+        ReportSink.Current?.AddImage(targetPosition, bitmapPath, width, height);
+        if (ReportRasterContext.Current != null || string.IsNullOrEmpty(bitmapPath))
+            return;
         // top left corner is placed at target position
         // calculating rectangle at descending Y coordinate
-        targetPosition.Y -= pictureFrameSize.Height;
+        targetPosition.Y -= height;
         var xy_plane = new Plane(targetPosition, Vector3d.XAxis, Vector3d.YAxis);
-        doc.Objects.AddPictureFrame(xy_plane, bitmapPath,
-            false, pictureFrameSize.Width, pictureFrameSize.Height,
+        var id = doc.Objects.AddPictureFrame(xy_plane, bitmapPath,
+            false, width, height,
             false, true);
+        var picture = doc.Objects.FindId(id);
+        if (picture == null)
+            return;
+        var attributes = WithDisplayOrder(picture.Attributes, displayOrder);
+        if (!string.IsNullOrEmpty(layerName))
+        {
+            var layer = doc.Layers.FindName(layerName);
+            attributes.LayerIndex = layer?.Index ?? doc.Layers.Add(new Layer { Name = layerName });
+        }
+        doc.Objects.ModifyAttributes(id, attributes, true);
+        EnablePictureFrameAlphaTransparency(doc, id);
     }
 
-    public static string ReportCaptureViewportToFile(this RhinoView view, Size captureResolution = new())
+    public static string ReportCaptureViewportToFile(this RhinoView view, Size captureResolution = new(), bool watermark = false)
     {
         if (captureResolution == new Size())
             captureResolution = new Size(2048, 2048);
@@ -159,12 +183,13 @@ internal static class ReportHelpers
         var captureImage = viewCapture.CaptureToBitmap(view);
         if (captureImage != null)
         {
-            captureImage.AddWatermarkCenter("Made with syrarix");
+            if (watermark)
+                captureImage.AddWatermarkCenter("Made with syrarix");
             // The timestamp goes down to hundredths of a second so repeated captures get distinct
             // file names.
             var fileInfo = DateTime.Now.ToString("yyMMdd_HHmmssff");
             var fileName = "viewcap_" + fileInfo;
-            path = System.IO.Path.Combine(Constants.TempDirectoryPath, fileName + ".png");
+            path = System.IO.Path.Combine(ReportCaptureContext.OutputOrTempRoot, fileName + ".png");
             captureImage.Save(path, ImageFormat.Png);
         }
 
@@ -190,23 +215,18 @@ internal static class ReportHelpers
         }
     }
 
-    public static void ReportPrint(this ReportLayout report, string fileName, bool open = true)
+    public static void ReportPrint(this ReportLayout report, string pdfPath, bool open = true)
     {
         if (report == null || report?.PageView == null)
         {
             RhinoApp.WriteLine("No layout to print!");
             return;
         }
-        if (string.IsNullOrEmpty(fileName))
+        if (string.IsNullOrEmpty(pdfPath))
         {
             RhinoApp.WriteLine($"Filename cannot be empty.");
             return;
         }
-
-        // Progress popup
-        var report_progress = new ReportProgressPopup(caption: "Exporting PDF",
-            initial_message: "Initializing");
-        report_progress.Show();
 
         var dpi = 300;
         var pageCount = report.PageOrigins.Count;
@@ -214,20 +234,8 @@ internal static class ReportHelpers
         var pdf = FilePdf.Create();
 
         // EXPORT PAGES ---------------------------------------------------
-        report_progress.UpdateProgress(0, "Creating PDF");
         for (var i = 0; i < pageCount; i++)
         {
-            if (report_progress.Cancelled)
-            {
-                report_progress.Close();
-                RhinoApp.WriteLine("Report generation cancelled.");
-                return;
-            }
-
-            // Percent of pages queued so far; with 3 pages the steps are 33, 66 and 100.
-            var progress = (int)(((double)(i + 1) / pageCount) * 100);
-            report_progress.UpdateProgress(progress, $"Exporting page {i + 1}/{pageCount}");
-
             var pageOrigin = report.PageOrigins[i];
             var bottomLeft = pageOrigin with { };
             // Page origins are top-left corners, so the opposite corner lies at +width and -height
@@ -246,21 +254,16 @@ internal static class ReportHelpers
         }
 
         // WRITE FILE -----------------------------------------------------
-        report_progress.UpdateProgress(100, "Saving PDF file");
-        // A timestamp is appended to the name so repeated exports do not overwrite each other.
-        var pdfPath = System.IO.Path.Combine(Constants.TempDirectoryPath, $"{fileName}{DateTime.Now.ToString("yyMMdd_HHmmss")}.pdf");
         try
         {
             pdf.Write(pdfPath);
+            // Text order and link areas are written into the finished file.
+            ReportLinks.AddPdfAnnotations(pdfPath, pageView.Document ?? RhinoDoc.ActiveDoc, report);
+            RhinoApp.WriteLine($"Succesfuly exported PDF to {pdfPath}");
         }
         catch (Exception ex)
         {
             RhinoApp.WriteLine($"Error occurred while exporting PDF: {ex.Message}");
-        }
-        finally
-        {
-            // This runs in finally, so the success message is also printed after a failed write.
-            RhinoApp.WriteLine($"Succesfuly exported PDF to {pdfPath}");
         }
 
         // OPEN PDF -------------------------------------------------------
@@ -280,7 +283,5 @@ internal static class ReportHelpers
                 RhinoApp.WriteLine($"Error occurred while opening PDF: {ex.Message}");
             }
         }
-
-        report_progress.Close();
     }
 }

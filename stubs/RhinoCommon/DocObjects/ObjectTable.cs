@@ -260,5 +260,6 @@ namespace Rhino.DocObjects.Tables
 
         public IEnumerator<RhinoObject> GetEnumerator() => _objects.ToList().GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
+        public Guid AddCircle(Circle circle, ObjectAttributes attributes) => Add(new ArcCurve(circle), attributes);
     }
 }

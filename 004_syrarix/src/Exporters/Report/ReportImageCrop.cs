@@ -1,3 +1,4 @@
+using System.IO;
 using SkiaSharp;
 using System.Drawing;
 

@@ -1,6 +1,7 @@
 namespace syrarix.Exporters.Report;
 
 using System.Drawing;
+using System.IO;
 using System.Drawing.Imaging;
 using Svg.Skia;
 

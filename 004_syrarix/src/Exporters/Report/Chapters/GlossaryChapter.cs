@@ -1,3 +1,4 @@
+using System.IO;
 using System.Drawing;
 using Rhino;
 using Rhino.DocObjects;

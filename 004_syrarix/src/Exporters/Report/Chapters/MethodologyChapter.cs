@@ -1,3 +1,4 @@
+using System.IO;
 using syrarix.UI.Draw;
 using System.Drawing;
 
