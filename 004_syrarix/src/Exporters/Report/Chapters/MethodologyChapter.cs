@@ -1,3 +1,4 @@
+using System.IO;
 using System.Drawing;
 
 namespace syrarix.Exporters.Report.Chapters;
