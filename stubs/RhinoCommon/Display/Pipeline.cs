@@ -388,8 +388,9 @@ namespace Rhino.Display
         protected virtual void DrawBackground(DrawEventArgs e) { }
 
         /// <summary>Runs one frame of every enabled conduit's callbacks and every visible object's drawing,
-        /// for a view (the pipeline draws nothing); the host calls it where Rhino would redraw.</summary>
-        public static void DrawFrame(RhinoView view)
+        /// for a view (the pipeline draws nothing); the host calls it where Rhino would redraw. Returns
+        /// the bounding box the conduits gave the frame, by which Rhino sets the view's depth range.</summary>
+        public static BoundingBox DrawFrame(RhinoView view)
         {
             var vp = view.ActiveViewport;
             var display = new DisplayPipeline(vp);
@@ -410,6 +411,7 @@ namespace Rhino.Display
             DisplayPipeline.RaisePostDrawObjects(e);
             foreach (var c in conduits) c.DrawForeground(e);
             foreach (var c in conduits) c.DrawOverlay(e);
+            return bbox.BoundingBox;
         }
     }
 }
