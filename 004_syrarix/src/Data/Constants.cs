@@ -47,6 +47,10 @@ namespace syrarix.Data
         public static string WeatherApiEndpoint { get; set; } =
             Setting("SYRARIX_WEATHER_API_ENDPOINT", "http://127.0.0.1:5080/weather");
 
+        /// <summary>The report payment service (entitlement and redeem requests are posted under it).</summary>
+        public static string ReportPaymentEndpoint { get; set; } =
+            Setting("SYRARIX_REPORT_PAYMENT_URL", "http://127.0.0.1:5080/report-payment/");
+
         /// <summary>The map tile service key; empty when none is set.</summary>
         public static string ApiKey { get; set; } = Setting("SYRARIX_MAP_API_KEY", string.Empty);
 
@@ -59,6 +63,30 @@ namespace syrarix.Data
         public static string LicenseId { get; set; }
         public static string LicenseType { get; set; }
         public static string HardwareId { get; set; }
+        #endregion
+
+        #region Services of the assistant, the weather command, the site textures and updates
+        /// <summary>The assistant's model service: text over HTTP, live voice over a WebSocket on the same host.</summary>
+        public static string AssistantServiceAddress { get; set; } =
+            Setting("SYRARIX_ASSISTANT_SERVICE", "http://127.0.0.1:5080");
+
+        /// <summary>The IP location lookup (answers the caller's address and coordinates).</summary>
+        public static string IpLocationUrl { get; set; } =
+            Setting("SYRARIX_IP_LOCATION_URL", "http://127.0.0.1:5080/iplocation");
+
+        /// <summary>The Copernicus climate data store's retrieve API.</summary>
+        public static string CdsApiUrl { get; set; } =
+            Setting("SYRARIX_CDS_API_URL", "http://127.0.0.1:5081/api/retrieve/v1");
+
+        /// <summary>Map tiles of the site textures; {z}, {x}, {y} and {key} are filled in.</summary>
+        public static string SatelliteTileUrl { get; set; } =
+            Setting("SYRARIX_SATELLITE_TILE_URL", "http://127.0.0.1:5080/tiles/satellite/{z}/{x}/{y}.png?key={key}");
+        public static string LandUseTileUrl { get; set; } =
+            Setting("SYRARIX_LAND_USE_TILE_URL", "http://127.0.0.1:5080/tiles/landuse/{z}/{x}/{y}.png?key={key}");
+
+        /// <summary>The package registry's list of the plug-in's versions.</summary>
+        public static string PackageVersionsUrl { get; set; } =
+            Setting("SYRARIX_PACKAGE_VERSIONS_URL", "http://127.0.0.1:5080/packages/syrarix");
         #endregion
     }
 }
