@@ -8,16 +8,6 @@ using Rhino.Geometry;
 
 namespace syrarix;
 
-/// <summary>
-/// Describes how much work a renderer needs to re-upload for a <see cref="MeshBuffers"/> instance.
-/// </summary>
-enum UpdateType
-{
-    None = 0,
-    Shallow = 1 << 0,
-    Deep = 1 << 1
-}
-
 class MeshBuffers : GLBuffersBase
 {
     public uint VboNormals;
