@@ -157,7 +157,7 @@ namespace syrarix
             if (_updatingMetricGradient)
                 return;
             // AnalysisGradient.Refresh is not a colour change
-            if (e.PropertyName == nameof(AnalysisGradient.Refresh))
+            if (e.PropertyName == "Refresh")
                 return;
             RecolorExistingDaylightResults();
             ComputeStatistics();
@@ -183,12 +183,12 @@ namespace syrarix
             if (!Toggle.Active || _updatingPassFailGradient || !IsSdaPassFailDisplayActive())
                 return;
             // A Refresh notification is not a settings change
-            if (e.PropertyName == nameof(AnalysisGradient.Refresh))
+            if (e.PropertyName == "Refresh")
                 return;
             ConfigureSdaPassFailGradient();
             RecolorExistingDaylightResults();
             // Refresh once so the new thresholds reach the viewport
-            Gradient.InvokePropertyChange(nameof(AnalysisGradient.Refresh));
+            Gradient.InvokePropertyChange("Refresh");
             ComputeStatistics();
             AnalysisViewportUpdateScheduler.RequestRedraw();
         }
@@ -226,7 +226,7 @@ namespace syrarix
 
         private void DaylightFactorSettings_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
-            if (e.PropertyName != nameof(BaseParameter.CurrentValue) || !Toggle.Active || _activeAnalysisScope != 1)
+            if (e.PropertyName != nameof(NumericalBinding.CurrentValue) || !Toggle.Active || _activeAnalysisScope != 1)
                 return;
             _sdaCache = null;
             TriggerAnalysis(new ObjectManagementEventArgs());
@@ -234,7 +234,7 @@ namespace syrarix
 
         private void SdaSettings_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
-            if (e.PropertyName != nameof(BaseParameter.CurrentValue) || !Toggle.Active || !IsSpatialDaylightAutonomyMetric())
+            if (e.PropertyName != nameof(NumericalBinding.CurrentValue) || !Toggle.Active || !IsSpatialDaylightAutonomyMetric())
                 return;
             // A pass / fail threshold only re-labels the stored values, so retune and
             // recolour the existing results instead of recomputing
@@ -410,7 +410,7 @@ namespace syrarix
                         PerformSpatialDaylightAutonomyAnalysis(analysisMeshes, generation);
                 }
                 if (ShouldContinueAnalysis(generation))
-                    PublishHoverResults(force: true);
+                    PublishHoverResults(requestRefresh: true);
             }
             catch (Exception ex)
             {
@@ -483,7 +483,7 @@ namespace syrarix
             // rebuilt.
             var validSampleCount = dynamicPreview && CanReuseSkyComponentBuffers(analysisMeshes)
                 ? GetCurrentValidSampleCount(analysisMeshes)
-                : ApplySampleFiltersAndUpdateBuffers(analysisMeshes);
+                : ApplySampleFiltersAndUpdateBuffers(analysisMeshes, true);
             if (!ShouldContinueAnalysis(generation))
                 return;
             // With no valid samples the results are cleared, including the back side, and nothing
@@ -658,7 +658,7 @@ namespace syrarix
                 }
                 LastAutonomyExitTicks = Stopwatch.GetTimestamp();
                 // Exiting the analysis restores the ordinary presentation cadence
-                QueueDaylightPresentation(generation, decayResetRequested: false);
+                QueueDaylightPresentation(generation, resetAutonomy: false);
             }
         }
     }

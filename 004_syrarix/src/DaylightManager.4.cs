@@ -35,11 +35,11 @@ namespace syrarix
             if (timeSteps.Length == 0)
             {
                 ClearDaylightResults(analysisMeshes);
-                RhinoApp.InvokeOnUiThread(() => DaylightConduit.Instance.Enabled = false);
+                RhinoApp.InvokeOnUiThread(() => _conduit.Enabled = false);
                 return;
             }
 
-            var totalSamples = ApplySampleFiltersAndUpdateBuffers(analysisMeshes);
+            var totalSamples = ApplySampleFiltersAndUpdateBuffers(analysisMeshes, false);
             Mark("filters");
             // A newer generation may have started while the filters ran. In that case this run
             // quits without touching the results.
@@ -78,8 +78,8 @@ namespace syrarix
             var frontCountsByTarget = Array.Empty<int[]>();
             var backCountsByTarget = Array.Empty<int[]>();
             int totalMinutes = timeSteps.Sum(step => step.DurationMinutes);
-            uint[] frontProvenance = null;
-            uint[] backProvenance = null;
+            DaylightCountProvenance frontProvenance = null;
+            DaylightCountProvenance backProvenance = null;
             DaylightCountCompletionStatistics frontCompletionStatistics = null;
             DaylightCountCompletionStatistics backCompletionStatistics = null;
             long lastPublishTicks = 0;
@@ -137,16 +137,14 @@ namespace syrarix
                         {
                             if (!ShouldContinueAnalysis(generation)) return;
                             done = sideComplete + value.CompletedRaysPerTarget;
-                            PublishSpatialDirectProgress(new SpatialDisplayState(
+                            PublishSpatialDisplayProgress(new SpatialDisplayState(
                                 thresholds.Length, frontSensors.Points.Length, backSensors?.Points.Length ?? 0,
-                                value.CompletedRaysPerTarget, value.TotalRaysPerTarget, value.CompletedStrides,
-                                Math.Max(frontSensors.Points.Length, backSensors?.Points.Length ?? 0),
-                                value.TotalStrides, timeSteps.Length, totalMinutes)
+                                settings.Samples, settings.MaxBounces, timeSteps.Length, totalMinutes)
                                 .Describe(new DaylightCountProgress(value.CompletedRaysPerTarget, value.TotalRaysPerTarget,
                                     value.CompletedStrides, value.TotalStrides, (uint)value.CurrentFrontierStride,
                                     value.ActiveTilesByWeather), back), generation);
                             QueueDaylightPresentation(generation, "sDA",
-                                (int)Math.Round(100d * done / Math.Max(total, 1)), precedenceBoost: true);
+                                (int)Math.Round(100d * done / Math.Max(total, 1)), hasPreview: true);
                         });
                         ComputeDaylightCountsBatched(meshes, sensors.Points, sensors.Directions, sensors.Normals,
                             sensors.ValidIndices, sensors.Provenance, environments, durations, unitsMultiplier,
@@ -172,7 +170,7 @@ namespace syrarix
                     frontCountsByTarget = display.FrontCounts;
                     backCountsByTarget = display.BackCounts;
                     var allSensors = display.FrontSolved.Length + display.BackSolved.Length;
-                    DaylightCountProgress lastProgress = null;
+                    DaylightAnnualSpatialProgress lastProgress = null;
                     bool lastBackSide = false;
                     using var runCancellation = new CancellationTokenSource();
                     // The timer republishes the current progress every 10 ms while idle, so the
@@ -212,7 +210,7 @@ namespace syrarix
                         finally { skyTicks += Stopwatch.GetTimestamp() - skyStart; }
                         display.CompleteLevel();
                         LastAutonomyStudies = new[] { (false, frontStudy, frontTiles), (true, backStudy, backTiles) }
-                            .Where(r => r.Item2 != null).Select(r => (r.Item1, r.Item2.Diagnostics, r.Item2.Startup, r.Item3.ToArray())).ToArray();
+                            .Where(r => r.Item2 != null).Select(r => (r.Item1, r.Item2.TexelStatistics, r.Item2.Diagnostics, r.Item2.Startup, r.Item3.ToArray())).ToArray();
                         // CompletedWeather counts from 1, so the step just finished is at index
                         // CompletedWeather - 1. A value of 0 means no step has been reported yet.
                         var currentState = lastProgress?.CompletedWeather > 0 ? timeSteps[lastProgress.CompletedWeather - 1] : null;
@@ -223,9 +221,70 @@ namespace syrarix
                         }, generation);
                         QueueDaylightPresentation(generation, "sDA",
                             (int)Math.Round(100d * (display.FrontCompletedSensors + display.BackCompletedSensors) / allSensors),
-                            precedenceBoost: true);
+                            hasPreview: true);
                     }
                     Mark("levels");
+
+                    void CheckDaylightCancellation()
+                    {
+                        if (!ShouldContinueAnalysis(generation))
+                            throw new OperationCanceledException();
+                    }
+
+                    // The timer keeps the progress label current while a level runs and the UI
+                    // has time to spare.
+                    void RepublishCurrentSpatialProgressIfIdle()
+                    {
+                        if (!AnalysisViewportUpdateScheduler.IsUiPriorityActive && IsDaylightDisplayGenerationCurrent(generation))
+                            QueueDaylightPresentation(generation, "sDA");
+                    }
+
+                    // One side's study, null without sensors. Each finished tile fills that side's
+                    // counters and progress; every submitted tile is kept for the study record.
+                    DaylightAnnualSpatialStudy CreateTileAdmittedSpatialStudy(OptixManager.DaylightSensors sensors,
+                        AnalysisMesh[] meshes, DaylightSpatialSamplePlan plan, bool backSide)
+                    {
+                        if (sensors == null || sensors.Points.Length == 0)
+                            return null;
+                        var tiles = backSide ? backTiles : frontTiles;
+                        void HandleProgress(DaylightAnnualSpatialProgress progress)
+                        {
+                            CheckDaylightCancellation();
+                            if (progress.IsLevelComplete) return;
+                            var tick = Stopwatch.GetTimestamp();
+                            display.Accept(progress, backSide);
+                            countTicks += Stopwatch.GetTimestamp() - tick;
+                            lastProgress = progress;
+                            lastBackSide = backSide;
+                            PublishSpatialDisplayProgress(display.Describe(progress, backSide), generation);
+                        }
+                        return new DaylightAnnualSpatialStudy(OptixManager, sensors.Points, sensors.Normals, environments,
+                            durations, thresholds, settings, plan, HandleProgress, runCancellation.Token,
+                            lightTransmittance: albedo,
+                            transmittanceThreshold: 1e-5f / Math.Max(unitsMultiplier, 1e-6f),
+                            selfIds: sensors.SelfIds, faceIds: sensors.FaceIds,
+                            checkCancellation: CheckDaylightCancellation,
+                            maximumEnvironments: environmentBatchSize,
+                            provenance: value => { if (backSide) backProvenance = value; else frontProvenance = value; },
+                            completionStatistics: value => { if (backSide) backCompletionStatistics = value; else frontCompletionStatistics = value; },
+                            submittedTile: (_, tile) => tiles.Add(tile));
+                    }
+
+                    // Shows the counts of the sensors this side has solved so far; the others
+                    // borrow their nearest solved neighbour.
+                    void DrainSpatialContinuations(OptixManager.DaylightSensors sensors, AnalysisMesh[] meshes,
+                        DaylightSpatialSamplePlan plan, bool backSide)
+                    {
+                        var start = Stopwatch.GetTimestamp();
+                        try
+                        {
+                            ApplySpatialSdaResults(meshes, (backSide ? display.BackCounts : display.FrontCounts)[targetIndex],
+                                backSide ? display.BackSolved : display.FrontSolved, totalMinutes, sensors, plan,
+                                display.Stride, backSide, generation);
+                            PublishHoverResults(false);
+                        }
+                        finally { publicationTicks += Stopwatch.GetTimestamp() - start; }
+                    }
                 }
                 Mark("released");
                 // Only the front counts for the selected target are kept as the progressive

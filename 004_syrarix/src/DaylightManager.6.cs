@@ -726,7 +726,7 @@ namespace syrarix
               !IsDaylightDisplayGenerationCurrent(generation))
             return;
           PullLatestDaylightDisplay(force: true);
-        }, urgent: !AnalysisViewportUpdateScheduler.IsUiPriorityActive);
+        }, force: !AnalysisViewportUpdateScheduler.IsUiPriorityActive);
       }, startActive: true, onException: ex =>
       {
         if (startedEpoch == Volatile.Read(ref _daylightDisplayPacerEpoch))
@@ -877,8 +877,8 @@ namespace syrarix
         backSide,
         scoreScale,
         generation,
-        validPixels: null,
-        previewLatents: null);
+        null,
+        null);
     }
   }
 }

@@ -172,7 +172,7 @@ partial class DaylightManager
                         ? previous.SpatialProgress
                         : null));
         }
-        QueueDaylightPresentation(generation, force: true);
+        QueueDaylightPresentation(generation, hasPreview: true);
     }
 
     internal void PullLatestDaylightDisplay(bool force = false)

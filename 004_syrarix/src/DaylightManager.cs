@@ -39,7 +39,7 @@ namespace syrarix
         internal long LastAutonomyCancelTicks;
         internal long LastAutonomyStudyExitTicks;
         internal long LastAutonomyExitTicks;
-        private (HourlyWeatherData[] weather, long sensorKey, double originX, double originY, int width, int height, int segments, double metersPerUnit) _sdaWeatherKey;
+        private (HourlyWeatherData[] data, long hash, double latitude, double longitude, int resolution, int startHour, int endHour, double projectNorth) _sdaWeatherKey;
         private SdaWeatherStep[] _sdaWeatherSteps;
         private DaylightPresentation _pendingPresentation;
         private bool _presentationQueued;
@@ -115,7 +115,7 @@ namespace syrarix
                     progress.BounceCap,
                     progress.ComputedSensors,
                     progress.TotalSensors,
-                    converged: true);
+                    WholeYearPerResolvedSensor: true);
                 // Each publication gets a fresh sequence number so display consumers can tell a
                 // new snapshot from one already shown.
                 Volatile.Write(
@@ -375,7 +375,7 @@ namespace syrarix
             Stopwatch stopwatch = Stopwatch.StartNew();
             syrarix.Core.Geometry.CoreMesh lod = null;
             uint lodId = uint.MaxValue;
-            NativeMethods.DistanceSimplifyStats stats = default;
+            syrarix.Core.Geometry.NativeMethods.DistanceSimplifyStats stats = default;
             try {
                 if (settings.Qualifies(core.TriangleCount, scene(mesh.WorldBoundingBox), region, metersPerUnit))
                     lod = settings.Simplify(core, region, metersPerUnit, ref stats);

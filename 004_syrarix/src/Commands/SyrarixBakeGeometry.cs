@@ -239,13 +239,13 @@ namespace syrarix.Commands
                     break;
                 case BakeAnalysisKind.Wind:
                     items = (selected.Manager as WindManager)?.CreateBakeItems(
-                        useCurrentMicroclimateMode: false,
-                        comfortMode: selected.UseCurrentDisplayMode ? null : GetWindComfortModeOverride(selected.Target),
-                        speedupMode: selected.UseCurrentDisplayMode ? null : GetWindSpeedupModeOverride(selected.Target),
-                        onStatisticsReady: onStatistics) ?? new List<AnalysisBakeItem>();
+                        false,
+                        selected.UseCurrentDisplayMode ? null : GetWindComfortModeOverride(selected.Target),
+                        selected.UseCurrentDisplayMode ? null : GetWindSpeedupModeOverride(selected.Target),
+                        onStatistics) ?? new List<AnalysisBakeItem>();
                     break;
                 case BakeAnalysisKind.Microclimate:
-                    items = (selected.Manager as WindManager)?.CreateBakeItems(useCurrentMicroclimateMode: true, onStatisticsReady: onStatistics) ?? new List<AnalysisBakeItem>();
+                    items = (selected.Manager as WindManager)?.CreateBakeItems(true, onStatistics: onStatistics) ?? new List<AnalysisBakeItem>();
                     break;
                 case BakeAnalysisKind.Stormwater:
                     items = (selected.Manager as StormwaterManager)?.CreateBakeItems(

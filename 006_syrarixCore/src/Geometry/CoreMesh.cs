@@ -1310,5 +1310,18 @@ namespace syrarix.Core.Geometry
             }
             return list;
         }
+        /// <summary>
+        /// Copies the vertices (xyz per vertex) and the dense triangle indices (three per triangle)
+        /// out of the native mesh.
+        /// </summary>
+        public (float[] Vertices, uint[] Triangles) CopyPackedGeometry()
+        {
+            if (_disposed || _nativePtr == IntPtr.Zero) throw new ObjectDisposedException(nameof(CoreMesh));
+            var vertices = new float[VertexCount * 3];
+            var triangles = new int[TriangleCount * 3];
+            if (vertices.Length > 0) System.Runtime.InteropServices.Marshal.Copy(VertexPointer, vertices, 0, vertices.Length);
+            if (triangles.Length > 0) System.Runtime.InteropServices.Marshal.Copy(TriangleIndexPointer, triangles, 0, triangles.Length);
+            return (vertices, Array.ConvertAll(triangles, index => (uint)index));
+        }
     }
 }
