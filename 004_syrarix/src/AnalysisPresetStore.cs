@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using syrarix.Data;
 using System.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
