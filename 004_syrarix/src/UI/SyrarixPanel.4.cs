@@ -5,7 +5,6 @@ using syrarix.Data.Statistics;
 using syrarix.Properties;
 using syrarix.Services;
 using syrarix.UI.Core;
-using syrarix.UI.Views;
 using syrarix.Utils;
 using Newtonsoft.Json.Linq;
 using RhinoWindows.Controls;
@@ -277,9 +276,9 @@ namespace syrarix.UI
             // The panel starts hidden. UpdateHudStatsVisibility decides whether to show it once
             // the providers are subscribed.
             _hudStatsPanel.Visible = false;
-            Rebind();
+            UpdateHudAreaUnitLabel();
             UnitBinding unitBinding = SyrarixData.GlobalSettings.UnitSystem;
-            var unitChanged = new System.ComponentModel.PropertyChangedEventHandler((_, _) => Rebind());
+            var unitChanged = new System.ComponentModel.PropertyChangedEventHandler((_, _) => UpdateHudAreaUnitLabel());
             unitBinding.PropertyChanged += unitChanged;
             // The unit handler is detached when the panel is disposed, so a rebuild does not leak
             // handlers on the shared unit binding.

@@ -187,7 +187,7 @@ namespace syrarix.UI
         /// </summary>
         private static void OnManagerToggleChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
-            if (e.PropertyName == nameof(Switch.Active))
+            if (e.PropertyName == nameof(BooleanBinding.Active))
             {
                 QueueHudOverlayUpdate();
             }
@@ -195,7 +195,7 @@ namespace syrarix.UI
 
         private static void OnDisplayStatisticsChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
-            if (e.PropertyName == nameof(Switch.Active))
+            if (e.PropertyName == nameof(BooleanBinding.Active))
             {
                 UpdateHudStatsVisibility();
             }
@@ -203,7 +203,7 @@ namespace syrarix.UI
 
         private static void OnComfortStandardChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
-            if (e.PropertyName == nameof(EnumToggle.CurrentValue))
+            if (e.PropertyName == nameof(NumericalBinding.CurrentValue))
             {
                 QueueHudOverlayUpdate();
             }
@@ -215,7 +215,7 @@ namespace syrarix.UI
         /// </summary>
         private static void OnSeasonInputChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
-            if (e.PropertyName == nameof(syrarix.Data.TextInput.Text) || e.PropertyName == nameof(MinMaxSteps.CurrentValue))
+            if (e.PropertyName == nameof(syrarix.Data.TextInput.Text) || e.PropertyName == nameof(NumericalBinding.CurrentValue))
             {
                 SeasonResolver.ApplyActiveSeasonToAllTrees();
             }
@@ -641,7 +641,7 @@ namespace syrarix.UI
         {
             // The suppress flag lets SetInsightsSlideoutToggle bring the toggle in line with the
             // window without showing or hiding it again.
-            if (e.PropertyName != nameof(Switch.Active) || _suppressInsightsSlideoutToggleChanged)
+            if (e.PropertyName != nameof(BooleanBinding.Active) || _suppressInsightsSlideoutToggleChanged)
             {
                 return;
             }
