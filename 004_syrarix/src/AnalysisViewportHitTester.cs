@@ -3,90 +3,105 @@ using System.Collections.Generic;
 using Rhino.Display;
 using Rhino.Geometry;
 using syrarix.Core.Geometry;
+using syrarix.Utils;
 
 namespace syrarix
 {
     /// <summary>
-    /// Casts a viewport pick ray into an analysis manager's scene: the part of the ray the display
-    /// clips leave visible, in the manager's scene coordinates. Distances are along the unit
-    /// direction of the line, from its start.
+    /// Casts a viewport pick line into an analysis manager's ray-tracing scene (its analysis meshes
+    /// and the context around them), limited to the part of the line the clipping planes leave
+    /// visible. The pick line runs from the far plane to the near plane, so the ray starts at its
+    /// near end and the hit distance is measured from there.
     /// </summary>
     internal static class AnalysisViewportHitTester
     {
-        private const int MaxSkippedContextHits = 32;
+        /// <summary>Hits stepped through when looking past context geometry.</summary>
+        private const int MaxSteps = 32;
+        /// <summary>Relative advance past a hit, so the same surface is not found again.</summary>
+        private const float StepMargin = 1e-4f;
 
+        /// <summary>Modes that draw no shaded surfaces, so surfaces there do not hide each other.</summary>
         internal static bool IsWireframeDisplayMode(DisplayModeDescription mode) =>
-            mode is not null &&
-            (mode.Id == DisplayModeDescription.WireframeId ||
-             (mode.EnglishName?.IndexOf("Wireframe", StringComparison.OrdinalIgnoreCase) ?? -1) >= 0);
+            mode?.DisplayAttributes is { ShadingEnabled: false };
 
         /// <summary>
-        /// The nearest visible hit. With preferAnalysis (a wireframe view shows no context
-        /// surfaces), the ray goes on through context until it meets one of the manager's analysis
-        /// meshes; when it meets none, the first hit stands. While an analysis runs the scene can
-        /// be rebuilt under the query, which then reports a miss.
+        /// The nearest visible hit. With <paramref name="preferAnalysis"/> (wireframe views) the ray
+        /// looks past context geometry for an analysis mesh and falls back to the first hit. With
+        /// <paramref name="analysisOnly"/> a hit counts only on an analysis mesh; context geometry in
+        /// front (outside wireframe views) makes it a miss.
         /// </summary>
         internal static RayHit IntersectVisibleHit(
             AnalysisManager manager,
-            Line line,
+            Line pickLine,
             bool preferAnalysis,
             IReadOnlyList<DisplayClipPlaneEquation> clips,
-            bool analysisRunning = false)
+            bool analysisOnly = false)
         {
             var miss = new RayHit { hit = false, tfar = float.MaxValue };
-            Vector3d direction = line.To - line.From;
-            if (manager is null || !direction.Unitize())
-                return miss;
-            if (!DisplayClipPlaneProvider.TryGetVisibleRayInterval(new Ray3d(line.From, direction), clips, out double near, out double far))
+            if (manager?.OptixManager == null || !TryCreateRay(pickLine, clips, out Ray3d ray, out float tnear, out float tfar))
                 return miss;
 
-            try
+            var origin = manager.ToSceneCoreVectorf(ray.Position);
+            var direction = ray.Direction.ToCoreVectorf();
+            RayHit first = miss;
+            for (int step = 0; step < MaxSteps && tnear <= tfar; step++)
             {
-                var origin = manager.ToSceneCoreVectorf(line.From);
-                var dir = new syrarix.Core.Geometry.Vector3f((float)direction.X, (float)direction.Y, (float)direction.Z);
-                RayHit first = manager.OptixManager.IntersectSingle(origin, dir, (float)near, (float)Math.Min(far, float.MaxValue));
-                if (!first.hit || !preferAnalysis || manager.TryGetAnalysisEngineMesh(first.meshId, out _))
-                    return first.hit ? first : miss;
-
-                RayHit next = first;
-                for (int skipped = 0; next.hit && skipped < MaxSkippedContextHits; skipped++)
-                {
-                    next = manager.OptixManager.IntersectSingle(origin, dir, next.tfar * 1.0001f + 1e-5f, (float)Math.Min(far, float.MaxValue));
-                    if (next.hit && manager.TryGetAnalysisEngineMesh(next.meshId, out _))
-                        return next;
-                }
-                return first;
+                RayHit hit = manager.OptixManager.IntersectSingle(origin, direction, tnear, tfar);
+                if (!hit.hit)
+                    break;
+                if (manager.TryGetAnalysisEngineMesh(hit.meshId, out _))
+                    return hit;
+                if (!first.hit)
+                    first = hit;
+                if (!preferAnalysis)
+                    break;
+                tnear = hit.tfar + Math.Max(StepMargin, hit.tfar * StepMargin);
             }
-            catch (ObjectDisposedException) when (analysisRunning)
-            {
-                return miss;
-            }
+            return analysisOnly ? miss : first;
         }
 
-        internal static Point3d GetHitPoint(Line line, RayHit hit)
-        {
-            Vector3d direction = line.To - line.From;
-            if (!hit.hit || !direction.Unitize())
-                return Point3d.Unset;
-            return line.From + direction * hit.tfar;
-        }
-
-        /// <summary>
-        /// True when the visible hit lies on one of the manager's analysis meshes.
-        /// </summary>
+        /// <summary>The analysis mesh the pick line meets first, with the hit and its world point.</summary>
         internal static bool TryGetFrontAnalysisHit(
             AnalysisManager manager,
-            Line line,
+            Line pickLine,
             bool preferAnalysis,
             IReadOnlyList<DisplayClipPlaneEquation> clips,
             out AnalysisMesh mesh,
             out RayHit hit,
             out Point3d point)
         {
-            hit = IntersectVisibleHit(manager, line, preferAnalysis, clips);
-            point = GetHitPoint(line, hit);
             mesh = null;
-            return hit.hit && manager.TryGetAnalysisEngineMesh(hit.meshId, out mesh);
+            point = Point3d.Unset;
+            hit = IntersectVisibleHit(manager, pickLine, preferAnalysis, clips, analysisOnly: true);
+            if (!hit.hit || !manager.TryGetAnalysisEngineMesh(hit.meshId, out mesh))
+                return false;
+            point = GetHitPoint(pickLine, hit);
+            return point.IsValid;
+        }
+
+        /// <summary>The world point of a hit on the pick line; Unset for a miss.</summary>
+        internal static Point3d GetHitPoint(Line pickLine, RayHit hit)
+        {
+            Vector3d direction = -pickLine.Direction;
+            if (!hit.hit || !direction.Unitize())
+                return Point3d.Unset;
+            return pickLine.To + direction * hit.tfar;
+        }
+
+        private static bool TryCreateRay(Line pickLine, IReadOnlyList<DisplayClipPlaneEquation> clips,
+            out Ray3d ray, out float tnear, out float tfar)
+        {
+            tnear = tfar = 0f;
+            Vector3d direction = -pickLine.Direction;
+            ray = default;
+            if (!pickLine.IsValid || !direction.Unitize())
+                return false;
+            ray = new Ray3d(pickLine.To, direction);
+            if (!DisplayClipPlaneProvider.TryGetVisibleRayInterval(ray, clips, out double near, out double far))
+                return false;
+            tnear = (float)near;
+            tfar = (float)far;
+            return float.IsFinite(tnear) && tnear <= tfar;
         }
     }
 }
