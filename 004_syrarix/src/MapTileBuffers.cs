@@ -114,6 +114,41 @@ namespace syrarix
             return true;
         }
 
+        /// <summary>
+        /// One quad over the whole texture, as two triangles: the corners run counter-clockwise from
+        /// the one at texture coordinate (0,0).
+        /// </summary>
+        public unsafe void CreateQuad(Point3d[] corners)
+        {
+            CleanupMeshBuffers();
+            float[] vertices = corners.SelectMany(p => new[] { (float)p.X, (float)p.Y, (float)p.Z }).ToArray();
+            float[] uvs = { 0f, 0f, 1f, 0f, 1f, 1f, 0f, 1f };
+            uint[] indices = { 0, 1, 2, 0, 2, 3 };
+            IndexCount = indices.Length;
+
+            glGenBuffers(1, out uint[] ids);
+            VboVertices = ids[0];
+            glBindBuffer(GL_ARRAY_BUFFER, VboVertices);
+            fixed (float* p = vertices)
+                glBufferData(GL_ARRAY_BUFFER, vertices.Length * sizeof(float), (nint)p, GL_STATIC_DRAW);
+
+            glGenBuffers(1, out ids);
+            VboUvs = ids[0];
+            glBindBuffer(GL_ARRAY_BUFFER, VboUvs);
+            fixed (float* p = uvs)
+                glBufferData(GL_ARRAY_BUFFER, uvs.Length * sizeof(float), (nint)p, GL_STATIC_DRAW);
+
+            glGenBuffers(1, out ids);
+            Ibo = ids[0];
+            glBindBuffer(GL_ELEMENT_ARRAY_BUFFER, Ibo);
+            fixed (uint* p = indices)
+                glBufferData(GL_ELEMENT_ARRAY_BUFFER, indices.Length * sizeof(uint), (nint)p, GL_STATIC_DRAW);
+            glBindBuffer(GL_ARRAY_BUFFER, 0);
+            glBindBuffer(GL_ELEMENT_ARRAY_BUFFER, 0);
+
+            ConfigureVAO();
+        }
+
         public void CreatePlaceholderTexture(int size = 256)
         {
             // Mid-grey, fully opaque pixels to show until real tile data arrives.
@@ -144,49 +179,6 @@ namespace syrarix
             _texWidth = width;
             _texHeight = height;
             AllocateNewTexture(pixels, width, height);
-        }
-        /// <summary>
-        /// A textured quad over four corners in order, UVs from (0, 0) at the first corner to
-        /// (1, 1) at the third, as two triangles.
-        /// </summary>
-        public unsafe void CreateQuad(Point3d[] corners)
-        {
-            CleanupMeshBuffers();
-            float[] vertices = new float[12];
-            for (int i = 0; i < 4; i++)
-            {
-                vertices[3 * i] = (float)corners[i].X;
-                vertices[3 * i + 1] = (float)corners[i].Y;
-                vertices[3 * i + 2] = (float)corners[i].Z;
-            }
-            float[] uvs = { 0f, 0f, 1f, 0f, 1f, 1f, 0f, 1f };
-            uint[] indices = { 0, 1, 2, 0, 2, 3 };
-
-            glGenBuffers(1, out var vbo);
-            VboVertices = vbo[0];
-            glGenBuffers(1, out var uvo);
-            VboUvs = uvo[0];
-            glGenBuffers(1, out var ibo);
-            Ibo = ibo[0];
-            fixed (float* v = vertices)
-            {
-                glBindBuffer(GL_ARRAY_BUFFER, VboVertices);
-                glBufferData(GL_ARRAY_BUFFER, new IntPtr(vertices.Length * sizeof(float)), (IntPtr)v, GL_STATIC_DRAW);
-            }
-            fixed (float* t = uvs)
-            {
-                glBindBuffer(GL_ARRAY_BUFFER, VboUvs);
-                glBufferData(GL_ARRAY_BUFFER, new IntPtr(uvs.Length * sizeof(float)), (IntPtr)t, GL_STATIC_DRAW);
-            }
-            fixed (uint* i = indices)
-            {
-                glBindBuffer(GL_ELEMENT_ARRAY_BUFFER, Ibo);
-                glBufferData(GL_ELEMENT_ARRAY_BUFFER, new IntPtr(indices.Length * sizeof(uint)), (IntPtr)i, GL_STATIC_DRAW);
-            }
-            glBindBuffer(GL_ARRAY_BUFFER, 0);
-            glBindBuffer(GL_ELEMENT_ARRAY_BUFFER, 0);
-            IndexCount = indices.Length;
-            ConfigureVAO();
         }
     }
 }
