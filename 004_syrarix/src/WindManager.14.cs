@@ -723,6 +723,7 @@ namespace syrarix
             _cachedNenSafetyValues = vNs;
 
             LogAssessmentStats(assessLawson, ComfortStandard.Lawson2001);
+            ApplyActiveComfortAssessment();
         }
 
         private HourlyWeatherData[] GetWindComfortHourlyDataForCurrentPeriod(HourlyWeatherData[] hourlyData)

@@ -894,7 +894,22 @@ namespace syrarix {
         // The NEN 8100 standard shows either its comfort classes or its safety classes.
         private bool IsNenSafetyDisplay => GetActiveStandard() == ComfortStandard.NEN8100 && NenSafetyMode.Active;
 
-        private bool IsSolverAtTargetResolution => _solver != null && _solver.IsAtTargetResolution;
+        internal bool IsSolverAtTargetResolution => _solver != null && _solver.IsAtTargetResolution;
+
+        internal ulong CurrentIteration
+        {
+            get
+            {
+                lock (_solverLock)
+                {
+                    return _solver?.GetIteration() ?? 0UL;
+                }
+            }
+        }
+
+        // The study is complete once the solver finished every direction and the assessment of
+        // the active standard is in.
+        internal bool IsWindComfortStudyComplete => _windComfortCompletionHandled && GetActiveAssessment() != null;
 
         private double ProjectNorthDegrees => SyrarixData.GlobalSettings?.ProjectNorth?.CurrentValue ?? 0;
 
