@@ -98,6 +98,9 @@ public class TerrainModifierTests
         var crossing = Assert.Single(roads.Intersections);
         Assert.Equal((10.0, 10.0, 4), (crossing.X, crossing.Y, crossing.ArmCount));
         Assert.Equal(1, changes);
+        // A road ending on another makes a three-way junction.
+        roads.SetCurve(Guid.NewGuid(), new double[] { 5, 0, 3, 5, 10, 3 }, false, null);
+        Assert.Equal(new[] { 3, 4 }, roads.Intersections.Select(j => j.ArmCount).OrderBy(n => n));
 
         roads.RemoveCurve(east);
         Assert.Empty(roads.Intersections);

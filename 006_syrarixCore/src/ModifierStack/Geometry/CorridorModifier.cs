@@ -166,55 +166,70 @@ public sealed class CorridorModifier : ModifierBase
         return _intersections;
     }
 
+    /// <summary>
+    /// Places where centrelines meet: an open end on or near another road, or two roads crossing.
+    /// Nearby places merge; each road there adds one approach at its end or two through its middle.
+    /// </summary>
     private List<CorridorJunction> Discover()
     {
-        var found = new List<(double x, double y, double z, int arms, double approach, double dx, double dy)>();
-        void Add(double x, double y, double z, int arms, double approach, double dx, double dy)
+        var roads = Curves.Where(c => c.PointCount >= 2).ToList();
+        var places = new List<(double x, double y)>();
+        void Add(double x, double y)
         {
-            int i = found.FindIndex(f => Math.Abs(f.x - x) <= Snap && Math.Abs(f.y - y) <= Snap);
-            if (i < 0) found.Add((x, y, z, arms, approach, dx, dy));
-            else found[i] = found[i] with { arms = found[i].arms + arms, approach = Math.Min(found[i].approach, approach) };
+            if (!places.Any(p => Math.Abs(p.x - x) <= Snap && Math.Abs(p.y - y) <= Snap)) places.Add((x, y));
         }
-        for (int a = 0; a < Curves.Count; a++)
+        for (int a = 0; a < roads.Count; a++)
         {
-            var ca = Curves[a];
-            double lengthA = Stations(ca)[^1];
-            // Ends of open roads that touch another road.
-            if (!ca.Closed && ca.PointCount >= 2)
+            var ca = roads[a];
+            if (!ca.Closed)
                 foreach (int end in new[] { 0, ca.PointCount - 1 })
                 {
-                    double x = ca.Points[3 * end], y = ca.Points[3 * end + 1], z = ca.Points[3 * end + 2];
-                    // The approach direction points from the end into the road.
-                    int inner = end == 0 ? 1 : end - 1;
-                    double dx = ca.Points[3 * inner] - x, dy = ca.Points[3 * inner + 1] - y;
-                    for (int b = 0; b < Curves.Count; b++)
-                    {
-                        if (b == a) continue;
-                        var near = Nearest(Curves[b], x, y);
-                        if (near.distance > Snap || Math.Abs(near.z - z) > MaxAtGradeElevationDifference.CurrentValue) continue;
-                        // Each road adds its own arms: the touching end one, the other road one
-                        // at its end or two through its middle, added once for the pair.
-                        double lengthB = Stations(Curves[b])[^1];
-                        bool atEnd = !Curves[b].Closed && (near.station <= Snap || near.station >= lengthB - Snap);
-                        if (atEnd && b < a) continue;
-                        Add(x, y, z, 1 + (atEnd ? 1 : 2), Math.Min(lengthA, lengthB) / 2, dx, dy);
-                    }
+                    double x = ca.Points[3 * end], y = ca.Points[3 * end + 1];
+                    if (roads.Where((_, b) => b != a).Any(cb => Nearest(cb, x, y).distance <= Snap)) Add(x, y);
                 }
-            // Two centrelines crossing through their middles.
-            for (int b = a + 1; b < Curves.Count; b++)
-                foreach (var (x, y, za, zb, dx, dy) in Crossings(ca, Curves[b]))
-                    if (Math.Abs(za - zb) <= MaxAtGradeElevationDifference.CurrentValue)
-                        Add(x, y, (za + zb) / 2, 4, Math.Min(lengthA, Stations(Curves[b])[^1]) / 2, dx, dy);
+            for (int b = a + 1; b < roads.Count; b++)
+                foreach (var (x, y) in Crossings(ca, roads[b]))
+                    Add(x, y);
         }
-        return found.Select(f => new CorridorJunction
+        var junctions = new List<CorridorJunction>();
+        foreach (var (x, y) in places)
         {
-            Id = JunctionId(f.x, f.y),
-            X = f.x, Y = f.y, Z = f.z,
-            DirectionX = f.dx,
-            DirectionY = f.dy,
-            ArmCount = Math.Max(2, f.arms),
-            TransitionLength = f.approach
-        }).GroupBy(j => j.Id).Select(g => g.First()).ToList();
+            int arms = 0, meeting = 0;
+            double approach = double.PositiveInfinity, zMin = double.PositiveInfinity, zMax = double.NegativeInfinity, zSum = 0;
+            double dx = 1, dy = 0;
+            foreach (var road in roads)
+            {
+                var near = Nearest(road, x, y);
+                if (near.distance > Snap) continue;
+                double length = Stations(road)[^1];
+                bool atEnd = !road.Closed && (near.station <= Snap || near.station >= length - Snap);
+                if (meeting == 0)
+                {
+                    // The grip direction follows the first road: into it from an end, else along it.
+                    var ahead = Project(road, Math.Min(length, near.station + Snap + 1));
+                    var behind = Project(road, Math.Max(0, near.station - Snap - 1));
+                    (dx, dy) = near.station >= length - Snap && atEnd ? (behind.x - x, behind.y - y) : (ahead.x - x, ahead.y - y);
+                }
+                meeting++;
+                arms += atEnd ? 1 : 2;
+                approach = Math.Min(approach, length / 2);
+                zMin = Math.Min(zMin, near.z);
+                zMax = Math.Max(zMax, near.z);
+                zSum += near.z;
+            }
+            // A single road, or roads too far apart in height to meet at grade, make no crossing.
+            if (meeting < 2 || zMax - zMin > MaxAtGradeElevationDifference.CurrentValue) continue;
+            junctions.Add(new CorridorJunction
+            {
+                Id = JunctionId(x, y),
+                X = x, Y = y, Z = zSum / meeting,
+                DirectionX = dx,
+                DirectionY = dy,
+                ArmCount = arms,
+                TransitionLength = approach
+            });
+        }
+        return junctions.GroupBy(j => j.Id).Select(g => g.First()).ToList();
     }
 
     private static ulong JunctionId(double x, double y)
@@ -265,7 +280,7 @@ public sealed class CorridorModifier : ModifierBase
         return best;
     }
 
-    private static IEnumerable<(double x, double y, double za, double zb, double dx, double dy)> Crossings(CorridorCurveData a, CorridorCurveData b)
+    private static IEnumerable<(double x, double y)> Crossings(CorridorCurveData a, CorridorCurveData b)
     {
         int na = a.PointCount, nb = b.PointCount;
         int sa = na < 2 ? 0 : a.Closed ? na : na - 1, sb = nb < 2 ? 0 : b.Closed ? nb : nb - 1;
@@ -285,8 +300,7 @@ public sealed class CorridorModifier : ModifierBase
                 double t = (qpx * sy - qpy * sx) / denominator, u = (qpx * ry - qpy * rx) / denominator;
                 // Strictly inside both segments; touching ends are handled as junction ends.
                 if (t <= 1e-9 || t >= 1 - 1e-9 || u <= 1e-9 || u >= 1 - 1e-9) continue;
-                yield return (p[3 * i] + rx * t, p[3 * i + 1] + ry * t,
-                    p[3 * i + 2] + (p[3 * i2 + 2] - p[3 * i + 2]) * t, q[3 * k + 2] + (q[3 * k2 + 2] - q[3 * k + 2]) * u, rx, ry);
+                yield return (p[3 * i] + rx * t, p[3 * i + 1] + ry * t);
             }
         }
     }
