@@ -32,5 +32,21 @@ public enum SiteInfoChartKind
     /// <summary>
     /// The custom wind rose comes last, after the fixed year, season and time-of-day roses.
     /// </summary>
-    WindRoseCustom
+    WindRoseCustom,
+    /// <summary>
+    /// The report's own charts, asked for by the report export; the site insights export draws
+    /// none of them.
+    /// </summary>
+    MonthlyAverageTemperature,
+    SolarRadiation,
+    MinimumMaximumTemperatureRange,
+    TemperatureDistribution,
+    FutureClimateProjections,
+    Rainfall,
+    WindTemperatureRoses,
+    TemperatureProfile,
+    DiurnalCycles,
+    TmyTemperaturePercentiles,
+    WindSpeedDistribution,
+    WindDirectionDistribution
 }

@@ -46,7 +46,7 @@ namespace syrarix.Commands
             // The perspective capture reuses the image view only when that view is already a
             // perspective projection; otherwise a perspective view is searched for in the
             // document.
-            RhinoView? perspectiveCaptureView = imageCaptureView != null
+            perspectiveCaptureView = imageCaptureView != null
                 && imageCaptureView.ActiveViewport.IsPerspectiveProjection
                 ? imageCaptureView : FindPerspectiveView(doc);
             // Kept so "restore default" in the perspective picker can return to this view after
@@ -55,10 +55,10 @@ namespace syrarix.Commands
 
             // Report tab shots the user chose last time.
             var ReportTabSettings = SyrarixData.ReportTabSettings;
-            var perspectiveSnapshot = ReportTabSettings.Perspective;
-            var topPickedFraming    = ReportTabSettings.TopFraming;
-            SKBitmap? perspectiveSnapshotBitmap = null;
-            SKBitmap? topSnapshotBitmap         = null;
+            perspectiveSnapshot = ReportTabSettings.Perspective;
+            topPickedFraming    = ReportTabSettings.TopFraming;
+            perspectiveSnapshotBitmap = null;
+            topSnapshotBitmap         = null;
             // Clears any top-camera preview left over from an earlier session before the dialog is
             // built.
             ApplyTopCameraPreview(null);
@@ -218,7 +218,7 @@ namespace syrarix.Commands
                             var outcome = PickViewport(doc, "Pick a perspective viewport",
                                 view => view.ActiveViewport.IsPerspectiveProjection,
                                 "That viewport is not a perspective view.", true, out var pickedPerspective, false);
-                            if (outcome == ViewPickOutcome.Success)
+                            if (outcome == ViewPickOutcome.Picked)
                             {
                                 perspectiveCaptureView = pickedPerspective;
                                 // A freshly picked perspective view replaces any named-view
@@ -238,7 +238,7 @@ namespace syrarix.Commands
                             }
                         }
                         else if (PickViewport(doc, "Pick the viewport to use", _ => true,
-                            null, false, out var pickedImageView, false) == ViewPickOutcome.Success)
+                            null, false, out var pickedImageView, false) == ViewPickOutcome.Picked)
                         {
                             // A new image view makes the old named-view snapshot and preview
                             // stale, so both are replaced, and the old bitmap is disposed before
@@ -262,7 +262,7 @@ namespace syrarix.Commands
                             break;
                         var outcome = PickViewport(doc, "Pick a Top viewport", IsTopViewport,
                             "That viewport is not a Top (straight-down parallel) view.", true, out var pickedTop, true);
-                        if (outcome == ViewPickOutcome.Success)
+                        if (outcome == ViewPickOutcome.Picked)
                         {
                             ApplyTopCameraPreview(pickedTop);
                         }
@@ -552,7 +552,7 @@ namespace syrarix.Commands
                     view => view.ActiveViewport.IsPerspectiveProjection,
                     "That viewport is not a perspective view.", false,
                     out var chosen, false)
-                    == ViewPickOutcome.Success ? chosen : null);
+                    == ViewPickOutcome.Picked ? chosen : null);
 
             // Collect exposure moments for the report: key events plus custom dates,
             // the latter spanning the sunlight analysis hours.
@@ -1221,7 +1221,7 @@ namespace syrarix.Commands
                         // receives Empty in that case.
                         Guid sectionId = windManager.HasVisibleVerticalSection()
                             ? Guid.Empty
-                            : windManager.AddRuntimeAnalysisObjectDirect(WindAnalysisObjectMode.VerticalSection);
+                            : windManager.AddRuntimeAnalysisObjectDirect(WindAnalysisObjectMode.Vertical);
                         try
                         {
                             // The inlet is reapplied only when the rotation changed or a section

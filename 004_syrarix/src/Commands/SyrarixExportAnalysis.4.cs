@@ -23,9 +23,7 @@ using PdfSharp.Pdf.IO;
 using SkiaSharp;
 using Svg.Skia;
 using syrarix.Data;
-using syrarix.Engines.Analysis.Environment;
 using syrarix.License;
-using syrarix.UI.Core.UserControls.Panels.AnalysisPanel;
 using static syrarix.Data.SyrarixData;
 
 namespace syrarix.Commands;
@@ -247,6 +245,8 @@ public partial class SyrarixExportAnalysis : Command
         }
 
         internal Guid HighlightedViewportId { get; private set; }
+
+        internal Rhino.Display.RhinoView? HighlightedView => _highlightedView;
 
         internal bool SquareCropGuide { get; init; }
 

@@ -1,4 +1,3 @@
-using syrarix.Analysis;
 using syrarix.Data;
 using syrarix.Exporters;
 using syrarix.Exporters.Report;

@@ -1,4 +1,5 @@
 using syrarix.Data;
+using syrarix.Data.Statistics;
 using syrarix.Utils;
 
 namespace syrarix.Exporters;

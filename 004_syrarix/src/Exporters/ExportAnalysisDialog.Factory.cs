@@ -472,7 +472,7 @@ namespace syrarix.Exporters
 						ShowTransientAcceptHint("Connect your Miro account first");
 						return;
 					}
-					if (!MiroExporter.TryExtractBoardId(state.MiroBoardUrl, out _))
+					if (!MiroExporter.TryExtractBoardId(state.MiroBoardUrl, out string _))
 					{
 						ShowTransientAcceptHint("Pick a board first");
 						return;

@@ -8,6 +8,7 @@ using Label = syrarix.UI.Core.Label;
 using Panel = syrarix.UI.Core.Panel;
 using StackPanel = syrarix.UI.Core.StackPanel;
 
+using Orientation = syrarix.UI.Core.Orientation;
 namespace syrarix.Exporters
 {
 	public static partial class ExportAnalysisDialog

@@ -134,7 +134,7 @@ namespace syrarix.Exporters
 				AddImageOptionToggle(chartsScroll, SiteInfoChartKinds.GetDisplayName(kind),
 					chartInitial, "Skip", "Export",
 					SiteInfoNameColumnWidth,
-					kind == SiteInfoChartKind.WindRoseCustomMonths
+					kind == SiteInfoChartKind.WindRoseCustom
 						? "Export all configured custom month ranges in a two-column wind rose chart."
 						: null);
 			}

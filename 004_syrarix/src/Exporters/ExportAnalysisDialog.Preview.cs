@@ -21,8 +21,9 @@ namespace syrarix.Exporters
 			string emptyText,
 			out Expander expanderOut, out AssetGridPanel gridOut)
 		{
-			var expanderControl = new Expander("Named views", expanded: true)
+			var expanderControl = new Expander("Named views")
 			{
+				IsExpanded = true,
 				ShowArrow = true,
 				HorizontalAlignment = HorizontalAlignment.Stretch
 			};

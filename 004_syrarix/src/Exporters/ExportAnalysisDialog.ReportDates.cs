@@ -13,6 +13,7 @@ using Panel = syrarix.UI.Core.Panel;
 using Settings = syrarix.UI.Settings;
 using StackPanel = syrarix.UI.Core.StackPanel;
 
+using Orientation = syrarix.UI.Core.Orientation;
 namespace syrarix.Exporters
 {
 	public static partial class ExportAnalysisDialog
@@ -51,8 +52,9 @@ namespace syrarix.Exporters
 			chapterBindings = (introductionBinding, executiveSummaryBinding, futureClimateBinding,
 							   sunlightBinding, windBinding, microclimateBinding, methodologyBinding, glossaryBinding, stormwaterBinding);
 
-			var chaptersExpanderControl = new Expander("Chapters", expanded: true)
+			var chaptersExpanderControl = new Expander("Chapters")
 			{
+				IsExpanded = true,
 				ShowArrow = true,
 				HorizontalAlignment = HorizontalAlignment.Stretch
 			};
@@ -82,8 +84,9 @@ namespace syrarix.Exporters
 			chaptersExpanderControl.IsExpanded = true;
 			chaptersRef = chaptersExpanderControl;
 
-			var advancedExpanderControl = new Expander("Advanced", expanded: true)
+			var advancedExpanderControl = new Expander("Advanced")
 			{
+				IsExpanded = true,
 				ShowArrow = true,
 				HorizontalAlignment = HorizontalAlignment.Stretch
 			};

@@ -26,7 +26,7 @@ namespace syrarix.Exporters
         private static readonly string[] FreeDetails = { "PDF with watermarks", "No editing" };
         private static readonly string[] PaidDetails = { "Unlimited exports per location", "Editable PDF & Rhino Layout", "InDesign package" };
 
-        internal static (Panel, double) Build(bool initialFreeTier, Action<bool> onConfirm, Action onCancel, Action<double> onHeightChanged = null, syrarix.License.ReportAccess reportAccess = null)
+        internal static (Panel Panel, double Height) Build(bool initialFreeTier, Action<bool> onConfirm, Action onCancel, Action<double> onHeightChanged = null, syrarix.License.ReportAccess reportAccess = null)
         {
             var offer = ReportTierOffer.Current;
             // With credits on hand, the price reads "1 credit", both banners are left out, and the
@@ -110,7 +110,7 @@ namespace syrarix.Exporters
                 // Only changes to the current value matter here. The name is taken from
                 // BooleanBinding, which matches as long as both bindings call the property
                 // CurrentValue.
-                if (e.PropertyName != nameof(BooleanBinding.CurrentValue))
+                if (e.PropertyName != nameof(NumericalBinding.CurrentValue))
                     return;
                 bool free = IsFreeSelected();
                 ApplyTier(free);

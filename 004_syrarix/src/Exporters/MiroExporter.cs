@@ -10,7 +10,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using syrarix.Commands;
 using syrarix.Data;
-using syrarix.UI.Commands;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Rhino;

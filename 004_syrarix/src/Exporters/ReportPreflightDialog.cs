@@ -26,7 +26,7 @@ namespace syrarix.Exporters
         /// Returns the panel with its natural height at DialogWidth. Every button sends its action
         /// string and only Cancel sends null, so the callback must treat null as dismissal.
         /// </summary>
-        internal static (Panel Content, double Height) Build(
+        internal static (Panel Panel, double Height) Build(
             IReadOnlyList<string> problems, bool offerSunlight, bool offerWind,
             bool offerStormwater, Action<string> onChoose)
         {

@@ -60,8 +60,8 @@ namespace syrarix.Exporters
             {
                 BackgroundColor = StyleManager.GetColor(ColorKey.OverlayBar),
                 Orientation = Orientation.Vertical,
-                HorizontalAlignment = HorizontalAlignment.Stretch,
-                VerticalAlignment = VerticalAlignment.Stretch,
+                HorizontalAlignment = syrarix.UI.Core.HorizontalAlignment.Stretch,
+                VerticalAlignment = syrarix.UI.Core.VerticalAlignment.Stretch,
                 Padding = new Padding(20f, 20f, 20f, Settings.SpaceSingle),
                 Spacing = 0f,
             };
@@ -69,7 +69,7 @@ namespace syrarix.Exporters
             messageLabel = new Label(message)
             {
                 Font = LabelFont.Body,
-                HorizontalAlignment = HorizontalAlignment.Stretch,
+                HorizontalAlignment = syrarix.UI.Core.HorizontalAlignment.Stretch,
                 Alignment = TextAlignment.Left,
                 IsEditable = false,
             };
@@ -99,7 +99,7 @@ namespace syrarix.Exporters
             panel.TrackDispose(() => StyleManager.ColorChanged -= OnColorChanged);
             cancelBtn = new Button(Strings.Cancel_Label)
             {
-                HorizontalAlignment = HorizontalAlignment.Stretch,
+                HorizontalAlignment = syrarix.UI.Core.HorizontalAlignment.Stretch,
                 FixedHeight = Settings.SliderHeight,
                 CornerRadius = 4f,
                 Font = LabelFont.Caption,
@@ -113,7 +113,7 @@ namespace syrarix.Exporters
                 {
                     Font = LabelFont.Body,
                     IsEditable = false,
-                    HorizontalAlignment = HorizontalAlignment.Stretch,
+                    HorizontalAlignment = syrarix.UI.Core.HorizontalAlignment.Stretch,
                     Alignment = TextAlignment.Left,
                 });
                 panel.AddChild(new Panel { FixedHeight = Settings.SpaceSingle });

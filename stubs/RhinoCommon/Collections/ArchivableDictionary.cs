@@ -36,6 +36,7 @@ namespace Rhino.Collections
         public bool Set(string key, IEnumerable<double> value) => SetValue(key, value.ToArray());
         public bool Set(string key, IEnumerable<int> value) => SetValue(key, value.ToArray());
         public bool Set(string key, IEnumerable<string> value) => SetValue(key, value.ToArray());
+        public bool Set(string key, BoundingBox value) => SetValue(key, value);
         private bool SetValue(string key, object value) { if (key == null) return false; _items[key] = value; return true; }
 
         private T Get<T>(string key) => _items.TryGetValue(key, out var v) && v is T t ? t : throw new KeyNotFoundException(key);

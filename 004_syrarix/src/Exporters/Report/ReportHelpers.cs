@@ -25,25 +25,25 @@ internal static partial class ReportHelpers
 
     /// <summary>Adds the text and returns the height of its wrapped block: every line but the last
     /// at full leading, the last at its cap height.</summary>
-    public static double ReportAddTextEntityGetHeight(this RhinoDoc doc, string text, Point3d position, double textHeight,
+    public static double ReportAddTextEntityGetHeight(RhinoDoc doc, string text, Point3d position, double textHeight,
         ObjectAttributes attributes, TextJustification textJust = TextJustification.TopLeft, string fontFace = "Arial",
         double wrapWidth = 0, double wrapHeightTwoLines = 0)
     {
-        doc.ReportAddTextEntity(text, position, textHeight, attributes, textJust, fontFace, wrapWidth, wrapHeightTwoLines);
+        ReportAddTextEntity(doc, text, position, textHeight, attributes, textJust, fontFace, wrapWidth, wrapHeightTwoLines);
         int lines = ReportText.LineCount(text, textHeight, fontFace, wrapWidth);
         return (lines - 1) * textHeight * ReportTypography.LeadingFactor + textHeight;
     }
 
     /// <summary>Adds the text and returns the width of its widest line.</summary>
-    public static double ReportAddTextEntityGetWidth(this RhinoDoc doc, string text, Point3d position, double textHeight,
+    public static double ReportAddTextEntityGetWidth(RhinoDoc doc, string text, Point3d position, double textHeight,
         ObjectAttributes attributes, TextJustification textJust = TextJustification.TopLeft, string fontFace = "Arial")
     {
-        doc.ReportAddTextEntity(text, position, textHeight, attributes, textJust, fontFace);
+        ReportAddTextEntity(doc, text, position, textHeight, attributes, textJust, fontFace);
         return ReportTypography.Lines(text, textHeight, fontFace, 0).Max(line => ReportText.Width(line, textHeight, fontFace));
     }
 
     /// <summary>A filled rectangle growing down and right from its top-left corner.</summary>
-    public static void ReportDrawFilledRectangle(this RhinoDoc doc, Point3d targetPosition, double width, double height, Color color, int displayOrder = 0)
+    public static void ReportDrawFilledRectangle(RhinoDoc doc, Point3d targetPosition, double width, double height, Color color, int displayOrder = 0)
     {
         ReportSink.Current?.AddFilledRectangle(targetPosition, width, height, color);
         if (ReportRasterContext.Current != null)
@@ -55,14 +55,14 @@ internal static partial class ReportHelpers
             targetPosition
         };
         var hatches = Hatch.Create(new PolylineCurve(corners), doc.HatchPatterns.Find("Solid", true), 0, 1, doc.ModelAbsoluteTolerance);
-        var attributes = WithDisplayOrder(doc.ReportCreateAttributes(color), displayOrder);
+        var attributes = WithDisplayOrder(ReportCreateAttributes(doc, color), displayOrder);
         foreach (var hatch in hatches ?? [])
             doc.Objects.AddHatch(hatch, attributes);
     }
 
     /// <summary>A clock of radius <paramref name="iconSize"/> whose left edge sits at the position,
     /// the minute hand at the rotation and the hour hand a sweep further round.</summary>
-    public static void ReportDrawClockIcon(this RhinoDoc doc, Point3d position, double iconSize, double arcSweepDeg,
+    public static void ReportDrawClockIcon(RhinoDoc doc, Point3d position, double iconSize, double arcSweepDeg,
         double rotationAngleDeg, ObjectAttributes objectAttributes)
     {
         var center = position + new Vector3d(iconSize, 0, 0);
@@ -76,7 +76,7 @@ internal static partial class ReportHelpers
     }
 
     /// <summary>A north ring with one hand, turned clockwise by the angle.</summary>
-    public static void ReportDrawNorthIcon(this RhinoDoc doc, Point3d center, double radius, double angleDeg, ObjectAttributes attributes)
+    public static void ReportDrawNorthIcon(RhinoDoc doc, Point3d center, double radius, double angleDeg, ObjectAttributes attributes)
     {
         ReportSink.Current?.AddNorthIcon(center, radius, angleDeg, attributes.ObjectColor);
         if (ReportRasterContext.Current != null)

@@ -196,8 +196,11 @@ namespace syrarix.Exporters.Report
 
         internal static void DrawPageChrome(RhinoDoc doc, Point3d o, ReportPageLayout L, int pageSlot,
             ObjectAttributes lineAttr, ObjectAttributes footerAttr, int displayOrder = 0,
-            bool drawBorder = true, bool drawFooterRule = true, bool drawPageNumber = true)
+            bool drawBorder = true, bool drawFooterRule = true, bool drawPageNumber = true, bool showNorthArrow = false)
         {
+            if (showNorthArrow)
+                DrawNorthIcon(doc, o, L, footerAttr);
+
             // The border is drawn only at the default display order. Callers that pass a display
             // order draw their own border instead.
             if (drawBorder && displayOrder == 0)
@@ -741,6 +744,11 @@ namespace syrarix.Exporters.Report
         }
 
         /// <summary>Two-part tile caption anchored in Rhino layout space.</summary>
+        /// <summary>Caption whose right edge and top sit at the anchors.</summary>
+        internal static void DrawTwoPartCaption(RhinoDoc doc, Point3d o, ReportPageLayout L,
+            string partA, string partB, double anchorRight, double anchorTopY, ObjectAttributes attr)
+            => DrawTwoPartCaption(doc, o, L, partA, partB, anchorRight, anchorTopY, TextJustification.TopRight, attr);
+
         internal static void DrawTwoPartCaption(RhinoDoc doc, Point3d o, ReportPageLayout L,
             string lightPart, string mediumPart, double x, double y, TextJustification just, ObjectAttributes attr)
         {

@@ -88,8 +88,7 @@ internal sealed class FutureClimateProjectionsChapter : IReportChapter
             O + ReportPageRenderer.V(0, 0), new Size((int)L.PageWidth, (int)L.PageHeight), 0, false, "base");
 
         ReportPageRenderer.DrawPageChrome(doc, O, L, pageSlot,
-            lineAttr, footerAttr, footerBottomMm: 10,
-            leftLogo: true, verticalSep: true, rightLogo: true);
+            lineAttr, footerAttr);
 
         // Row 1: climate-analog description paragraphs. Capped at 92 mm so that
         // the paragraph never reaches into the right third of the content area (where
@@ -145,8 +144,7 @@ internal sealed class FutureClimateProjectionsChapter : IReportChapter
         var O = pageOrigin;
 
         ReportPageRenderer.DrawPageChrome(doc, O, L, pageSlot,
-            lineAttr, footerAttr, footerBottomMm: 0,
-            leftLogo: true, verticalSep: true, rightLogo: true);
+            lineAttr, footerAttr);
 
         // ---- Row 1 layout ---------------------------------------------------
         // Title, then the Key Statistics header with the paragraph and table

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using syrarix.Core.Models;
 using Rhino;
 using Rhino.DocObjects;
 using Rhino.Geometry;
@@ -105,7 +104,7 @@ internal sealed class IntegratedDesignApproachChapter : IReportChapter
         ReportHelpers.ReportDrawFilledRectangle(doc, o, L.PageWidth, L.PageHeight, integratedDesignApproachBackground, -100);
         // Chrome uses the white attributes instead of the passed line and footer attributes so it
         // stays readable on the coloured background.
-        ReportPageRenderer.DrawPageChrome(doc, o, L, pageSlot, textAttr, textAttr, 0, drawLineAndFooter: true);
+        ReportPageRenderer.DrawPageChrome(doc, o, L, pageSlot, textAttr, textAttr, 0, drawFooterRule: true);
 
         ReportHelpers.ReportAddTextEntity(doc, "Integrated Design Approach", o + ReportPageRenderer.V(L.MarginLeft, -L.Scale(45)), L.FontSizeLargeTitle, textAttr, TextJustification.BottomLeft, "Lato");
 
@@ -187,7 +186,7 @@ internal sealed class IntegratedDesignApproachChapter : IReportChapter
         Color integratedDesignApproachBackground = ColorTranslator.FromHtml("#bc625e");
         ObjectAttributes textAttr = ReportHelpers.ReportCreateAttributes(doc, Color.White);
         ReportHelpers.ReportDrawFilledRectangle(doc, o, L.PageWidth, L.PageHeight, integratedDesignApproachBackground, -100);
-        ReportPageRenderer.DrawPageChrome(doc, o, L, pageSlot, textAttr, textAttr, 0, drawLineAndFooter: true);
+        ReportPageRenderer.DrawPageChrome(doc, o, L, pageSlot, textAttr, textAttr, 0, drawFooterRule: true);
 
         using Image sankeyBMeasure = Image.FromFile(sankeyBitmapPath);
         int bw = sankeyBMeasure.Width;

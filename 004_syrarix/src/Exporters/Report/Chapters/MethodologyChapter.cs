@@ -1,5 +1,4 @@
 using System.IO;
-using syrarix.UI.Draw;
 using System.Drawing;
 
 namespace syrarix.Exporters.Report.Chapters;
@@ -338,7 +337,7 @@ internal sealed class MethodologyChapter : IReportChapter
             // aligned to the same y.
             double plusCenterY = running - L.Scale(2.0);
             ReportPageRenderer.DrawPlusSign(doc, o, bulletPlusX, plusCenterY,
-                plusRadius: L.Scale(4.0), lineThickness: L.Scale(0.4), bodyAttr.ObjectColor);
+                sizeMm: 2 * L.Scale(4.0), thicknessMm: L.Scale(0.4), bodyAttr.ObjectColor);
 
             // Title and body start at the same bulletTextX.
             ReportHelpers.ReportAddTextEntity(doc, bullet.Title, o + ReportPageRenderer.V(bulletTextX, plusCenterY),
@@ -453,7 +452,7 @@ internal sealed class MethodologyChapter : IReportChapter
         {
             double plusCenterY = running - L.Scale(2.0);
             ReportPageRenderer.DrawPlusSign(doc, o, bulletPlusX, plusCenterY,
-                plusRadius: L.Scale(4.0), lineThickness: L.Scale(0.4), bodyAttr.ObjectColor);
+                sizeMm: 2 * L.Scale(4.0), thicknessMm: L.Scale(0.4), bodyAttr.ObjectColor);
 
             // Title and body start at the same bulletTextX.
             ReportHelpers.ReportAddTextEntity(doc, bullet.Title, o + ReportPageRenderer.V(bulletTextX, plusCenterY),

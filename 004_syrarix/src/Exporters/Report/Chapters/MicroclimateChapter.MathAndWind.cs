@@ -47,16 +47,15 @@ namespace syrarix.Exporters.Report.Chapters
             double dhi = System.Math.Max(0, ToFinite(weather.DiffuseHorizontalRadiation));
             double sunAltitude = EstimateReportSunAltitudeFromRadiation(ghi, dni, dhi);
             return MeanRadiantTemperature.Calculate(
-                airTemp: airTemp,
-                beamNormal: dni,
-                diffuseHorizontal: dhi,
-                globalHorizontal: ghi,
-                sunAltitude: sunAltitude,
-                fclPeople: 1.0,
-                fclGround: 1.0,
-                sdLong: ghi,
-                sdShort: 0.2,
-                solarAzimuth: 0,
+                airTempC: airTemp,
+                dni: dni,
+                dhi: dhi,
+                ghi: ghi,
+                sunAltitudeRad: sunAltitude,
+                shadowFactor: 1.0,
+                skyViewFactor: 1.0,
+                groundIrradiance: ghi,
+                surfaceAlbedo: 0.2,
                 relativeHumidity: ToFinite(weather.RelativeHumidity));
         }
 

@@ -207,7 +207,7 @@ internal sealed class MicroclimateChapter : IReportChapter
     private static SectionKeyStatisticsContent BuildMicroclimateKeyStatisticsContent()
     {
         var (reportParagraph, reportExplainer) = InsightsUI.GetMicroclimateReportText(
-            SyrarixData.GlobalSettings, showVegetation: true, showLandCover: true, showSurface: false);
+            SyrarixData.GlobalSettings, includeSun: true, includeWind: true);
 
         // Only the first intervention paragraph is kept for the main text. If the split yields
         // nothing, the full paragraph is used.

@@ -226,7 +226,7 @@ internal sealed class StormwaterChapter : IReportChapter
             y: -L.Scale(107.5),
             w: quarterImageWidth*2+innerGap,
             h: L.Scale(77.5),
-            path: depthTopBitmapPath);
+            bitmapPath: depthTopBitmapPath);
         ReportPageRenderer.DrawTwoPartCaption(doc, pageOrigin, L, "Depth Analysis", "Terrain & Buildings Roof Area",
             qx0, -L.Scale(189.5), TextJustification.BottomLeft, bodyAttr);
         // The third column holds a full-height tile, 165 tall, beside the two-column text block
@@ -236,7 +236,7 @@ internal sealed class StormwaterChapter : IReportChapter
             y: -L.Scale(20d),
             w: quarterImageWidth,
             h: L.Scale(165d),
-            path: velocityPerspectiveBitmapPath);
+            bitmapPath: velocityPerspectiveBitmapPath);
         ReportPageRenderer.DrawTwoPartCaption(doc, pageOrigin, L, "Velocity Analysis", "Terrain & Buildings Roof Area",
             qw, -L.Scale(189.5), TextJustification.BottomRight, bodyAttr);
     }
@@ -273,7 +273,7 @@ internal sealed class StormwaterChapter : IReportChapter
             y: -L.Scale(20d),
             w: doubleWidth,
             h: L.Scale(78.5),
-            path: velocityPerspectiveBitmapPath);
+            bitmapPath: velocityPerspectiveBitmapPath);
         ReportPageRenderer.DrawTwoPartCaption(doc, pageOrigin, L, "Velocity Analysis", "Terrain",
             qx0, -L.Scale(103.5), TextJustification.BottomLeft, bodyAttr);
         ReportPageRenderer.DrawTileImage(doc, pageO,
@@ -281,7 +281,7 @@ internal sealed class StormwaterChapter : IReportChapter
             y: -L.Scale(20d),
             w: quarterImageWidth,
             h: L.Scale(78.5),
-            path: flowlinesRoofBitmapPath);
+            bitmapPath: flowlinesRoofBitmapPath);
         ReportPageRenderer.DrawTwoPartCaption(doc, pageOrigin, L, "Flowlines Analysis", "Terrain & Buildings Roof Area",
             qw, -L.Scale(103.5), TextJustification.BottomRight, bodyAttr);
 
@@ -292,7 +292,7 @@ internal sealed class StormwaterChapter : IReportChapter
             y: imageY,
             w: quarterImageWidth,
             h: L.Scale(77.5),
-            path: depthPerspectiveBitmapPath);
+            bitmapPath: depthPerspectiveBitmapPath);
         ReportPageRenderer.DrawTwoPartCaption(doc, pageOrigin, L, "Depth Analysis", "Terrain",
             qx0, -L.Scale(189.5), TextJustification.BottomLeft, bodyAttr);
         ReportPageRenderer.DrawTileImage(doc, pageO,
@@ -300,7 +300,7 @@ internal sealed class StormwaterChapter : IReportChapter
             y: imageY,
             w: doubleWidth,
             h: L.Scale(77.5),
-            path: flowlinesTerrainBitmapPath);
+            bitmapPath: flowlinesTerrainBitmapPath);
         ReportPageRenderer.DrawTwoPartCaption(doc, pageOrigin, L, "Flowlines Analysis", "Terrain",
             qw, -L.Scale(189.5), TextJustification.BottomRight, bodyAttr);
     }
@@ -381,7 +381,7 @@ internal sealed class StormwaterChapter : IReportChapter
             (pageOrign, pageSlot) => DrawStormwaterIntroPageA(doc, pageOrign, pageLayout, pageSlot, blackAttributes, blackAttributes, lineAttributes, blackAttributes),
             (pageOrign, pageSlot) => DrawStormwaterIntroPageB(doc, pageOrign, pageLayout, pageSlot, blackAttributes, blackAttributes, lineAttributes, blackAttributes),
             (pageOrign, pageSlot) => DrawStormwaterKeyStatisticsPage(doc, pageOrign, pageLayout, pageSlot, precipitationLinearPath, BuildStormwaterKeyStatisticsContent(), blackAttributes, blackAttributes, lineAttributes, blackAttributes),
-            (pageOrign, pageSlot) => ReportPageRenderer.DrawSuggestedInterventionsPage(doc, pageOrign, pageLayout, pageSlot, blackAttributes, blackAttributes, lineAttributes, blackAttributes, _interventionIds, paragraphWidthMm: 80d),
+            (pageOrign, pageSlot) => ReportPageRenderer.DrawSuggestedInterventionsPage(doc, pageOrign, pageLayout, pageSlot, blackAttributes, blackAttributes, lineAttributes, blackAttributes, _interventionIds, 80d),
             () =>
             {
                 // The order is fixed: depth top and stats, then depth perspective, then velocity

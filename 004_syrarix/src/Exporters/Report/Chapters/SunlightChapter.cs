@@ -34,7 +34,7 @@ internal sealed class SunlightChapter : IReportChapter
     /// are read from the results object passed in at construction.
     /// </summary>
     public IReadOnlyList<AnalysisKind> RequiredAnalyses =>
-        Included ? [AnalysisKind.Access] : [];
+        Included ? [AnalysisKind.Sunlight] : [];
 
     /// <summary>
     /// Default recommendation row IDs used when no valid six-item list has been assigned.
@@ -821,7 +821,7 @@ internal sealed class SunlightChapter : IReportChapter
             bodyAttr,
             TextJustification.TopLeft,
             "Lato Light",
-            boxWidth: narrowW);
+            wrapWidth: narrowW);
         ReportAddTextEntity(doc,
             $"**Shadow studies:** This mode shows you exactly where shadows fall at a specific date and time. This is useful for regulatory compliance (like winter-noon shadow checks), resolving overshadowing disputes with neighbors, or understanding the impact of your building on surrounding spaces at critical times of the day.",
             o + V(midX, descriptionY),
@@ -829,7 +829,7 @@ internal sealed class SunlightChapter : IReportChapter
             bodyAttr,
             TextJustification.TopLeft,
             "Lato Light",
-            boxWidth: narrowW);
+            wrapWidth: narrowW);
 
         double tileTopA = -L.Scale(107.5);
         double tileLabelA = -L.Scale(189.5);
@@ -963,11 +963,10 @@ internal sealed class SunlightChapter : IReportChapter
                     x,
                     stats,
                     bodyAttr,
-                    0.0,
-                    isShadowAnalysis: false);
+                    0.0);
             }
         }
 
-        DrawAnalysisLegend(doc, o, L, binColors, legendTitle, legendSubLabels, lineAttr, bodyAttr, isShadowAnalysis: false);
+        DrawAnalysisLegend(doc, o, L, binColors, legendTitle, legendSubLabels, lineAttr, bodyAttr);
     }
 }

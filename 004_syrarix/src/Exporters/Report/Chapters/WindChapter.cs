@@ -226,7 +226,7 @@ namespace syrarix.Exporters.Report.Chapters
                     var comfortPage = comfortPages[p];
                     void comfortAnalysis(Point3d pageOrign, int pageSlot)
                     {
-                        DrawComfortAnalysisPage(doc, pageOrign, pageLayout, pageSlot, comfortPage.EventLabel, comfortPage.Cards, blackAttributes, blackAttributes, lineAttributes, blackAttributes);
+                        DrawComfortAnalysisPage(doc, pageOrign, pageLayout, pageSlot, comfortPage.RowLabel, comfortPage.Cards, blackAttributes, blackAttributes, lineAttributes, blackAttributes);
                     }
                     ctx.EmitPage(comfortAnalysis);
                 }
@@ -241,7 +241,7 @@ namespace syrarix.Exporters.Report.Chapters
                 // FirstOrDefault on a sequence of structs returns a default page when no "Spring"
                 // page exists, so Cards is then null and springComfortBitmap returns null for
                 // every index.
-                var springComfortCards = comfortPages.FirstOrDefault(page => page.EventLabel == "Spring").Cards;
+                var springComfortCards = comfortPages.FirstOrDefault(page => page.RowLabel == "Spring").Cards;
                 string springComfortBitmap(int index)
                 {
                     // Index 1 feeds the LDDC tile and index 2 the NEN 8100 tile on page B, so
@@ -360,7 +360,7 @@ namespace syrarix.Exporters.Report.Chapters
                 using (var bmp = new Bitmap(conceptDiagramPath))
                     conceptFrameWidth = frameHeight * ((double)bmp.Width / bmp.Height);
                 var conceptX = leftColX + (leftTextW - conceptFrameWidth) / 2;
-                ReportHelpers.ReportBitmapToLayoutPictureFrame(doc, conceptDiagramPath, o + ReportPageRenderer.V(conceptX, -L.Scale(56)), new Size((int)Math.Round(conceptFrameWidth), (int)Math.Round(frameHeight)), jpgOutput: false);
+                ReportHelpers.ReportBitmapToLayoutPictureFrame(doc, conceptDiagramPath, o + ReportPageRenderer.V(conceptX, -L.Scale(56)), new Size((int)Math.Round(conceptFrameWidth), (int)Math.Round(frameHeight)));
             }
 
             var dirLabels = new[] { "North", "South", "East", "West" };
@@ -383,14 +383,14 @@ namespace syrarix.Exporters.Report.Chapters
             {
                 var r1y = -L.Scale(20);
                 var r2y = -L.Scale(107.5);
-                ReportPageRenderer.DrawWindTile(doc, o, L, rightColX, r1y, leftColW, L.Scale(78.5), gridTiles[0], labelX: rightColX, labelY: -L.Scale(103.5), labelAlign: TextJustification.BottomLeft, bodyAttr);
+                ReportPageRenderer.DrawWindTile(doc, o, L, rightColX, r1y, leftColW, L.Scale(78.5), gridTiles[0], captionX: rightColX, captionY: -L.Scale(103.5), captionJust: TextJustification.BottomLeft, bodyAttr);
                 // Right-column captions are right-aligned to the page margin, and left-column
                 // captions are left-aligned to their tile.
-                ReportPageRenderer.DrawWindTile(doc, o, L, rightColOuterX, r1y, leftColW, L.Scale(78.5), gridTiles[1], labelX: pageRightX, labelY: -L.Scale(103.5), labelAlign: TextJustification.BottomRight, bodyAttr);
+                ReportPageRenderer.DrawWindTile(doc, o, L, rightColOuterX, r1y, leftColW, L.Scale(78.5), gridTiles[1], captionX: pageRightX, captionY: -L.Scale(103.5), captionJust: TextJustification.BottomRight, bodyAttr);
                 // The bottom row is 77.5 tall against 78.5 for the top row, so both rows end at
                 // the shared caption lines.
-                ReportPageRenderer.DrawWindTile(doc, o, L, rightColX, r2y, leftColW, L.Scale(77.5), gridTiles[2], labelX: rightColX, labelY: -L.Scale(189.5), labelAlign: TextJustification.BottomLeft, bodyAttr);
-                ReportPageRenderer.DrawWindTile(doc, o, L, rightColOuterX, r2y, leftColW, L.Scale(77.5), gridTiles[3], labelX: pageRightX, labelY: -L.Scale(189.5), labelAlign: TextJustification.BottomRight, bodyAttr);
+                ReportPageRenderer.DrawWindTile(doc, o, L, rightColX, r2y, leftColW, L.Scale(77.5), gridTiles[2], captionX: rightColX, captionY: -L.Scale(189.5), captionJust: TextJustification.BottomLeft, bodyAttr);
+                ReportPageRenderer.DrawWindTile(doc, o, L, rightColOuterX, r2y, leftColW, L.Scale(77.5), gridTiles[3], captionX: pageRightX, captionY: -L.Scale(189.5), captionJust: TextJustification.BottomRight, bodyAttr);
             }
         }
 
@@ -432,7 +432,7 @@ namespace syrarix.Exporters.Report.Chapters
                 var xLeft = L.MarginLeft + c * (L.ImageColWidth + L.ImageGutter);
                 ReportHelpers.ReportAddTextEntity(doc, card.StandardLabel, o + ReportPageRenderer.V(xLeft, L.HoursLabelY), L.FontSizeHours, bodyAttr, TextJustification.BottomLeft, "Lato Medium");
                 // Comfort bitmaps are drawn as squares ImageColWidth wide, rounded to whole units.
-                ReportHelpers.ReportBitmapToLayoutPictureFrame(doc, card.BitmapPath, o + ReportPageRenderer.V(xLeft, L.ImageGridTop), new Size((int)Math.Round(L.ImageColWidth), (int)Math.Round(L.ImageColWidth)), jpgOutput: false);
+                ReportHelpers.ReportBitmapToLayoutPictureFrame(doc, card.BitmapPath, o + ReportPageRenderer.V(xLeft, L.ImageGridTop), new Size((int)Math.Round(L.ImageColWidth), (int)Math.Round(L.ImageColWidth)));
 
                 // Cards without statistics still show their label and image, but no histogram.
                 if (card.Statistics != null)

@@ -16,11 +16,11 @@ internal static class AnalysisResultFetchers
     /// outdoor comfort accepts solver convergence alone. Stormwater allows up to 120 seconds.
     /// </summary>
     public static IAnalysisResultFetcher Wind(WindManager wind, StabilityCriteria? stability = null, Func<bool>? isCancellationRequested = null) =>
-        new WindResultFetcher(wind, WindCaptureMode.PedestrianComfort,
+        new WindResultFetcher(wind, WindCaptureMode.Wind,
             stability ?? StabilityCriteria.ConvergedAndSettle(TimeSpan.FromSeconds(5)), isCancellationRequested);
 
     public static IAnalysisResultFetcher WindComfort(WindManager wind, StabilityCriteria? stability = null, Func<bool>? isCancellationRequested = null) =>
-        new WindResultFetcher(wind, WindCaptureMode.OutdoorComfort, stability ?? StabilityCriteria.SolverConverged(), isCancellationRequested);
+        new WindResultFetcher(wind, WindCaptureMode.WindComfort, stability ?? StabilityCriteria.SolverConverged(), isCancellationRequested);
 
     public static IAnalysisResultFetcher Microclimate(WindManager wind, StabilityCriteria? stability = null, Func<bool>? isCancellationRequested = null) =>
         new WindResultFetcher(wind, WindCaptureMode.Microclimate,

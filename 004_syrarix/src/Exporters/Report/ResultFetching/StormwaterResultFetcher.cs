@@ -40,12 +40,12 @@ internal sealed class StormwaterResultFetcher : IAnalysisResultFetcher
 
         var statsBase = _storm.LatestStatistics;
         return new AnalysisPageResult(
-            Date: request.Date,
-            Duration: request.Duration,
-            ViewportFilePath: viewportFile,
-            EventName: request.EventName,
-            StatisticsItems: statsBase?.Items,
-            StatisticsValueRange: null);
+            date: request.Date,
+            duration: request.Duration,
+            bitmapPath: viewportFile,
+            eventName: request.EventName,
+            statistics: statsBase?.Items,
+            valueRange: null);
     }
 
     private void WaitForStability()

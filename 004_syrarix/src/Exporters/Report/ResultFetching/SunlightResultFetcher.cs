@@ -40,12 +40,12 @@ internal sealed class SunlightResultFetcher : IAnalysisResultFetcher
         ThrowIfCancellationRequested();
 
         return new AnalysisPageResult(
-            Date: request.Date,
-            Duration: request.Duration,
-            ViewportFilePath: viewportFile,
-            EventName: request.EventName,
-            StatisticsItems: _sun.LatestStatistics?.Items,
-            StatisticsValueRange: null);
+            date: request.Date,
+            duration: request.Duration,
+            bitmapPath: viewportFile,
+            eventName: request.EventName,
+            statistics: _sun.LatestStatistics?.Items,
+            valueRange: null);
     }
     private void ThrowIfCancellationRequested()
     {

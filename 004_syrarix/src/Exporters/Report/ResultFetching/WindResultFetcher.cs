@@ -46,12 +46,12 @@ internal sealed class WindResultFetcher : IAnalysisResultFetcher
             range = (lo, hi);
 
         return new AnalysisPageResult(
-            Date: request.Date,
-            Duration: request.Duration,
-            ViewportFilePath: viewportFile,
-            EventName: request.EventName,
-            StatisticsItems: statsBase?.Items,
-            StatisticsValueRange: range);
+            date: request.Date,
+            duration: request.Duration,
+            bitmapPath: viewportFile,
+            eventName: request.EventName,
+            statistics: statsBase?.Items,
+            valueRange: range);
     }
     private void WaitForStability()
     {
