@@ -11,7 +11,6 @@ using syrarix.Data.Statistics;
 using System.Runtime.InteropServices;
 using System.Buffers;
 using syrarix.Core.Geometry;
-using BoundingBox = Rhino.Geometry.BoundingBox;
 using Transform = Rhino.Geometry.Transform;
 using Line = Rhino.Geometry.Line;
 
@@ -609,7 +608,7 @@ namespace syrarix
         public event EventHandler<AnalysisStatisticsResult> StatisticsUpdated;
         public HashSet<Guid> StatisticsSelection { get; private set; }
 
-        public override FeatureName FeatureName => FeatureName.daylight;
+        public override FeatureName FeatureName => FeatureName.Daylight;
 
         public override bool Enabled => Toggle.Active;
 

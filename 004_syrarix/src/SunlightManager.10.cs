@@ -27,7 +27,6 @@ using RhinoResult = Rhino.Commands.Result;
 using RhinoUI = Rhino.UI;
 using syrarix.Utils;
 using EtoApplication = Eto.Forms.Application;
-using EtoCancelEventArgs = Eto.Forms.CancelEventArgs;
 using EtoDialog = Eto.Forms.Dialog;
 using EtoWindow = Eto.Forms.Window;
 using EtoWindowState = Eto.Forms.WindowState;
@@ -88,7 +87,7 @@ namespace syrarix
                     // restored, so stale day images never appear in live view.
                     if (!IsSeasonalRecordingCurrent())
                     {
-                        ResetSeasonalPlaybackState(discardResults: true);
+                        ResetSeasonalPlaybackState(clearSnapshots: true);
                         return;
                     }
 
@@ -106,7 +105,7 @@ namespace syrarix
                     // enough.
                     if (!RestoreSeasonalSnapshot(analysisMeshes, todaysSnapshot, todaysBackSnapshot))
                     {
-                        ResetSeasonalPlaybackState(discardResults: true);
+                        ResetSeasonalPlaybackState(clearSnapshots: true);
                         return;
                     }
 
@@ -198,7 +197,7 @@ namespace syrarix
             _displayPrewarmRequested = false;
             // The analysis is stopped before shadow and GPU resources are released so no running
             // step uses freed buffers.
-            RequestSeasonalAnalysisStop(discardLatents: false);
+            RequestSeasonalAnalysisStop();
             _conduit.Enabled = false;
             ReleaseShadowInterop();
             ShadowMapBuffers.Cleanup();

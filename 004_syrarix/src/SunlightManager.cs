@@ -14,14 +14,7 @@ using Eto.Drawing;
 using syrarix.Core.Geometry;
 using syrarix.Data;
 using syrarix.Data.Interfaces;
-using syrarix.Interop;
-using syrarix.UI.Controls.Implementations.Controls;
-using syrarix.UI.Core.Extensions;
-using syrarix.UI.Core.Implementations.Controls;
-using syrarix.UI.Core.Interfaces.Controls;
-using syrarix.UI.Core.Interfaces.Instances;
 using syrarix.Utils;
-using syrarix.Utils.TypeConversion;
 using Rhino;
 using Rhino.Display;
 using Rhino.Geometry;
@@ -32,6 +25,7 @@ using Vortice.Direct3D;
 
 namespace syrarix
 {
+    using Vector3f = syrarix.Core.Geometry.Vector3f;
     internal partial class SunlightManager : AnalysisManager, ISunlightManager
     {
         /// <summary>

@@ -168,7 +168,7 @@ internal sealed class TerrainSculptTool : ISculptTool
                 display = session.Snapshot();
                 display.EnsureRenderData();
                 var preview = new SculptPreviewBuffers(display, session.GetPositions(), session.GetNormals(),
-                    null, Colors(input), ownsIndices: true);
+                    null, Colors(input), ownsInitial: true);
                 // Ownership of the display mesh has passed to the preview buffers, so clearing the
                 // local keeps the catch block from disposing it a second time.
                 display = null;
@@ -314,9 +314,9 @@ internal sealed class TerrainSculptTool : ISculptTool
                     System.Runtime.InteropServices.Marshal.Copy(mesh.NormalPointer, normals, 0, normals.Length);
                 }
                 var picker = new TerrainBVH(mesh);
-                // ownsIndices is false because the indices belong to the stack output mesh, which
+                // ownsInitial is false because the indices belong to the stack output mesh, which
                 // _finalState keeps alive.
-                var preview = new SculptPreviewBuffers(mesh, positions, normals, null, Colors(output), ownsIndices: false);
+                var preview = new SculptPreviewBuffers(mesh, positions, normals, null, Colors(output), ownsInitial: false);
                 _finalPreview?.Dispose();
                 _finalPicker?.Dispose();
                 _finalPreview = preview;
@@ -393,7 +393,7 @@ internal sealed class TerrainSculptTool : ISculptTool
         if (!Ready) return false;
         // Picking prefers the mesh after the full stack so the brush lands on what is displayed.
         // It uses the session's own mesh only when no final preview exists.
-        return _finalPicker?.TryRaycast(origin, direction, out hit)
+        return _finalPicker?.TryRaycast(origin, direction, ref hit)
             ?? _session!.TryRaycast(origin, direction, out hit);
     }
     internal static Line CameraRay(RhinoViewport viewport, Point point)

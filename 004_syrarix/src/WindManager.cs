@@ -1,9 +1,6 @@
 using syrarix.Data;
-using syrarix.Data.Helper;
-using syrarix.Core.Analysis;
 using syrarix.Core.Geometry;
 using syrarix.Telemetry;
-using syrarix.UI.Core.Feature;
 using Rhino;
 using Rhino.Display;
 using Rhino.Geometry;
@@ -12,8 +9,8 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Drawing;
 using System.Runtime.InteropServices;
-using KDTree;
 using syrarix.Data.Interfaces;
+using syrarix.Data.Statistics;
 using Newtonsoft.Json;
 
 namespace syrarix {
@@ -32,7 +29,7 @@ namespace syrarix {
             MaxValue = 4,
             CurrentValue = 3,
             Increment = 1,
-            Unit = Unit.Number
+            Unit = Unit.None
         };
         /// <summary>
         /// Held while the grid is rebuilt for a new resolution, so a rebuild does not race with a
@@ -264,7 +261,7 @@ namespace syrarix {
             MaxValue = 36,
             CurrentValue = 4,
             Increment = 4,
-            Unit = Unit.Number
+            Unit = Unit.None
         };
 
         [Persistable]
@@ -356,7 +353,7 @@ namespace syrarix {
             MaxValue = 2,
             CurrentValue = 0,
             Increment = 1,
-            Unit = Unit.Number
+            Unit = Unit.None
         };
 
         [Persistable]
@@ -404,7 +401,7 @@ namespace syrarix {
             MaxValue = 360,
             CurrentValue = 0.0,
             Increment = 1,
-            Unit = Unit.Degrees
+            Unit = Unit.Degree
         };
 
         [Persistable]
@@ -415,7 +412,7 @@ namespace syrarix {
             MaxValue = 20.0,
             CurrentValue = 5.0,
             Increment = 0.5,
-            Unit = Unit.MetersPerSecond
+            Unit = Unit.MeterPerSecond
         };
 
         [Persistable]
@@ -457,7 +454,7 @@ namespace syrarix {
             MaxValue = 30,
             CurrentValue = 24,
             Increment = 1,
-            Unit = Unit.Number
+            Unit = Unit.None
         };
 
         [Persistable]
@@ -484,7 +481,7 @@ namespace syrarix {
             MaxValue = 10.0,
             CurrentValue = 0,
             Increment = 0.1,
-            Unit = Unit.MetersPerSecond
+            Unit = Unit.MeterPerSecond
         };
 
         /// <summary>
@@ -499,7 +496,7 @@ namespace syrarix {
             MaxValue = 15.0,
             CurrentValue = 15.0,
             Increment = 0.1,
-            Unit = Unit.MetersPerSecond
+            Unit = Unit.MeterPerSecond
         };
 
         // --- Speedup ---
@@ -515,7 +512,7 @@ namespace syrarix {
             MaxValue = 3.0,
             CurrentValue = 0,
             Increment = 0.1,
-            Unit = Unit.Scalar
+            Unit = Unit.None
         };
 
         [Persistable]
@@ -526,7 +523,7 @@ namespace syrarix {
             MaxValue = 5.0,
             CurrentValue = 2.0,
             Increment = 0.1,
-            Unit = Unit.Scalar
+            Unit = Unit.None
         };
 
         [Persistable]
@@ -542,7 +539,7 @@ namespace syrarix {
         [Persistable]
         [LogUsage("Wind_UtciAirTemp")]
         public NumericalBinding UtciAirTemp { get; private set; } = new() {
-            Name = "Air Temp", MinValue = -40, MaxValue = 60, CurrentValue = 20, Increment = 1, Unit = Unit.Degrees
+            Name = "Air Temp", MinValue = -40, MaxValue = 60, CurrentValue = 20, Increment = 1, Unit = Unit.Degree
         };
 
         [Persistable]
@@ -554,13 +551,13 @@ namespace syrarix {
         [Persistable]
         [LogUsage("Wind_UtciDNI")]
         public NumericalBinding UtciDNI { get; private set; } = new() {
-            Name = "DNI", MinValue = 0, MaxValue = 1200, CurrentValue = 500, Increment = 10, Unit = Unit.Number
+            Name = "DNI", MinValue = 0, MaxValue = 1200, CurrentValue = 500, Increment = 10, Unit = Unit.None
         };
 
         [Persistable]
         [LogUsage("Wind_UtciDHI")]
         public NumericalBinding UtciDHI { get; private set; } = new() {
-            Name = "DHI", MinValue = 0, MaxValue = 600, CurrentValue = 100, Increment = 10, Unit = Unit.Number
+            Name = "DHI", MinValue = 0, MaxValue = 600, CurrentValue = 100, Increment = 10, Unit = Unit.None
         };
 
         [Persistable]
@@ -615,31 +612,31 @@ namespace syrarix {
         public BooleanBinding IsPaused { get; } = new() { Active = false };
 
         public NumericalBinding LiveMetric { get; } = new() {
-            Name = "Iterations/s", MinValue = 0, MaxValue = 100000, CurrentValue = 0, Unit = Unit.Scalar
+            Name = "Iterations/s", MinValue = 0, MaxValue = 100000, CurrentValue = 0, Unit = Unit.None
         };
 
         /// <summary>
         /// Starts with a maximum of 0. The upper bound is raised as frames are recorded.
         /// </summary>
         public NumericalBinding TimelinePosition { get; } = new() {
-            Name = "Time", MinValue = 0, MaxValue = 0, CurrentValue = 0, Increment = 1, Unit = Unit.Number
+            Name = "Time", MinValue = 0, MaxValue = 0, CurrentValue = 0, Increment = 1, Unit = Unit.None
         };
 
         public BooleanBinding IsLive { get; } = new() { Active = true };
 
         public NumericalBinding SimulationDuration { get; } = new() {
-            Name = "Duration", MinValue = 0, MaxValue = 0, CurrentValue = 0, Increment = 1, Unit = Unit.Number
+            Name = "Duration", MinValue = 0, MaxValue = 0, CurrentValue = 0, Increment = 1, Unit = Unit.None
         };
 
         /// <summary>
         /// Unbounded above, because playback and elapsed time have no natural limit.
         /// </summary>
         public NumericalBinding PlaybackDuration { get; } = new() {
-            Name = "Playback", MinValue = 0, MaxValue = double.PositiveInfinity, CurrentValue = 0, Increment = 1, Unit = Unit.Number
+            Name = "Playback", MinValue = 0, MaxValue = double.PositiveInfinity, CurrentValue = 0, Increment = 1, Unit = Unit.None
         };
 
         public NumericalBinding RunElapsedTime { get; } = new() {
-            Name = "Elapsed", MinValue = 0, MaxValue = double.PositiveInfinity, CurrentValue = 0, Increment = 1, Unit = Unit.Number
+            Name = "Elapsed", MinValue = 0, MaxValue = double.PositiveInfinity, CurrentValue = 0, Increment = 1, Unit = Unit.None
         };
 
         public BindingList<SimulationRecordingEntry> Recordings { get; } = new();
@@ -709,6 +706,197 @@ namespace syrarix {
         private string _stopError = string.Empty;
         private string _lastStartOutcome = "not-requested";
         private readonly List<string> _stopTimings = new();
+
+        // Solver and run state
+        private syrarix.Core.Geometry.LBMManager _solver;
+        private volatile bool _isRunning;
+        private volatile bool _isDisposed;
+        private int _simulationTickActive;
+        private int _gridWidth;
+        private int _gridHeight;
+        private float[] _colorTableFlat;
+        private Transform _inverseTranslationXform = Transform.Identity;
+        private Transform _inverseRotationXform = Transform.Identity;
+        private ulong _lastIterationCount;
+        private long _lastLivePresentationTicks;
+        private double _lastAcceptedWindResolutionMeters;
+        private bool _restoringResolutionAfterGpuLimit;
+
+        // Stop and start lifecycle, guarded by _simulationLifecycleLock
+        private int _stopInProgress;
+        private int _stopGeneration;
+        private int _pendingSimulationStart;
+        private long _stopStartedTicks;
+        private long _stopStageTicks;
+        private double _lastStopElapsedMs;
+        private TaskCompletionSource<bool> _simulationStopCompletion;
+
+        // Probes on the analysis surfaces
+        private float[] _probePositionsWorld;
+        private float[] _probeAreaSqM;
+        private bool[] _surfaceRasterProbeMask;
+        private bool[] _surfaceProbeMask;
+        private byte[] _probeDomainStatusBuffer;
+        private float[] _previewPositions;
+        private int[] _previewSurfaceIds;
+        private float[] _statsFieldBuffer;
+        private bool _surfaceFlowlinesActive;
+
+        // Dynamic (dragged) analysis meshes
+        private bool _dynamicAnalysisFrameDirty;
+        private long _lastAnalysisObjectsChangedTicks;
+        private long _lastDynamicAnalysisPreviewTicks;
+        private long _lastDynamicPreviewEndTicks;
+        private double _lastDynamicPreviewCostMs;
+        private static bool _nativeGumballRefreshScheduled;
+        private string _pendingRuntimeAnalysisMeshesJson;
+
+        // Emitters
+        private double _emitterGridAlong;
+        private double _emitterGridLateral;
+        private double _emitterGridHeight;
+        private bool _emitterGridInitialized;
+        private bool _emittersDefaulted;
+        private bool _suppressEmitterGridChange;
+        private bool _isApplyingAutomaticEmitterEdit;
+
+        // Recording and playback
+        private bool _recordingCaptureEnabled;
+        private bool _recordingEntryCreatedForCurrentRun;
+        private SimulationRecordingEntry _activeRecordingEntry;
+        private PropertyChangedEventHandler _activeRecordingPositionChanged;
+        private SimulationRecordingFiles.WindSurfaceRecording _activePersistedWindRecording;
+        private WindFrameSnapshot _displayedFrame;
+        private long _recordedFrameMemoryBytes;
+        private long _nextRecordingSampleFrameIndex;
+        private double _recordingSecondsPerIteration;
+        private string _recordingSpillDirectory;
+        private string _recordingSpillDataPath;
+        private bool _deferInteropTextureResume;
+        private bool _isScrubbing;
+        private bool _isLiveFollowing;
+        private bool _suppressPlaybackBindingHandlers;
+        private float[] _recordedAverageAccumulator;
+        private float[] _recordedAverageValues;
+        private long _recordedAverageTotalWeight;
+        private RecordedFieldKind _recordedAverageKind = RecordedFieldKind.Velocity;
+        private WindFrameSnapshot _lastManagedPresentationFrame;
+        private int _lastManagedPresentationStateHash;
+        private byte[] _lastManagedPresentationPixels;
+
+        // Wind comfort study
+        private bool _windComfortStartPending;
+        private bool _windComfortCompletionHandled;
+        private bool _suppressWindComfortPeriodChange;
+        private bool _changingComfortDisplay;
+        private int _previousComfortStandardIndex;
+        private float[][] _cachedSpeedRatios;
+        private WindComfortAssessment _cachedLawson2001Assessment;
+        private WindComfortAssessment _cachedLawsonLddcAssessment;
+        private WindComfortAssessment _cachedNenAssessment;
+        private float[] _cachedLawson2001Values;
+        private float[] _cachedLawsonLddcValues;
+        private float[] _cachedNenValues;
+        private float[] _cachedNenSafetyValues;
+
+        // Microclimate (UTCI) inputs
+        private int _utciModeUpdateVersion;
+        private int _radianceGeneration;
+        private bool _opticalPropertiesRefreshPending;
+        private syrarix.Core.Geometry.Vector3f _currentSunVector;
+        private float[] _displayShadowFactors;
+        private float[] _currentCombinedSvf;
+        private float[] _currentCombinedSunlitFractions;
+        private float[] _currentCombinedShadedFractions;
+        private float[] _currentCombinedAlbedos;
+        private float[] _currentCombinedEvaporativeFractions;
+        private float[] _currentCombinedDirFactors;
+
+        // Debounced edits
+        private Timer _inletParamTimer;
+        private bool _inletParamPending;
+        private bool _inletParamDirectionChanged;
+        private int _inletParamVersion;
+        private Timer _resolutionRebuildTimer;
+        private bool _resolutionRebuildPending;
+        private int _resolutionRebuildVersion;
+        private bool _resolutionEditActive;
+        private bool _resolutionEditPending;
+        private UiDebouncer _statsRefreshDebounce;
+        private UiDebouncer _streamlineCountDebounce;
+        private UiDebouncer _surfaceFlowCountDebounce;
+        private UiDebouncer _comfortDirectionsDebounce;
+        private UiDebouncer _comfortPeriodDebounce;
+
+        // Colour table entries sent to the solver and the conduit (the GPU kernels' table size).
+        private const int COLOR_TABLE_SIZE = 64;
+        // Recorded playback runs at 24 frames per second.
+        private const int OFFLINE_PLAYBACK_FRAME_RATE = 24;
+        private const double OFFLINE_PLAYBACK_FRAMES_PER_SECOND = OFFLINE_PLAYBACK_FRAME_RATE;
+        private const double OFFLINE_PLAYBACK_FRAME_SECONDS = 1.0 / OFFLINE_PLAYBACK_FRAMES_PER_SECOND;
+        private const long MAX_RECORDED_FRAME_MEMORY_BYTES = 512L * 1024L * 1024L;
+        // Bytes of GPU memory per lattice cell (two sets of distributions plus flags and fields).
+        private const long LBM_BYTES_PER_CELL = 64L;
+        private const double LBM_GPU_HEADROOM_TOTAL_FRACTION = 0.1;
+        private const int INLET_PARAM_DEBOUNCE_MS = 250;
+        private const int COMFORT_RESTART_DEBOUNCE_MS = 500;
+        private const int CONTINUOUS_STATS_BUCKET_COUNT = 10;
+        // Pinned streamline seeds never expire.
+        private const float PERMANENT_LIFESPAN = float.MaxValue;
+        private const int StreamlinesMaxNodes = 256;
+        private const float SurfaceFlowlineLifespanFrames = 120f;
+        // Speeds and shares are given in percent, up to 100.
+        private const double SurfaceFlowlineSpeedPercentMax = 100.0;
+        private const float SurfaceSunOcclusionStep = 1e-3f;
+        private const float WindUvRasterHitMargin = 1e-4f;
+        private const int EmitterMaxTotalDots = 4096;
+        // Pedestrian level: the automatic analysis surface sits 1.5 m above the terrain.
+        private const double DomainAnalysisMeshOffsetMeters = 1.5;
+        private const double MaxReasonableGeneratedMeshCoordinate = 1.0e7;
+        private const double UtciRangeTrimFraction = 0.01;
+        // The weather year of the comfort period (not a leap year, like the hourly data).
+        private const int WindComfortDateYear = 2001;
+        private const string RuntimeAnalysisMeshKindDomainTerrainOffset = "DomainTerrainOffset";
+        private const string RuntimeAnalysisMeshKindHorizontal = "Horizontal";
+        private const string RuntimeAnalysisMeshKindVertical = "Vertical";
+        private const string RuntimeAnalysisMeshKindCustom = "Custom";
+        private const string RuntimeAnalysisMeshKindGrasshopper = "Grasshopper";
+        private const string AutomaticEmitterUserStringKey = "SyrarixWindAutomaticEmitter";
+        private const string DomainAnalysisMeshUserStringKey = "SyrarixWindDomainAnalysisMesh";
+        private const string ImportedTerrainUserStringKey = "SyrarixImportedTerrain";
+        private const string SolverVoxelDebugUserStringKey = "SyrarixWindSolverVoxels";
+        private const string SolverVoxelDebugUserStringValue = "debug";
+        private const string VelocityStatisticsVariantKey = "wind:velocity";
+        private const string SpeedupStatisticsVariantKey = "wind:speedup";
+        private const string UtciStatisticsVariantKey = "wind:utci";
+        private const string SolidCellLabel = "Inside geometry";
+        private const string ExcludedFromAnalysisLabel = "Excluded from analysis";
+
+        public override FeatureName FeatureName => FeatureName.Wind;
+
+        public BoundingBox SimulationDomain { get; set; } = BoundingBox.Empty;
+
+        public AnalysisStatisticsResult LatestStatistics { get; private set; }
+        public event EventHandler<AnalysisStatisticsResult> StatisticsUpdated;
+        public HashSet<Guid> StatisticsSelection { get; private set; }
+
+        public string LiveMetricLabel => LiveMetric.Name;
+        public Unit LiveMetricUnit => LiveMetric.Unit;
+        // The timeline runs in simulated seconds.
+        public double PlaybackTimeUnitScale => 1.0;
+        public SimulationElapsedTimeFormat ElapsedTimeFormat => SimulationElapsedTimeFormat.MinutesSeconds;
+
+        public BooleanBinding ShadowOverlay => MicroclimateShadowOverlay;
+        public ColorBinding ShadowOverlayColor => MicroclimateShadowOverlayColor;
+
+        private EmitterGrid ActiveEmitter => _emitters.Find(e => e.Id == _activeEmitterId);
+
+        // The NEN 8100 standard shows either its comfort classes or its safety classes.
+        private bool IsNenSafetyDisplay => GetActiveStandard() == ComfortStandard.NEN8100 && NenSafetyMode.Active;
+
+        private bool IsSolverAtTargetResolution => _solver != null && _solver.IsAtTargetResolution;
+
+        private double ProjectNorthDegrees => SyrarixData.GlobalSettings?.ProjectNorth?.CurrentValue ?? 0;
 
         /// <summary>
         /// Builds the conduit and timer and seeds the colour ranges. Nothing starts here: the timer

@@ -17,7 +17,6 @@ using syrarix.License;
 using syrarix.UI;
 using syrarix.UI.Core;
 using syrarix.Utils;
-using syrarix.Utils.NamedViews;
 using Rhino;
 using Rhino.ApplicationSettings;
 using Rhino.Commands;

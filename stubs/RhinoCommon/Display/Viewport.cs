@@ -309,6 +309,9 @@ namespace Rhino.Display
         public static event EventHandler<ViewEventArgs> Rename;
         internal static void RaiseCreate(RhinoView v) => Create?.Invoke(null, new ViewEventArgs(v));
         internal static void RaiseSetActive(RhinoView v) => SetActive?.Invoke(null, new ViewEventArgs(v));
+        /// <summary>The view's window (none here) and its bounds on screen (the client bounds: there are no windows).</summary>
+        public IntPtr Handle => IntPtr.Zero;
+        public Rectangle ScreenRectangle => Bounds;
     }
 
     public class RhinoPageView : RhinoView
@@ -332,12 +335,15 @@ namespace Rhino.Display
 
 }
 
+namespace Rhino.Display
+{
+    [Flags]
+    public enum ViewTypeFilter { None = 0, Model = 1, Page = 2, ModelStyleViews = 4, All = 7 }
+}
+
 namespace Rhino.DocObjects.Tables
 {
     using Rhino.Display;
-
-    [Flags]
-    public enum ViewTypeFilter { None = 0, Model = 1, Page = 2, ModelStyleViews = 4, All = 7 }
 
     /// <summary>The document's views: one perspective view to begin with, more as added.</summary>
     public class ViewTable : IEnumerable<RhinoView>
