@@ -39,7 +39,7 @@ internal static partial class ReportHelpers
         ReportWinterSolsticeDateString
     ];
 
-    public static ObjectAttributes ReportCreateAttributes(this RhinoDoc doc, Color color)
+    public static ObjectAttributes ReportCreateAttributes(RhinoDoc doc, Color color)
     {
         return new()
         {
@@ -50,7 +50,7 @@ internal static partial class ReportHelpers
         };
     }
 
-    public static void ReportAddLine(this RhinoDoc doc, Point3d start, Point3d end, ObjectAttributes attributes, int displayOrder = 0)
+    public static void ReportAddLine(RhinoDoc doc, Point3d start, Point3d end, ObjectAttributes attributes, int displayOrder = 0)
     {
         var line = new Line(start, end);
         if (ReportRasterContext.Current == null)
@@ -58,7 +58,7 @@ internal static partial class ReportHelpers
         ReportSink.Current?.AddLine(start, end, attributes.ObjectColor, attributes.PlotWeight);
     }
 
-    public static void ReportDrawRectangle(this RhinoDoc doc, Point3d targetPosition, double width, double height, ObjectAttributes attributes, int displayOrder = 0)
+    public static void ReportDrawRectangle(RhinoDoc doc, Point3d targetPosition, double width, double height, ObjectAttributes attributes, int displayOrder = 0)
     {
         ReportSink.Current?.AddOutlinedRectangle(targetPosition, width, height, attributes.ObjectColor);
         if (ReportRasterContext.Current != null)
@@ -70,7 +70,7 @@ internal static partial class ReportHelpers
         doc.Objects.AddRectangle(rect, WithDisplayOrder(attributes, displayOrder));
     }
 
-    public static void ReportAddTextEntity(this RhinoDoc doc, string text, Point3d position, double textHeight, ObjectAttributes attributes, TextJustification textJust = TextJustification.TopLeft, string fontFace = "Arial",
+    public static void ReportAddTextEntity(RhinoDoc doc, string text, Point3d position, double textHeight, ObjectAttributes attributes, TextJustification textJust = TextJustification.TopLeft, string fontFace = "Arial",
         double wrapWidth = 0, double wrapHeightTwoLines = 0, int displayOrder = 0, double angleDeg = 0)
     {
         // Native text goes into the layout unless a raster pass draws the page; the sink gets the
@@ -81,7 +81,7 @@ internal static partial class ReportHelpers
         ReportSink.Current?.AddText(position, text ?? "", textHeight, (int)textJust, fontFace, wrapWidth, attributes.ObjectColor, angleDeg);
     }
 
-    public static void ReportImportAndPositionSvg(this RhinoDoc doc, string path, Point3d targetPosition)
+    public static void ReportImportAndPositionSvg(RhinoDoc doc, string path, Point3d targetPosition)
     {
         if (!System.IO.Path.Exists(path))
             return;
@@ -128,7 +128,7 @@ internal static partial class ReportHelpers
         doc.Views.Redraw();
     }
 
-    public static void ReportBitmapToLayoutPictureFrame(this RhinoDoc doc, string bitmapPath, Point3d targetPosition, Size pictureFrameSize = new(),
+    public static void ReportBitmapToLayoutPictureFrame(RhinoDoc doc, string bitmapPath, Point3d targetPosition, Size pictureFrameSize = new(),
         int displayOrder = 0, bool preserveAspect = true, string layerName = null)
     {
         // A default Size means no frame size was given; 96 by 96 is used instead.
@@ -165,7 +165,7 @@ internal static partial class ReportHelpers
         EnablePictureFrameAlphaTransparency(doc, id);
     }
 
-    public static string ReportCaptureViewportToFile(this RhinoView view, Size captureResolution = new(), bool watermark = false)
+    public static string ReportCaptureViewportToFile(RhinoView view, Size captureResolution = new(), bool watermark = false)
     {
         if (captureResolution == new Size())
             captureResolution = new Size(2048, 2048);
@@ -215,7 +215,7 @@ internal static partial class ReportHelpers
         }
     }
 
-    public static void ReportPrint(this ReportLayout report, string pdfPath, bool open = true)
+    public static void ReportPrint(ReportLayout report, string pdfPath, bool open = true)
     {
         if (report == null || report?.PageView == null)
         {
