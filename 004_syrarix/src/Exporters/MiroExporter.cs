@@ -201,7 +201,7 @@ namespace syrarix.Exporters
                     (placement, note) = await FindPlacementNextToLatestItemAsync(
                         boardId, refreshed.AccessToken, ReadPngWidth(pngBytes), ct).ConfigureAwait(false);
                 }
-                (error, _, createdItemId) = await UploadImageAsync(
+                (error, refreshRequested, createdItemId) = await UploadImageAsync(
                     boardId, refreshed.AccessToken, pngBytes, title, placement, ct).ConfigureAwait(false);
             }
             return (error, note, createdItemId);

@@ -87,6 +87,47 @@ internal sealed class ReportPaymentClient
             && string.IsNullOrEmpty(uri.UserInfo)
             && (uri.Host == "creem.io" || uri.Host == "www.creem.io" || uri.Host == "checkout.creem.io");
 
+    /// <summary>How long a purchase waits for the payment to show up as an entitlement.</summary>
+    private static readonly TimeSpan PurchaseTimeout = TimeSpan.FromMinutes(15);
+
+    /// <summary>
+    /// Charges the project one report: nothing when it is already entitled, a stored credit when
+    /// the pool has one, otherwise a purchase in the browser.
+    /// </summary>
+    internal async Task ChargeAsync(ReportProject project, Action<string> status, CancellationToken ct)
+    {
+        var access = await CheckAccessAsync(project, ct).ConfigureAwait(false);
+        if (access.Entitled) return;
+        if (access.HasCredits)
+        {
+            await RedeemAsync(project, access, ct).ConfigureAwait(false);
+            return;
+        }
+        await PurchaseAsync(project,
+            uri => System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(uri.AbsoluteUri) { UseShellExecute = true }),
+            status, ct).ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// Opens the checkout the service names for the project and polls the entitlement until the
+    /// payment shows up; a payment that does not show up in time ends in a TimeoutException.
+    /// </summary>
+    internal async Task PurchaseAsync(ReportProject project, Action<Uri> openCheckout, Action<string> status, CancellationToken ct)
+    {
+        var response = await _send(HttpMethod.Post, "checkout", project.Body, ct).ConfigureAwait(false);
+        if (!TryCheckoutUri(Text(response, "url"), out var checkout))
+            throw new InvalidOperationException("The payment page could not be opened. Start the export again.");
+        openCheckout(checkout!);
+        status?.Invoke("Waiting for the payment to be confirmed");
+        var deadline = _clock.GetUtcNow() + PurchaseTimeout;
+        while (!await IsEntitledAsync(project, ct).ConfigureAwait(false))
+        {
+            if (_clock.GetUtcNow() >= deadline)
+                throw new TimeoutException("The payment was not confirmed in time. Start the export again to check this location.");
+            await Task.Delay(_pollInterval, _clock, ct).ConfigureAwait(false);
+        }
+    }
+
     /// <summary>
     /// A missing or non-string property yields an empty string rather than null.
     /// </summary>
