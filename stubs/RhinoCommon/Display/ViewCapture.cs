@@ -1,5 +1,5 @@
-// Stand-in for Rhino's view capture (RhinoCommon Rhino.Display): settings are kept; there are no pixels to
-// capture, so a capture gives no bitmap.
+// Stand-in for Rhino's view capture (RhinoCommon Rhino.Display): settings are kept; nothing is drawn, so a
+// capture of a view is an image of the asked size holding the background only.
 using System.Drawing;
 using Rhino.Geometry;
 
@@ -15,7 +15,15 @@ namespace Rhino.Display
         public bool DrawGridAxes { get; set; }
         public bool TransparentBackground { get; set; }
         public bool Preview { get; set; }
-        public Bitmap CaptureToBitmap(RhinoView sourceView) => null;
+        public Bitmap CaptureToBitmap(RhinoView sourceView)
+        {
+            if (sourceView == null) return null;
+            var size = sourceView.ActiveViewport.Size;
+            var bitmap = new Bitmap(Width > 0 ? Width : Math.Max(1, size.Width), Height > 0 ? Height : Math.Max(1, size.Height));
+            using (var graphics = Graphics.FromImage(bitmap))
+                graphics.Clear(TransparentBackground ? Color.Transparent : Color.White);
+            return bitmap;
+        }
         public static Bitmap CaptureToBitmap(ViewCaptureSettings settings) => null;
     }
 
