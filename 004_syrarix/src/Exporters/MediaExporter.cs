@@ -811,15 +811,9 @@ internal static class MediaExporter
         if (string.IsNullOrWhiteSpace(outputPath))
         {
             // Blank path: interactive save dialog (default name + ext.)
-            var resolvedDialog = new SaveFileDialog
-            {
-                Title = "Save image",
-                Filter = "PNG image|*.png",
-                FileName = $"syrarix_{DateTime.Now:yyMMdd_HHmmss}.png"
-            };
-            if (!resolvedDialog.ShowDialog().GetValueOrDefault())
+            outputPath = AskImagePath();
+            if (outputPath is null)
                 return Result.Cancel;
-            outputPath = resolvedDialog.FileName;
         }
         else
         {
@@ -873,6 +867,19 @@ internal static class MediaExporter
             transparentToggle.CurrentValue,
             outputPath,
             renderScale);
+
+        // The dialog stays in its own method, so a scripted run that names its file never loads
+        // the desktop UI.
+        static string AskImagePath()
+        {
+            var resolvedDialog = new SaveFileDialog
+            {
+                Title = "Save image",
+                Filter = "PNG image|*.png",
+                FileName = $"syrarix_{DateTime.Now:yyMMdd_HHmmss}.png"
+            };
+            return resolvedDialog.ShowDialog().GetValueOrDefault() ? resolvedDialog.FileName : null;
+        }
     }
 
     #endregion
