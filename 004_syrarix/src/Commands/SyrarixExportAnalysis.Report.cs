@@ -84,6 +84,7 @@ namespace syrarix.Commands
         private ReportContext? reportContext;
         private List<(string Title, string Page)>? contentsSections;
         private Dictionary<string, int>? chapterStartPages;
+        private Action<int>? firstPageOfSection;
 
         // ── Dialog stage ─────────────────────────────────────────────────────
 
@@ -285,8 +286,16 @@ namespace syrarix.Commands
                 layoutSize.Height - index / cols * orientedPageSize.Height, 0);
         }
 
-        /// <summary>Appends a page and draws its body on it.</summary>
+        /// <summary>Appends a page and draws its body on it; the first page of a listed section fills in its page number.</summary>
         private void EmitReportPage(Action<Point3d, int> body)
+        {
+            int index = AddReportPage(body);
+            var first = firstPageOfSection;
+            firstPageOfSection = null;
+            first?.Invoke(index);
+        }
+
+        private int AddReportPage(Action<Point3d, int> body)
         {
             int index = pageOrigins.Count;
             var origin = GetNextPageLocation(index);
@@ -296,6 +305,7 @@ namespace syrarix.Commands
             // Page emission fills the progress bar from 75 towards 100.
             popup?.UpdateProgress(75 + (int)Math.Min(24, 24.0 * pageOrigins.Count / Math.Max(1, totalPageCount)),
                 ProgressLabel("Creating report", "Page", pageOrigins.Count, totalPageCount));
+            return index;
         }
 
         /// <summary>Draws a body on one of the pages already laid out, such as the front matter.</summary>
@@ -312,7 +322,7 @@ namespace syrarix.Commands
         private void AlignVersoPage()
         {
             if (pageOrigins.Count % 2 != 0) return;
-            EmitReportPage((origin, slot) => ReportPageRenderer.DrawBlankPage(reportContext!.Doc, origin, pageLayout!, slot,
+            AddReportPage((origin, slot) => ReportPageRenderer.DrawBlankPage(reportContext!.Doc, origin, pageLayout!, slot,
                 lineAttributes!, blackAttributes!));
         }
 
@@ -323,21 +333,25 @@ namespace syrarix.Commands
             RhinoApp.Wait();
         }
 
-        /// <summary>Emits an included chapter and lists it in the contents with its first page number.</summary>
-        private void AddContentsSection(IReportChapter chapter, string title)
+        /// <summary>Emits an included chapter and lists it in the contents with the number of its first page.</summary>
+        private void AddContentsSection(IReportChapter chapter, string title) => AddContentsSection(chapter, title, null);
+
+        private void AddContentsSection(IReportChapter chapter, string title, Action<int>? onFirstPage)
         {
             if (!chapter.Included) return;
-            int firstPage = pageOrigins.Count;
-            contentsSections!.Add((title, ReportPageRenderer.PageNumberOfSlot(firstPage).ToString(CultureInfo.InvariantCulture)));
+            int entry = contentsSections!.Count;
+            contentsSections.Add((title, ""));
+            firstPageOfSection = index =>
+            {
+                contentsSections[entry] = (title, ReportPageRenderer.PageNumberOfSlot(index).ToString(CultureInfo.InvariantCulture));
+                onFirstPage?.Invoke(index);
+            };
             chapter.Emit(reportContext!);
+            firstPageOfSection = null;
         }
 
         /// <summary>An analysis chapter: listed in the contents, and its first page kept for the summary tiles.</summary>
-        private void EmitChapter(IReportChapter chapter, string title, string key)
-        {
-            if (!chapter.Included) return;
-            chapterStartPages![key] = ReportPageRenderer.PageNumberOfSlot(pageOrigins.Count);
-            AddContentsSection(chapter, title);
-        }
+        private void EmitChapter(IReportChapter chapter, string title, string key) =>
+            AddContentsSection(chapter, title, index => chapterStartPages![key] = ReportPageRenderer.PageNumberOfSlot(index));
     }
 }
