@@ -151,7 +151,7 @@ namespace syrarix.Commands
                             int serial = ++resizeRequestSerial;
                             double height = heightForMode!(tab);
                             int width = (int)Math.Round(widthForMode!(tab));
-                            dialog?.RequestResize(width, height, () =>
+                            dialog?.AnimateContentSize(width, height, () =>
                             {
                                 if (serial == resizeRequestSerial) onResized();
                             });
