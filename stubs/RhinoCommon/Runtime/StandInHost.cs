@@ -48,10 +48,14 @@ namespace Rhino.Runtime
         /// registered, then OnLoad runs. Returns the plug-in, or null if OnLoad refused (its message is printed).</summary>
         public static PlugIn LoadPlugIn(Assembly assembly)
         {
-            var type = assembly.GetTypes().FirstOrDefault(t => typeof(PlugIn).IsAssignableFrom(t) && !t.IsAbstract)
+            // Types built on a desktop UI this system does not have cannot load; the others can.
+            Type[] types;
+            try { types = assembly.GetTypes(); }
+            catch (ReflectionTypeLoadException e) { types = e.Types.Where(t => t != null).ToArray(); }
+            var type = types.FirstOrDefault(t => typeof(PlugIn).IsAssignableFrom(t) && !t.IsAbstract)
                 ?? throw new InvalidOperationException(assembly.GetName().Name + " holds no PlugIn class.");
             var plugIn = (PlugIn)Activator.CreateInstance(type, nonPublic: true);
-            foreach (var t in assembly.GetTypes().Where(t => typeof(Command).IsAssignableFrom(t) && !t.IsAbstract && !t.ContainsGenericParameters))
+            foreach (var t in types.Where(t => typeof(Command).IsAssignableFrom(t) && !t.IsAbstract && !t.ContainsGenericParameters))
             {
                 if (t.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, Type.EmptyTypes) == null) continue;
                 var command = (Command)Activator.CreateInstance(t, nonPublic: true);

@@ -4,9 +4,20 @@ using syrarix.Exporters.Report;
 
 namespace syrarix.Tests.Exports;
 
+/// <summary>
+/// The export tests drive the one host document and command line, so they run alone, after the
+/// tests that run side by side.
+/// </summary>
+[CollectionDefinition(ExportFixture.Collection, DisableParallelization = true)]
+public class ExportHostCollection
+{
+}
+
 /// <summary>What the host provides for the export jobs on this system.</summary>
 internal static class ExportFixture
 {
+    internal const string Collection = "Exports on the host";
+
     /// <summary>
     /// System.Drawing runs on Linux through libgdiplus when switched on; the plug-in asks for the
     /// desktop version of it, which the package's assembly answers.

@@ -6,6 +6,7 @@ using syrarix.Exporters.Report.Chapters;
 namespace syrarix.Tests.Exports;
 
 /// <summary>Which chapters a report carries, from the export's chapter choice.</summary>
+[Collection(ExportFixture.Collection)]
 public class ChapterSelectionTests
 {
     [Fact]

@@ -6,7 +6,7 @@ using SkiaSharp;
 namespace syrarix.Tests.Exports;
 
 /// <summary>The scripted form of syrarixExportAnalysis typed on the host's command line.</summary>
-[Collection(syrarix.Tests.Start.RhinoHostCollection.Name)]
+[Collection(ExportFixture.Collection)]
 public class ImageExportTests
 {
     private static void LoadPlugIn()

@@ -13,7 +13,7 @@ namespace syrarix.Tests.Exports;
 /// The report's writers: chapters drawn onto the layout as the export lays pages out, the layout
 /// printed to PDF, and the same drawing recorded into the editable IDML package.
 /// </summary>
-[Collection(syrarix.Tests.Start.RhinoHostCollection.Name)]
+[Collection(ExportFixture.Collection)]
 public class ReportWriterTests
 {
     [Fact]
