@@ -37,11 +37,30 @@ namespace Rhino.Runtime
         /// <summary>Makes the calling thread the UI thread and creates the document if there is none.</summary>
         public static RhinoDoc Start()
         {
+            UseSystemDrawing();
             _uiThread = Thread.CurrentThread;
             _exit = false;
             var doc = RhinoDoc.ActiveDoc ?? RhinoDoc.Create(null);
             RhinoApp.RaiseInitialized();
             return doc;
+        }
+
+        private static bool _drawingReady;
+
+        /// <summary>
+        /// Rhino hands out System.Drawing bitmaps (view captures). Off Windows they come from
+        /// libgdiplus once switched on, and a plug-in built for the desktop asks for the desktop's
+        /// System.Drawing.Common, which the package's assembly beside the host answers.
+        /// </summary>
+        private static void UseSystemDrawing()
+        {
+            if (_drawingReady) return;
+            _drawingReady = true;
+            AppContext.SetSwitch("System.Drawing.EnableUnixSupport", true);
+            System.Runtime.Loader.AssemblyLoadContext.Default.Resolving += (context, name) =>
+                name.Name == "System.Drawing.Common" && File.Exists(Path.Combine(AppContext.BaseDirectory, name.Name + ".dll"))
+                    ? context.LoadFromAssemblyPath(Path.Combine(AppContext.BaseDirectory, name.Name + ".dll"))
+                    : null;
         }
 
         /// <summary>Loads a plug-in assembly as Rhino does: its PlugIn subclass is created, its commands are
