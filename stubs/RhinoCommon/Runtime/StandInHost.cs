@@ -67,6 +67,9 @@ namespace Rhino.Runtime
         /// registered, then OnLoad runs. Returns the plug-in, or null if OnLoad refused (its message is printed).</summary>
         public static PlugIn LoadPlugIn(Assembly assembly)
         {
+            // As in Rhino, a plug-in loads once; loading it again hands back the loaded one.
+            var loaded = _plugIns.FirstOrDefault(p => p.GetType().Assembly == assembly);
+            if (loaded != null) return loaded;
             // Types built on a desktop UI this system does not have cannot load; the others can.
             Type[] types;
             try { types = assembly.GetTypes(); }

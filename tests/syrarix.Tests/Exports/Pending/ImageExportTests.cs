@@ -12,8 +12,7 @@ public class ImageExportTests
     private static void LoadPlugIn()
     {
         StandInHost.Start();
-        if (StandInHost.FindCommand("syrarixExportAnalysis") == null)
-            StandInHost.LoadPlugIn(typeof(SyrarixPlugin).Assembly);
+        Assert.NotNull(StandInHost.LoadPlugIn(typeof(SyrarixPlugin).Assembly));
     }
 
     [Fact]
