@@ -87,6 +87,10 @@ namespace syrarix.Data
         /// <summary>The package registry's list of the plug-in's versions.</summary>
         public static string PackageVersionsUrl { get; set; } =
             Setting("SYRARIX_PACKAGE_VERSIONS_URL", "http://127.0.0.1:5080/packages/syrarix");
+
+        /// <summary>The Miro REST API (version 2) the board export uploads to.</summary>
+        public static string MiroApiEndpoint { get; set; } =
+            Setting("SYRARIX_MIRO_API_URL", "http://127.0.0.1:5080/miro/v2/");
         #endregion
     }
 }

@@ -27,11 +27,11 @@ namespace syrarix.Exporters
     {
         // Miro's create-image-item endpoint caps uploads at 6 MB.
         private const long MaxUploadBytes = 6L * 1024 * 1024;
-        private const string ImageItemEndpointFormat = "https://api.miro.com/v2/boards/{0}/images";
+        private static string ImageItemEndpointFormat => Constants.MiroApiEndpoint + "boards/{0}/images";
         // page size for "GET /v2/boards" with the boards:read scope.
-        private const string BoardsEndpoint = "https://api.miro.com/v2/boards?limit=50";
+        private static string BoardsEndpoint => Constants.MiroApiEndpoint + "boards?limit=50";
         // page size for the board-items listing (boards:read); top-level items sit on the canvas grid.
-        private const string BoardItemsEndpointFormat = "https://api.miro.com/v2/boards/{0}/items?limit=50";
+        private static string BoardItemsEndpointFormat => Constants.MiroApiEndpoint + "boards/{0}/items?limit=50";
         private static readonly HttpClient _httpClient = new HttpClient { Timeout = TimeSpan.FromSeconds(60) };
 
         // Boards already opened in this Rhino session; the board is opened in the browser once per session.
@@ -243,7 +243,7 @@ namespace syrarix.Exporters
                 // the response.
                 if (!string.IsNullOrEmpty(lastLink) && lastLink != selfLink
                     && Uri.TryCreate(lastLink, UriKind.Absolute, out var lastUri)
-                    && string.Equals(lastUri.Host, "api.miro.com", StringComparison.OrdinalIgnoreCase))
+                    && string.Equals(lastUri.Host, new Uri(Constants.MiroApiEndpoint).Host, StringComparison.OrdinalIgnoreCase))
                 {
                     var lastPage = await GetPageAsync(lastLink).ConfigureAwait(false);
                     if (lastPage["data"] is JArray lastData)
