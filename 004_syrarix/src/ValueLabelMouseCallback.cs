@@ -781,9 +781,9 @@ namespace syrarix
             if (manager is DaylightManager daylight)
             {
                 Core.Geometry.DaylightMaterial material = daylight.ResolveDaylightMaterial(objectId);
-                // A glass model value of 1 shows reflectance derived from transmittance, marked
-                // automatic; any other value shows the stored reflectance.
-                string reflectance = material.GlassModel == 1
+                // Thin glass shows the reflectance derived from its transmittance, marked
+                // automatic; any other material shows the stored reflectance.
+                string reflectance = material.Kind == Core.Geometry.DaylightMaterial.MaterialKind.ThinGlass
                     ? $"{MaterialPreset.ThinGlassNormalReflectance(material.Transmittance) * 100.0:0.#}% (automatic)"
                     : $"{material.Reflectance * 100f:0.#}%";
                 string transmittance = $"{material.Transmittance * 100f:0.#}%";

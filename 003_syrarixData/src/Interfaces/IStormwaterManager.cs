@@ -3,7 +3,7 @@ namespace syrarix.Data.Interfaces
     /// <summary>
     /// Interface for the Stormwater analysis manager.
     /// </summary>
-    public interface IStormwaterManager : IAnalysisManager, IAnalysisPresetManager, IAnalysisModuleLifecycle, IPlaybackCapable, ISimulationControllable
+    public interface IStormwaterManager : IAnalysisManager, IAnalysisPresetManager, IAnalysisModuleLifecycle, IPlaybackCapable, ISimulationControllable, IAnalysisStatisticsProvider
     {
         /// <summary>
         /// Stormwater uses no statistics provider, unlike most managers.
