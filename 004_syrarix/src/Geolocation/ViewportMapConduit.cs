@@ -40,13 +40,20 @@ internal sealed class ViewportMapConduit : DisplayConduit
 
     public CoordinateTransformer GetCoordinateTransformer() => _transformer;
 
-    /// <summary>Places the tiles anew for the settings' origin and project north and loads them.</summary>
+    /// <summary>
+    /// Places the tiles anew for the settings' coordinate system, origin and project north, and
+    /// loads them.
+    /// </summary>
     public void Update()
     {
         var settings = SyrarixData.GlobalSettings?.MapSettings;
         if (settings == null)
             return;
 
+        if (settings.ProjectionEpsgCode is int epsg && CoordinateReferenceSystemCatalog.TryGetProjected(epsg, out var projection))
+            _transformer.UpdateCoordinateReferenceSystem(projection);
+        else
+            _transformer.UpdateUtmSettings((int)settings.UtmZone.CurrentValue, settings.IsNorthernHemisphere.Active);
         _transformer.OriginPoint = settings.OriginPoint;
         _transformer.ProjectNorthDegrees = SyrarixData.GlobalSettings.ProjectNorth?.CurrentValue ?? 0;
 
