@@ -22,7 +22,7 @@ namespace syrarix;
 /// Stormwater/flood simulation analysis manager.
 /// Uses shallow water equations to simulate flow across terrain.
 /// </summary>
-class StormwaterManager : AnalysisManager, IStormwaterManager
+class StormwaterManager : AnalysisManager, IStormwaterManager, IAnalysisStatisticsProvider, IRecordingLibraryCapable
 {
     private Core.Geometry.StormwaterManager _solver;
     private readonly object _solverLock = new object();

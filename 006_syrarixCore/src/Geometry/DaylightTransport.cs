@@ -25,6 +25,12 @@ namespace syrarix.Core.Geometry
         public float Reflectance { get; }
         public float Transmittance { get; }
 
+        /// <summary>
+        /// 1 for thin glass, whose reflectance follows from its transmittance; 0 for a material
+        /// whose reflectance is given.
+        /// </summary>
+        public int GlassModel => Kind == MaterialKind.ThinGlass ? 1 : 0;
+
         public static DaylightMaterial Diffuse(float reflectance) => new(MaterialKind.Diffuse, reflectance, 0f);
         public static DaylightMaterial ThinGlass(float transmittance) => new(MaterialKind.ThinGlass, 0f, transmittance);
         public static DaylightMaterial DiffuseTransmitter(float reflectance, float transmittance) =>
