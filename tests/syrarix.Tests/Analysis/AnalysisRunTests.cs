@@ -1,0 +1,111 @@
+using System;
+using System.Linq;
+using Rhino.Geometry;
+using syrarix.Commands;
+using syrarix.Data;
+
+namespace syrarix.Tests.Analysis;
+
+/// <summary>
+/// Each analysis runs through its manager on the ground-and-box scene, with its feature set as a
+/// licence would set it, and ends with the ground's result buffers written.
+/// </summary>
+[Collection("Analysis")]
+public sealed class AnalysisRunTests
+{
+    private readonly AnalysisHost _host;
+
+    public AnalysisRunTests(AnalysisHost host) => _host = host;
+
+    /// <summary>
+    /// The ground as analysis surface and the box as context, the module switched on, then the
+    /// run awaited as the host waits for it. Geometry and toggle are cleared afterwards.
+    /// </summary>
+    private AnalysisMesh Run(AnalysisManager manager, BooleanBinding toggle, Action configure = null)
+    {
+        manager.Feature.Active = true;
+        try
+        {
+            configure?.Invoke();
+            Assert.Equal(Rhino.Commands.Result.Success, SyrarixAddAnalysisGeometry.AddObjects(manager, new[] { _host.Object(_host.Ground) }, false, false));
+            SyrarixAddContextGeometry.AddObjects(manager, new[] { _host.Object(_host.Box) }, false);
+            toggle.Active = true;
+            manager.TriggerAnalysis(new ObjectManagementEventArgs { AnalysisMeshChanged = true, BaseMeshChanged = true });
+            Assert.True(manager.WaitForAnalysisIdle(120_000));
+            Rhino.Runtime.StandInHost.RunPending();
+            return manager.GetAnalysisMesh(_host.Ground);
+        }
+        finally
+        {
+            toggle.Active = false;
+            manager.ClearBaseMeshes(false);
+            manager.ClearAnalysisMeshes(false);
+            manager.Feature.Active = false;
+        }
+    }
+
+    private static float[] Finite(float[] latent) => latent?.Where(float.IsFinite).ToArray() ?? Array.Empty<float>();
+
+    [Fact]
+    public void Sunlight_counts_sun_hours_on_the_ground()
+    {
+        var sunlight = _host.Managers.SunlightManager;
+        var mesh = Run(sunlight, sunlight.Toggle);
+
+        Assert.NotNull(mesh);
+        Assert.True(mesh.ValidPointCount > 0);
+        var hours = Finite(mesh.LatentMap);
+        Assert.NotEmpty(hours);
+        Assert.All(hours, value => Assert.True(value > 0));
+        Assert.Contains(mesh.BitmapPixels, b => b != 0);
+    }
+
+    [Fact]
+    public void Daylight_writes_the_vertical_sky_component_of_the_ground()
+    {
+        var daylight = _host.Managers.DaylightManager;
+        var mesh = Run(daylight, daylight.Toggle);
+
+        Assert.NotNull(mesh);
+        Assert.True(mesh.ValidPointCount > 0);
+        Assert.NotEmpty(Finite(mesh.LatentMap));
+        Assert.Null(daylight.LastDaylightError);
+    }
+
+    [Fact]
+    public void Earthworks_measures_cut_and_fill_against_the_box()
+    {
+        var earthworks = _host.Managers.EarthworksManager;
+        var mesh = Run(earthworks, earthworks.Toggle);
+
+        Assert.NotNull(mesh);
+        Assert.NotEmpty(Finite(mesh.LatentMap));
+    }
+
+    [Fact]
+    public void Views_scores_the_ground_from_a_viewpoint()
+    {
+        var views = _host.Managers.ViewsManager;
+        Guid viewpoint = _host.Doc.Objects.AddPoint(new Point3d(8, 8, 1.6));
+        var mesh = Run(views, views.Toggle, () =>
+        {
+            views.MultipleMode.Active = true;
+            views.SetSourceObjects(new[] { viewpoint }, false);
+        });
+
+        Assert.NotNull(mesh);
+        Assert.NotEmpty(Finite(mesh.LatentMap));
+        views.MultipleMode.Active = false;
+    }
+
+    [Fact]
+    public void Stormwater_samples_the_ground_and_starts_its_solver()
+    {
+        var stormwater = _host.Managers.StormwaterManager;
+        var mesh = Run(stormwater, stormwater.Toggle, () => stormwater.IsLive.Active = true);
+
+        Assert.NotNull(mesh);
+        Assert.True(stormwater.CurrentSimulationSeconds >= 0);
+        Assert.NotEmpty(stormwater.SampledTerrain);
+    }
+}
