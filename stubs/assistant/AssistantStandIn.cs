@@ -1,5 +1,7 @@
 // Stand-in for the assistant's model service (the Gemini-style streamGenerateContent endpoint the
-// plug-in's ChatRuntime posts to) and for the session telemetry endpoint, on a loopback port.
+// plug-in's ChatRuntime posts to), the token service the assistant's text and live tokens come from
+// (ai/text-token, ai/live-token: a fresh token for the stand-in model, an hour long), the assistant
+// trace upload and the session telemetry endpoint, on a loopback port.
 // It is no language model: it answers from the request it gets. The user's request is the last user
 // text of the contents (after the "[USER REQUEST]" line when the caller marks it). Each offered tool
 // whose name the request names is called, one per model step, in the order named, with arguments
@@ -22,6 +24,8 @@ public sealed class AssistantServer : IDisposable
 {
     private readonly HttpListener _listener = new();
     private readonly List<string> _telemetry = new();
+    private readonly List<JsonObject> _traces = new();
+    private int _leases;
 
     private AssistantServer(int port)
     {
@@ -35,6 +39,9 @@ public sealed class AssistantServer : IDisposable
 
     /// <summary>Bodies of the telemetry posts received so far.</summary>
     public IReadOnlyList<string> Telemetry { get { lock (_telemetry) return _telemetry.ToList(); } }
+
+    /// <summary>Assistant traces uploaded so far.</summary>
+    public IReadOnlyList<JsonObject> Traces { get { lock (_traces) return _traces.ToList(); } }
 
     public event Action<string>? TelemetryReceived;
     public event Action<string>? RequestAnswered;
@@ -92,6 +99,29 @@ public sealed class AssistantServer : IDisposable
                 TelemetryReceived?.Invoke(body);
                 response.ContentType = "application/json";
                 await WriteAsync(response, "{}");
+            }
+            else if (context.Request.HttpMethod == "POST" && path is "/ai/text-token" or "/ai/live-token")
+            {
+                // A token for the caller's request, good for an hour, for the stand-in model.
+                var tokenRequest = JsonNode.Parse(body)?.AsObject();
+                string lease = $"{tokenRequest?["purpose"]?.GetValue<string>() ?? "Live"}-{Interlocked.Increment(ref _leases)}";
+                var token = new JsonObject
+                {
+                    [path == "/ai/text-token" ? "access_token" : "token"] = Convert.ToHexString(Guid.NewGuid().ToByteArray()),
+                    ["expires_at"] = DateTimeOffset.UtcNow.AddHours(1).ToString("O"),
+                    ["model_id"] = "models/stand-in",
+                    ["lease_id"] = lease,
+                };
+                if (path == "/ai/text-token") token["project_id"] = "stand-in";
+                response.ContentType = "application/json";
+                await WriteAsync(response, token.ToJsonString());
+            }
+            else if (context.Request.HttpMethod == "POST" && path == "/assistant/traces")
+            {
+                var trace = JsonNode.Parse(body)!.AsObject();
+                lock (_traces) _traces.Add(trace);
+                response.ContentType = "application/json";
+                await WriteAsync(response, new JsonObject { ["trace_id"] = (trace["traceId"] ?? trace["TraceId"])?.DeepClone() }.ToJsonString());
             }
             else if (context.Request.HttpMethod == "GET" && path == "/iplocation")
             {

@@ -76,7 +76,7 @@ namespace syrarix.Data
 
         /// <summary>The Copernicus climate data store's retrieve API.</summary>
         public static string CdsApiUrl { get; set; } =
-            Setting("SYRARIX_CDS_API_URL", "http://127.0.0.1:5081/api/retrieve/v1");
+            Setting("SYRARIX_CDS_API_URL", "http://127.0.0.1:5082/api/retrieve/v1");
 
         /// <summary>Map tiles of the site textures; {z}, {x}, {y} and {key} are filled in.</summary>
         public static string SatelliteTileUrl { get; set; } =
