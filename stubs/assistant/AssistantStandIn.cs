@@ -25,6 +25,7 @@ public sealed class AssistantServer : IDisposable
     private readonly HttpListener _listener = new();
     private readonly List<string> _telemetry = new();
     private readonly List<JsonObject> _traces = new();
+    private readonly List<string> _answers = new();
     private int _leases;
 
     private AssistantServer(int port)
@@ -39,6 +40,9 @@ public sealed class AssistantServer : IDisposable
 
     /// <summary>Bodies of the telemetry posts received so far.</summary>
     public IReadOnlyList<string> Telemetry { get { lock (_telemetry) return _telemetry.ToList(); } }
+
+    /// <summary>The model's answers so far, one streamed chunk each.</summary>
+    public IReadOnlyList<string> Answers { get { lock (_answers) return _answers.ToList(); } }
 
     /// <summary>Assistant traces uploaded so far.</summary>
     public IReadOnlyList<JsonObject> Traces { get { lock (_traces) return _traces.ToList(); } }
@@ -88,6 +92,7 @@ public sealed class AssistantServer : IDisposable
             {
                 var chunk = StandInModel.Answer(JsonNode.Parse(body)!.AsObject());
                 string json = chunk.ToJsonString(Relaxed);
+                lock (_answers) _answers.Add(json);
                 RequestAnswered?.Invoke(json);
                 response.ContentType = "text/event-stream";
                 await WriteAsync(response, "data: " + json + "\r\n\r\n");
