@@ -14,6 +14,7 @@ using syrarix.Core.GIS.Providers;
 using syrarix.Core.ModifierStack.Geometry;
 using syrarix.Data;
 using syrarix.GIS;
+using syrarix.Utils;
 
 namespace syrarix.Commands
 {

@@ -239,10 +239,8 @@ namespace syrarix.Commands
 
                     var geo = transformer.ModelToWorld(new syrarix.Core.Geometry.Vector3d(modelCenter.X, modelCenter.Y, modelCenter.Z));
 
-                    // An empty stored coordinate counts as 0. A non-empty one is parsed with the
-                    // current culture, and a value that cannot be parsed throws.
-                    double sLon = string.IsNullOrEmpty(settings.Longitude) ? 0 : double.Parse(settings.Longitude);
-                    double sLat = string.IsNullOrEmpty(settings.Latitude) ? 0 : double.Parse(settings.Latitude);
+                    double sLon = settings.Longitude;
+                    double sLat = settings.Latitude;
                     // This is the offset between the requested location and the settings origin
                     // plus the camera's world position. It is applied to the camera as a shift
                     // scaled by docToMeters.

@@ -173,7 +173,7 @@ internal static class LandCoverBaker
     {
 
         // Returns Guid.Empty on a failed conversion; callers leave that id out of their results.
-        var mesh = coreMesh.ToRhinoMesh(normalize: false);
+        var mesh = coreMesh.ToRhinoMesh(false);
 
         if (mesh is null)
 
@@ -287,7 +287,7 @@ internal static class LandCoverBaker
 
             {
 
-                var mesh = entry.Value.ToRhinoMesh(normalize: false);
+                var mesh = entry.Value.ToRhinoMesh(false);
 
                 if (mesh is null)
 

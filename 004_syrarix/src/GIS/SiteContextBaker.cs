@@ -324,7 +324,7 @@ internal static class SiteContextBaker
 
             doc.Objects.AddPointCloud(pointCloud, attributes);
             // Reloads the display appearances so the new cloud shows up in the conduit.
-            SyrarixData.PointCloudDisplayConduit?.LoadDocumentAppearances(doc, load: true);
+            SyrarixData.PointCloudDisplayConduit?.LoadDocumentAppearances(doc, force: true);
             if (redraw)
                 doc.Views.Redraw();
         }, token);

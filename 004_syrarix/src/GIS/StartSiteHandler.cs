@@ -528,11 +528,11 @@ namespace syrarix.GIS
                     }
                     else
                     {
-                        SyrarixData.GlobalSettings.LocTime.CancelWeatherPipeline(restoreOffline: true);
+                        SyrarixData.GlobalSettings.LocTime.CancelWeatherPipeline();
                     }
                 }
 
-                ToastManager.Show("Preparing context data. This may take up to 5 minutes.", duration: 8000);
+                ToastManager.Show("Preparing context data. This may take up to 5 minutes.", durationMs: 8000);
                 var contextRadius = radius;
                 Action<SiteContextImportProgress> report = null;
                 if (progress != null)
