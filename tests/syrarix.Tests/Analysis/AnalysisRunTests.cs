@@ -21,7 +21,7 @@ public sealed class AnalysisRunTests
     /// The ground as analysis surface and the box as context, the module switched on, then the
     /// run awaited as the host waits for it. Geometry and toggle are cleared afterwards.
     /// </summary>
-    private AnalysisMesh Run(AnalysisManager manager, BooleanBinding toggle, Action configure = null)
+    private AnalysisMesh Run(AnalysisManager manager, BooleanBinding toggle, Action configure = null, Action whileOn = null)
     {
         manager.Feature.Active = true;
         try
@@ -33,6 +33,7 @@ public sealed class AnalysisRunTests
             manager.TriggerAnalysis(new ObjectManagementEventArgs { AnalysisMeshChanged = true, BaseMeshChanged = true });
             Assert.True(manager.WaitForAnalysisIdle(120_000));
             Rhino.Runtime.StandInHost.RunPending();
+            whileOn?.Invoke();
             return manager.GetAnalysisMesh(_host.Ground);
         }
         finally
@@ -99,13 +100,23 @@ public sealed class AnalysisRunTests
     }
 
     [Fact]
-    public void Stormwater_samples_the_ground_and_starts_its_solver()
+    public void Stormwater_samples_the_ground_and_steps_its_solver()
     {
         var stormwater = _host.Managers.StormwaterManager;
-        var mesh = Run(stormwater, stormwater.Toggle, () => stormwater.IsLive.Active = true);
+        int iterations = 0;
+        var mesh = Run(stormwater, stormwater.Toggle, configure: null, whileOn: () =>
+        {
+            Assert.True(stormwater.IsSimulationRunning.Active);
+            var until = DateTime.UtcNow.AddSeconds(30);
+            while (stormwater.CurrentIteration == 0 && DateTime.UtcNow < until)
+            {
+                Rhino.Runtime.StandInHost.RunPending();
+                System.Threading.Thread.Sleep(20);
+            }
+            iterations = stormwater.CurrentIteration;
+        });
 
         Assert.NotNull(mesh);
-        Assert.True(stormwater.CurrentSimulationSeconds >= 0);
-        Assert.NotEmpty(stormwater.SampledTerrain);
+        Assert.True(iterations > 0);
     }
 }

@@ -3,6 +3,9 @@ using syrarix.Core.Geometry;
 
 namespace syrarix.Tests.Native;
 
+// The plug-in (004) has a StormwaterManager of its own, visible to the tests.
+using StormwaterManager = syrarix.Core.Geometry.StormwaterManager;
+
 /// <summary>
 /// The jobs that run on the product's native libraries, through Core's own wrappers, on the native
 /// stand-in (stubs/native).
