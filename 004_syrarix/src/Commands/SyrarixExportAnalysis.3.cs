@@ -12,7 +12,7 @@ using System.Windows;
 using syrarix.Data;
 using syrarix.Exporters;
 using syrarix.Exporters.Report;
-using syrarix.Exporters.Report.Chapters.MicroclimateTypicalMonth;
+using static syrarix.Exporters.Report.Chapters.MicroclimateTypicalMonth;
 using syrarix.License;
 using syrarix.UI;
 using syrarix.UI.Core;

@@ -246,6 +246,8 @@ public partial class SyrarixExportAnalysis : Command
 
         internal Guid HighlightedViewportId { get; private set; }
 
+        internal Rhino.Display.RhinoView? HighlightedView => _highlightedView;
+
         internal bool SquareCropGuide { get; init; }
 
         internal void SetHighlightedView(Rhino.Display.RhinoView? view)

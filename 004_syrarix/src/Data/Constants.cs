@@ -76,7 +76,7 @@ namespace syrarix.Data
 
         /// <summary>The Copernicus climate data store's retrieve API.</summary>
         public static string CdsApiUrl { get; set; } =
-            Setting("SYRARIX_CDS_API_URL", "http://127.0.0.1:5081/api/retrieve/v1");
+            Setting("SYRARIX_CDS_API_URL", "http://127.0.0.1:5082/api/retrieve/v1");
 
         /// <summary>Map tiles of the site textures; {z}, {x}, {y} and {key} are filled in.</summary>
         public static string SatelliteTileUrl { get; set; } =
@@ -87,6 +87,10 @@ namespace syrarix.Data
         /// <summary>The package registry's list of the plug-in's versions.</summary>
         public static string PackageVersionsUrl { get; set; } =
             Setting("SYRARIX_PACKAGE_VERSIONS_URL", "http://127.0.0.1:5080/packages/syrarix");
+
+        /// <summary>The Miro REST API (version 2) the board export uploads to.</summary>
+        public static string MiroApiEndpoint { get; set; } =
+            Setting("SYRARIX_MIRO_API_URL", "http://127.0.0.1:5080/miro/v2/");
         #endregion
     }
 }

@@ -37,6 +37,7 @@ namespace Rhino.Runtime
         /// <summary>Makes the calling thread the UI thread and creates the document if there is none.</summary>
         public static RhinoDoc Start()
         {
+            UseSystemDrawing();
             _uiThread = Thread.CurrentThread;
             _exit = false;
             var doc = RhinoDoc.ActiveDoc ?? RhinoDoc.Create(null);
@@ -44,14 +45,39 @@ namespace Rhino.Runtime
             return doc;
         }
 
+        private static bool _drawingReady;
+
+        /// <summary>
+        /// Rhino hands out System.Drawing bitmaps (view captures). Off Windows they come from
+        /// libgdiplus once switched on, and a plug-in built for the desktop asks for the desktop's
+        /// System.Drawing.Common, which the package's assembly beside the host answers.
+        /// </summary>
+        private static void UseSystemDrawing()
+        {
+            if (_drawingReady) return;
+            _drawingReady = true;
+            AppContext.SetSwitch("System.Drawing.EnableUnixSupport", true);
+            System.Runtime.Loader.AssemblyLoadContext.Default.Resolving += (context, name) =>
+                name.Name == "System.Drawing.Common" && File.Exists(Path.Combine(AppContext.BaseDirectory, name.Name + ".dll"))
+                    ? context.LoadFromAssemblyPath(Path.Combine(AppContext.BaseDirectory, name.Name + ".dll"))
+                    : null;
+        }
+
         /// <summary>Loads a plug-in assembly as Rhino does: its PlugIn subclass is created, its commands are
         /// registered, then OnLoad runs. Returns the plug-in, or null if OnLoad refused (its message is printed).</summary>
         public static PlugIn LoadPlugIn(Assembly assembly)
         {
-            var type = assembly.GetTypes().FirstOrDefault(t => typeof(PlugIn).IsAssignableFrom(t) && !t.IsAbstract)
+            // As in Rhino, a plug-in loads once; loading it again hands back the loaded one.
+            var loaded = _plugIns.FirstOrDefault(p => p.GetType().Assembly == assembly);
+            if (loaded != null) return loaded;
+            // Types built on a desktop UI this system does not have cannot load; the others can.
+            Type[] types;
+            try { types = assembly.GetTypes(); }
+            catch (ReflectionTypeLoadException e) { types = e.Types.Where(t => t != null).ToArray(); }
+            var type = types.FirstOrDefault(t => typeof(PlugIn).IsAssignableFrom(t) && !t.IsAbstract)
                 ?? throw new InvalidOperationException(assembly.GetName().Name + " holds no PlugIn class.");
             var plugIn = (PlugIn)Activator.CreateInstance(type, nonPublic: true);
-            foreach (var t in assembly.GetTypes().Where(t => typeof(Command).IsAssignableFrom(t) && !t.IsAbstract && !t.ContainsGenericParameters))
+            foreach (var t in types.Where(t => typeof(Command).IsAssignableFrom(t) && !t.IsAbstract && !t.ContainsGenericParameters))
             {
                 if (t.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, Type.EmptyTypes) == null) continue;
                 var command = (Command)Activator.CreateInstance(t, nonPublic: true);
