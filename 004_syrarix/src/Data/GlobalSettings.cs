@@ -308,6 +308,9 @@ namespace syrarix.Data
             };
             ProjectionScenarioLoading = new BooleanBinding();
             ProjectionScenarioStatus = new StringBinding();
+            // The one instance, SyrarixData's, is started as it is made: nothing else calls
+            // Initialize, and the session monitor reads LocTime as the plug-in loads.
+            Initialize();
         }
 
         public void Initialize()
