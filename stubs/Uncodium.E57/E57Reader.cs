@@ -185,8 +185,9 @@ public sealed class Data3d
         for (long start = 0; start < total; start += config.ChunkSize)
         {
             int n = (int)Math.Min(config.ChunkSize, total - start);
-            yield return new Data3dChunk(this, n, name => Array.FindIndex(_fields.ToArray(), f => f.Name == name) is var k and >= 0
-                ? new ArraySegment<double>(values[k], (int)start, n) : null);
+            int from = (int)start;
+            yield return new Data3dChunk(this, n, name => _fields.FindIndex(f => f.Name == name) is var k and >= 0
+                ? new ArraySegment<double>(values[k], from, n) : (ArraySegment<double>?)null);
         }
     }
 

@@ -38,6 +38,9 @@ namespace syrarix.Commands
             return provider.FetchPointCloudFilesAsync(lat, lon, radiusMeters, cacheDir, logger, null, token, confirmDownload);
         }
 
+        /// <summary>The partition each seeded terrain was classified with, read back when its stack is baked.</summary>
+        private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<CoreMesh, LandCoverPartition> AppliedPartitions = new();
+
         /// <summary>
         /// Evaluates the land-cover layers over the seeded terrain mesh as a modifier stack, one
         /// layer modifier per class; the result is the terrain with its faces classified.
@@ -52,6 +55,7 @@ namespace syrarix.Commands
             Action<string> logger,
             CancellationToken token)
         {
+            AppliedPartitions.AddOrUpdate(seededTerrain, partition);
             double cellSize = LandCoverPipeline.OptionsForModelUnits(metersToDoc).CellSize;
             var stack = new syrarix.Core.ModifierStack.ModifierStack();
             foreach (var layer in partition.Layers)
@@ -71,8 +75,9 @@ namespace syrarix.Commands
 
         /// <summary>
         /// The terrain of one import as one undo step: the downloaded meshes are baked first, and
-        /// the ground among them (the mesh with most faces) seeds the land-cover stack; the stack
-        /// result then takes the ground's place. Runs on the UI thread.
+        /// the ground among them (the mesh with most faces) seeds the land-cover stack; the ground
+        /// then becomes a terrain element whose stack holds one layer modifier per land-cover
+        /// layer, its rings laid down as tracked curves. Runs on the UI thread.
         /// </summary>
         private sealed class AtomicTerrainBake
         {
@@ -115,12 +120,13 @@ namespace syrarix.Commands
             }
 
             /// <summary>
-            /// Puts the evaluated stack mesh in place of the ground; without one the plain terrain
-            /// stays. cellSize is the cell the layers were rasterised with.
+            /// Seeds the ground's terrain element with the layers its stack result was evaluated
+            /// from and shows the result; without a result the plain terrain stays. cellSize is
+            /// the cell the layers are rasterised with.
             /// </summary>
             public void BakeLandCoverStack(CoreMesh? stackMesh, CoreMesh seededTerrain, double cellSize)
             {
-                if (stackMesh == null || _groundId == Guid.Empty)
+                if (stackMesh == null || _groundId == Guid.Empty || !AppliedPartitions.TryGetValue(seededTerrain, out var partition))
                 {
                     _logger?.Invoke("Land cover: no stack result; the plain terrain stays.");
                     return;
@@ -128,9 +134,8 @@ namespace syrarix.Commands
                 uint undo = _doc.BeginUndoRecord("Import site land cover");
                 try
                 {
-                    var mesh = stackMesh.ToRhinoMesh(false);
-                    if (mesh != null && _doc.Objects.Replace(_groundId, mesh))
-                        _logger?.Invoke($"Land cover: terrain replaced by the stack result ({stackMesh.TriangleCount} triangles, {cellSize:0.##} cells).");
+                    var terrain = LandCoverStackSeeder.Seed(_doc, new[] { _groundId }, partition, cellSize, _logger);
+                    LandCoverStackSeeder.Publish(terrain, terrain?.GenerateMesh() ?? stackMesh, _logger);
                 }
                 finally
                 {

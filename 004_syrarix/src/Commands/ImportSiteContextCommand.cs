@@ -230,7 +230,7 @@ namespace syrarix.Commands
                     var settings = syrarix.Data.SyrarixData.GlobalSettings;
                     var transformer = InitializeTransformer(settings);
 
-                    SetProjectOrigin(transformer, lon, lat);
+                    SetProjectOrigin(transformer, lat, lon);
 
                     var modelCenter = Point3d.Origin;
                     var view = doc.Views.ActiveView;

@@ -80,9 +80,9 @@ namespace syrarix.Data
 
         /// <summary>Map tiles of the site textures; {z}, {x}, {y} and {key} are filled in.</summary>
         public static string SatelliteTileUrl { get; set; } =
-            Setting("SYRARIX_SATELLITE_TILE_URL", "http://127.0.0.1:5080/tiles/satellite/{z}/{x}/{y}.png?key={key}");
+            Setting("SYRARIX_SATELLITE_TILE_URL", "http://127.0.0.1:5090/tiles/satellite/{z}/{x}/{y}.png?key={key}");
         public static string LandUseTileUrl { get; set; } =
-            Setting("SYRARIX_LAND_USE_TILE_URL", "http://127.0.0.1:5080/tiles/landuse/{z}/{x}/{y}.png?key={key}");
+            Setting("SYRARIX_LAND_USE_TILE_URL", "http://127.0.0.1:5090/tiles/landuse/{z}/{x}/{y}.png?key={key}");
 
         /// <summary>The package registry's list of the plug-in's versions.</summary>
         public static string PackageVersionsUrl { get; set; } =

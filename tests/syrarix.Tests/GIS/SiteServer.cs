@@ -4,14 +4,16 @@ using SiteData;
 using syrarix.Core.Geolocation;
 using syrarix.Core.GIS;
 using syrarix.Core.GIS.Providers;
+using syrarix.Data;
 
 namespace syrarix.Tests.GIS;
 
 /// <summary>
 /// The site-data server on a free loopback port, with the GIS address settings pointed at it for
-/// the tests of its collection, which run one at a time; the settings are put back afterwards.
+/// the tests of its collection, which run one at a time and apart from the other collections (they
+/// share the stand-in host); the settings are put back afterwards.
 /// </summary>
-[CollectionDefinition(Name)]
+[CollectionDefinition(Name, DisableParallelization = true)]
 public sealed class SiteServerCollection : ICollectionFixture<SiteServer>
 {
     public const string Name = "site server";
@@ -23,6 +25,7 @@ public sealed class SiteServer : IDisposable
 
     private readonly string _esri = EsriTerrainProvider.BaseAddress;
     private readonly List<string> _overpass = OverpassSmartClient.DefaultEndpoints;
+    private readonly (string, string, string, string) _others = (OvertureParquetBuildingClient.BaseAddress, MetaCanopyHeightReader.BaseUrl, Constants.SatelliteTileUrl, Constants.LandUseTileUrl);
     private readonly SiteDataServer _server;
 
     public SiteServer()
@@ -34,6 +37,10 @@ public sealed class SiteServer : IDisposable
         _server = new SiteDataServer(port);
         EsriTerrainProvider.BaseAddress = _server.Address + "/esri/tile/";
         OverpassSmartClient.DefaultEndpoints = new List<string> { _server.Address + "/overpass/api" };
+        OvertureParquetBuildingClient.BaseAddress = _server.Address + "/overture/release";
+        MetaCanopyHeightReader.BaseUrl = _server.Address + "/canopy/";
+        Constants.SatelliteTileUrl = _server.Address + "/tiles/satellite/{z}/{x}/{y}.png?key={key}";
+        Constants.LandUseTileUrl = _server.Address + "/tiles/landuse/{z}/{x}/{y}.png?key={key}";
     }
 
     /// <summary>The site's model frame: UTM 37S, origin at the site, metres.</summary>
@@ -51,6 +58,7 @@ public sealed class SiteServer : IDisposable
     {
         EsriTerrainProvider.BaseAddress = _esri;
         OverpassSmartClient.DefaultEndpoints = _overpass;
+        (OvertureParquetBuildingClient.BaseAddress, MetaCanopyHeightReader.BaseUrl, Constants.SatelliteTileUrl, Constants.LandUseTileUrl) = _others;
         _server.Dispose();
     }
 }
