@@ -9,17 +9,25 @@ using syrarix.SceneGeneration;
 
 namespace syrarix.Tests.GL;
 
+[CollectionDefinition(Name, DisableParallelization = true)]
+public class GLCollection
+{
+    public const string Name = "GL";
+}
+
 /// <summary>
 /// The plug-in's conduits drawing a frame on the stand-in pipeline, where no GL context exists:
 /// each takes its own path without GL (what it adds to the view's bounds, switching on and off).
 /// </summary>
-[Collection("RhinoHost")]
+[Collection(GLCollection.Name)]
 public class ConduitDrawTests
 {
     private static readonly Lazy<RhinoView> View = new(() =>
     {
         StandInHost.Start();
-        SyrarixData.GlobalSettings.Initialize();
+        // Loading the plug-in initializes the settings; these tests only need them once.
+        if (SyrarixData.GlobalSettings.MapSettings == null)
+            SyrarixData.GlobalSettings.Initialize();
         return RhinoDoc.ActiveDoc.Views.ActiveView;
     });
 
