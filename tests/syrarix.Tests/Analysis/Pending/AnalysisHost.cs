@@ -26,8 +26,13 @@ public sealed class AnalysisHost
         StandInHost.Output = Output;
         StandInHost.EchoAnswers = false;
         Doc = StandInHost.Start();
-        StandInHost.LoadPlugIn(typeof(SyrarixPlugin).Assembly);
-        SyrarixData.SetSyrarixPanelVisible(true);
+        // Nothing in the plug-in initialises the settings yet (the start area's gap).
+        if (SyrarixData.GlobalSettings.LocTime is null)
+            SyrarixData.GlobalSettings.Initialize();
+        if (StandInHost.FindCommand("syrarixApiSetAnalysis") == null)
+            StandInHost.LoadPlugIn(typeof(SyrarixPlugin).Assembly);
+        // The panel shown; its conduit and drop-target sync names WinForms types this system lacks.
+        SyrarixData.SyrarixPanelVisible.Active = true;
         SyrarixData.GlobalSettings.LocTime.SetLocation(47.37, 8.54, fetchClimateData: false);
         SyrarixData.GlobalSettings.LocTime.Date = new DateTime(2025, 6, 21, 12, 0, 0);
         Ground = Doc.Objects.AddMesh(Grid(20, 8));
