@@ -74,6 +74,36 @@ public sealed class AnalysisRunTests
         Assert.Null(daylight.LastDaylightError);
     }
 
+    /// <summary>
+    /// The interior daylight factor traces paths from every sensor through the scene: the open
+    /// ground sees nearly the whole overcast sky, sensors under the box see none of it.
+    /// </summary>
+    [Fact]
+    public void Daylight_factor_is_near_full_in_the_open_and_nil_under_the_box()
+    {
+        var daylight = _host.Managers.DaylightManager;
+        try
+        {
+            var mesh = Run(daylight, daylight.Toggle, () =>
+            {
+                daylight.InteriorSamples.CurrentValue = 256;
+                daylight.Bounces.CurrentValue = 2;
+                daylight.Scope.CurrentValue = 1;
+                daylight.InteriorMetric.CurrentValue = 0;
+            });
+
+            var factors = Finite(mesh.LatentMap);
+            Assert.Equal(mesh.ValidPointCount, factors.Length);
+            Assert.InRange(factors.Max(), 95f, 100f);
+            Assert.Equal(0f, factors.Min());
+            Assert.Equal(256, daylight.LastDaylightProgressive.Samples);
+        }
+        finally
+        {
+            daylight.Scope.CurrentValue = 0;
+        }
+    }
+
     [Fact]
     public void Earthworks_measures_cut_and_fill_against_the_box()
     {
