@@ -19,7 +19,6 @@ internal static class AssistantHost
         Constants.AssistantServiceAddress = server.Address.ToString();
         Constants.TelemetryURL = server.Address + "telemetry";
         Constants.IpLocationUrl = server.Address + "iplocation";
-        AuthService.ServerAddress = server.Address;
         return server;
     });
 
@@ -31,6 +30,22 @@ internal static class AssistantHost
         StandInHost.Start();
         if (StandInHost.FindCommand("syrarixAICommand") == null)
             StandInHost.LoadPlugIn(typeof(SyrarixPlugin).Assembly);
+    }
+
+    /// <summary>
+    /// The auth service asks the stand-in for the assistant's tokens and takes the traces there
+    /// until disposed; the licence requests it would send there are refused as unknown.
+    /// </summary>
+    public static IDisposable UseTokenService()
+    {
+        var saved = AuthService.ServerAddress;
+        AuthService.ServerAddress = Server.Address;
+        return new Restore(() => AuthService.ServerAddress = saved);
+    }
+
+    private sealed class Restore(Action restore) : IDisposable
+    {
+        public void Dispose() => restore();
     }
 
     /// <summary>Runs a typed command line and returns what it printed.</summary>

@@ -12,7 +12,7 @@ using syrarix.Tests.Core;
 namespace syrarix.Tests.AI;
 
 /// <summary>The weather command, the diagnostics switches, the update check, the stack undo and the trace packaging.</summary>
-[Collection(syrarix.Tests.Start.RhinoHostCollection.Name)]
+[Collection("RhinoHost")]
 public class ServiceCommandTests
 {
     [Fact]
@@ -25,20 +25,25 @@ public class ServiceCommandTests
         // The command keeps its own inputs: the place, the years and a folder named as on its author's machine.
         string root = @"C:\Users\user\Downloads\test";
         string epw = Path.Combine(root, "ERA5_Land_20100101-20231231_50.50_3.98", "ERA5_TMY.epw");
+        var output = new StringWriter();
+        StandInHost.Output = output;
         try
         {
-            AssistantHost.Run("syrarixCDSCommand");
+            RhinoApp.RunScript("syrarixCDSCommand", false);
 
-            Assert.True(AssistantHost.PumpUntil(() => File.Exists(epw)));
+            // The download and the typical year run off the command; the UI thread reports the end.
+            Assert.True(AssistantHost.PumpUntil(() => output.ToString().Contains("Weather Generation Complete")));
             var lines = File.ReadAllLines(epw);
             Assert.StartsWith("LOCATION,", lines[0]);
-            Assert.Contains(",50.5,", lines[0]);
-            Assert.Equal(8 + 8760, lines.Length);
+            Assert.EndsWith(",50.500000,3.980000,1.0,0.0", lines[0]);
+            // A typical year of hours after the eight header lines; a January taken from the first
+            // year lacks its first local hour, which falls before the series in UTC.
+            Assert.InRange(lines.Length - 8, 8759, 8760);
         }
         finally
         {
+            StandInHost.Output = Console.Out;
             Constants.CdsApiUrl = saved;
-            AssistantHost.PumpUntil(() => true);
             if (Directory.Exists(root)) Directory.Delete(root, true);
         }
     }
@@ -88,7 +93,7 @@ public class ServiceCommandTests
     {
         StandInHost.Start();
         var doc = RhinoDoc.ActiveDoc;
-        var stack = new ModifierStack { new RemeshModifier() };
+        var stack = new syrarix.Core.ModifierStack.ModifierStack { new RemeshModifier() };
         var undo = new RhinoStackUndoService();
         undo.Attach(stack);
 
