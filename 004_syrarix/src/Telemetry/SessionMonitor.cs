@@ -57,6 +57,9 @@ namespace syrarix.Telemetry
                 StartTime = DateTime.UtcNow,
                 SessionIp = ip,
             };
+
+            // Sessions whose upload failed before were kept for a later resend; this is it.
+            _ = Task.Run(SessionUploader.UploadSessionLocalCacheAsync);
         }
 
         public void Stop()

@@ -37,12 +37,13 @@ public class AssistantTests
         SessionMonitor.Instance.Start();
         AssistantHost.Run("syrarixAICommand \"search_syrarix_tools sun\"");
         Assert.True(AssistantHost.PumpUntil(() => AiTokenUsageLogger.Instance.GetSnapshot().Sum(s => s.RequestCount) >= 2));
-        int posted = AssistantHost.Server.Telemetry.Count;
+        string id = SessionMonitor.Instance.Session.SessionId.ToString();
+        string Posted() => AssistantHost.Server.Telemetry.FirstOrDefault(t => t.Contains(id));
 
         SessionMonitor.Instance.Stop();
 
-        Assert.True(AssistantHost.PumpUntil(() => AssistantHost.Server.Telemetry.Count > posted && AssistantHost.Server.Traces.Count > 0));
-        var session = JsonDocument.Parse(AssistantHost.Server.Telemetry[posted]).RootElement;
+        Assert.True(AssistantHost.PumpUntil(() => Posted() != null && AssistantHost.Server.Traces.Count > 0));
+        var session = JsonDocument.Parse(Posted()).RootElement;
         Assert.True(session.GetProperty("interactions").GetProperty("AI_TextPrompt").GetInt32() >= 1);
         var usage = Assert.Single(session.GetProperty("ai_token_usage").EnumerateArray());
         Assert.Equal(("chat_text", "stand-in", 2), (usage.GetProperty("purpose").GetString(), usage.GetProperty("model").GetString(), usage.GetProperty("request_count").GetInt32()));
