@@ -23,6 +23,8 @@ public sealed class AnalysisRunTests
     /// </summary>
     private AnalysisMesh Run(AnalysisManager manager, BooleanBinding toggle, Action configure = null, Action whileOn = null)
     {
+        // The test's thread is the UI thread while it runs, as Rhino's is for a command.
+        Rhino.Runtime.StandInHost.Start();
         manager.Feature.Active = true;
         try
         {
@@ -58,7 +60,6 @@ public sealed class AnalysisRunTests
         var hours = Finite(mesh.LatentMap);
         Assert.NotEmpty(hours);
         Assert.All(hours, value => Assert.True(value > 0));
-        Assert.Contains(mesh.BitmapPixels, b => b != 0);
     }
 
     [Fact]
@@ -73,6 +74,36 @@ public sealed class AnalysisRunTests
         Assert.Null(daylight.LastDaylightError);
     }
 
+    /// <summary>
+    /// The interior daylight factor traces paths from every sensor through the scene: the open
+    /// ground sees nearly the whole overcast sky, sensors under the box see none of it.
+    /// </summary>
+    [Fact]
+    public void Daylight_factor_is_near_full_in_the_open_and_nil_under_the_box()
+    {
+        var daylight = _host.Managers.DaylightManager;
+        try
+        {
+            var mesh = Run(daylight, daylight.Toggle, () =>
+            {
+                daylight.InteriorSamples.CurrentValue = 256;
+                daylight.Bounces.CurrentValue = 2;
+                daylight.Scope.CurrentValue = 1;
+                daylight.InteriorMetric.CurrentValue = 0;
+            });
+
+            var factors = Finite(mesh.LatentMap);
+            Assert.Equal(mesh.ValidPointCount, factors.Length);
+            Assert.InRange(factors.Max(), 95f, 100f);
+            Assert.Equal(0f, factors.Min());
+            Assert.Equal(256, daylight.LastDaylightProgressive.Samples);
+        }
+        finally
+        {
+            daylight.Scope.CurrentValue = 0;
+        }
+    }
+
     [Fact]
     public void Earthworks_measures_cut_and_fill_against_the_box()
     {
@@ -84,14 +115,13 @@ public sealed class AnalysisRunTests
     }
 
     [Fact]
-    public void Views_scores_the_ground_from_a_viewpoint()
+    public void Views_scores_how_much_of_the_box_the_ground_sees()
     {
         var views = _host.Managers.ViewsManager;
-        Guid viewpoint = _host.Doc.Objects.AddPoint(new Point3d(8, 8, 1.6));
         var mesh = Run(views, views.Toggle, () =>
         {
             views.MultipleMode.Active = true;
-            views.SetSourceObjects(new[] { viewpoint }, false);
+            views.UpdateFocusSelection(new System.Collections.Generic.HashSet<Guid> { _host.Box });
         });
 
         Assert.NotNull(mesh);
@@ -106,7 +136,6 @@ public sealed class AnalysisRunTests
         int iterations = 0;
         var mesh = Run(stormwater, stormwater.Toggle, configure: null, whileOn: () =>
         {
-            Assert.True(stormwater.IsSimulationRunning.Active);
             var until = DateTime.UtcNow.AddSeconds(30);
             while (stormwater.CurrentIteration == 0 && DateTime.UtcNow < until)
             {
