@@ -136,7 +136,8 @@ namespace Rhino.Runtime
         }
 
         /// <summary>Reads command lines until the input ends (or Exit): each names a command and may carry
-        /// answers to its prompts; queued UI work runs and Idle is raised after each line.</summary>
+        /// answers to its prompts; queued UI work runs and Idle is raised after each line, and after the
+        /// last until the work stops coming.</summary>
         public static void Run()
         {
             if (RhinoDoc.ActiveDoc == null) Start();
@@ -149,7 +150,9 @@ namespace Rhino.Runtime
                 if (name.Length == 0) continue;
                 RunCommand(name);
             }
-            RunPending();
+            // Work still running when the input ends (a command's background import) posts on
+            // until it is done: it runs until none has come for two seconds.
+            Pump(TimeSpan.FromSeconds(2));
         }
 
         /// <summary>Runs the work queued with InvokeOnUiThread, including work queued while it runs.</summary>
