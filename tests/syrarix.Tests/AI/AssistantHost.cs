@@ -7,6 +7,13 @@ using syrarix.License;
 
 namespace syrarix.Tests.AI;
 
+/// <summary>The host is one per process: these tests run alone.</summary>
+[CollectionDefinition(Name, DisableParallelization = true)]
+public class AssistantHostCollection
+{
+    public const string Name = "Assistant on the host";
+}
+
 /// <summary>
 /// The plug-in loaded in the stand-in host, with the assistant's services (model, tokens,
 /// telemetry, traces) pointed at one stand-in for the whole test run.

@@ -7,7 +7,7 @@ using syrarix.Telemetry;
 namespace syrarix.Tests.AI;
 
 /// <summary>The assistant as the plug-in joins it: a prompt typed on the command line, the model's tool call run on the document, the session's telemetry.</summary>
-[Collection("RhinoHost")]
+[Collection(AssistantHostCollection.Name)]
 public class AssistantTests
 {
     [Fact]

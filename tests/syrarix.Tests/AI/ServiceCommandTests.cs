@@ -12,7 +12,7 @@ using syrarix.Tests.Core;
 namespace syrarix.Tests.AI;
 
 /// <summary>The weather command, the diagnostics switches, the update check, the stack undo and the trace packaging.</summary>
-[Collection("RhinoHost")]
+[Collection(AssistantHostCollection.Name)]
 public class ServiceCommandTests
 {
     [Fact]
