@@ -250,14 +250,14 @@ EXPORT void EW_ComputeRayDistances_Optix(Context *c, const float *origins, int n
     }
 }
 
-/* Nothing is shaded: no receiver is covered, every point is in full sun and no sky ray is blocked. */
+/* Nothing is shaded: every receiver is exposed (flag 1, eligible), every point is in full sun and no sky ray is blocked. */
 EXPORT void EW_ComputeReceiverExposureMask_Optix(Context *c, const float *points, const float *normals, int numPoints, uint32_t selfId,
                                                  float rayOffset, float sceneMaxZ, float maxCoverDistance, float contactDistance,
                                                  float burialTolerance, float normalZThreshold, uint8_t *outFlags)
 {
     (void)c; (void)points; (void)normals; (void)selfId; (void)rayOffset; (void)sceneMaxZ; (void)maxCoverDistance;
     (void)contactDistance; (void)burialTolerance; (void)normalZThreshold;
-    memset(outFlags, 0, numPoints > 0 ? (size_t)numPoints : 0);
+    memset(outFlags, 1, numPoints > 0 ? (size_t)numPoints : 0);
 }
 
 EXPORT void EW_ComputeShadowFactors_Optix(Context *c, const float *origins, int numPoints, const float *sunDirection, float selfHitThreshold,

@@ -147,7 +147,7 @@ namespace Rhino.Runtime
                 string name = ReadAnswer("Command");
                 if (name == null) break;
                 if (name.Length == 0) continue;
-                RunCommand(name);
+                RunCommand(name, name.TrimStart('_').StartsWith('-') ? RunMode.Scripted : RunMode.Interactive);
             }
             RunPending();
         }

@@ -1,6 +1,8 @@
-using System.Runtime.CompilerServices;
-using System.Runtime.Loader;
-using syrarix.Exporters.Report;
+using Rhino;
+using Rhino.Geometry;
+using Rhino.Runtime;
+using syrarix.Commands;
+using syrarix.Data;
 
 namespace syrarix.Tests.Exports;
 
@@ -19,34 +21,60 @@ internal static class ExportFixture
     internal const string Collection = "Exports on the host";
 
     /// <summary>
-    /// System.Drawing runs on Linux through libgdiplus when switched on; the plug-in asks for the
-    /// desktop version of it, which the package's assembly answers.
+    /// The plug-in loaded in the host, a site in Zurich, a 4 x 4 x 6 m box on a 20 x 20 m ground,
+    /// and the sunlight analysis of the ground computed against the box on midsummer's day. The
+    /// analysis is licensed (its feature on) only while <paramref name="use"/> runs.
     /// </summary>
-    [ModuleInitializer]
-    internal static void EnableDrawing()
+    internal static void WithComputedSunlight(Action<RhinoDoc, SunlightManager> use)
     {
-        AppContext.SetSwitch("System.Drawing.EnableUnixSupport", true);
-        AssemblyLoadContext.Default.Resolving += (context, name) =>
-            name.Name == "System.Drawing.Common"
-                ? context.LoadFromAssemblyPath(Path.Combine(AppContext.BaseDirectory, "System.Drawing.Common.dll"))
-                : null;
+        var doc = StandInHost.Start();
+        Assert.NotNull(StandInHost.LoadPlugIn(typeof(SyrarixPlugin).Assembly));
+        SyrarixData.GlobalSettings.LocTime.SetLocation(47.37, 8.54, fetchClimateData: false);
+        SyrarixData.GlobalSettings.LocTime.Date = new DateTime(2025, 6, 21, 12, 0, 0);
+        var ground = doc.Objects.AddMesh(Ground(20, 8));
+        var box = doc.Objects.AddMesh(Mesh.CreateFromBox(new BoundingBox(-2, -2, 0, 2, 2, 6), 2, 2, 3));
+        var sunlight = SyrarixData.AnalysisManagerCollection.SunlightManager;
+        // Analyses run while the panel shows; its conduit sync needs the desktop's drop target.
+        SyrarixData.SyrarixPanelVisible.Active = true;
+        sunlight.Feature.Active = true;
+        try
+        {
+            Assert.Equal(Rhino.Commands.Result.Success,
+                SyrarixAddAnalysisGeometry.AddObjects(sunlight, new[] { doc.Objects.FindId(ground) }, false, false));
+            SyrarixAddContextGeometry.AddObjects(sunlight, new[] { doc.Objects.FindId(box) }, false);
+            sunlight.Toggle.Active = true;
+            sunlight.TriggerAnalysis(new ObjectManagementEventArgs { AnalysisMeshChanged = true, BaseMeshChanged = true });
+            Assert.True(sunlight.WaitForAnalysisIdle(120_000));
+            // The statistics follow the run on a background task.
+            for (var until = DateTime.UtcNow.AddSeconds(30); sunlight.LatestStatistics == null && DateTime.UtcNow < until;)
+                Thread.Sleep(20);
+            StandInHost.RunPending();
+            use(doc, sunlight);
+        }
+        finally
+        {
+            sunlight.Toggle.Active = false;
+            sunlight.ClearBaseMeshes(false);
+            sunlight.ClearAnalysisMeshes(false);
+            sunlight.Feature.Active = false;
+            SyrarixData.SyrarixPanelVisible.Active = false;
+            doc.Objects.Delete(ground, true);
+            doc.Objects.Delete(box, true);
+        }
     }
 
-    /// <summary>
-    /// The report's Lato faces installed in the user's font folder under their PostScript names,
-    /// which is how the host's font table names them; editable report text needs them.
-    /// </summary>
-    internal static void InstallReportFonts()
+    /// <summary>A flat square mesh of size x size metres at z = 0, in cells x cells quads.</summary>
+    private static Mesh Ground(double size, int cells)
     {
-        var fonts = Environment.GetFolderPath(Environment.SpecialFolder.Fonts, Environment.SpecialFolderOption.Create);
-        Directory.CreateDirectory(fonts);
-        foreach (var resource in FontResources.TtfResources)
-        {
-            var path = Path.Combine(fonts, resource.Split('.')[^2] + ".ttf");
-            if (File.Exists(path)) continue;
-            using var source = typeof(FontResources).Assembly.GetManifestResourceStream(resource)!;
-            using var file = File.Create(path);
-            source.CopyTo(file);
-        }
+        var mesh = new Mesh();
+        double step = size / cells, half = size / 2;
+        for (int j = 0; j <= cells; j++)
+            for (int i = 0; i <= cells; i++)
+                mesh.Vertices.Add(-half + i * step, -half + j * step, 0);
+        for (int j = 0; j < cells; j++)
+            for (int i = 0; i < cells; i++)
+                mesh.Faces.AddFace(j * (cells + 1) + i, j * (cells + 1) + i + 1, (j + 1) * (cells + 1) + i + 1, (j + 1) * (cells + 1) + i);
+        mesh.Normals.ComputeNormals();
+        return mesh;
     }
 }

@@ -16,25 +16,32 @@ public class ImageExportTests
     }
 
     [Fact]
-    public void Scripted_export_writes_the_active_view_to_a_png_of_the_asked_width()
+    public void Scripted_export_writes_the_view_with_the_analysis_legend_to_a_png_of_the_asked_width()
     {
-        LoadPlugIn();
-        var folder = Directory.CreateTempSubdirectory("image").FullName;
-        var path = Path.Combine(folder, "view");
-        var output = new StringWriter();
-        StandInHost.Output = output;
-        try
+        ExportFixture.WithComputedSunlight((doc, _) =>
         {
-            Assert.True(RhinoApp.RunScript($"-syrarixExportAnalysis Legend=On Stats=On Transparent=On Resolution=800 Output \"{path}\" \"\"", false));
-        }
-        finally { StandInHost.Output = Console.Out; }
+            var path = Path.Combine(Directory.CreateTempSubdirectory("image").FullName, "view");
+            var output = new StringWriter();
+            StandInHost.Output = output;
+            try
+            {
+                Assert.True(RhinoApp.RunScript($"-syrarixExportAnalysis Legend=On Stats=On Transparent=On Resolution=800 Output \"{path}\" \"\"", false));
+            }
+            finally { StandInHost.Output = Console.Out; }
 
-        // The extension is added; with no analysis shown the capture is written without overlays.
-        Assert.Contains("Image exported: " + path + ".png", output.ToString());
-        using var image = SKBitmap.Decode(path + ".png");
-        var viewport = RhinoDoc.ActiveDoc.Views.ActiveView.ActiveViewport.Size;
-        Assert.Equal(800, image.Width);
-        Assert.Equal((int)Math.Round(viewport.Height * 800.0 / viewport.Width), image.Height);
+            // The extension is added. The shown analysis' legend stands below the capture (800
+            // pixels wide), its statistics to the right, on a transparent background.
+            Assert.Contains("Image exported: " + path + ".png", output.ToString());
+            using var image = SKBitmap.Decode(path + ".png");
+            var viewport = doc.Views.ActiveView.ActiveViewport.Size;
+            int captureHeight = (int)Math.Round(viewport.Height * 800.0 / viewport.Width);
+            Assert.True(image.Width > 800 && image.Height > captureHeight);
+            bool Drawn(int x0, int x1, int y0, int y1) => Enumerable.Range(x0, x1 - x0)
+                .Any(x => Enumerable.Range(y0, y1 - y0).Any(y => image.GetPixel(x, y).Alpha == 255));
+            Assert.True(Drawn(0, 800, captureHeight, image.Height));
+            Assert.True(Drawn(800, image.Width, 0, captureHeight));
+            Assert.Equal(0, image.GetPixel(image.Width - 1, image.Height - 1).Alpha);
+        });
     }
 
     [Fact]
