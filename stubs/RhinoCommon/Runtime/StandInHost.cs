@@ -148,7 +148,7 @@ namespace Rhino.Runtime
                 string name = ReadAnswer("Command");
                 if (name == null) break;
                 if (name.Length == 0) continue;
-                RunCommand(name);
+                RunCommand(name, name.TrimStart('_').StartsWith('-') ? RunMode.Scripted : RunMode.Interactive);
             }
             // Work still running when the input ends (a command's background import) posts on
             // until it is done: it runs until none has come for two seconds.
