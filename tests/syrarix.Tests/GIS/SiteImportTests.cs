@@ -25,6 +25,8 @@ public sealed class SiteImportTests : IDisposable
 {
     private readonly StringWriter _output = new();
     private readonly (double Lat, double Lon) _location;
+    private readonly TextWriter _hostOutput = StandInHost.Output;
+    private readonly List<RhinoDoc> _documents = new();
 
     public SiteImportTests()
     {
@@ -37,12 +39,25 @@ public sealed class SiteImportTests : IDisposable
         settings.LocTime.SetLocation(SiteServer.Lat, SiteServer.Lon, fetchClimateData: false);
     }
 
-    public void Dispose() => SyrarixData.GlobalSettings.LocTime.SetLocation(_location.Lat, _location.Lon, fetchClimateData: false);
+    /// <summary>The test's document closes, and the host's output and the site's location are put back.</summary>
+    public void Dispose()
+    {
+        foreach (var doc in _documents) doc.Dispose();
+        StandInHost.Output = _hostOutput;
+        SyrarixData.GlobalSettings.LocTime.SetLocation(_location.Lat, _location.Lon, fetchClimateData: false);
+    }
 
-    /// <summary>Runs a command in a new document with these lines typed, and the UI work its import posts until the import has ended.</summary>
-    private static RhinoDoc RunCommand(string command, string typed, Action<RhinoDoc>? before = null)
+    private RhinoDoc NewDocument()
     {
         var doc = RhinoDoc.Create(null);
+        _documents.Add(doc);
+        return doc;
+    }
+
+    /// <summary>Runs a command in a new document with these lines typed, and the UI work its import posts until the import has ended.</summary>
+    private RhinoDoc RunCommand(string command, string typed, Action<RhinoDoc>? before = null)
+    {
+        var doc = NewDocument();
         before?.Invoke(doc);
         StandInHost.Input = new StringReader(typed);
         StandInHost.RunCommand(command);
@@ -54,9 +69,9 @@ public sealed class SiteImportTests : IDisposable
     }
 
     /// <summary>The Start screen's import of the site with these options, in a new document.</summary>
-    private static RhinoDoc ImportFromStart(SiteContextImportOptions options)
+    private RhinoDoc ImportFromStart(SiteContextImportOptions options)
     {
-        var doc = RhinoDoc.Create(null);
+        var doc = NewDocument();
         options.ClimateData = options.Terrain = options.Buildings = options.Trees = false;
         var import = new StartSiteHandler().ImportSiteContextAsync(SiteServer.Lat, SiteServer.Lon, 150, options);
         var until = DateTime.UtcNow.AddMinutes(2);
