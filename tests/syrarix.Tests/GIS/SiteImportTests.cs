@@ -131,7 +131,7 @@ public sealed class SiteImportTests : IDisposable
     {
         var doc = RunCommand("syrarixImportLandCover", "150\n");
 
-        // the mapped areas as curves on one layer per class: the three roads, the parking, the park
+        // the mapped areas as curves on one layer per class: the road surfaces (four rings from the three mapped roads), the parking, the park
         Assert.Equal(4, OnLayer(doc, "syrarix::Site::Land cover::Road").Length);
         Assert.Single(OnLayer(doc, "syrarix::Site::Land cover::Parking"));
         Assert.Single(OnLayer(doc, "syrarix::Site::Land cover::Green"));

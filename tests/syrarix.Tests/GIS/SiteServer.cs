@@ -10,10 +10,9 @@ namespace syrarix.Tests.GIS;
 
 /// <summary>
 /// The site-data server on a free loopback port, with the GIS address settings pointed at it for
-/// the tests of its collection, which run one at a time and apart from the other collections (they
-/// share the stand-in host); the settings are put back afterwards.
+/// the tests of its collection, which run one at a time; the settings are put back afterwards.
 /// </summary>
-[CollectionDefinition(Name, DisableParallelization = true)]
+[CollectionDefinition(Name)]
 public sealed class SiteServerCollection : ICollectionFixture<SiteServer>
 {
     public const string Name = "site server";
