@@ -156,6 +156,7 @@ namespace syrarix
 
         protected override LoadReturnCode OnLoad(ref string errorMessage)
         {
+            SyrarixData.GlobalSettings.Initialize();
             SyrarixData.InitializeInstanceTracker();
             SessionMonitor.Instance.Start();
 

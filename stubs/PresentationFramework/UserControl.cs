@@ -2,6 +2,8 @@
 // programs that host the plug-in here (example/, the tests). The plug-in's panel derives from
 // UserControl; with this base class present the panel's static members that commands and the scene
 // code call (context switch, edit panel refresh) run, while nothing of WPF is ever created or drawn.
+[assembly: System.Reflection.AssemblyVersion("10.0.0.0")]
+
 namespace System.Windows.Controls
 {
     public class UserControl
