@@ -21,7 +21,9 @@ namespace Rhino.DocObjects.Tables
             get { var b = BoundingBox.Empty; foreach (var o in _objects.Where(o => o.Visible)) b.Union(o.BoundingBoxFor(null)); return b; }
         }
 
-        public RhinoObject FindId(Guid id) => id == Guid.Empty ? null : _objects.FirstOrDefault(o => o.Id == id) ?? _deleted.FirstOrDefault(o => o.Id == id);
+        /// <summary>As in Rhino, deleted objects cannot be found by id.</summary>
+        public RhinoObject FindId(Guid id) => id == Guid.Empty ? null : _objects.FirstOrDefault(o => o.Id == id);
+        private RhinoObject FindAny(Guid id) => FindId(id) ?? _deleted.FirstOrDefault(o => o.Id == id);
         public RhinoObject Find(Guid id) => FindId(id);
         public RhinoObject Find(uint runtimeSerialNumber) => _objects.FirstOrDefault(o => o.RuntimeSerialNumber == runtimeSerialNumber);
         public RhinoObject[] FindByUserString(string key, string value, bool caseSensitive)
@@ -61,7 +63,7 @@ namespace Rhino.DocObjects.Tables
         private Guid AddObject(RhinoObject o, ObjectAttributes attributes)
         {
             o.Attributes = attributes ?? _doc.CreateDefaultAttributes();
-            o.Id = o.Attributes.ObjectId != Guid.Empty && FindId(o.Attributes.ObjectId) == null ? o.Attributes.ObjectId : Guid.NewGuid();
+            o.Id = o.Attributes.ObjectId != Guid.Empty && FindAny(o.Attributes.ObjectId) == null ? o.Attributes.ObjectId : Guid.NewGuid();
             o.Attributes.ObjectId = o.Id;
             o.Document = _doc;
             _objects.Add(o);
@@ -204,7 +206,7 @@ namespace Rhino.DocObjects.Tables
         }
         /// <summary>Removes an object for good, with no delete event.</summary>
         public bool Purge(RhinoObject rhinoObject) => rhinoObject != null && (_objects.Remove(rhinoObject) | _deleted.Remove(rhinoObject));
-        public bool Purge(Guid objectId) => Purge(FindId(objectId));
+        public bool Purge(Guid objectId) => Purge(FindAny(objectId));
 
         // Attributes, visibility, locking.
         public bool ModifyAttributes(Guid objectId, ObjectAttributes newAttributes, bool quiet)
