@@ -7,6 +7,13 @@ using syrarix.License;
 
 namespace syrarix.Tests.AI;
 
+/// <summary>The host is one per process: these tests run alone.</summary>
+[CollectionDefinition(Name, DisableParallelization = true)]
+public class AssistantHostCollection
+{
+    public const string Name = "Assistant on the host";
+}
+
 /// <summary>
 /// The plug-in loaded in the stand-in host, with the assistant's services (model, tokens,
 /// telemetry, traces) pointed at one stand-in for the whole test run.
@@ -19,7 +26,6 @@ internal static class AssistantHost
         Constants.AssistantServiceAddress = server.Address.ToString();
         Constants.TelemetryURL = server.Address + "telemetry";
         Constants.IpLocationUrl = server.Address + "iplocation";
-        AuthService.ServerAddress = server.Address;
         return server;
     });
 
@@ -31,6 +37,22 @@ internal static class AssistantHost
         StandInHost.Start();
         if (StandInHost.FindCommand("syrarixAICommand") == null)
             StandInHost.LoadPlugIn(typeof(SyrarixPlugin).Assembly);
+    }
+
+    /// <summary>
+    /// The auth service asks the stand-in for the assistant's tokens and takes the traces there
+    /// until disposed; the licence requests it would send there are refused as unknown.
+    /// </summary>
+    public static IDisposable UseTokenService()
+    {
+        var saved = AuthService.ServerAddress;
+        AuthService.ServerAddress = Server.Address;
+        return new Restore(() => AuthService.ServerAddress = saved);
+    }
+
+    private sealed class Restore(Action restore) : IDisposable
+    {
+        public void Dispose() => restore();
     }
 
     /// <summary>Runs a typed command line and returns what it printed.</summary>
