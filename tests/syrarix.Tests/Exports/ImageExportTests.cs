@@ -1,5 +1,4 @@
 using Rhino;
-using Rhino.Commands;
 using Rhino.Runtime;
 using SkiaSharp;
 
@@ -9,10 +8,17 @@ namespace syrarix.Tests.Exports;
 [Collection(ExportFixture.Collection)]
 public class ImageExportTests
 {
-    private static void LoadPlugIn()
+    /// <summary>Runs a script on the host's command line and returns what it printed.</summary>
+    private static string RunScript(string script)
     {
         StandInHost.Start();
         Assert.NotNull(StandInHost.LoadPlugIn(typeof(SyrarixPlugin).Assembly));
+        var saved = StandInHost.Output;
+        var output = new StringWriter();
+        StandInHost.Output = output;
+        try { RhinoApp.RunScript(script, false); }
+        finally { StandInHost.Output = saved; }
+        return output.ToString();
     }
 
     [Fact]
@@ -21,17 +27,11 @@ public class ImageExportTests
         ExportFixture.WithComputedSunlight((doc, _) =>
         {
             var path = Path.Combine(Directory.CreateTempSubdirectory("image").FullName, "view");
-            var output = new StringWriter();
-            StandInHost.Output = output;
-            try
-            {
-                Assert.True(RhinoApp.RunScript($"-syrarixExportAnalysis Legend=On Stats=On Transparent=On Resolution=800 Output \"{path}\" \"\"", false));
-            }
-            finally { StandInHost.Output = Console.Out; }
+            var output = RunScript($"-syrarixExportAnalysis Legend=On Stats=On Transparent=On Resolution=800 Output \"{path}\" \"\"");
 
             // The extension is added. The shown analysis' legend stands below the capture (800
             // pixels wide), its statistics to the right, on a transparent background.
-            Assert.Contains("Image exported: " + path + ".png", output.ToString());
+            Assert.Contains("Image exported: " + path + ".png", output);
             using var image = SKBitmap.Decode(path + ".png");
             var viewport = doc.Views.ActiveView.ActiveViewport.Size;
             int captureHeight = (int)Math.Round(viewport.Height * 800.0 / viewport.Width);
@@ -47,14 +47,7 @@ public class ImageExportTests
     [Fact]
     public void Scripted_export_refuses_a_folder_that_does_not_exist()
     {
-        LoadPlugIn();
-        var output = new StringWriter();
-        StandInHost.Output = output;
-        try
-        {
-            RhinoApp.RunScript($"-syrarixExportAnalysis Output \"{Path.Combine(Path.GetTempPath(), "no-such-folder", "x.png")}\" \"\"", false);
-        }
-        finally { StandInHost.Output = Console.Out; }
-        Assert.Contains("Directory does not exist", output.ToString());
+        Assert.Contains("Directory does not exist",
+            RunScript($"-syrarixExportAnalysis Output \"{Path.Combine(Path.GetTempPath(), "no-such-folder", "x.png")}\" \"\""));
     }
 }
