@@ -3,6 +3,7 @@ using Rhino.Geometry;
 using Rhino.Runtime;
 using syrarix.Commands;
 using syrarix.Data;
+using syrarix.Tests.Analysis;
 
 namespace syrarix.Tests.Exports;
 
@@ -31,10 +32,11 @@ internal static class ExportFixture
         Assert.NotNull(StandInHost.LoadPlugIn(typeof(SyrarixPlugin).Assembly));
         SyrarixData.GlobalSettings.LocTime.SetLocation(47.37, 8.54, fetchClimateData: false);
         SyrarixData.GlobalSettings.LocTime.Date = new DateTime(2025, 6, 21, 12, 0, 0);
-        var ground = doc.Objects.AddMesh(Ground(20, 8));
+        var ground = doc.Objects.AddMesh(AnalysisHost.Grid(20, 8));
         var box = doc.Objects.AddMesh(Mesh.CreateFromBox(new BoundingBox(-2, -2, 0, 2, 2, 6), 2, 2, 3));
         var sunlight = SyrarixData.AnalysisManagerCollection.SunlightManager;
         // Analyses run while the panel shows; its conduit sync needs the desktop's drop target.
+        bool panelShown = SyrarixData.SyrarixPanelVisible.Active;
         SyrarixData.SyrarixPanelVisible.Active = true;
         sunlight.Feature.Active = true;
         try
@@ -57,24 +59,9 @@ internal static class ExportFixture
             sunlight.ClearBaseMeshes(false);
             sunlight.ClearAnalysisMeshes(false);
             sunlight.Feature.Active = false;
-            SyrarixData.SyrarixPanelVisible.Active = false;
+            SyrarixData.SyrarixPanelVisible.Active = panelShown;
             doc.Objects.Delete(ground, true);
             doc.Objects.Delete(box, true);
         }
-    }
-
-    /// <summary>A flat square mesh of size x size metres at z = 0, in cells x cells quads.</summary>
-    private static Mesh Ground(double size, int cells)
-    {
-        var mesh = new Mesh();
-        double step = size / cells, half = size / 2;
-        for (int j = 0; j <= cells; j++)
-            for (int i = 0; i <= cells; i++)
-                mesh.Vertices.Add(-half + i * step, -half + j * step, 0);
-        for (int j = 0; j < cells; j++)
-            for (int i = 0; i < cells; i++)
-                mesh.Faces.AddFace(j * (cells + 1) + i, j * (cells + 1) + i + 1, (j + 1) * (cells + 1) + i + 1, (j + 1) * (cells + 1) + i);
-        mesh.Normals.ComputeNormals();
-        return mesh;
     }
 }
