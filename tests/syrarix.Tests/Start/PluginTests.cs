@@ -1,0 +1,110 @@
+using Rhino;
+using Rhino.Commands;
+using Rhino.Geometry;
+using Rhino.Runtime;
+using syrarix.Core.ModifierStack.Geometry;
+using syrarix.Data;
+using syrarix.SceneGeneration;
+
+namespace syrarix.Tests.Start;
+
+[CollectionDefinition(Name, DisableParallelization = true)]
+public class RhinoHostCollection
+{
+    public const string Name = "RhinoHost";
+}
+
+/// <summary>The plug-in as Rhino loads it (the stand-in host), and the commands of the start area typed on its command line.</summary>
+[Collection(RhinoHostCollection.Name)]
+public class PluginTests
+{
+    private static readonly Lazy<Rhino.PlugIns.PlugIn> PlugIn = new(() =>
+    {
+        StandInHost.Start();
+        return StandInHost.LoadPlugIn(typeof(SyrarixPlugin).Assembly)!;
+    });
+
+    /// <summary>Runs typed command lines on a new document and returns what the command line printed.</summary>
+    private static (RhinoDoc Doc, string Output) Session(params string[] lines)
+    {
+        _ = PlugIn.Value;
+        RhinoApp.RunScript("_New", false);
+        var output = new StringWriter();
+        StandInHost.Input = new StringReader(string.Join("\n", lines) + "\n");
+        StandInHost.Output = output;
+        try { StandInHost.Run(); }
+        finally { StandInHost.Input = Console.In; StandInHost.Output = Console.Out; }
+        return (RhinoDoc.ActiveDoc, output.ToString());
+    }
+
+    [Fact]
+    public void Loading_registers_every_command_of_the_plug_in()
+    {
+        Assert.NotNull(PlugIn.Value);
+        var names = StandInHost.Commands.Select(c => c.EnglishName).ToList();
+        Assert.Contains("syrarixAddSelector", names);
+        Assert.Contains("syrarixPickSitePlotOutline", names);
+        Assert.Contains("syrarixTogglePanel", names);
+        Assert.Equal(names.Count, names.Distinct().Count());
+        Assert.All(StandInHost.Commands, c => Assert.Same(PlugIn.Value, c.PlugIn));
+    }
+
+    [Fact]
+    public void Add_selector_puts_one_selector_at_the_origin()
+    {
+        var (doc, _) = Session("syrarixAddSelector");
+
+        var selector = Assert.Single(doc.Objects.OfType<SyrarixSelector>());
+        Assert.Equal(Point3d.Origin, selector.Center);
+    }
+
+    [Fact]
+    public void Picking_a_closed_curve_makes_it_the_site_boundary()
+    {
+        var (doc, _) = Session(
+            "Polyline 0,0,0 20,0,0 20,20,0 0,20,0 Close",
+            "syrarixPickSitePlotOutline 0");
+
+        Assert.Equal(doc.Objects.Single().Id, SyrarixData.SiteBoundaryId);
+    }
+
+    [Fact]
+    public void Drawing_the_plot_outline_closes_it_and_skipping_keeps_the_last_boundary()
+    {
+        var (doc, _) = Session("syrarixPickSitePlotOutline Draw 0,0,0 30,0,0 30,10,0", "");
+        var drawn = Assert.Single(doc.Objects);
+        Assert.True(((Curve)drawn.Geometry).IsClosed);
+        Assert.Equal(drawn.Id, SyrarixData.SiteBoundaryId);
+
+        StandInHost.Input = new StringReader("\n");
+        try { Assert.Equal(Result.Failure, StandInHost.RunCommand("syrarixPickSitePlotOutline")); }
+        finally { StandInHost.Input = Console.In; }
+        Assert.Equal(drawn.Id, SyrarixData.SiteBoundaryId);
+    }
+
+    [Fact]
+    public void Saving_and_opening_brings_back_the_terrains_with_their_stacks_and_tracked_curves()
+    {
+        Session();
+        var manager = SyrarixData.SceneElementManager;
+        Guid terrainId = Guid.NewGuid(), curveId = Guid.NewGuid();
+        var cut = new CutHoleModifier();
+        manager.RegisterElement<TerrainElement>(terrainId).Stack.Add(cut);
+        manager.TrackCurve(curveId, cut, terrainId);
+
+        string path = Path.Combine(Path.GetTempPath(), $"syrarix-{Guid.NewGuid():N}.3dm");
+        try
+        {
+            Assert.True(RhinoDoc.ActiveDoc.SaveAs(path));
+            RhinoDoc.Open3dm(path);
+        }
+        finally { File.Delete(path); }
+
+        var reopened = SyrarixData.SceneElementManager;
+        Assert.NotSame(manager, reopened);
+        var terrain = reopened.GetElement<TerrainElement>(terrainId);
+        Assert.NotNull(terrain);
+        var tracked = Assert.IsType<CutHoleModifier>(reopened.GetTrackedModifier(curveId));
+        Assert.Same(terrain.Stack.Single(), tracked);
+    }
+}
