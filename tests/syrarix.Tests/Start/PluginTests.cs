@@ -16,7 +16,7 @@ public class RhinoHostCollection
 
 /// <summary>The plug-in as Rhino loads it (the stand-in host), and the commands of the start area typed on its command line.</summary>
 [Collection(RhinoHostCollection.Name)]
-public class PluginTests
+public class PluginTests : IDisposable
 {
     private static readonly Lazy<Rhino.PlugIns.PlugIn> PlugIn = new(() =>
     {
@@ -36,6 +36,9 @@ public class PluginTests
         finally { StandInHost.Input = Console.In; StandInHost.Output = Console.Out; }
         return (RhinoDoc.ActiveDoc, output.ToString());
     }
+
+    /// <summary>A new document resets the plug-in's document data, so no test leaves selectors or terrains behind.</summary>
+    public void Dispose() => RhinoApp.RunScript("_New", false);
 
     [Fact]
     public void Loading_registers_every_command_of_the_plug_in()
