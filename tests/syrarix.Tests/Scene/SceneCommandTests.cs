@@ -40,10 +40,13 @@ public class SceneCommandTests
     public void Command_places_a_tree_at_the_picked_point_with_its_parameters_on_the_object(string command)
     {
         var before = Trees().Select(t => t.Id).ToHashSet();
-        Assert.True(StandInHost.RunScript($"{command} 3,4,0 \"\"", false));
+        Assert.True(StandInHost.RunScript($"{command} 14,-14,0 \"\"", false));
 
         var tree = Assert.Single(Trees(), t => !before.Contains(t.Id));
-        Assert.True(tree.Origin.DistanceTo(new Point3d(3, 4, 0)) < 0.1, tree.Origin.ToString());
+        // A typed point reaches the preview as the whole cursor pixel under it, on a ground seen at
+        // an angle, so it lands within a few pixels.
+        _host.Doc.Views.ActiveView.ActiveViewport.GetWorldToScreenScale(tree.Origin, out double pixelsPerUnit);
+        Assert.True(tree.Origin.DistanceTo(new Point3d(14, -14, 0)) < 5 / pixelsPerUnit, $"{tree.Origin} {pixelsPerUnit}");
         Assert.Equal(VegetationPlacementMode.Point, tree.Mode);
         Assert.True(VegetationElement.TryGetUserData(tree, out var stored));
         Assert.True(stored.Params.Height > 0);
