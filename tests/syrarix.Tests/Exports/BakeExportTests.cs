@@ -16,7 +16,7 @@ public class BakeExportTests
             Assert.Equal(Result.Failure, BakeExporter.BakeSelectedAnalyses(doc, []));
             Assert.Equal(Result.Success, BakeExporter.BakeSelectedAnalyses(doc, [AnalysisBakeTargetKind.SunHours], true, true));
 
-            var layers = doc.Layers.Where(l => l.FullPath.Contains("::")).ToList();
+            var layers = doc.Layers.Where(l => l.FullPath.StartsWith("syrarix::Analysis::Sunlight::")).ToList();
             var results = Assert.Single(layers, l => doc.Objects.FindByLayer(l).Any(o => o.Geometry is Mesh));
             var annotations = layers.Where(l => l.FullPath.StartsWith(results.FullPath + "::") && doc.Objects.FindByLayer(l).Length > 0).ToList();
             Assert.Equal(2, annotations.Count);
