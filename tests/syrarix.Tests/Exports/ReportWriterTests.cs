@@ -64,6 +64,8 @@ public class ReportWriterTests
             var idmlPath = Path.Combine(folder, "Site", "Site.idml");
             Directory.CreateDirectory(Path.GetDirectoryName(idmlPath)!);
             idml.Save(idmlPath);
+            pageView.Close();
+            top.Close();
 
             // Two intro pages, statistics, interventions, four analysis pages, the design-relevance pair.
             Assert.Equal(10, origins.Count);
