@@ -21,7 +21,9 @@ public class PluginTests : IDisposable
     private static readonly Lazy<Rhino.PlugIns.PlugIn> PlugIn = new(() =>
     {
         StandInHost.Start();
-        return StandInHost.LoadPlugIn(typeof(SyrarixPlugin).Assembly)!;
+        // Another test class may have loaded it already; Rhino loads a plug-in once.
+        return StandInHost.PlugIns.OfType<SyrarixPlugin>().FirstOrDefault()
+            ?? StandInHost.LoadPlugIn(typeof(SyrarixPlugin).Assembly)!;
     });
 
     /// <summary>Runs typed command lines on a new document and returns what the command line printed.</summary>
@@ -29,11 +31,12 @@ public class PluginTests : IDisposable
     {
         _ = PlugIn.Value;
         RhinoApp.RunScript("_New", false);
+        var (input, previousOutput) = (StandInHost.Input, StandInHost.Output);
         var output = new StringWriter();
         StandInHost.Input = new StringReader(string.Join("\n", lines) + "\n");
         StandInHost.Output = output;
         try { StandInHost.Run(); }
-        finally { StandInHost.Input = Console.In; StandInHost.Output = Console.Out; }
+        finally { (StandInHost.Input, StandInHost.Output) = (input, previousOutput); }
         return (RhinoDoc.ActiveDoc, output.ToString());
     }
 
@@ -79,9 +82,10 @@ public class PluginTests : IDisposable
         Assert.True(((Curve)drawn.Geometry).IsClosed);
         Assert.Equal(drawn.Id, SyrarixData.SiteBoundaryId);
 
+        var input = StandInHost.Input;
         StandInHost.Input = new StringReader("\n");
         try { Assert.Equal(Result.Failure, StandInHost.RunCommand("syrarixPickSitePlotOutline")); }
-        finally { StandInHost.Input = Console.In; }
+        finally { StandInHost.Input = input; }
         Assert.Equal(drawn.Id, SyrarixData.SiteBoundaryId);
     }
 
