@@ -59,7 +59,8 @@ internal sealed class ViewportMapConduit : DisplayConduit
 
         _loading?.Cancel();
         var loading = _loading = new CancellationTokenSource();
-        List<Tile> tiles = PlaceTiles();
+        // While the map is off nothing is fetched: the first frame after it is switched on loads it.
+        List<Tile> tiles = Enabled ? PlaceTiles() : new List<Tile>();
         List<Tile> old;
         lock (_lock)
         {
