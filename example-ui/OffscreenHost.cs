@@ -44,7 +44,9 @@ public sealed class OffscreenHost
         Panel.Arrange(new RectangleF(PointF.Empty, Size));
     }
 
-    /// <summary>Runs frames of the animation clock, laying out again whenever a frame asks.</summary>
+    /// <summary>
+    /// Runs frames of the animation clock, laying out again and drawing whenever a frame asks.
+    /// </summary>
     public void Tick(int frames = 1)
     {
         for (int i = 0; i < frames; i++)
@@ -53,6 +55,8 @@ public sealed class OffscreenHost
             AnimationManager.Instance.Tick(FrameSeconds);
             if (NeedsLayout)
                 Layout();
+            if (NeedsRender)
+                Render().Dispose();
         }
     }
 

@@ -39,6 +39,19 @@ public class MainScreenTests : IDisposable
     private static bool Shows(Control root, string text) =>
         Tree(root).OfType<Label>().Any(l => l.Text == text && IsShown(l));
 
+    /// <summary>The shown label's text colour lies in its place in the picture: drawn, not blurred or faded.</summary>
+    private static bool Draws(OffscreenHost host, string text)
+    {
+        var label = Tree(host.Panel).OfType<Label>().Single(l => l.Text == text && IsShown(l));
+        var at = label.GetVisualPosition();
+        using var bitmap = host.Render();
+        for (int y = (int)at.Y; y < at.Y + label.Bounds.Height; y++)
+            for (int x = (int)at.X; x < at.X + label.Bounds.Width; x++)
+                if (bitmap.GetPixel(x, y) == StyleManager.GetColor(label.Color))
+                    return true;
+        return false;
+    }
+
     private (MainScreen Main, OffscreenHost Host) Open(MainScreen main)
     {
         // The test thread plays the host's UI thread.
@@ -68,7 +81,7 @@ public class MainScreenTests : IDisposable
         // Sunlight is not licensed here: its tab shows the quota notice instead of its panel.
         host.Click(OffscreenHost.CenterOf(Tab("Sunlight")));
         host.Settle();
-        Assert.True(Shows(screen, "Daily Limit Reached"));
+        Assert.True(Draws(host, "Daily Limit Reached"));
         Assert.False(Shows(screen, "START"));
 
         host.Click(OffscreenHost.CenterOf(Tab("Wind")));
