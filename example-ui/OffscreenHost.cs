@@ -60,8 +60,15 @@ public sealed class OffscreenHost
         }
     }
 
-    /// <summary>Lets animations and deferred work run their course for the given time.</summary>
-    public void Settle(float seconds = 1f) => Tick((int)(seconds / FrameSeconds));
+    /// <summary>
+    /// Lets animations and deferred work run their course for the given time: frames run until that
+    /// time has passed on the clock, since transitions measure their progress in wall-clock time.
+    /// </summary>
+    public void Settle(float seconds = 1f)
+    {
+        var end = DateTime.Now.AddSeconds(seconds);
+        do Tick(); while (DateTime.Now < end);
+    }
 
     public void MoveMouse(PointF at)
     {
