@@ -44,7 +44,9 @@ public sealed class OffscreenHost
         Panel.Arrange(new RectangleF(PointF.Empty, Size));
     }
 
-    /// <summary>Runs frames of the animation clock, laying out again whenever a frame asks.</summary>
+    /// <summary>
+    /// Runs frames of the animation clock, laying out again and drawing whenever a frame asks.
+    /// </summary>
     public void Tick(int frames = 1)
     {
         for (int i = 0; i < frames; i++)
@@ -53,11 +55,20 @@ public sealed class OffscreenHost
             AnimationManager.Instance.Tick(FrameSeconds);
             if (NeedsLayout)
                 Layout();
+            if (NeedsRender)
+                Render().Dispose();
         }
     }
 
-    /// <summary>Lets animations and deferred work run their course for the given time.</summary>
-    public void Settle(float seconds = 1f) => Tick((int)(seconds / FrameSeconds));
+    /// <summary>
+    /// Lets animations and deferred work run their course for the given time: frames run until that
+    /// time has passed on the clock, since transitions measure their progress in wall-clock time.
+    /// </summary>
+    public void Settle(float seconds = 1f)
+    {
+        var end = DateTime.Now.AddSeconds(seconds);
+        do Tick(); while (DateTime.Now < end);
+    }
 
     public void MoveMouse(PointF at)
     {
