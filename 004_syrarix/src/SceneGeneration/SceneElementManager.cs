@@ -106,7 +106,7 @@ namespace syrarix.SceneGeneration
 
         /// <summary>
         /// The mesh an analysis should use for a Rhino object: a terrain's generated result or a
-        /// custom object's own mesh. False for plain Rhino objects.
+        /// custom object's own mesh, or a plain Rhino object's own render mesh (as RawRhino).
         /// </summary>
         internal bool TryGetEffectiveRhinoMesh(Guid id, out Mesh mesh, out SceneGeometrySourceKind sourceKind)
         {
@@ -122,6 +122,12 @@ namespace syrarix.SceneGeneration
             else if (_customObjects.TryGetValue(id, out var custom) && custom is CustomMeshObject { IsDeleted: false } meshObject)
             {
                 mesh = meshObject.MeshGeometry?.DuplicateMesh();
+            }
+            else
+            {
+                mesh = RhinoDoc.ActiveDoc?.Objects.FindId(id)?.ExtractRenderMesh()?.DuplicateMesh();
+                sourceKind = mesh == null ? SceneGeometrySourceKind.None : SceneGeometrySourceKind.RawRhino;
+                return mesh != null;
             }
             if (mesh == null)
                 return false;
