@@ -3,9 +3,9 @@
  * product's native libraries are a device and a renderer and are not rebuilt: this plain kernel
  * keeps meshes in memory and hands them back as they were given, builds the simple geometry its
  * callers ask for (grids, polygons, extrusions, disks, boxes), rasterizes sample points, and does
- * the plainest thing elsewhere: repair passes leave the mesh as it is, UVs are a planar projection,
- * GeoTIFF and XYZ terrain is decoded in its plainest form, and the LERC and glTF decoders report
- * failure.
+ * the plainest thing elsewhere: repair passes leave the mesh as it is, UVs are flat charts side by
+ * side, GeoTIFF and XYZ terrain is decoded in its plainest form, and the LERC and glTF decoders
+ * report failure.
  */
 #include "syrarix_native.h"
 
@@ -651,24 +651,80 @@ EXPORT void GetInterpolatedUV(Mesh *m, uint32_t face, float u, float v, float *u
 /* ── Exports: UVs ─────────────────────────────────────────────────────────────────────────── */
 
 /*
- * The plainest atlas: every vertex keeps its own UV, a projection onto the plane of the two longest
- * axes of the bounding box, in model units and offset by the padding.
+ * The plainest atlas: faces gather into charts, each grown from a seed face over shared vertices
+ * while a face turns less than angleThresholdDeg from the seed, and projected onto the plane of
+ * the two axes its summed normal leans least along, in model units. Charts lie side by side along
+ * u, padding apart, so no two overlap; a vertex several charts share is copied into each.
  */
 EXPORT void GenerateUVsInPlace(Mesh *m, float padding, bool rotate, float angleThresholdDeg, float gridAlignment)
 {
-    (void)rotate; (void)angleThresholdDeg; (void)gridAlignment;
-    BoundingBox b;
-    mesh_bounds(m, &b);
-    float ext[3] = { b.max.x - b.min.x, b.max.y - b.min.y, b.max.z - b.min.z }, mn[3] = { b.min.x, b.min.y, b.min.z };
-    int drop = ext[0] <= ext[1] && ext[0] <= ext[2] ? 0 : (ext[1] <= ext[2] ? 1 : 2);
-    int a = drop == 0 ? 1 : 0, c = drop == 2 ? 1 : 2;
-    free(m->uvs);
-    m->uvCount = m->vertexCount;
-    m->uvs = xcalloc((size_t)2 * m->vertexCount, sizeof(float));
-    for (int i = 0; i < m->vertexCount; i++) {
-        m->uvs[2 * i] = m->vertices[3 * i + a] - mn[a] + padding;
-        m->uvs[2 * i + 1] = m->vertices[3 * i + c] - mn[c] + padding;
+    (void)rotate; (void)gridAlignment;
+    int vc = m->vertexCount, tc = m->triangleCount, nv = 0, tail = 0;
+    bool normals = m->normalCount == vc;
+    float cosMax = cosf(angleThresholdDeg * 0.01745329f), offset = 0;
+    int *first = xcalloc((size_t)vc + 1, sizeof(int)), *faces = xcalloc((size_t)3 * tc, sizeof(int));
+    for (int i = 0; i < 3 * tc; i++) first[m->triangles[i] + 1]++;
+    for (int v = 0; v < vc; v++) first[v + 1] += first[v];
+    int *fill = xdup(first, sizeof(int) * vc);
+    for (int i = 0; i < 3 * tc; i++) faces[fill[m->triangles[i]]++] = i / 3;
+    int *chart = malloc(sizeof(int) * (tc ? tc : 1)), *order = xcalloc(tc, sizeof(int));
+    int *stamp = malloc(sizeof(int) * (vc ? vc : 1)), *map = xcalloc(vc, sizeof(int));
+    float *fn = xcalloc((size_t)3 * tc, sizeof(float));
+    for (int t = 0; t < tc; t++) { chart[t] = -1; face_normal(m, t, fn + 3 * t); }
+    for (int v = 0; v < vc; v++) stamp[v] = -1;
+    float *verts = xcalloc((size_t)9 * tc, sizeof(float)), *uvs = xcalloc((size_t)6 * tc, sizeof(float));
+    float *nrms = normals ? xcalloc((size_t)9 * tc, sizeof(float)) : NULL;
+    for (int seed = 0, id = 0; seed < tc; seed++) {
+        if (chart[seed] >= 0) continue;
+        int begin = tail;
+        const float *s = fn + 3 * seed;
+        float sl = sqrtf(s[0] * s[0] + s[1] * s[1] + s[2] * s[2]), sum[3] = { 0, 0, 0 };
+        chart[seed] = id; order[tail++] = seed;
+        for (int q = begin; q < tail; q++)
+            for (int k = 0; k < 3; k++) {
+                int v = m->triangles[3 * order[q] + k];
+                for (int j = first[v]; j < first[v + 1]; j++) {
+                    int g = faces[j];
+                    const float *n = fn + 3 * g;
+                    if (chart[g] >= 0 || n[0] * s[0] + n[1] * s[1] + n[2] * s[2]
+                        <= cosMax * sl * sqrtf(n[0] * n[0] + n[1] * n[1] + n[2] * n[2])) continue;
+                    chart[g] = id; order[tail++] = g;
+                }
+            }
+        for (int q = begin; q < tail; q++)
+            for (int k = 0; k < 3; k++) sum[k] += fn[3 * order[q] + k];
+        float ax = fabsf(sum[0]), ay = fabsf(sum[1]), az = fabsf(sum[2]);
+        int drop = ax >= ay && ax >= az ? 0 : (ay >= az ? 1 : 2);
+        int a = drop == 0 ? 1 : 0, c = drop == 2 ? 1 : 2, chartStart = nv;
+        float mnA = INFINITY, mxA = -INFINITY, mnC = INFINITY;
+        for (int q = begin; q < tail; q++)
+            for (int k = 0; k < 3; k++) {
+                int v = m->triangles[3 * order[q] + k];
+                if (stamp[v] != id) {
+                    stamp[v] = id; map[v] = nv;
+                    memcpy(verts + 3 * nv, m->vertices + 3 * v, sizeof(float) * 3);
+                    if (nrms) memcpy(nrms + 3 * nv, m->normals + 3 * v, sizeof(float) * 3);
+                    const float *p = m->vertices + 3 * v;
+                    mnA = fminf(mnA, p[a]); mxA = fmaxf(mxA, p[a]); mnC = fminf(mnC, p[c]);
+                    uvs[2 * nv] = p[a]; uvs[2 * nv++ + 1] = p[c];
+                }
+                m->triangles[3 * order[q] + k] = map[v];
+            }
+        for (int i = chartStart; i < nv; i++) {
+            uvs[2 * i] += offset + padding - mnA;
+            uvs[2 * i + 1] += padding - mnC;
+        }
+        offset += mxA - mnA + padding;
+        id++;
     }
+    free(first); free(faces); free(fill); free(chart); free(order); free(stamp); free(map); free(fn);
+    free(m->vertices); free(m->normals); free(m->uvs);
+    m->vertices = realloc(verts, sizeof(float) * 3 * (nv ? nv : 1));
+    m->normals = nrms ? realloc(nrms, sizeof(float) * 3 * (nv ? nv : 1)) : NULL;
+    m->uvs = realloc(uvs, sizeof(float) * 2 * (nv ? nv : 1));
+    m->vertexCount = m->uvCount = nv;
+    m->normalCount = normals ? nv : 0;
+    mesh_touch(m);
 }
 
 EXPORT void GenerateUVs(const float *vertices, int vertexCount, const int *faces, int faceCount, Mesh *target,
