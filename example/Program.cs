@@ -2,6 +2,7 @@
 // plug-in (its PlugIn class, OnLoad, its commands), lists the commands, then reads the command line
 // from standard input until it ends: a line names a command (the words after it, or the next lines,
 // answer its prompts), as on Rhino's command line. Rhino itself is the stand-in of stubs/RhinoCommon.
+// With the argument `grasshopper`, Grasshopper's part follows the session (GrasshopperPart.cs).
 using System.Reflection;
 using Rhino;
 using Rhino.Runtime;
@@ -16,5 +17,7 @@ foreach (var command in StandInHost.Commands.OrderBy(c => c.EnglishName, StringC
     RhinoApp.WriteLine("  " + command.EnglishName);
 
 StandInHost.Run();
+if (args.FirstOrDefault() == "grasshopper")
+    syrarix.Example.GrasshopperPart.Run();
 StandInHost.Shutdown();
 return 0;
