@@ -98,7 +98,9 @@ namespace Rhino.DocObjects
         private static uint _nextSerial = 1;
         private ObjectAttributes _attributes = new ObjectAttributes();
         internal GeometryBase GeometryField;
-        internal bool Selected;
+        internal bool Selected { get => SelectedState != 0; set => SelectedState = value ? 2 : 0; }
+        /// <summary>As IsSelected answers: 0 not selected, 1 picked inside a get (non-persistent), 2 selected persistently.</summary>
+        internal int SelectedState;
 
         protected RhinoObject() { }
         internal RhinoObject(GeometryBase geometry) { GeometryField = geometry; }
@@ -120,7 +122,7 @@ namespace Rhino.DocObjects
         public Render.TextureMapping GetTextureMapping(int channel) => _mappings.TryGetValue(channel, out var m) ? m : null;
         public bool HasDynamicTransform => false;
         public bool GetDynamicTransform(out Transform transform) { transform = Transform.Identity; return false; }
-        public int IsSelected(bool checkSubObjects) => Selected ? 2 : 0;
+        public int IsSelected(bool checkSubObjects) => SelectedState;
         public int IsHighlighted(bool checkSubObjects) => Selected ? 1 : 0;
         public bool IsSelectable() => IsSelectable(true, false, false, false);
         public bool IsSelectable(bool ignoreSelectionState, bool ignoreGripsState, bool ignoreLayerLocking, bool ignoreLayerVisibility)

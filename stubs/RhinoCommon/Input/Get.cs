@@ -374,7 +374,8 @@ namespace Rhino.Input.Custom
             var doc = RhinoDoc.ActiveDoc;
             if (_preSelect && doc != null)
             {
-                var pre = doc.Objects.GetSelectedObjects(false, false).Where(Accepts).ToList();
+                // Preselection takes only objects selected persistently, before the get.
+                var pre = doc.Objects.GetSelectedObjects(false, false).Where(o => o.IsSelected(false) == 2 && Accepts(o)).ToList();
                 if (pre.Count >= Math.Max(1, min) && (max <= 0 || pre.Count <= max))
                 {
                     _picked.AddRange(pre.Select(o => new ObjRef(o)));
@@ -395,7 +396,8 @@ namespace Rhino.Input.Custom
                 }
                 if (found.Count < Math.Max(1, min)) { RhinoApp.WriteLine($"Select at least {Math.Max(1, min)} objects."); return GetResult.NoResult; }
                 _picked.AddRange(found.Select(o => new ObjRef(o)));
-                foreach (var o in found) doc.Objects.Select(o.Id, true);
+                // An object picked inside a get is selected non-persistently.
+                foreach (var o in found) if (doc.Objects.Select(o.Id, true)) o.SelectedState = 1;
                 return GetResult.Object;
             });
             // A refused answer asks again.
