@@ -88,7 +88,7 @@ public sealed class SiteDataServer : IDisposable
             }
             else if ((m = Regex.Match(path, @"^/tiles/(?:[a-z]+/)?(\d+)/(\d+)/(\d+)\.png$")).Success)
             {
-                var (s, w, n, e) = TileBounds(int.Parse(m.Groups[1].Value), int.Parse(m.Groups[3].Value), int.Parse(m.Groups[2].Value));
+                var (s, w, n, e) = TileBounds(int.Parse(m.Groups[1].Value), int.Parse(m.Groups[2].Value), int.Parse(m.Groups[3].Value));
                 body = Overlaps(s, w, n, e) ? _tile : null;
                 type = "image/png";
             }

@@ -113,6 +113,27 @@ public sealed class SiteImportTests : IDisposable
     }
 
     [Fact]
+    public void ImportedTerrainTiles_AreTextured_AndTheSwapCommandSwapsTheirTexture()
+    {
+        // no map composed before: the import composes it from the site-data server's tiles
+        Directory.Delete(Constants.TempMapTilesCache, true);
+        var doc = RunCommand("syrarixImportSiteContext", "\nLatitude=-1.2864\nLongitude=36.8172\nRadius=150\nClimateData=No\n\n");
+        var terrain = OnLayer(doc, "syrarix::Site::Context::Terrain");
+        Assert.Equal(2, terrain.Length);
+        string Texture(RhinoObject o) => doc.Materials[o.Attributes.MaterialIndex].GetBitmapTexture().FileName;
+        // the default land-use map, the server's tile (not the white of a missing one)
+        Assert.All(terrain, t => Assert.Equal(t.Attributes.UserDictionary.GetString("TexturePath_LandUse"), Texture(t)));
+        using (var map = new System.Drawing.Bitmap(Texture(terrain[0])))
+            Assert.NotEqual(System.Drawing.Color.White.ToArgb(), map.GetPixel(0, 0).ToArgb());
+
+        StandInHost.RunCommand("syrarixSwapSiteContextTexture");
+
+        Assert.Contains("Swapped textures on 2 objects.", _output.ToString());
+        Assert.All(terrain, t => Assert.Equal("Satellite", t.Attributes.UserDictionary.GetString("TextureType")));
+        Assert.All(terrain, t => Assert.Equal(t.Attributes.UserDictionary.GetString("TexturePath_Satellite"), Texture(t)));
+    }
+
+    [Fact]
     public void BuildingsInsideThePickedPlotOutline_AreThePlots_AndTheRestContext()
     {
         // the outline, the document's first object, is picked at the command's first prompt

@@ -72,7 +72,17 @@ public class EsriTerrainProvider : ITerrainProvider
             double[] corners = { nw.X, nw.Y, ne.X, ne.Y, sw.X, sw.Y, se.X, se.Y };
 
             var mesh = CoreMesh.SimplifyTerrainGrid(grid, header.Width, header.Height, corners, metersToDoc, maxError, true);
-            if (mesh != null) meshes.Add(mesh);
+            if (mesh == null) continue;
+            // The tile's corners and grid size, as the regional providers store them, let the
+            // import texture the tile.
+            var inv = System.Globalization.CultureInfo.InvariantCulture;
+            mesh.Metadata["TerrainNwLon"] = west.ToString(inv); mesh.Metadata["TerrainNwLat"] = north.ToString(inv);
+            mesh.Metadata["TerrainNeLon"] = east.ToString(inv); mesh.Metadata["TerrainNeLat"] = north.ToString(inv);
+            mesh.Metadata["TerrainSwLon"] = west.ToString(inv); mesh.Metadata["TerrainSwLat"] = south.ToString(inv);
+            mesh.Metadata["TerrainSeLon"] = east.ToString(inv); mesh.Metadata["TerrainSeLat"] = south.ToString(inv);
+            mesh.Metadata["GridWidth"] = header.Width.ToString(inv);
+            mesh.Metadata["GridHeight"] = header.Height.ToString(inv);
+            meshes.Add(mesh);
         }
 
         logger?.Invoke($"Esri terrain: {meshes.Count} of {tiles.Count} tiles meshed");
