@@ -874,6 +874,8 @@ namespace syrarix {
 
         public override FeatureName FeatureName => FeatureName.Wind;
 
+        public override bool Enabled => Toggle.Active || MicroclimateToggle.Active;
+
         public BoundingBox SimulationDomain { get; set; } = BoundingBox.Empty;
 
         public AnalysisStatisticsResult LatestStatistics { get; private set; }

@@ -176,10 +176,13 @@ namespace syrarix
             SyrarixData.PointCloudDisplayConduit = new PointCloudDisplayConduit();
             ConnectDocumentData();
 
-            // The WPF panel, the drag-and-drop target and the keyboard hook exist only in Rhino for
-            // Windows; elsewhere the plug-in runs its commands without them.
+            // The drag-and-drop target and the keyboard hook exist only in Rhino for Windows;
+            // elsewhere the plug-in runs without them.
             if (OperatingSystem.IsWindows())
                 LoadWindowsParts();
+            Panels.RegisterPanel(this, typeof(SyrarixPanel), "Syrarix", Resources.panelIcon);
+            Panels.Show += OnPanelShow;
+            SyrarixData.SetSyrarixPanelVisible(Panels.IsPanelVisible(typeof(SyrarixPanel).GUID));
 
             RhinoDoc.NewDocument += OnNewDocument;
             RhinoDoc.BeginOpenDocument += OnBeginOpenDocument;
@@ -192,9 +195,6 @@ namespace syrarix
         {
             SyrarixData.RuntimeAnalysisMeshMouseCallback = new RuntimeAnalysisMeshMouseCallback();
             SyrarixData.DropTarget = new SyrarixDropTarget();
-            Panels.RegisterPanel(this, typeof(SyrarixPanel), "Syrarix", Resources.panelIcon);
-            Panels.Show += OnPanelShow;
-            SyrarixData.SetSyrarixPanelVisible(Panels.IsPanelVisible(typeof(SyrarixPanel).GUID));
         }
 
         protected override void OnShutdown()

@@ -19,7 +19,7 @@ public sealed class AnalysisCollection : ICollectionFixture<AnalysisHost>
 /// Zurich on midsummer's day, and a small scene: a 4 x 4 x 6 m box standing on a 20 x 20 m ground
 /// mesh.
 /// </summary>
-public sealed class AnalysisHost
+public sealed class AnalysisHost : IDisposable
 {
     public AnalysisHost()
     {
@@ -31,13 +31,17 @@ public sealed class AnalysisHost
             SyrarixData.GlobalSettings.Initialize();
         if (StandInHost.FindCommand("syrarixApiSetAnalysis") == null)
             StandInHost.LoadPlugIn(typeof(SyrarixPlugin).Assembly);
-        // The panel shown; its conduit and drop-target sync names WinForms types this system lacks.
-        SyrarixData.SyrarixPanelVisible.Active = true;
+        // Analyses run while the panel shows: it is opened as a user opens it.
+        if (!SyrarixData.IsSyrarixPanelVisible)
+            StandInHost.RunCommand("syrarixTogglePanel");
         SyrarixData.GlobalSettings.LocTime.SetLocation(47.37, 8.54, fetchClimateData: false);
         SyrarixData.GlobalSettings.LocTime.Date = new DateTime(2025, 6, 21, 12, 0, 0);
         Ground = Doc.Objects.AddMesh(Grid(20, 8));
         Box = Doc.Objects.AddMesh(Mesh.CreateFromBox(new BoundingBox(-2, -2, 0, 2, 2, 6), 2, 2, 3));
     }
+
+    /// <summary>The panel closed again once the collection has run.</summary>
+    public void Dispose() => StandInHost.RunCommand("syrarixTogglePanel");
 
     public StringWriter Output { get; } = new();
     public RhinoDoc Doc { get; }

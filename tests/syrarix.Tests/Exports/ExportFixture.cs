@@ -35,9 +35,10 @@ internal static class ExportFixture
         var ground = doc.Objects.AddMesh(AnalysisHost.Grid(20, 8));
         var box = doc.Objects.AddMesh(Mesh.CreateFromBox(new BoundingBox(-2, -2, 0, 2, 2, 6), 2, 2, 3));
         var sunlight = SyrarixData.AnalysisManagerCollection.SunlightManager;
-        // Analyses run while the panel shows; its conduit sync needs the desktop's drop target.
-        bool panelShown = SyrarixData.SyrarixPanelVisible.Active;
-        SyrarixData.SyrarixPanelVisible.Active = true;
+        // Analyses run while the panel shows: it is opened as a user opens it.
+        bool panelShown = SyrarixData.IsSyrarixPanelVisible;
+        if (!panelShown)
+            StandInHost.RunCommand("syrarixTogglePanel");
         sunlight.Feature.Active = true;
         try
         {
@@ -59,7 +60,8 @@ internal static class ExportFixture
             sunlight.ClearBaseMeshes(false);
             sunlight.ClearAnalysisMeshes(false);
             sunlight.Feature.Active = false;
-            SyrarixData.SyrarixPanelVisible.Active = panelShown;
+            if (!panelShown)
+                StandInHost.RunCommand("syrarixTogglePanel");
             doc.Objects.Delete(ground, true);
             doc.Objects.Delete(box, true);
         }

@@ -25,9 +25,8 @@ public class ConduitDrawTests
     private static readonly Lazy<RhinoView> View = new(() =>
     {
         StandInHost.Start();
-        // Loading the plug-in initializes the settings; these tests only need them once.
-        if (SyrarixData.GlobalSettings.MapSettings == null)
-            SyrarixData.GlobalSettings.Initialize();
+        // Loading the plug-in initializes the settings and registers the panel the tests open.
+        StandInHost.LoadPlugIn(typeof(SyrarixPlugin).Assembly);
         return RhinoDoc.ActiveDoc.Views.ActiveView;
     });
 
@@ -61,8 +60,7 @@ public class ConduitDrawTests
     {
         var view = View.Value;
         var inspect = SyrarixData.InspectConduit = new InspectConduit();
-        // The panel's visibility flag alone: showing the panel itself loads WinForms.
-        SyrarixData.SyrarixPanelVisible.Active = true;
+        StandInHost.RunCommand("syrarixTogglePanel");
         try
         {
             SyrarixData.GlobalSettings.InspectGeometry.Active = true;
@@ -81,7 +79,7 @@ public class ConduitDrawTests
         finally
         {
             SyrarixData.GlobalSettings.InspectGeometry.Active = false;
-            SyrarixData.SyrarixPanelVisible.Active = false;
+            StandInHost.RunCommand("syrarixTogglePanel");
             inspect.Enabled = false;
             SyrarixData.InspectConduit = null;
         }
@@ -96,7 +94,7 @@ public class ConduitDrawTests
         var conduit = SyrarixData.PointCloudDisplayConduit = new PointCloudDisplayConduit();
         var adapter = new PointCloudAdapter();
         var noClasses = new Dictionary<int, System.Drawing.Color>();
-        SyrarixData.SyrarixPanelVisible.Active = true;
+        StandInHost.RunCommand("syrarixTogglePanel");
         try
         {
             adapter.SetActiveAppearance([id], PointCloudDisplayMode.Elevation, new GradientBinding(), noClasses, 0, 0.05);
@@ -111,7 +109,7 @@ public class ConduitDrawTests
         }
         finally
         {
-            SyrarixData.SyrarixPanelVisible.Active = false;
+            StandInHost.RunCommand("syrarixTogglePanel");
             conduit.Enabled = false;
             conduit.Dispose();
             SyrarixData.PointCloudDisplayConduit = null;
@@ -126,7 +124,7 @@ public class ConduitDrawTests
         var conduit = new SyrarixSelectorConduit();
         // A 10 x 4 box gives a cylinder 10 across, standing on the box's bottom centre.
         var selector = new SyrarixSelector(new BoundingBox(0, 0, 0, 10, 4, 6));
-        SyrarixData.SyrarixPanelVisible.Active = true;
+        StandInHost.RunCommand("syrarixTogglePanel");
         try
         {
             conduit.TrackPreview(selector);
@@ -140,7 +138,7 @@ public class ConduitDrawTests
         }
         finally
         {
-            SyrarixData.SyrarixPanelVisible.Active = false;
+            StandInHost.RunCommand("syrarixTogglePanel");
             conduit.Enabled = false;
         }
     }

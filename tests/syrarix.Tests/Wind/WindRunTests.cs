@@ -31,7 +31,8 @@ public sealed class WindRunTests
 
     /// <summary>
     /// A domain around the box at a 45 degree wind, the module switched on, then the wait for the
-    /// first published statistics; the module is switched off and the domain cleared afterwards.
+    /// running flag (set on the UI thread) and the first published statistics; the module is
+    /// switched off and the domain cleared afterwards.
     /// </summary>
     private void Run(WindManager wind, Action whileOn, Action configure = null)
     {
@@ -43,7 +44,7 @@ public sealed class WindRunTests
             Assert.Equal(Result.Success, SyrarixAddSimulationDomain.SetDomain(_host.Doc, wind, new BoundingBox(-9, -9, 0, 9, 9, 12)));
             wind.Toggle.Active = true;
             Assert.True(wind.WaitForAnalysisIdle(120_000));
-            Assert.True(WaitFor(() => wind.LatestStatistics != null));
+            Assert.True(WaitFor(() => wind.IsSimulationRunning.Active && wind.LatestStatistics != null));
             whileOn();
         }
         finally
@@ -58,6 +59,25 @@ public sealed class WindRunTests
 
         Assert.False(wind.IsSimulationRunning.Active);
         Assert.Null(wind.LatestStatistics);
+    }
+
+    [Fact]
+    public void A_wind_study_started_by_command_reports_its_feature_locked()
+    {
+        var wind = _host.Managers.WindManager;
+        _host.TakeOutput();
+        try
+        {
+            StandInHost.RunScript("syrarixApiSetAnalysis Wind", false);
+            StandInHost.RunScript("syrarixApiSetDomain Wind 0,0,0 9 12", false);
+            Assert.True(wind.WaitForAnalysisIdle(60_000));
+            Assert.Contains("Analysis feature locked!", _host.TakeOutput());
+        }
+        finally
+        {
+            StandInHost.RunScript("syrarixApiSetAnalysis None", false);
+            wind.ClearDomain();
+        }
     }
 
     [Fact]

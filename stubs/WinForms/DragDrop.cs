@@ -1,0 +1,16 @@
+// Stand-in for the System.Windows.Forms drag-and-drop types that the plug-in's drop target names in its
+// overrides (data object, window handle, key state, drop effect), so the target's type loads where the
+// Windows desktop runtime is not installed. No drag ever happens here: the types have no members.
+// The plug-in is built against the desktop's System.Windows.Forms 10.0.0.0, so this one answers as that.
+[assembly: System.Reflection.AssemblyVersion("10.0.0.0")]
+
+namespace System.Windows.Forms
+{
+    public class DataObject { }
+
+    public interface IWin32Window { }
+
+    public enum Keys { None = 0 }
+
+    public enum DragDropEffects { None = 0 }
+}
