@@ -72,6 +72,30 @@ public class SceneCommandTests
     }
 
     [Fact]
+    public void AddVegetation_in_Area_mode_on_a_plain_mesh_places_trees_inside_it_at_the_given_spacing()
+    {
+        // The command's Spacing option is sticky; it is put back at the end.
+        var spacingField = typeof(syrarix.Commands.SyrarixAddVegetation).GetField("_spacing", BindingFlags.NonPublic | BindingFlags.Static)!;
+        var spacing = spacingField.GetValue(null);
+        var box = _host.Doc.Objects.AddMesh(Mesh.CreateFromBox(new BoundingBox(0, 0, 0, 40, 40, 5), 1, 1, 1));
+        var before = Trees().Select(t => t.Id).ToHashSet();
+        Assert.True(StandInHost.RunScript($"syrarixAddVegetation Mode=Area Spacing=10 {box}", false));
+
+        var area = Assert.Single(Trees(), t => !before.Contains(t.Id));
+        Assert.Equal(VegetationPlacementMode.Area, area.Mode);
+        Assert.True(VegetationElement.TryGetUserData(area, out var stored));
+        Assert.Equal(10, stored.Spacing);
+        Assert.Equal(16, stored.Placements.Length);
+        Assert.All(stored.Placements, p =>
+        {
+            Assert.InRange(p.Orientation.Origin.X, 0, 40);
+            Assert.InRange(p.Orientation.Origin.Y, 0, 40);
+        });
+        Remove(new[] { area.Id, box });
+        spacingField.SetValue(null, spacing);
+    }
+
+    [Fact]
     public void Undo_restores_the_tree_line_a_distribution_edit_replaced()
     {
         var curve = _host.Doc.Objects.AddCurve(new LineCurve(new Point3d(-30, -30, 0), new Point3d(30, -30, 0)));
