@@ -27,6 +27,8 @@ public class ConduitDrawTests
         StandInHost.Start();
         // Loading the plug-in initializes the settings and registers the panel the tests open.
         StandInHost.LoadPlugIn(typeof(SyrarixPlugin).Assembly);
+        // A new document, so terrains other tests left queued do not draw with the panel open.
+        RhinoApp.RunScript("_New", false);
         return RhinoDoc.ActiveDoc.Views.ActiveView;
     });
 
