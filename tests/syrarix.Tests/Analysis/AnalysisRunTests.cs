@@ -18,25 +18,28 @@ public sealed class AnalysisRunTests
     public AnalysisRunTests(AnalysisHost host) => _host = host;
 
     /// <summary>
-    /// The ground as analysis surface and the box as context, the module switched on, then the
-    /// run awaited as the host waits for it. Geometry and toggle are cleared afterwards.
+    /// The ground (or another analysed mesh) as analysis surface and the box, when it is not the one
+    /// analysed, as context, the module switched on, then the run awaited as the host waits for it.
+    /// Geometry and toggle are cleared afterwards.
     /// </summary>
-    private AnalysisMesh Run(AnalysisManager manager, BooleanBinding toggle, Action configure = null, Action whileOn = null)
+    private AnalysisMesh Run(AnalysisManager manager, BooleanBinding toggle, Action configure = null, Action whileOn = null, Guid? analysed = null)
     {
+        Guid surface = analysed ?? _host.Ground;
         // The test's thread is the UI thread while it runs, as Rhino's is for a command.
         Rhino.Runtime.StandInHost.Start();
         manager.Feature.Active = true;
         try
         {
             configure?.Invoke();
-            Assert.Equal(Rhino.Commands.Result.Success, SyrarixAddAnalysisGeometry.AddObjects(manager, new[] { _host.Object(_host.Ground) }, false, false));
-            SyrarixAddContextGeometry.AddObjects(manager, new[] { _host.Object(_host.Box) }, false);
+            Assert.Equal(Rhino.Commands.Result.Success, SyrarixAddAnalysisGeometry.AddObjects(manager, new[] { _host.Object(surface) }, false, false));
+            if (surface != _host.Box)
+                SyrarixAddContextGeometry.AddObjects(manager, new[] { _host.Object(_host.Box) }, false);
             toggle.Active = true;
             manager.TriggerAnalysis(new ObjectManagementEventArgs { AnalysisMeshChanged = true, BaseMeshChanged = true });
             Assert.True(manager.WaitForAnalysisIdle(120_000));
             Rhino.Runtime.StandInHost.RunPending();
             whileOn?.Invoke();
-            return manager.GetAnalysisMesh(_host.Ground);
+            return manager.GetAnalysisMesh(surface);
         }
         finally
         {
@@ -59,6 +62,23 @@ public sealed class AnalysisRunTests
         Assert.True(mesh.ValidPointCount > 0);
         var hours = Finite(mesh.LatentMap);
         Assert.NotEmpty(hours);
+        Assert.All(hours, value => Assert.True(value > 0));
+    }
+
+    /// <summary>
+    /// The closed box as the analysed mesh: each of its faces has its own place in the atlas, so its
+    /// top face, facing the midsummer sun, is sampled and counts sun hours.
+    /// </summary>
+    [Fact]
+    public void Sunlight_counts_sun_hours_on_the_top_of_a_closed_box()
+    {
+        var sunlight = _host.Managers.SunlightManager;
+        var mesh = Run(sunlight, sunlight.Toggle, analysed: _host.Box);
+
+        var hours = Finite(mesh.LatentMap);
+        Assert.True(mesh.ValidPointCount > 0);
+        Assert.All(mesh.CoreMesh.GetValidNormals().Where((_, i) => i % 3 == 2), nz => Assert.Equal(1f, nz, 3));
+        Assert.Equal(mesh.ValidPointCount, hours.Length);
         Assert.All(hours, value => Assert.True(value > 0));
     }
 

@@ -26,18 +26,30 @@ public class PluginTests : IDisposable
             ?? StandInHost.LoadPlugIn(typeof(SyrarixPlugin).Assembly)!;
     });
 
-    /// <summary>Runs typed command lines on a new document and returns what the command line printed.</summary>
+    /// <summary>
+    /// Runs typed command lines on a new document and returns what the command line printed; a
+    /// session printing without end fails.
+    /// </summary>
     private static (RhinoDoc Doc, string Output) Session(params string[] lines)
     {
         _ = PlugIn.Value;
         RhinoApp.RunScript("_New", false);
         var (input, previousOutput) = (StandInHost.Input, StandInHost.Output);
-        var output = new StringWriter();
+        var output = new CommandLine();
         StandInHost.Input = new StringReader(string.Join("\n", lines) + "\n");
         StandInHost.Output = output;
         try { StandInHost.Run(); }
         finally { (StandInHost.Input, StandInHost.Output) = (input, previousOutput); }
         return (RhinoDoc.ActiveDoc, output.ToString());
+    }
+
+    private sealed class CommandLine : StringWriter
+    {
+        public override void Write(string value)
+        {
+            if (GetStringBuilder().Length > 1_000_000) throw new IOException("The command line prints without end.");
+            base.Write(value);
+        }
     }
 
     /// <summary>A new document resets the plug-in's document data, so no test leaves selectors or terrains behind.</summary>
@@ -72,6 +84,17 @@ public class PluginTests : IDisposable
             "syrarixPickSitePlotOutline 0");
 
         Assert.Equal(doc.Objects.Single().Id, SyrarixData.SiteBoundaryId);
+    }
+
+    [Fact]
+    public void An_open_curve_at_the_plot_outline_prompt_asks_again_and_the_closed_curve_is_taken()
+    {
+        var (doc, _) = Session(
+            "Polyline 0,0,0 10,0,0", "",
+            "Polyline 0,0,0 20,0,0 20,20,0 0,20,0 Close",
+            "syrarixPickSitePlotOutline 0", "1");
+
+        Assert.Equal(doc.Objects.ElementAt(1).Id, SyrarixData.SiteBoundaryId);
     }
 
     [Fact]
@@ -113,5 +136,17 @@ public class PluginTests : IDisposable
         Assert.NotNull(terrain);
         var tracked = Assert.IsType<CutHoleModifier>(reopened.GetTrackedModifier(curveId));
         Assert.Same(terrain.Stack.Single(), tracked);
+    }
+
+    [Fact]
+    public void A_command_runs_after_Save_and_after_Open()
+    {
+        string path = Path.Combine(Path.GetTempPath(), $"syrarix-{Guid.NewGuid():N}.3dm");
+        try
+        {
+            Assert.Single(Session("Save " + path, "syrarixAddSelector").Doc.Objects.OfType<SyrarixSelector>());
+            Assert.Single(Session("Open " + path, "syrarixAddSelector").Doc.Objects.OfType<SyrarixSelector>());
+        }
+        finally { File.Delete(path); }
     }
 }
