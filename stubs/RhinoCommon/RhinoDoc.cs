@@ -34,7 +34,7 @@ namespace Rhino
         private uint _undoSerial;
         private readonly List<(string Description, EventHandler<CustomUndoEventArgs> Handler, object Tag)> _undo = new();
 
-        private RhinoDoc()
+        private RhinoDoc(bool defaultLayer = true)
         {
             Objects = new ObjectTable(this);
             Layers = new LayerTable(this);
@@ -47,7 +47,7 @@ namespace Rhino
             HatchPatterns = new HatchPatternTable(this);
             RenderMaterials = new Render.RenderMaterialTable(this);
             InstanceDefinitions = new InstanceDefinitionTable(this);
-            Layers.Add(new Layer { Name = "Default" });
+            if (defaultLayer) Layers.Add(new Layer { Name = "Default" });
         }
 
         public static RhinoDoc ActiveDoc { get; set; }
@@ -169,10 +169,10 @@ namespace Rhino
         internal void RaiseLayer(LayerTableEventType type, int index, Layer oldState, Layer newState)
             => LayerTableEvent?.Invoke(this, new LayerTableEventArgs(this, type, index, oldState, newState));
 
-        /// <summary>Opens a file written by <see cref="SaveAs"/> into a new active document, as Rhino's Open does.</summary>
+        /// <summary>Opens a file written by <see cref="SaveAs"/> into a new active document (its layers are the file's), as Rhino's Open does.</summary>
         public static RhinoDoc Open3dm(string path)
         {
-            var doc = new RhinoDoc { Path = path };
+            var doc = new RhinoDoc(defaultLayer: false) { Path = path };
             Open.Add(doc);
             ActiveDoc = doc;
             ActiveDocumentChanged?.Invoke(null, new DocumentEventArgs(doc));

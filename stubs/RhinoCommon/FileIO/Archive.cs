@@ -1,7 +1,9 @@
 // Stand-in for Rhino's archive reader and writer (RhinoCommon Rhino.FileIO) over a binary stream, and the
-// stand-in's own document file: the document strings and each plug-in's document data.
+// stand-in's own document file: the document strings, layers and objects, and each plug-in's document data.
 using System.Drawing;
 using Rhino.Collections;
+using Rhino.DocObjects;
+using Rhino.DocObjects.Custom;
 using Rhino.Geometry;
 
 namespace Rhino.FileIO
@@ -142,7 +144,11 @@ namespace Rhino.FileIO
         }
     }
 
-    /// <summary>The stand-in's document file: a header, the document strings, then each plug-in's data as a sized block.</summary>
+    /// <summary>
+    /// The stand-in's document file: a header, the document strings, the layers, the objects (each under its id with its
+    /// class, attributes, mesh or curve, and the user data of its attributes and geometry), then each plug-in's data as a
+    /// sized block. Reading re-creates the objects before the plug-ins' data is read.
+    /// </summary>
     public static class File3dm
     {
         private const string Magic = "RhinoStandIn3dm";
@@ -155,19 +161,67 @@ namespace Rhino.FileIO
             var strings = doc.Strings.All.ToList();
             w.WriteInt(strings.Count);
             foreach (var (k, v) in strings) { w.WriteString(k); w.WriteString(v); }
+            var layers = doc.Layers.Where(l => !l.IsDeleted).ToList();
+            w.WriteInt(layers.Count);
+            foreach (var l in layers) { w.WriteString(l.Name); w.WriteGuid(l.Id); w.WriteGuid(l.ParentLayerId); w.WriteColor(l.Color); w.WriteBool(l.IsVisible); w.WriteBool(l.IsLocked); }
+            var objects = doc.Objects.Where(o => o.Geometry is Mesh or Curve).ToList();
+            w.WriteInt(objects.Count);
+            foreach (var o in objects)
+            {
+                // A plug-in's custom object is written under its class id, a plain object under none.
+                w.WriteGuid(o.GetType().Assembly == typeof(RhinoObject).Assembly ? Guid.Empty : o.GetType().GUID);
+                w.WriteGuid(o.Id);
+                w.WriteGuid(doc.Layers[o.Attributes.LayerIndex]?.Id ?? Guid.Empty);
+                w.WriteString(o.Attributes.Name);
+                var userStrings = o.Attributes.GetUserStrings();
+                w.WriteStringArray(userStrings.AllKeys);
+                w.WriteStringArray(userStrings.AllKeys.Select(k => userStrings[k]));
+                WriteUserData(w, o.Attributes.UserData, o.Attributes.UserDictionary);
+                if (o.Geometry is Mesh m) { w.WriteString(nameof(Mesh)); w.WriteString(m.ToJSON(null)); }
+                else { w.WriteString(o.Geometry.GetType().Name); w.WriteDoubleArray(((Curve)o.Geometry).Pts.SelectMany(p => new[] { p.X, p.Y, p.Z })); }
+                WriteUserData(w, o.Geometry.UserData, o.Geometry.UserDictionary);
+            }
             var options = new FileWriteOptions();
             var plugins = Runtime.StandInHost.PlugIns.Where(p => p.CallsWrite(options)).ToList();
             w.WriteInt(plugins.Count);
             foreach (var p in plugins)
             {
-                using var block = new MemoryStream();
-                var bw = new BinaryArchiveWriter(block);
-                p.Write(doc, bw, options);
-                bw.Flush();
                 w.WriteGuid(p.Id);
-                w.WriteByteArray(block.ToArray());
+                w.WriteByteArray(Block(bw => { p.Write(doc, bw, options); return true; }));
             }
             w.Flush();
+        }
+
+        /// <summary>What the write puts in an archive of its own; null when it refuses.</summary>
+        private static byte[] Block(Func<BinaryArchiveWriter, bool> write)
+        {
+            using var block = new MemoryStream();
+            var bw = new BinaryArchiveWriter(block);
+            if (!write(bw)) return null;
+            bw.Flush();
+            return block.ToArray();
+        }
+
+        /// <summary>User data that asks to be written, each as a block under its class id, then the user dictionary.</summary>
+        private static void WriteUserData(BinaryArchiveWriter w, UserDataList list, ArchivableDictionary dictionary)
+        {
+            var blocks = list.Where(u => u.ShouldWrite).Select(u => (u.GetType().GUID, Data: Block(u.WriteTo))).Where(b => b.Data != null).ToList();
+            w.WriteInt(blocks.Count);
+            foreach (var (id, data) in blocks) { w.WriteGuid(id); w.WriteByteArray(data); }
+            w.WriteDictionary(dictionary);
+        }
+
+        /// <summary>Re-creates each user data by its class and keeps those whose own Read accepts their block.</summary>
+        private static void ReadUserData(BinaryArchiveReader r, UserDataList list, ArchivableDictionary dictionary)
+        {
+            int n = r.ReadInt();
+            for (int i = 0; i < n && !r.ReadErrorOccured; i++)
+            {
+                var type = Runtime.StandInHost.FindClass(r.ReadGuid());
+                var data = r.ReadByteArray();
+                if (type != null && Activator.CreateInstance(type, nonPublic: true) is UserData u && u.ReadFrom(new BinaryArchiveReader(new MemoryStream(data)))) list.Add(u);
+            }
+            dictionary.ReplaceContentsWith(r.ReadDictionary());
         }
 
         internal static void Read(RhinoDoc doc, string path)
@@ -177,6 +231,35 @@ namespace Rhino.FileIO
             if (r.ReadString() != Magic) throw new InvalidDataException(path + " is not a document written by this host.");
             int n = r.ReadInt();
             for (int i = 0; i < n; i++) doc.Strings.SetString(r.ReadString(), r.ReadString());
+            int layers = r.ReadInt();
+            for (int i = 0; i < layers && !r.ReadErrorOccured; i++)
+                doc.Layers.Add(new Layer { Name = r.ReadString(), Id = r.ReadGuid(), ParentLayerId = r.ReadGuid(), Color = r.ReadColor(), IsVisible = r.ReadBool(), IsLocked = r.ReadBool() });
+            int objects = r.ReadInt();
+            for (int i = 0; i < objects && !r.ReadErrorOccured; i++)
+            {
+                var type = Runtime.StandInHost.FindClass(r.ReadGuid());
+                var attributes = new ObjectAttributes { ObjectId = r.ReadGuid(), LayerIndex = doc.Layers.FindId(r.ReadGuid())?.Index ?? 0, Name = r.ReadString() };
+                var keys = r.ReadStringArray();
+                var values = r.ReadStringArray();
+                for (int k = 0; k < keys.Length && k < values.Length; k++) attributes.SetUserString(keys[k], values[k]);
+                ReadUserData(r, attributes.UserData, attributes.UserDictionary);
+                string kind = r.ReadString();
+                GeometryBase geometry;
+                if (kind == nameof(Mesh)) geometry = Runtime.CommonObject.FromJSON(r.ReadString()) as Mesh ?? new Mesh();
+                else
+                {
+                    var pts = r.ReadDoubleArray().Chunk(3).Select(p => new Point3d(p[0], p[1], p[2])).ToList();
+                    geometry = kind switch { nameof(LineCurve) => new LineCurve(pts[0], pts[^1]), nameof(NurbsCurve) => new NurbsCurve(pts), _ => new PolylineCurve(pts) };
+                }
+                ReadUserData(r, geometry.UserData, geometry.UserDictionary);
+                // A plug-in's custom object comes back through its class's own constructor, holding the mesh read.
+                if (type != null && Activator.CreateInstance(type, nonPublic: true) is CustomMeshObject custom && geometry is Mesh mesh)
+                {
+                    custom.Attributes = attributes;
+                    doc.Objects.AddRhinoObject(custom, mesh);
+                }
+                else doc.Objects.Add(geometry, attributes);
+            }
             int plugins = r.ReadInt();
             for (int i = 0; i < plugins && !r.ReadErrorOccured; i++)
             {

@@ -394,6 +394,7 @@ namespace Rhino.Geometry
             ["v"] = JsonArrayOf(V.SelectMany(p => new double[] { p.X, p.Y, p.Z })),
             ["f"] = JsonArrayOf(F.SelectMany(f => new double[] { f.A, f.B, f.C, f.D })),
             ["uv"] = JsonArrayOf(TextureCoordinates.ToArray().SelectMany(p => new double[] { p.X, p.Y })),
+            ["c"] = JsonArrayOf(C.Select(c => (double)c.ToArgb())),
         };
         internal override void FromJsonNode(JsonNode node)
         {
@@ -401,6 +402,7 @@ namespace Rhino.Geometry
             for (int i = 0; i + 2 < v.Length; i += 3) V.Add(new Point3f((float)v[i], (float)v[i + 1], (float)v[i + 2]));
             for (int i = 0; i + 3 < f.Length; i += 4) F.Add(new MeshFace((int)f[i], (int)f[i + 1], (int)f[i + 2], (int)f[i + 3]));
             for (int i = 0; i + 1 < uv.Length; i += 2) UV.Add(new Point2f(uv[i], uv[i + 1]));
+            C.AddRange(Doubles(node["c"]).Select(c => Color.FromArgb((int)c)));
         }
     }
 }

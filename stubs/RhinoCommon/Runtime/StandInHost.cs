@@ -1,5 +1,6 @@
 // Part of the RhinoCommon stand-in, no Rhino API: the host side that Rhino itself would be. It loads a
-// plug-in (creates its PlugIn, registers every non-abstract Command of its assembly, calls OnLoad), keeps
+// plug-in (creates its PlugIn, registers every non-abstract Command of its assembly, calls OnLoad, and
+// registers its custom object and user data classes, by which a file's objects are re-created), keeps
 // the command line (runs commands by English name; the Get* prompts read their answers from it), runs
 // the work queued for the UI thread and raises Idle between lines, and runs scripts for RhinoApp.RunScript.
 // Besides the plug-in's commands it knows a few of Rhino's own: New, Open, Save, Undo, MeshBox, Polyline, Exit.
@@ -17,6 +18,7 @@ namespace Rhino.Runtime
     {
         private static readonly List<PlugIn> _plugIns = new List<PlugIn>();
         private static readonly List<Command> _commands = new List<Command>();
+        private static readonly Dictionary<Guid, Type> _classes = new Dictionary<Guid, Type>();
         private static readonly ConcurrentQueue<Action> _posted = new ConcurrentQueue<Action>();
         private static readonly LinkedList<(string Token, bool EndOfLine)> _answers = new LinkedList<(string, bool)>();
         private static bool _lastEndOfLine = true;
@@ -33,6 +35,8 @@ namespace Rhino.Runtime
         public static IReadOnlyList<PlugIn> PlugIns => _plugIns;
         public static IReadOnlyList<Command> Commands => _commands;
         internal static bool InvokeRequired => Thread.CurrentThread != _uiThread;
+        /// <summary>A loaded plug-in's custom object or user data class by its class id, as a file names it.</summary>
+        internal static Type FindClass(Guid classId) => _classes.GetValueOrDefault(classId);
 
         /// <summary>Makes the calling thread the UI thread and creates the document if there is none.</summary>
         public static RhinoDoc Start()
@@ -92,6 +96,8 @@ namespace Rhino.Runtime
             }
             _plugIns.Add(plugIn);
             _commands.AddRange(plugIn.GetCommands());
+            foreach (var t in types.Where(t => !t.IsAbstract && (typeof(DocObjects.RhinoObject).IsAssignableFrom(t) || typeof(DocObjects.Custom.UserData).IsAssignableFrom(t))))
+                _classes[t.GUID] = t;
             return plugIn;
         }
 

@@ -2,6 +2,7 @@ using Rhino;
 using Rhino.Commands;
 using Rhino.Geometry;
 using Rhino.Runtime;
+using syrarix.Core.GIS;
 using syrarix.Core.ModifierStack.Geometry;
 using syrarix.Data;
 using syrarix.SceneGeneration;
@@ -136,6 +137,28 @@ public class PluginTests : IDisposable
         Assert.NotNull(terrain);
         var tracked = Assert.IsType<CutHoleModifier>(reopened.GetTrackedModifier(curveId));
         Assert.Same(terrain.Stack.Single(), tracked);
+    }
+
+    [Fact]
+    public void Saving_and_opening_brings_back_the_tree_and_the_sunlight_ground_on_their_layers()
+    {
+        string path = Path.Combine(Path.GetTempPath(), $"syrarix-{Guid.NewGuid():N}.3dm");
+        try
+        {
+            var (saved, _) = Session("MeshBox -20,-20,-1 20,20,-1 1", "syrarixAddTree Height=8 CrownWidth=4 Season=Winter 5,5,0",
+                "Height=12 CrownWidth=7.2 Season=Auto Esc", // the command's options as they were, for the tests after
+                "syrarixAddAnalysisGeometry \"Analysis type=Sunlight\" 0", "", "Save " + path);
+            var layers = saved.Objects.ToDictionary(o => o.Id, o => saved.Layers[o.Attributes.LayerIndex].FullPath);
+            var (doc, output) = Session("Open " + path);
+
+            Assert.DoesNotContain("not found", output);
+            Assert.Equal(layers, doc.Objects.ToDictionary(o => o.Id, o => doc.Layers[o.Attributes.LayerIndex].FullPath));
+            var tree = Assert.Single(doc.Objects.OfType<VegetationElement>());
+            Assert.Equal((8.0, TreeSeason.Winter), (tree.Parameters.Height, VegetationElement.GetSeasonOverride(tree)));
+            var ground = Assert.Single(doc.Objects, o => o is not VegetationElement);
+            Assert.Equal(ground.Id, Assert.Single(SyrarixData.AnalysisManagerCollection.SunlightManager.AnalysisMeshes).Id);
+        }
+        finally { File.Delete(path); }
     }
 
     [Fact]
