@@ -735,26 +735,46 @@ EXPORT void GenerateUVs(const float *vertices, int vertexCount, const int *faces
     GenerateUVsInPlace(target, padding, rotate, angleThresholdDeg, gridAlignment);
 }
 
-/* Keeps the layout; with normalize the UVs are scaled uniformly into the unit tile inside the padding. */
-EXPORT void PackAndExport(Mesh *m, float padding, bool normalize, bool rotate)
+static int chart_root(int *root, int v)
 {
-    (void)rotate;
-    if (!normalize || m->uvCount == 0) return;
-    BoundingBox b;
-    GetUVBoundingBox(m, &b);
-    float size = fmaxf(b.max.x - b.min.x, b.max.y - b.min.y);
-    float pad = padding > 0 && padding < 0.5f ? padding : 0;
-    float scale = size > 0 ? (1 - 2 * pad) / size : 1;
-    for (int i = 0; i < m->uvCount; i++) {
-        m->uvs[2 * i] = pad + (m->uvs[2 * i] - b.min.x) * scale;
-        m->uvs[2 * i + 1] = pad + (m->uvs[2 * i + 1] - b.min.y) * scale;
-    }
+    while (root[v] != v) v = root[v] = root[root[v]];
+    return v;
 }
 
+/* The charts (faces joined by shared vertices) keep their shape and scale, in model units, as the
+ * callers read them (normalize leaves them so): they are laid again side by side along u in the
+ * order of their vertices, padding apart, each chart's corner on the gridAlignment grid when that
+ * is positive. */
 EXPORT void PackAndExportAligned(Mesh *m, float padding, bool normalize, bool rotate, float gridAlignment)
 {
-    (void)gridAlignment;
-    PackAndExport(m, padding, normalize, rotate);
+    (void)normalize; (void)rotate;
+    int vc = m->uvCount;
+    if (vc == 0 || vc != m->vertexCount) return;
+    int *root = malloc(sizeof(int) * vc);
+    float *box = malloc(sizeof(float) * 4 * vc), offset = padding;
+    for (int v = 0; v < vc; v++) { root[v] = v; box[4 * v] = box[4 * v + 1] = INFINITY; box[4 * v + 2] = -INFINITY; box[4 * v + 3] = 0; }
+    for (int i = 0; i < 3 * m->triangleCount; i++)
+        root[chart_root(root, m->triangles[i])] = chart_root(root, m->triangles[i - i % 3]);
+    for (int v = 0; v < vc; v++) {
+        float *b = box + 4 * chart_root(root, v);
+        b[0] = fminf(b[0], m->uvs[2 * v]); b[1] = fminf(b[1], m->uvs[2 * v + 1]); b[2] = fmaxf(b[2], m->uvs[2 * v]);
+    }
+    for (int v = 0; v < vc; v++) {
+        float *b = box + 4 * chart_root(root, v);
+        if (!b[3]) { /* the chart's first vertex places it; b[2] and b[1] then hold its shift */
+            float u = gridAlignment > 0 ? ceilf(offset / gridAlignment) * gridAlignment : offset;
+            float v0 = gridAlignment > 0 ? ceilf(padding / gridAlignment) * gridAlignment : padding;
+            offset = u + b[2] - b[0] + padding;
+            b[2] = u - b[0]; b[1] = v0 - b[1]; b[3] = 1;
+        }
+        m->uvs[2 * v] += b[2]; m->uvs[2 * v + 1] += b[1];
+    }
+    free(root); free(box);
+}
+
+EXPORT void PackAndExport(Mesh *m, float padding, bool normalize, bool rotate)
+{
+    PackAndExportAligned(m, padding, normalize, rotate, 0);
 }
 
 /* ── Exports: sample points ───────────────────────────────────────────────────────────────── */

@@ -82,6 +82,47 @@ public sealed class AnalysisRunTests
         Assert.All(hours, value => Assert.True(value > 0));
     }
 
+    /// <summary>
+    /// The spacing halved and set back, as the panel's resolution does: the ground's atlas keeps
+    /// its size in model units, so the finer grid holds about four times the samples and the first
+    /// count comes back; a single-shadow bake, which sets the spacing finer and back, leaves the
+    /// live result with values.
+    /// </summary>
+    [Fact]
+    public void Sunlight_samples_follow_the_spacing_and_outlast_a_single_shadow_bake()
+    {
+        var sunlight = _host.Managers.SunlightManager;
+        float spacing = sunlight.SpacingMeters;
+        int first = 0, fine = 0, again = 0;
+        float[] afterBake = null;
+        Guid[] baked = null;
+        Run(sunlight, sunlight.Toggle, whileOn: () =>
+        {
+            var ground = sunlight.GetAnalysisMesh(_host.Ground);
+            first = ground.ValidPointCount;
+            sunlight.Spacing = spacing / 2;
+            sunlight.WaitForAnalysisIdle();
+            fine = ground.ValidPointCount;
+            sunlight.Spacing = spacing;
+            sunlight.WaitForAnalysisIdle();
+            again = ground.ValidPointCount;
+            var before = _host.Doc.Objects.Select(o => o.Id).ToHashSet();
+            Rhino.Runtime.StandInHost.RunScript("syrarixBakeGeometry \"Analysis type=ShadowsSingle\" \"\"", false);
+            sunlight.WaitForAnalysisIdle();
+            afterBake = Finite(sunlight.GetAnalysisMesh(_host.Ground).LatentMap);
+            // The baked mesh leaves the shared document again.
+            baked = _host.Doc.Objects.Select(o => o.Id).Where(id => !before.Contains(id)).ToArray();
+            foreach (var id in baked) _host.Doc.Objects.Delete(id, true);
+        });
+
+        Assert.True(first > 0);
+        Assert.InRange(fine, 3 * first, 5 * first);
+        Assert.Equal(first, again);
+        Assert.NotEmpty(baked);
+        Assert.NotEmpty(afterBake);
+        Assert.All(afterBake, value => Assert.True(value > 0));
+    }
+
     [Fact]
     public void Daylight_writes_the_vertical_sky_component_of_the_ground()
     {
