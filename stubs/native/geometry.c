@@ -2,10 +2,10 @@
  * Stand-in for the product's mesh and terrain kernel (syrarix.Geometry.dll, behind CoreMesh). The
  * product's native libraries are a device and a renderer and are not rebuilt: this plain kernel
  * keeps meshes in memory and hands them back as they were given, builds the simple geometry its
- * callers ask for (grids, polygons, extrusions, disks, boxes), rasterizes sample points, and does
- * the plainest thing elsewhere: repair passes leave the mesh as it is, UVs are flat charts side by
- * side, GeoTIFF and XYZ terrain is decoded in its plainest form, and the LERC and glTF decoders
- * report failure.
+ * callers ask for (grids, polygons, extrusions, disks, boxes), rasterizes sample points, segments
+ * canopy crowns, and does the plainest thing elsewhere: repair passes leave the mesh as it is, UVs
+ * are flat charts side by side, GeoTIFF and XYZ terrain is decoded in its plainest form, and the
+ * LERC and glTF decoders report failure.
  */
 #include "syrarix_native.h"
 
@@ -1369,12 +1369,42 @@ EXPORT void DestroyTerrainStructureEmbedSession(EmbedSession *s)
 
 EXPORT void DilateImage(void *pixels, int width, int height, int padding) { (void)pixels; (void)width; (void)height; (void)padding; }
 
-/* No crowns are found. */
+typedef struct { int pixelX, pixelY; float heightMeters, crownWidthMeters; } CanopyTree;
+
+#define MIN_TREE_HEIGHT 3
+
+/* Crowns grow from their tops down: the pixels at least MIN_TREE_HEIGHT metres high are visited
+ * from the highest down (in raster order within a height); each joins the crown of its highest
+ * neighbour already visited, and one with none is a local maximum that tops a new crown. A crown
+ * is its top's pixel and height, and the width of a disk of its pixels' area; the compactness is
+ * the scale segmented at, in metres a pixel. */
 EXPORT int SegmentCanopyCrowns(const uint8_t *heights, int width, int height, double pixelSizeMeters,
                                void **trees, int *treeCount, double *compactness)
 {
-    (void)heights; (void)width; (void)height;
-    *trees = NULL; *treeCount = 0; *compactness = pixelSizeMeters;
+    int n = width * height, start[257] = { 0 }, crowns = 0, cap = 0;
+    int *label = malloc(sizeof(int) * n), *order = malloc(sizeof(int) * n), *area = NULL;
+    CanopyTree *out = NULL;
+    for (int p = 0; p < n; p++) { label[p] = -1; start[255 - heights[p] + 1]++; }
+    for (int h = 0; h < 256; h++) start[h + 1] += start[h];
+    for (int p = 0; p < n; p++) order[start[255 - heights[p]]++] = p;
+    for (int k = 0; k < n && heights[order[k]] >= MIN_TREE_HEIGHT; k++) {
+        int p = order[k], x = p % width, y = p / width, best = -1;
+        for (int q = 0; q < 9; q++) {
+            int qx = x + q % 3 - 1, qy = y + q / 3 - 1, i = qy * width + qx;
+            if (qx >= 0 && qx < width && qy >= 0 && qy < height && label[i] >= 0 && (best < 0 || heights[i] > heights[best])) best = i;
+        }
+        if (best >= 0) label[p] = label[best];
+        else {
+            if (crowns == cap) { cap = cap ? 2 * cap : 64; out = realloc(out, sizeof *out * cap); area = realloc(area, sizeof(int) * cap); }
+            out[crowns] = (CanopyTree){ x, y, heights[p], 0 };
+            area[crowns] = 0;
+            label[p] = crowns++;
+        }
+        area[label[p]]++;
+    }
+    for (int c = 0; c < crowns; c++) out[c].crownWidthMeters = (float)(2 * pixelSizeMeters * sqrt(area[c] / 3.14159265));
+    free(label); free(order); free(area);
+    *trees = out; *treeCount = crowns; *compactness = pixelSizeMeters;
     return 0;
 }
 

@@ -1,11 +1,14 @@
 // Replacement for the GIS services the site import reaches (Overpass, the Esri elevation tiles,
 // map tiles, Mapbox geocoding and its Photon fallback), answering for one site from the data
 // files it ships: OSM elements (data/osm.json), one terrain raster (data/terrain.asc, an ESRI
-// ASCII grid in degrees), one map tile (data/tile.png) and the places geocoding finds
-// (data/places.json). Requests are filtered as the real services would: Overpass by the query's
-// bbox and element selectors, terrain and map tiles by their tile's extent, geocoding by name or
-// nearest place. Anything else (Overture, canopy heights) answers 404.
+// ASCII grid in degrees), one map tile (data/tile.png), the places geocoding finds
+// (data/places.json) and a canopy height raster (data/canopy.asc, in the terrain's form, metres high).
+// Requests are filtered as the real services would: Overpass by the query's bbox and element
+// selectors, terrain and map tiles by their tile's extent, geocoding by name or nearest place, the
+// canopy height map's files by quadkey (only the site's is served, by byte range). Anything else
+// (Overture) answers 404.
 using System.Globalization;
+using System.IO.Compression;
 using System.Net;
 using System.Text;
 using System.Text.Json;
@@ -23,6 +26,7 @@ public sealed class SiteDataServer : IDisposable
     private readonly byte[] _tile;
     private readonly float[,] _terrain;
     private readonly double _west, _south, _cell;
+    private readonly (string QuadKey, byte[] File) _canopy;
 
     public SiteDataServer(int port)
     {
@@ -31,6 +35,7 @@ public sealed class SiteDataServer : IDisposable
         _places = (JsonArray)JsonNode.Parse(Resource("places.json"))!;
         _tile = ResourceBytes("tile.png");
         (_terrain, _west, _south, _cell) = ReadAsciiGrid(Resource("terrain.asc"));
+        _canopy = CanopyFile(ReadAsciiGrid(Resource("canopy.asc")));
         _listener.Prefixes.Add(Address + "/");
         _listener.Start();
         _ = Task.Run(LoopAsync);
@@ -68,6 +73,7 @@ public sealed class SiteDataServer : IDisposable
             var query = context.Request.QueryString;
             byte[]? body = null;
             string type = "application/json";
+            int status = 200;
             Match m;
             if (path == "/overpass/api/status")
             {
@@ -104,8 +110,21 @@ public sealed class SiteDataServer : IDisposable
             {
                 body = Encoding.UTF8.GetBytes(Photon(Nearest(double.Parse(query["lat"] ?? "0", Inv), double.Parse(query["lon"] ?? "0", Inv))));
             }
+            else if (path == "/canopy/" + _canopy.QuadKey + ".tif")
+            {
+                body = _canopy.File;
+                type = "image/tiff";
+                var range = Regex.Match(context.Request.Headers["Range"] ?? "", @"^bytes=(\d+)-(\d+)$");
+                if (range.Success)
+                {
+                    int from = int.Parse(range.Groups[1].Value), to = Math.Min(int.Parse(range.Groups[2].Value), body.Length - 1);
+                    response.AddHeader("Content-Range", $"bytes {from}-{to}/{body.Length}");
+                    body = body[from..(to + 1)];
+                    status = 206;
+                }
+            }
 
-            response.StatusCode = body == null ? 404 : 200;
+            response.StatusCode = body == null ? 404 : status;
             response.ContentType = type;
             if (body != null) response.OutputStream.Write(body);
         }
@@ -175,16 +194,18 @@ public sealed class SiteDataServer : IDisposable
         return ms.ToArray();
     }
 
-    /// <summary>Bilinear sample of the raster; outside it, the nearest edge value.</summary>
-    private float Elevation(double lat, double lon)
+    private float Elevation(double lat, double lon) => Sample((_terrain, _west, _south, _cell), lat, lon);
+
+    /// <summary>Bilinear sample of a raster; outside it, the nearest edge value.</summary>
+    private static float Sample((float[,] Grid, double West, double South, double Cell) r, double lat, double lon)
     {
-        int rows = _terrain.GetLength(0), cols = _terrain.GetLength(1);
-        double fx = Math.Clamp((lon - _west) / _cell - 0.5, 0, cols - 1);
-        double fy = Math.Clamp((_south + rows * _cell - lat) / _cell - 0.5, 0, rows - 1);
+        int rows = r.Grid.GetLength(0), cols = r.Grid.GetLength(1);
+        double fx = Math.Clamp((lon - r.West) / r.Cell - 0.5, 0, cols - 1);
+        double fy = Math.Clamp((r.South + rows * r.Cell - lat) / r.Cell - 0.5, 0, rows - 1);
         int x0 = (int)fx, y0 = (int)fy, x1 = Math.Min(x0 + 1, cols - 1), y1 = Math.Min(y0 + 1, rows - 1);
         double tx = fx - x0, ty = fy - y0;
-        double top = _terrain[y0, x0] * (1 - tx) + _terrain[y0, x1] * tx;
-        double bottom = _terrain[y1, x0] * (1 - tx) + _terrain[y1, x1] * tx;
+        double top = r.Grid[y0, x0] * (1 - tx) + r.Grid[y0, x1] * tx;
+        double bottom = r.Grid[y1, x0] * (1 - tx) + r.Grid[y1, x1] * tx;
         return (float)(top * (1 - ty) + bottom * ty);
     }
 
@@ -214,6 +235,61 @@ public sealed class SiteDataServer : IDisposable
         }
         return (grid, head["xllcorner"], head["yllcorner"], head["cellsize"]);
     }
+
+    // ── Canopy heights ───────────────────────────────────────────────────────────────────────
+
+    /// <summary>
+    /// The canopy height map's file of the quadkey (zoom 10) the raster lies in: a classic
+    /// little-endian TIFF of 32768 x 32768 one-byte heights (metres) on the zoom-25 Web Mercator
+    /// pixel grid, in 256 px tiles, each deflated (zlib) on its own. Tiles the raster does not reach
+    /// are left out (offset and byte count 0); a pixel takes the raster's height at its centre.
+    /// </summary>
+    private static (string, byte[]) CanopyFile((float[,] Grid, double West, double South, double Cell) r)
+    {
+        const int size = 32768, tile = 256, across = size / tile, tiles = across * across, head = 8 + 2 + 8 * 12 + 4;
+        static (double X, double Y) Pixel(double lat, double lon) =>
+            ((lon + 180) / 360 * (1 << 25), (1 - Math.Log(Math.Tan(Math.PI / 4 + lat * Math.PI / 360)) / Math.PI) / 2 * (1 << 25));
+        var nw = Pixel(r.South + r.Grid.GetLength(0) * r.Cell, r.West);
+        var se = Pixel(r.South, r.West + r.Grid.GetLength(1) * r.Cell);
+        int qx = (int)((nw.X + se.X) / 2 / size), qy = (int)((nw.Y + se.Y) / 2 / size);
+        var offsets = new uint[tiles];
+        var counts = new uint[tiles];
+        using var data = new MemoryStream();
+        for (int ty = Math.Max(0, (int)(nw.Y - qy * size) / tile); ty <= Math.Min(across - 1, (int)(se.Y - qy * size) / tile); ty++)
+            for (int tx = Math.Max(0, (int)(nw.X - qx * size) / tile); tx <= Math.Min(across - 1, (int)(se.X - qx * size) / tile); tx++)
+            {
+                var pixels = new byte[tile * tile];
+                for (int y = 0; y < tile; y++)
+                    for (int x = 0; x < tile; x++)
+                    {
+                        double gx = (double)qx * size + tx * tile + x + 0.5, gy = (double)qy * size + ty * tile + y + 0.5;
+                        double lat = Math.Atan(Math.Sinh(Math.PI * (1 - 2 * gy / (1 << 25)))) * 180 / Math.PI;
+                        pixels[y * tile + x] = (byte)Math.Clamp(Math.Round(Sample(r, lat, gx / (1 << 25) * 360 - 180)), 0, 255);
+                    }
+                using var deflated = new MemoryStream();
+                using (var z = new ZLibStream(deflated, CompressionLevel.Optimal, true)) z.Write(pixels);
+                offsets[ty * across + tx] = (uint)(head + 8 * tiles + data.Length);
+                counts[ty * across + tx] = (uint)deflated.Length;
+                data.Write(deflated.ToArray());
+            }
+        using var file = new MemoryStream();
+        using var w = new BinaryWriter(file);
+        w.Write("II*\0"u8); w.Write(8u); w.Write((ushort)8);
+        // Image width and length, bits per sample, compression (deflate), tile width and length, tile offsets and byte counts.
+        foreach (var (tag, type, count, value) in new (ushort, ushort, uint, uint)[] { (256, 4, 1, size), (257, 4, 1, size), (258, 3, 1, 8), (259, 3, 1, 8),
+                     (322, 3, 1, tile), (323, 3, 1, tile), (324, 4, tiles, head), (325, 4, tiles, head + 4 * tiles) })
+        {
+            w.Write(tag); w.Write(type); w.Write(count); w.Write(value);
+        }
+        w.Write(0u);
+        foreach (uint v in offsets.Concat(counts)) w.Write(v);
+        w.Write(data.ToArray());
+        w.Flush();
+        return (QuadKey(qx, qy), file.ToArray());
+    }
+
+    private static string QuadKey(int x, int y) =>
+        new(Enumerable.Range(0, 10).Select(i => (char)('0' + ((x >> (9 - i)) & 1) + 2 * ((y >> (9 - i)) & 1))).ToArray());
 
     // ── Geocoding ────────────────────────────────────────────────────────────────────────────
 

@@ -113,6 +113,18 @@ public sealed class SiteImportTests : IDisposable
     }
 
     [Fact]
+    public void ImportSiteContext_WithTrees_PlantsTheCrownsOfTheCanopyHeightMap()
+    {
+        var doc = RunCommand("syrarixImportSiteContext", "\nLatitude=-1.2864\nLongitude=36.8172\nRadius=150\nClimateData=No\nTrees=Yes\n\n");
+
+        // no mapped trees (Overture is not served): the five crowns of the served canopy heights, each as tall as its top
+        var trees = OnLayer(doc, "syrarix::Site::Context::Trees").Cast<VegetationElement>().ToList();
+        Assert.Equal(new[] { 8.0, 11, 14, 17, 20 }, trees.Select(t => t.Parameters.Height).OrderBy(h => h));
+        Assert.All(trees, t => Assert.InRange(t.Parameters.CrownWidth, 8, 16));
+        Assert.Contains("Canopy segmentation: 5 trees", _output.ToString());
+    }
+
+    [Fact]
     public void ImportedTerrainTiles_AreTextured_AndTheSwapCommandSwapsTheirTexture()
     {
         // no map composed before: the import composes it from the site-data server's tiles
