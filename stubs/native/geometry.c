@@ -2,10 +2,10 @@
  * Stand-in for the product's mesh and terrain kernel (syrarix.Geometry.dll, behind CoreMesh). The
  * product's native libraries are a device and a renderer and are not rebuilt: this plain kernel
  * keeps meshes in memory and hands them back as they were given, builds the simple geometry its
- * callers ask for (grids, polygons, extrusions, disks, boxes), rasterizes sample points, and does
- * the plainest thing elsewhere: repair passes leave the mesh as it is, UVs are flat charts side by
- * side, GeoTIFF and XYZ terrain is decoded in its plainest form, and the LERC and glTF decoders
- * report failure.
+ * callers ask for (grids, polygons, extrusions, disks, boxes), rasterizes sample points, segments
+ * canopy crowns, and does the plainest thing elsewhere: repair passes leave the mesh as it is, UVs
+ * are flat charts side by side, GeoTIFF and XYZ terrain is decoded in its plainest form, and the
+ * LERC and glTF decoders report failure.
  */
 #include "syrarix_native.h"
 
@@ -735,26 +735,46 @@ EXPORT void GenerateUVs(const float *vertices, int vertexCount, const int *faces
     GenerateUVsInPlace(target, padding, rotate, angleThresholdDeg, gridAlignment);
 }
 
-/* Keeps the layout; with normalize the UVs are scaled uniformly into the unit tile inside the padding. */
-EXPORT void PackAndExport(Mesh *m, float padding, bool normalize, bool rotate)
+static int chart_root(int *root, int v)
 {
-    (void)rotate;
-    if (!normalize || m->uvCount == 0) return;
-    BoundingBox b;
-    GetUVBoundingBox(m, &b);
-    float size = fmaxf(b.max.x - b.min.x, b.max.y - b.min.y);
-    float pad = padding > 0 && padding < 0.5f ? padding : 0;
-    float scale = size > 0 ? (1 - 2 * pad) / size : 1;
-    for (int i = 0; i < m->uvCount; i++) {
-        m->uvs[2 * i] = pad + (m->uvs[2 * i] - b.min.x) * scale;
-        m->uvs[2 * i + 1] = pad + (m->uvs[2 * i + 1] - b.min.y) * scale;
-    }
+    while (root[v] != v) v = root[v] = root[root[v]];
+    return v;
 }
 
+/* The charts (faces joined by shared vertices) keep their shape and scale, in model units, as the
+ * callers read them (normalize leaves them so): they are laid again side by side along u in the
+ * order of their vertices, padding apart, each chart's corner on the gridAlignment grid when that
+ * is positive. */
 EXPORT void PackAndExportAligned(Mesh *m, float padding, bool normalize, bool rotate, float gridAlignment)
 {
-    (void)gridAlignment;
-    PackAndExport(m, padding, normalize, rotate);
+    (void)normalize; (void)rotate;
+    int vc = m->uvCount;
+    if (vc == 0 || vc != m->vertexCount) return;
+    int *root = malloc(sizeof(int) * vc);
+    float *box = malloc(sizeof(float) * 4 * vc), offset = padding;
+    for (int v = 0; v < vc; v++) { root[v] = v; box[4 * v] = box[4 * v + 1] = INFINITY; box[4 * v + 2] = -INFINITY; box[4 * v + 3] = 0; }
+    for (int i = 0; i < 3 * m->triangleCount; i++)
+        root[chart_root(root, m->triangles[i])] = chart_root(root, m->triangles[i - i % 3]);
+    for (int v = 0; v < vc; v++) {
+        float *b = box + 4 * chart_root(root, v);
+        b[0] = fminf(b[0], m->uvs[2 * v]); b[1] = fminf(b[1], m->uvs[2 * v + 1]); b[2] = fmaxf(b[2], m->uvs[2 * v]);
+    }
+    for (int v = 0; v < vc; v++) {
+        float *b = box + 4 * chart_root(root, v);
+        if (!b[3]) { /* the chart's first vertex places it; b[2] and b[1] then hold its shift */
+            float u = gridAlignment > 0 ? ceilf(offset / gridAlignment) * gridAlignment : offset;
+            float v0 = gridAlignment > 0 ? ceilf(padding / gridAlignment) * gridAlignment : padding;
+            offset = u + b[2] - b[0] + padding;
+            b[2] = u - b[0]; b[1] = v0 - b[1]; b[3] = 1;
+        }
+        m->uvs[2 * v] += b[2]; m->uvs[2 * v + 1] += b[1];
+    }
+    free(root); free(box);
+}
+
+EXPORT void PackAndExport(Mesh *m, float padding, bool normalize, bool rotate)
+{
+    PackAndExportAligned(m, padding, normalize, rotate, 0);
 }
 
 /* ── Exports: sample points ───────────────────────────────────────────────────────────────── */
@@ -1349,12 +1369,42 @@ EXPORT void DestroyTerrainStructureEmbedSession(EmbedSession *s)
 
 EXPORT void DilateImage(void *pixels, int width, int height, int padding) { (void)pixels; (void)width; (void)height; (void)padding; }
 
-/* No crowns are found. */
+typedef struct { int pixelX, pixelY; float heightMeters, crownWidthMeters; } CanopyTree;
+
+#define MIN_TREE_HEIGHT 3
+
+/* Crowns grow from their tops down: the pixels at least MIN_TREE_HEIGHT metres high are visited
+ * from the highest down (in raster order within a height); each joins the crown of its highest
+ * neighbour already visited, and one with none is a local maximum that tops a new crown. A crown
+ * is its top's pixel and height, and the width of a disk of its pixels' area; the compactness is
+ * the scale segmented at, in metres a pixel. */
 EXPORT int SegmentCanopyCrowns(const uint8_t *heights, int width, int height, double pixelSizeMeters,
                                void **trees, int *treeCount, double *compactness)
 {
-    (void)heights; (void)width; (void)height;
-    *trees = NULL; *treeCount = 0; *compactness = pixelSizeMeters;
+    int n = width * height, start[257] = { 0 }, crowns = 0, cap = 0;
+    int *label = malloc(sizeof(int) * n), *order = malloc(sizeof(int) * n), *area = NULL;
+    CanopyTree *out = NULL;
+    for (int p = 0; p < n; p++) { label[p] = -1; start[255 - heights[p] + 1]++; }
+    for (int h = 0; h < 256; h++) start[h + 1] += start[h];
+    for (int p = 0; p < n; p++) order[start[255 - heights[p]]++] = p;
+    for (int k = 0; k < n && heights[order[k]] >= MIN_TREE_HEIGHT; k++) {
+        int p = order[k], x = p % width, y = p / width, best = -1;
+        for (int q = 0; q < 9; q++) {
+            int qx = x + q % 3 - 1, qy = y + q / 3 - 1, i = qy * width + qx;
+            if (qx >= 0 && qx < width && qy >= 0 && qy < height && label[i] >= 0 && (best < 0 || heights[i] > heights[best])) best = i;
+        }
+        if (best >= 0) label[p] = label[best];
+        else {
+            if (crowns == cap) { cap = cap ? 2 * cap : 64; out = realloc(out, sizeof *out * cap); area = realloc(area, sizeof(int) * cap); }
+            out[crowns] = (CanopyTree){ x, y, heights[p], 0 };
+            area[crowns] = 0;
+            label[p] = crowns++;
+        }
+        area[label[p]]++;
+    }
+    for (int c = 0; c < crowns; c++) out[c].crownWidthMeters = (float)(2 * pixelSizeMeters * sqrt(area[c] / 3.14159265));
+    free(label); free(order); free(area);
+    *trees = out; *treeCount = crowns; *compactness = pixelSizeMeters;
     return 0;
 }
 
