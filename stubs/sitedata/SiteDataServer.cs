@@ -262,9 +262,9 @@ public sealed class SiteDataServer : IDisposable
                 for (int y = 0; y < tile; y++)
                     for (int x = 0; x < tile; x++)
                     {
-                        double gx = (double)qx * size + tx * tile + x + 0.5, gy = (double)qy * size + ty * tile + y + 0.5;
-                        double lat = Math.Atan(Math.Sinh(Math.PI * (1 - 2 * gy / (1 << 25)))) * 180 / Math.PI;
-                        pixels[y * tile + x] = (byte)Math.Clamp(Math.Round(Sample(r, lat, gx / (1 << 25) * 360 - 180)), 0, 255);
+                        // The pixel's centre is the north-west corner of its zoom-26 child below and to the right.
+                        var (_, west, north, _) = TileBounds(26, 2 * (qx * size + tx * tile + x) + 1, 2 * (qy * size + ty * tile + y) + 1);
+                        pixels[y * tile + x] = (byte)Math.Clamp(Math.Round(Sample(r, north, west)), 0, 255);
                     }
                 using var deflated = new MemoryStream();
                 using (var z = new ZLibStream(deflated, CompressionLevel.Optimal, true)) z.Write(pixels);
