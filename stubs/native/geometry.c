@@ -752,6 +752,7 @@ EXPORT void PackAndExportAligned(Mesh *m, float padding, bool normalize, bool ro
     if (vc == 0 || vc != m->vertexCount) return;
     int *root = malloc(sizeof(int) * vc);
     float *box = malloc(sizeof(float) * 4 * vc), offset = padding;
+    float v0 = gridAlignment > 0 ? ceilf(padding / gridAlignment) * gridAlignment : padding;
     for (int v = 0; v < vc; v++) { root[v] = v; box[4 * v] = box[4 * v + 1] = INFINITY; box[4 * v + 2] = -INFINITY; box[4 * v + 3] = 0; }
     for (int i = 0; i < 3 * m->triangleCount; i++)
         root[chart_root(root, m->triangles[i])] = chart_root(root, m->triangles[i - i % 3]);
@@ -763,7 +764,6 @@ EXPORT void PackAndExportAligned(Mesh *m, float padding, bool normalize, bool ro
         float *b = box + 4 * chart_root(root, v);
         if (!b[3]) { /* the chart's first vertex places it; b[2] and b[1] then hold its shift */
             float u = gridAlignment > 0 ? ceilf(offset / gridAlignment) * gridAlignment : offset;
-            float v0 = gridAlignment > 0 ? ceilf(padding / gridAlignment) * gridAlignment : padding;
             offset = u + b[2] - b[0] + padding;
             b[2] = u - b[0]; b[1] = v0 - b[1]; b[3] = 1;
         }
