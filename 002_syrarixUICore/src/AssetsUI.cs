@@ -941,7 +941,18 @@ public class AssetsUI : Panel
         }
 
         if (localPoint.Y <= drawerTop + _collapsedHeight)
+        {
+            // Header controls (search field and action buttons) take their own input; the rest of
+            // the handle toggles or resizes the drawer.
+            if (!IsInResizeZone(localPoint.Y))
+            {
+                var chromeHit = _searchChrome.HitTest(new PointF(
+                    localPoint.X - _handleBar.Bounds.X - _searchChrome.Bounds.X,
+                    localPoint.Y - _handleBar.Bounds.Y - _searchChrome.Bounds.Y));
+                if (chromeHit != null && chromeHit != _searchChrome) return chromeHit;
+            }
             return this;
+        }
 
         for (int i = Children.Count - 1; i >= 0; i--)
         {
