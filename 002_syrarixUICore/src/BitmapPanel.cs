@@ -22,7 +22,10 @@ public class BitmapPanel : Panel
 		{
 			// The panel takes ownership: the previous bitmap is disposed even if the caller still
 			// holds it.
-			_bitmap?.Dispose();
+			if (!ReferenceEquals(_bitmap, value))
+			{
+				_bitmap?.Dispose();
+			}
 			_bitmap = value;
 			InvalidateCache();
 			MarkDirty();
