@@ -312,7 +312,7 @@ public abstract partial class Control : IAnimatable, IDisposable
         _isDisposed = true;
 
         ClearInputStateFor(this);
-        if (ReferenceEquals(_focusedControl, this))
+        if (IsWithinSubtree(_focusedControl, this))
         {
             _focusedControl = null;
         }
@@ -451,6 +451,7 @@ public abstract partial class Control : IAnimatable, IDisposable
         }
         catch
         {
+            throw;
         }
         finally
         {
