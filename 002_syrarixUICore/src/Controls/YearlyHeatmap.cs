@@ -450,7 +450,7 @@ public sealed class YearlyHeatmap : Control
         // NormalizeMarkerIndices has already dropped out-of-range values.
         var labelX = plot.Left + (arrows[0] + 0.5f) * cellW;
         var labelWidth = font.MeasureText(label);
-        labelX = Math.Clamp(labelX, plot.Left + labelWidth * 0.5f, plot.Right - labelWidth * 0.5f);
+        labelX = Math.Clamp(labelX, plot.Left + labelWidth * 0.5f, Math.Max(plot.Left + labelWidth * 0.5f, plot.Right - labelWidth * 0.5f));
         canvas.DrawText(label, labelX, plot.Top - 10f * scale, SKTextAlign.Center, font, textPaint);
     }
 
@@ -1187,7 +1187,7 @@ public sealed class YearlyHeatmap : Control
 
         for (var i = 0; i < current.Length; i++)
         {
-            if (Math.Abs(current[i] - next[i]) > 0.0001f)
+            if (float.IsNaN(current[i]) != float.IsNaN(next[i]) || Math.Abs(current[i] - next[i]) > 0.0001f)
                 return false;
         }
 
