@@ -139,6 +139,12 @@ public sealed class DockHostPanel : Panel
         RebalanceEqualFractions();
         RebuildHandles();
         SeedDropAnimation(incoming, animateFromGlobal);
+        if (_animatedRects.Count > 0 && !_converging)
+        {
+            _converging = true;
+            AnimationManager.Register(this);
+            NeedsAnimation?.Invoke();
+        }
         Changed?.Invoke();
         NeedsLayout?.Invoke();
         MarkDirty();
