@@ -61,6 +61,7 @@ namespace syrarix.UI.Core
 		private float _dropAnimationDuration;
 		private float _currentGhostPos;
 		private float _gapPos;
+		private float _contentMainSize;
 
 		// Cached target positions and sizes from the last Arrange()
 		private readonly Dictionary<Control, float> _targetPositions = new Dictionary<Control, float>();
@@ -116,7 +117,7 @@ namespace syrarix.UI.Core
 				}
 			}
 
-			if (directChild != null)
+			if (directChild != null && !_isAnimatingDrop)
 			{
 				_draggedChild = directChild;
 				float mouseMain = (this.Orientation == Orientation.Vertical) ? localPoint.Y + ancestorScrollOffset + scrollY : localPoint.X;
@@ -430,6 +431,7 @@ namespace syrarix.UI.Core
 			}
 
 			_layoutList.Clear();
+			_contentMainSize = current - startOffset - spacingBetween;
 			if (this.Orientation == Orientation.Vertical)
 			{
 				// Vertical content height is everything after the leading padding, minus the
@@ -508,7 +510,8 @@ namespace syrarix.UI.Core
 				float mainSize = _draggedMainSize;
 				// The ghost is kept inside the content range, so it cannot be dragged past either
 				// end of the list.
-				ghostPos = Math.Clamp(ghostPos, 0.0f, Math.Max(0.0f, _contentHeight - mainSize));
+				float contentMain = (this.Orientation == Orientation.Vertical) ? _contentHeight : _contentMainSize;
+				ghostPos = Math.Clamp(ghostPos, 0.0f, Math.Max(0.0f, contentMain - mainSize));
 				float drawX, drawY, drawW, drawH;
 				if (this.Orientation == Orientation.Vertical)
 				{
