@@ -424,7 +424,7 @@ namespace syrarix.UI.Core
                 var headerWidth = _headerButton.DesiredSize.Width;
                 var headerRect = new RectangleF(x, y, headerWidth, height);
                 float contentX = x;
-                if (HeaderPlacement == HeaderPlacement.Left)
+                if (HeaderPlacement == HeaderPlacement.Left || HeaderPlacement == HeaderPlacement.Top)
                     contentX += headerWidth;
                 else if (HeaderPlacement == HeaderPlacement.Center)
                 {
