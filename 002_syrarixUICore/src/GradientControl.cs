@@ -712,7 +712,7 @@ namespace syrarix.UI.Core
                 // Dropping a stop at either edge removes it, but only while more than two stops
                 // remain, so the gradient always keeps at least two. End stops are never dropped
                 // here because the clone replaces them as the dragged stop.
-                if (_binding.Stops.Count > 2
+                if (_binding.Stops.Count > 2 && !_isClonePending
                     && (_draggingStop.Position <= 0.01f || _draggingStop.Position >= 0.99f))
                 {
                     _binding.Stops.Remove(_draggingStop);

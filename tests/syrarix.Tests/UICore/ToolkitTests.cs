@@ -172,6 +172,30 @@ public class ToolkitJobTests
         Assert.False(control.ApplyGradientPreset(broken));
         Assert.Equal(2, binding.Stops.Count);
     }
+
+    [Fact]
+    public void ClickingAnEndStopOfAGradientBeingEditedKeepsIt()
+    {
+        var binding = new GradientBinding();
+        binding.Stops.Add(new GradientStop(0f, Color.Black));
+        binding.Stops.Add(new GradientStop(0.5f, Color.Gray));
+        binding.Stops.Add(new GradientStop(1f, Color.White));
+        var control = new GradientControl { Binding = binding, FixedWidth = 200, FixedHeight = 40, ShowValueLabels = false };
+        var root = Offscreen.Root(control);
+        Offscreen.Render(root, 200, 40).Dispose();
+        // The edit view opens over the theme's animation time, measured on the wall clock.
+        control.IsEditing = true;
+        Thread.Sleep(400);
+        control.UpdateAnimation(0.016f);
+        Offscreen.Render(root, 200, 40).Dispose();
+
+        // A press and release on the first stop, without moving, only selects it.
+        root.ProcessMouseDown(new PointF(1, 20), MouseButton.Left, false, false, false);
+        root.ProcessMouseUp(new PointF(1, 20), MouseButton.Left, false, false, false);
+        Control.ClearFocus();
+
+        Assert.Equal([0f, 0.5f, 1f], binding.Stops.Select(s => s.Position));
+    }
 }
 
 [Collection("UICore")]
