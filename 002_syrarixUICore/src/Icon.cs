@@ -86,8 +86,7 @@ public class Icon : Control
         set
         {
             _originalSvgContent = value;
-            // Empty or null content returns early in UpdateSvg, so the previously loaded picture
-            // and IntrinsicSize stay in place.
+            // Empty or null content clears the loaded picture and IntrinsicSize in UpdateSvg.
             UpdateSvg();
             InvalidateCache();
             MarkDirty();
@@ -273,7 +272,12 @@ public class Icon : Control
     private void UpdateSvg()
     {
         if (string.IsNullOrEmpty(_originalSvgContent))
+        {
+            _svg?.Dispose();
+            _svg = null;
+            IntrinsicSize = SizeF.Empty;
             return;
+        }
 
         using var stream = new MemoryStream(Encoding.UTF8.GetBytes(_originalSvgContent));
         _svg = new SKSvg();
@@ -354,9 +358,8 @@ public class Icon : Control
 
         // Calculate progress through animation
         double elapsed = (DateTime.Now - _animationStartTime).TotalSeconds;
-        // With a zero duration the division gives infinity (or NaN when no time has passed), and
-        // the clamp maps it to 1 so the animation ends at once.
-        float progress = (float)Math.Clamp(elapsed / duration, 0.0, 1.0);
+        // With a zero duration progress is set to 1 directly so the animation ends at once.
+        float progress = duration > 0f ? (float)Math.Clamp(elapsed / duration, 0.0, 1.0) : 1f;
 
         // Apply easing curve (handles None automatically with duration=0)
         float easedProgress = Common.Helpers.ApplyEasing(progress, GetEffectiveEasing());
