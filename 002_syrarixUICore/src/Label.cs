@@ -532,12 +532,13 @@ public class Label : Control
             int lo = 0;
             int hi = Text.Length;
 
-            // The same upper-biased search, measuring prefixes of Text. Each step costs one
-            // MeasureText call, so the search makes O(log n) measurements.
+            // The same upper-biased search, measuring prefixes of the displayed text. Each step
+            // costs one measurement, so the search makes O(log n) measurements.
+            string shown = DisplayText;
             while (lo < hi)
             {
                 int mid = (lo + hi + 1) / 2;
-                float widthAtMid = _font.MeasureText(Text.AsSpan(0, mid));
+                float widthAtMid = CaretOffset(shown, mid);
 
                 if (widthAtMid <= relX)
                 {
@@ -549,10 +550,10 @@ public class Label : Control
                 }
             }
 
-            float widthAtLo = _font.MeasureText(Text.AsSpan(0, lo));
+            float widthAtLo = CaretOffset(shown, lo);
             // lo is below Text.Length here, because relX < _textWidth was checked above, so lo + 1
             // stays within the string.
-            float widthAtNext = _font.MeasureText(Text.AsSpan(0, lo + 1));
+            float widthAtNext = CaretOffset(shown, lo + 1);
             float charWidth = widthAtNext - widthAtLo;
             float threshold = charWidth / 2f;
 
@@ -643,6 +644,8 @@ public class Label : Control
 
         if (!IsEditing) return;
 
+        _cursorPosition = Math.Clamp(_cursorPosition, 0, Text.Length);
+        if (_selectionStart > Text.Length) _selectionStart = Text.Length;
         bool shift = e.Shift;
 
         switch (e.Key)
@@ -763,6 +766,8 @@ public class Label : Control
     {
         if (!IsEditing) return;
 
+        _cursorPosition = Math.Clamp(_cursorPosition, 0, Text.Length);
+        if (_selectionStart > Text.Length) _selectionStart = Text.Length;
         if (HasSelection()) DeleteSelection();
 
         Text = Text.Insert(_cursorPosition, text);
@@ -1137,7 +1142,7 @@ public class Label : Control
 
         if (_useCustomSpacing)
         {
-            canvas.DrawText(_textBlob, _x, _y, _textPaint);
+            if (_textBlob != null) canvas.DrawText(_textBlob, _x, _y, _textPaint);
         }
         else if (_needsFontFallback)
         {

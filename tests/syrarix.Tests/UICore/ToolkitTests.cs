@@ -196,6 +196,28 @@ public class ToolkitJobTests
 
         Assert.Equal([0f, 0.5f, 1f], binding.Stops.Select(s => s.Position));
     }
+
+    [Fact]
+    public void TypingAfterTheBoundTextShrankEditsAtItsEnd()
+    {
+        var binding = new StringBinding("Riverside");
+        var label = new Label(binding) { FixedWidth = 150, FixedHeight = 24, HorizontalAlignment = HorizontalAlignment.Left };
+        var root = Offscreen.Root(label);
+        Offscreen.Render(root, 200, 40).Dispose();
+        label.StartEditing();
+        root.ProcessKeyDown(ControlKey.End, false, false, false);
+
+        // The value changes under the open editor, then the user types on.
+        binding.Text = "Park";
+        root.ProcessTextInput("s");
+        Assert.Equal("Parks", label.Text);
+        binding.Text = "Pond";
+        root.ProcessKeyDown(ControlKey.Backspace, false, false, false);
+        root.ProcessTextInput("y");
+        label.EndEditing();
+
+        Assert.Equal("Pony", binding.Text);
+    }
 }
 
 [Collection("UICore")]
