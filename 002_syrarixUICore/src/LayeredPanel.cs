@@ -37,7 +37,9 @@ namespace syrarix.UI.Core
             {
                 if (child.Visible)
                 {
-                    child.Measure(availableSize);
+                    child.Measure(new SizeF(
+                        Math.Max(0, availableSize.Width - Padding.Left - Padding.Right),
+                        Math.Max(0, availableSize.Height - Padding.Top - Padding.Bottom)));
                     maxWidth = Math.Max(maxWidth, child.DesiredSize.Width);
                     maxHeight = Math.Max(maxHeight, child.DesiredSize.Height);
                 }
