@@ -105,7 +105,7 @@ namespace syrarix.UI.Core
             return CoversTaskbarBand(
                 ToRectF(bounds),
                 new[] { ToRectF(virtualScreen) },
-                ToRectF(workingAreas));
+                new[] { ToRectF(Union(workingAreas)) });
         }
 
         /// <summary>
