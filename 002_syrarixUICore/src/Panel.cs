@@ -154,6 +154,7 @@ public class Panel : Control
             if (_backgroundColor != value)
             {
                 _backgroundColor = value;
+                _paintsInvalid = true;
                 MarkDirty();
             }
         }
@@ -1170,9 +1171,9 @@ public class Panel : Control
             // The blend modes apply in order: the first layer is composed onto the base with
             // GradientConfigs[0].BlendMode. When a background colour leads the list, each config's
             // blend mode combines it with everything below it. When no colour leads, config 0's
-            // mode is used for layer 1, so the modes sit one step off the layers. Skipped layers
+            // layer is the base and layer 1 uses config 1's mode. Skipped layers
             // also shift this pairing.
-            var configIndex = 0;
+            var configIndex = BackgroundColor.Alpha > 0 ? 0 : 1;
 
             for (var k = 1; k < layeredShaders.Count; k++)
             {
