@@ -515,6 +515,8 @@ namespace syrarix.UI.Core
 			// The static StyleManager subscription must be removed, or the chart keeps getting
 			// callbacks after disposal.
 			StyleManager.AnimationChanged -= OnAnimationChanged;
+			foreach (var binding in _fillBindings)
+				binding.PropertyChanged -= OnBindingPropertyChanged;
 			AnimationManager.Unregister(this);
 			SliceClicked.Dispose();
 			SliceHoverEntered.Dispose();
