@@ -978,8 +978,8 @@ namespace syrarix.UI.Core {
         private void OnTotalDurationChanged(object sender, PropertyChangedEventArgs e) {
             if (e.PropertyName == nameof(TotalDuration.CurrentValue)) {
                 // Clamp position if current position exceeds new duration
-                if (Position.CurrentValue > TotalDuration.CurrentValue) {
-                    Position.CurrentValue = TotalDuration.CurrentValue;
+                if (Position.CurrentValue > Position.MinValue + TotalDuration.CurrentValue) {
+                    Position.CurrentValue = Position.MinValue + TotalDuration.CurrentValue;
                 }
                 UpdateTimeLabels();
                 // Forgets the last drawn progress, because the same position maps to a different
