@@ -595,8 +595,9 @@ public class SearchControl : StackPanel
 		}
 		catch (Exception ex)
 		{
-			// The error row is not cached under a key, and _lastSearchKey is left as it was, so
-			// the next matching query calls the handler again.
+			// The error row is not cached under a key, and _lastSearchKey is cleared, so the
+			// next query calls the handler again.
+			_lastSearchKey = null;
 			_currentResults = [new SearchResult { Label = $"Error: {ex.Message}", Data = null }];
 			ShowResults(_currentResults.Select(r => r.Label));
 		}

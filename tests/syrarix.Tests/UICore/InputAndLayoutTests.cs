@@ -92,6 +92,59 @@ public class InputRoutingTests
         }
     }
 
+    /// <summary>Runs posted work on the test thread, so a search's delayed lookup runs when pumped.</summary>
+    private sealed class PumpedContext : SynchronizationContext
+    {
+        private readonly System.Collections.Concurrent.BlockingCollection<(SendOrPostCallback Work, object? State)> _queue = new();
+        public override void Post(SendOrPostCallback d, object? state) => _queue.Add((d, state));
+
+        public void PumpUntil(Func<bool> done)
+        {
+            var deadline = DateTime.UtcNow.AddSeconds(3);
+            while (!done() && DateTime.UtcNow < deadline)
+                if (_queue.TryTake(out var item, 100)) item.Work(item.State);
+        }
+    }
+
+    [Fact]
+    public void AFailedSearchDoesNotStandInForAnEarlierQueryTypedAgain()
+    {
+        var queries = new List<string>();
+        var search = new SearchControl("", startEditing: false)
+        {
+            FixedWidth = 300,
+            SearchHandler = (query, _) =>
+            {
+                queries.Add(query);
+                return query == "food"
+                    ? Task.FromException<IEnumerable<SearchResult>>(new InvalidOperationException("offline"))
+                    : Task.FromResult<IEnumerable<SearchResult>>([new SearchResult { Label = "Foo Street" }]);
+            }
+        };
+        var root = Offscreen.Root(search);
+        Offscreen.Render(root, 320, 40).Dispose();
+        var previous = SynchronizationContext.Current;
+        var context = new PumpedContext();
+        SynchronizationContext.SetSynchronizationContext(context);
+        try
+        {
+            Offscreen.Click(root, Offscreen.Center(search));
+            root.ProcessTextInput("foo");
+            context.PumpUntil(() => queries.Count == 1);
+            root.ProcessTextInput("d");
+            context.PumpUntil(() => queries.Count == 2);
+            // Back to the query that succeeded: it is looked up again, not answered by the error row.
+            root.ProcessKeyDown(ControlKey.Backspace, false, false, false);
+            context.PumpUntil(() => queries.Count == 3);
+            Assert.Equal(new[] { "foo", "food", "foo" }, queries);
+        }
+        finally
+        {
+            SynchronizationContext.SetSynchronizationContext(previous);
+            root.Dispose();
+        }
+    }
+
     [Fact]
     public void HitTestFindsTheTopmostVisibleControlInsideItsParent()
     {
