@@ -196,7 +196,7 @@ namespace syrarix.UI.Core
             // With zero items the control never splits and behaves like one plain button. The
             // starting sub-button is guessed from equal thirds, because during the collapsed state
             // the children overlap with no gap.
-            if ((int)_objectCount.CurrentValue > 0)
+            if ((int)(_objectCount?.CurrentValue ?? 0) > 0)
             {
                 float totalWidth = Bounds.Width;
                 float thirdWidth = totalWidth / 3f;
