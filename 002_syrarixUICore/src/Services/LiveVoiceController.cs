@@ -100,6 +100,17 @@ public sealed class LiveVoiceController : IDisposable
             // Dispose can run during the await without taking the semaphore.
             if (_disposed)
             {
+                try
+                {
+                    if (_aiService.IsLiveSessionActive)
+                    {
+                        await _aiService.StopLiveSessionAsync().ConfigureAwait(false);
+                    }
+                }
+                catch (Exception)
+                {
+                }
+
                 return false;
             }
 
