@@ -67,9 +67,8 @@ public class MicrophoneService : IDisposable
 
         try
         {
-            // Recording and streaming share one device and one handler; this flag decides whether
-            // streaming speech tracking runs.
-            _isStreamingMode = false;
+            // Recording and streaming share one device and one handler; the streaming flag decides
+            // whether streaming speech tracking runs, and an active stream keeps the device running.
 
             // The device is created once and reused; DeviceNumber changes take effect only through
             // SetDevice, which rebuilds it.
@@ -84,7 +83,8 @@ public class MicrophoneService : IDisposable
                 _waveIn.DataAvailable += OnDataAvailable;
             }
 
-            _waveIn.StartRecording();
+            if (!_isStreamingMode)
+                _waveIn.StartRecording();
         }
         catch (Exception ex)
         {
@@ -103,7 +103,8 @@ public class MicrophoneService : IDisposable
 
         try
         {
-            _waveIn?.StopRecording();
+            if (!_isStreamingMode)
+                _waveIn?.StopRecording();
         }
         catch (Exception ex)
         {
@@ -171,9 +172,10 @@ public class MicrophoneService : IDisposable
 
     public void SetDevice(int deviceNumber)
     {
-        // A non-null device means capture was set up, and it is rebuilt in streaming mode
-        // afterwards even if it was last used for recording.
+        // A non-null device means capture was set up; it is restarted in streaming mode afterwards
+        // only if streaming was active.
         bool wasRunning = _waveIn != null;
+        bool wasStreaming = _isStreamingMode;
 
         if (wasRunning)
         {
@@ -187,7 +189,7 @@ public class MicrophoneService : IDisposable
 
         DeviceNumber = deviceNumber;
 
-        if (wasRunning)
+        if (wasStreaming)
             StartStreaming();
     }
 
@@ -230,7 +232,7 @@ public class MicrophoneService : IDisposable
             // trailing odd byte is skipped by the check above.
             short sample = (short)((e.Buffer[i + 1] << 8) | e.Buffer[i]);
             // Dividing by 32768 maps -32768 to exactly 1.0 and 32767 to just under it.
-            float amplitude = Math.Abs(sample) / 32768f;
+            float amplitude = Math.Abs((int)sample) / 32768f;
 
             if (amplitude > max) max = amplitude;
         }
@@ -292,7 +294,7 @@ public class MicrophoneService : IDisposable
         // deadlock against IsRecording or StopRecording.
         if (shouldStop)
         {
-            try { _waveIn?.StopRecording(); } catch { }
+            try { if (!_isStreamingMode) _waveIn?.StopRecording(); } catch { }
 
             // Takes and clears the buffers, so a later StopRecording call returns an empty array.
             byte[] fullAudio = GetRecordedData();
