@@ -272,6 +272,7 @@ namespace syrarix.UI.Core
             // These static events hold a reference to this slider until Dispose unsubscribes.
             StyleManager.ColorChanged += OnColorChanged;
             StyleManager.AnimationChanged += OnAnimationChanged;
+            _displayUnit.PropertyChanged += OnDisplayUnitPropertyChanged;
             AnimationKey = AnimationKey.Default;
         }
 
