@@ -646,7 +646,7 @@ public class SliderRange : SliderBase
             // Time-like semantics: clamp inside bounds without wrapping
             startX = endX;
         }
-        if (startX < endX)
+        if (startX < endX || !AllowWrapping)
         {
             SKRect rect = new SKRect(startX, 0, endX, Bounds.Height);
             canvas.DrawRoundRect(rect, CornerRadius, CornerRadius, paint);
