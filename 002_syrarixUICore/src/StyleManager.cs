@@ -32,7 +32,15 @@ namespace syrarix.UI.Core
         /// Keyed by SKFontStyle, but entries are created from the weight alone, so styles that
         /// differ only in width or slant get separate cache entries holding the same embedded font.
         /// </summary>
-        private static readonly ConcurrentDictionary<SKFontStyle, SKTypeface> _typefaceCache = new ConcurrentDictionary<SKFontStyle, SKTypeface>();
+        private static readonly ConcurrentDictionary<SKFontStyle, SKTypeface> _typefaceCache = new ConcurrentDictionary<SKFontStyle, SKTypeface>(new FontStyleComparer());
+
+        private sealed class FontStyleComparer : IEqualityComparer<SKFontStyle>
+        {
+            public bool Equals(SKFontStyle? x, SKFontStyle? y) =>
+                ReferenceEquals(x, y) || (x != null && y != null && x.Weight == y.Weight && x.Width == y.Width && x.Slant == y.Slant);
+
+            public int GetHashCode(SKFontStyle obj) => HashCode.Combine(obj.Weight, obj.Width, obj.Slant);
+        }
         /// <summary>
         /// Resolved once on first use and never placed in the typeface cache, so ClearTypefaceCache
         /// and SetTypeface leave it untouched.
