@@ -500,7 +500,7 @@ namespace syrarix.UI.Core
                 // Lines are contiguous and ordered, so the first line whose end passes charIndex
                 // owns it. An index exactly at a soft-wrap boundary maps to the start of the next
                 // line; the last line also catches the end of text and any index past it.
-                if (charIndex < relEnd || i == _lines.Count - 1)
+                if (charIndex < relEnd || i == _lines.Count - 1 || _lines[i + 1].StartIndex > charIndex)
                 {
                     return (i, charIndex - l.StartIndex);
                 }

@@ -146,6 +146,28 @@ public class InputRoutingTests
     }
 
     [Fact]
+    public void HomeAfterEndOnTheFirstOfTwoLinesStaysOnThatLine()
+    {
+        var box = new TextBox { Text = "ab\ncd", FixedWidth = 150, FixedHeight = 60, HorizontalAlignment = HorizontalAlignment.Left };
+        var root = Offscreen.Root(box);
+        Offscreen.Render(root, 200, 80).Dispose();
+        try
+        {
+            Offscreen.Click(root, Offscreen.Center(box));
+            root.ProcessKeyDown(ControlKey.ArrowUp, false, false, false);
+            root.ProcessKeyDown(ControlKey.Home, false, false, false);
+            root.ProcessKeyDown(ControlKey.End, false, false, false);
+            root.ProcessKeyDown(ControlKey.Home, false, false, false);
+            root.ProcessTextInput("x");
+            Assert.Equal("xab\ncd", box.Text);
+        }
+        finally
+        {
+            root.Dispose();
+        }
+    }
+
+    [Fact]
     public void HitTestFindsTheTopmostVisibleControlInsideItsParent()
     {
         var under = new Button("Under") { FixedWidth = 100, FixedHeight = 40 };
