@@ -47,17 +47,19 @@ namespace syrarix.UI.Core
             _binding = binding;
             _currentText = binding.Text ?? "";
             
-            _binding.PropertyChanged += (s, e) =>
-            {
-                if (e.PropertyName == nameof(_binding.Text))
-                {
-                    SetText(_binding.Text);
-                }
-            };
+            _binding.PropertyChanged += OnBindingPropertyChanged;
             StyleManager.AnimationChanged += OnAnimationChanged;
             StyleManager.FontPresetChanged += OnFontPresetChanged;
             this.AnimationKey = AnimationKey.Expansion;
             UpdateResources();
+        }
+
+        private void OnBindingPropertyChanged(object? s, System.ComponentModel.PropertyChangedEventArgs e)
+        {
+            if (e.PropertyName == nameof(_binding.Text))
+            {
+                SetText(_binding.Text);
+            }
         }
 
         private void SetText(string? newText)
@@ -176,7 +178,7 @@ namespace syrarix.UI.Core
                 
                 using (var p = _textPaint!.Clone())
                 {
-                    p.Color = p.Color.WithAlpha((byte)(255 * opacity));
+                    p.Color = p.Color.WithAlpha((byte)(p.Color.Alpha * opacity));
                     if (blur > 0)
                     {
                         p.ImageFilter = SKImageFilter.CreateBlur(blur, blur);
@@ -184,8 +186,8 @@ namespace syrarix.UI.Core
 
                     var lines = text.Split('\n');
                     float lineHeight = _font!.Size * 1.2f;
-                    // Center vertically-ish
-                    float startY = cy - (lines.Length - 1) * lineHeight / 2f;
+                    // Lines run downward from the first baseline, matching Measure
+                    float startY = cy;
 
                     for(int i=0; i<lines.Length; i++)
                     {
@@ -262,6 +264,7 @@ namespace syrarix.UI.Core
             // back after disposal.
             StyleManager.AnimationChanged -= OnAnimationChanged;
             StyleManager.FontPresetChanged -= OnFontPresetChanged;
+            _binding.PropertyChanged -= OnBindingPropertyChanged;
             _textPaint?.Dispose();
             _font?.Dispose();
             base.Dispose();
