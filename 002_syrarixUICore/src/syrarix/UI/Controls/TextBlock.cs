@@ -155,6 +155,7 @@ namespace syrarix.UI.Controls
                 if (_lineHeightMultiplier != value) 
                 { 
                     _lineHeightMultiplier = value; 
+                    if (_font != null) _lineHeightPixels = (-_font.Metrics.Ascent + _font.Metrics.Descent) * value;
                     _textLayoutInvalid = true; 
                     MarkDirty(); 
                     NeedsLayout?.Invoke(); 
@@ -509,10 +510,12 @@ namespace syrarix.UI.Controls
         private void ProcessBlock(ContainerBlock block, float indentPixels = 0f)
         {
             int orderedCounter = 1;
-            bool isListOrdered = block is ListBlock lb && lb.IsOrdered;
+            var listBlock = block as ListBlock ?? (block is ListItemBlock ? block.Parent as ListBlock : null);
+            bool isListOrdered = listBlock != null && listBlock.IsOrdered;
             // An ordered list that starts at, for example, 3 numbers its items 3, 4, 5. If
             // OrderedStart does not parse, numbering starts at 1.
-            if (block is ListBlock lb2 && lb2.OrderedStart != null && int.TryParse(lb2.OrderedStart, out int start)) orderedCounter = start;
+            if (listBlock != null && listBlock.OrderedStart != null && int.TryParse(listBlock.OrderedStart, out int start)) orderedCounter = start;
+            if (block is ListItemBlock && listBlock != null) orderedCounter += listBlock.IndexOf(block);
 
             bool isFirst = true;
 
