@@ -48,7 +48,8 @@ public sealed class AnalysisModuleHandoff : IDisposable
 			         .Cast<IAnalysisModuleLifecycle>() ??
 			         [])
 		{
-			if (!ReferenceEquals(owner, destination) &&
+			if (owner is not null &&
+			    !ReferenceEquals(owner, destination) &&
 			    !ReferenceEquals(owner, _active) &&
 			    !_departures.ContainsKey(owner))
 				BeginDeparture(owner);
