@@ -578,6 +578,8 @@ public class GradientBinding : BindableBase
 
     private bool? _fixedStepped;
 
+    private bool _userStepped;
+
     // if not null stepped gets ignored and _fixedStepped is used. Used with histogramms
     public bool? FixedStepped
     {
@@ -589,7 +591,7 @@ public class GradientBinding : BindableBase
             var newValue = value;
             // Setting FixedStepped to null brings back the stored stepped value. Setting it to a
             // value forces that value.
-            Stepped = newValue ?? _stepped;
+            Stepped = _userStepped;
         }
     }
 
@@ -599,6 +601,7 @@ public class GradientBinding : BindableBase
         set
         {
             // While FixedStepped has a value, any value assigned here is ignored.
+            _userStepped = value;
             var value2 = _fixedStepped ?? value;
 
             if (_stepped != value2)
