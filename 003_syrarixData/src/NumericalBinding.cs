@@ -152,6 +152,7 @@ public class NumericalBinding : BindableBase
         MinAllowedValue = numericalBinding.MinAllowedValue;
         MaxAllowedValue = numericalBinding.MaxAllowedValue;
         Increment = numericalBinding.Increment;
+        MinValue = double.NegativeInfinity;
         MaxValue = numericalBinding.MaxValue;
         MinValue = numericalBinding.MinValue;
         Unit = numericalBinding.Unit;
@@ -193,13 +194,12 @@ public class NumericalBinding : BindableBase
         if (_defaultSettings != null)
         {
             Increment = _defaultSettings["Increment"];
-            // The current value is restored before the bounds, so it is still clamped by the
-            // current bounds, not the restored ones.
-            CurrentValue = _defaultSettings["InitialValue"];
-            // MaxValue is restored first, so a lower max from the current range could clamp the
-            // restored min.
+            // The bounds are restored before the current value, so it is clamped by the restored
+            // bounds. MinValue is cleared first so the current min cannot clamp the restored max.
+            MinValue = double.NegativeInfinity;
             MaxValue = _defaultSettings["MaxValue"];
             MinValue = _defaultSettings["MinValue"];
+            CurrentValue = _defaultSettings["InitialValue"];
         }
     }
 
