@@ -378,7 +378,7 @@ public class Units
         // Ratios are tried first so that "1 in 50" reads as 0.02 rather than 1 inch. The pattern
         // is not anchored, so a ratio anywhere in the text wins. A bare "12 in" has no second
         // number and falls through to the inch unit.
-        const string ratioPattern = @"([-+]?[0-9]*[.,]?[0-9]+)\s*(:|/|in|over|to)\s*([-+]?[0-9]*[.,]?[0-9]+)";
+        const string ratioPattern = @"([-+]?[0-9]*[.,]?[0-9]+)\s*(:|/|in(?![23]$)|over|to)\s*([-+]?[0-9]*[.,]?[0-9]+)";
         Match ratioMatch = Regex.Match(inputString, ratioPattern, RegexOptions.IgnoreCase);
         if (ratioMatch.Success)
         {
@@ -404,6 +404,10 @@ public class Units
             { "cm2", Unit.CentimeterSq }, { "cms2", Unit.CentimeterSq }, { "centimeter2", Unit.CentimeterSq }, { "centimeters2", Unit.CentimeterSq },
             { "cm 2", Unit.CentimeterSq }, { "cms 2", Unit.CentimeterSq }, { "centimeter 2", Unit.CentimeterSq }, { "centimeters 2", Unit.CentimeterSq },
             { "cm sq", Unit.CentimeterSq }, { "cms sq", Unit.CentimeterSq }, { "centimeter sq", Unit.CentimeterSq }, { "centimeters sq", Unit.CentimeterSq },
+            { "cm3", Unit.CentimeterCube }, { "cms3", Unit.CentimeterCube }, { "centimeter3", Unit.CentimeterCube }, { "centimeters3", Unit.CentimeterCube },
+            { "feet3", Unit.FootCube }, { "ft3", Unit.FootCube },
+            { "yards3", Unit.YardCube }, { "yd3", Unit.YardCube },
+            { "inches3", Unit.InchCube }, { "in3", Unit.InchCube },
             { "°", Unit.Degree }, { "deg", Unit.Degree }, { "degs", Unit.Degree }, { "degree", Unit.Degree }, { "degrees", Unit.Degree },
             { "feet", Unit.Foot }, { "ft", Unit.Foot }, { "'", Unit.Foot },
             { "feet2", Unit.FootSq }, { "ft2", Unit.FootSq }, { "'2", Unit.FootSq },
