@@ -2235,8 +2235,8 @@ namespace syrarix
         }
 
         /// <summary>
-        /// Removes one mesh, or queues the removal during a run. Outside a run the id must be
-        /// present, because the indexer throws for unknown ids.
+        /// Removes one mesh, or queues the removal during a run. Outside a run an id that is not
+        /// present is ignored.
         /// </summary>
         public void Remove(Guid id, bool triggerAnalysis = true)
         {
@@ -2252,6 +2252,9 @@ namespace syrarix
                     return;
                 }
             }
+
+            if (!ContainsKey(id))
+                return;
 
             bool isAnalysisMesh = this[id] is AnalysisMesh;
 

@@ -123,6 +123,37 @@ public sealed class AnalysisRunTests
         Assert.All(afterBake, value => Assert.True(value > 0));
     }
 
+    /// <summary>
+    /// An object added as context and deleted again while a run is in progress leaves only a
+    /// queued removal of an id the manager never registered. The queue is applied once the run
+    /// ends, and the rerun asked for meanwhile still runs, so the manager comes back to idle.
+    /// </summary>
+    [Fact]
+    public void Sunlight_reruns_after_an_object_is_added_and_deleted_during_a_run()
+    {
+        var sunlight = _host.Managers.SunlightManager;
+        Guid added = _host.Doc.Objects.AddMesh(AnalysisHost.Grid(2, 1));
+        bool idle = false;
+        try
+        {
+            Run(sunlight, sunlight.Toggle, whileOn: () =>
+            {
+                sunlight.TriggerAnalysis(new ObjectManagementEventArgs { BaseMeshChanged = true });
+                SyrarixAddContextGeometry.AddObjects(sunlight, new[] { _host.Object(added) }, true);
+                sunlight.Remove(added, false);
+                sunlight.TriggerAnalysis(new ObjectManagementEventArgs { BaseMeshChanged = true });
+                idle = sunlight.WaitForAnalysisIdle(30_000);
+            });
+        }
+        finally
+        {
+            _host.Doc.Objects.Delete(added, true);
+        }
+
+        Assert.True(idle);
+        Assert.False(sunlight.ContainsKey(added));
+    }
+
     [Fact]
     public void Daylight_writes_the_vertical_sky_component_of_the_ground()
     {
