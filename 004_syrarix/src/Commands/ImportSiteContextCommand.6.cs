@@ -686,6 +686,7 @@ namespace syrarix.Commands
                     gridW = (int)Math.Sqrt(originalVertexCount);
                     gridH = gridW;
                     isGridRegular = gridW * gridH == originalVertexCount && gridW >= 2 && gridH >= 2;
+                    if (!isGridRegular) gridW = gridH = 0;
                 }
 
                 int startIdx = combinedBoundaryMesh.Vertices.Count;
