@@ -160,11 +160,18 @@ namespace syrarix.Commands
                 // projection this one may set.
                 ApplyAutomaticLocalTerrainProjection(importOptions, text => RhinoApp.WriteLine(text));
 
-                InitializeImportTransformer(
+                var importTransformer = InitializeImportTransformer(
                     importOptions,
                     transformer,
                     text => RhinoApp.WriteLine(text));
                 UpdateViewportMapProjection(importOptions);
+                var importBoundary = PreparePlotBoundaryForImport(
+                    importPlotBoundary,
+                    transformer,
+                    importTransformer,
+                    docToMeters,
+                    metersToDoc,
+                    doc.ModelAbsoluteTolerance);
 
                 // The token source is owned by the background task, which stops and disposes it in
                 // its finally. It must not be disposed on this path once the task is launched.
@@ -183,7 +190,7 @@ namespace syrarix.Commands
                     {
                         // A null logger and progress callback mean output reaches the user only
                         // through the ThrottledProgress log, not a caller-supplied sink.
-                        if (await ExecuteImportAsync(doc, importLat, importLon, radiusMeters, texMode, transformer, metersToDoc, importPlotBoundary, settings.MapSettings.ApiKey, importOptions, null, cts.Token, null, (info, ct) => ConfirmPointCloudDownloadAsync(doc, info, ct)))
+                        if (await ExecuteImportAsync(doc, importLat, importLon, radiusMeters, texMode, importTransformer, metersToDoc, importBoundary, settings.MapSettings.ApiKey, importOptions, null, cts.Token, null, (info, ct) => ConfirmPointCloudDownloadAsync(doc, info, ct)))
                         {
                             // Saving the location and switching the preview touch the document, so
                             // they are marshalled to the UI thread. They run only when the import
@@ -222,8 +229,8 @@ namespace syrarix.Commands
 
         /// <summary>
         /// Caller-driven entry point. Unlike RunCommand it does not take ImportGate, and it awaits
-        /// the whole import before returning. It also prepares the plot boundary through
-        /// PreparePlotBoundaryForImport, where RunCommand passes the raw curve.
+        /// the whole import before returning. Like RunCommand, it prepares the plot boundary through
+        /// PreparePlotBoundaryForImport.
         /// </summary>
         public static async Task<bool> ImportAsync(RhinoDoc doc, double lat, double lon, double radiusMeters,
             SiteContextFetcher.TextureMode textureMode, SiteContextImportOptions options,
@@ -234,9 +241,9 @@ namespace syrarix.Commands
             {
                 CancellationToken ct = cts.Token;
 
-                // All preparation, including the transformer and layer set-up, runs off the
-                // caller's thread. The values it computes are returned together as one tuple.
-                var prepared = await Task.Run(() =>
+                // All preparation, including the transformer and layer set-up, runs on the
+                // UI thread. The values it computes are returned together as one tuple.
+                (double importLat, double importLon, CoordinateTransformer localImportTransformer, double localMetersToDoc, Curve? localPreparedBoundary, string ApiKey) Prepare()
                 {
                     var localSettings = SyrarixData.GlobalSettings;
                     var localTransformer = InitializeTransformer(localSettings, lat, lon);
@@ -290,7 +297,10 @@ namespace syrarix.Commands
                     SiteContextBaker.InitializeLayers(doc, SiteContextBaker.BakerMode.Composite);
 
                     return (importLat, importLon, localImportTransformer, localMetersToDoc, localPreparedBoundary, localSettings.MapSettings.ApiKey);
-                }, ct);
+                }
+
+                var prepared = default((double importLat, double importLon, CoordinateTransformer localImportTransformer, double localMetersToDoc, Curve? localPreparedBoundary, string ApiKey));
+                await SiteImportUi.InvokeAsync(doc, () => { prepared = Prepare(); }, ct);
 
                 bool imported = await Task.Run(() => ExecuteImportAsync(
                     doc,
