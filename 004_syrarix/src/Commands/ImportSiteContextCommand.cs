@@ -127,6 +127,8 @@ namespace syrarix.Commands
 
                 _ = Task.Run(async () =>
                 {
+                    try
+                    {
                     bool imported = await syrarix.GIS.SiteImportCoordinator.RunImportAsync(
                         doc,
                         importLat,
@@ -143,15 +145,17 @@ namespace syrarix.Commands
                     {
                         await syrarix.GIS.SiteImportUi.InvokeAsync(doc, () => syrarix.GIS.SiteContextApplication.ApplyImportedUiState(doc));
                     }
-
+                    }
+                    finally
+                    {
                     syrarix.Utils.JobCancellationManager.Stop(importCancellation, true);
                     // The token source is disposed on the Rhino UI thread, after the job manager
                     // has been told to stop it.
                     await RhinoApp.InvokeAsync(() => importCancellation.Dispose());
-                    // The gate is released only after the import and the UI update have finished.
-                    // If RunImportAsync or InvokeAsync throws, these lines are never reached and
-                    // the gate stays taken.
+                    // The gate is released only after the import and the UI update have finished,
+                    // including when either of them throws.
                     ImportGate.Release();
+                    }
                 });
 
                 importStarted = true;
