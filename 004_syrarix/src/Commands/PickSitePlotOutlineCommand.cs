@@ -143,6 +143,8 @@ namespace syrarix.Commands
                     {
                         // After an open curve is rejected, the loop prompts again.
                         RhinoApp.WriteLine("Error: Plot Boundary must be a Closed Curve.");
+                        doc.Objects.UnselectAll();
+                        doc.Views.Redraw();
                     }
                 }
             }
