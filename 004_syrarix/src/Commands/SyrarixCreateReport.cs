@@ -243,6 +243,11 @@ public class SyrarixCreateReport : Command
             if (popup.Cancelled)
             {
                 runTempView.Close();
+                sunAnalysisManager.Toggle.Active = initToggle;
+                sunAnalysisManager.StartMonth.CurrentValue = initStartMonth;
+                sunAnalysisManager.StartDay.CurrentValue   = initStartDay;
+                sunAnalysisManager.StartHour.CurrentValue  = initStartHour;
+                sunAnalysisManager.EndHour.CurrentValue    = initEndHour;
                 popup.Close();
                 SyrarixData.GlobalSettings.DisplayValueLabel.Active = initValueLabels;
                 doc.PageUnitSystem = initUnitSystem;
