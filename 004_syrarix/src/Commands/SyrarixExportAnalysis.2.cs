@@ -65,7 +65,9 @@ namespace syrarix.Commands
             // Holds the named-view preview bitmaps owned by this session; the outer finally
             // disposes every one of them.
             ownedNamedViewPreviews = new List<SKBitmap>();
-            var imageNamedViews = new List<NamedViewPicker.Entry>(NamedViewPicker.ListAll(doc));
+            var imageNamedViews = imageCaptureView == null
+                ? new List<NamedViewPicker.Entry>()
+                : new List<NamedViewPicker.Entry>(NamedViewPicker.ListAll(doc));
             var imageNamedViewSnapshots = new List<(string Name, SKBitmap Bitmap)>(imageNamedViews.Count);
             // One preview per named view, captured through the image view; the loop assumes that
             // view is not null whenever named views exist.
