@@ -3,6 +3,7 @@ using syrarix.Data;
 using Rhino;
 using Rhino.Commands;
 using Rhino.Geometry;
+using Rhino.Geometry.Intersect;
 using Rhino.Input;
 using Rhino.Input.Custom;
 using syrarix.Telemetry;
@@ -65,11 +66,14 @@ namespace syrarix.Commands
             {
                 for (int gx = 0; gx < gridW; gx++)
                 {
-                    // Samples sit on grid corners starting at the box minimum, not cell centres; Z
-                    // 0 is only a probe height since the closest point supplies the height.
-                    var pt = new Point3d(originX + gx * cellSize, originY + gy * cellSize, 0);
-                    Point3d closest;
-                    int closestIndex = terrainMesh.ClosestPoint(pt, out closest, double.MaxValue);
+                    // Samples sit on grid corners starting at the box minimum, not cell centres; the
+                    // height comes from a vertical ray cast down from above the box, and the closest
+                    // point is used only where the ray misses the mesh.
+                    var pt = new Point3d(originX + gx * cellSize, originY + gy * cellSize, bb.Max.Z + cellSize);
+                    var ray = new Ray3d(pt, -Vector3d.ZAxis);
+                    double hitT = Intersection.MeshRay(terrainMesh, ray);
+                    Point3d closest = hitT >= 0 ? ray.PointAt(hitT) : Point3d.Unset;
+                    int closestIndex = hitT >= 0 ? 0 : terrainMesh.ClosestPoint(pt, out closest, double.MaxValue);
                     if (closestIndex >= 0)
                     {
                         heightField[gy * gridW + gx] = (float)closest.Z;
