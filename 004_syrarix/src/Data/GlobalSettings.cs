@@ -148,9 +148,8 @@ namespace syrarix.Data
             // Rhino.UI.Dialogs.ShowColorDialog takes a ref Color4f, so build
             // one from the current drawing color and unpack the result.
             var current4f = new Rhino.Display.Color4f(current);
-            // The preview callback writes every interim colour into the target, and nothing
-            // restores the original colour on cancel. Cancelling therefore leaves the last
-            // previewed colour applied.
+            // The preview callback writes every interim colour into the target, so the original
+            // colour is written back on cancel.
             bool accepted = Rhino.UI.Dialogs.ShowColorDialog(
                 null,
                 ref current4f,
@@ -159,6 +158,10 @@ namespace syrarix.Data
             if (accepted)
             {
                 setColor(ToDrawingColor(current4f));
+            }
+            else
+            {
+                setColor(current);
             }
         }
 
@@ -456,6 +459,7 @@ namespace syrarix.Data
             // local one, and the scenario bundle last, so a valid bundle is the final weather
             // state.
             RestorePersistedLocalEpw();
+            hasLocalEpw = !string.IsNullOrWhiteSpace(PersistedLocalEpwContents);
 
             if (!hasLocalEpw && !string.IsNullOrWhiteSpace(PersistedCurrentEpwContents))
             {
@@ -466,8 +470,8 @@ namespace syrarix.Data
             // in effect.
             RestorePersistedWeatherScenario();
 
-            // A local EPW whose load failed was cleared by RestorePersistedLocalEpw, but
-            // hasLocalEpw was computed before that, so the source is still set to Local.
+            // A local EPW whose load failed was cleared by RestorePersistedLocalEpw, and
+            // hasLocalEpw is recomputed after that, so the source is set to Local only when it loaded.
             if (hasLocalEpw)
             {
                 SetClimateDataSource(ClimateDataSourceLocal);
