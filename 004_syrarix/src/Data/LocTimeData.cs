@@ -1754,6 +1754,7 @@ namespace syrarix.Data
                     if (cts.IsCancellationRequested) return;
                     ApplyWeatherScenarioSet(scenarioSet, preserveLocalCurrentWeather, preserveLocalCurrentWeather);
                 }));
+                return;
             }
             catch (OperationCanceledException)
             {
