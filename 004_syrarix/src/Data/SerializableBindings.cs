@@ -59,7 +59,7 @@ namespace syrarix.Data
                     
                     // Both strings of a record must be consumed even when the property is skipped,
                     // or the next name read would land on JSON.
-                    if (property != null && property.CanWrite && property.GetCustomAttribute<PersistableAttribute>() != null)
+                    if (property != null && property.GetCustomAttribute<PersistableAttribute>() != null)
                     {
                         // Deserialize the JSON object
                         var deserializedObj = typeof(BinaryArchiveExtensions)
@@ -96,7 +96,7 @@ namespace syrarix.Data
                         }
                         
                         // Fallback for other types: direct replacement
-                        if (!updated)
+                        if (!updated && property.CanWrite)
                         {
                             // Other types, and bindings whose stored type does not match, replace
                             // the property value outright, and this can set null.
