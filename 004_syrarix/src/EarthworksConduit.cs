@@ -128,11 +128,14 @@ namespace syrarix
                 return;
             }
 
-            // Force a redraw of the viewport (which may land on a background thread).
-            foreach (var view in RhinoDoc.ActiveDoc?.Views)
+            // Force a redraw of the viewport, marshalled onto the UI thread.
+            RhinoApp.InvokeOnUiThread((Action)(() =>
             {
-                view.Redraw();
-            }
+                foreach (var view in RhinoDoc.ActiveDoc?.Views)
+                {
+                    view.Redraw();
+                }
+            }));
         }
 
         /// <summary>
