@@ -287,10 +287,10 @@ namespace syrarix
                 {
                     var p = intersections[i];
                     if (!p.IsValid) continue;
-                    // The distance is measured from the far end, so the hit with the largest
+                    // The distance is measured from the near end, so the hit with the smallest
                     // distance is the one nearest the camera. This code keeps the smallest
-                    // distance, which favours the far-most hit among overlapping grids.
-                    var d = line.To.DistanceTo(p);
+                    // distance, which favours the front-most hit among overlapping grids.
+                    var d = line.From.DistanceTo(p);
                     if (d >= bestDistance) continue;
                     bestDistance = d;
                     bestPoint = p;
