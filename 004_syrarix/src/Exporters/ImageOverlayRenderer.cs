@@ -279,9 +279,9 @@ internal static class ImageOverlayRenderer
         {
             // Total rows are skipped here because the category legend never lists them as names.
             if (r.IsTotalRow) continue;
-            // This counts the raw label's lines, not the result of FormatCategoryLabel, which the
+            // This counts the lines of the result of FormatCategoryLabel, which the
             // category legend actually draws.
-            var lines = (r.Label ?? string.Empty).Split('\n').Length;
+            var lines = FormatCategoryLabel(r.Label ?? string.Empty).Split('\n').Length;
             if (lines > m) m = lines;
         }
         return m;
