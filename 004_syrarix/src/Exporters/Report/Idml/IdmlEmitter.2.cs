@@ -688,9 +688,9 @@ namespace syrarix.Exporters.Report.Idml
 
         private string SwatchRef(Color c)
         {
-            // Colours are cached by full ARGB, so every use of the same colour shares one swatch.
-            // The swatch name and value carry only R, G and B.
-            int argb = c.ToArgb();
+            // Colours are cached by RGB with alpha set opaque, so every use of the same RGB shares
+            // one swatch. The swatch name and value carry only R, G and B.
+            int argb = c.ToArgb() | unchecked((int)0xFF000000);
             if (_swatchPalette.TryGetValue(argb, out string? existing))
             {
                 return existing;
