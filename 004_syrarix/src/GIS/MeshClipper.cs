@@ -69,7 +69,7 @@ namespace syrarix.GIS
                 var extrusion = Surface.CreateExtrusion(boundary, Vector3d.ZAxis * (maxZ - minZ));
                 if (extrusion != null)
                 {
-                    extrusion.Translate(0, 0, minZ);
+                    extrusion.Translate(0, 0, minZ - boundary.PointAtStart.Z);
                     var brep = extrusion.ToBrep();
                     if (brep != null)
                     {
@@ -149,7 +149,7 @@ namespace syrarix.GIS
                     {
                         // Split pieces lie on both sides of the wall; each one is kept only if its
                         // plan footprint passes the containment tests.
-                        if (ShouldKeepMesh(splitMesh, polygonBoundaries, tolerance))
+                        if (IsPieceMostlyInside(splitMesh, polygonBoundaries, tolerance))
                         {
                             resultBag.Add(splitMesh);
                             partKept = true;
@@ -476,6 +476,18 @@ namespace syrarix.GIS
             
             // If it's fully outside, drop it!
             return false;
+        }
+
+        private static bool IsPieceMostlyInside(Mesh piece, List<List<List<double>>> boundaries, double tolerance)
+        {
+            if (piece == null || !piece.IsValid || piece.Faces.Count == 0) return false;
+            int inside = 0;
+            for (int i = 0; i < piece.Faces.Count; i++)
+            {
+                if (IsPointInside(piece.Faces.GetFaceCenter(i), boundaries, tolerance))
+                    inside++;
+            }
+            return inside * 2 > piece.Faces.Count;
         }
 
         private static bool MeshIntersectsBoundary(Mesh mesh, List<List<List<double>>> boundaries, double tolerance)
