@@ -230,7 +230,9 @@ namespace syrarix.GIS
                 double[]? ts = c.DivideByCount(20, true);
                 if (ts != null)
                 {
-                    polys.Add(new Polyline(ts.Select(param => c.PointAt(param))));
+                    var pts = ts.Select(param => c.PointAt(param)).ToList();
+                    if (c.IsClosed && pts.Count > 0) pts.Add(pts[0]);
+                    polys.Add(new Polyline(pts));
                 }
             }
             return polys;
@@ -470,7 +472,9 @@ namespace syrarix.GIS
                                     double[]? ts = part.DivideByCount(Math.Max(20, (int)part.GetLength()), true);
                                     if (ts != null)
                                     {
-                                        output.Add(new Polyline(ts.Select(param => part.PointAt(param))));
+                                        var pts = ts.Select(param => part.PointAt(param)).ToList();
+                                        if (part.IsClosed && pts.Count > 0) pts.Add(pts[0]);
+                                        output.Add(new Polyline(pts));
                                     }
                                 }
                             }
@@ -538,6 +542,7 @@ namespace syrarix.GIS
                 if (transformer is null) return roof;
                 if (feature.Geometry?.CoordinatesAsArray is not { Count: > 0 } coords) return roof;
                 if (coords[0] is not JArray { Count: > 0 } ring0 || ring0[0] is not JArray p0) return roof;
+                if (p0.First is JArray firstPoint) p0 = firstPoint;
 
                 if (feature.GetRoofDirection() is { } az)
                 {

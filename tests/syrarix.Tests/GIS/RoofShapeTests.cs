@@ -1,4 +1,8 @@
+using Newtonsoft.Json.Linq;
+using Rhino.DocObjects;
+using Rhino.Geometry;
 using syrarix.Core.GIS;
+using syrarix.GIS;
 
 namespace syrarix.Tests.GIS;
 
@@ -36,6 +40,26 @@ public class RoofShapeTests
         Assert.Equal(1.0, Math.Abs(box.AxisX * c + box.AxisY * s), 6);
         Assert.Equal(10 * c - 4 * s, box.CenterX, 6);
         Assert.Equal(10 * s + 4 * c, box.CenterY, 6);
+    }
+
+    [Fact]
+    public void MultipolygonBuilding_WithARoofDirection_IsBuiltWithItsRoof()
+    {
+        // a 20 m square as the one polygon of a multipolygon, its skillion roof falling to the east
+        double d = 20 / 111320.0;
+        var ring = new JArray(new[] { (0, 0), (1, 0), (1, 1), (0, 1), (0, 0) }
+            .Select(p => new JArray(SiteServer.Lon + p.Item1 * d, SiteServer.Lat + p.Item2 * d)));
+        var feature = Building(("height", "12"), ("roof:shape", "skillion"), ("roof:height", "3"), ("roof:direction", "90"));
+        feature.Geometry = new GeoJsonGeometry { Type = GeoJsonGeometry.TypeMultiPolygon, Coordinates = new JArray { new JArray { ring } } };
+
+        var meshes = new List<Mesh>();
+        OsmGeometryProcessor.ProcessFeature(0.01, feature, 1.0, SiteServer.SiteTransformer(), new ObjectAttributes(), meshes.Add);
+
+        var mesh = Assert.Single(meshes);
+        var box = mesh.GetBoundingBox(true);
+        Assert.Equal((0, 12), (Math.Round(box.Min.Z, 3), Math.Round(box.Max.Z, 3)));
+        // the roof's high edge is the west one
+        Assert.All(mesh.Vertices.Where(v => v.Z > 11.9), v => Assert.True(v.X < box.Center.X));
     }
 
     [Theory]
