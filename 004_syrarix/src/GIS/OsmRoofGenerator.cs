@@ -954,7 +954,7 @@ namespace syrarix.GIS
             int count = poly.Count;
             if (poly.IsClosed && count > 0) count--;
 
-            int reflexIdx = idx2;
+            int reflexIdx = idx2 - reflexIndices[0] == count - 1 ? reflexIndices[0] : idx2;
             int farIdx = (reflexIdx + 3) % count;
 
             var poly1 = new Polyline();
