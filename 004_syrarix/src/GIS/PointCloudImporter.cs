@@ -1681,7 +1681,7 @@ namespace syrarix.GIS
         {
             if (string.Equals(extension, ".csv", StringComparison.OrdinalIgnoreCase))
             {
-                return line.Split(new[] { ',', ';', '\t' }, StringSplitOptions.RemoveEmptyEntries)
+                return line.Split(line.IndexOf(';') >= 0 ? new[] { ';', '\t' } : new[] { ',', ';', '\t' }, StringSplitOptions.RemoveEmptyEntries)
                     .Select(field => field.Trim())
                     .Where(field => field.Length > 0)
                     .ToArray();

@@ -208,6 +208,7 @@ public sealed class SiteImportTests : IDisposable
     [InlineData("xyz")]
     [InlineData("ply")]
     [InlineData("e57")]
+    [InlineData("csv")]
     public void LocalPointCloud_IsAddedAsOneCloudOfItsPoints(string format)
     {
         var points = new[] { (10.0, 20.0, 3.0), (12.0, 22.0, 4.0), (14.0, 24.0, 5.0) };
@@ -218,6 +219,8 @@ public sealed class SiteImportTests : IDisposable
             "xyz" => Encoding.ASCII.GetBytes(string.Join("\n", points.Select(p => FormattableString.Invariant($"{p.Item1} {p.Item2} {p.Item3} 200 100 50")))),
             "ply" => Encoding.ASCII.GetBytes("ply\nformat ascii 1.0\nelement vertex 3\nproperty float x\nproperty float y\nproperty float z\nend_header\n"
                 + string.Join("\n", points.Select(p => FormattableString.Invariant($"{p.Item1} {p.Item2} {p.Item3}"))) + "\n"),
+            // semicolons between the fields and decimal commas, as a European spreadsheet writes them
+            "csv" => Encoding.ASCII.GetBytes(string.Join("\n", points.Select(p => FormattableString.Invariant($"{p.Item1:0.0};{p.Item2:0.0};{p.Item3:0.0}").Replace('.', ',')))),
             _ => E57(points),
         });
 
