@@ -111,13 +111,14 @@ public class MapPanMouseCallback : MouseCallback
             return;
 
         Point3d worldPt = GetWorldPoint(e);
-        // Releasing off the ground plane returns here with _isPanning still set and the preview
-        // left showing.
-        if (worldPt == Point3d.Unset)
-            return;
 
         // To pan, we move the origin by the OPPOSITE direction of the drag
-        Vector3d drag = (_lastWorldPoint - worldPt) * GetDocToMetersScale(e);
+        Vector3d drag = Vector3d.Zero;
+        if (worldPt != Point3d.Unset)
+            drag = (_lastWorldPoint - worldPt) * GetDocToMetersScale(e);
+        // Releasing off the ground plane ends the pan and commits the drag last previewed.
+        else if (SyrarixData.MapTileViewerConduit.PreviewOrigin.IsValid)
+            drag = SyrarixData.MapTileViewerConduit.PreviewOrigin - SyrarixData.GlobalSettings.MapSettings.OriginPoint.ToRhinoPoint();
 
         // Tiny drags, such as a plain click, leave the origin and the project location untouched.
         if (!drag.IsTiny())
