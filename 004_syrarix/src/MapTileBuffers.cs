@@ -167,10 +167,9 @@ namespace syrarix
 
         public void UpdateTexture(byte[] pixels, int width, int height)
         {
-            // Sub-updates keep the existing texture only when the size matches. This path does not
-            // check the combined flag, so a size-matched float texture is written through the byte
-            // update.
-            if (TextureId != 0 && width == _texWidth && height == _texHeight)
+            // Sub-updates keep the existing texture only when the size matches and it is a byte
+            // texture; a combined float texture is reallocated as a byte texture.
+            if (TextureId != 0 && width == _texWidth && height == _texHeight && !_colorTextureIsCombined)
             {
                 UpdateTexturePixels(pixels, width, height);
                 return;
@@ -179,6 +178,7 @@ namespace syrarix
             _texWidth = width;
             _texHeight = height;
             AllocateNewTexture(pixels, width, height);
+            _colorTextureIsCombined = false;
         }
     }
 }
