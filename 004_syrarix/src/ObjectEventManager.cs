@@ -805,13 +805,18 @@ namespace syrarix
                     StatusBar.ShowProgressMeter(0, 100, "Processing", true, false);
                 }
 
-                // Only the first event's transform is checked. The result is applied to every
-                // Transformed and Copied event in this pass.
-                var firstEvent = _eventHandlingQueue.Peek();
+                // Every queued Transformed and Copied event's transform is checked. The result is
+                // applied to every Transformed and Copied event in this pass.
                 var hasNonUniformTransform = false;
-                if (firstEvent.Operation == OperationEnum.Transformed && firstEvent.Transform != Transform.Unset)
+                foreach (var queuedEvent in _eventHandlingQueue)
                 {
-                    var xform = firstEvent.Transform;
+                    if ((queuedEvent.Operation != OperationEnum.Transformed && queuedEvent.Operation != OperationEnum.Copied)
+                        || queuedEvent.Transform == Transform.Unset)
+                    {
+                        continue;
+                    }
+
+                    var xform = queuedEvent.Transform;
                     const double tolerance = 2.3283064365386963e-10;
                     // The column lengths of the 3x3 part are the scale along each axis. Any axis
                     // differing from 1 beyond the tolerance means the BVH cannot be reused under a
@@ -820,7 +825,8 @@ namespace syrarix
                     var sx = Math.Sqrt(xform.M00 * xform.M00 + xform.M10 * xform.M10 + xform.M20 * xform.M20);
                     var sy = Math.Sqrt(xform.M01 * xform.M01 + xform.M11 * xform.M11 + xform.M21 * xform.M21);
                     var sz = Math.Sqrt(xform.M02 * xform.M02 + xform.M12 * xform.M12 + xform.M22 * xform.M22);
-                    hasNonUniformTransform = Math.Abs(sx - 1.0) > tolerance
+                    hasNonUniformTransform = hasNonUniformTransform
+                        || Math.Abs(sx - 1.0) > tolerance
                         || Math.Abs(sy - 1.0) > tolerance
                         || Math.Abs(sz - 1.0) > tolerance;
                 }
