@@ -66,10 +66,6 @@ internal class ObjectGripsMouseCallback : MouseCallback
 
         if (_dragging && _current != null)
         {
-            // Screen Y grows downward, so a positive value means the mouse moved up; it only picks
-            // the sign of the vertical change.
-            int deltaY = _lastMouse.Y - e.ViewportPoint.Y;
-
             var viewport = e.View.ActiveViewport;
             var fromNearLine = viewport.ClientToWorld(_lastMouse);
             var toNearLine = viewport.ClientToWorld(e.ViewportPoint);
@@ -108,13 +104,13 @@ internal class ObjectGripsMouseCallback : MouseCallback
                         _current.SetPosition(s.X, s.Y, 0);
                         break;
                     case 6:
-                        // zMove.Length has no sign, so the up or down screen direction supplies
-                        // it. For example, 10 units of camera-plane travel with the mouse moving
-                        // up gives +10.
-                        _current.SetHeight(deltaY > 0 ? zMove.Length : -zMove.Length);
+                        // Only the part of the camera-plane travel along the camera up direction
+                        // counts, with its sign. For example, 10 units of camera-plane travel with
+                        // the mouse moving straight up gives +10.
+                        _current.SetHeight(zMove * viewport.CameraUp);
                         break;
                     case 7:
-                        _current.SetPosition(0, 0, deltaY > 0 ? zMove.Length : -zMove.Length);
+                        _current.SetPosition(0, 0, zMove * viewport.CameraUp);
                         break;
                 }
                 // Each move applies only the change since the previous event, so the reference
@@ -131,12 +127,12 @@ internal class ObjectGripsMouseCallback : MouseCallback
             switch (face)
             {
                 case 0:
-                    _current.SetPosition(0, 0, deltaY > 0 ? zMove.Length : -zMove.Length);
-                    _current.DragVector += new Vector3d(0, 0, deltaY > 0 ? zMove.Length : -zMove.Length);
+                    _current.SetPosition(0, 0, zMove * viewport.CameraUp);
+                    _current.DragVector += new Vector3d(0, 0, zMove * viewport.CameraUp);
                     break;
                 case 1:
-                    _current.SetHeight(deltaY > 0 ? zMove.Length : -zMove.Length);
-                    _current.DragVector += new Vector3d(0, 0, deltaY > 0 ? zMove.Length : -zMove.Length);
+                    _current.SetHeight(zMove * viewport.CameraUp);
+                    _current.DragVector += new Vector3d(0, 0, zMove * viewport.CameraUp);
                     break;
                 case 2:
                 case 3:
