@@ -95,8 +95,15 @@ namespace OpenGL.PlatformGL
         /// The "glGenerateTextureMipmap" export is not the same as glGenerateMipmap used elsewhere;
         /// names not declared here are resolved at runtime in GetProc.
         /// </summary>
-        [DllImport(OPENGL_LIB, EntryPoint = "glGenerateTextureMipmap")]
-        public static extern void glGenerateTextureMipmap(UInt32 texture);
+        public static void glGenerateTextureMipmap(UInt32 texture)
+        {
+            var proc = wglGetProcAddress("glGenerateTextureMipmap");
+            if (proc == IntPtr.Zero)
+                throw new EntryPointNotFoundException("glGenerateTextureMipmap");
+            Marshal.GetDelegateForFunctionPointer<GenerateTextureMipmapFn>(proc)(texture);
+        }
+
+        delegate void GenerateTextureMipmapFn(UInt32 texture);
 
         [DllImport(OPENGL_LIB, EntryPoint = "glFinish")]
         public static extern void glFinish();
