@@ -166,10 +166,10 @@ namespace OpenGL
                         GLWrapper.glUniform4f(location, vector4Value.R, vector4Value.G, vector4Value.B, vector4Value.A);
                         break;
                     case Transform matrix4Value:
-                        // Passing true to ToFloatArray gives the row-major Transform as
+                        // Passing false to ToFloatArray gives the row-major Transform as
                         // column-major data, which is the order GL expects when the transpose flag
                         // is false.
-                        GLWrapper.glUniformMatrix4fv(location, 1, false, matrix4Value.ToFloatArray(true));
+                        GLWrapper.glUniformMatrix4fv(location, 1, false, matrix4Value.ToFloatArray(false));
                         break;
                     case int[] intArrayValue:
                         GLWrapper.glUniform1iv(location, intArrayValue.Length, intArrayValue);
@@ -186,7 +186,7 @@ namespace OpenGL
                         GLWrapper.glUniform4fv(location, vector4ArrayValue.Length, vector4ArrayValue.SelectMany(v => new[] { v.R, v.G, v.B, v.A }).ToArray());
                         break;
                     case Transform[] matrix4ArrayValue:
-                        GLWrapper.glUniformMatrix4fv(location, matrix4ArrayValue.Length, false, matrix4ArrayValue.SelectMany(m => m.ToFloatArray(true)).ToArray());
+                        GLWrapper.glUniformMatrix4fv(location, matrix4ArrayValue.Length, false, matrix4ArrayValue.SelectMany(m => m.ToFloatArray(false)).ToArray());
                         break;
 
                     case SamplerUniformData samplerValue:
