@@ -231,6 +231,7 @@ void main()
     private readonly Dictionary<Guid, JpcPointCloudRenderer> _assetRenderersById = new();
     private readonly List<DrawRequest> _drawRequests = new();
     private readonly HashSet<Guid> _queuedIds = new();
+    private readonly HashSet<Guid> _replacingIds = new();
 
     private int _appearanceVersion;
     private uint _loadedDocumentSerialNumber;
@@ -840,7 +841,15 @@ void main()
             return;
         }
 
-        RemoveObjectState(e.ObjectId, true);
+        // The host raises a delete for the old object during a replace; that object keeps its
+        // appearance.
+        bool replacing;
+        lock (_stateLock)
+        {
+            replacing = _replacingIds.Remove(e.ObjectId);
+        }
+
+        RemoveObjectState(e.ObjectId, !replacing);
     }
 
     private void OnObjectReplaced(object sender, RhinoReplaceObjectEventArgs e)
@@ -852,7 +861,16 @@ void main()
 
         // A replaced object keeps its appearance but loses its cached buffers, which point at the
         // old geometry.
-        RemoveObjectState(e.OldRhinoObject?.Id ?? e.ObjectId, removeAppearance: false);
+        Guid replacedId = e.OldRhinoObject?.Id ?? e.ObjectId;
+        if (replacedId != Guid.Empty)
+        {
+            lock (_stateLock)
+            {
+                _replacingIds.Add(replacedId);
+            }
+        }
+
+        RemoveObjectState(replacedId, removeAppearance: false);
     }
 
     private void OnDocumentClosed(object sender, DocumentEventArgs e)
