@@ -140,9 +140,9 @@ namespace syrarix.SceneGeneration
 
         private static bool IsWorldZ(Plane plane)
         {
-            // World-Z means the Z axis is parallel (either direction) and the X axis lies within
+            // World-Z means the Z axis points the same way as world Z and the X axis lies within
             // about 0.00014 degrees of world X, in either direction.
-            return plane.ZAxis.IsParallelTo(Vector3d.ZAxis, 1e-06) != 0
+            return plane.ZAxis.IsParallelTo(Vector3d.ZAxis, 1e-06) == 1
                 && Math.Abs(plane.XAxis * Vector3d.XAxis) > 0.999999;
         }
 
@@ -169,7 +169,6 @@ namespace syrarix.SceneGeneration
             if (!bbox.IsValid)
                 bbox = base.GetBoundingBox(viewport);
 
-            viewport?.SetClippingPlanes(bbox);
             return bbox;
         }
 
