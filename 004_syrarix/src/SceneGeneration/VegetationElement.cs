@@ -2848,6 +2848,7 @@ namespace syrarix.SceneGeneration
                 // If the user scales the tree, we want to rebuild it with new params to prevent flattening/distortion
                 _params.CrownWidth *= Math.Max(scaleX, scaleY);
                 _params.Height *= scaleZ;
+                _plane = TransformPlacementPlane(_plane, transform);
 
                 _alternateCombined = null;
                 _alternateTrunk = null;

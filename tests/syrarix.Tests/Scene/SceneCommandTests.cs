@@ -55,6 +55,25 @@ public class SceneCommandTests
     }
 
     [Fact]
+    public void A_tree_scaled_about_another_point_is_rebuilt_where_the_scale_puts_its_base()
+    {
+        var before = Trees().Select(t => t.Id).ToHashSet();
+        Assert.True(StandInHost.RunScript("syrarixAddTree 14,-14,0 \"\"", false));
+        var tree = Assert.Single(Trees(), t => !before.Contains(t.Id));
+        var origin = tree.Origin;
+        double height = tree.Parameters.Height;
+
+        // Twice the size about the world origin: the base moves twice as far out.
+        Assert.Equal(tree.Id, _host.Doc.Objects.Transform(tree.Id, Transform.Scale(Point3d.Origin, 2), true));
+
+        var scaled = (VegetationElement)_host.Doc.Objects.FindId(tree.Id);
+        Assert.Equal(2 * height, scaled.Parameters.Height, 6);
+        Assert.True(scaled.Origin.DistanceTo(2 * origin) < 1e-6, $"{scaled.Origin} {origin}");
+        Assert.InRange(scaled.MeshGeometry.GetBoundingBox(true).Center.X, 2 * origin.X - 1, 2 * origin.X + 1);
+        Remove(new[] { tree.Id });
+    }
+
+    [Fact]
     public void AddVegetation_on_a_selected_curve_plants_a_tree_line_along_it()
     {
         var curve = _host.Doc.Objects.AddCurve(new LineCurve(new Point3d(-30, 30, 0), new Point3d(30, 30, 0)));
