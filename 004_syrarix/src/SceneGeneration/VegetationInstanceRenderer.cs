@@ -594,7 +594,7 @@ internal sealed class VegetationInstanceRenderer : IDisposable
             buffers.EnsurePrototypeMeshes(prototype, _program);
             // Mesh buffers are still checked when transforms are unchanged, so a swapped prototype
             // gets rebuilt.
-            if (transformsChanged)
+            if (transformsChanged || buffers.InstanceCount <= 0)
                 buffers.UploadInstances(transforms);
         }
 
@@ -908,7 +908,7 @@ internal sealed class VegetationInstanceRenderer : IDisposable
 
     /// <summary>
     /// Static and keyed by mesh reference, so a mesh shared across variants, pools and renderers is
-    /// uploaded once. It is not synchronized and assumes the GL thread.
+    /// uploaded once. Access is locked on the entry dictionary, because finalizers may release.
     /// </summary>
     private static class SharedMeshBuffers
     {
@@ -921,72 +921,81 @@ internal sealed class VegetationInstanceRenderer : IDisposable
             ibo = 0;
             indexCount = 0;
 
-            if (_entries.TryGetValue(mesh, out Entry entry))
+            lock (_entries)
             {
-                // Every successful acquire must be matched by exactly one Release, or the buffers
-                // are never freed.
-                entry.RefCount++;
+                if (_entries.TryGetValue(mesh, out Entry entry))
+                {
+                    // Every successful acquire must be matched by exactly one Release, or the buffers
+                    // are never freed.
+                    entry.RefCount++;
+                    vboVertices = entry.VboVertices;
+                    vboNormals = entry.VboNormals;
+                    ibo = entry.Ibo;
+                    indexCount = entry.IndexCount;
+                    return true;
+                }
+
+                if (mesh.Normals.Count != mesh.Vertices.Count)
+                    mesh.Normals.ComputeNormals();
+
+                // ToIntArray(true) returns triangles only, splitting quads, so the data matches the
+                // GL_TRIANGLES draw.
+                var faces = mesh.Faces.ToIntArray(true);
+                if (faces == null || faces.Length == 0)
+                    return false;
+
+                entry = new Entry { RefCount = 1, IndexCount = faces.Length };
+
+                OpenGL.GLWrapper.glGenBuffers(1, out uint[] vertices);
+                entry.VboVertices = vertices[0];
+                OpenGL.GLWrapper.glBindBuffer(GlArrayBuffer, entry.VboVertices);
+                // Assumes the vertex array pointer gives packed single-precision xyz; the size is
+                // count times 12 bytes.
+                OpenGL.GLWrapper.glBufferData(GlArrayBuffer, mesh.Vertices.Count * 3 * sizeof(float), mesh.GetVertexArrayPointer(), GlStaticDraw);
+
+                OpenGL.GLWrapper.glGenBuffers(1, out uint[] normals);
+                entry.VboNormals = normals[0];
+                OpenGL.GLWrapper.glBindBuffer(GlArrayBuffer, entry.VboNormals);
+                OpenGL.GLWrapper.glBufferData(GlArrayBuffer, mesh.Normals.Count * 3 * sizeof(float), mesh.GetNormalsArrayPointer(), GlStaticDraw);
+
+                OpenGL.GLWrapper.glGenBuffers(1, out uint[] indices);
+                entry.Ibo = indices[0];
+                OpenGL.GLWrapper.glBindBuffer(GlElementArrayBuffer, entry.Ibo);
+                unsafe
+                {
+                    fixed (int* ptr = faces)
+                        OpenGL.GLWrapper.glBufferData(GlElementArrayBuffer, faces.Length * sizeof(int), (IntPtr)ptr, GlStaticDraw);
+                }
+
+                _entries[mesh] = entry;
                 vboVertices = entry.VboVertices;
                 vboNormals = entry.VboNormals;
                 ibo = entry.Ibo;
                 indexCount = entry.IndexCount;
                 return true;
             }
-
-            if (mesh.Normals.Count != mesh.Vertices.Count)
-                mesh.Normals.ComputeNormals();
-
-            // ToIntArray(true) returns triangles only, splitting quads, so the data matches the
-            // GL_TRIANGLES draw.
-            var faces = mesh.Faces.ToIntArray(true);
-            if (faces == null || faces.Length == 0)
-                return false;
-
-            entry = new Entry { RefCount = 1, IndexCount = faces.Length };
-
-            OpenGL.GLWrapper.glGenBuffers(1, out uint[] vertices);
-            entry.VboVertices = vertices[0];
-            OpenGL.GLWrapper.glBindBuffer(GlArrayBuffer, entry.VboVertices);
-            // Assumes the vertex array pointer gives packed single-precision xyz; the size is
-            // count times 12 bytes.
-            OpenGL.GLWrapper.glBufferData(GlArrayBuffer, mesh.Vertices.Count * 3 * sizeof(float), mesh.GetVertexArrayPointer(), GlStaticDraw);
-
-            OpenGL.GLWrapper.glGenBuffers(1, out uint[] normals);
-            entry.VboNormals = normals[0];
-            OpenGL.GLWrapper.glBindBuffer(GlArrayBuffer, entry.VboNormals);
-            OpenGL.GLWrapper.glBufferData(GlArrayBuffer, mesh.Normals.Count * 3 * sizeof(float), mesh.GetNormalsArrayPointer(), GlStaticDraw);
-
-            OpenGL.GLWrapper.glGenBuffers(1, out uint[] indices);
-            entry.Ibo = indices[0];
-            OpenGL.GLWrapper.glBindBuffer(GlElementArrayBuffer, entry.Ibo);
-            unsafe
-            {
-                fixed (int* ptr = faces)
-                    OpenGL.GLWrapper.glBufferData(GlElementArrayBuffer, faces.Length * sizeof(int), (IntPtr)ptr, GlStaticDraw);
-            }
-
-            _entries[mesh] = entry;
-            vboVertices = entry.VboVertices;
-            vboNormals = entry.VboNormals;
-            ibo = entry.Ibo;
-            indexCount = entry.IndexCount;
-            return true;
         }
 
         public static void Release(Rhino.Geometry.Mesh mesh)
         {
-            if (mesh == null || !_entries.TryGetValue(mesh, out Entry entry))
+            if (mesh == null)
                 return;
 
-            // Buffers are queued for deletion only when the last holder releases; earlier releases
-            // just decrement the count.
-            if (--entry.RefCount > 0)
-                return;
+            lock (_entries)
+            {
+                if (!_entries.TryGetValue(mesh, out Entry entry))
+                    return;
 
-            _entries.Remove(mesh);
-            GLResourceManager.BuffersToDelete.Enqueue(entry.VboVertices);
-            GLResourceManager.BuffersToDelete.Enqueue(entry.VboNormals);
-            GLResourceManager.BuffersToDelete.Enqueue(entry.Ibo);
+                // Buffers are queued for deletion only when the last holder releases; earlier releases
+                // just decrement the count.
+                if (--entry.RefCount > 0)
+                    return;
+
+                _entries.Remove(mesh);
+                GLResourceManager.BuffersToDelete.Enqueue(entry.VboVertices);
+                GLResourceManager.BuffersToDelete.Enqueue(entry.VboNormals);
+                GLResourceManager.BuffersToDelete.Enqueue(entry.Ibo);
+            }
         }
 
         private sealed class Entry
