@@ -166,7 +166,7 @@ namespace syrarix.Services
 						: "Version " + CurrentVersion.Text + " is up to date";
                 });
             }
-            catch (OperationCanceledException)
+            catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
             {
                 SetOnUiThread(() =>
                 {
