@@ -1044,7 +1044,7 @@ namespace syrarix
             if (SyrarixData.MouseCallback?.IsTerrainValueLabel == true)
                 return;
 
-            if (SyrarixData.MouseCallback.Enabled)
+            if (SyrarixData.MouseCallback?.Enabled == true)
             {
                 var view = SyrarixData.MouseCallback.LastView;
                 if (view != null && e.Viewport.Id == view.ActiveViewport.Id)
