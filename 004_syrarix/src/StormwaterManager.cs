@@ -736,6 +736,7 @@ class StormwaterManager : AnalysisManager, IStormwaterManager, IAnalysisStatisti
 
                 ClearSnapshotRecordingStateLocked(destroyNative: true);
                 _solver?.Dispose();
+                _solver = null;
 
                 _activePersistedRecording = recording;
                 _terrain = terrain;
@@ -2836,9 +2837,12 @@ class StormwaterManager : AnalysisManager, IStormwaterManager, IAnalysisStatisti
             Toggle.Active = true;
 
         // These calls throw when no solver exists. StartSimulationCore may have returned early
-        // without creating one.
-        SetOpenBoundaries();
-        SetRainRate((float)RainIntensity.CurrentValue);
+        // without creating one, so they run only when a solver exists.
+        if (_solver is not null)
+        {
+            SetOpenBoundaries();
+            SetRainRate((float)RainIntensity.CurrentValue);
+        }
     }
 
     private void OffsetTerrainToWorldZ(float[] terrain)
@@ -3880,6 +3884,7 @@ class StormwaterManager : AnalysisManager, IStormwaterManager, IAnalysisStatisti
                 // in the solver.
                 _solver?.UpdateTerrain(CreateSolverTerrainInMeters(terrain));
                 _solver?.SetSurfaceTypes(_surfaceTypes);
+                _statisticsMaskUploaded = false;
 
                 // Reseed flowline particles against the new terrain so they
                 // stay on screen instead of sliding into holes after the move.
