@@ -1134,6 +1134,7 @@ void main()
             DrawOrQueueSelectionOverlayIfNeeded(e, analysisMesh, buffers, displayTransform);
             e.Display.DisplayPipelineAttributes.FrontDiffuse = Color.White;
             e.DrawObject = true;
+            return;
         }
         else
             {
