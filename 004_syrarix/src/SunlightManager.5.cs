@@ -329,10 +329,14 @@ internal partial class SunlightManager : AnalysisManager, ISunlightManager
             _dayModeEndHour = EndHour.CurrentValue;
             UpdateShadowHourConstraints();
         }
-        else
+        else if (!SeasonMode.Active && !ShadowMode.Active && !double.IsNaN(_dayModeStartHour) && !double.IsNaN(_dayModeEndHour))
         {
             // Leaving seasonal mode puts back the hours saved when it was entered.
             RestoreDayModeHourRange();
+        }
+        else
+        {
+            UpdateShadowHourConstraints();
         }
 
         if (IsSeasonalAnalysisModeActive() && (_seasonalAnalysisPaused || _seasonalAnalysisCompleted))
