@@ -432,11 +432,10 @@ namespace syrarix
         private double[] GetAnnualDailyEnergy(double latitude, double longitude,
             int startHour, int endHour, int minuteStep, int sky)
         {
-            // Cache key for the yearly per-day energy table. startHour and endHour are not part of
-            // the key, so a table built for one hour window is returned for any other window at
-            // the same location, step, sky and north.
+            // Cache key for the yearly per-day energy table. It covers location, hour window,
+            // step, sky and north, so a table is reused only for the same inputs.
             string key = FormattableString.Invariant(
-                $"{latitude:F4}|{longitude:F4}|{minuteStep}|{sky}|{ProjectNorthDegrees:F2}");
+                $"{latitude:F4}|{longitude:F4}|{startHour}|{endHour}|{minuteStep}|{sky}|{ProjectNorthDegrees:F2}");
 
             lock (_annualDailyEnergyLock)
             {
