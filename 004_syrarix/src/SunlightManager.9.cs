@@ -425,7 +425,7 @@ namespace syrarix
                             _sunEnergyWeights = compact.Weights;
                         }
                         _totalClearSkyEnergy = isE ? totalEnergy : 0.0;
-                        if (EnergyMode.Active)
+                        if (isE)
                             _colors = GenerateEnergyValueColors(EnergyColorLutSize, niceMaxEnergy, eSorted!, eStart, eEnd);
                         else
                         {
