@@ -18,7 +18,8 @@ namespace syrarix
     {
       // The prompt is static, so the last request is offered as the default the next time the
       // command runs.
-      Rhino.Input.RhinoGet.GetString("Tell syrarix what to do", true, ref _lastPrompt);
+      var rc = Rhino.Input.RhinoGet.GetString("Tell syrarix what to do", true, ref _lastPrompt);
+      if (rc == Result.Cancel) return rc;
 
       if (string.IsNullOrWhiteSpace(_lastPrompt)) return Result.Cancel;
 
