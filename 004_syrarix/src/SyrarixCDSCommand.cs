@@ -105,8 +105,12 @@ namespace syrarix
             RhinoApp.WriteLine($"Weather Generation Complete. TZ used: {tzOffset}");
           });
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+          RhinoApp.InvokeOnUiThread(() =>
+          {
+            RhinoApp.WriteLine($"Weather Generation failed: {ex.Message}");
+          });
         }
       });
 
