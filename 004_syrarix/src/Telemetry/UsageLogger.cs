@@ -97,6 +97,8 @@ namespace syrarix.Telemetry
         /// moment it opened; every active minute adds one minute to every key.
         /// </summary>
         readonly ConcurrentDictionary<string, DateTime> _activeTimes = new ConcurrentDictionary<string, DateTime>();
+        // Windows closed by Unregister; one opens again when its owner registers while its binding is still active.
+        readonly ConcurrentDictionary<string, byte> _unregisteredTimes = new ConcurrentDictionary<string, byte>();
 
         // Per-instance binding subscriptions, keyed by the attributed instance.
         readonly ConcurrentDictionary<object, List<(INotifyPropertyChanged binding, PropertyChangedEventHandler handler)>> _subscriptions
@@ -300,6 +302,12 @@ namespace syrarix.Telemetry
 
                 notifier.PropertyChanged += handler;
                 subs.Add((notifier, handler));
+
+                if (bindingObject is BooleanBinding { Active: true }
+                    && _unregisteredTimes.TryRemove(attribute.EventName + "_Time", out _))
+                {
+                    _activeTimes[attribute.EventName + "_Time"] = DateTime.UtcNow;
+                }
             }
 
             // An instance with no attributed bindings is not stored, so a later Register call
@@ -326,6 +334,30 @@ namespace syrarix.Telemetry
             if (!_subscriptions.TryRemove(instance, out List<(INotifyPropertyChanged binding, PropertyChangedEventHandler handler)>? subs))
             {
                 return;
+            }
+
+            // Close any time window still open for this owner's boolean bindings.
+            foreach (PropertyInfo property in instance.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance))
+            {
+                LogUsageAttribute attribute = property.GetCustomAttribute<LogUsageAttribute>();
+
+                if (attribute == null
+                    || !IsValidEventName(attribute.EventName))
+                {
+                    continue;
+                }
+
+                try
+                {
+                    if (property.GetValue(instance) is BooleanBinding boolBinding && boolBinding.Active
+                        && _activeTimes.TryRemove(attribute.EventName + "_Time", out _))
+                    {
+                        _unregisteredTimes[attribute.EventName + "_Time"] = 0;
+                    }
+                }
+                catch
+                {
+                }
             }
 
             foreach ((INotifyPropertyChanged binding, PropertyChangedEventHandler handler) in subs)
@@ -583,6 +615,7 @@ namespace syrarix.Telemetry
             _pendingEntries.Clear();
             _usageCounts.Clear();
             _activeTimes.Clear();
+            _unregisteredTimes.Clear();
             _pendingTimes.Clear();
             _usageTimes.Clear();
             // BeginSession also resets minute tracking, so totals and active minutes restart
