@@ -50,6 +50,7 @@ internal class SyrarixD3DImageControl : UserControl, ISyrarixGpuPresenter, IDisp
     private int _pixelWidth = 1;
     private int _pixelHeight = 1;
     private bool _isInitialized;
+    private bool _isLoaded;
     private bool _disposed;
     private Action<SKImageInfo, SKCanvas> _lastRenderCallback;
     private int _renderSuccessCount;
@@ -137,6 +138,7 @@ internal class SyrarixD3DImageControl : UserControl, ISyrarixGpuPresenter, IDisp
 
     private void OnLoaded(object sender, RoutedEventArgs e)
     {
+        _isLoaded = true;
         if (!InitializePerSurfaceResources())
         {
             return;
@@ -152,7 +154,7 @@ internal class SyrarixD3DImageControl : UserControl, ISyrarixGpuPresenter, IDisp
 
     private void OnSizeChanged(object sender, SizeChangedEventArgs e)
     {
-        if (!_isInitialized)
+        if (!_isLoaded)
         {
             return;
         }
@@ -606,7 +608,7 @@ internal class SyrarixD3DImageControl : UserControl, ISyrarixGpuPresenter, IDisp
             return CreateRenderResult(totalWatch, false, false, true, true, renderNewFrame, TimeSpan.Zero);
         }
 
-        if (!_isInitialized || !EnsureResources())
+        if (!_isLoaded || !EnsureResources())
         {
             return CreateRenderResult(totalWatch, false, false, true, true, renderNewFrame, TimeSpan.Zero);
         }
