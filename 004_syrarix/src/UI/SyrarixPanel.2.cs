@@ -553,6 +553,14 @@ namespace syrarix.UI
             if (ReferenceEquals(_foldingHidePanel, panel))
                 return;
 
+            // Another window still folding is finished first, so its saved sizes stay its own.
+            var pendingFold = _foldingHidePanel;
+            if (pendingFold != null)
+            {
+                CancelFoldHide(pendingFold);
+                HideProductionWindowImmediate(pendingFold);
+            }
+
             if (!IsProductionWindowPlaced(panel))
             {
                 HideProductionWindowImmediate(panel);
