@@ -382,7 +382,7 @@ namespace syrarix.UI
 
             if (target.LegendVisible)
             {
-                UpdateHudStatsOffset(true, animate: true, onComplete: () => CompleteHudLegendTransition(transitionVersion));
+                UpdateHudStatsOffset(true, animate: true, onComplete: () => StartHudLegendSlideIn(() => CompleteHudLegendTransition(transitionVersion)));
             }
             else if (IsHudLegendPresented())
             {
