@@ -297,14 +297,14 @@ namespace syrarix.UI
                 HorizontalAlignment = HorizontalAlignment.Stretch;
                 VerticalAlignment = VerticalAlignment.Stretch;
 
-                // Draws only the shadow, offset 5 down with a blur of 14. The transparent fill
+                // Draws only the shadow, offset 5 down with a blur of 14. The shadow-only filter
                 // keeps the rounded rectangle itself invisible, so the shadow sits under the
                 // frame.
                 _shadowPaint = new SKPaint
                 {
                     IsAntialias = true,
                     Style = SKPaintStyle.Fill,
-                    Color = SKColors.Transparent,
+                    Color = SKColors.Black,
                     ImageFilter = SKImageFilter.CreateDropShadowOnly(0f, 5f, 14f, 14f, SKColors.Black.WithAlpha(120))
                 };
 
