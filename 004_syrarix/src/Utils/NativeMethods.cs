@@ -173,9 +173,20 @@ namespace syrarix.Utils
         /// the same function provided by Rhinocommon, because it provides 
         /// direct control over the native object and partial allocation parameters tracking.
         /// </para></remarks>
-        [DllImport(RhinoWrapperDll, SetLastError = false)]
-        public static extern IntPtr CreateMeshFromArrays(
+        public static IntPtr CreateMeshFromArrays(
                 [In] Point3d[] vertices, int vertexCount,
+                [In] MeshFace[] faces, int faceCount,
+                [In] Vector3f[] normals,
+                [In] Point2d[] texCoords,
+                [In] Color[] colors)
+        {
+            return CreateMeshFromArraysNative(vertices, vertexCount, false, faces, faceCount, normals, texCoords, colors);
+        }
+
+        [DllImport(RhinoWrapperDll, EntryPoint = "CreateMeshFromArrays", CallingConvention = CallingConvention.Cdecl)]
+        private static extern IntPtr CreateMeshFromArraysNative(
+                [In] Point3d[] vertices, int vertexCount,
+                [MarshalAs(UnmanagedType.Bool)] bool verticesAreFloat,
                 [In] MeshFace[] faces, int faceCount,
                 [In] Vector3f[] normals,
                 [In] Point2d[] texCoords,
