@@ -221,6 +221,7 @@ namespace syrarix
                 {
                     daylightHit = new RayHit { hit = false, tfar = float.MaxValue };
                     daylightInfo = null;
+                    usePublishedDaylight = false;
                 }
             }
 
