@@ -65,10 +65,10 @@ class ViewsConduit : Rhino.Display.DisplayConduit
             CleanupTexture();
             TextureId = AllocateTexture(null, width, height);
             GLWrapper.glBindTexture(GLWrapper.GL_TEXTURE_2D, TextureId);
-            // The swizzle swaps red and blue and takes red from alpha so that texels written by
+            // The swizzle swaps red and blue so that texels written by
             // the interop copy show in the right channels; host uploads must not keep it, which is
             // why UploadHostTexture drops an interop texture first.
-            GLWrapper.glTexParameteri(GLWrapper.GL_TEXTURE_2D, GLWrapper.GL_TEXTURE_SWIZZLE_R, GLWrapper.GL_ALPHA);
+            GLWrapper.glTexParameteri(GLWrapper.GL_TEXTURE_2D, GLWrapper.GL_TEXTURE_SWIZZLE_R, GLWrapper.GL_BLUE);
             GLWrapper.glTexParameteri(GLWrapper.GL_TEXTURE_2D, GLWrapper.GL_TEXTURE_SWIZZLE_B, GLWrapper.GL_RED);
             GLWrapper.glBindTexture(GLWrapper.GL_TEXTURE_2D, 0);
             _textureWidth = width;
