@@ -511,6 +511,8 @@ namespace syrarix
                 // next paint recreate the texture from it.
                 if (_pendingProbeLevelTexture != null)
                     _pendingProbeLevelTexture.NeedsUpload = true;
+                if (_managedTexture != null)
+                    _managedTexture.NeedsUpload = true;
                     
                 _lastRegisteredParticleCount = -1;
                 _lastRegisteredTrailLength = -1;
@@ -1061,7 +1063,7 @@ namespace syrarix
             if (SyrarixData.MouseCallback?.IsTerrainValueLabel is true) return;
             if (!ShouldDrawInViewport(e)) return;
 
-            if (SyrarixData.MouseCallback.Enabled)
+            if (SyrarixData.MouseCallback?.Enabled is true)
             {
                 var activeView = SyrarixData.MouseCallback.LastView;
                 if (activeView != null && e.Viewport.Id == activeView.ActiveViewport.Id)
