@@ -273,6 +273,9 @@ namespace syrarix
         {
             if (_changingComfortDisplay) return;
             if (!WindComfortMode.Active) return;
+            // UTCI owns the palette here; don't overwrite the shared buffers
+            // from the wind comfort filter.
+            if (UtciMode.Active) return;
             GenerateComfortColors();
             lock (_solverLock)
             {
@@ -292,14 +295,14 @@ namespace syrarix
         private void Smoothing_PropertyChanged(object sender, global::System.ComponentModel.PropertyChangedEventArgs e)
         {
             // The early return only fires when the manager is stopped and the solver is null; if
-            // it is running with a null solver, the lock line below dereferences null.
+            // it is running with a null solver, the lock line below skips the update.
             if (!_isRunning && _solver is null) return;
             // Slider: Smoothing 1–100 → tauBase 0.75–4.0
             float timeSmoothing = (float)Smoothing.CurrentValue;
             // Maps the 1–100 slider linearly onto 0.75–4.0: 1 gives 0.75, 100 gives 4.0, and 50.5
             // lands halfway at about 2.375.
             float tauBase = 0.75f + (timeSmoothing - 1f) / 99f * (4f - 0.75f);
-            lock (_solverLock) { _solver.UpdateSmoothing(tauBase); }
+            lock (_solverLock) { _solver?.UpdateSmoothing(tauBase); }
         }
 
         private void FramesPerSecond_PropertyChanged(object sender, global::System.ComponentModel.PropertyChangedEventArgs e)
