@@ -589,10 +589,13 @@ namespace syrarix
                 if (Math.Abs(rotationDegrees) <= RhinoMath.ZeroTolerance)
                     continue;
 
-                // A freshly built vertical mesh for the current direction replaces the old
-                // geometry. Every vertical mesh changed in this pass receives the same rebuilt
-                // shape, not a rotated copy of its own.
-                Mesh rebuiltMesh = CreateVerticalAnalysisMesh(RhinoDoc.ActiveDoc);
+                // A copy of the mesh's own geometry, turned to the current direction about the
+                // centre of its bounding box, replaces the old geometry, so each vertical mesh
+                // keeps its own position and shape.
+                Mesh rebuiltMesh = state.Mesh.DuplicateMesh();
+                BoundingBox rebuiltBBox = rebuiltMesh.GetBoundingBox(accurate: false);
+                if (!rebuiltBBox.IsValid || !rebuiltMesh.Transform(Transform.Rotation(RhinoMath.ToRadians(-rotationDegrees), Vector3d.ZAxis, rebuiltBBox.Center)))
+                    rebuiltMesh = null;
                 if (rebuiltMesh != null && rebuiltMesh.Vertices.Count > 0 && rebuiltMesh.Faces.Count > 0)
                 {
                     state.Mesh = rebuiltMesh;
