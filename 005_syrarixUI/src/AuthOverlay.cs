@@ -168,9 +168,10 @@ namespace syrarix.UI
                             return;
                         }
 
-                        // This awaits the two-second auto-hide, so the service call starts only
-                        // after the message has cleared itself.
-                        await SetStatusAsync(statusLabel, statusBinding, "Connecting...", isError: false);
+                        // The progress message is shown without the auto-hide, so it stays visible
+                        // while the service call runs; every outcome below replaces or hides it.
+                        statusLabel.Text = "Connecting...";
+                        statusBinding.Active = true;
                         var result = await authService.AuthAsync(email);
 
                         if (!result.Success)
@@ -188,7 +189,7 @@ namespace syrarix.UI
                                 statusBinding.Active = false;
                             }
                             // Expected flow: Seat Claim
-                            else if (result.SeatClaimAvailable) { }
+                            else if (result.SeatClaimAvailable) { statusBinding.Active = false; }
                             // Error Case: Show message
                             else
                             {
@@ -212,11 +213,12 @@ namespace syrarix.UI
                             return;
                         }
 
-                        await SetStatusAsync(statusLabel, statusBinding, "Verifying...", isError: false);
+                        statusLabel.Text = "Verifying...";
+                        statusBinding.Active = true;
                         var result = await authService.AuthWithOTPAsync(code);
 
                         // Expected flow: Seat Claim
-                        if (result.SeatClaimAvailable) { }
+                        if (result.SeatClaimAvailable) { statusBinding.Active = false; }
                         else if (!result.Success)
                         {
                             await SetStatusAsync(statusLabel, statusBinding, result.ErrorMessage ?? "Invalid code", isError: true);
