@@ -206,12 +206,18 @@ namespace syrarix.UI
             private readonly SKFont _font;
             private readonly SKPaint _paint;
 
+            private static SKTypeface FromFamilyNameOrNull(string familyName)
+            {
+                var typeface = SKTypeface.FromFamilyName(familyName);
+                return typeface != null && string.Equals(typeface.FamilyName, familyName, StringComparison.OrdinalIgnoreCase) ? typeface : null;
+            }
+
             public WindowsCloseGlyph()
             {
                 // Tries the newer icon font, then the older one, then the default typeface. Under
                 // the default typeface the glyph may show as a missing-character box.
-                var typeface = SKTypeface.FromFamilyName("Segoe Fluent Icons")
-                               ?? SKTypeface.FromFamilyName("Segoe MDL2 Assets")
+                var typeface = FromFamilyNameOrNull("Segoe Fluent Icons")
+                               ?? FromFamilyNameOrNull("Segoe MDL2 Assets")
                                ?? SKTypeface.Default;
                 _font = new SKFont(typeface, GlyphFontSize)
                 {
