@@ -195,9 +195,10 @@ namespace syrarix.UI
             void SwitchDegreeDayThresholdUnits(bool useImperial)
             {
                 // RefreshUI calls this on every refresh, so an unchanged unit system must leave
-                // the setpoints and chart untouched.
+                // the setpoints untouched and only redraw the chart with the current weather.
                 if (degreeDayThresholdsUseImperial == useImperial)
                 {
+                    RefreshDegreeDayChart();
                     return;
                 }
 
@@ -616,6 +617,7 @@ namespace syrarix.UI
             // The first refresh runs here, after every handler is attached and all cards exist, to
             // fill text, metrics and units.
             weatherChangedHandler();
+            ApplySiteInsights(aiService.SiteInsights);
             // Called after the content tree is complete and before the root is returned.
             CompleteDeferredBuild();
             return root;
