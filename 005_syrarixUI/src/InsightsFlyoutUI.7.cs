@@ -136,7 +136,7 @@ public static partial class InsightsFlyoutUI
             var showWindBlocked = !utciWindBlocked.Active;
             currentMicroclimateWeather = microclimateWeatherCache.Get(globalSettings);
 
-            temperaturePrecipitationChart.SetData(globalSettings.WeatherData);
+            temperaturePrecipitationChart?.SetData(globalSettings.WeatherData);
 
             UpdateHeatmapData(globalSettings, sunlightHeatmap, windVelocityHeatmap, windDirectionHeatmap,
                 utciTemperatureHeatmap, utciStressHeatmap, precipitationHeatmap, humidityHeatmap,
@@ -178,11 +178,13 @@ public static partial class InsightsFlyoutUI
                 utciComfortStartHour, utciComfortEndHour,
                 showSunBlocked, showWindBlocked);
 
-            microclimateNarrative.Text = BuildMicroclimateNarrative(currentMicroclimateWeather.Hourly,
-                showSunBlocked, showWindBlocked, imperial);
+            if (microclimateNarrative != null)
+                microclimateNarrative.Text = BuildMicroclimateNarrative(currentMicroclimateWeather.Hourly,
+                    showSunBlocked, showWindBlocked, imperial);
 
-            microclimateInterventions.Text = BuildMicroclimateInterventions(currentMicroclimateWeather.Hourly,
-                showSunBlocked, showWindBlocked, imperial);
+            if (microclimateInterventions != null)
+                microclimateInterventions.Text = BuildMicroclimateInterventions(currentMicroclimateWeather.Hourly,
+                    showSunBlocked, showWindBlocked, imperial);
 
             UpdateUtciExtremaSummary(utciColdestSummary, utciHottestSummary, currentUtciValues,
                 currentColdUtciIndices, currentHotUtciIndices, imperial);
@@ -332,6 +334,7 @@ public static partial class InsightsFlyoutUI
             claimInsightButton(panel, globalSettings);
 
             var insights = globalSettings.AIService?.SiteInsights ?? EmptySiteInsightsSnapshot;
+            currentInsights = insights;
             foreach (var button in FindDescendants<Button>(panel, button => isAiButton(button)))
                 button.IsBusy = insights.IsLoading;
 
@@ -441,9 +444,12 @@ public static partial class InsightsFlyoutUI
         {
             refreshInsights();
         };
-        aiService.SiteInsightsChanged -= siteInsightsChangedHandler;
-        aiService.SiteInsightsChanged += siteInsightsChangedHandler;
-        panel.OnDispose += () => aiService.SiteInsightsChanged -= siteInsightsChangedHandler;
+        if (aiService != null)
+        {
+            aiService.SiteInsightsChanged -= siteInsightsChangedHandler;
+            aiService.SiteInsightsChanged += siteInsightsChangedHandler;
+            panel.OnDispose += () => aiService.SiteInsightsChanged -= siteInsightsChangedHandler;
+        }
 
         climateAnalogsChangedHandler = () =>
         {
