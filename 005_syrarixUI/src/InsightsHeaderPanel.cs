@@ -26,6 +26,8 @@ internal sealed class InsightsHeaderPanel : Panel
         // Width left for children after both the panel padding and the shadow margin on each side.
         var contentWidth = availableSize.Width - Padding.Left - Padding.Right - shadowPadding.Left - shadowPadding.Right;
         var contentHeight = 0f;
+        var childrenWidth = 0f;
+        var visibleCount = 0;
 
         for (var i = 0; i < Children.Count; i++)
         {
@@ -37,12 +39,17 @@ internal sealed class InsightsHeaderPanel : Panel
             // afterwards so they fit one row.
             child.Measure(new SizeF(Math.Max(0f, contentWidth), child.FixedHeight ?? float.PositiveInfinity));
             contentHeight = Math.Max(contentHeight, child.FixedHeight ?? child.DesiredSize.Height);
+            if (visibleCount < 3)
+                childrenWidth += (visibleCount > 0 ? Spacing : 0f) + (child.FixedWidth ?? child.DesiredSize.Width);
+            visibleCount++;
         }
 
-        // With an unbounded width, the panel reports its content width (at least zero) instead of
-        // infinity.
+        // With an unbounded width, the panel reports the width of its laid-out children plus padding
+        // (at least zero) instead of infinity.
         DesiredSize = new SizeF(
-            float.IsInfinity(availableSize.Width) ? Math.Max(0f, contentWidth) : availableSize.Width,
+            float.IsInfinity(availableSize.Width)
+                ? Math.Max(0f, childrenWidth + Padding.Left + Padding.Right + shadowPadding.Left + shadowPadding.Right)
+                : availableSize.Width,
             Padding.Top + contentHeight + Padding.Bottom + shadowPadding.Top + shadowPadding.Bottom);
     }
 
