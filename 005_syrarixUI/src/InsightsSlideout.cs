@@ -297,7 +297,7 @@ internal class InsightsSlideoutPanel : StackPanel
     public void Toggle()
     {
         // Reversing during a slide-in starts a slide-out.
-        if (IsExpanded || _isSlidingIn)
+        if ((IsExpanded && !_isSlidingOut) || _isSlidingIn)
             StartSlideOut();
         else
             StartSlideIn();
