@@ -100,7 +100,11 @@ public static partial class InsightsUI
             // These indices are safe because they were clamped to the array bounds above.
             int durationMinutes = durations[durationIndex];
             int returnPeriodYears = periods[periodIndex];
-            rainfall.TryGetDepthMm(durationMinutes, returnPeriodYears, out double depthMm);
+            if (!rainfall.TryGetDepthMm(durationMinutes, returnPeriodYears, out double depthMm))
+            {
+                title.Text = "Design rainfall";
+                return;
+            }
             title.Text =
                 "Design rainfall: "
                 + $"{FormatPrecipitation(depthMm, useImperial)} in "

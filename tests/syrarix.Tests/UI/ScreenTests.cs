@@ -118,6 +118,24 @@ public class ScreenTests : IDisposable
     }
 
     [Fact]
+    public void InsightsDesignRainfallOfAShortRecordShowsNoDepthForAReturnPeriodItLacks()
+    {
+        // Five years of record give the 2- and 5-year periods only; the card opens on 10 years.
+        StandIn.With(_settings, nameof(IGlobalSettings.DesignRainfallBaseline), new DesignRainfallTable
+        {
+            SampleYears = 5,
+            DurationsMinutes = DesignRainfallAnalyzer.DisplayDurationsMinutes,
+            ReturnPeriodsYears = [2, 5],
+            DepthsMm = Enumerable.Repeat(12.0, DesignRainfallAnalyzer.DisplayDurationsMinutes.Length * 2).ToArray()
+        });
+        var screen = (InsightsContentPanel)InsightsUI.Build(_settings, StandIn.Create<IAIService>(), NullUsageLogger.Instance, initialGroupIndex: 0);
+        screen.EnsureDetailsLoaded();
+
+        var title = Tree(screen).OfType<Label>().Single(l => l.Text.StartsWith("Design rainfall", StringComparison.Ordinal));
+        Assert.Equal("Design rainfall", title.Text);
+    }
+
+    [Fact]
     public void LegendBarOpensItsSwatchFromTheSunButtonsTriangle()
     {
         var panel = new StackPanel { EnableDropShadow = false };
