@@ -110,13 +110,12 @@ public static partial class InsightsUI
 
         double average = daily.Average(d => d.AvgWindSpeed);
         double maximum = daily.Max(d => d.MaxWindSpeed);
-        // Hourly directions are preferred when they exist. The daily average of the predominant
-        // direction is only a fallback, and averaging angles can blur directions that wrap around
-        // north.
+        // Hourly directions are preferred when they exist. The daily predominant directions are
+        // only a fallback, averaged as unit vectors so directions around north combine correctly.
         var hourly = globalSettings.HourlyWeatherData?.Take(8760).ToArray();
         string dominant = hourly is { Length: > 0 }
             ? DominantDirection(hourly)
-            : DirectionLabel(daily.Average(d => d.PredominantWindDirection));
+            : DirectionLabel(CircularMeanDegrees(daily.Select(d => (double)d.PredominantWindDirection)));
         int calmDays = daily.Count(d => d.AvgWindSpeed < 2);
         int gustyDays = daily.Count(d => d.MaxWindSpeed >= 8);
         var winterMonths = GetSeasonMonths("Winter", globalSettings.IsSouthernHemisphere);
@@ -131,6 +130,20 @@ public static partial class InsightsUI
             : dominant;
 
         return $"The annual wind field is led by {dominant} winds, averaging {FormatWindSpeed(average, useImperial)} and reaching {FormatWindSpeed(maximum, useImperial)} on gustier days. There are {calmDays} calmer days below {FormatWindSpeed(2, useImperial)} and {gustyDays} days with winds at or above {FormatWindSpeed(8, useImperial)}. Use the local simulation to determine whether shelter is needed at occupied edges.\n\nSeasonally, winter reads as {winterDominant} while summer reads as {summerDominant}. If those directions diverge, the site can shelter cold-season winds while still preserving useful summer ventilation.";
+    }
+
+    private static double CircularMeanDegrees(IEnumerable<double> degrees)
+    {
+        double sin = 0, cos = 0;
+        foreach (double deg in degrees)
+        {
+            double rad = deg * Math.PI / 180.0;
+            sin += Math.Sin(rad);
+            cos += Math.Cos(rad);
+        }
+
+        double mean = Math.Atan2(sin, cos) * 180.0 / Math.PI;
+        return mean < 0 ? mean + 360.0 : mean;
     }
 
     private static string BuildWindInterventions(IGlobalSettings globalSettings, bool useImperial)

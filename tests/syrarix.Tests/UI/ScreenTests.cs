@@ -136,6 +136,18 @@ public class ScreenTests : IDisposable
     }
 
     [Fact]
+    public void WindTextReadsDailyDirectionsEitherSideOfNorthAsNorth()
+    {
+        StandIn.With(_settings, nameof(IGlobalSettings.HourlyWeatherData), Array.Empty<HourlyWeatherData>());
+        StandIn.With(_settings, nameof(IGlobalSettings.WeatherData), Enumerable.Range(0, 10)
+            .Select(i => new DailyWeather { AvgWindSpeed = 3, MaxWindSpeed = 6, PredominantWindDirection = i % 2 == 0 ? 350 : 10 })
+            .ToArray());
+
+        var (narrative, _) = InsightsUI.GetWindReportText(_settings);
+        Assert.Contains("led by N winds", narrative);
+    }
+
+    [Fact]
     public void LegendBarOpensItsSwatchFromTheSunButtonsTriangle()
     {
         var panel = new StackPanel { EnableDropShadow = false };
