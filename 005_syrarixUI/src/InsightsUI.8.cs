@@ -1063,6 +1063,10 @@ namespace syrarix.UI
 					return;
 				}
 
+				var heatmapStates = heatmapCharts
+					.Select(h => (heatmap: h, resolution: h.TimeResolution, style: h.ReportStyle))
+					.ToList();
+
 				try
 				{
 					Directory.CreateDirectory(outputDirectory);
@@ -1186,8 +1190,8 @@ namespace syrarix.UI
 				};
 
 				// Each coverage step sets the heatmap's resolution and recomputes its statistics
-				// before saving, so each image shows that resolution. The heatmap keeps the last
-				// resolution set here after the export finishes.
+				// before saving, so each image shows that resolution. The on-screen resolution and
+				// style are put back once the export finishes.
 				foreach (var coverage in coverageSteps)
 				{
 					coverage.heatmap.TimeResolution = coverage.resolution;
@@ -1205,6 +1209,15 @@ namespace syrarix.UI
 				catch (Exception ex)
 				{
 					System.Diagnostics.Debug.WriteLine($"Site Insights export failed: {ex.Message}");
+				}
+				finally
+				{
+					foreach (var state in heatmapStates)
+					{
+						state.heatmap.TimeResolution = state.resolution;
+						state.heatmap.ReportStyle = state.style;
+						state.heatmap.ApplyStats();
+					}
 				}
 			}
 
