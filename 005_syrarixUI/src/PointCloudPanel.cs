@@ -333,6 +333,10 @@ namespace syrarix.UI
 			_emptyState.Visible = false;
 			_editState.Visible = true;
 			RequestActivate?.Invoke();
+			if (GetDisplayMode() == PointCloudDisplayMode.Class)
+			{
+				EnsureClassificationsLoaded();
+			}
 			// Re-applies the loaded state with persist false. The active display is updated, but
 			// nothing is saved.
 			ApplyAppearance(false);
