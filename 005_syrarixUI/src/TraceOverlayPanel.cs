@@ -326,6 +326,9 @@ public sealed class TraceOverlayPanel : Panel
   {
     InvokeOnUiThread(() =>
     {
+      if (!_conversationWindows.Contains(window))
+        return;
+
       ActivateConversationWindow(window);
       // The first chunk of a reply creates an empty agent message and caches it, and later chunks
       // append to that same block until HandleResponseComplete or a new prompt resets it to null.
@@ -343,7 +346,7 @@ public sealed class TraceOverlayPanel : Panel
       // A null or whitespace final message is dropped, so a blank final response never replaces
       // streamed text or adds an empty bubble.
       var normalizedMessage = message?.Trim();
-      if (string.IsNullOrWhiteSpace(normalizedMessage))
+      if (string.IsNullOrWhiteSpace(normalizedMessage) || !_conversationWindows.Contains(window))
         return;
 
       ActivateConversationWindow(window);
