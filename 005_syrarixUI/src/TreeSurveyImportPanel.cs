@@ -134,6 +134,7 @@ public sealed class TreeSurveyImportPanel : StackPanel
     private readonly Slider _heightSlider;
     private readonly Slider _widthSlider;
     private readonly Draggable _attributes;
+    private readonly TextDropDown _fileDropDown;
     private int _activeFileIndex;
     /// <summary>Wired by the form: recompute its size and re-center it after the content
     /// layout changes (file switched, attribute added or removed).</summary>
@@ -178,7 +179,7 @@ public sealed class TreeSurveyImportPanel : StackPanel
         {
             // One settings stack applies to every file dropped together; each
             // file previews and assigns its own columns independently.
-            var fileDropDown = new TextDropDown { FixedHeight = RowHeight, FixedWidth = 220, VerticalAlignment = VerticalAlignment.Center };
+            var fileDropDown = _fileDropDown = new TextDropDown { FixedHeight = RowHeight, FixedWidth = 220, VerticalAlignment = VerticalAlignment.Center };
             fileDropDown.SetItems([.. _files.Select(f => Path.GetFileName(f.Plan.FilePath))]);
             fileDropDown.SelectedIndex = 0;
             fileDropDown.SelectionChanged += (_, index) =>
@@ -714,6 +715,7 @@ public sealed class TreeSurveyImportPanel : StackPanel
                 if (_files.IndexOf(file) != _activeFileIndex)
                 {
                     _activeFileIndex = _files.IndexOf(file);
+                    if (_fileDropDown != null) _fileDropDown.SelectedIndex = _activeFileIndex;
                     RefreshAllSections();
                 }
                 else
