@@ -134,7 +134,7 @@ namespace syrarix.Core.AI
             // Fetches up to four times the limit, capped at the entry count, so the re-sort below
             // can apply its tie-breaks before the list is cut down to the limit. Example: limit 5
             // with 40 entries fetches 20 documents, then keeps the best 5.
-            var topDocs = _searcher.Search(luceneQuery, Math.Min(_entries.Count, Math.Max(limit * 4, limit)));
+            var topDocs = _searcher.Search(luceneQuery, Math.Max(1, Math.Min(_entries.Count, Math.Max(limit * 4, limit))));
             var scoreDocs = topDocs.ScoreDocs;
             // Lucene orders by score only. This sort breaks score ties by source and then by name,
             // so equal-scoring tools always come back in the same order.
