@@ -437,15 +437,17 @@ namespace syrarix.Core.AI
             // Messages larger than the 64 KiB buffer arrive as several frames and are joined in
             // the memory stream until EndOfMessage.
             var buffer = new byte[65536];
+            var liveSocket = _liveSocket;
+            var liveCts = _liveCts;
             try
             {
-                while (_liveSocket != null && _liveSocket.State == WebSocketState.Open && !_liveCts!.Token.IsCancellationRequested)
+                while (liveSocket != null && liveSocket.State == WebSocketState.Open && !liveCts!.Token.IsCancellationRequested)
                 {
                     using var ms = new System.IO.MemoryStream();
                     WebSocketReceiveResult result;
                     do
                     {
-                        result = await _liveSocket.ReceiveAsync(new ArraySegment<byte>(buffer), _liveCts.Token).ConfigureAwait(false);
+                        result = await liveSocket.ReceiveAsync(new ArraySegment<byte>(buffer), liveCts.Token).ConfigureAwait(false);
                         ms.Write(buffer, 0, result.Count);
                     }
                     while (!result.EndOfMessage);
@@ -473,8 +475,11 @@ namespace syrarix.Core.AI
             finally
             {
                 // Whatever ends the loop, the session state is reset here, so a server close also
-                // raises the inactive state change.
-                CleanupAbandonedLiveSession();
+                // raises the inactive state change, unless a newer session already owns the fields.
+                if (ReferenceEquals(_liveSocket, liveSocket) && ReferenceEquals(_liveCts, liveCts))
+                {
+                    CleanupAbandonedLiveSession();
+                }
             }
         }
 
@@ -1055,7 +1060,7 @@ namespace syrarix.Core.AI
                 }
 
                 short sample = (short)(pcmData[index + 1] << 8 | pcmData[index]);
-                var normalized = Math.Abs(sample) / 32768.0f;
+                var normalized = Math.Abs((int)sample) / 32768.0f;
                 if (normalized > peak)
                 {
                     peak = normalized;
