@@ -36,16 +36,16 @@ public static class CityJsonParser
         // CityJSON hierarchies: Building → BuildingPart. We only want one representation per physical object.
         foreach (var (id, obj) in root.CityObjects)
         {
-            // Any object with children counts, not only Buildings; the later check only skips it
-            // when its own type is "Building".
-            if (obj.Children?.Count > 0)
+            // Any object with a BuildingPart child counts, not only Buildings; the later check
+            // only skips it when its own type is "Building".
+            if (obj.Children?.Any(c => root.CityObjects.TryGetValue(c, out var child) && child.Type == "BuildingPart") == true)
                 buildingIds.Add(id);
         }
 
         foreach (var (id, obj) in root.CityObjects)
         {
             // Every other CityObject type is ignored, so children that are not BuildingParts
-            // contribute nothing even though their parent was skipped.
+            // contribute nothing; their parent keeps its own geometry.
             if (obj.Type != "Building" && obj.Type != "BuildingPart")
                 continue;
 
