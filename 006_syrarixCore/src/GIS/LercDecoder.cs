@@ -89,7 +89,7 @@ namespace syrarix.Core.GIS
                 if (maskNumBytes > 0)
                 {
                     byte[] maskData = br.ReadBytes(maskNumBytes);
-                    header.Mask.Bitset = DecodeRLE(maskData, totalPixels);
+                    header.Mask.Bitset = ExpandMaskBits(DecodeRLE(maskData, (totalPixels + 7) / 8), totalPixels);
                 }
 
                 // Pixels Section
@@ -180,7 +180,7 @@ namespace syrarix.Core.GIS
                          else numValid = (int)reader.ReadUInt32();
                      }
                      else {
-                         numValid = numPixels;
+                         numValid = CountValidLerc1(header, startX, startY, actualBlockW, actualBlockH);
                      }
                      
                      // Safety check numValid
@@ -256,6 +256,29 @@ namespace syrarix.Core.GIS
              }
         }
         
+        private static byte[] ExpandMaskBits(byte[] bits, int numPixels)
+        {
+            byte[] result = new byte[numPixels];
+            for (int i = 0; i < numPixels; i++)
+                result[i] = (byte)((bits[i >> 3] >> (7 - (i & 7))) & 1);
+            return result;
+        }
+
+        private static int CountValidLerc1(LercHeader header, int startX, int startY, int blockW, int blockH)
+        {
+            if (header.Mask == null || header.Mask.Bitset == null) return blockW * blockH;
+            int count = 0;
+            for (int py = 0; py < blockH; py++)
+            {
+                for (int px = 0; px < blockW; px++)
+                {
+                    int imgIdx = (startY + py) * header.Width + (startX + px);
+                    if (!(imgIdx < header.Mask.Bitset.Length && header.Mask.Bitset[imgIdx] == 0)) count++;
+                }
+            }
+            return count;
+        }
+
         private static byte[] DecodeRLE(byte[] data, int numPixels)
         {
             byte[] output = new byte[numPixels];
@@ -314,7 +337,7 @@ namespace syrarix.Core.GIS
 
                 // Min/Max Values
                 br.ReadDouble(); // zMin
-                br.ReadDouble(); // zMax
+                double zMax = br.ReadDouble(); // zMax
 
                 if (header.FileVersion >= 4 && numDims > 1) {
                     br.ReadBytes((numDims - 1) * 8 * 2); // minValues, maxValues (float64 each)
@@ -326,7 +349,8 @@ namespace syrarix.Core.GIS
                 // Allocate Result Buffer
                 header.Pixels = new LercPixels
                 {
-                    ResultPixels = new float[pixelCount]
+                    ResultPixels = new float[pixelCount],
+                    MaxValue = (float)zMax
                 };
 
                 // 3. Tiles
@@ -413,9 +437,16 @@ namespace syrarix.Core.GIS
                           // Align to 4 bytes for simpler reader
                          int bytesAligned = (bytesToRead + 3) / 4 * 4;
                          
-                         byte[] packed = reader.ReadBytes(bytesAligned);
+                         byte[] packed = reader.ReadBytes(bytesToRead);
                          uint[] uintData = new uint[bytesAligned / 4];
                          Buffer.BlockCopy(packed, 0, uintData, 0, packed.Length);
+                         
+                         // Move the tail bytes of the last word to its high end
+                         int tailBytes = bytesToRead % 4;
+                         if (tailBytes > 0)
+                         {
+                             uintData[uintData.Length - 1] <<= (4 - tailBytes) * 8;
+                         }
                          
                          float[] pixels = new float[totalPix];
                          BitUnstuffer.Unstuff(uintData, encoding, totalPix, offset, scale, header.Pixels.MaxValue, pixels);

@@ -145,4 +145,24 @@ public class GeoTests
         Assert.Throws<NotSupportedException>(() => LercDecoder.Decode("NotALerc!!xx"u8.ToArray()));
         Assert.Throws<ArgumentException>(() => LercDecoder.Decode(new byte[3]));
     }
+
+    [Fact]
+    public void Lerc_DecodesBitStuffedBlocksToTheirHeights()
+    {
+        // A 10 × 1 raster: eight 5-bit values (5 packed bytes, not a whole word), then a constant
+        // block. Bits run high to low through little-endian words; the last word keeps its high bytes.
+        uint[] values = { 0, 3, 7, 12, 20, 25, 30, 31 };
+        var words = new uint[2];
+        int pos = 0;
+        foreach (uint v in values)
+            for (int b = 4; b >= 0; b--, pos++)
+                words[pos / 32] |= ((v >> b) & 1) << (31 - pos % 32);
+        byte[] packed = [.. BitConverter.GetBytes(words[0]), BitConverter.GetBytes(words[1])[3]];
+        var lerc = LercDecoder.Decode(Lerc2(10, 1, w => { w.Write((byte)1); w.Write((byte)5); w.Write(10f); w.Write(packed); w.Write((byte)3); w.Write(9f); }));
+
+        float[] z = lerc.Pixels.ResultPixels;
+        for (int i = 0; i < values.Length; i++)
+            Assert.Equal(10 + values[i] * 0.02, z[i], 3);   // offset + value × 2 × max z error
+        Assert.Equal(new[] { 9f, 9f }, z[8..]);
+    }
 }
