@@ -243,6 +243,7 @@ internal class OvertureParquetClient
         // Caps concurrent footer downloads at 8 so hundreds of files don't open hundreds of range
         // streams at once.
         var semaphore = new SemaphoreSlim(MaxParallelFileReads);
+        var anyReadFailed = false;
 
         await Task.WhenAll(blobInfos.Select(async blob =>
         {
@@ -264,8 +265,9 @@ internal class OvertureParquetClient
             }
             catch (Exception ex)
             {
-                // This also catches cancellation, so a cancelled build can still finish and be
-                // saved with fewer files.
+                // This also catches cancellation; any failed read keeps the incomplete index from
+                // being saved, so the next call rebuilds it.
+                anyReadFailed = true;
                 logger?.Invoke($"Overture: metadata read failed for {Path.GetFileName(blob.Name)}: {ex.Message}");
             }
             finally
@@ -278,7 +280,10 @@ internal class OvertureParquetClient
         try
         {
             var json = JsonConvert.SerializeObject(index);
-            await File.WriteAllTextAsync(indexPath, json, ct);
+            if (!anyReadFailed)
+            {
+                await File.WriteAllTextAsync(indexPath, json, ct);
+            }
         }
         catch { }
 
