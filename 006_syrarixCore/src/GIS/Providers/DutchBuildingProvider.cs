@@ -260,7 +260,12 @@ namespace syrarix.Core.GIS.Providers
 
                     var data = await response.Content.ReadAsByteArrayAsync(ct);
                     Directory.CreateDirectory(cacheDir);
-                    await File.WriteAllBytesAsync(cachePath, data, ct);
+                    // Written to a unique temporary file first, then moved into place, so other
+                    // tasks only ever see a complete cache file.
+                    var tempPath = cachePath + "." + Guid.NewGuid().ToString("N") + ".tmp";
+                    await File.WriteAllBytesAsync(tempPath, data, ct);
+                    try { File.Move(tempPath, cachePath, true); }
+                    catch { File.Delete(tempPath); }
                     return data;
                 }
                 catch (OperationCanceledException) when (ct.IsCancellationRequested)
