@@ -568,7 +568,8 @@ namespace syrarix.Core.GIS.Providers
 
             if (validDownloads.Count == 0)
             {
-                return new List<CoreMesh>();
+                logger?.Invoke($"German terrain ({source.StateId}): all tile downloads failed, falling back to ESRI");
+                return await _esriFallback.FetchTerrainAsync(lat, lon, radiusMeters, transformer, metersToDoc, cacheDir, logger, onProgress, ct);
             }
 
             // Uses the source's own pixel size and pixel count (1000) so crop indices match the
@@ -700,7 +701,8 @@ namespace syrarix.Core.GIS.Providers
 
             if (validDownloads.Count == 0)
             {
-                return new List<CoreMesh>();
+                logger?.Invoke($"German terrain ({source.StateId}): all tile downloads failed, falling back to ESRI");
+                return await _esriFallback.FetchTerrainAsync(lat, lon, radiusMeters, transformer, metersToDoc, cacheDir, logger, onProgress, ct);
             }
 
             // Decode all XYZ tiles and merge into single grid
