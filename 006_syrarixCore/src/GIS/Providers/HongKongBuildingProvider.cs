@@ -319,7 +319,7 @@ public class HongKongBuildingProvider : IBuildingProvider
 
         JToken? children = node["children"];
         bool hasChildren = children != null && children.HasValues;
-        bool refineAdd = string.Equals((string?)node["refine"], "ADD", StringComparison.OrdinalIgnoreCase);
+        bool refineAdd = string.Equals(EffectiveRefine(node), "ADD", StringComparison.OrdinalIgnoreCase);
 
         JToken? content = node["content"];
         if (content != null)
@@ -363,6 +363,18 @@ public class HongKongBuildingProvider : IBuildingProvider
                     minLat, minLon, maxLat, maxLon, results, visited, tilesetGate, logger, ct));
             await Task.WhenAll(childTasks);
         }
+    }
+
+    private static string? EffectiveRefine(JToken node)
+    {
+        // refine is inherited from the nearest ancestor node that declares it.
+        for (JToken? n = node; n is JObject; n = n.Parent?.Parent?.Parent)
+        {
+            string? r = (string?)n["refine"];
+            if (r != null)
+                return r;
+        }
+        return null;
     }
 
     internal static string ResolveContentUrl(string baseUrl, string relativeUri)
@@ -555,6 +567,22 @@ public class HongKongBuildingProvider : IBuildingProvider
         double dzx = (hX - h0) / eps;
         double dzy = (hY - h0) / eps;
         double dzz = (hZ - h0) / eps;
+
+        if (nodeTransform != null)
+        {
+            // Vertex offsets are in the node's local frame, so the node's 3×3 part is applied
+            // before the ECEF Jacobian.
+            double[] r = nodeTransform;
+            (dxx, dxy, dxz) = (dxx * r[0] + dxy * r[1] + dxz * r[2],
+                               dxx * r[4] + dxy * r[5] + dxz * r[6],
+                               dxx * r[8] + dxy * r[9] + dxz * r[10]);
+            (dyx, dyy, dyz) = (dyx * r[0] + dyy * r[1] + dyz * r[2],
+                               dyx * r[4] + dyy * r[5] + dyz * r[6],
+                               dyx * r[8] + dyy * r[9] + dyz * r[10]);
+            (dzx, dzy, dzz) = (dzx * r[0] + dzy * r[1] + dzz * r[2],
+                               dzx * r[4] + dzy * r[5] + dzz * r[6],
+                               dzx * r[8] + dzy * r[9] + dzz * r[10]);
+        }
 
         double s = metersToDoc;
 
