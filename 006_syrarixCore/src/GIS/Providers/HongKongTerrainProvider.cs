@@ -134,9 +134,8 @@ public class HongKongTerrainProvider : ITerrainProvider
         {
             BlitTile(tile, grid, width, height, originE, originN, pixelSize);
         }
-        // Filling runs before counting, so the count below sees the mean wherever any valid sample
-        // existed; if none did, NaNs remain and the count check rejects the grid.
-        FillNodata(grid);
+        // Filling runs after counting, so the count below sees only real samples and the
+        // quarter-valid check judges actual coverage.
 
         int valid = 0; float minZ = float.MaxValue, maxZ = float.MinValue;
         for (int i = 0; i < grid.Length; i++)
@@ -149,6 +148,7 @@ public class HongKongTerrainProvider : ITerrainProvider
         // Requires at least a quarter of the cells to hold heights in the HKPD range; integer
         // division means a 3×3 grid needs 2.
         if (valid < grid.Length / 4) { logger?.Invoke("HK LiDAR DTM: window had too few valid samples"); return new List<CoreMesh>(); }
+        FillNodata(grid);
         logger?.Invoke(string.Format(CultureInfo.InvariantCulture, "HK LiDAR DTM: {0}×{1} grid at {2:0.#} m ({3:0.#}–{4:0.#} m HKPD)", width, height, pixelSize, minZ, maxZ));
 
         // Grid corners -> WGS84 -> metres.
@@ -255,7 +255,10 @@ public class HongKongTerrainProvider : ITerrainProvider
             tiff = ExtractTiff(zip);
             if (tiff == null) return null;
             // A failed cache write is ignored; the tile still loads from memory this time.
-            try { await File.WriteAllBytesAsync(tifPath, tiff, ct); } catch { }
+            // The bytes go to a temporary file first and are moved into place only when complete.
+            var tmpPath = tifPath + ".tmp";
+            try { await File.WriteAllBytesAsync(tmpPath, tiff, ct); File.Move(tmpPath, tifPath, true); }
+            catch { try { File.Delete(tmpPath); } catch { } }
         }
         if (!TryReadPlacement(tiff, out var width, out var height, out var originE, out var originN, out var pixelSize))
             return null;
