@@ -420,9 +420,9 @@ namespace syrarix.Core.GIS.Providers
             // Extract tile coordinates from ID like de_ni_2017_32_508_5801_1
             string id = feature["id"]?.Value<string>() ?? "";
             var idParts = id.Split('_');
-            if (idParts.Length >= 4 &&
-                int.TryParse(idParts[2], out int tileEast) &&
-                int.TryParse(idParts[3], out int tileNorth))
+            if (idParts.Length >= 6 &&
+                int.TryParse(idParts[4], out int tileEast) &&
+                int.TryParse(idParts[5], out int tileNorth))
             {
                 return new StacTile
                 {
