@@ -192,6 +192,7 @@ namespace syrarix.Core.GIS.Providers
             // Rows count down from the north edge, so the largest northing gives the first row.
             row0 = (int)Math.Floor((TiepointNorthing - nMax) / PixelSize);
             row1 = (int)Math.Ceiling((TiepointNorthing - nMin) / PixelSize);
+            if (col0 >= ImageWidth || row0 >= ImageLength) return false;
             // The clamps keep at least one column and row inside the raster. The return value then
             // requires at least two, the least the mesh grid is built from.
             col0 = Math.Clamp(col0, 0, ImageWidth - 2);
