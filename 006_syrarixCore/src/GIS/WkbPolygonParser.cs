@@ -37,17 +37,18 @@ internal static class WkbPolygonParser
         // 0x20000000. The 4-byte SRID is skipped, not read.
         bool hasZ = (wkbType & 0x80000000) != 0;
         wkbType &= 0x7FFFFFFF;
-        if ((wkbType & 0x40000000) != 0) wkbType &= 0xBFFFFFFF;
+        bool hasM = (wkbType & 0x40000000) != 0;
+        if (hasM) wkbType &= 0xBFFFFFFF;
         if ((wkbType & 0x20000000) != 0) { wkbType &= 0xDFFFFFFF; offset += 4; }
 
         // ISO-style codes add 1000 for Z, 2000 for M and 3000 for ZM, so 1003 and 3003 both reduce
         // to Polygon with Z set.
         if (wkbType >= 1000 && wkbType < 2000) { hasZ = true; wkbType -= 1000; }
-        else if (wkbType >= 2000 && wkbType < 3000) { wkbType -= 2000; }
-        else if (wkbType >= 3000 && wkbType < 4000) { hasZ = true; wkbType -= 3000; }
+        else if (wkbType >= 2000 && wkbType < 3000) { hasM = true; wkbType -= 2000; }
+        else if (wkbType >= 3000 && wkbType < 4000) { hasZ = true; hasM = true; wkbType -= 3000; }
 
-        // Each coordinate takes 8 bytes per dimension: 16 bytes in 2D, 24 with Z.
-        int coordSize = hasZ ? 3 : 2;
+        // Each coordinate takes 8 bytes per dimension: 16 bytes in 2D, 24 with Z or M, 32 with both.
+        int coordSize = 2 + (hasZ ? 1 : 0) + (hasM ? 1 : 0);
 
         if (wkbType == WkbPolygon)
             return ReadSinglePolygon(wkb, ref offset, le, coordSize);
@@ -97,7 +98,7 @@ internal static class WkbPolygonParser
         {
             double lon = ReadDouble(wkb, ref offset, littleEndian);
             double lat = ReadDouble(wkb, ref offset, littleEndian);
-            // Z values are skipped so that only longitude and latitude are kept.
+            // Z and M values are skipped so that only longitude and latitude are kept.
             for (int d = 2; d < coordSize; d++) offset += 8;
             pts.Add((lon, lat));
         }
