@@ -296,14 +296,17 @@ public static class CoordinateReferenceSystemCatalog
         }
 
         var terms = Tokenize(stateName);
+        var statePhrase = " " + string.Join(' ', terms) + " ";
         return All
             .Where(info => info.IsProjected && info.Region == "United States")
             .Where(info =>
             {
                 // Names are normalised to lower-case words so "NAD83" and the state name tokens
-                // match regardless of punctuation.
+                // match regardless of punctuation; the state name must open the part after the slash.
                 var name = NormalizeSearchText(info.Name);
-                return terms.All(term => name.Contains(term, StringComparison.Ordinal))
+                var slash = info.Name.IndexOf('/');
+                var zoneName = " " + NormalizeSearchText(info.Name[(slash + 1)..]).Trim() + " ";
+                return zoneName.StartsWith(statePhrase, StringComparison.Ordinal)
                     && name.Contains("nad83", StringComparison.Ordinal)
                     && !name.Contains("deprecated", StringComparison.Ordinal);
             })
@@ -536,10 +539,10 @@ public static class CoordinateReferenceSystemCatalog
 
     private static int? TryExtractEpsgCode(string query)
     {
-        // Takes the first run of 3–6 digits, with or without an "epsg:" prefix; a 7+ digit run
-        // still yields its first 6 digits.
-        var match = Regex.Match(query, @"(?i)(?:epsg\s*:?\s*)?(\d{3,6})");
-        return match.Success && int.TryParse(match.Groups[1].Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out var code)
+        // Takes a run of 3–6 digits that is the whole query or follows an "epsg:" prefix; a 7+
+        // digit run after the prefix still yields its first 6 digits.
+        var match = Regex.Match(query, @"(?i)(?:epsg\s*:?\s*(?<code>\d{3,6})|^(?<code>\d{3,6})$)");
+        return match.Success && int.TryParse(match.Groups["code"].Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out var code)
             ? code
             : null;
     }

@@ -60,6 +60,14 @@ public class GeoTests
     }
 
     [Fact]
+    public void CrsPresets_OfAKansasSiteHoldOnlyKansasStatePlanes()
+    {
+        var codes = CoordinateReferenceSystemCatalog.GetRecommendedPresets(38.5, -98.0).Select(c => c.EpsgCode).ToList();
+        Assert.Contains(6466, codes);          // NAD83(2011) / Kansas North
+        Assert.DoesNotContain(6410, codes);    // NAD83(2011) / Arkansas North
+    }
+
+    [Fact]
     public void TreeSurvey_ImportsGeographicRowsIntoTheModel()
     {
         string csv = Path.Combine(Path.GetTempPath(), $"trees-{Guid.NewGuid():N}.csv");
