@@ -738,13 +738,16 @@ namespace syrarix.Core.Geometry
             }
             try
             {
-                if (_handle != IntPtr.Zero)
+                lock (_syncLock)
                 {
-                    // Interop resources are unregistered before destroy, so GL objects are
-                    // released while the instance is still valid.
-                    NativeMethods.StormwaterUnregisterResources(_handle);
-                    NativeMethods.StormwaterDestroy(_handle);
-                    _handle = IntPtr.Zero;
+                    if (_handle != IntPtr.Zero)
+                    {
+                        // Interop resources are unregistered before destroy, so GL objects are
+                        // released while the instance is still valid.
+                        NativeMethods.StormwaterUnregisterResources(_handle);
+                        NativeMethods.StormwaterDestroy(_handle);
+                        _handle = IntPtr.Zero;
+                    }
                 }
             }
             finally
