@@ -177,6 +177,7 @@ namespace syrarix.Core.ModifierStack
                             prop.SetValue(this, val);
                         }
                     }
+                    MarkDirty();
                 }
             }
             catch (Exception ex)

@@ -53,6 +53,22 @@ public class TerrainModifierTests
     }
 
     [Fact]
+    public void Stack_restored_to_a_state_without_the_hole_runs_again_instead_of_keeping_the_cut()
+    {
+        var input = Flat();
+        var cut = new CutHoleModifier();
+        var stack = new Stack { cut };
+        string before = stack.SerializeStack();
+        cut.SetPolyline(new float[] { 5, 5, 15, 5, 15, 15, 5, 15 });
+        Assert.NotSame(input, stack.Execute(input));
+
+        // Undo restores the recorded stack into the same modifier; without a polyline it passes its input through.
+        stack.RestoreStack(before);
+        Assert.False(cut.HasPolyline);
+        Assert.Same(input, stack.Execute(input));
+    }
+
+    [Fact]
     public void Land_cover_layer_classes_the_triangles_inside_its_rings_with_inner_rings_as_holes()
     {
         var layer = new LandCoverLayer { Class = LandCoverClass.Forest };
