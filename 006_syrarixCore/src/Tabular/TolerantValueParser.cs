@@ -98,6 +98,8 @@ public static class TolerantValueParser
                         && TryParseSingle(right, out double b))
                     {
                         // Each side may carry its own unit. "1m-50cm" gives (1 + 0.5) / 2 = 0.75.
+                        // A left side without a unit takes the right side's unit, so "30-40cm" gives 0.35.
+                        if (SplitUnitSuffix(left).Numeric == left) a *= SplitUnitSuffix(right).Factor;
                         value = (a + b) / 2.0;
                         return true;
                     }
