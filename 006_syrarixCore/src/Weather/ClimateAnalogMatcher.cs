@@ -138,22 +138,26 @@ public sealed class ClimateAnalogMatcher
         monthlyTemp = new double[12];
         monthlyPrecip = new double[12]; // monthly *total* (sums from daily)
         var counts = new int[12];
+        var yearCounts = new int[12];
+        var seenMonths = new HashSet<int>();
 
         foreach (var day in days)
         {
             // AvgTemp is the daily mean; the monthly value is the mean of the daily means.
             var m = day.Date.Month - 1;
             monthlyTemp[m] += day.AvgTemp;
-            // Precipitation is summed, not averaged, so several years of days raise the total;
-            // e.g. two Januaries give roughly twice a single year's monthly total.
+            // Precipitation is summed, then divided by the number of distinct years of that month,
+            // so several years of days still give a single year's monthly total.
             monthlyPrecip[m] += day.Precipitation;
             counts[m]++;
+            if (seenMonths.Add(day.Date.Year * 12 + m)) yearCounts[m]++;
         }
 
         for (var m = 0; m < 12; m++)
         {
             if (counts[m] == 0) return false;
             monthlyTemp[m] /= counts[m];
+            monthlyPrecip[m] /= yearCounts[m];
         }
         return true;
     }
