@@ -24,7 +24,7 @@ public class ClimateMorpher
             int m = t.Time.Month - 1;
             double dT = deltas.DeltaTempC[m];
             double dPct = deltas.DeltaPrecipPct[m];
-            double dRad = deltas.DeltaRadiationPct[m];
+            double dRad = deltas.DeltaRadiationPct[m] / 100.0;
 
             var newRecord = new TmyProcessor.WeatherRecord
             {
