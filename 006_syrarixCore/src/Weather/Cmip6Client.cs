@@ -105,12 +105,16 @@ public class Cmip6Client
             try
             {
                 ZipFile.ExtractToDirectory(zipPath, targetFolder, overwriteFiles: true);
-                File.Delete(zipPath); // Clean up zip
             }
             catch (Exception)
             {
-                // Don't crash if extraction fails; the .nc search below decides the outcome
+                // Drop partly extracted files so they are not taken as a cache, then report the error
+                foreach (var partialNc in Directory.GetFiles(targetFolder, "*.nc", SearchOption.AllDirectories))
+                    File.Delete(partialNc);
+                throw;
             }
+            // A zip that cannot be deleted is left behind; the extracted files stay usable
+            try { File.Delete(zipPath); } catch (Exception) { } // Clean up zip
             // Searches subfolders because archives can nest the NetCDF inside directories.
             finalNcPath = Directory.GetFiles(targetFolder, "*.nc", SearchOption.AllDirectories).FirstOrDefault();
         }
@@ -122,7 +126,7 @@ public class Cmip6Client
             finalNcPath = ncPath;
         }
 
-        // Throws only when no .nc file turned up, so extraction errors surface here.
+        // Throws when no .nc file turned up; extraction errors are rethrown above.
         return finalNcPath ?? throw new Exception("CMIP6 download produced no .nc file.");
     }
 
