@@ -223,7 +223,10 @@ namespace syrarix.Core.Weather
 						timeSeries[i] -= 273.15;
 				}
 			}
-			catch (Exception) { }
+			catch (Exception ex)
+			{
+				throw new InvalidOperationException($"Failed to read projection file '{filePath}'.", ex);
+			}
 
 			return (timeSeries, dateSeries);
 		}
