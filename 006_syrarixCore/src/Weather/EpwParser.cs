@@ -133,10 +133,15 @@ namespace syrarix.Core.Weather
             {
                 DateTime date;
                 // Dates that cannot be constructed, for example 29 February in a non-leap source
-                // year, fall back to the current year; the result then depends on when the code
-                // runs.
+                // year, fall back to the current year (for 29 February, the latest leap year up to
+                // it); the result then depends on when the code runs.
                 try { date = new DateTime(group.Key.Year, group.Key.Month, group.Key.Day); }
-                catch { date = new DateTime(DateTime.Now.Year, group.Key.Month, group.Key.Day); } // Fallback
+                catch
+                {
+                    int fallbackYear = DateTime.Now.Year;
+                    while (group.Key.Month == 2 && group.Key.Day == 29 && !DateTime.IsLeapYear(fallbackYear)) fallbackYear--;
+                    date = new DateTime(fallbackYear, group.Key.Month, group.Key.Day); // Fallback
+                }
 
                 var temps = group.Select(x => x.DryBulbTemperature).ToList();
 
