@@ -236,7 +236,7 @@ namespace syrarix.Core.Weather
                 if (fileName.Contains("pressure") && fileName.Contains("precipitation"))
                     parser = (r, cols) => { r.PressurePa = ParseDouble(cols[1]); r.PrecipMeters = ParseDouble(cols[2]); };
                 else if (fileName.Contains("temperature"))
-                    parser = (r, cols) => { r.DewKelvin = ParseDouble(cols[1]); r.TempKelvin = ParseDouble(cols[2]); };
+                    parser = (r, cols) => { r.DewKelvin = ParseKelvin(cols[1]); r.TempKelvin = ParseKelvin(cols[2]); };
                 else if (fileName.Contains("radiation"))
                     parser = (r, cols) => { r.GlobalSolarJoules = ParseDouble(cols[1]); r.InfraredJoules = ParseDouble(cols[2]); };
                 else if (fileName.Contains("wind"))
@@ -269,7 +269,9 @@ namespace syrarix.Core.Weather
                     }
                 }
             }
-            return allRecords.Values.OrderBy(x => x.Time).ToList();
+            var ordered = allRecords.Values.OrderBy(x => x.Time).ToList();
+            FillMissingTemperatures(ordered);
+            return ordered;
         }
 
         /// <summary>
@@ -780,6 +782,30 @@ namespace syrarix.Core.Weather
                 return result;
             // Unparseable text becomes 0, not an error, so a bad cell reads as a real zero value.
             return 0;
+        }
+
+        private double ParseKelvin(string val)
+        {
+            return double.TryParse(val, NumberStyles.Float, CultureInfo.InvariantCulture, out double result) ? result : double.NaN;
+        }
+
+        // Unreadable temperature cells take the nearest earlier readable value, or the nearest
+        // later one at the start of the record.
+        private static void FillMissingTemperatures(List<WeatherRecord> records)
+        {
+            double lastTemp = double.NaN, lastDew = double.NaN;
+            foreach (var r in records)
+            {
+                if (double.IsNaN(r.TempKelvin)) r.TempKelvin = lastTemp; else lastTemp = r.TempKelvin;
+                if (double.IsNaN(r.DewKelvin)) r.DewKelvin = lastDew; else lastDew = r.DewKelvin;
+            }
+            lastTemp = double.NaN; lastDew = double.NaN;
+            for (int i = records.Count - 1; i >= 0; i--)
+            {
+                var r = records[i];
+                if (double.IsNaN(r.TempKelvin)) r.TempKelvin = lastTemp; else lastTemp = r.TempKelvin;
+                if (double.IsNaN(r.DewKelvin)) r.DewKelvin = lastDew; else lastDew = r.DewKelvin;
+            }
         }
     }
 }

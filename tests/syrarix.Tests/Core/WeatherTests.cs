@@ -52,6 +52,27 @@ public class WeatherTests
     }
 
     [Fact]
+    public void TypicalYear_AnEmptyTemperatureCellTakesANeighbouringHour()
+    {
+        string dir = Directory.CreateTempSubdirectory("syrarix-tmy").FullName;
+        try
+        {
+            // One year at 10 °C whose temperature file leaves the air temperature of one hour a day empty.
+            var t = new List<string> { "time,d2m,t2m" };
+            for (var time = new DateTime(2001, 1, 1); time.Year < 2002; time = time.AddHours(1))
+                t.Add(time.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) + (time.Hour == 12 ? ",278.15," : ",278.15,283.15"));
+            File.WriteAllLines(Path.Combine(dir, "temperature.csv"), t);
+
+            var tmy = new TmyProcessor().LoadAndProcessTmy(dir, 48.0, 11.0, 0);
+            Assert.All(tmy, rec => Assert.Equal(10, rec.TempC, 6));
+        }
+        finally
+        {
+            Directory.Delete(dir, true);
+        }
+    }
+
+    [Fact]
     public void EpwParser_MissingFileGivesNoHours()
     {
         Assert.Empty(EpwParser.Parse(Path.Combine(Path.GetTempPath(), "no-such-file.epw")));
