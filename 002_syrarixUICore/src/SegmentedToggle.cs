@@ -846,7 +846,7 @@ namespace syrarix.UI.Core
             float duration = GetEffectiveDuration();
             // t is clamped to [0,1], so a late frame snaps to the target instead of overshooting
             // it.
-            float t = (float)Math.Clamp(elapsed / duration, 0.0, 1.0);
+            float t = duration > 0f ? (float)Math.Clamp(elapsed / duration, 0.0, 1.0) : 1f;
 
             float eased = ApplyEasing(t, GetEffectiveEasing());
 
