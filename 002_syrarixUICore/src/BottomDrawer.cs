@@ -677,7 +677,7 @@ public class BottomDrawer : Panel
         // not change how long the animation takes.
         var elapsed = (DateTime.Now - _animationStartTime).TotalSeconds;
         var duration = GetEffectiveDuration();
-        var rawProgress = (float)Math.Clamp(elapsed / duration, 0.0, 1.0);
+        var rawProgress = duration > 0f ? (float)Math.Clamp(elapsed / duration, 0.0, 1.0) : 1f;
         var easedProgress = Helpers.ApplyEasing(rawProgress, GetEffectiveEasing());
 
         _currentFraction = _startFraction + easedProgress * (_targetFraction - _startFraction);
