@@ -1082,7 +1082,7 @@ public class AssetsUI : Panel
         // deltaTime.
         double elapsed = (DateTime.Now - _animationStartTime).TotalSeconds;
         float duration = GetEffectiveDuration();
-        float progress = (float)Math.Clamp(elapsed / duration, 0.0, 1.0);
+        float progress = duration > 0f ? (float)Math.Clamp(elapsed / duration, 0.0, 1.0) : 1f;
 
         float t = syrarix.UI.Core.Common.Helpers.ApplyEasing(progress, GetEffectiveEasing());
         _currentFraction = _startFraction + t * (_targetFraction - _startFraction);
