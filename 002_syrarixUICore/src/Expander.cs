@@ -491,9 +491,8 @@ namespace syrarix.UI.Core
 
             double elapsed = (DateTime.Now - _animationStartTime).TotalSeconds;
             float duration = GetEffectiveDuration();
-            // If the duration is zero, elapsed/duration is infinite or NaN. Math.Clamp turns
-            // infinity into 1, but NaN passes through.
-            float normalizedTime = (float)Math.Clamp(elapsed / duration, 0.0, 1.0);
+            // A zero duration ends the animation at once.
+            float normalizedTime = duration > 0f ? (float)Math.Clamp(elapsed / duration, 0.0, 1.0) : 1f;
 
             float easedFraction = Helpers.ApplyEasing(normalizedTime, GetEffectiveEasing());
             _currentFraction = _startFraction + easedFraction * (_targetFraction - _startFraction);
