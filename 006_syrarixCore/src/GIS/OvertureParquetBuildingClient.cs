@@ -113,7 +113,7 @@ public sealed class OvertureParquetBuildingClient
         if (string.IsNullOrEmpty(release))
             throw new InvalidOperationException("No Overture buildings release found.");
 
-        var index = await BuildIndexAsync(release, logger, ct);
+        var (index, _) = await BuildIndexAsync(release, logger, ct);
         string? dir = Path.GetDirectoryName(Path.GetFullPath(outputPath));
         if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
         await File.WriteAllTextAsync(outputPath, JsonConvert.SerializeObject(index), ct);
@@ -137,20 +137,23 @@ public sealed class OvertureParquetBuildingClient
             catch { /* unreadable cache: rebuild */ }
         }
 
-        var index = await BuildIndexAsync(release, logger, ct);
+        var (index, complete) = await BuildIndexAsync(release, logger, ct);
         if (index.Files.Count == 0)
             return null;
-        try { await File.WriteAllTextAsync(indexPath, JsonConvert.SerializeObject(index), ct); }
+        // An index missing a file that failed to read is used this time but not saved, so the next
+        // call rebuilds it.
+        try { if (complete) await File.WriteAllTextAsync(indexPath, JsonConvert.SerializeObject(index), ct); }
         catch (OperationCanceledException) { throw; }
         catch { /* the index is rebuilt next time */ }
         return index;
     }
 
     /// <summary>Reads every buildings file's footer (row-group extents), one file at a time.</summary>
-    private static async Task<OvertureParquetClient.SpatialIndex> BuildIndexAsync(string release, Action<string>? logger, CancellationToken ct)
+    private static async Task<(OvertureParquetClient.SpatialIndex Index, bool Complete)> BuildIndexAsync(string release, Action<string>? logger, CancellationToken ct)
     {
         logger?.Invoke($"Overture buildings: building spatial index for {release}...");
         var index = new OvertureParquetClient.SpatialIndex { Version = release };
+        bool complete = true;
         foreach (var blob in await OvertureParquetClient.ListBlobInfosAsync(release, ThemePrefix, logger, ct))
         {
             ct.ThrowIfCancellationRequested();
@@ -162,10 +165,11 @@ public sealed class OvertureParquetBuildingClient
             catch (OperationCanceledException) { throw; }
             catch (Exception ex)
             {
+                complete = false;
                 logger?.Invoke($"Overture buildings: metadata read failed for {Path.GetFileName(blob.Name)}: {ex.Message}");
             }
         }
-        return index;
+        return (index, complete);
     }
 
     /// <summary>
