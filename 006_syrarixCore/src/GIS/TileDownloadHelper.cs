@@ -60,9 +60,13 @@ public static class TileDownloadHelper
             {
                 string? dir = Path.GetDirectoryName(cachePath);
                 if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
-                await File.WriteAllBytesAsync(cachePath, data, ct);
+                // Written to a temporary file and moved into place, so a write that stops partway
+                // never leaves a truncated tile in the cache.
+                string tempPath = cachePath + "." + Guid.NewGuid().ToString("N") + ".tmp";
+                try { await File.WriteAllBytesAsync(tempPath, data, ct); File.Move(tempPath, cachePath, true); }
+                finally { TryDeleteFile(tempPath); }
             }
-            catch (IOException ex)
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
                 logger?.Invoke($"{label}: could not cache tile ({ex.Message})");
             }
