@@ -287,7 +287,7 @@ public partial class ImportSiteContextCommand : Rhino.Commands.Command
     private static string[] SplitTreePointFields(string line)
     {
         return line
-            .Split(new[] { ',', ';', '\t', ' ' }, StringSplitOptions.RemoveEmptyEntries)
+            .Split(line.IndexOf(';') >= 0 ? new[] { ';', '\t', ' ' } : new[] { ',', ';', '\t', ' ' }, StringSplitOptions.RemoveEmptyEntries)
             .Select(field => field.Trim())
             .Where(field => field.Length > 0)
             .ToArray();
@@ -354,7 +354,9 @@ public partial class ImportSiteContextCommand : Rhino.Commands.Command
 
     private static bool TryReadDouble(string text, out double value)
     {
-        return double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out value);
+        // A decimal comma is read only where the field has no period, as a semicolon-separated line keeps it.
+        return double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out value)
+            || (text.IndexOf('.') < 0 && double.TryParse(text.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out value));
     }
 
     private static int ProcessAndBakePointClouds(
