@@ -60,8 +60,12 @@ namespace syrarix
       _timer = new System.Timers.Timer(ProcessIntervalMs);
       _timer.Elapsed += delegate
       {
-        foreach (var item in RhinoDoc.ActiveDoc?.Views)
-          item.Redraw();
+        // The timer ticks on a pool thread; the views are redrawn on the UI thread.
+        RhinoApp.InvokeOnUiThread((Action)(() =>
+        {
+          foreach (var item in RhinoDoc.ActiveDoc?.Views)
+            item.Redraw();
+        }));
       };
     }
 
