@@ -106,12 +106,12 @@ namespace syrarix.SceneGeneration
         }
 
         /// <summary>
-        /// True only when the plane's Z is parallel to world Z and its X axis lies within about
+        /// True only when the plane's Z points along world Z and its X axis lies within about
         /// 1e-6 of world ±X.
         /// </summary>
         public static bool IsWorldZ(Plane plane)
         {
-            return plane.ZAxis.IsParallelTo(Vector3d.ZAxis, 1e-06) != 0
+            return plane.ZAxis.IsParallelTo(Vector3d.ZAxis, 1e-06) == 1
                 && Math.Abs(plane.XAxis * Vector3d.XAxis) > 0.999999;
         }
 

@@ -74,6 +74,16 @@ public class SceneCommandTests
     }
 
     [Fact]
+    public void A_tree_on_a_plane_facing_down_grows_down_from_its_base()
+    {
+        var down = new Plane(new Point3d(5, 5, 20), Vector3d.XAxis, -Vector3d.YAxis);
+        var tree = VegetationMeshFactory.Build(syrarix.Core.GIS.TreeParameters.Default, down);
+        Assert.NotNull(tree);
+        var box = tree.Combined.GetBoundingBox(true);
+        Assert.True(box.Max.Z <= 20 + 1e-6 && box.Min.Z < 10, $"{box.Min} {box.Max}");
+    }
+
+    [Fact]
     public void AddVegetation_on_a_selected_curve_plants_a_tree_line_along_it()
     {
         var curve = _host.Doc.Objects.AddCurve(new LineCurve(new Point3d(-30, 30, 0), new Point3d(30, 30, 0)));
