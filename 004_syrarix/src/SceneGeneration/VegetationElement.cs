@@ -1694,8 +1694,6 @@ namespace syrarix.SceneGeneration
                 displayBox = base.GetBoundingBox(viewport);
             }
 
-            // Keep the viewport clipping planes in step with the drawn bounds.
-            viewport?.SetClippingPlanes(displayBox);
             return displayBox;
         }
 
