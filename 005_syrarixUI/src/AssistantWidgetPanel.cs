@@ -1889,9 +1889,9 @@ public sealed class AssistantWidgetPanel : UI.Core.Panel
         {
             // Icon fonts are tried in order, ending at the default typeface, so a typeface is
             // always available.
-            _typeface = SKTypeface.FromFamilyName("Segoe Fluent Icons") ??
-                SKTypeface.FromFamilyName("Segoe MDL2 Assets") ??
-                SKTypeface.Default;
+            _typeface = SKTypeface.FromFamilyName("Segoe Fluent Icons") is { } fluent && fluent.FamilyName == "Segoe Fluent Icons"
+                ? fluent
+                : SKTypeface.FromFamilyName("Segoe MDL2 Assets") ?? SKTypeface.Default;
             _font = new SKFont(_typeface, GlyphFontSize, 1f, 0f)
             {
                 Subpixel = true,
