@@ -464,7 +464,7 @@ public static partial class InsightsFlyoutUI
         var annual = globalSettings.HourlyWeatherData?.Take(8760).ToArray();
         // Hourly data, when present, sets the prevailing direction; otherwise the mean of daily
         // directions is labelled, with winter and summer falling back to that same value.
-        var prevailing = annual != null && annual.Length > 0 ? DominantDirection(annual) : DirectionLabel(daily.Average(d => d.PredominantWindDirection));
+        var prevailing = annual != null && annual.Length > 0 ? DominantDirection(annual) : DirectionLabel(CircularMeanDegrees(daily.Select(d => d.PredominantWindDirection)));
         // Thresholds stay in m/s internally and are formatted per unit, so 2 m/s reads as about
         // 4.5 mph in imperial.
         var calmDays = daily.Count(d => d.AvgWindSpeed < 2d);
@@ -473,6 +473,19 @@ public static partial class InsightsFlyoutUI
         var summer = annual != null && annual.Length > 0 ? DominantDirection(annual.Where(h => h.Month is >= 6 and <= 8)) : prevailing;
 
         return $"The annual wind field is led by {prevailing} winds, averaging {FormatWindSpeed(avgWind, useImperial)} and reaching {FormatWindSpeed(maxWind, useImperial)} on gustier days. There are {calmDays} calmer days below {FormatWindSpeed(2d, useImperial)} and {gustyDays} days with peaks above {FormatWindSpeed(8d, useImperial)}, so comfort depends more on edge control than on a single worst-case event.\n\nSeasonally, winter reads as {winter} while summer reads as {summer}. If those directions diverge, the site can shelter cold-season winds while still preserving useful summer ventilation.";
+    }
+
+    static double CircularMeanDegrees(IEnumerable<double> degrees)
+    {
+        double sin = 0, cos = 0;
+        foreach (var deg in degrees)
+        {
+            sin += Math.Sin(deg * Math.PI / 180.0);
+            cos += Math.Cos(deg * Math.PI / 180.0);
+        }
+
+        var mean = Math.Atan2(sin, cos) * 180.0 / Math.PI;
+        return mean < 0 ? mean + 360.0 : mean;
     }
 
     static string BuildWindInterventions(IGlobalSettings globalSettings, bool useImperial)
@@ -484,7 +497,7 @@ public static partial class InsightsFlyoutUI
         if ((annual == null || annual.Length == 0) && (daily == null || daily.Length == 0))
             return "Once the wind file is available, this column will turn seasonal wind roses into shelter, entrance, planting, and ventilation priorities.";
 
-        var prevailing = annual != null && annual.Length > 0 ? DominantDirection(annual) : DirectionLabel(daily.Average(d => d.PredominantWindDirection));
+        var prevailing = annual != null && annual.Length > 0 ? DominantDirection(annual) : DirectionLabel(CircularMeanDegrees(daily.Select(d => d.PredominantWindDirection)));
         var winter = annual != null && annual.Length > 0 ? DominantDirection(annual.Where(h => h.Month is 12 or 1 or 2)) : prevailing;
         var summer = annual != null && annual.Length > 0 ? DominantDirection(annual.Where(h => h.Month is >= 6 and <= 8)) : prevailing;
         const double highWindThreshold = 8d;
