@@ -489,7 +489,7 @@ namespace syrarix.UI
         {
             // A slide-in in progress counts as expanded, so a second click reverses it mid-way
             // instead of restarting it.
-            if (IsExpanded || _isSlidingIn)
+            if ((IsExpanded && !_isSlidingOut) || _isSlidingIn)
             {
                 StartSlideOut();
             }
