@@ -115,11 +115,12 @@ namespace syrarix.UI.Core
 
         private static SKTypeface CreateTutorialTypeface()
         {
-            // Each family is tried in order, and null moves on to the next. If none is installed,
+            // Each installed family is tried in order, a missing one moves on to the next. If none is installed,
             // the embedded Regular face (weight 400) is used.
-            return SKTypeface.FromFamilyName("Segoe Print")
-                ?? SKTypeface.FromFamilyName("Bradley Hand ITC")
-                ?? SKTypeface.FromFamilyName("Segoe Script")
+            static SKTypeface Installed(string family) => SKTypeface.FromFamilyName(family) is { } tf && tf.FamilyName == family ? tf : null;
+            return Installed("Segoe Print")
+                ?? Installed("Bradley Hand ITC")
+                ?? Installed("Segoe Script")
                 ?? CreateTypeface(Regular.Weight);
         }
 
