@@ -443,7 +443,7 @@ namespace syrarix.UI.Core
             float duration = GetEffectiveDuration();
             // Clamping holds the colour on the target once the duration has passed, and stops
             // overshoot from the easing input.
-            float t = (float)Math.Clamp(elapsed / duration, 0, 1);
+            float t = duration > 0f ? (float)Math.Clamp(elapsed / duration, 0, 1) : 1f;
             float eased = Helpers.ApplyEasing(t, GetEffectiveEasing());
 
             _currentColor = Helpers.LerpColor(_startColor, _targetColor, eased);
