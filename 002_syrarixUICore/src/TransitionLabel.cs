@@ -139,7 +139,7 @@ namespace syrarix.UI.Core
                 
                 // Clamping keeps the eased value in range even when the frame arrives late, e.g.
                 // elapsed 0.35s over duration 0.3s gives t = 1.
-                float t = (float)Math.Clamp(elapsed / duration, 0.0, 1.0);
+                float t = duration > 0f ? (float)Math.Clamp(elapsed / duration, 0.0, 1.0) : 1f;
                 
                 var easing = GetEffectiveEasing();
                 _transitionFraction = ApplyEasing(t, easing);
