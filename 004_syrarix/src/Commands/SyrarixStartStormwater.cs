@@ -133,9 +133,15 @@ namespace syrarix.Commands
             swManager.StartSimulation(heightField, gridW, gridH, cellSize,
                 0.01f, 30f, 0, 0);
             // Boundaries and rain are set after StartSimulation, which takes neither as
-            // parameters.
-            swManager.SetOpenBoundaries();
-            swManager.SetRainRate(rainRate);
+            // parameters. They throw when StartSimulation deferred or returned without a solver.
+            try
+            {
+                swManager.SetOpenBoundaries();
+                swManager.SetRainRate(rainRate);
+            }
+            catch (InvalidOperationException)
+            {
+            }
             RhinoApp.WriteLine($"[SW-DBG] StartSimulation returned: rain={rainRate} mm/hr, duration={swManager.SimulationDuration.CurrentValue}h");
 
             doc.Views.Redraw();
