@@ -311,6 +311,17 @@ public sealed class LiveVoiceController : IDisposable
 
             if (_disposed)
             {
+                try
+                {
+                    if (_aiService.IsLiveSessionActive)
+                    {
+                        await _aiService.StopLiveSessionAsync().ConfigureAwait(false);
+                    }
+                }
+                catch (Exception)
+                {
+                }
+
                 return;
             }
 
