@@ -118,23 +118,23 @@ namespace syrarix.Core.GIS.Providers
             }, ct)));
 
             // ---- 4. validity ----
-            FillNodata(grid);
             int valid = 0; float zmin = float.MaxValue, zmax = float.MinValue;
             for (int i = 0; i < grid.Length; i++)
             {
                 float v = grid[i];
-                if (!float.IsFinite(v) || v < NodataMin || v > NodataMax) continue;
+                if (!float.IsFinite(v) || v < NodataMin || v > NodataMax || v == 0f) continue;
                 valid++;
                 if (v < zmin) zmin = v;
                 if (v > zmax) zmax = v;
             }
-            // Less than a quarter of valid samples means an empty result. FillNodata runs first,
-            // so after any fill this passes; it rejects only grids with no usable value at all.
+            // Less than a quarter of valid samples means an empty result. The count skips the gaps
+            // (0, as in FillNodata) and runs before the fill, so the check judges real coverage.
             if (valid < grid.Length / 4)
             {
                 logger?.Invoke("ACT terrain: DTM window had too few valid samples");
                 return new List<CoreMesh>();
             }
+            FillNodata(grid);
             logger?.Invoke(string.Format(CultureInfo.InvariantCulture, "ACT terrain: {0}×{1} grid at 0.5 m ({2:0.#}–{3:0.#} m)",
                 width, height, zmin, zmax));
 
