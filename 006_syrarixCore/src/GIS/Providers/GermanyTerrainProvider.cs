@@ -524,7 +524,9 @@ namespace syrarix.Core.GIS.Providers
                                         // Persist to cache for future use
                                         try
                                         {
-                                            await File.WriteAllBytesAsync(cachePath, data, ct);
+                                            // Written to a temporary file and moved into place, so a cut-off write leaves no truncated tile.
+                                            await File.WriteAllBytesAsync(cachePath + ".tmp", data, ct);
+                                            File.Move(cachePath + ".tmp", cachePath, true);
                                             break; // Success — stop trying other years
                                         }
                                         catch
