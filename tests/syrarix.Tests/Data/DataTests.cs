@@ -62,14 +62,10 @@ public class UnitsTests
 
         Assert.False(Units.GetValueFromTextString("1:0", out _, out _));
         Assert.False(Units.GetValueFromTextString("metres", out _, out _));
-    }
 
-    [Fact]
-    public void ParsesSquareAndCubicSuffixesWrittenWithADigit()
-    {
-        Assert.True(Units.GetValueFromTextString("5 in2", out Unit unit, out double value));
+        // Square and cubic suffixes written with a digit.
+        Assert.True(Units.GetValueFromTextString("5 in2", out unit, out value));
         Assert.Equal((Unit.InchSq, 5.0), (unit, value));
-
         Assert.True(Units.GetValueFromTextString("12 ft3", out unit, out value));
         Assert.Equal((Unit.FootCube, 12.0), (unit, value));
     }
