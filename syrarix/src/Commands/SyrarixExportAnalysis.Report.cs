@@ -20,7 +20,7 @@ namespace syrarix.Commands
     /// <summary>
     /// The state one export run shares between its dialog stage, its capture passes and its page
     /// emission, and the steps RunInteractiveExport calls on it (the same state the session class
-    /// of SyrarixExportAnalysis.4.cs lists).
+    /// of SyrarixExportAnalysis.NestedTypes.cs lists).
     /// </summary>
     public partial class SyrarixExportAnalysis
     {
