@@ -280,7 +280,7 @@ namespace syrarix.GH
         }
 
         private void OnModifyAttributes(object sender, RhinoModifyObjectAttributesEventArgs e)
-            => NotifyTreeChanged(((ModelComponent)e.RhinoObject).Id);
+            => NotifyTreeChanged(e.RhinoObject.Id);
 
         private void OnReplaceObject(object sender, RhinoReplaceObjectEventArgs e)
             => NotifyTreeChanged(e.ObjectId);
