@@ -588,7 +588,6 @@ public class GradientBinding : BindableBase
         {
             SetProperty(ref _fixedStepped, value);
 
-            var newValue = value;
             // Setting FixedStepped to null brings back the stored stepped value. Setting it to a
             // value forces that value.
             Stepped = _userStepped;
