@@ -601,10 +601,10 @@ public class GradientBinding : BindableBase
         {
             // While FixedStepped has a value, any value assigned here is ignored.
             _userStepped = value;
-            var value2 = _fixedStepped ?? value;
+            var effectiveStepped = _fixedStepped ?? value;
 
-            if (_stepped != value2)
-                SetProperty(ref _stepped, value2);
+            if (_stepped != effectiveStepped)
+                SetProperty(ref _stepped, effectiveStepped);
         }
     }
 
