@@ -169,8 +169,7 @@ public class GradientBinding : BindableBase
 
         if (numberOfColors == 1)
         {
-            System.Drawing.Color stopColor = Stops[0].Color;
-            return [stopColor];
+            return [Stops[0].Color];
         }
 
         Color[] colors = new Color[numberOfColors];
