@@ -118,19 +118,17 @@ namespace syrarix.Core.GIS
             foreach (var coords in record.Rings)
             {
                 var ringArray = new JArray();
-                foreach (var (latPt, lonPt) in coords)
+                foreach (var (lon, lat) in coords)
                 {
-                    double lat = latPt;
-                    double lon = lonPt;
-                    // Points are written as [lat, lon], the order the record holds.
-                    ringArray.Add(new JArray(lat, lon));
+                    // Points are written as [lon, lat], the order the record holds.
+                    ringArray.Add(new JArray(lon, lat));
                 }
                 // Ensure closed loop
                 if (coords.Count > 0)
                 {
                     // The first point is appended even if the ring is already closed, so a ring
                     // that is already closed gets a duplicate point.
-                    ringArray.Add(new JArray(coords[0].Lat, coords[0].Lon));
+                    ringArray.Add(new JArray(coords[0].Lon, coords[0].Lat));
                 }
                 rings.Add(ringArray);
             }

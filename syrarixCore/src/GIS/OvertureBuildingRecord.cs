@@ -7,9 +7,9 @@ namespace syrarix.Core.GIS
     {
         public string? Id { get; init; }
         /// <summary>
-        /// The first ring is the exterior, and the coordinate order is latitude, then longitude.
+        /// The first ring is the exterior, and the coordinate order is longitude, then latitude.
         /// </summary>
-        public List<List<(double Lat, double Lon)>>? Rings { get; init; }
+        public List<List<(double Lon, double Lat)>>? Rings { get; init; }
         public double Height { get; init; }
         public int NumFloors { get; init; }
         public double MinHeight { get; init; }
