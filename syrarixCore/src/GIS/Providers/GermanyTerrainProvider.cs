@@ -708,17 +708,17 @@ namespace syrarix.Core.GIS.Providers
             }
 
             // Decode all XYZ tiles and merge into single grid
-            var decodedTiles = new List<(WcsTile tile, float[] elevations, int width, int height, double northwestEasting, double northwestNorthing)>();
+            var decodedTiles = new List<(WcsTile tile, float[] elevations, int width, int height, double southwestEasting, double southwestNorthing)>();
             foreach (var (tile, data) in validDownloads)
             {
                 // The decoder reports the tile's own size and origin, so XYZ tiles are placed by
                 // their data and not by the requested tile grid.
                 var elevations = CoreMesh.DecodeXyzElevations(data!, source.PixelResolution,
-                    out int width, out int height, out double nwEasting, out double nwNorthing);
+                    out int width, out int height, out double swEasting, out double swNorthing);
 
                 if (elevations != null && width >= 2 && height >= 2)
                 {
-                    decodedTiles.Add((tile, elevations, width, height, nwEasting, nwNorthing));
+                    decodedTiles.Add((tile, elevations, width, height, swEasting, swNorthing));
                 }
             }
 
@@ -733,13 +733,12 @@ namespace syrarix.Core.GIS.Providers
 
             foreach (var dt in decodedTiles)
             {
-                double tileETMin = dt.northwestEasting;
-                // The tile's extent is taken from the decoded origin plus width×resolution. The
-                // name says north-west, but the code treats nwNorthing as the southern edge and
-                // adds height to get the top.
-                double tileETMax = dt.northwestEasting + dt.width * source.PixelResolution;
-                double tileNTMin = dt.northwestNorthing;
-                double tileNTMax = dt.northwestNorthing + dt.height * source.PixelResolution;
+                double tileETMin = dt.southwestEasting;
+                // The tile's extent is taken from the decoded south-west origin plus
+                // width×resolution and height×resolution.
+                double tileETMax = dt.southwestEasting + dt.width * source.PixelResolution;
+                double tileNTMin = dt.southwestNorthing;
+                double tileNTMax = dt.southwestNorthing + dt.height * source.PixelResolution;
 
                 // Clip to query rectangle
                 double clippedETMin = Math.Max(tileETMin, clipEMinActual);
@@ -771,8 +770,8 @@ namespace syrarix.Core.GIS.Providers
             double overallExtentMaxY = double.MinValue;
             foreach (var dt in decodedTiles)
             {
-                overallOriginX = Math.Min(overallOriginX, dt.northwestEasting);
-                overallExtentMaxY = Math.Max(overallExtentMaxY, dt.northwestNorthing + dt.height * pixelRes);
+                overallOriginX = Math.Min(overallOriginX, dt.southwestEasting);
+                overallExtentMaxY = Math.Max(overallExtentMaxY, dt.southwestNorthing + dt.height * pixelRes);
             }
 
             // Combined grid cell counts
@@ -798,8 +797,8 @@ namespace syrarix.Core.GIS.Providers
             {
                 ct.ThrowIfCancellationRequested();
 
-                double tNWEast = dt.northwestEasting;
-                double tNWNorth = dt.northwestNorthing + dt.height * pixelRes;
+                double tNWEast = dt.southwestEasting;
+                double tNWNorth = dt.southwestNorthing + dt.height * pixelRes;
                 // Round, not floor, absorbs tiny floating-point drift in tile origins so
                 // neighbouring tiles line up on whole pixels.
                 int groupCol = (int)Math.Round((tNWEast - overallOriginX) / pixelRes) - combinedCropColStart;
