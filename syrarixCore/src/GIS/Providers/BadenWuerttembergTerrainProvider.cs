@@ -200,11 +200,11 @@ namespace syrarix.Core.GIS.Providers
             }
 
             double cornerWestEasting = worldOriginX + mergedCol0 * PixelResolution;
-            // This value is a northing, the top edge of the merged grid, despite the name.
-            double cornerNorthEasting = worldOriginY - mergedRow0 * PixelResolution;
+            // The northing of the merged grid's top edge.
+            double cornerNorthing = worldOriginY - mergedRow0 * PixelResolution;
             return await SimplifyFullResolutionTiles(
                 mergedGrid, mergedW, mergedH,
-                cornerWestEasting, cornerNorthEasting,
+                cornerWestEasting, cornerNorthing,
                 transformer, metersToDoc, logger, ct);
         }
 
