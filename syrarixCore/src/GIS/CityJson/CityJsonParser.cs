@@ -331,34 +331,32 @@ public static class CityJsonParser
 
         // Collect holes
         var holes = new List<int>();      // flat list of hole vertex indices
-        // Despite the name, each entry is a hole's vertex count, not an offset; the native side
-        // has to accumulate the counts.
-        var holeStarts = new List<int>(); // vertex count of each hole
+        var holeCounts = new List<int>(); // vertex count of each hole
 
         for (int i = 1; i < surface.Count(); i++)
         {
             var holeRing = surface[i];
             if (holeRing != null && holeRing.HasValues)
             {
-                int start = 0;
+                int vertexCount = 0;
                 foreach (var hv in holeRing)
                 {
                     int hi = hv.Value<int>();
                     if (hi < 0 || hi >= worldVerts.Length) return;
                     holes.Add(hi);
-                    start++;
+                    vertexCount++;
                 }
                 // A hole with fewer than three vertices is removed from the flat list so that
                 // counts and vertices stay aligned.
-                if (start >= 3)
-                    holeStarts.Add(start);
+                if (vertexCount >= 3)
+                    holeCounts.Add(vertexCount);
                 else
-                    holes.RemoveRange(holes.Count - start, start); // remove degenerate hole
+                    holes.RemoveRange(holes.Count - vertexCount, vertexCount); // remove degenerate hole
             }
         }
 
         int nOuter = outerIndices.Count;
-        int nHoleRings = holeStarts.Count;
+        int nHoleRings = holeCounts.Count;
 
         // Fast path: no holes and exactly 3 vertices — triangle, skip native call
         if (nOuter == 3 && nHoleRings == 0)
@@ -395,7 +393,7 @@ public static class CityJsonParser
         }
 
         float[] hole3dFlat = null;
-        int[] holeStartsArr = null;
+        int[] holeCountsArr = null;
         if (nHoleRings > 0)
         {
             hole3dFlat = new float[holes.Count * 3];
@@ -406,7 +404,7 @@ public static class CityJsonParser
                 hole3dFlat[i * 3 + 1] = (float)(wv[1] - cy);
                 hole3dFlat[i * 3 + 2] = (float)(wv[2] - cz);
             }
-            holeStartsArr = holeStarts.ToArray();
+            holeCountsArr = holeCounts.ToArray();
         }
 
         // Allocated size: outer + holes + 2 extra vertices per hole ring
@@ -415,7 +413,7 @@ public static class CityJsonParser
 
         int nTriIndices = NativeMethods.TriangulateSurface3D(
             outer3dFlat, nOuter,
-            hole3dFlat, holeStartsArr, nHoleRings,
+            hole3dFlat, holeCountsArr, nHoleRings,
             outIdx, outIndices);
 
         // A zero, negative, or oversized result from the native call drops the surface.
