@@ -98,8 +98,8 @@ public class OsmBuildingProvider : IBuildingProvider
                 if (holeRings != null && holeRings.Count > 0)
                 {
                     // Flatten holes
-                    var (flatHoles, holeStarts) = HolesToFlat(holeRings);
-                    mesh = CoreMesh.CreateBuildingWithRoofAndHoles(outerFlat, flatHoles, holeStarts,
+                    var (flatHoles, holeCounts) = HolesToFlat(holeRings);
+                    mesh = CoreMesh.CreateBuildingWithRoofAndHoles(outerFlat, flatHoles, holeCounts,
                         minHeight, wallHeight, roofTypeInt, roofHeight, roofDirection);
                 }
                 else
@@ -112,8 +112,8 @@ public class OsmBuildingProvider : IBuildingProvider
                 {
                     if (holeRings != null && holeRings.Count > 0)
                     {
-                        var (flatHoles, holeStarts) = HolesToFlat(holeRings);
-                        mesh = CoreMesh.ExtrudePolygonWithHoles(outerFlat, flatHoles, holeStarts, minHeight, height);
+                        var (flatHoles, holeCounts) = HolesToFlat(holeRings);
+                        mesh = CoreMesh.ExtrudePolygonWithHoles(outerFlat, flatHoles, holeCounts, minHeight, height);
                     }
                     else
                     {
@@ -221,18 +221,18 @@ public class OsmBuildingProvider : IBuildingProvider
         return flat;
     }
 
-    private static (float[] flatCoords, int[] holeStarts) HolesToFlat(List<List<(double x, double y)>> holes)
+    private static (float[] flatCoords, int[] holeCounts) HolesToFlat(List<List<(double x, double y)>> holes)
     {
         int total = holes.Sum(h => h.Count) * 2;
         var flat = new float[total];
-        var starts = new int[holes.Count];
+        var counts = new int[holes.Count];
 
         int idx = 0;
         for (int h = 0; h < holes.Count; h++)
         {
             // Each entry records the point count of its hole, not an offset, e.g. holes of 4 and 5
             // points give {4, 5}.
-            starts[h] = holes[h].Count;
+            counts[h] = holes[h].Count;
             for (int i = 0; i < holes[h].Count; i++)
             {
                 flat[idx * 2] = (float)holes[h][i].x;
@@ -240,7 +240,7 @@ public class OsmBuildingProvider : IBuildingProvider
                 idx++;
             }
         }
-        return (flat, starts);
+        return (flat, counts);
     }
 
     private static int ParseRoofShape(string? roofShape)
