@@ -252,13 +252,12 @@ public static class TreeSurveyReader
             int counted = 0;
             foreach ((double x, double y) in samples)
             {
-                (double w1, double w2)? world = SafeProjectedToWorld(transformer, x, y);
+                (double lon, double lat)? world = SafeProjectedToWorld(transformer, x, y);
                 if (world == null)
                 {
                     continue;
                 }
-                // w2 is latitude and w1 is longitude from ProjectedToWorld.
-                total += HaversineMeters(siteLat, siteLon, world.Value.w2, world.Value.w1);
+                total += HaversineMeters(siteLat, siteLon, world.Value.lat, world.Value.lon);
                 counted++;
             }
             if (counted > 0 && total / counted < bestDistance)
@@ -300,15 +299,15 @@ public static class TreeSurveyReader
                 isGeographic = true;
                 return true;
             default:
-                (double w1, double w2)? world = sourceTransformer == null
+                (double lon, double lat)? world = sourceTransformer == null
                     ? null
                     : SafeProjectedToWorld(sourceTransformer, a, b);
                 if (world == null)
                 {
                     return false;
                 }
-                x = world.Value.w1;
-                y = world.Value.w2;
+                x = world.Value.lon;
+                y = world.Value.lat;
                 isGeographic = true;
                 return true;
         }
