@@ -696,16 +696,16 @@ namespace syrarix.Core.GIS.Providers
             var tiles = new List<AhnTile>();
             // Tile edges stay exact because 500 is representable in binary, so repeated addition
             // does not drift.
-            for (double eee = alignedEMin; eee < alignedEMax; eee += TileSizeMeters)
+            for (double easting = alignedEMin; easting < alignedEMax; easting += TileSizeMeters)
             {
-                for (double nnn = alignedNMin; nnn < alignedNMax; nnn += TileSizeMeters)
+                for (double northing = alignedNMin; northing < alignedNMax; northing += TileSizeMeters)
                 {
                     tiles.Add(new AhnTile
                     {
-                        MinEasting = eee,
-                        MinNorthing = nnn,
-                        MaxEasting = eee + TileSizeMeters,
-                        MaxNorthing = nnn + TileSizeMeters
+                        MinEasting = easting,
+                        MinNorthing = northing,
+                        MaxEasting = easting + TileSizeMeters,
+                        MaxNorthing = northing + TileSizeMeters
                     });
                 }
             }
