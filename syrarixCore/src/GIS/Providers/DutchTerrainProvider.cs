@@ -879,12 +879,12 @@ namespace syrarix.Core.GIS.Providers
                     }
                 }
 
-                int sc = stripRows * w;
+                int stripSamples = stripRows * w;
                 int destRemain = w * h - filled;
-                int sc2 = Math.Min(sc, destRemain);
-                for (int i = 0; i < sc2; i++)
+                int samplesToCopy = Math.Min(stripSamples, destRemain);
+                for (int i = 0; i < samplesToCopy; i++)
                     grid[filled + i] = BinaryPrimitives.ReadSingleLittleEndian(stripData.AsSpan(i * 4));
-                filled += sc2;
+                filled += samplesToCopy;
             }
             return grid;
         }
