@@ -575,9 +575,9 @@ namespace syrarix.Core.GIS.Providers
             // Slots stay null only if a node never completed. Since an exception from any worker
             // propagates out of WhenAll, in practice this filter drops nothing after a successful
             // run.
-            var paths2 = paths.Where(path => !string.IsNullOrWhiteSpace(path)).ToList();
-            logger?.Invoke($"USGS point cloud: {paths2.Count:n0} LAZ chunks ready.");
-            return paths2;
+            var readyPaths = paths.Where(path => !string.IsNullOrWhiteSpace(path)).ToList();
+            logger?.Invoke($"USGS point cloud: {readyPaths.Count:n0} LAZ chunks ready.");
+            return readyPaths;
         }
 
         private static async Task DownloadNodeAsync(
