@@ -28,7 +28,7 @@ public static class OsmTreeProcessor
             // A non-numeric id leaves the value at 0, so all such trees share one seed.
             long.TryParse(idObj?.ToString(), out id);
         }
-        parameters.Seed = (int)id.GetHashCode();
+        parameters.Seed = id.GetHashCode();
 
         // 2. Parameter Extraction
 
