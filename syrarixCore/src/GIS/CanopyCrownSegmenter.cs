@@ -78,7 +78,7 @@ public static class CanopyCrownSegmenter
                     Lat = lat,
                     HeightMeters = tree.HeightMeters,
                     CrownWidthMeters = tree.CrownWidthMeters,
-                    Seed = DeterministicSeed((long)globalX, (long)globalY),
+                    Seed = DeterministicSeed(globalX, globalY),
                 });
             }
         }
