@@ -97,8 +97,7 @@ namespace syrarix.Core.Geolocation
                 response.EnsureSuccessStatusCode();
 
                 var json = await response.Content.ReadAsStringAsync();
-                var results = ParseGeocodingResponse(json);
-                return results;
+                return ParseGeocodingResponse(json);
             }
             catch (Exception ex) when (ex is not OperationCanceledException)
             {
@@ -188,8 +187,7 @@ namespace syrarix.Core.Geolocation
                 var response = await _httpClient.GetAsync(requestUrl);
                 response.EnsureSuccessStatusCode();
                 var json = await response.Content.ReadAsStringAsync();
-                var results = ParsePhotonResponse(json, preferCityLabel: false);
-                return results;
+                return ParsePhotonResponse(json, preferCityLabel: false);
             }
             catch (Exception ex) when (ex is not OperationCanceledException)
             {
