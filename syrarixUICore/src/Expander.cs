@@ -412,10 +412,10 @@ namespace syrarix.UI.Core
                 _headerButton.Arrange(headerRect);
 
                 // Content 
-                var animatedContentSize1 = _currentFraction * _fullContentSize;
+                var animatedContentSize = _currentFraction * _fullContentSize;
                 // The content rect is cut to the animated size, but the content was measured at
                 // full size. Clipping depends on the content's own drawing.
-                var contentRect = new RectangleF(x, contentY, width, animatedContentSize1);
+                var contentRect = new RectangleF(x, contentY, width, animatedContentSize);
                 _content.Arrange(contentRect);
             }
             else
