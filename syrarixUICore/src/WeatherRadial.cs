@@ -1144,14 +1144,14 @@ public class WeatherRadial : Control
                 // Circular layout: centered on separate lines
                 const float gap = 10f;
                 var doubledFontSize = 5f;
-                var fx = drawPoint.Y - doubledFontSize / 2;
-                var fy = drawPoint.Y + doubledFontSize / 2 + gap;
+                var precipitationY = drawPoint.Y - doubledFontSize / 2;
+                var rangeY = drawPoint.Y + doubledFontSize / 2 + gap;
 
-                canvas.DrawText(precipitationStr, drawPoint.X, fx, precipitationPaint);
+                canvas.DrawText(precipitationStr, drawPoint.X, precipitationY, precipitationPaint);
 
                 // The range is shifted right by half the unit width, to balance the trailing unit.
                 float cw = rangePaint.MeasureText(Unit);
-                canvas.DrawText(rangeStr, drawPoint.X + cw / 2, fy, rangePaint);
+                canvas.DrawText(rangeStr, drawPoint.X + cw / 2, rangeY, rangePaint);
             }
         }
     }
