@@ -948,8 +948,7 @@ public class DockablePanel : StackPanel
             if (mapped.HasValue)
                 return mapped.Value;
         }
-        var global = ToGlobal(e.Location);
-        return global;
+        return ToGlobal(e.Location);
     }
 
     private static bool DropEquals(DockDropTarget a, DockDropTarget b)
@@ -1168,8 +1167,7 @@ public class DockablePanel : StackPanel
             if (mapped.HasValue)
                 return mapped.Value;
         }
-        var global = ToGlobal(e.Location);
-        return global;
+        return ToGlobal(e.Location);
     }
 
     private int GetFreeResizeEdges(PointF local)
