@@ -649,8 +649,8 @@ namespace syrarix.UI.Core {
 
                 // Knob (circle indicator)
                 if (_currentKnobOpacity > 0.01f) {
-                    var knobMinX = trackX + 5f;
-                    var knobMaxX = trackX + trackW - 5f;
+                    var knobMinX = trackX + KnobRadius;
+                    var knobMaxX = trackX + trackW - KnobRadius;
                     // When the track is narrower than the knob, the knob stays centered instead of
                     // clamping to an inverted range.
                     var knobX = knobMaxX >= knobMinX
