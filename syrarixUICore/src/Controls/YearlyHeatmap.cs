@@ -433,7 +433,7 @@ public sealed class YearlyHeatmap : Control
         // Several marked hours on the same day share one arrow. For example, indices 30 and 40
         // both give day 1.
         var arrows = indices
-            .Select(index => index / 24)
+            .Select(index => index / Hours)
             .Distinct()
             .OrderBy(day => day)
             .ToArray();
