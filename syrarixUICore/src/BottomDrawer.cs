@@ -408,7 +408,7 @@ public class BottomDrawer : Panel
         var handleColor = StyleManager.CurrentTheme.IsDarkMode
             ? StyleManager.CurrentTheme.Lighten(panelColor, 0.12f)
             : StyleManager.CurrentTheme.Darken(panelColor, 0.04f);
-        var bgColor = handleColor.WithAlpha((byte)220);
+        var bgColor = handleColor.WithAlpha(220);
 
         var topLineColor = StyleManager.CurrentTheme.IsDarkMode
             ? StyleManager.CurrentTheme.Lighten(panelColor, 0.35f)
