@@ -293,7 +293,7 @@ public class SliderRange : SliderBase
 
     protected override void OnOverriddenChanged(bool isOverridden)
     {
-        SKColor? overrideColor = isOverridden ? StyleManager.GetColor(ColorKey.TextOverridden) : (SKColor?)null;
+        SKColor? overrideColor = isOverridden ? StyleManager.GetColor(ColorKey.TextOverridden) : null;
         _startLabel.OverrideTextColor = overrideColor;
         _endLabel.OverrideTextColor = overrideColor;
     }
