@@ -956,7 +956,7 @@ public class WeatherRadial : Control
             string text = months[i];
 
             // Linear Position: Normalized index at the middle of the month
-            float linearIndexNormalized = ((float)i + 0.5f) / 12f;
+            float linearIndexNormalized = (i + 0.5f) / 12f;
             // This only matters if the index reaches 1; with i < 12 it stays below 1.
             if (linearIndexNormalized >= 1f) linearIndexNormalized -= 1f;
 
