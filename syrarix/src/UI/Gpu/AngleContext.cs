@@ -122,7 +122,7 @@ internal class AngleContext : IDisposable
             var configAttribs = new int[] {
                 EGL.EGL_RED_SIZE, 8, EGL.EGL_GREEN_SIZE, 8, EGL.EGL_BLUE_SIZE, 8, EGL.EGL_ALPHA_SIZE, 8,
                 EGL.EGL_DEPTH_SIZE, 0, EGL.EGL_STENCIL_SIZE, 8,
-                0x3032 /* EGL_SAMPLE_BUFFERS */, 0, 0x3031 /* EGL_SAMPLES */, 0,
+                EGL.EGL_SAMPLE_BUFFERS, 0, EGL.EGL_SAMPLES, 0,
                 EGL.EGL_SURFACE_TYPE, EGL.EGL_PBUFFER_BIT,
                 EGL.EGL_RENDERABLE_TYPE, EGL.EGL_OPENGL_ES2_BIT, EGL.EGL_NONE
             };
@@ -244,7 +244,7 @@ internal class AngleContext : IDisposable
                 };
 
                 IntPtr surface = EGL.CreatePbufferFromClientBuffer(
-                    _eglDisplay, 0x3200 /* EGL_D3D_TEXTURE_2D_SHARE_HANDLE_ANGLE */,
+                    _eglDisplay, EGL.EGL_D3D_TEXTURE_2D_SHARE_HANDLE_ANGLE,
                     nt, _eglConfig, pbufferAttribs);
 
                 if (surface == IntPtr.Zero)
