@@ -127,7 +127,7 @@ internal class AngleContext : IDisposable
                 EGL.EGL_RENDERABLE_TYPE, EGL.EGL_OPENGL_ES2_BIT, EGL.EGL_NONE
             };
             var configs = new IntPtr[1];
-            if (!EGL.ChooseConfig(_eglDisplay, configAttribs, configs, 1, out int mn) || mn == 0) 
+            if (!EGL.ChooseConfig(_eglDisplay, configAttribs, configs, 1, out int numConfig) || numConfig == 0) 
                 return FailInit("Failed to choose EGL config");
             _eglConfig = configs[0];
 
