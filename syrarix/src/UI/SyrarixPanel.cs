@@ -326,8 +326,7 @@ namespace syrarix.UI
         IsNestedArea = false,
       };
 
-      // Call the base-class implementation explicitly.
-      ((global::syrarix.UI.Core.DockablePanel)panel).RefreshDockHint();
+      panel.RefreshDockHint();
       WireWindowingFreePanelEvents(panel);
       return panel;
     }
