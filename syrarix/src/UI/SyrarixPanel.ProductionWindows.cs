@@ -556,10 +556,10 @@ public partial class SyrarixPanel : UserControl
         _assetsWindow.TitleLeftInset = 6f;
         _assetsWindow.SetHeaderAccessory(drawer.ChromeHeader);
         // Closing the window goes through the binding, so the toggle is turned off as well.
-        _assetsWindow.CloseRequested += (System.Action)(() =>
+        _assetsWindow.CloseRequested += () =>
         {
             SetAssetsWindowBinding(false);
-        });
+        };
         // Assign-button enablement is refreshed whenever the window's placement changes.
         _assetsWindow.PlacementChanged += SyncAssetsAssignEnablement;
         EnsureAssetsWindowToggleBinding();
@@ -567,7 +567,7 @@ public partial class SyrarixPanel : UserControl
 
     private static void WireAssetsAssignButtons(AssetsUI drawer)
     {
-        drawer.MaterialPropertiesChanged = (System.Action<string>)((name) =>
+        drawer.MaterialPropertiesChanged = (name) =>
         {
             var doc = RhinoDoc.ActiveDoc;
             if (doc is not null)
@@ -589,9 +589,9 @@ public partial class SyrarixPanel : UserControl
                 SyrarixData.AnalysisManagerCollection?.NotifyOpticalPropertiesChanged(ids);
                 SyrarixData.AnalysisManagerCollection?.FlushPendingOpticalPropertiesRefresh();
             }
-        });
-        drawer.AssignToSelectionRequested = (System.Action)AssignAssetsMaterialToSelection;
-        drawer.AssignToLayerRequested = (System.Action)AssignAssetsMaterialToLayer;
+        };
+        drawer.AssignToSelectionRequested = AssignAssetsMaterialToSelection;
+        drawer.AssignToLayerRequested = AssignAssetsMaterialToLayer;
         drawer.QueryDocumentSelection = (() => SyrarixMaterialAssignment.HasSelection(RhinoDoc.ActiveDoc));
 
         SyncAssetsAssignEnablement();
