@@ -367,8 +367,7 @@ namespace syrarix.Utils
             IntPtr coreMeshPtr = syrarix.Core.Geometry.NativeMethods.CreateNativeMesh();
             syrarix.Core.Geometry.NativeMethods.GenerateUVs(vertexPtr, vertexCount, rhinoFaces, rhinoFaces.Length / 3, coreMeshPtr, padding, rotate, angleThresholdDeg, gridAlignment);
 
-            var coreMesh = new CoreMesh(coreMeshPtr);
-            return coreMesh;
+            return new CoreMesh(coreMeshPtr);
         }
 
         public static CoreMesh ToCoreMesh(this Mesh mesh)
@@ -454,8 +453,7 @@ namespace syrarix.Utils
             IntPtr ptr = NativeMethods.CreatePointCloudFromArrays(points, count, colorRefs, values);
             if (ptr != IntPtr.Zero)
             {
-                var cloud = (PointCloud)Rhino.Runtime.Interop.CreateFromNativePointer(ptr);
-                return cloud;
+                return (PointCloud)Rhino.Runtime.Interop.CreateFromNativePointer(ptr);
             }
             return null;
         }
