@@ -53,11 +53,11 @@ internal static class ReportTypography
 
     internal sealed class Measurer : IDisposable
     {
-        private readonly double dym;
+        private readonly double capHeight;
         private readonly Dictionary<string, SKFont> fonts;
         public Measurer(double height)
         {
-            dym = height;
+            capHeight = height;
             fonts = new Dictionary<string, SKFont>();
         }
         internal double Width(string text, string fontName)
@@ -70,7 +70,7 @@ internal static class ReportTypography
                     // Size is scaled so the cap height equals the requested height. At size 100
                     // with a cap height of 70, height 3 gives size 100 × 3 / 70 ≈ 4.29.
                     font = new SKFont(FontResources.Typeface(run.FontName), 12f, 1f, 0f) { Size = 100f };
-                    font.Size = (float)(100.0 * dym / Math.Abs(font.Metrics.CapHeight));
+                    font.Size = (float)(100.0 * capHeight / Math.Abs(font.Metrics.CapHeight));
                     fonts.Add(run.FontName, font);
                 }
                 width += font.MeasureText(run.Text);
