@@ -157,9 +157,7 @@ internal sealed class IntegratedDesignApproachChapter : IReportChapter
         {
             int col = i < 3 ? 0 : 1;
             int row = i % 3;
-            double bxMmA = col1XMm;
-            double bxMmB = col2XMm;
-            double cx = col == 0 ? bxMmA : bxMmB;
+            double cx = col == 0 ? col1XMm : col2XMm;
             // Rows sit 7.5 mm apart starting 66 mm below the top, so row 2 lands at 81 mm before
             // scaling.
             double topMm = 66 + row * 7.5;
