@@ -150,7 +150,7 @@ internal sealed class IntegratedDesignApproachChapter : IReportChapter
     private static void DrawIdaBullets(RhinoDoc doc, Point3d o, ReportPageLayout L, ObjectAttributes whiteAttr,
         IReadOnlyList<string> titles, double col1XMm, double col2XMm)
     {
-        double fs2 = L.Pt(12);
+        double fontSize = L.Pt(12);
         // At most six titles are drawn, three per column: indices 0-2 go to the left column, 3-5
         // to the right; any beyond six are dropped, and an empty list draws no bullets.
         for (int i = 0; i < titles.Count && i < 6; i++)
@@ -161,12 +161,12 @@ internal sealed class IntegratedDesignApproachChapter : IReportChapter
             // Rows sit 7.5 mm apart starting 66 mm below the top, so row 2 lands at 81 mm before
             // scaling.
             double topMm = 66 + row * 7.5;
-            double bschMm = -L.Scale(topMm);
+            double baselineYMm = -L.Scale(topMm);
             // The plus sign is centred half a font height off the text baseline so it lines up
             // with the label beside it.
-            double midYMm = bschMm + fs2 / 2;
+            double midYMm = baselineYMm + fontSize / 2;
             ReportPageRenderer.DrawPlusSign(doc, o, cx + L.Scale(2), midYMm, L.Scale(4), L.Scale(0.4), whiteAttr.ObjectColor);
-            ReportHelpers.ReportAddTextEntity(doc, titles[i], o + ReportPageRenderer.V(cx + L.Scale(9), bschMm), fs2, whiteAttr, TextJustification.BottomLeft, "Lato Medium");
+            ReportHelpers.ReportAddTextEntity(doc, titles[i], o + ReportPageRenderer.V(cx + L.Scale(9), baselineYMm), fontSize, whiteAttr, TextJustification.BottomLeft, "Lato Medium");
         }
     }
 
