@@ -204,10 +204,10 @@ internal sealed class StormwaterChapter : IReportChapter
              double innerGap = L.Scale(6d);
         // Three equal columns fill the content width with two gaps between them. For example, a
         // content width of 261 and a gap of 6 give (261 - 12) / 3 = 83 per column.
-        double quarterImageWidth = (L.ContentWidth - innerGap * 2d) / 3d;
+        double columnWidth = (L.ContentWidth - innerGap * 2d) / 3d;
         double qx0 = L.MarginLeft;
-        double qx1 = L.MarginLeft + quarterImageWidth + innerGap;
-        double qx2 = L.MarginLeft + quarterImageWidth * 2d + innerGap * 2d;
+        double qx1 = L.MarginLeft + columnWidth + innerGap;
+        double qx2 = L.MarginLeft + columnWidth * 2d + innerGap * 2d;
         // This is the right content edge, not a width. Right-aligned captions are anchored here so
         // they end flush with the rightmost column.
         double qw = L.PageWidth - L.MarginRight;
@@ -215,16 +215,16 @@ internal sealed class StormwaterChapter : IReportChapter
                 doc,
                 "Stormwater analysis in syrarix shows where rain accumulates, how it drains, and which surfaces shed or absorb it — so you can design for both heavy events and dry-season resilience.\r\n\r\nDepth mapping: You can see exactly where water ponds and how deep it gets across the site, revealing flood-prone low points and the routes runoff naturally follows.",
                 pageO + ReportPageRenderer.V(qx0, -L.Scale(35 + 14)),
-                L.FontSizeBody, bodyAttr, TextJustification.TopLeft, "Lato Light", quarterImageWidth);
+                L.FontSizeBody, bodyAttr, TextJustification.TopLeft, "Lato Light", columnWidth);
             ReportHelpers.ReportAddTextEntity(
                 doc,
                 "Velocity and flow: The analysis traces how fast water moves and where it concentrates, highlighting erosion risk and the corridors that carry the most runoff.\r\n\r\n**Quantitative metrics:** Depth and velocity are broken into area distributions, giving you hard numbers to size retention, conveyance, and treatment against the rainfall the site actually receives.",
                 pageO + ReportPageRenderer.V(qx1, -L.Scale(35 + 14)),
-                L.FontSizeBody, bodyAttr, TextJustification.TopLeft, "Lato Light", quarterImageWidth);
+                L.FontSizeBody, bodyAttr, TextJustification.TopLeft, "Lato Light", columnWidth);
         ReportPageRenderer.DrawTileImage(doc, pageO,
             x: L.MarginLeft,
             y: -L.Scale(107.5),
-            w: quarterImageWidth*2+innerGap,
+            w: columnWidth*2+innerGap,
             h: L.Scale(77.5),
             bitmapPath: depthTopBitmapPath);
         ReportPageRenderer.DrawTwoPartCaption(doc, pageOrigin, L, "Depth Analysis", "Terrain & Buildings Roof Area",
@@ -234,7 +234,7 @@ internal sealed class StormwaterChapter : IReportChapter
         ReportPageRenderer.DrawTileImage(doc, pageO,
             x: qx2,
             y: -L.Scale(20d),
-            w: quarterImageWidth,
+            w: columnWidth,
             h: L.Scale(165d),
             bitmapPath: velocityPerspectiveBitmapPath);
         ReportPageRenderer.DrawTwoPartCaption(doc, pageOrigin, L, "Velocity Analysis", "Terrain & Buildings Roof Area",
@@ -257,14 +257,14 @@ internal sealed class StormwaterChapter : IReportChapter
             var pageO = pageOrigin;
             ReportPageRenderer.DrawPageChrome(doc, pageO, L, pageSlot, lineAttr, footerAttr, 0, true, true, true);
             double innerGap = L.Scale(6d);
-        double quarterImageWidth = (L.ContentWidth - innerGap * 2d) / 3d;
+        double columnWidth = (L.ContentWidth - innerGap * 2d) / 3d;
         double qx0 = L.MarginLeft;
-        double qx1 = L.MarginLeft + quarterImageWidth + innerGap;
-        double qx2 = L.MarginLeft + quarterImageWidth * 2d + innerGap * 2d;
+        double qx1 = L.MarginLeft + columnWidth + innerGap;
+        double qx2 = L.MarginLeft + columnWidth * 2d + innerGap * 2d;
         double qw = L.PageWidth - L.MarginRight;
         // Two columns plus one gap, matching the left edge of the third column minus the gap. For
         // example, 83 * 2 + 6 = 172.
-        var doubleWidth = 2d*quarterImageWidth+innerGap;
+        var doubleWidth = 2d*columnWidth+innerGap;
         // Both bottom-row tiles share this top edge so the two rows stay aligned. The upper row's
         // captions sit at -103.5, just above it.
         var imageY = -L.Scale(107.5);
@@ -279,7 +279,7 @@ internal sealed class StormwaterChapter : IReportChapter
         ReportPageRenderer.DrawTileImage(doc, pageO,
             x: qx2,
             y: -L.Scale(20d),
-            w: quarterImageWidth,
+            w: columnWidth,
             h: L.Scale(78.5),
             bitmapPath: flowlinesRoofBitmapPath);
         ReportPageRenderer.DrawTwoPartCaption(doc, pageOrigin, L, "Flowlines Analysis", "Terrain & Buildings Roof Area",
@@ -290,7 +290,7 @@ internal sealed class StormwaterChapter : IReportChapter
        ReportPageRenderer.DrawTileImage(doc, pageO,
             x: L.MarginLeft,
             y: imageY,
-            w: quarterImageWidth,
+            w: columnWidth,
             h: L.Scale(77.5),
             bitmapPath: depthPerspectiveBitmapPath);
         ReportPageRenderer.DrawTwoPartCaption(doc, pageOrigin, L, "Depth Analysis", "Terrain",
