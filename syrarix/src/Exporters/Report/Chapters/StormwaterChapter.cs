@@ -210,7 +210,7 @@ internal sealed class StormwaterChapter : IReportChapter
         double qx2 = L.MarginLeft + columnWidth * 2d + innerGap * 2d;
         // This is the right content edge, not a width. Right-aligned captions are anchored here so
         // they end flush with the rightmost column.
-        double qw = L.PageWidth - L.MarginRight;
+        double rightEdgeX = L.PageWidth - L.MarginRight;
             ReportHelpers.ReportAddTextEntity(
                 doc,
                 "Stormwater analysis in syrarix shows where rain accumulates, how it drains, and which surfaces shed or absorb it — so you can design for both heavy events and dry-season resilience.\r\n\r\nDepth mapping: You can see exactly where water ponds and how deep it gets across the site, revealing flood-prone low points and the routes runoff naturally follows.",
@@ -238,7 +238,7 @@ internal sealed class StormwaterChapter : IReportChapter
             h: L.Scale(165d),
             bitmapPath: velocityPerspectiveBitmapPath);
         ReportPageRenderer.DrawTwoPartCaption(doc, pageOrigin, L, "Velocity Analysis", "Terrain & Buildings Roof Area",
-            qw, -L.Scale(189.5), TextJustification.BottomRight, bodyAttr);
+            rightEdgeX, -L.Scale(189.5), TextJustification.BottomRight, bodyAttr);
     }
         internal static void DrawStormwaterDesignRelevancePageB(
         RhinoDoc doc,
@@ -261,7 +261,7 @@ internal sealed class StormwaterChapter : IReportChapter
         double qx0 = L.MarginLeft;
         double qx1 = L.MarginLeft + columnWidth + innerGap;
         double qx2 = L.MarginLeft + columnWidth * 2d + innerGap * 2d;
-        double qw = L.PageWidth - L.MarginRight;
+        double rightEdgeX = L.PageWidth - L.MarginRight;
         // Two columns plus one gap, matching the left edge of the third column minus the gap. For
         // example, 83 * 2 + 6 = 172.
         var doubleWidth = 2d*columnWidth+innerGap;
@@ -283,7 +283,7 @@ internal sealed class StormwaterChapter : IReportChapter
             h: L.Scale(78.5),
             bitmapPath: flowlinesRoofBitmapPath);
         ReportPageRenderer.DrawTwoPartCaption(doc, pageOrigin, L, "Flowlines Analysis", "Terrain & Buildings Roof Area",
-            qw, -L.Scale(103.5), TextJustification.BottomRight, bodyAttr);
+            rightEdgeX, -L.Scale(103.5), TextJustification.BottomRight, bodyAttr);
 
        // The bottom row mirrors the top row: here the single-width tile is on the left and the
        // double-width tile follows at the second column.
@@ -302,7 +302,7 @@ internal sealed class StormwaterChapter : IReportChapter
             h: L.Scale(77.5),
             bitmapPath: flowlinesTerrainBitmapPath);
         ReportPageRenderer.DrawTwoPartCaption(doc, pageOrigin, L, "Flowlines Analysis", "Terrain",
-            qw, -L.Scale(189.5), TextJustification.BottomRight, bodyAttr);
+            rightEdgeX, -L.Scale(189.5), TextJustification.BottomRight, bodyAttr);
     }
     public StormwaterChapter(bool included, StormwaterManager stormManager, string precipitationLinearPath, StormwaterResults results)
     {
