@@ -515,17 +515,14 @@ namespace syrarix.Commands
             // latRange is north minus south, so V = 0 falls at the southern edge of the composite
             // and grows toward the north.
             double latRange = compMinLat - compMaxLat;
-            // The names do not match the corners used: the Bl and Br values come from NW and NE,
-            // and Tl and Tr from SW and SE. The interpolation below depends on this pairing with
-            // the grid rows.
-            double uvBlX = (nwLon - compMinLon) / lonRange;
-            double uvBlY = (nwLat - compMaxLat) / latRange;
-            double uvBrX = (neLon - compMinLon) / lonRange;
-            double uvBrY = (neLat - compMaxLat) / latRange;
-            double uvTlX = (swLon - compMinLon) / lonRange;
-            double uvTlY = (swLat - compMaxLat) / latRange;
-            double uvTrX = (seLon - compMinLon) / lonRange;
-            double uvTrY = (seLat - compMaxLat) / latRange;
+            double uvNwX = (nwLon - compMinLon) / lonRange;
+            double uvNwY = (nwLat - compMaxLat) / latRange;
+            double uvNeX = (neLon - compMinLon) / lonRange;
+            double uvNeY = (neLat - compMaxLat) / latRange;
+            double uvSwX = (swLon - compMinLon) / lonRange;
+            double uvSwY = (swLat - compMaxLat) / latRange;
+            double uvSeX = (seLon - compMinLon) / lonRange;
+            double uvSeY = (seLat - compMaxLat) / latRange;
 
             int totalVertices = cm.VertexCount;
             int gW, gH;
@@ -556,10 +553,10 @@ namespace syrarix.Commands
                     for (int col = 0; col < gW; col++)
                     {
                         double tCol = (double)col / (gW - 1);
-                        double u0 = uvBlX + (uvBrX - uvBlX) * tCol;
-                        double v0 = uvBlY + (uvBrY - uvBlY) * tCol;
-                        double u1 = uvTlX + (uvTrX - uvTlX) * tCol;
-                        double v1 = uvTlY + (uvTrY - uvTlY) * tCol;
+                        double u0 = uvNwX + (uvNeX - uvNwX) * tCol;
+                        double v0 = uvNwY + (uvNeY - uvNwY) * tCol;
+                        double u1 = uvSwX + (uvSeX - uvSwX) * tCol;
+                        double v1 = uvSwY + (uvSeY - uvSwY) * tCol;
                         int vi = (row * gW + col) * 2;
                         uvArray[vi] = (float)(u0 + (u1 - u0) * tRow);
                         uvArray[vi + 1] = (float)(v0 + (v1 - v0) * tRow);
@@ -597,10 +594,10 @@ namespace syrarix.Commands
                         // Flip V: North (src V=0) -> new V=1
                         var vNorth = 1.0 - srcV;
                         var tCol = srcU;
-                        var u0 = uvBlX + (uvBrX - uvBlX) * tCol;
-                        var v0 = uvBlY + (uvBrY - uvBlY) * tCol;
-                        var u1 = uvTlX + (uvTrX - uvTlX) * tCol;
-                        var v1 = uvTlY + (uvTrY - uvTlY) * tCol;
+                        var u0 = uvNwX + (uvNeX - uvNwX) * tCol;
+                        var v0 = uvNwY + (uvNeY - uvNwY) * tCol;
+                        var u1 = uvSwX + (uvSeX - uvSwX) * tCol;
+                        var v1 = uvSwY + (uvSeY - uvSwY) * tCol;
                         remapped[vi * 2] = (float)(u0 + (u1 - u0) * vNorth);
                         remapped[vi * 2 + 1] = (float)(v0 + (v1 - v0) * vNorth);
                     }
