@@ -508,21 +508,21 @@ namespace syrarix.Commands
             // Compute UV mapping for the composite
             double compMinLon = minTx / (double)n * 360.0 - 180.0;
             double compMaxLon = (maxTx + 1) / (double)n * 360.0 - 180.0;
-            double compMinLat = Math.Atan(Math.Sinh(Math.PI * (1 - 2.0 * minTy / n))) * 180.0 / Math.PI;
-            double compMaxLat = Math.Atan(Math.Sinh(Math.PI * (1 - 2.0 * (maxTy + 1) / n))) * 180.0 / Math.PI;
+            double compNorthLat = Math.Atan(Math.Sinh(Math.PI * (1 - 2.0 * minTy / n))) * 180.0 / Math.PI;
+            double compSouthLat = Math.Atan(Math.Sinh(Math.PI * (1 - 2.0 * (maxTy + 1) / n))) * 180.0 / Math.PI;
 
             double lonRange = compMaxLon - compMinLon;
             // latRange is north minus south, so V = 0 falls at the southern edge of the composite
             // and grows toward the north.
-            double latRange = compMinLat - compMaxLat;
+            double latRange = compNorthLat - compSouthLat;
             double uvNwX = (nwLon - compMinLon) / lonRange;
-            double uvNwY = (nwLat - compMaxLat) / latRange;
+            double uvNwY = (nwLat - compSouthLat) / latRange;
             double uvNeX = (neLon - compMinLon) / lonRange;
-            double uvNeY = (neLat - compMaxLat) / latRange;
+            double uvNeY = (neLat - compSouthLat) / latRange;
             double uvSwX = (swLon - compMinLon) / lonRange;
-            double uvSwY = (swLat - compMaxLat) / latRange;
+            double uvSwY = (swLat - compSouthLat) / latRange;
             double uvSeX = (seLon - compMinLon) / lonRange;
-            double uvSeY = (seLat - compMaxLat) / latRange;
+            double uvSeY = (seLat - compSouthLat) / latRange;
 
             int totalVertices = cm.VertexCount;
             int gW, gH;
