@@ -152,19 +152,19 @@ public class SyrarixCreateReport : Command
         var numberOfHoursStandard = new int[] { 8, 6, 2, 4, 11 };
                 
         // Settings
-        string[] dateStrings2;
-        int[] numberOfHours_y;
+        string[] analysisDateStrings;
+        int[] analysisNumberOfHours;
         
-        dateStrings2 = dateStrings;
-        numberOfHours_y = numberOfHoursStandard;
+        analysisDateStrings = dateStrings;
+        analysisNumberOfHours = numberOfHoursStandard;
 
         if (currentKeyEvents)
         {
-            dateStrings2 = ReportHelpers.ReportAstronomicalKeyEventsDateStrings.Concat(dateStrings2).ToArray();
-            numberOfHours_y = new int[] { 11, 11, 11 }.Concat(numberOfHours_y).ToArray();
+            analysisDateStrings = ReportHelpers.ReportAstronomicalKeyEventsDateStrings.Concat(analysisDateStrings).ToArray();
+            analysisNumberOfHours = new int[] { 11, 11, 11 }.Concat(analysisNumberOfHours).ToArray();
         }
 
-        var analysisCount = dateStrings2.Length;
+        var analysisCount = analysisDateStrings.Length;
         var resultRuns = new List<AnalysisResult>();
 
         var initUnitSystem = doc.PageUnitSystem;
@@ -256,7 +256,7 @@ public class SyrarixCreateReport : Command
             }
             
             var currentTime = DateTime.ParseExact(
-                    s: dateStrings2[i] + " 2000",
+                    s: analysisDateStrings[i] + " 2000",
                     format: "d MMMM yyyy",
                     provider: System.Globalization.CultureInfo.InvariantCulture)
                 .AddHours(8);
@@ -267,10 +267,10 @@ public class SyrarixCreateReport : Command
             sunAnalysisManager.StartMonth.CurrentValue = currentTime.Month;
             sunAnalysisManager.StartDay.CurrentValue = currentTime.Day;
             sunAnalysisManager.StartHour.CurrentValue = currentTime.Hour;
-            sunAnalysisManager.EndHour.CurrentValue = currentTime.Hour + numberOfHours_y[i];
+            sunAnalysisManager.EndHour.CurrentValue = currentTime.Hour + analysisNumberOfHours[i];
             
             var capturePath = ReportHelpers.ReportCaptureViewportToFile(runView);
-            var analysisResult = new AnalysisResult(currentTime, numberOfHours_y[i], capturePath);
+            var analysisResult = new AnalysisResult(currentTime, analysisNumberOfHours[i], capturePath);
             resultRuns.Add(analysisResult);
         }
         
