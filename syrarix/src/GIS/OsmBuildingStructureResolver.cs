@@ -652,7 +652,7 @@ namespace syrarix.GIS {
             // The loop includes both ends, so a closed curve already repeats its first point and
             // the close step below adds nothing.
             for (int i = 0; i <= steps; i++) {
-                double t = curve.Domain.ParameterAt((double)i / (double)steps);
+                double t = curve.Domain.ParameterAt((double)i / steps);
                 pts.Add(curve.PointAt(t));
             }
 
