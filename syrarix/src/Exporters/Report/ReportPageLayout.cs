@@ -145,6 +145,6 @@ namespace syrarix.Exporters.Report
         /// <summary>
         /// Converts mm of cap height to points (unscaled reverse of Pt).
         /// </summary>
-        public static double PointsFromMmCapHeight(double mm) => mm / (0.3528 * 0.7165);
+        public static double PointsFromMmCapHeight(double mm) => mm / (PtToMm * FontCapHeightRatio);
     }
 }
