@@ -742,9 +742,9 @@ internal sealed class MicroclimateChapter : IReportChapter
             const double rowHeight = 33.0;
             const double firstRowY = 46.0;
             const double selectionInset = 5.0;
-            const double responsiveLengthCm = 3.5;
-            const double perimeterWidthCm = 0.4;
-            const int leftCornerRadiusTenthsMm = 210;
+            const double cornerRadiusMm = 3.5;
+            const double borderThicknessMm = 0.4;
+            const int borderDisplayOrder = 210;
             // The border starts 7.5 units above the row baseline so it encloses the row and its
             // thumbnail, which sits 6 units above.
             var rowTop = firstRowY + selectedIndex * rowHeight - 7.5;
@@ -754,8 +754,8 @@ internal sealed class MicroclimateChapter : IReportChapter
             var selectionWidthCm = L.PageWidth - (L.TwoColRightX - L.Scale(selectionInset));
             ReportPageRenderer.DrawSplitRoundedSelectionBorder(doc,
                 p0 + ReportPageRenderer.V(selectionLeftX, -L.Scale(rowTop)),
-                selectionWidthCm, L.Scale(rowHeight), L.Scale(responsiveLengthCm), L.Scale(perimeterWidthCm), System.Drawing.Color.Black,
-                true, false, leftCornerRadiusTenthsMm);
+                selectionWidthCm, L.Scale(rowHeight), L.Scale(cornerRadiusMm), L.Scale(borderThicknessMm), System.Drawing.Color.Black,
+                true, false, borderDisplayOrder);
         }
     }
 
