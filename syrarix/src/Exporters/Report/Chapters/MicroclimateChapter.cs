@@ -751,10 +751,10 @@ internal sealed class MicroclimateChapter : IReportChapter
             var selectionLeftX = L.TwoColRightX - L.Scale(selectionInset);
             // Width runs from just left of the right column to the full page edge, past the right
             // margin.
-            var selectionWidthCm = L.PageWidth - (L.TwoColRightX - L.Scale(selectionInset));
+            var selectionWidth = L.PageWidth - (L.TwoColRightX - L.Scale(selectionInset));
             ReportPageRenderer.DrawSplitRoundedSelectionBorder(doc,
                 p0 + ReportPageRenderer.V(selectionLeftX, -L.Scale(rowTop)),
-                selectionWidthCm, L.Scale(rowHeight), L.Scale(cornerRadiusMm), L.Scale(borderThicknessMm), System.Drawing.Color.Black,
+                selectionWidth, L.Scale(rowHeight), L.Scale(cornerRadiusMm), L.Scale(borderThicknessMm), System.Drawing.Color.Black,
                 true, false, borderDisplayOrder);
         }
     }
@@ -781,7 +781,7 @@ internal sealed class MicroclimateChapter : IReportChapter
         var scenarioNamesBodyWidth = L.Scale(52);
         var descriptionBodyWidth = L.Scale(52);
         var bodyFontSc = L.Pt(8);
-        const double bodyToDescriptionGapCm = 0.0;
+        const double bodyToDescriptionGapMm = 0.0;
         var firstStripY = 46.0;
         var rowSpacing = 33.0;
         var chartOffsetY = 5;
@@ -830,7 +830,7 @@ internal sealed class MicroclimateChapter : IReportChapter
             }
 
             var heading = steps[i].Title;
-            var nameY = rowY + bodyToDescriptionGapCm;
+            var nameY = rowY + bodyToDescriptionGapMm;
             ReportHelpers.ReportAddTextEntity(doc, heading,
                 p0 + ReportPageRenderer.V(scenarioNamesX, -L.Scale(nameY)),
                 L.FontSizeBody, titleAttr,
@@ -867,10 +867,10 @@ internal sealed class MicroclimateChapter : IReportChapter
             var rowTop = firstStripY + selectedIndex * rowHeight - 7.5;
             // The page B border starts at x = 0 and extends 4 units past the right margin,
             // mirroring page A's border, which runs off the other side.
-            var selectionWidthCm = L.PageWidth - L.MarginRight + L.Scale(4);
+            var selectionWidth = L.PageWidth - L.MarginRight + L.Scale(4);
             ReportPageRenderer.DrawSplitRoundedSelectionBorder(doc,
                 p0 + ReportPageRenderer.V(0, -L.Scale(rowTop)),
-                selectionWidthCm, L.Scale(rowHeight), L.Scale(3.5), L.Scale(0.4), System.Drawing.Color.Black,
+                selectionWidth, L.Scale(rowHeight), L.Scale(3.5), L.Scale(0.4), System.Drawing.Color.Black,
                 false, true, 210);
         }
 
