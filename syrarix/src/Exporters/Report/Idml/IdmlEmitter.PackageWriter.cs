@@ -485,18 +485,18 @@ namespace syrarix.Exporters.Report.Idml
                 }
                 else
                 {
-                    string povSelf = _ids.Next();
-                    string pnvSelf = _ids.Next();
+                    string leftPageSelf = _ids.Next();
+                    string rightPageSelf = _ids.Next();
                     if (firstPageSelf == null)
                     {
-                        firstPageSelf = povSelf;
+                        firstPageSelf = leftPageSelf;
                     }
 
                     // The left-hand page's items shift back by one page width
                     // so they land on the left page of the spread.
-                    PageItems povItems = _pages[spreadPages[0]];
-                    PageItems pnvItems = _pages[spreadPages[1]];
-                    foreach (XElement item in povItems.Items)
+                    PageItems leftPageItems = _pages[spreadPages[0]];
+                    PageItems rightPageItems = _pages[spreadPages[1]];
+                    foreach (XElement item in leftPageItems.Items)
                     {
                         // Every item was built with its page's left edge at spread x 0, which is
                         // where the right page sits. The left page is placed at −pageWidthPt, so
@@ -505,10 +505,10 @@ namespace syrarix.Exporters.Report.Idml
                         ShiftItemTransformX(item, -pageWidthPt);
                     }
 
-                    spreadContents.Add(BuildPage(povSelf, "", _masterSelf, -pageWidthPt));
-                    spreadContents.Add(BuildPage(pnvSelf, "", _masterSelf, 0.0));
-                    spreadContents.Add(povItems.Items);
-                    spreadContents.Add(pnvItems.Items);
+                    spreadContents.Add(BuildPage(leftPageSelf, "", _masterSelf, -pageWidthPt));
+                    spreadContents.Add(BuildPage(rightPageSelf, "", _masterSelf, 0.0));
+                    spreadContents.Add(leftPageItems.Items);
+                    spreadContents.Add(rightPageItems.Items);
                     pageCountHere = 2;
                     // A BindingLocation of 1 puts the spine between the two pages, matching the
                     // left page at −width and the right page at 0.
