@@ -26,7 +26,7 @@ namespace Rhino.UI
 
         public static void RegisterPanel(PlugIns.PlugIn plugin, Type panelType, string caption, Icon icon) => Register(panelType, caption);
         public static void RegisterPanel(PlugIns.PlugIn plugin, Type panelType, string caption, Bitmap icon) => Register(panelType, caption);
-        public static void RegisterPanel(PlugIns.PlugIn plugin, Type panelType, string caption, Icon icon, PanelType panelType2) => Register(panelType, caption);
+        public static void RegisterPanel(PlugIns.PlugIn plugin, Type type, string caption, Icon icon, PanelType panelType) => Register(type, caption);
         private static void Register(Type panelType, string caption) => Registered[panelType.GUID] = (panelType, caption);
         public static bool IsPanelRegistered(Guid panelId) => Registered.ContainsKey(panelId);
         public static bool IsPanelVisible(Guid panelId) => Open.Contains(panelId);
