@@ -82,7 +82,7 @@ namespace Rhino
         public UnitSystem ModelUnitSystem { get; set; } = UnitSystem.Meters;
         public UnitSystem PageUnitSystem { get; set; } = UnitSystem.Millimeters;
         public double ModelAbsoluteTolerance { get; set; } = 0.001;
-        public double ModelAngleToleranceRadians { get; set; } = Math.PI / 180.0;
+        public double ModelAngleToleranceRadians { get; set; } = RhinoMath.DefaultAngleTolerance;
         public double ModelAngleToleranceDegrees => RhinoMath.ToDegrees(ModelAngleToleranceRadians);
 
         public ObjectTable Objects { get; }
