@@ -1188,9 +1188,9 @@ EXPORT float *DecodeGeoTiffElevationsCropped(const uint8_t *d, int n, int r0, in
 /* The grid spans the points' extent at the given spacing, row 0 at the north; the origin returned
  * is its outer south-west corner (west and south edges, half a spacing beyond the outer samples),
  * as its callers read it. Cells no point falls on take the mean height. */
-EXPORT float *DecodeXyzElevations(const uint8_t *d, int n, double res, int *w, int *h, double *e, double *north)
+EXPORT float *DecodeXyzElevations(const uint8_t *d, int n, double res, int *w, int *h, double *west, double *south)
 {
-    *w = *h = 0; *e = *north = 0;
+    *w = *h = 0; *west = *south = 0;
     if (!d || n <= 0 || !(res > 0)) return NULL;
     char *text = malloc((size_t)n + 1);
     memcpy(text, d, (size_t)n); text[n] = 0;
@@ -1222,7 +1222,7 @@ EXPORT float *DecodeXyzElevations(const uint8_t *d, int n, double res, int *w, i
     }
     for (int i = 0; i < gw * gh; i++) if (isnan(grid[i])) grid[i] = (float)(sum / count);
     free(pts);
-    *w = gw; *h = gh; *e = minX - res / 2; *north = minY - res / 2;
+    *w = gw; *h = gh; *west = minX - res / 2; *south = minY - res / 2;
     return grid;
 }
 EXPORT void FreeElevationGrid(float *grid) { free(grid); }
