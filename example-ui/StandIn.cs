@@ -1,4 +1,4 @@
-// Stand-in for the services the plug-in (004) hands the screens: its GlobalSettings, the analysis
+// Stand-in for the services the plug-in (syrarix) hands the screens: its GlobalSettings, the analysis
 // managers, the sign-in, assistant and clipboard services. Every property keeps what is set on it;
 // an unset binding property gets one fresh binding of its type, collections come empty, a method
 // answers what With set under its name, and every other member answers its default.

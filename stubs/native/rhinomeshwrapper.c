@@ -1,6 +1,6 @@
 /*
- * Stand-in for the product's Rhino mesh wrapper (RhinoMeshWrapper.dll, declared in 004
- * Utils/NativeMethods.cs). The product's native libraries are not rebuilt: here a pointer to Rhino
+ * Stand-in for the product's Rhino mesh wrapper (RhinoMeshWrapper.dll, declared in
+ * syrarix/src/Utils/NativeMethods.cs). The product's native libraries are not rebuilt: here a pointer to Rhino
  * geometry is the Rhino stand-in's plain struct (below), and this library reads those structs and
  * builds new ones, malloc'ing them and their arrays for the managed side to free.
  */

@@ -54,7 +54,6 @@ namespace Rhino.Geometry
         public Line[] GetSegments() => Enumerable.Range(0, SegmentCount).Select(SegmentAt).ToArray();
         public Polyline Duplicate() => new Polyline(this);
         public void Transform(Transform xform) { for (int i = 0; i < Count; i++) this[i] = xform * this[i]; }
-        public void Reverse2() => Reverse();
         public PolylineCurve ToPolylineCurve() => new PolylineCurve(this);
         public NurbsCurve ToNurbsCurve() => new NurbsCurve(this);
         public int DeleteShortSegments(double tolerance)

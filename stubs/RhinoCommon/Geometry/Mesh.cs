@@ -26,7 +26,7 @@ namespace Rhino.Geometry
         internal readonly List<Point2f> UV = new List<Point2f>();
         internal readonly List<Color> C = new List<Color>();
 
-        // The native mirror (see Runtime/RhinoNativeGeometry.cs) and whether it still matches the lists.
+        // The native mirror (see Runtime/Interop.cs) and whether it still matches the lists.
         internal IntPtr NativeMirror;
         internal bool MirrorCurrent;
 

@@ -104,7 +104,7 @@ namespace Rhino.Runtime
         /// <summary>A registered command by English name (leading '_' and '-' ignored, any case).</summary>
         public static Command FindCommand(string name)
         {
-            name = (name ?? "").TrimStart('_', '-', '_');
+            name = (name ?? "").TrimStart('_', '-');
             return _commands.FirstOrDefault(c => string.Equals(c.EnglishName, name, StringComparison.OrdinalIgnoreCase));
         }
 

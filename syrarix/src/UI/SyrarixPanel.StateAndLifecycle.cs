@@ -16,7 +16,7 @@ namespace syrarix.UI;
 
 /// <summary>
 /// The Syrarix dock panel. Rhino creates it through its registered type (whose GUID the toggle
-/// command also uses); it hosts the main UI of 005 in a Skia control and, while it is loaded, the
+/// command also uses); it hosts the main UI of syrarixUI in a Skia control and, while it is loaded, the
 /// HUD over the viewport with the windowing of the edit, insights and assets windows.
 /// </summary>
 [System.Runtime.InteropServices.Guid("2b085761-a4ab-4ef0-b56e-e04d9ff738f9")]

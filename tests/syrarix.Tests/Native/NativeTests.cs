@@ -3,7 +3,7 @@ using syrarix.Core.Geometry;
 
 namespace syrarix.Tests.Native;
 
-// The plug-in (004) has a StormwaterManager of its own, visible to the tests.
+// The plug-in (syrarix) has a StormwaterManager of its own, visible to the tests.
 using StormwaterManager = syrarix.Core.Geometry.StormwaterManager;
 
 /// <summary>
