@@ -432,20 +432,20 @@ namespace syrarix
                 direction = Vector3d.XAxis;
             }
 
-            double sectionBottom;
-            double fromH;
-            GetVerticalSectionSpan(doc, minZ, maxZ, out sectionBottom, out fromH);
+            double sectionHeight;
+            double sectionCenterZ;
+            GetVerticalSectionSpan(doc, minZ, maxZ, out sectionHeight, out sectionCenterZ);
 
-            // fromH is the vertical centre of the section, because CreatePlanarGridMesh centres
-            // its grid on the origin. The section is 2 × radius wide and sectionBottom tall.
-            Point3d origin = new Point3d(center.X, center.Y, fromH);
+            // sectionCenterZ is the vertical centre of the section, because CreatePlanarGridMesh centres
+            // its grid on the origin. The section is 2 × radius wide and sectionHeight tall.
+            Point3d origin = new Point3d(center.X, center.Y, sectionCenterZ);
             float targetEdge = GetGeneratedAnalysisMeshTargetEdge(doc, radius);
             return CreatePlanarGridMesh(
                 origin,
                 direction,
                 radius * 2.0,
                 Vector3d.ZAxis,
-                sectionBottom,
+                sectionHeight,
                 targetEdge);
         }
 

@@ -493,9 +493,9 @@ namespace syrarix
                 if (doc is not null && TryGetSimulationCylinder(out var cylinderCenter, out var cylinderRadius, out var cylinderMinZ, out var cylinderMaxZ))
                 {
                     // No section mesh: fall back to the domain's vertical section span.
-                    GetVerticalSectionSpan(doc, cylinderMinZ, cylinderMaxZ, out _, out double spanMaxZ);
-                    // This point sits at the top of the section span, not at mid-height.
-                    midpoint = new Point3d(cylinderCenter.X, cylinderCenter.Y, spanMaxZ);
+                    GetVerticalSectionSpan(doc, cylinderMinZ, cylinderMaxZ, out _, out double sectionCenterZ);
+                    // This point sits at the mid-height of the section span.
+                    midpoint = new Point3d(cylinderCenter.X, cylinderCenter.Y, sectionCenterZ);
                 }
             }
 

@@ -234,16 +234,16 @@ namespace syrarix
                 return false;
             }
 
-            GetVerticalSectionSpan(doc, baseZ, topZ, out double fullBaseZ, out double fullTopZ);
+            GetVerticalSectionSpan(doc, baseZ, topZ, out double sectionHeight, out double sectionCenterZ);
             Point3d center = new Point3d(
                 basePoint.X + originalNormal.X * currentOffset,
                 basePoint.Y + originalNormal.Y * currentOffset,
-                fullTopZ);
+                sectionCenterZ);
             float targetEdge = GetGeneratedAnalysisMeshTargetEdge(doc, radius);
             // The larger of the two values is always (radius + 0.5) * 2; for example, a radius of
             // 10 gives a width of 21.
             double fullSpanHeight = Math.Max(radius * 2.0, (radius + 0.5) * 2.0);
-            mesh = CreatePlanarGridMesh(center, lateralAxis, fullSpanHeight, Vector3d.ZAxis, fullBaseZ, targetEdge);
+            mesh = CreatePlanarGridMesh(center, lateralAxis, fullSpanHeight, Vector3d.ZAxis, sectionHeight, targetEdge);
             if (mesh == null || mesh.Vertices.Count == 0 || mesh.Faces.Count == 0)
             {
                 return false;

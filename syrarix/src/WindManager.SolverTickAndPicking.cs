@@ -967,13 +967,13 @@ namespace syrarix
             double currentZExtent = currentBounds.IsValid ? currentBounds.Max.Z - currentBounds.Min.Z : 0.0;
 
             RhinoDoc doc = RhinoDoc.ActiveDoc;
-            GetVerticalSectionSpan(doc, domainMinZ, domainMaxZ, out double fullSectionMinZ, out double fullSectionMaxZ);
+            GetVerticalSectionSpan(doc, domainMinZ, domainMaxZ, out double sectionHeight, out double sectionCenterZ);
             double generationTargetEdge = doc != null
                 ? GetGeneratedAnalysisMeshTargetEdge(doc, cylinderRadius)
                 : Math.Max(cylinderRadius / 32.0, RhinoMath.ZeroTolerance);
             double tolerance = Math.Max(doc?.ModelAbsoluteTolerance ?? RhinoMath.ZeroTolerance, generationTargetEdge * 0.5);
             return currentRadialHalfDiameter < targetRadialHalfDiameter - tolerance
-                || Math.Abs(currentZExtent - fullSectionMinZ) > tolerance;
+                || Math.Abs(currentZExtent - sectionHeight) > tolerance;
         }
     }
 }
