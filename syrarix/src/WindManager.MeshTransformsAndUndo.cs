@@ -242,8 +242,8 @@ namespace syrarix
             float targetEdge = GetGeneratedAnalysisMeshTargetEdge(doc, radius);
             // The larger of the two values is always (radius + 0.5) * 2; for example, a radius of
             // 10 gives a width of 21.
-            double fullSpanHeight = Math.Max(radius * 2.0, (radius + 0.5) * 2.0);
-            mesh = CreatePlanarGridMesh(center, lateralAxis, fullSpanHeight, Vector3d.ZAxis, sectionHeight, targetEdge);
+            double fullSpanWidth = Math.Max(radius * 2.0, (radius + 0.5) * 2.0);
+            mesh = CreatePlanarGridMesh(center, lateralAxis, fullSpanWidth, Vector3d.ZAxis, sectionHeight, targetEdge);
             if (mesh == null || mesh.Vertices.Count == 0 || mesh.Faces.Count == 0)
             {
                 return false;

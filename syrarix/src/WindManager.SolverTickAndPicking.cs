@@ -960,8 +960,8 @@ namespace syrarix
                 return false;
             }
 
-            double currentRadialHalfDiameter = GetRuntimeAnalysisMeshHalfExtentAlongAxis(state.Mesh, radialAxis, Transform.Identity) * 2.0;
-            double targetRadialHalfDiameter = Math.Max(cylinderRadius * 2.0, (cylinderRadius + 0.5) * 2.0);
+            double currentRadialWidth = GetRuntimeAnalysisMeshHalfExtentAlongAxis(state.Mesh, radialAxis, Transform.Identity) * 2.0;
+            double targetRadialWidth = Math.Max(cylinderRadius * 2.0, (cylinderRadius + 0.5) * 2.0);
 
             BoundingBox currentBounds = state.Mesh.GetBoundingBox(false);
             double currentZExtent = currentBounds.IsValid ? currentBounds.Max.Z - currentBounds.Min.Z : 0.0;
@@ -972,7 +972,7 @@ namespace syrarix
                 ? GetGeneratedAnalysisMeshTargetEdge(doc, cylinderRadius)
                 : Math.Max(cylinderRadius / 32.0, RhinoMath.ZeroTolerance);
             double tolerance = Math.Max(doc?.ModelAbsoluteTolerance ?? RhinoMath.ZeroTolerance, generationTargetEdge * 0.5);
-            return currentRadialHalfDiameter < targetRadialHalfDiameter - tolerance
+            return currentRadialWidth < targetRadialWidth - tolerance
                 || Math.Abs(currentZExtent - sectionHeight) > tolerance;
         }
     }
