@@ -393,9 +393,9 @@ internal partial class DaylightManager : AnalysisManager, IDaylightManager
 
         for (var validIndex = 0; validIndex < validIndices.Length; validIndex++)
         {
-            var bitmapIndex = validIndices[validIndex];
+            var latentIndex = validIndices[validIndex];
 
-            if ((uint)bitmapIndex >= (uint)bitmapSize)
+            if ((uint)latentIndex >= (uint)bitmapSize)
             {
                 continue;
             }
@@ -410,7 +410,7 @@ internal partial class DaylightManager : AnalysisManager, IDaylightManager
                 validIndex >= normalAngleMask.Length ||
                 normalAngleMask[validIndex] != 0;
 
-            map[bitmapIndex] = !respectsEligibility
+            map[latentIndex] = !respectsEligibility
                 ? 2f
                 : !respectsNormalAngle ? 1f : 0f;
         }
