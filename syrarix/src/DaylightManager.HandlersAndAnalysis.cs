@@ -504,19 +504,19 @@ namespace syrarix
 
             BuildSkyComponentInputs(
                 analysisMeshes,
-                out var contextMeshes,
-                out var contextVertices,
-                out var contextNormals,
-                out var contextTriangles,
-                out var contextPointCounts);
+                out var coreMeshes,
+                out var deviceValidPoints,
+                out var deviceValidIndices,
+                out var instanceIds,
+                out var sampleTransforms);
             BuildSkyComponentColorizeInputs(
                 analysisMeshes,
                 false,
-                out var pointsLocal,
-                out var pointCounts,
-                out var pointCapacities,
-                out var receivingMeshesLocal,
-                out var receivingMeshCounts);
+                out var pixelDatas,
+                out var widths,
+                out var heights,
+                out var deviceBitmaps,
+                out var deviceLatents);
             var meshUnitsMult = GetModelUnitsMultiplier();
             // Back results are computed only for meshes that support two sides. With double-sided
             // analysis off, stale back results are cleared on every mesh.
@@ -524,30 +524,30 @@ namespace syrarix
             if (!DoubleSidedAnalysis.Active)
                 foreach (var disabledBackMesh in analysisMeshes)
                     disabledBackMesh.ClearBackResults();
-            MarkDeviceBitmapDisplayCandidates(analysisMeshes, pointsLocal, backMeshes);
+            MarkDeviceBitmapDisplayCandidates(analysisMeshes, pixelDatas, backMeshes);
             ColorizeSkyComponentNative(
-                contextMeshes,
+                coreMeshes,
                 directions,
-                pointsLocal,
-                pointCounts,
-                pointCapacities,
-                receivingMeshesLocal,
-                contextVertices,
-                contextNormals,
-                receivingMeshCounts,
-                contextTriangles,
+                pixelDatas,
+                widths,
+                heights,
+                deviceBitmaps,
+                deviceValidPoints,
+                deviceValidIndices,
+                deviceLatents,
+                instanceIds,
                 meshUnitsMult,
                 100f / denominator,
                 false,
-                out var reflectedFromColorsFront,
-                out var reflectedFromMeshContributorsPerPointFront,
-                out var reflectivityPerPointFront,
-                contextPointCounts);
+                out var meshValidCountsFront,
+                out var validIndicesFront,
+                out var latentMapFront,
+                sampleTransforms);
             if (!ShouldContinueAnalysis(generation))
                 return;
             // Fill the cells between the sample nodes so the preview shows the results over the whole analysis region
             FillUncoveredDeviceBitmaps(analysisMeshes);
-            ApplyNativeDaylightResults(analysisMeshes, reflectivityPerPointFront, reflectedFromColorsFront, false);
+            ApplyNativeDaylightResults(analysisMeshes, latentMapFront, meshValidCountsFront, false);
 
             // The back pass repeats the same pipeline on the two-sided meshes, with the back-side
             // flag set.
@@ -556,42 +556,42 @@ namespace syrarix
 
             BuildSkyComponentInputs(
                 backMeshes,
-                out var backContextMeshes,
-                out var backContextVertices,
-                out var backContextNormals,
-                out var backContextTriangles,
-                out var backContextPointCounts);
+                out var backCoreMeshes,
+                out var backDeviceValidPoints,
+                out var backDeviceValidIndices,
+                out var backInstanceIds,
+                out var backSampleTransforms);
             BuildSkyComponentColorizeInputs(
                 backMeshes,
                 true,
-                out var backPointsLocal,
-                out var backPointCounts,
-                out var backPointCapacities,
-                out var backReceivingMeshesLocal,
-                out var backReceivingMeshCounts);
-            MarkBackDeviceBitmapDisplayCandidates(backMeshes, backPointsLocal, backReceivingMeshesLocal, backReceivingMeshCounts);
+                out var backPixelDatas,
+                out var backWidths,
+                out var backHeights,
+                out var backDeviceBitmaps,
+                out var backDeviceLatents);
+            MarkBackDeviceBitmapDisplayCandidates(backMeshes, backPixelDatas, backDeviceBitmaps, backDeviceLatents);
             ColorizeSkyComponentNative(
-                backContextMeshes,
+                backCoreMeshes,
                 directions,
-                backPointsLocal,
-                backPointCounts,
-                backPointCapacities,
-                backReceivingMeshesLocal,
-                backContextVertices,
-                backContextNormals,
-                backReceivingMeshCounts,
-                backContextTriangles,
+                backPixelDatas,
+                backWidths,
+                backHeights,
+                backDeviceBitmaps,
+                backDeviceValidPoints,
+                backDeviceValidIndices,
+                backDeviceLatents,
+                backInstanceIds,
                 meshUnitsMult,
                 100f / denominator,
                 true,
-                out var reflectedFromColorsBack,
-                out var reflectedFromMeshContributorsPerPointBack,
-                out var reflectivityPerPointBack,
-                backContextPointCounts);
+                out var meshValidCountsBack,
+                out var validIndicesBack,
+                out var latentMapBack,
+                backSampleTransforms);
             if (!ShouldContinueAnalysis(generation))
                 return;
             FillUncoveredDeviceBitmaps(backMeshes, true);
-            ApplyNativeDaylightResults(backMeshes, reflectivityPerPointBack, reflectedFromColorsBack, true);
+            ApplyNativeDaylightResults(backMeshes, latentMapBack, meshValidCountsBack, true);
         }
 
         private void PerformDaylightFactorAnalysis(AnalysisMesh[] analysisMeshes, int generation)
