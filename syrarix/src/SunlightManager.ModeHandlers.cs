@@ -262,8 +262,8 @@ internal partial class SunlightManager : AnalysisManager, ISunlightManager
 
         // The solar date stored in global settings follows the active start date and the Rhino sun
         // sync hour, so switching modes keeps that shared date in step with the analysis.
-        GetActiveStartDateParts(out var year, out var day);
-        Data.SyrarixData.GlobalSettings.LocTime.Date = CreateSolarDateTime(year, day, GetRhinoSunSyncHour());
+        GetActiveStartDateParts(out var month, out var day);
+        Data.SyrarixData.GlobalSettings.LocTime.Date = CreateSolarDateTime(month, day, GetRhinoSunSyncHour());
         // Trees are switched to the active season without redrawing here; the returned arguments
         // name the objects that changed, and are null when nothing changed.
         var seasonArgs = SceneGeneration.SeasonResolver.ApplyActiveSeasonToAllTrees(false, this);
