@@ -168,8 +168,8 @@ namespace syrarix
             long occlusionStart = profile ? Stopwatch.GetTimestamp() : 0;
             PrepareOcclusionInputs(meshesOb, backSide: false, out var occlusionMeshes,
                                    out var occlusionBuffers, out var widths,
-                                   out var heights, out var fixedIrr, out var latIrr,
-                                   out var latDirect, out var seeds, out var densities);
+                                   out var heights, out var deviceBitmaps, out var deviceValidPoints,
+                                   out var deviceValidIndices, out var instanceIds, out var sampleTransforms);
             SunlightProfiling.MarkElapsed("sunlight_analysis_prepare_occlusion_front", occlusionStart, $"meshes={meshesOb.Length}");
 
             try
@@ -188,10 +188,10 @@ namespace syrarix
                         dualColorDirections, numMornDirs,
                         occlusionBuffers, widths, heights,
                         MorningColor.Color, AfternoonColor.Color,
-                        fixedIrr, latIrr, latDirect,
+                        deviceBitmaps, deviceValidPoints, deviceValidIndices,
                         out var frontMorn, out var frontAfter,
                         out var frontCountMorn, out var frontCountAfter,
-                        seeds, unitsMultiplier, false, densities);
+                        instanceIds, unitsMultiplier, false, sampleTransforms);
                     foreach (var m in meshesOb)
                     {
                         // Dual mode produces morning and afternoon maps, not a single latent map.
@@ -205,9 +205,9 @@ namespace syrarix
                     {
                         PrepareOcclusionInputs(twoSidedMeshes, backSide: true, out var occlusionMeshesBack,
                                               out var occlusionBuffersBack, out var widthsBack,
-                                              out var heightsBack, out var fixedIrrBack,
-                                              out var latIrrBack, out var latDirectBack, out var seedsBack,
-                                              out var densitiesBack);
+                                              out var heightsBack, out var deviceBitmapsBack,
+                                              out var deviceValidPointsBack, out var deviceValidIndicesBack, out var instanceIdsBack,
+                                              out var sampleTransformsBack);
 
                         // Clear back map buffers
                         for (int i = 0; i < occlusionBuffersBack.Length; i++)
@@ -219,10 +219,10 @@ namespace syrarix
                             dualColorDirections, numMornDirs,
                             occlusionBuffersBack, widthsBack, heightsBack,
                             MorningColor.Color, AfternoonColor.Color,
-                            fixedIrrBack, latIrrBack, latDirectBack,
+                            deviceBitmapsBack, deviceValidPointsBack, deviceValidIndicesBack,
                             out var backMorn, out var backAfter,
                             out var backCountMorn, out var backCountAfter,
-                            seedsBack, unitsMultiplier, true, densitiesBack);
+                            instanceIdsBack, unitsMultiplier, true, sampleTransformsBack);
                         ApplyDualShadowStatisticMaps(twoSidedMeshes, backCountMorn, backCountAfter, backMorn, backAfter, backSide: true);
                     }
                 }
@@ -267,9 +267,9 @@ namespace syrarix
                         widths,
                         heights,
                         _colors,
-                        fixedIrr,
-                        latIrr,
-                        latDirect,
+                        deviceBitmaps,
+                        deviceValidPoints,
+                        deviceValidIndices,
                         null,
                         out var frontWeightedExposure,
                         out var frontExposureTotals,
@@ -278,11 +278,11 @@ namespace syrarix
                         out var frontExposureThreshold,
                         true,
                         trackSelectedShadows,
-                        seeds,
+                        instanceIds,
                         unitsMultiplier,
                         false,
                         null,
-                        densities,
+                        sampleTransforms,
                         FocusShadowAddedOnly.Active,
                         useEnergyWeights ? _sunEnergyWeights : null,
                         weightedMax,
@@ -323,10 +323,10 @@ namespace syrarix
                         {
                             PrepareOcclusionInputs(twoSidedMeshes, backSide: true, out var occlusionMeshesBack,
                                                   out var occlusionBuffersBack, out var widthsBack,
-                                                  out var heightsBack, out var fixedIrrBack,
-                                                  out var latIrrBack, out var latDirectBack, out var seedsBack,
-                                                  out var densitiesBack);
-                            MarkBackDeviceBitmapDisplayCandidates(twoSidedMeshes, occlusionBuffersBack, fixedIrrBack);
+                                                  out var heightsBack, out var deviceBitmapsBack,
+                                                  out var deviceValidPointsBack, out var deviceValidIndicesBack, out var instanceIdsBack,
+                                                  out var sampleTransformsBack);
+                            MarkBackDeviceBitmapDisplayCandidates(twoSidedMeshes, occlusionBuffersBack, deviceBitmapsBack);
                             // In shadow mode the back side is traced without energy or planting
                             // inputs. Only exposure and shadow statistics are applied.
                             OptixManager.ColorizeOcclusionMapsBatched(
@@ -336,9 +336,9 @@ namespace syrarix
                                 widthsBack,
                                 heightsBack,
                                 _colors,
-                                fixedIrrBack,
-                                latIrrBack,
-                                latDirectBack,
+                                deviceBitmapsBack,
+                                deviceValidPointsBack,
+                                deviceValidIndicesBack,
                                 null,
                                 out var backWeightedExposure,
                                 out var backExposureTotals,
@@ -347,11 +347,11 @@ namespace syrarix
                                 out var backExposureAdded,
                                 true,
                                  trackSelectedShadows,
-                                 seedsBack,
+                                 instanceIdsBack,
                                  unitsMultiplier,
                                  true,
 null,
-                                 densitiesBack,
+                                 sampleTransformsBack,
                                  FocusShadowAddedOnly.Active);
                             ApplyExposureLatentMaps(twoSidedMeshes, widthsBack, heightsBack,
                                 backPointCounts, backPointSums, backExposureTotals,
@@ -366,10 +366,10 @@ null,
                         {
                             PrepareOcclusionInputs(twoSidedMeshes, backSide: true, out var occlusionMeshesBack,
                                                   out var occlusionBuffersBack, out var widthsBack,
-                                                  out var heightsBack, out var fixedIrrBack,
-                                                  out var latIrrBack, out var latDirectBack, out var seedsBack,
-                                                  out var densitiesBack);
-                            MarkBackDeviceBitmapDisplayCandidates(twoSidedMeshes, occlusionBuffersBack, fixedIrrBack);
+                                                  out var heightsBack, out var deviceBitmapsBack,
+                                                  out var deviceValidPointsBack, out var deviceValidIndicesBack, out var instanceIdsBack,
+                                                  out var sampleTransformsBack);
+                            MarkBackDeviceBitmapDisplayCandidates(twoSidedMeshes, occlusionBuffersBack, deviceBitmapsBack);
                             var backPlantingSamples = usePlanting ? CreatePlantingSampleBuffer(widthsBack, heightsBack, plantingSampleWords) : null;
                             var backPlantingPoints = usePlanting ? CreatePlantingSampleBuffer(widthsBack, heightsBack, 1) : null;
                             OptixManager.ColorizeOcclusionMapsBatched(
@@ -379,9 +379,9 @@ null,
                                 widthsBack,
                                 heightsBack,
                                 _colors,
-                                fixedIrrBack,
-                                latIrrBack,
-                                latDirectBack,
+                                deviceBitmapsBack,
+                                deviceValidPointsBack,
+                                deviceValidIndicesBack,
                                 null,
                                 out var backWeightedExposure,
                                 out var backExposureTotals,
@@ -390,11 +390,11 @@ null,
                                 out _,
                                 true,
                                  false,
-                                seedsBack,
+                                instanceIdsBack,
                                 unitsMultiplier,
                                 true,
 null,
-                                densitiesBack,
+                                sampleTransformsBack,
                                 false,
                                 useEnergyWeights ? _sunEnergyWeights : null,
                                 weightedMax,
