@@ -190,7 +190,7 @@ namespace syrarix
                         MorningColor.Color, AfternoonColor.Color,
                         deviceBitmaps, deviceValidPoints, deviceValidIndices,
                         out var frontMorn, out var frontAfter,
-                        out var frontCountMorn, out var frontCountAfter,
+                        out var frontPointCounts, out var frontValidIndices,
                         instanceIds, unitsMultiplier, false, sampleTransforms);
                     foreach (var m in meshesOb)
                     {
@@ -199,7 +199,7 @@ namespace syrarix
                         // single-value result.
                         m.LatentMap = null;
                     }
-                    ApplyDualShadowStatisticMaps(meshesOb, frontCountMorn, frontCountAfter, frontMorn, frontAfter);
+                    ApplyDualShadowStatisticMaps(meshesOb, frontPointCounts, frontValidIndices, frontMorn, frontAfter);
 
                     if (twoSidedMeshes.Length != 0)
                     {
@@ -221,9 +221,9 @@ namespace syrarix
                             MorningColor.Color, AfternoonColor.Color,
                             deviceBitmapsBack, deviceValidPointsBack, deviceValidIndicesBack,
                             out var backMorn, out var backAfter,
-                            out var backCountMorn, out var backCountAfter,
+                            out var backPointCounts, out var backValidIndices,
                             instanceIdsBack, unitsMultiplier, true, sampleTransformsBack);
-                        ApplyDualShadowStatisticMaps(twoSidedMeshes, backCountMorn, backCountAfter, backMorn, backAfter, backSide: true);
+                        ApplyDualShadowStatisticMaps(twoSidedMeshes, backPointCounts, backValidIndices, backMorn, backAfter, backSide: true);
                     }
                 }
                 else
@@ -274,8 +274,8 @@ namespace syrarix
                         out var frontWeightedExposure,
                         out var frontExposureTotals,
                         out var frontPointCounts,
-                        out var frontPointSums,
-                        out var frontExposureThreshold,
+                        out var frontValidIndices,
+                        out var frontSelectedHitCounts,
                         true,
                         trackSelectedShadows,
                         instanceIds,
@@ -299,26 +299,26 @@ namespace syrarix
                     if (usePlanting)
                     {
                         ApplyPlantingLatentMaps(meshesOb, widths, heights,
-                            frontPointCounts, frontPointSums, plantingFrontSamples,
+                            frontPointCounts, frontValidIndices, plantingFrontSamples,
                             plantingSampleWords, plantingFrontPoints, plantingLut,
                             plantingSolarHours, plantingStepHours, backSide: false);
                     }
                     else if (useEnergyWeights)
                     {
                         ApplyWeightedExposureLatentMaps(meshesOb, widths, heights,
-                            frontPointCounts, frontPointSums, frontWeightedExposure, backSide: false);
+                            frontPointCounts, frontValidIndices, frontWeightedExposure, backSide: false);
                     }
                     else
                     {
                         ApplyExposureLatentMaps(meshesOb, widths, heights,
-                            frontPointCounts, frontPointSums, frontExposureTotals,
+                            frontPointCounts, frontValidIndices, frontExposureTotals,
                             directionsOb.Length, backSide: false);
                     }
                     SunlightProfiling.MarkElapsed("sunlight_analysis_apply_exposure_front", frontExposureStart, $"meshes={meshesOb.Length}");
 
                     if (ShadowMode.Active)
                     {
-                        ApplySingleShadowStatisticMaps(meshesOb, frontPointCounts, frontPointSums, frontExposureThreshold);
+                        ApplySingleShadowStatisticMaps(meshesOb, frontPointCounts, frontValidIndices, frontSelectedHitCounts);
                         if (twoSidedMeshes.Length != 0)
                         {
                             PrepareOcclusionInputs(twoSidedMeshes, backSide: true, out var occlusionMeshesBack,
@@ -343,7 +343,7 @@ namespace syrarix
                                 out var backWeightedExposure,
                                 out var backExposureTotals,
                                 out var backPointCounts,
-                                out var backPointSums,
+                                out var backValidIndices,
                                 out var backExposureAdded,
                                 true,
                                  trackSelectedShadows,
@@ -354,9 +354,9 @@ null,
                                  sampleTransformsBack,
                                  FocusShadowAddedOnly.Active);
                             ApplyExposureLatentMaps(twoSidedMeshes, widthsBack, heightsBack,
-                                backPointCounts, backPointSums, backExposureTotals,
+                                backPointCounts, backValidIndices, backExposureTotals,
                                 directionsOb.Length, backSide: true);
-                            ApplySingleShadowStatisticMaps(twoSidedMeshes, backPointCounts, backPointSums, backExposureAdded, backSide: true);
+                            ApplySingleShadowStatisticMaps(twoSidedMeshes, backPointCounts, backValidIndices, backExposureAdded, backSide: true);
                         }
                     }
                     else
@@ -386,7 +386,7 @@ null,
                                 out var backWeightedExposure,
                                 out var backExposureTotals,
                                 out var backPointCounts,
-                                out var backPointSums,
+                                out var backValidIndices,
                                 out _,
                                 true,
                                  false,
@@ -406,19 +406,19 @@ null,
                             if (usePlanting)
                             {
                                 ApplyPlantingLatentMaps(twoSidedMeshes, widthsBack, heightsBack,
-                                    backPointCounts, backPointSums, backPlantingSamples,
+                                    backPointCounts, backValidIndices, backPlantingSamples,
                                     plantingSampleWords, backPlantingPoints, plantingLut,
                                     plantingSolarHours, plantingStepHours, backSide: true);
                             }
                             else if (useEnergyWeights)
                             {
                                 ApplyWeightedExposureLatentMaps(twoSidedMeshes, widthsBack, heightsBack,
-                                    backPointCounts, backPointSums, backWeightedExposure, backSide: true);
+                                    backPointCounts, backValidIndices, backWeightedExposure, backSide: true);
                             }
                             else
                             {
                                 ApplyExposureLatentMaps(twoSidedMeshes, widthsBack, heightsBack,
-                                    backPointCounts, backPointSums, backExposureTotals,
+                                    backPointCounts, backValidIndices, backExposureTotals,
                                     directionsOb.Length, backSide: true);
                             }
                         }
