@@ -393,8 +393,8 @@ internal static class AnalysisClipSectionDrawer
       return false;
 
     var midpoint = start + (end - start) * 0.5;
-    viewport.GetWorldToScreenScale(midpoint, out var worldPerPixel);
-    if (worldPerPixel <= 1e-9)
+    viewport.GetWorldToScreenScale(midpoint, out var pixelsPerUnit);
+    if (pixelsPerUnit <= 1e-9)
       return false;
 
     var viewDirection = viewport.CameraZ;
@@ -408,8 +408,8 @@ internal static class AnalysisClipSectionDrawer
       return false;
 
     // Converts the 8-pixel width into world units at the midpoint, giving half-width each side.
-    // For example, 0.01 world per pixel gives a 0.04 offset.
-    side *= (SectionThickness * 0.5) / worldPerPixel;
+    // For example, 100 pixels per unit gives a 0.04 offset.
+    side *= (SectionThickness * 0.5) / pixelsPerUnit;
     p0 = start + side;
     p1 = end + side;
     p2 = end - side;
