@@ -662,9 +662,9 @@ namespace syrarix
                 var rotAlongCorner = Transform.Identity;
                 // The cubes sit 15 degrees past the visible side's axis, so they do not overlap
                 // its side arrow.
-                var sideOffsetInDegree = sideIndex * Math.PI * 0.5 + Math.PI / 12.0;
-                var sinA = Math.Sin(sideOffsetInDegree);
-                var cosA = Math.Cos(sideOffsetInDegree);
+                var sideOffsetRadians = sideIndex * Math.PI * 0.5 + Math.PI / 12.0;
+                var sinA = Math.Sin(sideOffsetRadians);
+                var cosA = Math.Cos(sideOffsetRadians);
                 rotAlongCorner = Transform.Translation(new Vector3d(cosA * scaleRadius, sinA * scaleRadius, 0.0));
                 var offsetX = cosA * screenFactor;
                 var offsetY = sinA * screenFactor;
