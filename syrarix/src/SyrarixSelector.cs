@@ -668,19 +668,19 @@ namespace syrarix
                 rotAlongCorner = Transform.Translation(new Vector3d(cosA * scaleRadius, sinA * scaleRadius, 0.0));
                 var offsetX = cosA * screenFactor;
                 var offsetY = sinA * screenFactor;
-                var cube02 = scaleCube.DuplicateMesh();
+                var topScaleCube = scaleCube.DuplicateMesh();
                 // The cube is scaled about its bottom face, so it rests on the top of the
                 // cylinder.
-                cube02.Transform(rotAlongCorner *
+                topScaleCube.Transform(rotAlongCorner *
                                  Transform.Translation(new Vector3d(0.0, 0.0, _height - cubeHalf)) *
                                  Transform.Scale(new Point3d(0.0, 0.0, cubeHalf), screenFactor * 0.5));
-                var cube03 = scaleCube.DuplicateMesh();
+                var bottomScaleCube = scaleCube.DuplicateMesh();
                 // The cube is scaled about its top face, so it hangs just under the base.
-                cube03.Transform(rotAlongCorner *
+                bottomScaleCube.Transform(rotAlongCorner *
                                  Transform.Translation(new Vector3d(0.0, 0.0, cubeHalf)) *
                                  Transform.Scale(new Point3d(0.0, 0.0, -cubeHalf), screenFactor * 0.5));
-                grips.Add(cube02);
-                grips.Add(cube03);
+                grips.Add(topScaleCube);
+                grips.Add(bottomScaleCube);
 
                 for (var i = 0; i < 4; i++)
                 {
