@@ -547,7 +547,7 @@ namespace syrarix
             if (_conduit == null)
                 return;
 
-            if (TryGetSimulationCylinder(out Point3d center, out double radius, out double minZ, out double height))
+            if (TryGetSimulationCylinder(out Point3d center, out double radius, out double minZ, out double maxZ))
             {
                 double displayRadius = radius;
                 double cellSize = GetCurrentWindCellSizeUnits();
@@ -556,8 +556,8 @@ namespace syrarix
                 WindDiagnostics.LogThrottled(
                     "WindManager.DomainClip",
                     "WindManager.DomainClip",
-                    $"set center=({WindDiagnostics.FormatDouble(center.X)},{WindDiagnostics.FormatDouble(center.Y)},{WindDiagnostics.FormatDouble(center.Z)}); radius={WindDiagnostics.FormatDouble(radius)}; displayRadius={WindDiagnostics.FormatDouble(displayRadius)}; z=({WindDiagnostics.FormatDouble(minZ)},{WindDiagnostics.FormatDouble(height)})");
-                _conduit.SetCylinderClip(center, displayRadius, minZ, height);
+                    $"set center=({WindDiagnostics.FormatDouble(center.X)},{WindDiagnostics.FormatDouble(center.Y)},{WindDiagnostics.FormatDouble(center.Z)}); radius={WindDiagnostics.FormatDouble(radius)}; displayRadius={WindDiagnostics.FormatDouble(displayRadius)}; z=({WindDiagnostics.FormatDouble(minZ)},{WindDiagnostics.FormatDouble(maxZ)})");
+                _conduit.SetCylinderClip(center, displayRadius, minZ, maxZ);
             }
             else
             {
