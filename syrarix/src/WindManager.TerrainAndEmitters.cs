@@ -1108,18 +1108,18 @@ internal partial class WindManager : AnalysisManager, IWindManager
 
         if (!TryGetEmitterGridDisplayedExtent(g, out double minLateral,
                                               out double maxLateral,
-                                              out double minDepth,
-                                              out double maxDepth))
+                                              out double bottomZ,
+                                              out double topZ))
         {
             return false;
         }
 
         double centerLateral = (minLateral + maxLateral) * 0.5;
-        double centerDepth = (minDepth + maxDepth) * 0.5;
+        double centerZ = (bottomZ + topZ) * 0.5;
         // Moves the overlay centre to the midpoint of the displayed extent, replacing the
-        // cylinder's mid-height Z with the extent's centre depth.
+        // cylinder's mid-height Z with the extent's centre Z.
         Point3d gridCenter = center + along * g.Along + lateral * centerLateral
-                             + Vector3d.ZAxis * (centerDepth - center.Z);
+                             + Vector3d.ZAxis * (centerZ - center.Z);
         overlay = new EmitterGridOverlay
         {
             Id = g.Id,
@@ -1127,7 +1127,7 @@ internal partial class WindManager : AnalysisManager, IWindManager
             AlongAxis = along,
             LateralAxis = lateral,
             HalfWidth = (maxLateral - minLateral) * 0.5,
-            HalfHeight = (maxDepth - minDepth) * 0.5,
+            HalfHeight = (topZ - bottomZ) * 0.5,
             Spacing = EmitterGridSpacing.CurrentValue,
             Selected = g.Id == _selectedEmitterId
         };
