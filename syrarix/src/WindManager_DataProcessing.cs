@@ -921,13 +921,13 @@ namespace syrarix
                             // back only if the grid size is unchanged, so the view does not go
                             // blank after a context edit.
                             bool texturePrepared = TryCaptureCurrentLiveSurfacePixelsLocked(
-                                out byte[] base_pixels, out int base_pw, out int base_ph);
+                                out byte[] capturedPixels, out int capturedWidth, out int capturedHeight);
                             RevoxelizeContextMeshesLocked();
                             UpdateDynamicAnalysisPreviewLocked();
 
-                            if (texturePrepared && base_pixels.Length != 0 && base_pw == _gridWidth && base_ph == _gridHeight)
+                            if (texturePrepared && capturedPixels.Length != 0 && capturedWidth == _gridWidth && capturedHeight == _gridHeight)
                             {
-                                _conduit.SetManagedTexture(base_pixels, _gridWidth, _gridHeight);
+                                _conduit.SetManagedTexture(capturedPixels, _gridWidth, _gridHeight);
                                 _deferInteropTextureResume = true;
                             }
                         }
