@@ -238,8 +238,8 @@ namespace syrarix
                 if (!union.IsValid)
                     return;
                 var localUnion = Scene(union);
-                float unitsPerMeter = GetModelUnitsMultiplier();
-                var region = settings.Region(localUnion, unitsPerMeter);
+                float metersPerUnit = GetModelUnitsMultiplier();
+                var region = settings.Region(localUnion, metersPerUnit);
 
                 var coresAndXforms = new List<(float[] Vertices, uint[] Triangles)>();
                 // Seed 17 with multiplier 31 hashes ids and raw float bits. Arithmetic is
@@ -258,7 +258,7 @@ namespace syrarix
                         key = key * 31 + BitConverter.SingleToInt32Bits(coordinate);
                 }
                 float[] points = settings.RefineMinimumEdgeMeters > 0
-                    ? settings.ReferencePoints(coresAndXforms, unitsPerMeter)
+                    ? settings.ReferencePoints(coresAndXforms, metersPerUnit)
                     : Array.Empty<float>();
 
                 // The region key folds the surfaces key, the sun hours and only the region's Min.X
@@ -285,7 +285,7 @@ namespace syrarix
                                 .Where(p => p.Value.Refined).Select(p => p.Key).ToArray();
                         foreach (Guid stale in staleIds)
                             ReleaseContextLod(stale, restoreSource: true);
-                        UpdateContextLods(bases, settings, region, localUnion, key, false, null, unitsPerMeter, Scene);
+                        UpdateContextLods(bases, settings, region, localUnion, key, false, null, metersPerUnit, Scene);
                         // A failed or unfitting estimate flips the decision. Native failures
                         // report fits = true, so they never force refinement.
                         var (triangles, fits) = EstimateAtlas(points, sunHours);
@@ -297,7 +297,7 @@ namespace syrarix
                 }
 
                 using NearPointSet refinement = refine ? new NearPointSet(points) : null;
-                UpdateContextLods(bases, settings, region, localUnion, key, refine, refinement, unitsPerMeter, Scene);
+                UpdateContextLods(bases, settings, region, localUnion, key, refine, refinement, metersPerUnit, Scene);
             } finally {
                 // Recorded in finally so early returns and exceptions still report the elapsed
                 // time.
