@@ -428,11 +428,11 @@ namespace syrarix
                 return false;
             }
 
-            double modelUnitsPerMeter = RhinoMath.MetersPerUnit(doc.ModelUnitSystem);
+            double metersPerModelUnit = RhinoMath.MetersPerUnit(doc.ModelUnitSystem);
             double cellSizeMeters = _solver.CellSizeMeters;
             // cellSizeMeters divided by meters-per-unit gives model units. Example: 0.5 m cells in
             // a millimeter model (0.001 m per unit) become 500 units.
-            double cellSizeModelUnits = modelUnitsPerMeter > 0.0 ? cellSizeMeters / modelUnitsPerMeter : cellSizeMeters;
+            double cellSizeModelUnits = metersPerModelUnit > 0.0 ? cellSizeMeters / metersPerModelUnit : cellSizeMeters;
             if (cellSizeModelUnits <= 0.0 || !RhinoMath.IsValidDouble(cellSizeModelUnits))
             {
                 RhinoApp.WriteLine("Wind voxel display failed: solver cell size is invalid.");
