@@ -196,7 +196,7 @@ sealed class TerrainAnalysisRenderer : IDisposable
             glBufferData(Storage,(IntPtr)(faceCount*4L),IntPtr.Zero,GLWrapper.GL_DYNAMIC_DRAW);
             CheckAllocation("triangle slopes");
         }
-        glMemoryBarrier(0x2000);
+        glMemoryBarrier(GL_SHADER_STORAGE_BARRIER_BIT);
         glBindBufferBase(Storage,0,mesh.VboVertices);
         glBindBufferBase(Storage,1,mesh.Ibo);
         glBindBufferBase(Storage,2,mesh.SlopeBuffer);
@@ -211,7 +211,7 @@ sealed class TerrainAnalysisRenderer : IDisposable
             glUniform1i(_slopes["faceBase"],start);
             glDispatchCompute((uint)((Math.Min(faceCount-start,facesPerDispatch)+127)/128),1,1);
         }
-        glMemoryBarrier(0x2000);
+        glMemoryBarrier(GL_SHADER_STORAGE_BARRIER_BIT);
         mesh.SlopeGeometryVersion=mesh.ContourGeometryVersion;
         SlopeBuildCount++;
     }
@@ -278,7 +278,7 @@ sealed class TerrainAnalysisRenderer : IDisposable
             for(uint i=0;i<4;i++)
             {
                 glGetIntegeri_v(StorageBinding,i,out _bindings[i]);
-                if(_bindings[i]!=0){glGetInteger64i_v(0x90D4,i,out _offsets[i]);glGetInteger64i_v(0x90D5,i,out _sizes[i]);}
+                if(_bindings[i]!=0){glGetInteger64i_v(GL_SHADER_STORAGE_BUFFER_START,i,out _offsets[i]);glGetInteger64i_v(GL_SHADER_STORAGE_BUFFER_SIZE,i,out _sizes[i]);}
             }
         }
         public void Dispose()
