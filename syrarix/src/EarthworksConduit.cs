@@ -530,7 +530,7 @@ namespace syrarix
                             OpenGL.GLWrapper.glBindBuffer((uint)OpenGL.GLWrapper.GL_ELEMENT_ARRAY_BUFFER, buffers.DrawIbo);
                             // Index count and element type must match how the index buffer was
                             // filled.
-                            OpenGL.GLWrapper.glDrawElements((uint)OpenGL.GLWrapper.GL_TRIANGLES, buffers.DrawIndexCount, 0x1405U, IntPtr.Zero);
+                            OpenGL.GLWrapper.glDrawElements((uint)OpenGL.GLWrapper.GL_TRIANGLES, buffers.DrawIndexCount, OpenGL.GLWrapper.GL_UNSIGNED_INT, IntPtr.Zero);
 
                             OpenGL.GLWrapper.glBindVertexArray(0);
                             OpenGL.GLWrapper.glBindTexture((uint)OpenGL.GLWrapper.GL_TEXTURE_2D, 0);
