@@ -41,8 +41,8 @@ class MeshBuffers : GLBuffersBase
         TextureId = AllocateTexture(null, width, height);
         GLWrapper.glBindTexture(GLWrapper.GL_TEXTURE_2D, TextureId);
         // Swapping R and B makes a texture written in BGRA order sample as RGBA.
-        GLWrapper.glTexParameteri(GLWrapper.GL_TEXTURE_2D, GLWrapper.GL_TEXTURE_SWIZZLE_R, (int)GLWrapper.GL_BLUE);
-        GLWrapper.glTexParameteri(GLWrapper.GL_TEXTURE_2D, GLWrapper.GL_TEXTURE_SWIZZLE_B, (int)GLWrapper.GL_RED);
+        GLWrapper.glTexParameteri(GLWrapper.GL_TEXTURE_2D, GLWrapper.GL_TEXTURE_SWIZZLE_R, GLWrapper.GL_BLUE);
+        GLWrapper.glTexParameteri(GLWrapper.GL_TEXTURE_2D, GLWrapper.GL_TEXTURE_SWIZZLE_B, GLWrapper.GL_RED);
         GLWrapper.glBindTexture(GLWrapper.GL_TEXTURE_2D, 0);
 
         TextureWidth = width;
@@ -85,8 +85,8 @@ class MeshBuffers : GLBuffersBase
         CleanupTexture(ref BackTextureId);
         BackTextureId = AllocateTexture(null, width, height);
         GLWrapper.glBindTexture(GLWrapper.GL_TEXTURE_2D, BackTextureId);
-        GLWrapper.glTexParameteri(GLWrapper.GL_TEXTURE_2D, GLWrapper.GL_TEXTURE_SWIZZLE_R, (int)GLWrapper.GL_BLUE);
-        GLWrapper.glTexParameteri(GLWrapper.GL_TEXTURE_2D, GLWrapper.GL_TEXTURE_SWIZZLE_B, (int)GLWrapper.GL_RED);
+        GLWrapper.glTexParameteri(GLWrapper.GL_TEXTURE_2D, GLWrapper.GL_TEXTURE_SWIZZLE_R, GLWrapper.GL_BLUE);
+        GLWrapper.glTexParameteri(GLWrapper.GL_TEXTURE_2D, GLWrapper.GL_TEXTURE_SWIZZLE_B, GLWrapper.GL_RED);
         GLWrapper.glBindTexture(GLWrapper.GL_TEXTURE_2D, 0);
 
         BackTextureWidth = width;
