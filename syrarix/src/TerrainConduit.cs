@@ -732,15 +732,15 @@ namespace syrarix
             GLWrapper.glEnable(GLWrapper.GL_TEXTURE_2D);
             GLWrapper.glBindTexture(GLWrapper.GL_TEXTURE_2D, texture.TextureId);
             // Modulated with the white color the caller sets, so the image is not tinted.
-            GLWrapper.glTexEnvi(GLWrapper.GL_TEXTURE_ENV, GLWrapper.GL_TEXTURE_ENV_MODE, (int)GLWrapper.GL_MODULATE);
+            GLWrapper.glTexEnvi(GLWrapper.GL_TEXTURE_ENV, GLWrapper.GL_TEXTURE_ENV_MODE, GLWrapper.GL_MODULATE);
             // A stale texture matrix would warp the coordinates.
             GLWrapper.glMatrixMode(GLWrapper.GL_TEXTURE);
             GLWrapper.glLoadIdentity();
             GLWrapper.glMatrixMode(GLWrapper.GL_MODELVIEW);
             // Generate s and t from the mapping planes in object space.
-            GLWrapper.glTexGeni(GLWrapper.GL_S, GLWrapper.GL_TEXTURE_GEN_MODE, (int)GLWrapper.GL_OBJECT_LINEAR);
+            GLWrapper.glTexGeni(GLWrapper.GL_S, GLWrapper.GL_TEXTURE_GEN_MODE, GLWrapper.GL_OBJECT_LINEAR);
             GLWrapper.glTexGenfv(GLWrapper.GL_S, GLWrapper.GL_OBJECT_PLANE, mapping.PlaneS);
-            GLWrapper.glTexGeni(GLWrapper.GL_T, GLWrapper.GL_TEXTURE_GEN_MODE, (int)GLWrapper.GL_OBJECT_LINEAR);
+            GLWrapper.glTexGeni(GLWrapper.GL_T, GLWrapper.GL_TEXTURE_GEN_MODE, GLWrapper.GL_OBJECT_LINEAR);
             GLWrapper.glTexGenfv(GLWrapper.GL_T, GLWrapper.GL_OBJECT_PLANE, mapping.PlaneT);
             GLWrapper.glEnable(GLWrapper.GL_TEXTURE_GEN_S);
             GLWrapper.glEnable(GLWrapper.GL_TEXTURE_GEN_T);
