@@ -738,7 +738,7 @@ internal sealed class TerrainContourRenderer : IDisposable
         glTexParameteri(GL_TEXTURE_2D, GL_TEXTURE_WRAP_S, GL_CLAMP_TO_EDGE);
         glTexParameteri(GL_TEXTURE_2D, GL_TEXTURE_WRAP_T, GL_CLAMP_TO_EDGE);
         fixed (byte* pixels = atlas.Pixels)
-            glTexImage2D(GL_TEXTURE_2D, 0, (int)GL_RGBA8, atlas.Width, atlas.Height, 0,
+            glTexImage2D(GL_TEXTURE_2D, 0, GL_RGBA8, atlas.Width, atlas.Height, 0,
                 GL_BGRA, GL_UNSIGNED_BYTE, (IntPtr)pixels);
         glGenerateMipmap(GL_TEXTURE_2D);
         return true;
