@@ -2658,7 +2658,7 @@ class StormwaterManager : AnalysisManager, IStormwaterManager, IAnalysisStatisti
         var totalCellsLong = (long)width * height;
         if (totalCellsLong <= 0 || totalCellsLong > int.MaxValue)
         {
-            RhinoApp.WriteLine((string)$"Stormwater surface sampling failed: grid is too large ({width} x {height}).");
+            RhinoApp.WriteLine($"Stormwater surface sampling failed: grid is too large ({width} x {height}).");
             return false;
         }
 
