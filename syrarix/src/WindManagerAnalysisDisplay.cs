@@ -418,7 +418,7 @@ namespace syrarix
                 return TryGetFrameValuesLocked(frame, out values);
 
             for (int i = 0; i < count; i++)
-                _recordedAverageValues[i] = (float)(_recordedAverageAccumulator[i] / _recordedAverageTotalWeight);
+                _recordedAverageValues[i] = _recordedAverageAccumulator[i] / _recordedAverageTotalWeight;
 
             // This is the cached average buffer itself, reused across calls; callers must copy it
             // before changing values, as BuildSurfaceStatistics does.
