@@ -109,9 +109,9 @@ internal class WindMeshBuffers : GLBuffersBase
         for (int i = 0; i < vertCount; i++)
         {
             var v = src.Vertices[i];
-            positions[i * 3] = (float)v.X;
-            positions[i * 3 + 1] = (float)v.Y;
-            positions[i * 3 + 2] = (float)v.Z;
+            positions[i * 3] = v.X;
+            positions[i * 3 + 1] = v.Y;
+            positions[i * 3 + 2] = v.Z;
         }
 
         float[] texcoords = new float[src.TextureCoordinates.Count * 2];
