@@ -129,7 +129,7 @@ namespace syrarix
                     double lon = SyrarixData.GlobalSettings.LocTime.Location.Item2;
                     int sh = (int)StartHour.CurrentValue;
                     int eh = (int)EndHour.CurrentValue;
-                    int mTL = (int)TemporalResolution.CurrentValue;
+                    int minuteStep = (int)TemporalResolution.CurrentValue;
                     int sky = (int)SkyCondition.CurrentValue;
                     GetSeasonStartDateParts(out int startMonth, out int startDay);
                     GetEndDateParts(out int endMonth, out int endDay);
@@ -153,8 +153,8 @@ namespace syrarix
                     // Per-day capacity estimate. At a 10-minute step that is 144 sun positions,
                     // plus the Tregenza sky patches in energy mode.
                     int unitsPerDay = isE
-                        ? Math.Max(1, 1440 / Math.Max(1, mTL)) + TregenzaSkyPatchCount
-                        : Math.Max(1, 1440 / Math.Max(1, mTL));
+                        ? Math.Max(1, 1440 / Math.Max(1, minuteStep)) + TregenzaSkyPatchCount
+                        : Math.Max(1, 1440 / Math.Max(1, minuteStep));
                     // A vector total left over from an earlier run takes priority over the
                     // estimate. It is clamped to [1, int.MaxValue] so the list capacities below
                     // stay valid.
@@ -175,7 +175,7 @@ namespace syrarix
                         if (isE)
                         {
                             niceMaxEnergy = RoundUpToBindingIncrement(
-                                ComputeMaxAnnualWindowEnergy(lat, lon, days.Count, sh, eh, mTL, sky),
+                                ComputeMaxAnnualWindowEnergy(lat, lon, days.Count, sh, eh, minuteStep, sky),
                                 MaxSeasonalEnergy);
                         }
                     }
@@ -257,7 +257,7 @@ namespace syrarix
 
                     _colors = isE
                         ? GenerateEnergyValueColors(EnergyColorLutSize, niceMaxEnergy, eSorted!, eStart, eEnd)
-                        : GenerateHoursColors(Math.Max(1, totalV + 1), mTL, niceMaxHours, gSorted, gStart, gEnd);
+                        : GenerateHoursColors(Math.Max(1, totalV + 1), minuteStep, niceMaxHours, gSorted, gStart, gEnd);
 
                     // Cumulative maps start from zero, because each chunk adds onto them.
                     ClearCumulativeLatentMaps(analysisMeshes, twoSidedMeshes.Length > 0);
@@ -315,7 +315,7 @@ namespace syrarix
                         var (m, d) = days[i];
                         if (isE)
                         {
-                            var series = GenerateProjectSunEnergySeries(lat, lon, m, d, sh, eh, mTL, sky, fullDay: false);
+                            var series = GenerateProjectSunEnergySeries(lat, lon, m, d, sh, eh, minuteStep, sky, fullDay: false);
                             allVectors.AddRange(series.Vectors);
                             allEnergyWeights!.AddRange(series.Weights);
                             chunkVectors.AddRange(series.Vectors);
@@ -324,7 +324,7 @@ namespace syrarix
                         }
                         else
                         {
-                            var vecs = GenerateProjectSunVectors(lat, lon, m, d, 0, 0, out _, mTL);
+                            var vecs = GenerateProjectSunVectors(lat, lon, m, d, 0, 0, out _, minuteStep);
                             allVectors.AddRange(vecs);
                             chunkVectors.AddRange(vecs);
                         }
@@ -407,7 +407,7 @@ namespace syrarix
                         _seasonalResultEnergy = isE ? totalEnergy : 0.0;
                         _seasonalResultColors = isE
                             ? GenerateEnergyValueColors(EnergyColorLutSize, niceMaxEnergy, eSorted!, eStart, eEnd)
-                            : GenerateHoursColors(snapshotVecs.Length + 1, mTL, niceMaxHours, gSorted, gStart, gEnd);
+                            : GenerateHoursColors(snapshotVecs.Length + 1, minuteStep, niceMaxHours, gSorted, gStart, gEnd);
                     }
 
                     // Only a full sweep replaces the live sun vectors, colours and statistics. A
@@ -432,7 +432,7 @@ namespace syrarix
                             // Hour colours are indexed by hit count from 0 up to the number of
                             // vectors, so one extra entry is needed.
                             int colorCount = Math.Max(1, _sunVectors.Length) + 1;
-                            _colors = GenerateHoursColors(colorCount, mTL, niceMaxHours, gSorted, gStart, gEnd);
+                            _colors = GenerateHoursColors(colorCount, minuteStep, niceMaxHours, gSorted, gStart, gEnd);
                         }
 
                         _pendingSunVectorsUpdate = false;
