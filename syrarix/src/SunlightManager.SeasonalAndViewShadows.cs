@@ -127,8 +127,8 @@ namespace syrarix
                     if (!ShouldContinueSeasonalAnalysis(generation, cts.Token)) return;
                     double lat = SyrarixData.GlobalSettings.LocTime.Location.Item1;
                     double lon = SyrarixData.GlobalSettings.LocTime.Location.Item2;
-                    int sh = (int)StartHour.CurrentValue;
-                    int eh = (int)EndHour.CurrentValue;
+                    int startHour = (int)StartHour.CurrentValue;
+                    int endHour = (int)EndHour.CurrentValue;
                     int minuteStep = (int)TemporalResolution.CurrentValue;
                     int sky = (int)SkyCondition.CurrentValue;
                     GetSeasonStartDateParts(out int startMonth, out int startDay);
@@ -175,7 +175,7 @@ namespace syrarix
                         if (isE)
                         {
                             niceMaxEnergy = RoundUpToBindingIncrement(
-                                ComputeMaxAnnualWindowEnergy(lat, lon, days.Count, sh, eh, minuteStep, sky),
+                                ComputeMaxAnnualWindowEnergy(lat, lon, days.Count, startHour, endHour, minuteStep, sky),
                                 MaxSeasonalEnergy);
                         }
                     }
@@ -315,7 +315,7 @@ namespace syrarix
                         var (m, d) = days[i];
                         if (isE)
                         {
-                            var series = GenerateProjectSunEnergySeries(lat, lon, m, d, sh, eh, minuteStep, sky, fullDay: false);
+                            var series = GenerateProjectSunEnergySeries(lat, lon, m, d, startHour, endHour, minuteStep, sky, fullDay: false);
                             allVectors.AddRange(series.Vectors);
                             allEnergyWeights!.AddRange(series.Weights);
                             chunkVectors.AddRange(series.Vectors);
