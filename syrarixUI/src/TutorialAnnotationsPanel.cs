@@ -138,11 +138,11 @@ public sealed class TutorialAnnotationsPanel : Panel
     {
         // Hidden adds nothing to the base result, so a hidden panel asks for frames only when its
         // children do.
-        var huge = base.UpdateAnimation(deltaTime);
+        var needsMore = base.UpdateAnimation(deltaTime);
 
         if (_phase == Phase.Hidden)
         {
-            return huge;
+            return needsMore;
         }
 
         _elapsedSeconds += deltaTime;
@@ -155,7 +155,7 @@ public sealed class TutorialAnnotationsPanel : Panel
             if (_hideElapsedSeconds >= 0.2f)
             {
                 CompleteHide();
-                return huge;
+                return needsMore;
             }
             MarkDirty();
             // Returning true keeps frames coming for the whole fade even though nothing else in
