@@ -131,7 +131,7 @@ public sealed class TutorialAnnotationsPanel : Panel
     /// 0.5, and the fade value drops from 1 toward 0 as it grows.
     /// </summary>
     private float MasterFade => _phase == Phase.Hiding
-        ? 1f - TutorialSketch.EaseOutCubic(_hideElapsedSeconds / 0.2f)
+        ? 1f - TutorialSketch.EaseOutCubic(_hideElapsedSeconds / TutorialSketch.HideSeconds)
         : 1f;
 
     public override bool UpdateAnimation(float deltaTime)
@@ -152,7 +152,7 @@ public sealed class TutorialAnnotationsPanel : Panel
             _hideElapsedSeconds += deltaTime;
             // 0.2 s here must match the divisor in MasterFade, so the fade reaches zero just as
             // the panel is hidden.
-            if (_hideElapsedSeconds >= 0.2f)
+            if (_hideElapsedSeconds >= TutorialSketch.HideSeconds)
             {
                 CompleteHide();
                 return needsMore;
@@ -177,7 +177,7 @@ public sealed class TutorialAnnotationsPanel : Panel
             _seenAnnotationVersion = TutorialTourState.Version;
             MarkDirty();
         }
-        else if (_elapsedSeconds <= 2f)
+        else if (_elapsedSeconds <= TutorialSketch.EntrySettleSeconds)
         {
             MarkDirty();
         }
@@ -308,7 +308,7 @@ public sealed class TutorialAnnotationsPanel : Panel
         {
             // Each annotation Index delays its card by 0.12 s. Within a step, the card starts 0.1
             // s after that and the arrow 0.15 s after.
-            float cascadeStart = card.Annotation.Index * 0.12f;
+            float cascadeStart = card.Annotation.Index * TutorialSketch.StaggerSeconds;
             if (card.HasArrow)
             {
                 TutorialSketch.DrawFullArrow(canvas, card.ArrowStart, card.ArrowTip, _elapsedSeconds, cascadeStart + 0.15f, masterFade);
@@ -327,7 +327,7 @@ public sealed class TutorialAnnotationsPanel : Panel
     {
         // Real control, positioned by Arrange: fade + small pop upward at the
         // tail end of the cascade.
-        float gotItAppear = (_cards.Count + 1) * 0.12f;
+        float gotItAppear = (_cards.Count + 1) * TutorialSketch.StaggerSeconds;
         float appear = TutorialSketch.Pop(_elapsedSeconds, gotItAppear) * fade;
         if (appear <= 0f || !_gotIt.Visible)
         {
