@@ -609,18 +609,17 @@ public static partial class InsightsUI
             return;
         }
 
-        // Despite the avg prefixes, these are the extreme minimum and maximum across all days, and
-        // only the middle value is a true mean of daily averages. The range shown is therefore the
-        // full span of the year.
-        double avgMinTemp = daily.Min(d => d.MinTemp);
-        double avgMaxTemp = daily.Max(d => d.MaxTemp);
+        // The minimum and maximum are the extremes across all days, and only the middle value is
+        // a true mean of daily averages. The range shown is therefore the full span of the year.
+        double minTemp = daily.Min(d => d.MinTemp);
+        double maxTemp = daily.Max(d => d.MaxTemp);
         double avgTemp = daily.Average(d => d.AvgTemp);
-        tempValue.Text = $"Avg: {FormatCompactTemperature(avgTemp, useImperial)} | Range: {FormatCompactTemperatureRange(avgMinTemp, avgMaxTemp, useImperial)}";
+        tempValue.Text = $"Avg: {FormatCompactTemperature(avgTemp, useImperial)} | Range: {FormatCompactTemperatureRange(minTemp, maxTemp, useImperial)}";
 
-        double avgMinWind = daily.Min(d => d.MinWindSpeed);
-        double avgMaxWind = daily.Max(d => d.MaxWindSpeed);
+        double minWind = daily.Min(d => d.MinWindSpeed);
+        double maxWind = daily.Max(d => d.MaxWindSpeed);
         double avgWind = daily.Average(d => d.AvgWindSpeed);
-        windValue.Text = $"Avg: {FormatCompactWindSpeed(avgWind, useImperial)} | Range: {FormatCompactWindSpeedRange(avgMinWind, avgMaxWind, useImperial)}";
+        windValue.Text = $"Avg: {FormatCompactWindSpeed(avgWind, useImperial)} | Range: {FormatCompactWindSpeedRange(minWind, maxWind, useImperial)}";
 
         // Negative precipitation values are floored at zero before summing, so they cannot lower
         // the yearly total.
