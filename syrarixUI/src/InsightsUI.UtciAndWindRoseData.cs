@@ -292,12 +292,12 @@ public static partial class InsightsUI {
 
     private static WindRosePlot BuildWindRosePlot(string title, IEnumerable<HourlyWeatherData> source, string subtitle = "") {
         HourlyWeatherData[] hours = source.ToArray();
-        float[][] sectorHourBins = new float[8][];
-        var sectors = new WindRosePlotSector[8];
-        for (int i = 0; i < 8; i++) {
+        float[][] sectorHourBins = new float[WindRoseSectorCount][];
+        var sectors = new WindRosePlotSector[WindRoseSectorCount];
+        for (int i = 0; i < WindRoseSectorCount; i++) {
             sectorHourBins[i] = new float[WindRoseSpeedBinUpperBounds.Length];
             sectors[i] = new WindRosePlotSector {
-                DirectionCenter = i * 360f / 8,
+                DirectionCenter = i * 360f / WindRoseSectorCount,
                 BinFrequencies = sectorHourBins[i]
             };
         }
@@ -311,19 +311,19 @@ public static partial class InsightsUI {
                 float speed = ToNonNegativeFloat(hour.WindSpeed);
                 // Speeds below 0.5 count as calm. They stay in totalHours but belong to no sector,
                 // so the sector frequencies plus CalmFrequency add up to 1.
-                if (speed < 0.5f) {
+                if (speed < WindRoseCalmThreshold) {
                     calmHourCount++;
                     continue;
                 }
 
                 // Non-finite directions are treated as 0 degrees so a bad reading still lands in a
                 // valid sector.
-                int sectorIndex = WindRoseAnalyzer.NearestSector(ToFiniteFloat(hour.WindDirection), 8);
+                int sectorIndex = WindRoseAnalyzer.NearestSector(ToFiniteFloat(hour.WindDirection), WindRoseSectorCount);
                 int speedBin = GetWindRoseSpeedBin(speed);
                 sectorHourBins[sectorIndex][speedBin]++;
             }
 
-            for (int sectorIndex = 0; sectorIndex < 8; sectorIndex++) {
+            for (int sectorIndex = 0; sectorIndex < WindRoseSectorCount; sectorIndex++) {
                 for (int speedBin = 0; speedBin < sectorHourBins[sectorIndex].Length; speedBin++)
                     sectorHourBins[sectorIndex][speedBin] /= totalHours;
             }
