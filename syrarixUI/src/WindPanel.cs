@@ -581,13 +581,13 @@ namespace syrarix.UI
 				// throw in the DateTime constructor before this check is reached.
 				if( idx >= 0 && idx < w.Length )
 				{
-					if( TryNormalizeWindDirection(w[idx].WindDirection, out var torad ) )
+					if( TryNormalizeWindDirection(w[idx].WindDirection, out var direction ) )
 					{
 						// A valid weather reading drives the actual analysis rotation, not just
 						// the slider marker. Any date, hour or weather-data change therefore
 						// overwrites a direction the user picked by hand.
-						manager.AnalysisMeshRotation.CurrentValue = torad;
-						if( windDirectionSlider != null ) windDirectionSlider.ReferenceValue = torad;
+						manager.AnalysisMeshRotation.CurrentValue = direction;
+						if( windDirectionSlider != null ) windDirectionSlider.ReferenceValue = direction;
 					}
 					else if( windDirectionSlider != null )
 						windDirectionSlider.ReferenceValue = null;
