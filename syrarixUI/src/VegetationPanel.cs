@@ -714,8 +714,8 @@ namespace syrarix.UI
                     _seed.IsVarying = false;
                     _porosity.IsVarying = false;
                     _opacity.IsVarying = false;
-                    bool sV = false;
-                    bool seV = false;
+                    bool styleVarying = false;
+                    bool seasonVarying = false;
                     for (int i = 1; i < selectedVegetation.Count; i++)
                     {
                         var s = selectedVegetation[i].Params;
@@ -731,13 +731,13 @@ namespace syrarix.UI
                         if (Math.Abs(selectedVegetation[i].Jitter - selectedVegetation[0].Jitter) > 1e-6) _jitter.IsVarying = true;
                         if (Math.Abs(selectedVegetation[i].ScaleMin - selectedVegetation[0].ScaleMin) > 1e-6) _scaleMin.IsVarying = true;
                         if (Math.Abs(selectedVegetation[i].ScaleMax - selectedVegetation[0].ScaleMax) > 1e-6) _scaleMax.IsVarying = true;
-                        if (s.CrownStyle != p.CrownStyle) { sV = true; }
-                        if (s.Season != p.Season) seV = true;
+                        if (s.CrownStyle != p.CrownStyle) { styleVarying = true; }
+                        if (s.Season != p.Season) seasonVarying = true;
                     }
-                    _styleVarying = sV;
+                    _styleVarying = styleVarying;
                     // Index -1 shows the "Mixed" placeholder.
-                    if (sV && _shapeDropDown != null) _shapeDropDown.SelectedIndex = -1;
-                    _seasonVarying = seV;
+                    if (styleVarying && _shapeDropDown != null) _shapeDropDown.SelectedIndex = -1;
+                    _seasonVarying = seasonVarying;
                 }
                 _isRefreshing = false;
 
