@@ -1838,7 +1838,7 @@ namespace syrarix.UI
             int complexP = PctToComplexity(_complexity.CurrentValue);
             int seedP = (int)_seed.CurrentValue;
             var crownStyleP = _currentCrownStyle;
-            bool stylizedV = _styleVarying;
+            bool crownStyleV = _styleVarying;
             var seasonP = _currentSeason;
 
             var updates = new List<(Guid, TreeParameters)>(trees.Count);
@@ -1854,7 +1854,7 @@ namespace syrarix.UI
                     Bulge = bulgeV ? old.Bulge : bulgeP,
                     Complexity = complexV ? old.Complexity : complexP,
                     Seed = seedV ? old.Seed : seedP,
-                    CrownStyle = stylizedV ? old.CrownStyle : crownStyleP,
+                    CrownStyle = crownStyleV ? old.CrownStyle : crownStyleP,
                     Porosity = porV ? old.Porosity : porP,
                     Transparency = opacV ? old.Transparency : opacP,
                     Season = seasonV ? old.Season : seasonP
