@@ -135,7 +135,7 @@ public class StormwaterPanel : StackPanel {
                                                      settings.UnitSystem)
         );
 
-        var modeToggle2 = new SegmentedToggle {
+        var velocityModeToggle = new SegmentedToggle {
             Binding = manager.VelocityMode,
             FixedHeight = Settings.SliderHeight,
             LeftContent = new Label(Strings.Depth_Label) { Font = LabelFont.Small, IsEditable = false },
@@ -221,7 +221,7 @@ public class StormwaterPanel : StackPanel {
         this.AddSwappableSection(
             manager.FlowlinesMode,
             p => {
-                p.AddChild(modeToggle2);
+                p.AddChild(velocityModeToggle);
                 p.AddVerticalSpace(Settings.SpaceHalf);
                 p.AddSwappableSection(manager.VelocityMode,
                     q => q.AddDocumentedLabelAndControlsExtended("stormwater.gradient.depth", Strings.Depth_Label, waterColor)
