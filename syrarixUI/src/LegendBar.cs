@@ -46,7 +46,7 @@ public static class LegendBar
 
         // The right content padding matches the item spacing, so the swatch keeps the same gap as
         // the icons.
-        var item1 = new SplitButton(icon)
+        var sunSplitButton = new SplitButton(icon)
         {
             HeaderPlacement = HeaderPlacement.Center,
             Orientation = Orientation.Horizontal,
@@ -55,10 +55,10 @@ public static class LegendBar
             ItemPadding = new Padding(itemPadding),
             ContentSpacing = itemPadding
         };
-        item1.Content.AddChild(splitColor);
+        sunSplitButton.Content.AddChild(splitColor);
 
         panel.AddChild(wind);
-        panel.AddChild(item1);
+        panel.AddChild(sunSplitButton);
 
         var container = new StackPanel()
         {
