@@ -715,10 +715,10 @@ namespace syrarix.UI
 
                 var data = hourlyData[index];
 
-                _manager.UtciAirTemp.CurrentValue = (double)data.DryBulbTemperature;
-                _manager.UtciRelativeHumidity.CurrentValue = (double)data.RelativeHumidity;
-                airTempSlider.ReferenceValue = (double)data.DryBulbTemperature;
-                humiditySlider.ReferenceValue = (double)data.RelativeHumidity;
+                _manager.UtciAirTemp.CurrentValue = data.DryBulbTemperature;
+                _manager.UtciRelativeHumidity.CurrentValue = data.RelativeHumidity;
+                airTempSlider.ReferenceValue = data.DryBulbTemperature;
+                humiditySlider.ReferenceValue = data.RelativeHumidity;
 
                 // Directions outside 0..360 or not finite leave the mesh rotation unchanged and
                 // clear the reference marker. A value of 360 is stored as 0.
@@ -742,12 +742,12 @@ namespace syrarix.UI
                     // they may still be null here.
                     if (dniSlider != null)
                     {
-                        dniSlider.ReferenceValue = (double)data.DirectNormalRadiation;
+                        dniSlider.ReferenceValue = data.DirectNormalRadiation;
                     }
 
                     if (dhiSlider != null)
                     {
-                        dhiSlider.ReferenceValue = (double)data.DiffuseHorizontalRadiation;
+                        dhiSlider.ReferenceValue = data.DiffuseHorizontalRadiation;
                     }
                 }
                 else
