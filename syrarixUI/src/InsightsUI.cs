@@ -488,7 +488,7 @@ public static partial class InsightsUI
             var outputHeight = (int)Math.Ceiling(height + titleHeight);
             // The bitmap is the chart height plus the title band, so the chart is drawn into its
             // own bitmap and then placed below the title at an offset of titleHeight.
-            using var bitmap = new SKBitmap((int)chartWidth, outputHeight);
+            using var bitmap = new SKBitmap(chartWidth, outputHeight);
             using var canvas = new SKCanvas(bitmap);
             canvas.Clear(transparentBackground ? SKColors.Transparent : SKColors.White);
             using var paint = new SKPaint
@@ -504,7 +504,7 @@ public static partial class InsightsUI
                 canvas.DrawText(title, chartWidth / 2f, titleHeight * 0.68f, SKTextAlign.Center, titleFont, titlePaint);
             }
 
-            using var chartImage = new SKBitmap((int)chartWidth, height);
+            using var chartImage = new SKBitmap(chartWidth, height);
             using var chartCanvas = new SKCanvas(chartImage);
             chartCanvas.Clear(transparentBackground ? SKColors.Transparent : SKColors.White);
             if (chart is WeatherRadial radialChart) radialChart.ReportStyle = reportStyle;
