@@ -401,7 +401,7 @@ public static class Insights
 
 					// The export height uses the same 9/16 ratio as the logical height, so the
 					// scale is equal on both axes.
-					int exportWidth = (int)(exportSize);
+					int exportWidth = exportSize;
 					int exportHeight = (int)(exportSize * 9f / 16f);
 
 					bool isDarkMode = StyleManager.CurrentTheme.IsDarkMode;
