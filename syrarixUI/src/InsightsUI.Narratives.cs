@@ -115,7 +115,7 @@ public static partial class InsightsUI
         var hourly = globalSettings.HourlyWeatherData?.Take(8760).ToArray();
         string dominant = hourly is { Length: > 0 }
             ? DominantDirection(hourly)
-            : DirectionLabel(CircularMeanDegrees(daily.Select(d => (double)d.PredominantWindDirection)));
+            : DirectionLabel(CircularMeanDegrees(daily.Select(d => d.PredominantWindDirection)));
         int calmDays = daily.Count(d => d.AvgWindSpeed < 2);
         int gustyDays = daily.Count(d => d.MaxWindSpeed >= 8);
         var winterMonths = GetSeasonMonths("Winter", globalSettings.IsSouthernHemisphere);
