@@ -14,8 +14,7 @@ namespace syrarix.UI
         /// </summary>
         public static Control Build(IGlobalSettings globalSettings, IEarthworksManager manager, IClipboardService clipboardService)
         {
-            var panel = new EarthworksPanel(globalSettings, manager, clipboardService);
-            return panel;
+            return new EarthworksPanel(globalSettings, manager, clipboardService);
         }
     }
 }
