@@ -245,11 +245,11 @@ public sealed class AssistantWidgetPanel : UI.Core.Panel
     {
         if (_mode == AssistantWidgetMode.Collapsed && !_isSizeAnimating)
         {
-            return new SizeF(34f, 34f);
+            return new SizeF(CollapsedSize, CollapsedSize);
         }
 
         var minimumWidth = ExtendedMinWidth;
-        var minimumHeight = Math.Max(34f, _minimalComposerHeight);
+        var minimumHeight = Math.Max(MinimalBarHeight, _minimalComposerHeight);
         if (_responseVisible || IsModeTransition(AssistantWidgetMode.Expanded, AssistantWidgetMode.Collapsed))
         {
             minimumHeight = Math.Max(minimumHeight, _minimalComposerHeight + MinimalResponseGap + MinimalResponseInputBottom);
@@ -632,7 +632,7 @@ public sealed class AssistantWidgetPanel : UI.Core.Panel
         _minimalComposerHeight = _minimalInputExpanded
             ? textHeight + MinimalResponseInputBottom + MinimalResponseGap + MinimalButtonSize + MinimalResponseInputInset
             : singleLineBarHeight;
-        _minimalComposerHeight = Math.Clamp(_minimalComposerHeight, 34f, MinimalExpandedBarMaxHeight);
+        _minimalComposerHeight = Math.Clamp(_minimalComposerHeight, MinimalBarHeight, MinimalExpandedBarMaxHeight);
 
         _minimalInput.CenterContentVertically = !_minimalInputExpanded;
         _inputShell.CornerRadius = MinimalCornerRadius;
@@ -730,7 +730,7 @@ public sealed class AssistantWidgetPanel : UI.Core.Panel
         var localHeight = Math.Max(0f, height);
         // The close button sits 10 px from the right edge, and the voice button sits to its left
         // with a 4 px gap.
-        var iconRight = localX + localWidth - 10f - MinimalButtonSize;
+        var iconRight = localX + localWidth - MinimalRightPadding - MinimalButtonSize;
         var voiceRight = iconRight - MinimalButtonPairGap - MinimalButtonSize;
         var inputX = localX + MinimalLeftPadding;
 
