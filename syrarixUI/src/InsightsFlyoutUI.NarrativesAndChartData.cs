@@ -412,9 +412,9 @@ namespace syrarix.UI
         private static string FormatOrdinalDay(int day)
         {
             int value = Math.Abs(day);
-            int hundred = value % 100;
+            int mod100 = value % 100;
             string suffix;
-            if (hundred >= 11 && hundred <= 13)
+            if (mod100 >= 11 && mod100 <= 13)
             {
                 suffix = "th";
             }
