@@ -203,8 +203,7 @@ namespace syrarix.UI
             float GetIdentityExtraWidth()
             {
                 // The 62 comes from the 56 px button plus the 6 px row spacing.
-                var updateWidth = updateButton?.Visible == true ? 62f : 0f;
-                return updateWidth;
+                return updateButton?.Visible == true ? 62f : 0f;
             }
 
             float GetMeasuredTextWidth()
