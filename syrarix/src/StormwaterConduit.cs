@@ -785,9 +785,9 @@ namespace syrarix
                             // the surface and wireframe draws, which do not use a shader.
                             var projection = viewport.GetOpenGLCameraToClip();
                             var modelView = viewport.GetOpenGLWorldToCamera(true);
-                            GLWrapper.glMatrixMode(0x1701); // GL_PROJECTION
+                            GLWrapper.glMatrixMode(GLWrapper.GL_PROJECTION);
                             GLWrapper.glLoadMatrixf(projection);
-                            GLWrapper.glMatrixMode(0x1700); // GL_MODELVIEW
+                            GLWrapper.glMatrixMode(GLWrapper.GL_MODELVIEW);
                             GLWrapper.glLoadMatrixf(modelView);
 
                             if (_drawMesh)
@@ -844,29 +844,29 @@ namespace syrarix
         {
             if (_buffers.VboVertices == 0 || _buffers.TextureId == 0 || _buffers.VaoId == 0 || _buffers.DrawIbo == 0 || _buffers.DrawIndexCount == 0) return;
 
-            GLWrapper.glEnable(0x0BE2); // GL_BLEND
-            GLWrapper.glBlendFunc(0x0302, 0x0303); // GL_SRC_ALPHA, GL_ONE_MINUS_SRC_ALPHA
+            GLWrapper.glEnable(GLWrapper.GL_BLEND);
+            GLWrapper.glBlendFunc(GLWrapper.GL_SRC_ALPHA, GLWrapper.GL_ONE_MINUS_SRC_ALPHA);
             
-            GLWrapper.glEnable(0x8037); // GL_POLYGON_OFFSET_FILL
+            GLWrapper.glEnable(GLWrapper.GL_POLYGON_OFFSET_FILL);
             // A negative offset pulls the water surface toward the camera, so it wins the depth
             // test against terrain in the same plane.
             GLWrapper.glPolygonOffset(-1.0f, -1.0f);
 
             GLWrapper.glColor4f(1f, 1f, 1f, 1f);
 
-            GLWrapper.glEnable(0x0DE1); // GL_TEXTURE_2D
-            GLWrapper.glBindTexture(0x0DE1, _buffers.TextureId);
+            GLWrapper.glEnable(GLWrapper.GL_TEXTURE_2D);
+            GLWrapper.glBindTexture(GLWrapper.GL_TEXTURE_2D, _buffers.TextureId);
 
             GLWrapper.glBindVertexArray(_buffers.VaoId);
-            GLWrapper.glBindBuffer(0x8893, _buffers.DrawIbo);
+            GLWrapper.glBindBuffer(GLWrapper.GL_ELEMENT_ARRAY_BUFFER, _buffers.DrawIbo);
             // Triangles with 32-bit unsigned indices from the compacted or full draw index buffer.
-            GLWrapper.glDrawElements(0x0004, _buffers.DrawIndexCount, 0x1405, IntPtr.Zero);
+            GLWrapper.glDrawElements(GLWrapper.GL_TRIANGLES, _buffers.DrawIndexCount, GLWrapper.GL_UNSIGNED_INT, IntPtr.Zero);
             GLWrapper.glBindVertexArray(0);
 
-            GLWrapper.glBindTexture(0x0DE1, 0);
-            GLWrapper.glDisable(0x0DE1);
-            GLWrapper.glDisable(0x8037);
-            GLWrapper.glDisable(0x0BE2);
+            GLWrapper.glBindTexture(GLWrapper.GL_TEXTURE_2D, 0);
+            GLWrapper.glDisable(GLWrapper.GL_TEXTURE_2D);
+            GLWrapper.glDisable(GLWrapper.GL_POLYGON_OFFSET_FILL);
+            GLWrapper.glDisable(GLWrapper.GL_BLEND);
         }
 
         private void DrawFlowlinesInternal()
@@ -887,11 +887,11 @@ namespace syrarix
             if (particleCount != _trailBuffers.LayoutParticleCount
                 || trailLength != _trailBuffers.LayoutTrailLength) return;
 
-            GLWrapper.glEnable(0x0BE2); // GL_BLEND
-            GLWrapper.glBlendFunc(0x0302, 0x0303);
+            GLWrapper.glEnable(GLWrapper.GL_BLEND);
+            GLWrapper.glBlendFunc(GLWrapper.GL_SRC_ALPHA, GLWrapper.GL_ONE_MINUS_SRC_ALPHA);
 
             GLWrapper.glEnable(0x0B60); // GL_LINE_SMOOTH
-            GLWrapper.glHint(0x0C52, 0x1102); // GL_LINE_SMOOTH_HINT, GL_NICEST
+            GLWrapper.glHint(GLWrapper.GL_LINE_SMOOTH_HINT, GLWrapper.GL_NICEST);
             GLWrapper.glLineWidth(_lineThickness);
 
             GLWrapper.glUseProgram(_trailProgram);
@@ -921,33 +921,33 @@ namespace syrarix
             float[] xform = Transform.Identity.ToFloatArray(false);
             GLWrapper.glUniformMatrix4fv(uTransform, 1, false, xform);
 
-            GLWrapper.glBindBuffer(0x8892, _trailBuffers.VboVertices);
+            GLWrapper.glBindBuffer(GLWrapper.GL_ARRAY_BUFFER, _trailBuffers.VboVertices);
             int posLoc = GLWrapper.glGetAttribLocation(_trailProgram, "aPosition");
             GLWrapper.glEnableVertexAttribArray((uint)posLoc);
             // Positions are 4 floats per vertex, tightly packed.
-            GLWrapper.glVertexAttribPointer((uint)posLoc, 4, 0x1406, 0, 0, IntPtr.Zero);
+            GLWrapper.glVertexAttribPointer((uint)posLoc, 4, GLWrapper.GL_FLOAT, 0, 0, IntPtr.Zero);
 
             // Partial trail line fade (head always full color).
-            GLWrapper.glBindBuffer(0x8892, _trailBuffers.VboProgress);
+            GLWrapper.glBindBuffer(GLWrapper.GL_ARRAY_BUFFER, _trailBuffers.VboProgress);
             int progLoc = GLWrapper.glGetAttribLocation(_trailProgram, "aTrailProgress");
             GLWrapper.glEnableVertexAttribArray((uint)progLoc);
-            GLWrapper.glVertexAttribPointer((uint)progLoc, 1, 0x1406, 0, 0, IntPtr.Zero);
+            GLWrapper.glVertexAttribPointer((uint)progLoc, 1, GLWrapper.GL_FLOAT, 0, 0, IntPtr.Zero);
 
-            GLWrapper.glBindBuffer(0x8893, _trailBuffers.Ibo);
+            GLWrapper.glBindBuffer(GLWrapper.GL_ELEMENT_ARRAY_BUFFER, _trailBuffers.Ibo);
             // Each particle owns trailLength consecutive vertices, which gives trailLength - 1
             // segments and 2 indices per segment. Example: 1000 particles with a length of 100
             // need 1000 * 99 * 2 = 198000 indices.
             int lineIndices = particleCount * (trailLength - 1) * 2;
-            GLWrapper.glDrawElements(0x0001, lineIndices, 0x1405, IntPtr.Zero);
+            GLWrapper.glDrawElements(GLWrapper.GL_LINES, lineIndices, GLWrapper.GL_UNSIGNED_INT, IntPtr.Zero);
 
             GLWrapper.glDisableVertexAttribArray((uint)posLoc);
             GLWrapper.glDisableVertexAttribArray((uint)progLoc);
-            GLWrapper.glBindBuffer(0x8892, 0);
-            GLWrapper.glBindBuffer(0x8893, 0);
+            GLWrapper.glBindBuffer(GLWrapper.GL_ARRAY_BUFFER, 0);
+            GLWrapper.glBindBuffer(GLWrapper.GL_ELEMENT_ARRAY_BUFFER, 0);
             GLWrapper.glUseProgram(0);
 
             GLWrapper.glDisable(0x0B60);
-            GLWrapper.glDisable(0x0BE2);
+            GLWrapper.glDisable(GLWrapper.GL_BLEND);
         }
 
         private void DrawFlowlineArrowsInternal()
@@ -971,11 +971,11 @@ namespace syrarix
             if (_cellSize > 0f)
                 arrowWorldSize = Math.Max(arrowWorldSize, _cellSize * 1.1f * 0.85f * 0.5f);
 
-            GLWrapper.glEnable(0x0BE2); // GL_BLEND
-            GLWrapper.glBlendFunc(0x0302, 0x0303);
+            GLWrapper.glEnable(GLWrapper.GL_BLEND);
+            GLWrapper.glBlendFunc(GLWrapper.GL_SRC_ALPHA, GLWrapper.GL_ONE_MINUS_SRC_ALPHA);
 
             GLWrapper.glEnable(0x0B60); // GL_LINE_SMOOTH
-            GLWrapper.glHint(0x0C52, 0x1102); // GL_LINE_SMOOTH_HINT, GL_NICEST
+            GLWrapper.glHint(GLWrapper.GL_LINE_SMOOTH_HINT, GLWrapper.GL_NICEST);
             GLWrapper.glLineWidth(Math.Max(1.5f, _lineThickness));
             // Arrows do not write depth, so overlapping arrowheads and flowlines do not cut into
             // each other. Depth writing is turned back on after the draw.
@@ -998,22 +998,22 @@ namespace syrarix
             float[] xform = Transform.Identity.ToFloatArray(false);
             GLWrapper.glUniformMatrix4fv(_arrowXformLoc, 1, false, xform);
 
-            GLWrapper.glBindBuffer(0x8892, _trailBuffers.VboVertices);
+            GLWrapper.glBindBuffer(GLWrapper.GL_ARRAY_BUFFER, _trailBuffers.VboVertices);
             GLWrapper.glEnableVertexAttribArray((uint)_arrowPosAttr);
-            GLWrapper.glVertexAttribPointer((uint)_arrowPosAttr, 4, 0x1406, 0, 0, IntPtr.Zero);
+            GLWrapper.glVertexAttribPointer((uint)_arrowPosAttr, 4, GLWrapper.GL_FLOAT, 0, 0, IntPtr.Zero);
 
-            GLWrapper.glBindBuffer(0x8893, _arrowIbo);
+            GLWrapper.glBindBuffer(GLWrapper.GL_ELEMENT_ARRAY_BUFFER, _arrowIbo);
             // Two indices per particle, matching the buffer built in EnsureArrowIbo.
-            GLWrapper.glDrawElements(0x0001, particleCount * 2, 0x1405, IntPtr.Zero);
+            GLWrapper.glDrawElements(GLWrapper.GL_LINES, particleCount * 2, GLWrapper.GL_UNSIGNED_INT, IntPtr.Zero);
 
             GLWrapper.glDisableVertexAttribArray((uint)_arrowPosAttr);
-            GLWrapper.glBindBuffer(0x8892, 0);
-            GLWrapper.glBindBuffer(0x8893, 0);
+            GLWrapper.glBindBuffer(GLWrapper.GL_ARRAY_BUFFER, 0);
+            GLWrapper.glBindBuffer(GLWrapper.GL_ELEMENT_ARRAY_BUFFER, 0);
             GLWrapper.glUseProgram(0);
 
             GLWrapper.glDepthMask(1); // GL_TRUE
             GLWrapper.glDisable(0x0B60);
-            GLWrapper.glDisable(0x0BE2);
+            GLWrapper.glDisable(GLWrapper.GL_BLEND);
         }
 
         private void DrawWireframeInternal()
@@ -1022,20 +1022,20 @@ namespace syrarix
 
             // Draws the same triangles as lines at 40% black. The fill mode must be set back, or
             // later viewport drawing would stay in line mode.
-            GLWrapper.glPolygonMode(0x0408, 0x1B01); // GL_FRONT_AND_BACK, GL_LINE
-            GLWrapper.glDisable(0x0DE1); // GL_TEXTURE_2D
-            GLWrapper.glEnable(0x0BE2); // GL_BLEND
-            GLWrapper.glBlendFunc(0x0302, 0x0303);
+            GLWrapper.glPolygonMode(GLWrapper.GL_FRONT_AND_BACK, GLWrapper.GL_LINE);
+            GLWrapper.glDisable(GLWrapper.GL_TEXTURE_2D);
+            GLWrapper.glEnable(GLWrapper.GL_BLEND);
+            GLWrapper.glBlendFunc(GLWrapper.GL_SRC_ALPHA, GLWrapper.GL_ONE_MINUS_SRC_ALPHA);
             
             GLWrapper.glColor4f(0f, 0f, 0f, 0.4f);
 
             GLWrapper.glBindVertexArray(_buffers.VaoId);
-            GLWrapper.glBindBuffer(0x8893, _buffers.DrawIbo);
-            GLWrapper.glDrawElements(0x0004, _buffers.DrawIndexCount, 0x1405, IntPtr.Zero);
+            GLWrapper.glBindBuffer(GLWrapper.GL_ELEMENT_ARRAY_BUFFER, _buffers.DrawIbo);
+            GLWrapper.glDrawElements(GLWrapper.GL_TRIANGLES, _buffers.DrawIndexCount, GLWrapper.GL_UNSIGNED_INT, IntPtr.Zero);
             GLWrapper.glBindVertexArray(0);
 
-            GLWrapper.glPolygonMode(0x0408, 0x1B02); // GL_FRONT_AND_BACK, GL_FILL
-            GLWrapper.glDisable(0x0BE2);
+            GLWrapper.glPolygonMode(GLWrapper.GL_FRONT_AND_BACK, GLWrapper.GL_FILL);
+            GLWrapper.glDisable(GLWrapper.GL_BLEND);
         }
 
         protected override void DrawOverlay(DrawEventArgs e)
@@ -1076,9 +1076,9 @@ namespace syrarix
 
             _arrowProgramAttempted = true;
 
-            uint vs = OpenGLPipeline.CompileShader(WindShaders.FlowlineArrowVertexShader, 0x8B31);
-            uint gs = OpenGLPipeline.CompileShader(WindShaders.FlowlineArrowGeometryShader, 0x8DD9);
-            uint fs = OpenGLPipeline.CompileShader(WindShaders.FlowlineArrowFragmentShader, 0x8B30);
+            uint vs = OpenGLPipeline.CompileShader(WindShaders.FlowlineArrowVertexShader, GLWrapper.GL_VERTEX_SHADER);
+            uint gs = OpenGLPipeline.CompileShader(WindShaders.FlowlineArrowGeometryShader, GLWrapper.GL_GEOMETRY_SHADER);
+            uint fs = OpenGLPipeline.CompileShader(WindShaders.FlowlineArrowFragmentShader, GLWrapper.GL_FRAGMENT_SHADER);
 
             // If any stage fails to compile, the stages that did compile are deleted and no
             // program is created.
@@ -1158,13 +1158,13 @@ namespace syrarix
                 _arrowIbo = buffers[0];
             }
 
-            GLWrapper.glBindBuffer(0x8893, _arrowIbo);
+            GLWrapper.glBindBuffer(GLWrapper.GL_ELEMENT_ARRAY_BUFFER, _arrowIbo);
             fixed (uint* ptrPtr = indices)
             {
                 // Uploaded as static data. It only changes when the trail shape changes.
-                GLWrapper.glBufferData(0x8893, (nint)(indices.Length * sizeof(uint)), (nint)ptrPtr, 0x88E4);
+                GLWrapper.glBufferData(GLWrapper.GL_ELEMENT_ARRAY_BUFFER, (nint)(indices.Length * sizeof(uint)), (nint)ptrPtr, GLWrapper.GL_STATIC_DRAW);
             }
-            GLWrapper.glBindBuffer(0x8893, 0);
+            GLWrapper.glBindBuffer(GLWrapper.GL_ELEMENT_ARRAY_BUFFER, 0);
 
             _arrowIboParticleCount = particleCount;
             _arrowIboTrailLength = trailLength;
@@ -1177,11 +1177,11 @@ namespace syrarix
         /// </summary>
         private uint CreateProgram(string vsSource, string fsSource)
         {
-            uint vs = GLWrapper.glCreateShader(0x8B31);
+            uint vs = GLWrapper.glCreateShader(GLWrapper.GL_VERTEX_SHADER);
             GLWrapper.glShaderSource(vs, 1, new string[] { vsSource }, null);
             GLWrapper.glCompileShader(vs);
 
-            uint fs = GLWrapper.glCreateShader(0x8B30);
+            uint fs = GLWrapper.glCreateShader(GLWrapper.GL_FRAGMENT_SHADER);
             GLWrapper.glShaderSource(fs, 1, new string[] { fsSource }, null);
             GLWrapper.glCompileShader(fs);
 
