@@ -117,12 +117,15 @@ namespace syrarix.UI.Core
         {
             // Each installed family is tried in order, a missing one moves on to the next. If none is installed,
             // the embedded Regular face (weight 400) is used.
-            static SKTypeface Installed(string family) => SKTypeface.FromFamilyName(family) is { } tf && tf.FamilyName == family ? tf : null;
-            return Installed("Segoe Print")
-                ?? Installed("Bradley Hand ITC")
-                ?? Installed("Segoe Script")
+            return InstalledTypeface("Segoe Print")
+                ?? InstalledTypeface("Bradley Hand ITC")
+                ?? InstalledTypeface("Segoe Script")
                 ?? CreateTypeface(Regular.Weight);
         }
+
+        /// <summary>The installed family's typeface, or null where it is missing (FromFamilyName then answers the default).</summary>
+        internal static SKTypeface InstalledTypeface(string family) =>
+            SKTypeface.FromFamilyName(family) is { } tf && tf.FamilyName == family ? tf : null;
 
         private static readonly Dictionary<LabelFont, FontPreset> _fontPresets = new Dictionary<LabelFont, FontPreset>
         {

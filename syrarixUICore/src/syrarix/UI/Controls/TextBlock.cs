@@ -361,10 +361,8 @@ namespace syrarix.UI.Controls
             };
             
             // Monospace font
-            // FromFamilyName answers the default typeface for a missing family, so the family is checked.
-            static SKTypeface Installed(string family) => SKTypeface.FromFamilyName(family) is { } tf && tf.FamilyName == family ? tf : null;
-            var codeTypeface = Installed("Consolas") ?? 
-                               Installed("Courier New") ?? 
+            var codeTypeface = StyleManager.InstalledTypeface("Consolas") ?? 
+                               StyleManager.InstalledTypeface("Courier New") ?? 
                                SKTypeface.FromFamilyName("Monospace");
             _codeFont = new SKFont(codeTypeface, p.Size, 1, 0) { 
                 Subpixel = true, 
