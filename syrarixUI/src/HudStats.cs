@@ -95,11 +95,10 @@ public static class HudStats
     }
 
     /// <summary>
-    /// With no panel, this returns true, so the point counts as interactive rather than falling
-    /// through to the view behind it.
+    /// With no panel, this returns false, so the point falls through to the view behind it.
     /// </summary>
     public static bool ContainsInteractivePoint(PointF localPoint)
     {
-        return _hudPanel?.ContainsInteractivePoint(localPoint) ?? true;
+        return _hudPanel?.ContainsInteractivePoint(localPoint) ?? false;
     }
 }
