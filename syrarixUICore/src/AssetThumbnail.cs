@@ -190,11 +190,8 @@ internal class AssetThumbnail : StackPanel
         if (e.Button == MouseButton.Left)
         {
             _potentialDrag = true;
-            // Only gradient swatches capture the mouse while pressed.
-            if (_gradient is not null)
-            {
-                CaptureMouse();
-            }
+            // The mouse is captured while pressed, so a release outside the tile still ends the press.
+            CaptureMouse();
             _dragStartX = e.Location.X;
             _dragStartY = e.Location.Y;
             CursorChanged?.Invoke(CursorType.Grab);

@@ -186,6 +186,27 @@ public class InputRoutingTests
         Assert.Null(root.HitTestDeep(new PointF(150, 20)));
         root.Dispose();
     }
+
+    [Fact]
+    public void AMaterialTileReleasedJustOutsideItEndsThePressAndSelectsIt()
+    {
+        var tile = new AssetThumbnail("Concrete") { FixedWidth = 64, FixedHeight = 80, HorizontalAlignment = HorizontalAlignment.Left };
+        var selected = new List<string>();
+        tile.Selected += selected.Add;
+        var root = Offscreen.Root(tile);
+        Offscreen.Render(root, 200, 100).Dispose();
+        try
+        {
+            // Pressed 2 px inside the right edge, released 2 px outside it: within the drag threshold.
+            root.ProcessMouseDown(new PointF(62, 40), MouseButton.Left, false, false, false);
+            root.ProcessMouseUp(new PointF(66, 40), MouseButton.Left, false, false, false);
+            Assert.Equal(new[] { "Concrete" }, selected);
+        }
+        finally
+        {
+            root.Dispose();
+        }
+    }
 }
 
 [Collection("UICore")]
