@@ -96,6 +96,8 @@ public class TabContentFrame : StackPanel
 
     public void SetContent(Control newContent)
     {
+        // A page still sliding out is dropped here, and so is its snapshot.
+        if (_oldContent != null && _contentCaches.Remove(_oldContent, out var droppedCache)) droppedCache.Dispose();
         _oldContent = Children.Count > 0 ? Children[0] : null;
 
         if (_oldContent != null)
@@ -150,6 +152,8 @@ public class TabContentFrame : StackPanel
             if (_contentTransitionFraction >= 1)
             {
                 // Releasing the outgoing page is what allows queued warmups and builds to resume.
+                // Its snapshot is released too, as the page may never be shown again.
+                if (_oldContent != null && _contentCaches.Remove(_oldContent, out var oldCache)) oldCache.Dispose();
                 _oldContent = null;
                 NeedsLayout?.Invoke();
             }

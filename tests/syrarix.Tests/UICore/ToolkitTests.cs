@@ -218,6 +218,25 @@ public class ToolkitJobTests
 
         Assert.Equal("Pony", binding.Text);
     }
+
+    [Fact]
+    public void APageThatSlidOutOfTheTabFrameKeepsNoSnapshotThere()
+    {
+        var outgoing = new Label("Quota") { IsEditable = false };
+        var frame = new TabContentFrame { EnableDropShadow = false };
+        frame.SetContent(outgoing);
+        Offscreen.Render(frame, 200, 100).Dispose();
+        frame.SetContent(new Label("Wind") { IsEditable = false });
+        Offscreen.Render(frame, 200, 100).Dispose();
+        // The switch slides over the theme's animation time, measured on the wall clock.
+        Thread.Sleep(400);
+        frame.UpdateAnimation(0.016f);
+
+        var caches = (Dictionary<Control, ControlBitmapCache>)typeof(TabContentFrame)
+            .GetField("_contentCaches", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(frame)!;
+        Assert.DoesNotContain(outgoing, caches.Keys);
+        frame.Dispose();
+    }
 }
 
 [Collection("UICore")]
