@@ -61,14 +61,14 @@ public class TreeAdapter : ITreeAdapter
     int layerIdx = te.Attributes.LayerIndex;
     Plane orientation = te.Orientation;
 
-    // An edit deletes the tree and recreates it, so the id changes. Layer and orientation are
-    // carried over from the old object.
-    doc.Objects.Delete(id, true);
+    // An edit recreates the tree and deletes the old one, so the id changes. Layer and
+    // orientation are carried over from the old object.
     Guid newId = TreeElement.Create(newParams, orientation, doc, layerIdx);
 
-    // An empty id means creation failed, and nothing is selected.
+    // An empty id means creation failed; the old tree then stays and nothing is selected.
     if (newId != Guid.Empty)
     {
+      doc.Objects.Delete(id, true);
       doc.Objects.Select(newId);
       if (redraw) doc.Views.Redraw();
     }
@@ -98,9 +98,10 @@ public class TreeAdapter : ITreeAdapter
       int layerIdx = te.Attributes.LayerIndex;
       Plane orientation = te.Orientation;
 
-      doc.Objects.Delete(id, true);
       Guid newId = TreeElement.Create(newParams, orientation, doc, layerIdx);
-      if (newId != Guid.Empty) newIds.Add(newId);
+      if (newId == Guid.Empty) continue;
+      doc.Objects.Delete(id, true);
+      newIds.Add(newId);
     }
 
     foreach (var newId in newIds)
