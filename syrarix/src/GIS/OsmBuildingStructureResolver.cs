@@ -110,9 +110,12 @@ namespace syrarix.GIS {
             List<ResidualBuilding> residuals) {
             // --- GEOMETRY CONSTRUCTION (Transforming coordinates) ---
             var shellPoly = GetOuterPolyline(shell, transformer);
-            // Shells with no usable outer ring are dropped entirely: they reach neither the kept
-            // list nor the residuals.
-            if (shellPoly == null) return;
+            // Shells with no usable outer ring (such as MultiPolygons) cannot be tested for
+            // coverage, so they are kept unchanged.
+            if (shellPoly == null) {
+                shellsToKeep.Add(shell);
+                return;
+            }
 
             var shellRings = GetAllPolylines(shell, transformer);
             // Net area sums signed ring areas, so holes reduce it only when wound opposite to the
@@ -384,10 +387,9 @@ namespace syrarix.GIS {
         private static List<Polyline> GetAllPolylines(GeoJsonFeature f, Core.Geolocation.CoordinateTransformer transformer) {
             var list = new List<Polyline>();
 
-            // Only Polygon-shaped coordinates (an array of rings of positions) are read;
-            // MultiPolygon nesting yields rings whose elements are not positions and so produce no
-            // points.
-            if (f.Geometry?.Coordinates is JArray rings) {
+            // Only Polygon geometry (an array of rings of positions) is read; any other type,
+            // MultiPolygon included, yields no rings.
+            if (f.Geometry?.Type == GeoJsonGeometry.TypePolygon && f.Geometry.Coordinates is JArray rings) {
                 foreach (var rawRing in rings) {
                     if (rawRing is JArray ring) {
                         AddRing(ring, list, transformer);

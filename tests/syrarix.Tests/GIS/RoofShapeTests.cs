@@ -62,6 +62,28 @@ public class RoofShapeTests
         Assert.All(mesh.Vertices.Where(v => v.Z > 11.9), v => Assert.True(v.X < box.Center.X));
     }
 
+    [Fact]
+    public void MultipolygonBuilding_WithTwoCourtyards_IsKeptByTheStructureResolver()
+    {
+        // a 30 m square with two 5 m courtyards, the one polygon of a multipolygon
+        double d = 1 / 111320.0;
+        JArray Ring(params (int X, int Y)[] pts) => new(pts.Select(p => new JArray(SiteServer.Lon + p.X * d, SiteServer.Lat + p.Y * d)));
+        var feature = Building(("height", "12"));
+        feature.Geometry = new GeoJsonGeometry
+        {
+            Type = GeoJsonGeometry.TypeMultiPolygon,
+            Coordinates = new JArray { new JArray {
+                Ring((0, 0), (30, 0), (30, 30), (0, 30), (0, 0)),
+                Ring((5, 5), (5, 10), (10, 10), (10, 5), (5, 5)),
+                Ring((20, 20), (20, 25), (25, 25), (25, 20), (20, 20)) } }
+        };
+
+        var (final, residuals) = OsmBuildingStructureResolver.ResolveBatch(new List<GeoJsonFeature> { feature }, SiteServer.SiteTransformer(), 0.01);
+
+        Assert.Same(feature, Assert.Single(final));
+        Assert.Empty(residuals);
+    }
+
     [Theory]
     [InlineData("hipped", 6, 15.0)]
     [InlineData("gabled", 4, 15.0)]
