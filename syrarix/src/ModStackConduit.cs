@@ -47,6 +47,9 @@ namespace syrarix
     // Input Mesh Transform Dictionary
     private readonly Dictionary<Guid, Transform> _holdingTransforms = [];
 
+    // Runtime serial of each input mesh while it is dragged; a committed drag replaces the object
+    private readonly Dictionary<Guid, uint> _dragSerials = [];
+
     // Cutter ids pending re-sampling on rhino update thread
     private readonly HashSet<Guid> _pendingCurveIds = [];
 
@@ -111,6 +114,7 @@ namespace syrarix
       }
       _dynamicMeshTransforms.Remove(inputId);
       _holdingTransforms.Remove(inputId);
+      _dragSerials.Remove(inputId);
       _selectedMeshIds.Remove(inputId);
     }
 
@@ -130,6 +134,7 @@ namespace syrarix
       _buffersByMesh.Clear();
       _dynamicMeshTransforms.Clear();
       _holdingTransforms.Clear();
+      _dragSerials.Clear();
       _selectedMeshIds.Clear();
     }
 
@@ -171,15 +176,18 @@ namespace syrarix
           // The live drag transform is applied to the existing result, so it follows the gumball
           // before a recomputed mesh arrives.
           _dynamicMeshTransforms[id] = xform;
+          _dragSerials[id] = e.RhinoObject.RuntimeSerialNumber;
         }
         else
         {
           // On release, the last transform is held until the recomputed result is uploaded, so the
-          // mesh does not jump back to its pre-drag position in between.
+          // mesh does not jump back to its pre-drag position in between. A cancelled drag leaves
+          // the same object in place and brings no recomputed result, so nothing is held then.
           if (_dynamicMeshTransforms.TryGetValue(id, out var lastXform))
           {
             // Store in the holding dictionary first
-            _holdingTransforms[id] = lastXform;
+            if (_dragSerials.Remove(id, out var dragSerial) && dragSerial != e.RhinoObject.RuntimeSerialNumber)
+              _holdingTransforms[id] = lastXform;
 
             // Then remove from the live/dynamic dictionary
             _dynamicMeshTransforms.Remove(id);
