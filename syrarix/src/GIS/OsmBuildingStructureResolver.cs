@@ -488,9 +488,11 @@ namespace syrarix.GIS {
                     .OrderByDescending(c => Math.Abs(AreaMassProperties.Compute(c)?.Area ?? 0))
             );
 
+            // The shell's other rings (its courtyards) are subtracted along with the parts, so the
+            // residual keeps them open.
             var diffResult = Curve.CreateBooleanDifference(
                 bestBase,
-                processedParts,
+                processedParts.Concat(processedShells.Where(c => c != bestBase)),
                 tolerance
             );
 

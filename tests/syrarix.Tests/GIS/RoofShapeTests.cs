@@ -84,6 +84,24 @@ public class RoofShapeTests
         Assert.Empty(residuals);
     }
 
+    [Fact]
+    public void CourtyardBuilding_WithAGroundPartAlongOneSide_KeepsItsCourtyardInTheResidual()
+    {
+        // a 40 m square with a 10 m courtyard; a ground-level part covers its southern 8 m
+        double d = 1 / 111320.0;
+        JArray Ring(params (int X, int Y)[] pts) => new(pts.Select(p => new JArray(SiteServer.Lon + p.X * d, SiteServer.Lat + p.Y * d)));
+        var shell = Building(("id", "1"), ("height", "10"));
+        shell.Geometry = new GeoJsonGeometry { Type = GeoJsonGeometry.TypePolygon, Coordinates = new JArray {
+            Ring((0, 0), (40, 0), (40, 40), (0, 40), (0, 0)), Ring((25, 25), (25, 35), (35, 35), (35, 25), (25, 25)) } };
+        var part = Building(("id", "2"), ("building:part", "yes"), ("height", "10"));
+        part.Geometry = new GeoJsonGeometry { Type = GeoJsonGeometry.TypePolygon, Coordinates = new JArray { Ring((0, 0), (40, 0), (40, 8), (0, 8), (0, 0)) } };
+
+        var (_, residuals) = OsmBuildingStructureResolver.ResolveBatch(new List<GeoJsonFeature> { shell, part }, SiteServer.SiteTransformer(), 0.01);
+
+        var residual = Assert.Single(residuals);
+        Assert.Contains(residual.ResidualCurves, c => Math.Abs(c.GetBoundingBox(true).Diagonal.X - 10) < 0.5);
+    }
+
     [Theory]
     [InlineData("hipped", 6, 15.0)]
     [InlineData("gabled", 4, 15.0)]
