@@ -169,8 +169,9 @@ public static partial class InsightsFlyoutUI
     /// </summary>
     static string ConvertSummaryUnitsToImperial(string text)
     {
-        // A comma decimal such as "12,5 °C" is accepted and read as 12.5; the \b keeps "mm" or
-        // "m/s" from matching inside longer words.
+        // A comma decimal such as "12,5 °C" is accepted and read as 12.5, and a thousands comma
+        // such as "1,200.5 mm" as 1200.5; the \b keeps "mm" or "m/s" from matching inside longer
+        // words.
         var converted = System.Text.RegularExpressions.Regex.Replace(
             text,
             @"(?<value>-?\d+(?:[.,]\d+)?)\s*°\s*C\b",
@@ -185,7 +186,7 @@ public static partial class InsightsFlyoutUI
 
         return System.Text.RegularExpressions.Regex.Replace(
             converted,
-            @"(?<value>-?\d+(?:[.,]\d+)?)\s*mm\b",
+            @"(?<value>-?\d{1,3}(?:,\d{3})+(?:\.\d+)?|-?\d+(?:[.,]\d+)?)\s*mm\b",
             match => FormatConvertedNumber(match, value => value * MillimetersToInches, " in", "0.##"),
             System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.CultureInvariant);
     }
@@ -196,7 +197,8 @@ public static partial class InsightsFlyoutUI
         string unit,
         string format)
     {
-        var raw = match.Groups["value"].Value.Replace(',', '.');
+        var raw = match.Groups["value"].Value;
+        raw = System.Text.RegularExpressions.Regex.IsMatch(raw, @"^-?[1-9]\d{0,2}(?:,\d{3})+(?:\.\d+)?$") ? raw.Replace(",", string.Empty) : raw.Replace(',', '.');
         // If parsing fails the matched text is returned unchanged, so odd numbers are left in
         // metric rather than dropped.
         if (!double.TryParse(raw, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var value))

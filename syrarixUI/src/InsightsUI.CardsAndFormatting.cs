@@ -548,7 +548,7 @@ public static partial class InsightsUI
     /// <summary>
     /// The replacements run in order: Celsius, then m/s, then mm. Each output unit (°F, mph, in)
     /// differs from the patterns that follow, so no value is converted twice. A comma decimal such
-    /// as "12,5 mm" is matched as one number.
+    /// as "12,5 mm" is matched as one number, and so is a thousands comma such as "1,200.5 mm".
     /// </summary>
     private static string ConvertSummaryUnitsToImperial(string text)
     {
@@ -566,7 +566,7 @@ public static partial class InsightsUI
 
         return System.Text.RegularExpressions.Regex.Replace(
             converted,
-            @"(?<value>-?\d+(?:[.,]\d+)?)\s*mm\b",
+            @"(?<value>-?\d{1,3}(?:,\d{3})+(?:\.\d+)?|-?\d+(?:[.,]\d+)?)\s*mm\b",
             match => FormatConvertedNumber(match, value => value * MillimetersToInches, " in", "0.##"),
             System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.CultureInvariant);
     }
@@ -577,10 +577,11 @@ public static partial class InsightsUI
         string unit,
         string format)
     {
-        // A comma decimal is normalised to a dot before parsing with the invariant culture, and
-        // the result is then printed in the current culture. If parsing fails, the original text
-        // is kept unchanged.
-        string rawValue = match.Groups["value"].Value.Replace(',', '.');
+        // Thousands commas such as "1,200" are dropped and any other comma decimal is normalised
+        // to a dot before parsing with the invariant culture, and the result is then printed in
+        // the current culture. If parsing fails, the original text is kept unchanged.
+        string rawValue = match.Groups["value"].Value;
+        rawValue = System.Text.RegularExpressions.Regex.IsMatch(rawValue, @"^-?[1-9]\d{0,2}(?:,\d{3})+(?:\.\d+)?$") ? rawValue.Replace(",", string.Empty) : rawValue.Replace(',', '.');
         if (!double.TryParse(rawValue, System.Globalization.NumberStyles.Float, CultureInfo.InvariantCulture, out double value))
         {
             return match.Value;

@@ -136,6 +136,18 @@ public class ScreenTests : IDisposable
     }
 
     [Fact]
+    public void InsightsSummaryInImperialReadsAThousandsCommaInRainfall()
+    {
+        _settings.UnitSystem.Unit = Unit.Foot;
+        var ai = StandIn.With(StandIn.Create<IAIService>(), nameof(IAIService.SiteInsights),
+            new SiteInsightsSnapshot("Annual rainfall is about 1,270 mm.", null!, null!, DateTime.UtcNow));
+        var screen = (InsightsContentPanel)InsightsUI.Build(_settings, ai, NullUsageLogger.Instance, initialGroupIndex: 0);
+        screen.EnsureDetailsLoaded();
+
+        Assert.Contains(Tree(screen).OfType<syrarix.UI.Controls.TextBlock>(), t => t.Text == "Annual rainfall is about 50 in.");
+    }
+
+    [Fact]
     public void WindTextReadsDailyDirectionsEitherSideOfNorthAsNorth()
     {
         StandIn.With(_settings, nameof(IGlobalSettings.HourlyWeatherData), Array.Empty<HourlyWeatherData>());
