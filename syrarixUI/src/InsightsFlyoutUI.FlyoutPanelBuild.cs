@@ -229,9 +229,9 @@ namespace syrarix.UI
             void RefreshUI()
             {
                 var useImperial = imperialUnits.Active;
-                // The UTCI narrative receives the negation of the toggle states, so a toggle that
-                // is active passes false here. Keep this inversion in step with how the scenario
-                // controls present those toggles.
+                // The UTCI narrative, heatmaps and comfort summary receive the negation of the
+                // toggle states, so a toggle that is active passes false here. Keep this inversion
+                // in step with how the scenario controls present those toggles.
                 bool sunBlocked = !utciSunBlocked.Active;
                 bool windBlocked = !utciWindBlocked.Active;
 
@@ -280,6 +280,9 @@ namespace syrarix.UI
                 precipitationInterventions.Text = BuildPrecipitationInterventions(globalSettings, useImperial);
 
                 UpdateMetrics(globalSettings, tempValue, windValue, rainValue, humidityValue, useImperial);
+                (currentUtciValues, currentColdUtciIndices, currentHotUtciIndices) = UpdateUtciHeatmapData(
+                    microclimateWeather.Hourly, utciTemperatureHeatmap, utciStressHeatmap, sunBlocked, windBlocked);
+                UpdateUtciComfortSummary(microclimateWeather.Hourly, utciComfortValue, utciComfortStartHour, utciComfortEndHour, sunBlocked, windBlocked);
                 UpdateUtciExtremaSummary(
                     utciColdestSummary,
                     utciHottestSummary,
