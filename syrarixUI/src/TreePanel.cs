@@ -715,7 +715,6 @@ public class TreePanel : StackPanel
         _adapter.SetSeasonOverride(ids, overrideValue);
         // The override is sent on its own call. It does not refresh the cached selection or
         // _currentSeason, so later batches still carry the season values read at the last refresh.
-        _seasonVarying = false;
     }
 
     // Reads the per-tree season overrides and translates them back into the

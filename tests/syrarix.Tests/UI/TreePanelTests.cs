@@ -1,0 +1,62 @@
+using System.Reflection;
+using syrarix.Core.GIS;
+using syrarix.Data.Interfaces;
+using syrarix.ExampleUI;
+using syrarix.Tests.UICore;
+using syrarix.UI;
+using syrarix.UI.Core;
+
+namespace syrarix.Tests.UI;
+
+/// <summary>The tree panels write the panel's values to the selected trees and keep the rest.</summary>
+[Collection("UICore")]
+public class TreePanelTests : IDisposable
+{
+    private readonly string _work = Directory.CreateTempSubdirectory("syrarix-tree-tests").FullName;
+
+    public void Dispose() => Directory.Delete(_work, true);
+
+    private static IEnumerable<Control> Tree(Control control) =>
+        new[] { control }.Concat(control.Children.SelectMany(Tree));
+
+    /// <summary>A stand-in adapter whose trees are the ones its last ApplyBatch wrote.</summary>
+    public class Trees : StandIn
+    {
+        public IReadOnlyList<(Guid Id, TreeParameters Params)> Applied = [];
+
+        protected override object? Invoke(MethodInfo? method, object?[]? args)
+        {
+            if (method!.Name == nameof(ITreeAdapter.ApplyBatch))
+                With<object>(this, nameof(ITreeAdapter.GetSelectedTrees), Applied = (IReadOnlyList<(Guid, TreeParameters)>)args![0]!);
+            return base.Invoke(method, args);
+        }
+    }
+
+    private static (TreePanel, Trees) Panel(IGlobalSettings settings, params TreeParameters[] trees)
+    {
+        var adapter = DispatchProxy.Create<ITreeAdapter, Trees>();
+        StandIn.With(adapter, nameof(ITreeAdapter.GetSelectedTrees), trees.Select(p => (Guid.NewGuid(), p)).ToList());
+        var panel = new TreePanel(adapter, settings);
+        panel.RefreshUI();
+        Offscreen.Render(panel, 320, 1200);
+        return (panel, (Trees)(object)adapter);
+    }
+
+    [Fact]
+    public void Height_edit_after_a_season_override_keeps_each_trees_season()
+    {
+        var settings = Site.CreateSettings(_work);
+        settings.ExpertMode.Active = true;
+        var winter = TreeParameters.Default;
+        winter.Season = TreeSeason.Winter;
+        var (panel, trees) = Panel(settings, TreeParameters.Default, winter);
+
+        var season = Tree(panel).OfType<TextDropDown>().Single(d => d.ItemsProvider().Contains("Winter"));
+        var list = season.DropDownContentFactory!();
+        Offscreen.Render(list, 200, 200);
+        Offscreen.Click(list, Offscreen.Center(Tree(list).OfType<Label>().Single(l => l.Text == "Winter")));
+        Tree(panel).OfType<Slider>().First().Binding.CurrentValue = 20;
+
+        Assert.Equal(new[] { TreeParameters.Default.Season, TreeSeason.Winter }, trees.Applied.Select(t => t.Params.Season));
+    }
+}
