@@ -266,6 +266,8 @@ public class TreePanel : StackPanel
                 }
                 _adapter.ApplyBatch(updates);
                 _selectedTrees = _adapter.GetSelectedTrees();
+                // The seeds now differ, so later batches keep each tree's own.
+                _seed.IsVarying = true;
             }
         }).WithDocumentationId("tree.actions.randomize").WithExtendedTooltip();
         randomBtn.HorizontalAlignment = HorizontalAlignment.Center;

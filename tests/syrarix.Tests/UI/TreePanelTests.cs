@@ -42,6 +42,9 @@ public class TreePanelTests : IDisposable
         return (panel, (Trees)(object)adapter);
     }
 
+    private static void Click(Control root, string text) =>
+        Offscreen.Click(root, Offscreen.Center(Tree(root).OfType<Button>().Single(b => b.Text == text)));
+
     [Fact]
     public void Height_edit_after_a_season_override_keeps_each_trees_season()
     {
@@ -58,5 +61,18 @@ public class TreePanelTests : IDisposable
         Tree(panel).OfType<Slider>().First().Binding.CurrentValue = 20;
 
         Assert.Equal(new[] { TreeParameters.Default.Season, TreeSeason.Winter }, trees.Applied.Select(t => t.Params.Season));
+    }
+
+    [Fact]
+    public void Height_edit_after_randomizing_several_trees_keeps_their_new_seeds()
+    {
+        var (panel, trees) = Panel(Site.CreateSettings(_work), TreeParameters.Default, TreeParameters.Default);
+
+        Click(panel, "Randomize");
+        var seeds = trees.Applied.Select(t => t.Params.Seed).ToList();
+        Tree(panel).OfType<Slider>().First().Binding.CurrentValue = 20;
+
+        Assert.All(trees.Applied, t => Assert.Equal(20, t.Params.Height));
+        Assert.Equal(seeds, trees.Applied.Select(t => t.Params.Seed));
     }
 }
