@@ -373,16 +373,16 @@ public class TreePanel : StackPanel
             // fits the 0–99999 slider; for example -1 becomes 4294967295 % 99999 = 42946.
             _seed.CurrentValue = (uint)first.Seed % 99999u;
             _porosity.CurrentValue = PorosityToPct(first.Porosity);
+            _height.IsVarying = false;
+            _crownWidth.IsVarying = false;
+            _lift.IsVarying = false;
+            _bulge.IsVarying = false;
+            _complexity.IsVarying = false;
+            _seed.IsVarying = false;
+            _porosity.IsVarying = false;
 
             if (selected.Count > 1)
             {
-                _height.IsVarying = false;
-                _crownWidth.IsVarying = false;
-                _lift.IsVarying = false;
-                _bulge.IsVarying = false;
-                _complexity.IsVarying = false;
-                _seed.IsVarying = false;
-                _porosity.IsVarying = false;
                 bool anyVaryingStyle = false;
                 bool anyVaryingSeason = false;
 

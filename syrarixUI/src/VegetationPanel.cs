@@ -700,20 +700,20 @@ namespace syrarix.UI
                 _scaleMin.IsVarying = false;
                 _scaleMax.CurrentValue = firstInfo.ScaleMax * 100.0;
                 _scaleMax.IsVarying = false;
+                _height.IsVarying = false;
+                _crownWidth.IsVarying = false;
+                _lift.IsVarying = false;
+                _bulge.IsVarying = false;
+                _complexity.IsVarying = false;
+                _seed.IsVarying = false;
+                _porosity.IsVarying = false;
+                _opacity.IsVarying = false;
 
                 // With several items selected, each binding is marked varying if any item differs
                 // from the first. Doubles compare with a 1e-6 tolerance, and integer fields
                 // compare exactly. Varying fields keep their per-item values on later writes.
                 if (selectedVegetation.Count > 1)
                 {
-                    _height.IsVarying = false;
-                    _crownWidth.IsVarying = false;
-                    _lift.IsVarying = false;
-                    _bulge.IsVarying = false;
-                    _complexity.IsVarying = false;
-                    _seed.IsVarying = false;
-                    _porosity.IsVarying = false;
-                    _opacity.IsVarying = false;
                     bool styleVarying = false;
                     bool seasonVarying = false;
                     for (int i = 1; i < selectedVegetation.Count; i++)

@@ -75,4 +75,23 @@ public class TreePanelTests : IDisposable
         Assert.All(trees.Applied, t => Assert.Equal(20, t.Params.Height));
         Assert.Equal(seeds, trees.Applied.Select(t => t.Params.Seed));
     }
+
+    [Fact]
+    public void Randomize_on_one_tree_after_several_with_differing_seeds_gives_it_a_new_seed()
+    {
+        var adapter = DispatchProxy.Create<IVegetationAdapter<TreeParameters, TreeSeason>, Trees>();
+        var first = new VegetationSelectionInfo<TreeParameters>(Guid.NewGuid(), TreeParameters.Default);
+        var other = TreeParameters.Default;
+        other.Seed = 7;
+        StandIn.With(adapter, "GetSelectedVegetation", new[] { first, new VegetationSelectionInfo<TreeParameters>(Guid.NewGuid(), other) });
+        var panel = new VegetationPanel(adapter, Site.CreateSettings(_work));
+        panel.RefreshUI();
+        StandIn.With(adapter, "GetSelectedVegetation", new[] { first });
+        panel.RefreshUI();
+        Offscreen.Render(panel, 320, 1200);
+
+        Click(panel, "Randomize");
+
+        Assert.NotEqual(0, ((Trees)(object)adapter).Applied.Single().Params.Seed);
+    }
 }
