@@ -1170,13 +1170,13 @@ namespace syrarix
                 // the ARGB32 buffer.
                 bmp = new System.Drawing.Bitmap(BitmapWidth, BitmapHeight, BitmapWidth * sizeof(uint),
                                                 System.Drawing.Imaging.PixelFormat.Format32bppArgb, scan0);
+                // The bitmap reads the pixels through scan0, so it is saved while they are pinned.
+                bmp.Save(path, System.Drawing.Imaging.ImageFormat.Png);
             }
             finally
             {
                 pinned.Free();
             }
-
-            bmp.Save(path, System.Drawing.Imaging.ImageFormat.Png);
 
             var texture = new Texture();
             texture.TextureType = TextureType.Bitmap;
