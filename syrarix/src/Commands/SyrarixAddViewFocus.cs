@@ -22,8 +22,8 @@ namespace syrarix.Commands
         }
 
         /// <summary>
-        /// Returns Failure unless manager is a ViewsManager. appendMode keeps the existing focus
-        /// selection, and allowPreselection lets objects picked before the prompt count.
+        /// Without a ViewsManager it uses the shared views manager. appendMode keeps the existing
+        /// focus selection, and allowPreselection lets objects picked before the prompt count.
         /// </summary>
         internal static Result Execute(AnalysisManager manager = null, bool appendMode = false, bool allowPreselection = false)
         {               
@@ -44,9 +44,10 @@ namespace syrarix.Commands
             go.GroupSelect = false;
             go.SubObjectSelect = false;
 
-            // The manager is checked before prompting, so a wrong manager never shows the
-            // selection prompt.
-            if (manager is not ViewsManager viewsManager) return Result.Failure;
+            // Falls back to the shared views manager when no manager or a non-views manager is
+            // passed, so the menu command works without arguments.
+            ViewsManager viewsManager = manager as ViewsManager ?? SyrarixData.AnalysisManagerCollection.ViewsManager;
+            if (viewsManager == null) return Result.Failure;
 
             // get user input
             GetResult get_rc = go.GetMultiple(1, 0);

@@ -97,6 +97,24 @@ public sealed class ApiCommandTests
     }
 
     [Fact]
+    public void The_view_focus_command_typed_on_the_command_line_sets_the_picked_focus()
+    {
+        var views = _host.Managers.ViewsManager;
+        var saved = StandInHost.Input;
+        StandInHost.Input = new StringReader($"{_host.Box}\n");
+        try
+        {
+            Assert.Equal(Result.Success, StandInHost.RunCommand("syrarixAddViewFocus"));
+            Assert.Contains(_host.Box, views.GetFocusSelectionGuids());
+        }
+        finally
+        {
+            StandInHost.Input = saved;
+            views.ClearFocusObjects();
+        }
+    }
+
+    [Fact]
     public void Escape_at_a_prompt_cancels_the_command()
     {
         var saved = StandInHost.Input;
