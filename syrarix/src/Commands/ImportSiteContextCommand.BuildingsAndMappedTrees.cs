@@ -244,16 +244,19 @@ namespace syrarix.Commands
                         continue;
                     }
 
-                    // CoreMeshBoundaryClipper handles disposing the old one internally if new mesh is created
+                    // The clipper leaves the dequeued mesh to this method: it is disposed here when
+                    // the clipper made a new mesh or dropped it, and below when it passed through.
                     var coreMesh = CoreMeshBoundaryClipper.ClipToBoundary(core, coreClippingBoundaries, (float)Math.Max(doc.ModelAbsoluteTolerance, 0.001), BoundaryClipMode.Cut);
                     progress.SetProgress(++processedFeatures, totalFeatures, 0.5, 0.5);
+                    if (!ReferenceEquals(coreMesh, core))
+                        core.Dispose();
 
                     if (coreMesh != null)
                     {
                         PrepareRegistryBuilding(coreMesh, provider, metersToDoc, terrainHeightMeters, logger);
-                        // OwnsOriginal is true only when the clipper returned a new mesh; when the
-                        // input passed through unchanged, it is not disposed below.
-                        coreMeshes.Add((coreMesh, !ReferenceEquals(coreMesh, core)));
+                        // The kept mesh, new or the dequeued one passed through, is this method's
+                        // and is disposed below.
+                        coreMeshes.Add((coreMesh, true));
                     }
                 }
 

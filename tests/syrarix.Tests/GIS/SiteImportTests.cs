@@ -160,6 +160,23 @@ public sealed class SiteImportTests : IDisposable
     }
 
     [Fact]
+    public void A_registry_building_inside_the_clip_boundary_is_released_once_baked()
+    {
+        // a provider's mesh lying wholly inside the boundary, which the clipper hands back as it is
+        var doc = NewDocument();
+        var building = syrarix.Utils.ExtensionMethods.ToCoreMesh(Mesh.CreateFromBox(new BoundingBox(-5, -5, 0, 5, 5, 10), 1, 1, 1), 0.01f);
+        var batches = new System.Collections.Concurrent.ConcurrentQueue<List<syrarix.Core.Geometry.CoreMesh>>();
+        batches.Enqueue(new List<syrarix.Core.Geometry.CoreMesh> { building });
+        var progress = Activator.CreateInstance(typeof(ImportSiteContextCommand).GetNestedType("ThrottledProgress", BindingFlags.NonPublic)!, new object?[] { null });
+        typeof(ImportSiteContextCommand).GetMethod("ProcessBufferedRegistryBuildings", BindingFlags.NonPublic | BindingFlags.Static)!
+            .Invoke(null, new object?[] { doc, batches, null, null, new List<float[]> { new float[] { -50, -50, 50, -50, 50, 50, -50, 50 } },
+                null, progress, null, 1.0, CancellationToken.None, 0d, null });
+
+        Assert.Single(OnLayer(doc, "syrarix::Site::Context::Buildings"));
+        Assert.Equal(IntPtr.Zero, building.NativePtr);
+    }
+
+    [Fact]
     public void ImportLandCover_MakesTheSiteTerrainAStackOfOneLayerPerClass()
     {
         var doc = RunCommand("syrarixImportLandCover", "150\n");
