@@ -1,5 +1,6 @@
 using Rhino;
 using Rhino.Geometry;
+using Rhino.Runtime;
 using syrarix.Exporters.Report;
 using syrarix.Exporters.Report.Chapters;
 
@@ -33,5 +34,29 @@ public class ChapterSelectionTests
 
         Assert.Equal(new[] { "Executive Summary", "Sunlight and Shadows", "Stormwater" },
             IntegratedDesignApproachChapter.ForwardChapterTitles(true, false, true, false, false, true));
+    }
+
+    [Fact]
+    public void Stormwater_and_earthworks_methodology_pages_do_not_print_the_sunlight_method()
+    {
+        // the host, which reads the pages' icons through System.Drawing
+        StandInHost.Start();
+        var doc = RhinoDoc.CreateHeadless(null);
+        var black = ReportHelpers.ReportCreateAttributes(doc, System.Drawing.Color.Black);
+        var context = new ReportContext
+        {
+            Doc = doc,
+            PageLayout = ReportPageLayout.Create(PaperSize.A4, Orientation.Landscape),
+            Black = black, Line = black, Orange = black, Grey = black,
+            EmitPage = draw => draw(Point3d.Origin, 0),
+            AlignVerso = () => { },
+            EmitFixedSlot = (_, draw) => draw(Point3d.Origin, 0),
+        };
+
+        new MethodologyChapter(true, false, false, false, true, true).Emit(context);
+
+        string text = string.Join(" ", doc.Objects.Select(o => o.Geometry).OfType<TextEntity>().Select(t => t.PlainText));
+        Assert.Contains("Earthworks Analysis", text);
+        Assert.DoesNotContain("Sun Hours", text);
     }
 }

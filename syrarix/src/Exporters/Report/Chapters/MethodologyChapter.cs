@@ -91,20 +91,16 @@ internal sealed class MethodologyChapter : IReportChapter
 
         if (_stormwater)
         {
-            // Stormwater has no MethodologyAnalysisContent of its own, so its page uses
-            // analysisTopDescription and the analysis sections.
             analysisPages.Add(("Stormwater Analysis",
                 ReportResources.ExtractToTemp("syrarix.Exporters.Report.Resources.icon_method_stormwater.png"),
-                null));
+                StormwaterMethodology));
         }
 
         if (_earthworks)
         {
-            // Earthworks has no MethodologyAnalysisContent of its own, so its page uses
-            // analysisTopDescription and the analysis sections.
             analysisPages.Add(("Earthworks Analysis",
                 ReportResources.ExtractToTemp("syrarix.Exporters.Report.Resources.icon_method_earthworks.png"),
-                null));
+                EarthworksMethodology));
         }
 
         // "Data Sources & Inputs" comes first because its page follows the intro pages. The list
@@ -912,6 +908,30 @@ internal sealed class MethodologyChapter : IReportChapter
             ("What design can influence", "Design changes affect shade, airflow and exposure to surrounding surfaces. Air temperature and humidity remain shared inputs across the site. Surface temperatures are estimated for each assessed moment, without tracking heat stored and released through the day. Planting and material effects are represented through simplified model properties."),
             ("Reading the site maps", "Site maps assess typical monthly conditions within the modelled design. The perceived-temperature range leaves out the coldest and warmest 1% of the site area to prevent isolated areas of extreme heat or cold from skewing the results. Read this range alongside the maps to understand where warmer, cooler and comfortable conditions occur."),
             ("Consistent comparisons", "Using the same weather conditions, assessment times, incoming wind and calculation settings across design options makes their effects easier to interpret. Comparing both warm and cold periods helps balance summer cooling with winter shelter and access to sun.")
+        ]);
+    private static readonly MethodologyAnalysisContent StormwaterMethodology = new(
+        Intro: "Stormwater analysis shows where rain accumulates, how it drains and which surfaces shed it. The calculations use a GPU-accelerated shallow-water simulation to move rainfall across the modelled terrain and buildings.",
+        Calculation:
+        [
+            ("Rainfall", "Rain falls on the model at the selected intensity, in millimetres per hour, and becomes surface runoff."),
+            ("Surface flow", "The terrain and buildings are sampled onto a grid whose cell size is set by the resolution. The simulation steps the flow from cell to cell, so water follows slopes, gathers in low points and runs off roofs.")
+        ],
+        Results:
+        [
+            ("Water depth", "Depth maps how much water stands on each surface at the peak of the modelled rainfall event, revealing the low points where runoff ponds."),
+            ("Flow velocity and flowlines", "Velocity shows how fast water moves and where flow concentrates; flowlines trace the direction water follows as it drains. Both point to erosion-prone corridors and the channels that carry the most runoff.")
+        ]);
+    private static readonly MethodologyAnalysisContent EarthworksMethodology = new(
+        Intro: "Earthworks analysis compares the proposed ground with the existing ground to show where material must be cut away or filled in.",
+        Calculation:
+        [
+            ("Cut and fill depth", "At each analysis point on the proposed surface, a vertical ray measures the height difference to the existing surface below or above it, on a grid set by the resolution."),
+            ("Depth range", "Differences are read up to the selected maximum depth; the colour scale runs symmetrically from that depth of cut to the same depth of fill.")
+        ],
+        Results:
+        [
+            ("Reading the map", "Positive values are fill and negative values are cut. Large areas of either point to where the proposed levels depart most from the site."),
+            ("Statistics", "The statistics give the areas and volumes of cut and fill, and group the depths into bins of the selected size, each with its share of the area.")
         ]);
 
     #endregion
