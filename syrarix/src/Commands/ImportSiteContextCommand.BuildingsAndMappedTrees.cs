@@ -222,7 +222,7 @@ namespace syrarix.Commands
                 // Core-level clip: chop off any triangles that fall outside the boundary in our own memory.
 
                 var corePreparedMeshes = new List<Rhino.Geometry.Mesh>();
-                var coreMeshes = new List<(CoreMesh Mesh, bool OwnsOriginal)>();
+                var coreMeshes = new List<CoreMesh>();
 
                 foreach (var core in meshes)
                 {
@@ -256,16 +256,16 @@ namespace syrarix.Commands
                         PrepareRegistryBuilding(coreMesh, provider, metersToDoc, terrainHeightMeters, logger);
                         // The kept mesh, new or the dequeued one passed through, is this method's
                         // and is disposed below.
-                        coreMeshes.Add((coreMesh, true));
+                        coreMeshes.Add(coreMesh);
                     }
                 }
 
                 // Convert CoreMesh to Rhino.Mesh lazily just before processing
-                foreach (var item in coreMeshes)
+                foreach (var coreMesh in coreMeshes)
                 {
                     try
                     {
-                        var rhinoMesh = item.Mesh.ToRhinoMesh();
+                        var rhinoMesh = coreMesh.ToRhinoMesh();
                         if (rhinoMesh == null)
                             continue;
 
@@ -281,8 +281,7 @@ namespace syrarix.Commands
                     {
                         // Disposal sits in finally so native mesh memory is released even if
                         // conversion throws or the mesh is skipped.
-                        if (item.OwnsOriginal)
-                            item.Mesh.Dispose();
+                        coreMesh.Dispose();
                     }
                 }
 
