@@ -62,12 +62,14 @@ public class RoofShapeTests
         Assert.All(mesh.Vertices.Where(v => v.Z > 11.9), v => Assert.True(v.X < box.Center.X));
     }
 
+    // a ring of points given in metres east and north of the site
+    private static JArray Ring(params (int X, int Y)[] pts) =>
+        new(pts.Select(p => new JArray(SiteServer.Lon + p.X / 111320.0, SiteServer.Lat + p.Y / 111320.0)));
+
     [Fact]
     public void MultipolygonBuilding_WithTwoCourtyards_IsKeptByTheStructureResolver()
     {
         // a 30 m square with two 5 m courtyards, the one polygon of a multipolygon
-        double d = 1 / 111320.0;
-        JArray Ring(params (int X, int Y)[] pts) => new(pts.Select(p => new JArray(SiteServer.Lon + p.X * d, SiteServer.Lat + p.Y * d)));
         var feature = Building(("height", "12"));
         feature.Geometry = new GeoJsonGeometry
         {
@@ -88,8 +90,6 @@ public class RoofShapeTests
     public void CourtyardBuilding_WithAGroundPartAlongOneSide_KeepsItsCourtyardInTheResidual()
     {
         // a 40 m square with a 10 m courtyard; a ground-level part covers its southern 8 m
-        double d = 1 / 111320.0;
-        JArray Ring(params (int X, int Y)[] pts) => new(pts.Select(p => new JArray(SiteServer.Lon + p.X * d, SiteServer.Lat + p.Y * d)));
         var shell = Building(("id", "1"), ("height", "10"));
         shell.Geometry = new GeoJsonGeometry { Type = GeoJsonGeometry.TypePolygon, Coordinates = new JArray {
             Ring((0, 0), (40, 0), (40, 40), (0, 40), (0, 0)), Ring((25, 25), (25, 35), (35, 35), (35, 25), (25, 25)) } };
