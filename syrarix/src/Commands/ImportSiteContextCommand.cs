@@ -241,18 +241,12 @@ namespace syrarix.Commands
                     if (view != null)
                         modelCenter = view.ActiveViewport.CameraTarget;
 
-                    var geo = transformer.ModelToWorld(new syrarix.Core.Geometry.Vector3d(modelCenter.X, modelCenter.Y, modelCenter.Z));
+                    // The camera moves to the requested location: its model position in meters,
+                    // from the transformer whose origin was just set there, in document units.
+                    var target = transformer.WorldToModel(new syrarix.Core.Geometry.Vector3d(lon, lat, 0));
 
-                    double sLon = settings.Longitude;
-                    double sLat = settings.Latitude;
-                    // This is the offset between the requested location and the settings origin
-                    // plus the camera's world position. It is applied to the camera as a shift
-                    // scaled by docToMeters.
-                    double dlon = lon - (sLon + geo.X);
-                    double dlat = lat - (sLat + geo.Y);
-
-                    double docToMeters = RhinoMath.UnitScale(doc.ModelUnitSystem, UnitSystem.Meters);
-                    var movedLocation = new Vector3d(modelCenter.X + (dlon * docToMeters), modelCenter.Y + (dlat * docToMeters), modelCenter.Z);
+                    double metersToDoc = RhinoMath.UnitScale(UnitSystem.Meters, doc.ModelUnitSystem);
+                    var movedLocation = new Vector3d(target.X * metersToDoc, target.Y * metersToDoc, modelCenter.Z);
                     if (view != null)
                         view.ActiveViewport.SetCameraTarget(new Point3d(movedLocation.X, movedLocation.Y, movedLocation.Z), true);
 

@@ -69,11 +69,12 @@ public sealed class SiteImportTests : IDisposable
     }
 
     /// <summary>The Start screen's import of the site with these options, in a new document.</summary>
-    private RhinoDoc ImportFromStart(SiteContextImportOptions options)
+    private RhinoDoc ImportFromStart(SiteContextImportOptions options, Action<RhinoDoc>? before = null, double lon = SiteServer.Lon)
     {
         var doc = NewDocument();
+        before?.Invoke(doc);
         options.ClimateData = options.Terrain = options.Buildings = options.Trees = false;
-        var import = new StartSiteHandler().ImportSiteContextAsync(SiteServer.Lat, SiteServer.Lon, 150, options);
+        var import = new StartSiteHandler().ImportSiteContextAsync(SiteServer.Lat, lon, 150, options);
         var until = DateTime.UtcNow.AddMinutes(2);
         while (!import.IsCompleted && DateTime.UtcNow < until)
             StandInHost.Pump(TimeSpan.FromMilliseconds(50));
@@ -218,6 +219,19 @@ public sealed class SiteImportTests : IDisposable
         Assert.Equal(-50, trees[0].X, 0);
         Assert.Equal(50, trees[1].X, 0);
         Assert.All(trees, c => Assert.Equal(0, c.Y, 0));
+    }
+
+    [Fact]
+    public void StartImport_AwayFromTheProjectLocation_BringsTheCameraToTheRequestedSite()
+    {
+        var doc = ImportFromStart(new SiteContextImportOptions(),
+            d => d.Views.ActiveView.ActiveViewport.SetCameraTarget(new Point3d(40, -25, 3), true), SiteServer.Lon + 0.01);
+
+        // the requested place is the model origin of the import, so the camera's target moves there
+        var target = doc.Views.ActiveView.ActiveViewport.CameraTarget;
+        Assert.Equal(0, target.X, 3);
+        Assert.Equal(0, target.Y, 3);
+        Assert.Equal(3, target.Z, 3);
     }
 
     [Theory]
