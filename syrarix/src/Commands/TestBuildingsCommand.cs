@@ -91,7 +91,7 @@ namespace syrarix.Commands
                     // A zero or negative radius on a test location falls back to 300 m.
                     double radius = loc.RadiusMeters > 0 ? loc.RadiusMeters : DefaultRadiusMeters;
 
-                    await provider.StreamBuildingsAsync(
+                    var fetch = provider.StreamBuildingsAsync(
                         loc.Lat, loc.Lon, radius, utmTransform, metersToDoc, cachePath,
                         onBatchReady: batch =>
                         {
@@ -121,6 +121,19 @@ namespace syrarix.Commands
                         },
                         logger: msg => RhinoApp.InvokeOnUiThread(() =>
                             RhinoApp.WriteLine($"  [{loc.Name}] {msg}")));
+                    try
+                    {
+                        await fetch;
+                    }
+                    catch (Exception ex)
+                    {
+                        // A failed location is reported and listed empty, so the others are still
+                        // placed.
+                        RhinoApp.InvokeOnUiThread(() =>
+                            RhinoApp.WriteLine($"  {loc.Name}: fetch failed: {ex.Message}"));
+                        locationResults[index] = (loc.Name, new List<Mesh>(), BoundingBox.Empty);
+                        return;
+                    }
 
                     var meshes = rhinoMeshes.ToList();
                     var combinedBox = BoundingBox.Empty;
