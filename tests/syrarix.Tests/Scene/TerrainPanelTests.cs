@@ -5,6 +5,7 @@ using syrarix.ExampleUI;
 using syrarix.UI;
 using syrarix.UI.Core;
 using Stack = syrarix.Core.ModifierStack.ModifierStack;
+using static syrarix.Tests.UICore.Offscreen;
 
 namespace syrarix.Tests.Scene;
 
@@ -15,9 +16,6 @@ public class TerrainPanelTests : IDisposable
     private readonly string _work = Directory.CreateTempSubdirectory("syrarix-scene-tests").FullName;
 
     public void Dispose() => Directory.Delete(_work, true);
-
-    private static IEnumerable<Control> Tree(Control control) =>
-        new[] { control }.Concat(control.Children.SelectMany(Tree));
 
     [Fact]
     public void Road_card_lists_the_roads_and_the_crossing_of_the_terrain_stack()

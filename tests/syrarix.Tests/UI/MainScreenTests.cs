@@ -3,6 +3,7 @@ using syrarix.Data.Interfaces;
 using syrarix.ExampleUI;
 using syrarix.UI;
 using syrarix.UI.Core;
+using static syrarix.Tests.UICore.Offscreen;
 
 namespace syrarix.Tests.UI;
 
@@ -25,9 +26,6 @@ public class MainScreenTests : IDisposable
         SynchronizationContext.SetSynchronizationContext(_testContext);
         Directory.Delete(_work, true);
     }
-
-    private static IEnumerable<Control> Tree(Control control) =>
-        new[] { control }.Concat(control.Children.SelectMany(Tree));
 
     private static bool IsShown(Control control)
     {

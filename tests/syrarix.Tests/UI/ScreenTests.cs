@@ -6,6 +6,7 @@ using syrarix.Data.Interfaces;
 using syrarix.ExampleUI;
 using syrarix.UI;
 using syrarix.UI.Core;
+using static syrarix.Tests.UICore.Offscreen;
 
 namespace syrarix.Tests.UI;
 
@@ -22,9 +23,6 @@ public class ScreenTests : IDisposable
     public ScreenTests() => _settings = Site.CreateSettings(_work);
 
     public void Dispose() => Directory.Delete(_work, true);
-
-    private static IEnumerable<Control> Tree(Control control) =>
-        new[] { control }.Concat(control.Children.SelectMany(Tree));
 
     private static bool IsShown(Control control)
     {

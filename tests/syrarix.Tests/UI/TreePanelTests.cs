@@ -5,6 +5,7 @@ using syrarix.ExampleUI;
 using syrarix.Tests.UICore;
 using syrarix.UI;
 using syrarix.UI.Core;
+using static syrarix.Tests.UICore.Offscreen;
 
 namespace syrarix.Tests.UI;
 
@@ -15,9 +16,6 @@ public class TreePanelTests : IDisposable
     private readonly string _work = Directory.CreateTempSubdirectory("syrarix-tree-tests").FullName;
 
     public void Dispose() => Directory.Delete(_work, true);
-
-    private static IEnumerable<Control> Tree(Control control) =>
-        new[] { control }.Concat(control.Children.SelectMany(Tree));
 
     /// <summary>A stand-in adapter whose trees are the ones its last ApplyBatch wrote.</summary>
     public class Trees : StandIn

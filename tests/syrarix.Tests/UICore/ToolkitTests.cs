@@ -39,6 +39,10 @@ internal static class Offscreen
     public static bool Near(SKColor a, SKColor b, int tolerance = 24) =>
         Math.Abs(a.Red - b.Red) <= tolerance && Math.Abs(a.Green - b.Green) <= tolerance && Math.Abs(a.Blue - b.Blue) <= tolerance;
 
+    /// <summary>The control and every control below it.</summary>
+    public static IEnumerable<Control> Tree(Control control) =>
+        new[] { control }.Concat(control.Children.SelectMany(Tree));
+
     public static PointF Center(Control control)
     {
         var origin = control.GetVisualPosition();
